@@ -1,0 +1,9 @@
+using System;
+
+namespace PSVCore
+{
+    [AttributeUsage(AttributeTargets.Property)]
+    public class CachedProperty : Attribute
+    {
+    }
+}

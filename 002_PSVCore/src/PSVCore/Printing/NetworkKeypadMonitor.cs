@@ -1,0 +1,381 @@
+using System;
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace PSVCore.Printing
+{
+    /// <summary>
+    /// Keeps a TCP connection to a network keypad, shows a PIN prompt, passes typed input to
+    /// ProcessEvent and shows the result message for a while before restoring the prompt.
+    /// </summary>
+    public class NetworkKeypadMonitor : AuthDeviceListener
+    {
+        private Socket _socket;
+        private int _nHeartbeatInterval;
+        private int _nMsgInterval;
+        private int _nDisplayRows;
+        private int _nDisplayCharsPerRow;
+        private byte[] _heartbeatBytes;
+        private byte[] _InitializeDeviceBytes;
+        private byte[] _promptBytes;
+        private byte[] _prependBytes;
+
+        public NetworkKeypadMonitor()
+        {
+            _socket = null;
+            // Select timeouts are in microseconds: 5,000,000 is 5 seconds between heartbeats,
+            // 2,000,000 is 2 seconds a message stays shown.
+            _nHeartbeatInterval = 5000000;
+            _nMsgInterval = 2000000;
+            _nDisplayRows = 2;
+            _nDisplayCharsPerRow = 16;
+            // The heartbeat writes a space and then a backspace, so the display is left unchanged
+            // while the link is exercised.
+            _heartbeatBytes = Encoding.ASCII.GetBytes(" \b");
+            _InitializeDeviceBytes = null;
+            _promptBytes = Encoding.ASCII.GetBytes("\x1FPIN: ");
+            _prependBytes = Encoding.ASCII.GetBytes("\x001F");
+            port = 41;
+        }
+
+        public override AuthDevice.DeviceType Type
+        {
+            get
+            {
+                return AuthDevice.DeviceType.NumericKeypad;
+            }
+        }
+
+        public string HeartbeatMsg
+        {
+            set
+            {
+                // An empty value disables the heartbeat; null throws.
+                _heartbeatBytes = (value.Length > 0 ? Encoding.ASCII.GetBytes(value) : null);
+            }
+        }
+
+        public string PromptMsg
+        {
+            set
+            {
+                _promptBytes = (value.Length > 0 ? Encoding.ASCII.GetBytes(value) : null);
+            }
+        }
+
+        /// <summary>
+        /// A literal backslash-n in the text splits rows; each row is cut to the row width and
+        /// padded so the next row starts on a fresh line. The last row is not padded.
+        /// </summary>
+        public string SimplePromptMsg
+        {
+            set
+            {
+                if (!string.IsNullOrEmpty(value))
+                {
+                    // Example with 2 rows of 16: "Enter\nPIN" becomes "Enter" plus 11 spaces then
+                    // "PIN".
+                    string[] sArray = value.Split(new string[] {"\\n"}, StringSplitOptions.None);
+                    if (sArray.Length == 1)
+                    {
+                        _promptBytes = GetMessageBytes(sArray[0], true, false);
+                    }
+                    else
+                    {
+                        StringBuilder stringBuilder = new StringBuilder();
+                        for (int index = 0; index < KeyPadDisplayRows; index++)
+                        {
+                            if (index < sArray.Length && sArray[index] != null)
+                            {
+                                stringBuilder.Append(sArray[index].Substring(0, Math.Min(sArray[index].Length, KeyPadDisplayCharsPerRow)));
+                            }
+                            if (stringBuilder.Length < (index + 1) * KeyPadDisplayCharsPerRow && index < KeyPadDisplayRows - 1)
+                            {
+                                stringBuilder.Append(' ', (index + 1) * KeyPadDisplayCharsPerRow - stringBuilder.Length);
+                            }
+                        }
+                        _promptBytes = GetMessageBytes(stringBuilder.ToString(), false, false);
+                    }
+                }
+                else
+                {
+                    _promptBytes = GetMessageBytes(null, false, false);
+                }
+            }
+        }
+
+        public string InitializationMsg
+        {
+            set
+            {
+                // Empty leaves initialization off; the bytes are sent once after every connect.
+                _InitializeDeviceBytes = (value.Length > 0 ? Encoding.ASCII.GetBytes(value) : null);
+            }
+        }
+
+        public int KeyPadDisplayRows
+        {
+            get
+            {
+                return _nDisplayRows;
+            }
+            set
+            {
+                _nDisplayRows = value;
+            }
+        }
+
+        public int KeyPadDisplayCharsPerRow
+        {
+            get
+            {
+                return _nDisplayCharsPerRow;
+            }
+            set
+            {
+                _nDisplayCharsPerRow = value;
+            }
+        }
+
+        public int HeartbeatInterval
+        {
+            get
+            {
+                return _nHeartbeatInterval;
+            }
+            set
+            {
+                _nHeartbeatInterval = value;
+            }
+        }
+
+        public int MessageInterval
+        {
+            get
+            {
+                return _nMsgInterval;
+            }
+            set
+            {
+                _nMsgInterval = value;
+            }
+        }
+
+        protected override void RunMonitor(IPAddress ipAddr, string name)
+        {
+            byte[] buffer1 = null;
+            byte[] buffer2 = null;
+            TraceUtil.LogMessage("Net Keypad Thread starting:  address: " + address + " port: " + port.ToString());
+            byte[] numArray = new byte[100];
+            int timeout;
+
+            var ipep= new IPEndPoint(ipAddr, port);
+
+            ArrayList arrayList = new ArrayList();
+            // Outer loop reconnects after any error until the monitor is stopped.
+            while (active)
+            {
+                try
+                {
+                    _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    _socket.NoDelay = true;
+                    
+                    _socket.Connect(ipep);
+
+                    w("Connection established " + AuthDevice.Name(Type) + ": " + address + ":" + port.ToString());
+                    DevStatus = AuthDeviceStatus.Responding;
+                    if (_InitializeDeviceBytes != null)
+                    {
+                        _socket.Send(_InitializeDeviceBytes, _InitializeDeviceBytes.Length, SocketFlags.None);
+                        w("Sent initialization data to device");
+                    }
+                    // _promptBytes must not be null here or Send throws and the connection is
+                    // retried; PromptMsg set to "" would cause that.
+                    _socket.Send(_promptBytes, _promptBytes.Length, SocketFlags.None);
+                    timeout = HeartbeatInterval;
+                    buffer2 = _heartbeatBytes;
+                    while (active)
+                    {
+                        arrayList.Clear();
+                        arrayList.Add(_socket);
+                        // Waits for input up to timeout; an empty list afterwards means the wait
+                        // timed out.
+                        Socket.Select(arrayList, null, null, timeout);
+                        if (!active)
+                        {
+                            continue;
+                        }
+                        if (arrayList.Count > 0)
+                        {
+                            // Input over 100 bytes arrives across several reads and is processed
+                            // in pieces.
+                            int num = _socket.Receive(numArray);
+                            if (num <= 0)
+                            {
+                                throw new ApplicationException("Remote host closed connection");
+                            }
+                            string str = Encoding.ASCII.GetString(numArray, 0, num);
+                            DevStatus = AuthDeviceStatus.Responding;
+                            AuthResult authResult = ProcessEvent(Type, str, address);
+                            string message = authResult.message;
+                            if (!string.IsNullOrEmpty(message))
+                            {
+                                // A result message is shown now and the prompt is queued to
+                                // replace it after MessageInterval.
+                                buffer1 = GetMessageBytes(message, true, true);
+                                timeout = MessageInterval;
+                                buffer2 = _promptBytes;
+                            }
+                            else
+                            {
+                                buffer1 = _promptBytes;
+                                timeout = HeartbeatInterval;
+                                buffer2 = _heartbeatBytes;
+                            }
+                            _socket.Send(buffer1, buffer1.Length, SocketFlags.None);
+                        }
+                        else if (buffer2 != null)
+                        {
+                            _socket.Send(buffer2, buffer2.Length, SocketFlags.None);
+                            buffer2 = _heartbeatBytes;
+                            timeout = HeartbeatInterval;
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    wError(exception);
+                    TraceUtil.LogError(exception, AuthDevice.Name(Type) + " address: " + address);
+                }
+                finally
+                {
+                    // When stopped, StopClient has already closed the socket, so it is only closed
+                    // here while still active.
+                    if (_socket != null && active)
+                    {
+                        w("Closing socket\r\n");
+                        _socket.Close();
+                        _socket = null;
+                    }
+                    _socket = null;
+                    DevStatus = (active ? AuthDeviceStatus.NotResponding : AuthDeviceStatus.Stopped);
+                }
+            }
+            TraceUtil.LogMessage("NetKeyPad Thread stopped " + name);
+        }
+
+        /// <summary>
+        /// Closing the socket from another thread makes a blocked Select or Receive throw, which
+        /// ends the run loop once active is false.
+        /// </summary>
+        protected override void StopClient()
+        {
+            if (_socket != null)
+            {
+                _socket.Close();
+            }
+        }
+
+        /// <summary>
+        /// Prefixes each message with _prependBytes, which is set in the constructor and so always
+        /// present here; with it, an empty message still yields a one-byte array.
+        /// </summary>
+        private byte[] GetMessageBytes(string sMsg, bool bFormatForDisplay, bool bPadLastRow)
+        {
+            byte[] b = null;
+            string str;
+            if (sMsg != null)
+            {
+                if (bFormatForDisplay)
+                {
+                    str = NetworkKeypadMonitor.FormatForDisplay(sMsg, KeyPadDisplayRows, KeyPadDisplayCharsPerRow, bPadLastRow);
+                }
+                else
+                {
+                    str = sMsg;
+                }
+            }
+            else
+            {
+                str = "";
+            }
+            if (_prependBytes != null)
+            {
+                byte[] bytes = Encoding.ASCII.GetBytes(str);
+                b = new byte[_prependBytes.Length + bytes.Length];
+                Array.Copy(_prependBytes, b, _prependBytes.Length);
+                Array.Copy(bytes, 0, b, _prependBytes.Length, bytes.Length);
+            }
+            else
+            {
+                b = (str.Length > 0 ? Encoding.ASCII.GetBytes(str) : null);
+            }
+            return b;
+        }
+
+        /// <summary>
+        /// Word-wraps on single spaces into numRows rows of charsPerRow. Words longer than a row
+        /// are split; text beyond the last row is cut. Example, 2 by 16: "Job released to printer"
+        /// gives "Job released to " then "printer" plus nine spaces if bPadLastRow, else just
+        /// "printer".
+        /// </summary>
+        public static string FormatForDisplay(string sMsg, int numRows, int charsPerRow, bool bPadLastRow)
+        {
+            int num = 0;
+            int index = 0;
+            char[] chArray = new char[1] { ' ' };
+            StringBuilder stringBuilder1 = new StringBuilder();
+            StringBuilder stringBuilder2 = new StringBuilder();
+            string[] strArray = sMsg != null ? sMsg.Split(chArray, StringSplitOptions.None) : new string[0];
+            for (; num < numRows; ++num)
+            {
+                bool flag = false;
+                stringBuilder2.Remove(0, stringBuilder2.Length);
+                while (stringBuilder2.Length < charsPerRow && !flag)
+                {
+                    if (index < strArray.Length)
+                    {
+                        if (strArray[index].Length + stringBuilder2.Length <= charsPerRow)
+                        {
+                            stringBuilder2.Append(strArray[index]);
+                            // No trailing space once a row is exactly full, so the next word
+                            // starts the next row.
+                            if (stringBuilder2.Length < charsPerRow)
+                                stringBuilder2.Append(' ');
+                            ++index;
+                        }
+                        else if (strArray[index].Length > charsPerRow)
+                        {
+                            int num1 = charsPerRow - stringBuilder2.Length;
+                            stringBuilder2.Append(strArray[index].Substring(0, charsPerRow - stringBuilder2.Length));
+                            strArray[index] = strArray[index].Substring(num1);
+                        }
+                        else if (num < numRows - 1)
+                        {
+                            // A word that fits a row but not the rest of this one moves to the
+                            // next row; the remainder is filled with spaces.
+                            stringBuilder2.Append(' ', charsPerRow - stringBuilder2.Length);
+                        }
+                        else
+                        {
+                            stringBuilder2.Append(strArray[index].Substring(0, charsPerRow - stringBuilder2.Length));
+                        }
+                    }
+                    else
+                    {
+                        if (num < numRows - 1 || bPadLastRow)
+                        {
+                            stringBuilder2.Append(' ', charsPerRow - stringBuilder2.Length);
+                        }
+                        flag = true;
+                    }
+                }
+                stringBuilder1.Append(stringBuilder2.ToString());
+            }
+            return stringBuilder1.ToString();
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Management;
+
+namespace PSVCore
+{
+    public class WMIutil
+    {
+        /// <summary>
+        /// Returns the MAC of the first IP-enabled adapter without colons, or an empty string when
+        /// none is enabled.
+        /// </summary>
+        public static string GetMACAddress()
+        {
+            using (ManagementClass mc = new ManagementClass("Win32_NetworkAdapterConfiguration"))
+            {
+                ManagementObjectCollection moc = mc.GetInstances();
+                string MacAddress = string.Empty;
+                foreach (ManagementObject mo in moc)
+                {
+                    if (MacAddress == string.Empty && (bool)mo["IPEnabled"] == true) // only return MAC Address from first IP enabled card 
+                    {
+                        MacAddress = mo["MacAddress"].ToString();
+                        break;
+                    }
+                    mo.Dispose();
+                }
+                MacAddress = MacAddress.Replace(":", "");
+                return MacAddress;
+            }
+        }     
+    }
+}

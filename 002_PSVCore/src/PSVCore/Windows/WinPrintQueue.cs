@@ -1,0 +1,9 @@
+namespace PSVCore.Windows
+{
+    /// <summary>
+    /// Has no members yet.
+    /// </summary>
+    class WinPrintQueue
+    {
+    }
+}

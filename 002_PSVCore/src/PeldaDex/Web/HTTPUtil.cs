@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Web;
+
+namespace PeldaDex.Web
+{
+    public class HTTPUtil
+    {
+        public static string PostData(string sUrl, string sContentType, string sData, int? iTimeoutSeconds, NameValueCollection headers)
+        {
+            return PostData(sUrl, sContentType, sData, iTimeoutSeconds, headers, HttpProxyConfig.Default);
+        }
+
+        public static string PostData(string sUrl, string sContentType, string sData, int? iTimeoutSeconds, NameValueCollection headers, HttpProxyConfig proxyConfig)
+        {
+            HttpWebResponse response = null;
+
+            if(sContentType == null)
+            {
+                sContentType="application/x-www-form-urlencoded";
+            }
+
+            try
+            {
+                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(sUrl);
+
+                // When the proxy is disabled, Proxy is set to null so the request goes direct and
+                // ignores any system default proxy.
+                webRequest.Proxy = proxyConfig.Enabled ? new WebProxy(proxyConfig.Address, (int)proxyConfig.Port) : null;
+
+                webRequest.Method="POST";
+                // ContentLength counts UTF-8 bytes, not characters; StreamWriter defaults to UTF-8
+                // without a BOM, so the bytes written match this length.
+                webRequest.ContentLength = Encoding.UTF8.GetByteCount(sData);
+                webRequest.ContentType = sContentType;
+                if(headers != null)
+                {
+                    webRequest.Headers.Add(headers);
+				}
+
+				// A null timeout means 120 seconds, and the value is in seconds, so 30 becomes
+				// 30000 ms for both the read/write and the overall request timeout.
+				int iTimeout = iTimeoutSeconds == null ? 120 : (int)iTimeoutSeconds;
+				webRequest.ReadWriteTimeout = 1000 * iTimeout;
+				webRequest.Timeout = webRequest.ReadWriteTimeout;
+
+                using(StreamWriter requestWriter = new StreamWriter(webRequest.GetRequestStream()))
+                {
+                    requestWriter.Write(sData);
+                }
+
+
+                // GetResponse throws WebException on non-success status codes, so callers see an
+                // exception rather than an error body.
+                response = (HttpWebResponse)webRequest.GetResponse();
+                using(StreamReader responseReader = new StreamReader(response.GetResponseStream()))
+                {
+                    return responseReader.ReadToEnd();
+                }
+            }
+            finally
+            {
+                // Closing the response in finally returns the connection to the pool even when
+                // reading the body throws.
+                if(response != null)
+                {
+                    response.Close();
+                }
+            }
+        }
+
+        public static bool IsMSIE()
+        {
+            if(HttpContext.Current == null || HttpContext.Current.Request == null)
+            {
+                return false;
+            }
+
+            string sUserAgent = HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"];
+            // A null user agent counts as not matching; the check is a substring test, ignoring
+            // case.
+            return sUserAgent != null && sUserAgent.IndexOf("MSIE", StringComparison.CurrentCultureIgnoreCase) >= 0;
+        }
+
+        public static bool IsFirefox()
+        {
+            if(HttpContext.Current == null || HttpContext.Current.Request == null)
+            {
+                return false;
+            }
+
+            string sUserAgent = HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"];
+            return sUserAgent != null && sUserAgent.IndexOf("Firefox", StringComparison.CurrentCultureIgnoreCase) >= 0;
+        }
+    }
+}

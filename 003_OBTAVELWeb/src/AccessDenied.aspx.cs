@@ -1,0 +1,16 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace OBTAVEL.Web {
+    public class AccessDenied : System.Web.UI.Page {
+        protected HtmlForm form1;
+
+        protected void Page_Load(object sender, EventArgs e) {
+            Response.StatusCode = 403;
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace OBTAVEL.Web {
+	using System;
+	using System.Web;
+	using System.Web.Security;
+	using System.Web.UI;
+	using System.Web.UI.HtmlControls;
+	using System.Web.UI.WebControls;
+	using System.Web.UI.WebControls.WebParts;
+	using OBTAVEL.Common;
+
+	public class Default : PageBase4 {	
+		protected void Page_Load(object sender, EventArgs e) {
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace OBTAVEL.Web
+{
+    public class MFPConfig : ModelX
+    {
+        public MFPConfig() { }
+    }
+}

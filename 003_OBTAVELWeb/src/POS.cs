@@ -1,0 +1,29 @@
+using System;
+using OBTAVEL.Common.Printer;
+using PSVCore;
+using PSVCore.Db;
+using PSVCore.Util;
+using PSVCore.Op;
+
+namespace OBTAVEL.Web
+{
+    public class POS : PageBase4
+    {
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            TryCatch(delegate
+            {
+                TestSNMP();
+            });
+        }
+
+        private void Test9100()
+        {
+        }
+
+        void TestSNMP()
+        {
+        }
+
+    }
+}

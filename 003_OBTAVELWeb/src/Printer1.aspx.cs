@@ -1,0 +1,1695 @@
+namespace OBTAVEL.Web
+{
+    using Microsoft.VisualBasic;
+    using OBTAVEL.Common;
+    using OBTAVEL.DataDict;
+    using PSVCore;
+    using PSVCore.Network;
+    using PSVCore.Web;
+    using System;
+    using System.Collections.Generic;
+    using System.Data;
+    using System.Drawing;
+    using System.Text;
+    using System.Web;
+    using System.Web.SessionState;
+    using System.Web.UI;
+    using System.Web.UI.HtmlControls;
+    using System.Web.UI.WebControls;
+    using System.Xml;
+
+    public class Printer1 : PageBase4
+    {
+        private int iP_ID;
+        private string pName;
+        private string ModelName;
+        private string Location;
+        private string strCommunity;
+        private string Picture;
+        private bool blnShowAddress;
+        private bool uIsAdmin;
+        private bool blnShowMAC;
+        private bool blnConfigSaveMode;
+        private bool bShowCachedValues;
+        private bool bRefresh;
+        private PSVPrinter p;
+        private SnmpUtil snmpu;
+        private int iRefreshLevel = 1;
+        private string sCommunity = PsvConfig.SnmpGetCommunity;
+        private bool bCompact;
+        private string sMode;
+        private string sAgentAddress;
+        private bool bModelImgFromDD;
+        private bool bMC560Filter;
+
+        private bool CMenuItem(string sMode1, string sTitle)
+        {
+            if (this.sMode == sMode1)
+            {
+                this.w("<font color=red>" + sTitle + "</font>");
+                return true;
+            }
+            this.w("<a href='printer.aspx?view=compact&mode=" + sMode1 + "'>" + sTitle + "</a>");
+            return false;
+        }
+
+        private bool ShowCompactMenu()
+        {
+            MyPrinters printers = null;
+            if ((this.sMode == "myadd") || (this.sMode == "mydel"))
+            {
+                printers = new MyPrinters(this.d);
+                string s = this.q("p_id");
+                int result;
+                if (int.TryParse(s, out result))
+                {
+                    if (this.sMode == "myadd")
+                    {
+                        printers.Add(result);
+                    }
+                    else if (printers.Contains(result))
+                    {
+                        printers.Delete(result);
+                    }
+                }
+                this.sMode = "my";
+            }
+            bool flag = false;
+            this.w("<font size=1><nobr>");
+            flag |= this.CMenuItem("my", this.StringName(DDK.MyPrinters));
+            this.w("|");
+            flag |= this.CMenuItem("near", this.StringName(DDK.NearMe));
+            this.w("|");
+            flag |= this.CMenuItem("net", this.StringName(DDK.NetworkPrinters));
+            this.w("</nobr>");
+            if (flag)
+            {
+                if ((this.sMode == "my") && (printers == null))
+                {
+                    printers = new MyPrinters(this.d);
+                }
+                this.wTable();
+                int num = 0;
+                string o = (this.sMode == "near") ? this.Request.UserHostAddress.Substring(0, this.Request.UserHostAddress.LastIndexOf(".") + 1) : null;
+                int index = 0;
+                foreach (PSVPrinter printer in this.d.AllPrintDevices)
+                {
+                    if (((printer.Protocol != "PJL") || (printer.Address == this.sAgentAddress)) && (((this.sMode != "near") || printer.Address.StartsWith(o)) && ((this.sMode != "my") || ((printer.Address == this.sAgentAddress) || printers.Contains(printer.P_ID)))))
+                    {
+                        this.w("<tr bgcolor=white><td>");
+                        this.w("<a title='Show Printer' href='printer.aspx?view=compact&p_id=" + printer.P_ID + "'>");
+                        this.w("<img src='icons/netprinter16.gif' border='0'></a>");
+                        this.wtd(printer.Address);
+                        index = printer.Model.IndexOf(';');
+                        this.wtd(HttpUtility.HtmlEncode((index > 0) ? printer.Model.Substring(0, index) : printer.Model));
+                        this.wtd("<a href='printer.aspx?view=compact&p_id=" + printer.P_ID + ((this.sMode != "my") ? ("&mode=myadd' title='" + this.StringName(DDK.VA_Add2MyPrinters) + "'>" + "+" + "</a>") : ("&mode=mydel' title='" + this.StringName(DDK.VA_RemoveFromMyPrinters) + "'>" + "-" + "</a>")));
+                        this.w("");
+                        num++;
+                    }
+                }
+                this.w("</table>");
+            }
+            return flag;
+        }
+
+        public static string GetCookie(string cookiename)
+        {
+            HttpCookie cookie = HttpContext.Current.Request.Cookies[cookiename];
+            if (cookie == null)
+            {
+                return null;
+            }
+            return cookie.Value;
+        }
+
+        private string MonStateName(int iMonState)
+        {
+            switch (iMonState)
+            {
+                case 1:
+                    return this.StringName(DDK.LogMStateGood);
+
+                case 0:
+                    return this.StringName(DDK.VA_Offline);
+            }
+            return this.StringName(DDK.LogMStateBad);
+        }
+
+        public static void SetCookie(string cookiename, string cookievalue, int iDaysToExpire)
+        {
+            HttpCookie cookie = new HttpCookie(cookiename) {
+                Value = cookievalue
+            };
+            HttpContext.Current.Response.Cookies.Add(cookie);
+            HttpContext.Current.Response.Cookies[cookiename].Expires = DateTime.Now.AddDays((double) iDaysToExpire);
+        }
+
+        private void TestPicture()
+        {
+            bool bFromDD;
+            string str = DataDictX.ModelPicture("MC561", null, out bFromDD);
+            this.w("Picture: " + str);
+        }
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            try
+            {
+                this.SetExpirePage();
+                this.PrintTextHead();
+                TraceUtil.LogMessage("Printer1.aspx");
+                this.w("<body bgcolor='white'>");
+                this.uIsAdmin = this.UserIsAdmin();
+                string a = null;
+                this.bCompact = (this.q("view") == "compact") || this.isPPC;
+                this.sMode = this.RequestStr("mode").ToLower().Trim();
+                string str2 = this.RequestStr("P_ID");
+                if ((this.bCompact && (this.sMode == "")) && (str2 == ""))
+                {
+                    this.sMode = "near";
+                }
+                this.sAgentAddress = FormatAddress(this.GetAgentAddress());
+                if (this.q("test") == "picture")
+                {
+                    this.TestPicture();
+                }
+                else
+                {
+                    if (this.bCompact && !this.bq("nomenu"))
+                    {
+                        bool flag = this.ShowCompactMenu();
+                        if (flag)
+                        {
+                            return;
+                        }
+                    }
+                    if ((this.sMode == "desktop") || (this.sMode == "usb"))
+                    {
+                        this.Session["view"] = "assistant";
+                        string strSiteGuid = this.q("SiteGUID");
+                        List<PrinterRecord> list = this.GetPrintersForSite(strSiteGuid);
+                        int num = 0;
+                        StringBuilder builder = new StringBuilder("<b>");
+                        builder.Append("<br><table bgcolor='silver' border=0 cellspacing=1 cellpadding=2>");
+                        builder.Append("<tr bgcolor='white' align='center'><td>" + this.StringName(DDK.VA_EditView_Picture) + "</td><td>" + this.StringName(DDK.LogArrHostAddress) + "</td><td>" + this.StringName(DDK.LogMPrinterModel) + "</td><td>" + this.StringName(DDK.LogMSVSerialNumber) + "</td></tr>");
+                        foreach (PrinterRecord record2 in list)
+                        {
+                            num++;
+                            this.iP_ID = record2.iP_ID;
+                            builder.Append("<tr bgcolor='white'><td><a href='Printer1.aspx?P_ID=" + record2.iP_ID + "'> <IMG class='img1' src='icons/netprinter16.gif'> </a></td>");
+                            builder.Append("<td> " + HttpUtility.HtmlEncode(record2.Address) + "</td><td>" + HttpUtility.HtmlEncode(record2.ModelName) + " </td><td> " + HttpUtility.HtmlEncode(record2.SerialNumber) + "</td></tr>");
+                        }
+                        builder.Append("</table>");
+                        if (num != 1)
+                        {
+                            if (!this.bCompact)
+                            {
+                                this.ShowHeaderNomenu("Printers from PC: " + this.sAgentAddress, "icons/printcomp.gif", null);
+                            }
+                            if (num > 1)
+                            {
+                                this.w(builder.ToString());
+                            }
+                            else
+                            {
+                                this.w(this.StringName(DDK.VA_NoPrintersFound) + ": " + this.sAgentAddress);
+                            }
+                            return;
+                        }
+                    }
+                    else if (!int.TryParse(str2, out this.iP_ID))
+                    {
+                        this.Response.Redirect("printers.aspx", true);
+                    }
+                    this.p = this.d.GetPrinter(this.iP_ID);
+                    if ((this.p == null) || (this.p.Type != 0))
+                    {
+                        if (!this.bCompact)
+                        {
+                            this.Response.Redirect("printers.aspx", true);
+                        }
+                        this.w(this.StringName(DDK.VA_PrinterNotFound));
+                    }
+                    else
+                    {
+                        this.p.LoadVarVal();
+                        if (this.sMode == "addtomyprinters")
+                        {
+                            this.AddToMyPrinters();
+                        }
+                        else
+                        {
+                            this.p.LoadVarVal();
+                            this.bShowCachedValues = PsvConfig.ReadOnlyMode || (this.p.Protocol == "PJL");
+                            this.bShowCachedValues = this.bShowCachedValues || (this.p.RS_ID != 0);
+                            if (this.bShowCachedValues || (this.p.Status != 0))
+                            {
+                                this.bRefresh = false;
+                            }
+                            else
+                            {
+                                if (this.p.attr == null)
+                                {
+                                    this.p.attr = new PSVPrinter.Pattr();
+                                }
+                                if (this.RequestStr("refresh") == "true")
+                                {
+                                    this.bRefresh = true;
+                                }
+                                else
+                                {
+                                    DateTime time = DateTime.Now.Subtract(new TimeSpan(0, 60, 0));
+                                    if (((this.sMode == "") && (this.p.attr.dtRefreshedProperties < time)) || (((this.sMode == "printer") && (this.p.attr.dtRefreshedPrinter < time)) || ((this.sMode == "network") && (this.p.attr.dtRefreshedNetwork < time))))
+                                    {
+                                        this.bRefresh = true;
+                                    }
+                                }
+                            }
+                            if (this.bRefresh && (this.p.Protocol != "XML"))
+                            {
+                                this.snmpu = new SnmpUtil(PsvConfig.SnmpGetTimeout);
+                                this.snmpu.IsClientConnected += new SnmpUtil.IsClientConnectedDelegate(this.IsClientConnected);
+                                this.sCommunity = this.p.GetCommunity();
+                                this.bDebug = this.RequestStr("debug") == "true";
+                                if (this.bDebug)
+                                {
+                                    this.snmpu.ResponseWrite += new SnmpUtil.ResponseWriteDelegate(this.w);
+                                }
+                                if (this.RequestStr("retry").IndexOf("true") >= 0)
+                                {
+                                    this.iRefreshLevel = 0;
+                                }
+                            }
+                            this.blnShowAddress = true;
+                            this.blnShowMAC = true;
+                            this.ModelName = this.VarValQCE(this.p, 0x7e).Trim();
+                            this.pName = this.VarValQCE(this.p, 0x7a).Trim();
+                            this.Location = this.VarValQCE(this.p, 0x7b).Trim();
+                            this.strCommunity = this.p.GetCommunity();
+                            if (!this.bCompact)
+                            {
+                                this.ShowTitle(a);
+                                this.ShowMenu();
+                            }
+                            if (this.p.Status != 0)
+                            {
+                                this.w("<font color=red>" + this.StringName(DDK.VA_PrinterStatusIs) + " \"" + this.MonStateName(this.p.Status) + "\" ");
+                                this.w(this.StringName(DDK.VA_ShowingCachedValues) + "</font>");
+                            }
+                            if ((this.sMode == "printer") || (this.sMode == "network"))
+                            {
+                                StringBuilder sbRes = new StringBuilder(0x2710);
+                                string ie = null;
+                                base.Response.Flush();
+                                int key = 0;
+                                if (this.sMode == "printer")
+                                {
+                                    key = 0x73;
+                                }
+                                else
+                                {
+                                    key = 0x76;
+                                }
+                                if (this.bRefresh && (this.p.Protocol != "XML"))
+                                {
+                                    this.wf(this.StringName(DDK.VA_RefreshingData) + "...");
+                                    DateTime now = DateTime.Now;
+                                    this.RefreshKey(0x146f);
+                                    if (this.sMode == "printer")
+                                    {
+                                        this.RefreshKey(0x185);
+                                    }
+                                    this.RefreshKey(key);
+                                    this.GetSnmpData();
+                                    TimeSpan span = (TimeSpan) (DateTime.Now - now);
+                                    this.wf(" " + this.StringName(DDK.VA_Requested) + ": " + this.snmpu.lOidsQueue.Count + " " + this.StringName(DDK.VA_ValuesIn) + " " + span.TotalSeconds + " " + this.StringName(DDK.VA_Seconds) + ".");
+                                    if (this.sMode == "printer")
+                                    {
+                                        this.p.attr.dtRefreshedPrinter = now;
+                                    }
+                                    else
+                                    {
+                                        this.p.attr.dtRefreshedNetwork = now;
+                                    }
+                                }
+                                this.Picture = this.ModelPicture();
+                                if (!string.IsNullOrEmpty(this.Picture))
+                                {
+                                    this.w("<img src='" + this.Picture + "' align='right'>");
+                                }
+                                this.ShowKey(key, 0, ref sbRes, 1, ie, this.p.IPaddress, Engine.IsMSIEOrFF(), this.iP_ID, this.blnShowAddress, this.blnShowMAC, "", this.strCommunity, true);
+                                this.w("<script>function ShowHide(dwhat,dimg) { if (dwhat.style.display == 'none') { dwhat.style.display = 'inline'; dimg.src = 'img/minus.gif'; } else { dwhat.style.display = 'none'; dimg.src = 'img/plus.gif'; }}</script>");
+                            }
+                            else
+                            {
+                                if (this.bRefresh)
+                                {
+                                    bool flag2 = this.p.Protocol == "XML";
+                                    if (!flag2)
+                                    {
+                                        this.wf(this.StringName(DDK.VA_RefreshingData) + "...");
+                                        DateTime start = DateTime.Now;
+                                        this.RefreshStatus();
+                                        this.RefreshCapabilities();
+                                        this.GetSnmpData();
+                                        TimeSpan span2 = (TimeSpan) (DateTime.Now - start);
+                                        this.wf(" " + this.StringName(DDK.VA_Requested) + ": " + this.snmpu.lOidsQueue.Count + " " + this.StringName(DDK.VA_ValuesIn) + " " + span2.TotalSeconds + " " + this.StringName(DDK.VA_Seconds) + ".");
+                                        this.p.attr.dtRefreshedProperties = start;
+                                    }
+                                    if (this.p.CheckCondCached(0xd9))
+                                    {
+                                        this.TryCatch(delegate {
+                                            if (this.bDebug)
+                                            {
+                                                this.w(" " + this.StringName(DDK.VA_HP_MonoMeter_RefreshingData) + " ... ");
+                                            }
+                                            Dictionary<int, string> monoMfpData = MonoMfp.GetMonoMfpData(this.p.Address, this.DataDict);
+                                            using (PsvDatabase db = EditionOption.Current.GetPsvDatabase())
+                                            {
+                                                foreach (KeyValuePair<int, string> pair in monoMfpData)
+                                                {
+                                                    if (this.bDebug)
+                                                    {
+                                                        this.w("<li>" + pair.Key + " = " + HttpUtility.HtmlEncode(pair.Value));
+                                                    }
+                                                    this.SaveVarVal(db, this.p, pair.Key, pair.Value);
+                                                }
+                                            }
+                                        });
+                                    }
+                                }
+                                this.Picture = this.ModelPicture();
+                                this.UpdateUsageReportPanelJS();
+                                if (this.bCompact)
+                                {
+                                    this.ShowStatus();
+                                    this.w("<br>");
+                                    this.ShowCapabilities();
+                                    this.ShowUsageReport();
+                                }
+                                else
+                                {
+                                    this.w("<table width='100%'><tr><td width='50%' valign='top' align='center'>");
+                                    this.ShowCapabilities();
+                                    if (this.CheckCond(this.p, 0xd3))
+                                    {
+                                        try
+                                        {
+                                            Dictionary<int, string> usageCounts = PX724LMFP.GetC5550UsageCounts(this.p.Address);
+                                            this.w(PX724LMFP.C5550UsageHtml(usageCounts));
+                                        }
+                                        catch
+                                        {
+                                        }
+                                    }
+                                    this.w("</td><td width='50%'>");
+                                    this.ShowStatus();
+                                    this.w("</td></tr></table>");
+                                    this.ShowUsageReport();
+                                }
+                            }
+                            this.w("</body></html>");
+                        }
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                this.w("Error: " + exception.Message);
+                if (this.bDebug)
+                {
+                    this.w("<hr>" + exception.StackTrace);
+                }
+            }
+        }
+
+        private void AddToMyPrinters()
+        {
+            using (PsvDatabase db = EditionOption.NewPsvDatabase())
+            {
+                try
+                {
+                    int result = 0;
+                    if (!int.TryParse(this.iU_ID, out result) || (result == 0))
+                    {
+                        this.Response.Redirect("LoginForm.aspx");
+                    }
+                    else
+                    {
+                        PsvDatabase.SqlParams interfaceRef = new PsvDatabase.SqlParams("PrinterGroup");
+                        interfaceRef.SetEq("ParentP_ID", -result, DType.Int);
+                        interfaceRef.SetEq("P_ID", this.p.P_ID, DType.Int);
+                        interfaceRef.SetEq("LastUpdate", DateTime.Now, DType.DateTime);
+                        db.ExecSqlInsertParams(interfaceRef);
+                        this.Response.Redirect("Printers.aspx?mode=myprinters");
+                    }
+                }
+                catch
+                {
+                    this.Response.Redirect("Printers.aspx?mode=myprinters");
+                }
+            }
+        }
+
+        private List<PrinterRecord> GetPrintersForSite(string strSiteGuid)
+        {
+            List<PrinterRecord> list = new List<PrinterRecord>();
+            using (PsvDatabase dotsqldb = EditionOption.NewPsvDatabase())
+            {
+                dotsqldb.DotSql.Select.Distinct.Fld("VarVal", "P_ID").CM.Fld("Printer", "SerialNumber").CM.Fld("Printer", "Address").CM.Fld("Printer", "Model").From.Tbl("VarVal").CM.Tbl("Printer").Where.Fld("Printer", "P_ID").EQ.Fld("VarVal", "P_ID").And.Fld("Key").EQ.Val(0xbcd).And.Fld("Value").EQ.Val(strSiteGuid).And.Fld("Printer", "Status").EQ.Val(PSVPrinter.iStatusActive).GetReader();
+                while (dotsqldb.Read())
+                {
+                    list.Add(new PrinterRecord { iP_ID = dotsqldb.ReadInt0("P_ID"), Address = dotsqldb.ReadStrE("Address"), ModelName = dotsqldb.ReadStrE("Model"), SerialNumber = dotsqldb.ReadStrE("SerialNumber") });
+                }
+            }
+            return list;
+        }
+
+        public void ShowCapabilities()
+        {
+            string skdisp = null;
+            string sDesc = null;
+            string disp = null;
+            string ridisp = null;
+            int iKey = 0;
+            int iVal = 0;
+            StringBuilder sb4 = new StringBuilder(0x7d0);
+            string str;
+            string val;
+            string name;
+            string idisp;
+            if (this.bModelImgFromDD && !this.p.CheckCondCached(0xd9))
+            {
+                KeyElement currentKey = this.DataDict.GetKey(0x94);
+                str = null;
+                val = null;
+                name = null;
+                idisp = null;
+                foreach (KeyElement element2 in currentKey.alSubkeys)
+                {
+                    if (this.CheckCond(this.p, element2.iCondition))
+                    {
+                        str = "";
+                        name = "";
+                        val = "";
+                        idisp = "";
+                        if (element2.alSubkeys != null)
+                        {
+                            foreach (KeyElement element in element2.alSubkeys)
+                            {
+                                if (this.CheckCond(this.p, element.iCondition))
+                                {
+                                    disp = this.VarValQCE(this.p, element.iKey);
+                                    if (!string.IsNullOrEmpty(disp))
+                                    {
+                                        ridisp = this.TranslateValue(element, disp);
+                                        skdisp = this.DataDict.GetString(element.iKey, 0xb).Name;
+                                        if (skdisp == "Paper Size")
+                                        {
+                                            str = ridisp;
+                                        }
+                                        else if (skdisp == "Media Type")
+                                        {
+                                            name = ridisp;
+                                        }
+                                        else if (skdisp == "Media Weight")
+                                        {
+                                            val = ridisp;
+                                        }
+                                        else if ((skdisp == "Capacity") && (ridisp != "0"))
+                                        {
+                                            idisp = ridisp;
+                                        }
+                                    }
+                                }
+                            }
+                            if (((str != "") || (name != "")) || ((val != "") || (idisp != "")))
+                            {
+                                sb4.Append("<tr bgcolor='white' align='center'><td>" + this.ConvertTrayName(element2) + "</td>");
+                                sb4.Append("<td class='navy'>" + HttpUtility.HtmlEncode(str) + "</td>");
+                                sb4.Append("<td class='navy'>" + HttpUtility.HtmlEncode(name) + "</td>");
+                                sb4.Append("<td class='navy'>" + HttpUtility.HtmlEncode(val) + "</td>");
+                                sb4.Append("<td class='navy'>" + HttpUtility.HtmlEncode(idisp) + "</td>");
+                                sb4.Append("</tr>");
+                            }
+                        }
+                    }
+                }
+                if (sb4.Length > 0)
+                {
+                    this.w("<table width='95%' cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse: collapse;'>");
+                    this.w("<tr bgcolor='#e0e0e0'><th>" + this.StringName(DDK.VA_InputTray) + "</th><th>" + this.StringName(DDK.PaperSize) + "</th><th>" + this.StringName(DDK.VA_MediaType) + "</th><th>" + this.StringName(DDK.VA_MediaWeight) + "</th><th>" + this.StringName(DDK.Capacity) + "</th>");
+                    this.w("");
+                    this.w(sb4.ToString());
+                    this.w("</table>");
+                }
+            }
+            XmlElement orderConfig = null;
+            string sSource = null;
+            bool flag = !this.bCompact && !this.bLite && (this.p.RS_ID == 0) && this.bShowMenuItem(0x75c);
+            if (flag)
+            {
+                orderConfig = this.ConfigGet("OrderSupplies");
+                sSource = orderConfig.GetAttribute("xmlSource") ?? "";
+            }
+            sb4.Length = 0;
+            string color = null;
+            string ddisp = null;
+            string sName = null;
+            List<KeyElement> list = this.DataDict.GetKey(0x8da).alSubkeys;
+            if (!list.Contains(this.DataDict.GetKey(0x1d0)))
+            {
+                list.Add(this.DataDict.GetKey(0x1d0));
+            }
+            if (!list.Contains(this.DataDict.GetKey(0x1d1)))
+            {
+                list.Add(this.DataDict.GetKey(0x1d1));
+            }
+            foreach (KeyElement element4 in list)
+            {
+                iKey = element4.iKey;
+                try
+                {
+                    this.GetString(iKey, 1, ref ddisp, ref sName);
+                }
+                catch
+                {
+                    ddisp = "";
+                    sName = "";
+                }
+                if (this.CheckCond(this.p, element4.iCondition))
+                {
+                    disp = this.VarValQC(this.p, element4);
+                    if (((disp != null) && int.TryParse(disp, out iVal)) && (iVal >= 0))
+                    {
+                        int storaAdd1 = 0;
+                        if (iKey == 0x1cf)
+                        {
+                            storaAdd1 = 0x58a;
+                        }
+                        else if (iKey == 0x1d6)
+                        {
+                            storaAdd1 = 0x58b;
+                        }
+                        else if (iKey == 0x1d7)
+                        {
+                            storaAdd1 = 0x58c;
+                        }
+                        else if ((iKey == 0x1d8) && !this.p.CheckCondCached(0xd9))
+                        {
+                            storaAdd1 = 0x589;
+                        }
+                        else if (iKey == 0x1492)
+                        {
+                            storaAdd1 = 0x1494;
+                        }
+                        else if (iKey == 0x1493)
+                        {
+                            storaAdd1 = 0x1495;
+                        }
+                        else if (iKey == 0x1d0)
+                        {
+                            storaAdd1 = 0x58d;
+                        }
+                        else if (iKey == 0x1d1)
+                        {
+                            storaAdd1 = 0x58e;
+                        }
+                        bool flag2 = false;
+                        if (storaAdd1 > 0)
+                        {
+                            int inv1 = this.GetDrumMaxCount(storaAdd1);
+                            if (inv1 > 0)
+                            {
+                                iVal = PSVPrinter.ValAndMaxToPercent(iVal, inv1);
+                                flag2 = true;
+                            }
+                        }
+                        else
+                        {
+                            if (iVal > 100)
+                            {
+                                continue;
+                            }
+                            flag2 = true;
+                        }
+                        color = ((iKey == 0x1d0) || (iKey == 0x1d1) || (iKey == 0x1096)) ? "gray" : sName.Split(new char[] { ' ' })[0];
+                        color = ((iKey == 0x1492) || (iKey == 0x1493)) ? "gray" : color;
+                        sb4.Append("<tr bgcolor='white'><td width='40%'>");
+                        if (flag)
+                        {
+                            sb4.Append("<input type='checkbox' ");
+                            if (iVal < 15)
+                            {
+                                sb4.Append("checked ");
+                            }
+                            if (sName.ToLower() == "black toner")
+                            {
+                                if ((this.ModelName == "B6200") || (this.ModelName == "B6300") || (this.ModelName == "B8300"))
+                                {
+                                    sName = "consumable";
+                                }
+                            }
+                            sb4.Append("name='model' value='" + HttpUtility.HtmlAttributeEncode(this.ModelName + " " + sName) + "'>");
+                        }
+                        sb4.Append(this.StringName(iKey));
+                        sb4.Append("</td><td align='center' width='10%'>");
+                        if (iVal < 0)
+                        {
+                            sb4.Append("0");
+                        }
+                        else if (iVal > 100)
+                        {
+                            sb4.Append("&nbsp;");
+                        }
+                        else
+                        {
+                            sb4.Append(iVal);
+                        }
+                        sb4.Append("</td><td width='50%' align='left'><nobr>");
+                        if (flag2 && (iVal > 0))
+                        {
+                            sb4.Append(string.Concat(new object[] { "<img src='img/3dbar_", color, ".gif' height='15' width='", iVal, "%'>" }));
+                        }
+                        sb4.Append("</td></tr>");
+                    }
+                }
+            }
+            if (sb4.Length > 0)
+            {
+                this.w("<form method='post' target='_blank' action='OrderSupplies.aspx'>");
+                this.w("<input type='hidden' name='mode' value='search'>");
+                string page = Strings.Replace(this.ModelName, "XANTE ", "", 1, -1, CompareMethod.Text);
+                this.w("<input type='hidden' name='model' value='" + HttpUtility.HtmlAttributeEncode(page) + "'>");
+                this.w("<p><table width='95%' cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse:collapse;'>");
+                this.w("<tr bgcolor='#e0e0e0'><th>" + this.StringName(0x571) + "</th><th>%</th><th width='220'>" + this.StringName(0x634) + "</th></tr>");
+                this.w(sb4.ToString());
+                this.w("</table>");
+                if (flag && this.DoesAspxFileExist("OrderSupplies.aspx"))
+                {
+                    string sLink = orderConfig.GetAttribute("onlineLink") ?? "";
+                    if ((this.Brand != 0x11) && (sSource == "default") && (sLink != "") && (PsvConfig.SuppliesID == "11") && (PsvConfig.LanguageID == "11"))
+                    {
+                        this.w("<input type='checkbox' name='btnOnline'>" + this.SN(0x6a) + "&nbsp;&nbsp;&nbsp;");
+                    }
+                    this.GetString(0x75c, ref skdisp, ref sDesc);
+                    this.w("<input type='submit' class='menubutton' value='" + skdisp + "'>");
+                }
+                this.w("</form>");
+            }
+            this.ShowPrinterPropertiesOnLeftSide();
+            this.w("<div id='UsageReport'></div>");
+            string sAddress = this.VarValQCE(this.p, 0xf1c);
+            if (this.p.CheckCondCached(0x130))
+            {
+                if (string.IsNullOrEmpty(sAddress) || (sAddress != this.p.Address))
+                {
+                    this.w("<iframe width=300 height=500 src='http://" + this.p.Address + "/cgi-bin/dynamic/printer/config/reports/devicestatistics.html'></iframe>");
+                }
+            }
+        }
+
+        private string ConvertTrayName(KeyElement currentKey)
+        {
+            if (currentKey == null)
+            {
+                return string.Empty;
+            }
+            int iKey = 0x146f;
+            DataDictReader datadict = PsvConfig.datadict;
+            KeyElement element = datadict.GetKey(iKey);
+            int num2 = 0x135;
+            int num3 = 0x136;
+            int num4 = 0x173;
+            string sSupplyName = this.StringName(currentKey.iKey);
+            if (this.p.CheckCond(num4, false))
+            {
+                bool flag = this.p.CheckCond(num2, false);
+                bool flag2 = this.p.CheckCond(num3, false);
+                string str2 = "(" + element.Desc + ")";
+                if (flag2)
+                {
+                    if (currentKey.Desc.Contains("3"))
+                    {
+                        sSupplyName = sSupplyName + str2;
+                    }
+                }
+                else if (flag && currentKey.Desc.Contains("2"))
+                {
+                    sSupplyName = sSupplyName + str2;
+                }
+            }
+            sSupplyName = this.TrayName(currentKey, sSupplyName);
+            return sSupplyName;
+        }
+
+        private string TrayName(KeyElement currentKey, string trayName)
+        {
+            foreach (KeyElement element in currentKey.alSubkeys)
+            {
+                if ((element.iCondition == 340) || (element.iCondition == 0x157))
+                {
+                    if (this.CheckCond(this.p, element.iCondition) && !string.IsNullOrEmpty(this.VarValQCE(this.p, element.iKey)) && this.VarValQCE(this.p, element.iKey).StartsWith("Large Capacity"))
+                    {
+                        trayName = this.VarValQCE(this.p, element.iKey);
+                    }
+                }
+            }
+            return trayName;
+        }
+
+        private void ShowPrinterPropertiesOnLeftSide()
+        {
+            this.w("<p><table width='95%' cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse:collapse;'>");
+            KeyElement element2 = this.DataDict.GetKey(0x8a1);
+            foreach (KeyElement element in element2.alSubkeys)
+            {
+                int iKey = element.iKey;
+                if (iKey != 0x7d)
+                {
+                    string s = this.VarValQC(this.p, element);
+                    if (s != null)
+                    {
+                        string sString = this.TranslateValue(element, s);
+                        if (!this.IsNegativeNumber(sString))
+                        {
+                            if (iKey == 0x8e)
+                            {
+                                sString = this.StringName(0x6d6) + " (" + sString + ")";
+                            }
+                            else if (iKey == 130)
+                            {
+                                if (this.CheckCond(this.p, 0x8d))
+                                {
+                                    sString = sString.Replace(" Bytes", " MBytes");
+                                }
+                            }
+                            else if (((iKey == 0x1d8) && (this.p.Model != "B6300")) || ((iKey == 0x86) && (sString == "")))
+                            {
+                                continue;
+                            }
+                            this.w("<tr bgcolor='white'><td>" + this.StringName(iKey) + "</td><td class='navy'>" + HttpUtility.HtmlEncode(sString) + "</td></tr>");
+                        }
+                    }
+                }
+            }
+            this.wf("</table>");
+        }
+
+        private bool IsNegativeNumber(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return false;
+            }
+            int result;
+            bool parsed = int.TryParse(value, out result);
+            if (parsed)
+            {
+                return result < 0;
+            }
+            return parsed;
+        }
+
+        private void UpdateUsageReportPanelJS()
+        {
+            this.w("<script>");
+            this.w(" function UpdatePanel(varString){ ");
+            this.w("   var objUsageReport = document.getElementById('UsageReport');");
+            this.w("   objUsageReport.innerHTML = varString;");
+            this.w(" }");
+            this.w("</script>");
+        }
+
+        private void ShowUsageReport()
+        {
+            this.w("<script>");
+            this.w(" UpdatePanel(\"" + this.GetUsageReport() + "\")");
+            this.w("</script>");
+        }
+
+        private string GetUsageReport()
+        {
+            if (!PJLUsageData.UsageReportVisible())
+            {
+                return null;
+            }
+            base.Response.Flush();
+            StringBuilder builder = new StringBuilder();
+            using (PsvDatabase db = EditionOption.Current.GetPsvDatabase())
+            {
+                if (this.bRefresh)
+                {
+                    string message = string.Empty;
+                    PJLUsageData.CollectUsageReportDataForPrinter(db, this.p, this.bRefresh, ref message);
+                    if (!string.IsNullOrEmpty(message))
+                    {
+                        builder.Append("<br />" + message);
+                        return builder.ToString();
+                    }
+                }
+                VarValLog log = VarValLog.GetVarVal(db, this.iP_ID, 0x1177);
+                if ((log == null) || ((log != null) && string.IsNullOrEmpty(log.sValue)))
+                {
+                    return string.Empty;
+                }
+                if ((this.p.Protocol != "PJL") && (string.Compare(log.sValue, "OFF", StringComparison.InvariantCultureIgnoreCase) == 0))
+                {
+                    builder.Append("<br /> Usage report feature is not enabled for this device.");
+                    builder.Append("<br /> <a href='UsageReportFeature.aspx?address=" + this.p.Address + "&mode=enable' target='_blank' > Click Here </a> to enable Usage report feature.");
+                    return builder.ToString();
+                }
+                VarValLog log2 = VarValLog.GetVarVal(db, this.iP_ID, 0xd60);
+                if ((log2 == null) || string.IsNullOrEmpty(log2.sValue))
+                {
+                    return string.Empty;
+                }
+                bool hex = this.p.Model.Contains("MC860");
+                Dictionary<string, string> dictionary = PJLParser.ParsePJL(log2.sValue, hex);
+                if (log2.sValue.ContainsInv(P9100AsyncAll.pjlUsageReportKey) && (dictionary != null) && (dictionary.Count > 0))
+                {
+                    builder.Append("<br />");
+                    builder.Append(HtmlTables.GetUsageReportTable(this.p.Model, dictionary));
+                    builder.Append("<br>" + log2.dt);
+                }
+                return builder.ToString();
+            }
+        }
+
+        public void RefreshCapabilities()
+        {
+            this.RefreshKey(0x94);
+            this.RefreshKey(0x8da);
+            this.RefreshKey(0x8a1);
+            for (int i = 0x589; i <= 0x58e; i++)
+            {
+                this.RefreshKey(i);
+            }
+            this.RefreshKey(0x1494);
+            this.RefreshKey(0x1495);
+            this.RefreshKey(0x1d0);
+            this.RefreshKey(0x1d1);
+            this.RefreshKey(0x146f);
+        }
+
+        public int GetDrumMaxCount(int Key)
+        {
+            string disp = this.VarValQC(this.p, this.DataDict.GetKey(Key));
+            if (disp == null)
+            {
+                return 0;
+            }
+            int result = 0;
+            if (int.TryParse(disp, out result) && (result < 0))
+            {
+                if ((Key >= 0x589) && (Key <= 0x58c))
+                {
+                    KeyElement currentKey = this.DataDict.GetKey(0x641);
+                    foreach (KeyElement element2 in currentKey.alSubkeys)
+                    {
+                        if (this.CheckCond(this.p, element2.iCondition))
+                        {
+                            int.TryParse(this.DataDict.StringName(element2.iKey, 1), out result);
+                        }
+                    }
+                }
+            }
+            else if (Strings.UCase(Strings.Right(disp, 1)) == "K")
+            {
+                result = PageBase.SafeCInt(Strings.Left(disp, Strings.Len(disp) - 1)) * 1000;
+            }
+            return result;
+        }
+
+        public string ModelPicture()
+        {
+            return DataDictX.ModelPicture(this.ModelName, this.p, out this.bModelImgFromDD);
+        }
+
+        public void ShowStatus()
+        {
+            bool flag = true;
+            string str = null;
+            string sName = null;
+            string key = null;
+            StringBuilder builder = new StringBuilder();
+            if (this.Picture != "")
+            {
+                builder.Append("<center>");
+                builder.Append("<img src='" + this.Picture + "' align='center'");
+                builder.Append(" alt='' onerror=\"this.style.display='none'\"");
+                if (this.bCompact)
+                {
+                    builder.Append(" width=125");
+                }
+                builder.Append("></center>");
+            }
+            else
+            {
+                builder.Append("<p>");
+            }
+            string str4 = this.VarValQCE(this.p, 0x7d);
+            if (!string.IsNullOrEmpty(str4))
+            {
+                builder.Append("<table width='95%' cellpadding=1 cellspacing=0 border=1>");
+                builder.Append("<tr><td colspan='2' bgcolor='lightcyan' class='navy'>" + HttpUtility.HtmlEncode(str4) + "&nbsp;</td></tr></table>");
+            }
+            string[] strArray = this.VarValQE(this.p, 0x529).Split(new char[] { ',' });
+            string[] strArray2 = this.VarValQE(this.p, 0x52a).Split(new char[] { ',' });
+            int num = 0;
+            int num2 = 0;
+            if (this.bCompact)
+            {
+                builder.Append("<font size=-1><nobr>");
+            }
+            for (int i = 0; i < strArray.Length; i++)
+            {
+                string text = "";
+                string str9 = "";
+                string sCode = strArray[i];
+                int iKey = this.DataDict.StatusCode2Key(sCode);
+                num = 2;
+                str9 = sCode;
+                if (iKey > 0)
+                {
+                    this.GetString1(iKey, 1, ref str, ref sName);
+                    int.TryParse(str, out num);
+                }
+                str9 = "<img src='icons/" + aSmallIcons[num] + "' alt='" + HttpUtility.HtmlAttributeEncode(sCode) + "' title='" + HttpUtility.HtmlAttributeEncode(sCode) + "' >";
+                if (num > num2)
+                {
+                    num2 = num;
+                }
+                if (i < strArray2.Length)
+                {
+                    text = strArray2[i].Trim();
+                    if (!Engine.IsReadable(text))
+                    {
+                        text = "";
+                    }
+                }
+                if ((text == "") && (sCode != "0"))
+                {
+                    text = "(" + sCode + ")";
+                }
+                if ((sCode != "") && (text != ""))
+                {
+                    builder.Append(str9 + "&nbsp;" + HttpUtility.HtmlEncode(text) + "<br>");
+                }
+            }
+            builder.Append("<br>Latest Update: " + this.p.dtStatusUpdated);
+            string message = this.p.VarVal(0xbca);
+            if (message != null)
+            {
+                builder.Append("<br>" + this.StringName(0xbca) + ": " + HttpUtility.HtmlEncode(message));
+            }
+            if (this.bCompact)
+            {
+                builder.Append("</nobr></font>");
+            }
+            this.ModelName = this.VarValQCE(this.p, 0x7e);
+            this.GetString(0x7e, ref str, ref sName);
+            builder.Append("<br><table width='95%' cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse: collapse;'>");
+            builder.Append("<tr bgcolor='white'>");
+            string ModelName = (this.ModelName == "MF series printer") ? "B4545 MFP" : this.ModelName;
+            builder.Append("<td>" + this.StringName(0x7e) + "</td><td class='navy'><b>" + HttpUtility.HtmlEncode(ModelName) + "</b></td></tr>");
+            builder.Append("<td>ID</td><td>" + this.p.P_ID + "</td></tr>");
+            builder.Append("<tr bgcolor='white'><td>" + this.StringName(0x2cb) + "</td><td>");
+            if (this.p.Protocol == "PJL")
+            {
+                int num3;
+                int num4;
+                key = this.p.VarValQ(0xf1c, out num3, out num4);
+                builder.Append(HttpUtility.HtmlEncode(string.IsNullOrEmpty(key) ? this.p.Address : key));
+            }
+            else if (this.p.Protocol == "IPX")
+            {
+                builder.Append(this.p.Address);
+            }
+            else
+            {
+                builder.Append(Printers.PrinterWebLink(this.p, this.UserIsAdmin() && HTTPUtil.IsFirefox()));
+            }
+            builder.Append("</td></tr>");
+            str4 = this.p.csvParentGroups;
+            if (!string.IsNullOrEmpty(str4))
+            {
+                builder.Append("<tr bgcolor='white'><td>" + this.SN(0x1da) + "</td><td>" + HttpUtility.HtmlEncode(str4) + "</td>");
+            }
+            if (this.p.Protocol == "PJL")
+            {
+                key = this.p.VarVal(0xbc8);
+                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbc8) + "</td><td>" + HttpUtility.HtmlEncode(key) + "</td></tr>");
+                key = this.p.VarVal(0xbcb);
+                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbcb) + "</td><td>" + HttpUtility.HtmlEncode(key) + "</td></tr>");
+            }
+            key = this.p.VarVal(0xbef);
+            if (key != null)
+            {
+                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbef) + "</td><td>" + HttpUtility.HtmlEncode(key) + "</td></tr>");
+            }
+            string sValue = null;
+            foreach (KeyElement element in this.DataDict.GetKey(0x8a2).alSubkeys)
+            {
+                key = this.VarValQC(this.p, element);
+                if (key != null)
+                {
+                    sValue = this.TranslateValue(element, key);
+                    builder.Append("<tr bgcolor='white'><td>" + this.DataDict.StringName(element.iKey, this.iLanguageId) + "</td><td class='navy'>" + HttpUtility.HtmlEncode(sValue) + "</td></tr>");
+                }
+            }
+            builder.Append("</table>");
+            if (flag)
+            {
+                this.w(builder.ToString());
+            }
+        }
+
+        public void RefreshStatus()
+        {
+            this.RefreshKey(0x7d);
+            this.RefreshKey(0x529);
+            this.RefreshKey(0x52a);
+            this.RefreshKey(0x7e);
+            this.RefreshKey(0x8a2);
+            this.RefreshKey(0x146f);
+        }
+
+        public void ShowTitle(string strStatusTime)
+        {
+            string picture = string.Empty;
+            if (this.p.Protocol != "XML")
+            {
+                picture = "netprinter.gif";
+            }
+            string title = this.p.Address + " (" + this.p.Model + ")";
+            if (this.p.RS_ID != 0)
+            {
+                title = title + " @ " + OBTAVEL.Common.DataServiceUtil.RemoteSite.GetName(this.p.RS_ID);
+            }
+            if (this.AssistantView())
+            {
+                this.ShowHeaderNomenu(title, "icons/printcomp.gif", null);
+            }
+            else
+            {
+                this.CreatePageHeader(picture, title, "help", "printerMenu", true, "", "", "", title);
+            }
+            this.createLineSpace();
+        }
+
+        public void ShowMenu()
+        {
+            string mode = null;
+            string ivalue = null;
+            string aValue = null;
+            string aUrl = null;
+            mode = this.RequestStr("mode");
+            aValue = "1913";
+            ivalue = "";
+            aUrl = "Printer1.aspx?P_ID=" + this.iP_ID;
+            if (!this.CheckCond(this.p, 0x3f))
+            {
+                aValue = aValue + ",717";
+                ivalue = ivalue + ",printer";
+                aUrl = aUrl + ",Printer1.aspx?mode=printer&P_ID=" + this.iP_ID;
+            }
+            if (this.p.Protocol != "PJL")
+            {
+                aValue = aValue + ",118";
+                ivalue = ivalue + ",network";
+                aUrl = aUrl + ",Printer1.aspx?mode=network&P_ID=" + this.iP_ID;
+            }
+            this.w("<table width=\"100%\" border='0' cellspacing='0'><tr><td>");
+            string currentTab = mode;
+            string[] iValues = ivalue.Split(new char[] { ',' });
+            string[] aValues = aValue.Split(new char[] { ',' });
+            string[] aUrls = aUrl.Split(new char[] { ',' });
+            Engine.ShowTabs(currentTab, iValues, aValues, aUrls, this.iLanguageId, "");
+            this.w("</td><td valign=\"top\" align=\"right\">");
+            if ((string.Compare(this.Edition, "ez", StringComparison.InvariantCultureIgnoreCase) != 0) && (this.p.RS_ID == 0))
+            {
+                if (this.uIsAdmin || this.UserInGroupAdmin2(this.iP_ID) || Features.HasAppAccess(0xfda))
+                {
+                    if (!this.bShowCachedValues && (this.p.Status == 0))
+                    {
+                        this.wButtonLink(this.StringName(0x869), "PrinterConfig.aspx?P_ID=" + this.iP_ID);
+                    }
+                }
+            }
+            if ((this.p.RS_ID == 0) && ("ez" != this.Edition))
+            {
+                this.wButtonLink(this.StringName(0x2ce), "MapShow.aspx?Printer=" + this.iP_ID);
+            }
+            if (!this.bLite && (this.p.RS_ID == 0) && this.bShowMenuItem(0x89e))
+            {
+                this.wButtonLink(this.StringName(0x89e), "Drivers.aspx?model=" + HttpUtility.UrlEncode(this.ModelName) + "&picture=" + this.Picture);
+            }
+            if (!this.bLite)
+            {
+                this.wButtonLink(this.SN(0xbcc), "PrintersLog.aspx?P_ID=" + this.iP_ID + "&mode=single");
+                KeyElement element = this.DataDict.GetKey(0xcb3);
+                if (this.CheckCond(null, element.iCondition))
+                {
+                    this.wButtonLink("Attributes", "Attr.aspx?P_ID=" + this.iP_ID);
+                }
+            }
+            if (this.iU_ID != "")
+            {
+                if (this.sFeatures != "easy")
+                {
+                    if (this.p.Status == 0)
+                    {
+                        this.wButtonLink(this.StringName(0x66), "AlertList.aspx?P_ID=" + this.iP_ID);
+                    }
+                    this.wButtonLink(this.StringName(0x68), "PrinterReports.aspx?P_ID=" + this.iP_ID);
+                }
+                if (this.p.RS_ID == 0)
+                {
+                    if (this.uIsAdmin || Features.HasAppAccess(0xbc7))
+                    {
+                        this.wButtonLink(this.StringName(0x2c9), "PrinterEdit.aspx?P_ID=" + this.iP_ID);
+                    }
+                    if ("ez" != this.Edition)
+                    {
+                        this.wButtonLink(this.DataDict.GetString(0x420, this.iLanguageId).Desc, "Printer1.aspx?&P_ID=" + this.iP_ID + "&mode=addtomyprinters");
+                    }
+                }
+            }
+            if (((this.p.RS_ID == 0) && !this.blnConfigSaveMode) && (!this.bShowCachedValues && (this.p.Status == 0)))
+            {
+                this.ShowRefreshButton();
+            }
+            this.w("</td></tr></table>");
+        }
+
+        public void ShowKey(int key, int level, ref StringBuilder sbRes, int xlevel, string iMode, string IPaddress, bool IEflag, int iP_ID, bool blnShowAddress, bool blnShowMAC, string FromMem, string strCommunity, bool writeResponse)
+        {
+            if (!blnShowAddress && ((key == 450) || (key == 0x170)))
+            {
+                return;
+            }
+            if (!blnShowMAC && (key == 0x185))
+            {
+                return;
+            }
+            if (key == 0x94)
+            {
+                return;
+            }
+            if (level == 1)
+            {
+                sbRes.Length = 0;
+            }
+            string str = null;
+            string sName = null;
+            string str3 = null;
+            string disp = null;
+            bool flag = false;
+            string idisp = null;
+            string str6 = null;
+            string str7 = null;
+            StringBuilder builder = null;
+            KeyElement element2 = this.DataDict.GetKey(key);
+            if (element2 == null)
+            {
+                return;
+            }
+            if (!this.uIsAdmin && (element2.GUI == "15"))
+            {
+                return;
+            }
+            if ((element2.sFlag == "5") || !this.CheckCond(this.p, element2.iCondition))
+            {
+                return;
+            }
+            this.GetString(key, ref str3, ref disp);
+            if (str3 == "")
+            {
+                str3 = element2.Desc;
+            }
+            if (element2.iType == 3)
+            {
+                if (iMode != "tree")
+                {
+                    if (element2.sGUI == "15")
+                    {
+                        if (element2.Flag != "4")
+                        {
+                            str = ">";
+                        }
+                    }
+                    else if (element2.sGUI != "18")
+                    {
+                        str = this.VarValQC(this.p, element2);
+                        str = PSVPrinter.ChangeNegativeNumber(element2.iKey, str);
+                        flag = !ReferenceEquals(null, str);
+                        if (flag & ((element2.sGUI == "9") || ((element2.sGUI == "8") || (element2.sGUI == "5"))))
+                        {
+                            str = this.TranslateValue(element2, str);
+                        }
+                        else if (element2.sGUI == "21")
+                        {
+                            str = "";
+                        }
+                        if (element2.sDataType == "TimeTicks")
+                        {
+                            str = Engine.ConvertTime(str);
+                        }
+                        if (key == 130)
+                        {
+                            str = Engine.ConvertRAM(str);
+                        }
+                        else if (((key == 0x7a) | (key == 0x7b)) || (key == 0x1a6))
+                        {
+                            flag = true;
+                        }
+                    }
+                    else
+                    {
+                        str = this.VarValQC(this.p, element2);
+                        flag = !ReferenceEquals(null, str);
+                    }
+                }
+                if (flag || (iMode == "tree"))
+                {
+                    xlevel++;
+                    sbRes.Append("<table width=500 cellpadding=0 cellspacing=0 border=0><tr><td width='250'><nobr>");
+                    for (int i = 2; i <= level; i++)
+                    {
+                        sbRes.Append("<img src='img/empty.gif'>");
+                    }
+                    sbRes.Append("<img src='img/empty.gif'>");
+                    sbRes.Append("<img title=\"" + str3 + ": " + disp + "\" src='img/doc.gif'>&nbsp;");
+                    sbRes.Append(str3);
+                    sbRes.Append(":</td><td width='250'><nobr>");
+                    sbRes.Append("&nbsp;<span class='treeValue'>" + HttpUtility.HtmlEncode(str) + "</span>");
+                    sbRes.Append("</td></tr></table>");
+                }
+            }
+            else if (element2.sType != "4")
+            {
+                builder = new StringBuilder(0x7d0);
+                xlevel++;
+                if ((level == 0) || (element2.sGUI != "2"))
+                {
+                    if (element2.alSubkeys != null)
+                    {
+                        foreach (KeyElement element in element2.alSubkeys)
+                        {
+                            this.ShowKey(element.iKey, level + 1, ref builder, xlevel, iMode, IPaddress, IEflag, iP_ID, blnShowAddress, blnShowMAC, FromMem, strCommunity, writeResponse);
+                        }
+                    }
+                }
+                if ((builder.Length > 0) || (element2.sGUI == "2"))
+                {
+                    sbRes.Append("<table cellpadding=0 cellspacing=0 border=0><tr><td width='450'><nobr>");
+                    for (int i = 2; i <= level; i++)
+                    {
+                        sbRes.Append("<img src='img/empty.gif'>");
+                    }
+                    if (level > 1)
+                    {
+                        sbRes.Append("<img src='img/empty.gif'>");
+                    }
+                    str6 = "Key" + key;
+                    str7 = "Img" + key;
+                    if (level > 0)
+                    {
+                        this.GetString(0x483, ref str, ref sName);
+                        if (element2.sGUI != "2")
+                        {
+                            if (IEflag)
+                            {
+                                sbRes.Append("<img title='" + str + "' src='img/minus.gif' id='" + str7 + "'");
+                                sbRes.Append(" onClick='javascript:ShowHide(" + str6 + "," + str7 + ");'");
+                                sbRes.Append(">");
+                            }
+                            else
+                            {
+                                sbRes.Append("<img src='img/empty.gif'>");
+                            }
+                        }
+                        else
+                        {
+                            sbRes.Append("<a href='PrinterVariables.aspx?P_ID=" + iP_ID + "&KeyID=" + key + "'>");
+                            sbRes.Append("<img title='" + sName + "' src='img/link.gif' border='0'></a>");
+                        }
+                    }
+                    sbRes.Append("<img title=\"" + str3 + "\" src='img/folderdoc.gif'> ");
+                    sbRes.Append("<font color='navy'>" + str3 + "</font>");
+                    idisp = "inline";
+                    sbRes.Append("<div id='" + str6 + "' style='display:" + idisp + "'>");
+                    sbRes.Append(builder.ToString());
+                    if (element2.sType == "2")
+                    {
+                        sbRes.Append("</div>");
+                    }
+                    sbRes.Append("</td></tr></table>");
+                }
+            }
+            if ((level == 1) && writeResponse)
+            {
+                this.w(sbRes.ToString());
+                base.Response.Flush();
+            }
+        }
+
+        public void RefreshKey(int iKey)
+        {
+            KeyElement element = this.DataDict.GetKey(iKey);
+            if (element != null)
+            {
+                this.RefreshKey(element);
+            }
+        }
+
+        public void RefreshKey(KeyElement ke)
+        {
+            if ((ke.sGUI == "15") || (ke.sFlag == "5") || !this.CheckCond(this.p, ke.iCondition))
+            {
+                return;
+            }
+            if ((ke.iKey == 0x529) || (ke.iKey == 0x52a))
+            {
+                this.snmpu.GetIndexed(this.p.IPaddress, this.sCommunity, ke.iKey, ke.sOID);
+            }
+            if (ke.iType == 3)
+            {
+                if (ke.sGUI == "18")
+                {
+                    return;
+                }
+                int num = this.p.TryKey(ke, this.bMC560Filter);
+                if ((num >= this.iRefreshLevel) && !string.IsNullOrEmpty(ke.sOID))
+                {
+                    if ((PsvConfig.Customer != "BRAVERIA") || (ke.iKey != 0x8e))
+                    {
+                        this.snmpu.QueueAdd(ke.sOID, ke.iKey);
+                        if ((num == 2) && (this.iRefreshLevel == 1))
+                        {
+                            return;
+                        }
+                    }
+                }
+                if (ke.alSubVars == null)
+                {
+                    return;
+                }
+                foreach (KeyElement element in ke.alSubVars)
+                {
+                    int num2 = this.p.TryKey(element, this.bMC560Filter);
+                    if ((num2 >= this.iRefreshLevel) && !string.IsNullOrEmpty(element.sOID))
+                    {
+                        this.snmpu.QueueAdd(element.sOID, element.iKey);
+                        if ((num2 == 2) && (this.iRefreshLevel == 1))
+                        {
+                            return;
+                        }
+                    }
+                }
+            }
+            else if ((ke.iType != 4) && (ke.alSubkeys != null))
+            {
+                foreach (KeyElement element2 in ke.alSubkeys)
+                {
+                    this.RefreshKey(element2);
+                }
+            }
+        }
+
+        private bool ShowError(string sMsg)
+        {
+            string[] strArray = new string[] { ".", ",", "!" };
+            foreach (string str in strArray)
+            {
+                sMsg = sMsg.Replace(str, str + "<br>");
+            }
+            this.w("<p><font color=red>" + sMsg);
+            this.w("<p>" + this.StringName(DDK.VA_ShowingCachedValues));
+            this.w("</font><p>");
+            return false;
+        }
+
+        private void MakePrinterInactive(PSVPrinter p)
+        {
+            using (PSVDB psvdb = this.NewPSVDB())
+            {
+                psvdb.db.DotSql.Update.Tbl("Printer").Set.Fld("Status").EQ.Int(2).Where.Fld("P_ID").EQ.Val(p.P_ID).Exec();
+            }
+            p.Status = 2;
+        }
+
+        private bool GetSnmpData()
+        {
+            try
+            {
+                if (this.bDebug)
+                {
+                    this.w("<br>Geting SNMP Data... ");
+                }
+                bool flag = this.p.CheckCond(0xa7, false);
+                bool flag2 = this.p.CheckCond(0x134, false);
+                bool flag3 = false;
+                if (!flag)
+                {
+                    try
+                    {
+                        if (this.bDebug)
+                        {
+                            this.w("<br>SNMP Get by 10 requesting: " + this.snmpu.lOidsQueue.Count);
+                        }
+                        flag = !this.snmpu.QueueGetSync(this.p.IPaddress, this.p.GetCommunity());
+                        if (flag && flag2)
+                        {
+                            int num = 0;
+                            foreach (string value in this.snmpu.dKey2Value.Values)
+                            {
+                                if (value != null)
+                                {
+                                    num++;
+                                }
+                            }
+                            if ((num > 0) && (num < 10))
+                            {
+                                flag3 = true;
+                            }
+                        }
+                    }
+                    catch (Exception exception)
+                    {
+                        if (this.bDebug)
+                        {
+                            this.w("<br>Exception: " + exception.StackTrace + "<p>" + exception.StackTrace);
+                        }
+                        if (exception.Message.IndexOf("Timeout") >= 0)
+                        {
+                            if (this.bDebug)
+                            {
+                                this.w(" TIMEOUT ");
+                            }
+                            flag = true;
+                            if (flag2)
+                            {
+                                flag3 = true;
+                            }
+                        }
+                        else
+                        {
+                            throw exception;
+                        }
+                    }
+                }
+                if (flag3)
+                {
+                    this.TryCatch(delegate {
+                        this.w(this.SN(0x12d3));
+                        PSVCore.Network.Util.WakeUpPrinter(this.p.Address);
+                    });
+                }
+                string message = this.MacAddressValue();
+                if (flag || string.IsNullOrEmpty(message))
+                {
+                    if (this.bDebug)
+                    {
+                        this.w("<p>SNMP Get by 1 requesting: " + this.snmpu.lOidsQueue.Count);
+                    }
+                    this.snmpu.QueueGet1(this.p.IPaddress, this.p.GetCommunity());
+                    message = this.MacAddressValue();
+                }
+                if (this.bDebug)
+                {
+                    this.w("<p>Received total: " + this.snmpu.dKey2Value.Count);
+                }
+                this.wf(" " + this.StringName(DDK.MHU_VerifyingRequest) + "...");
+                string mACaddress = this.p.MACaddress;
+                if (string.IsNullOrEmpty(message))
+                {
+                    return this.ShowError(this.StringName(DDK.VA_CannotReadMacAddress));
+                }
+                if (message != mACaddress)
+                {
+                    this.MakePrinterInactive(this.p);
+                    return this.ShowError(this.StringName(DDK.MHU_PrinterIsInactive) + "!" + this.StringName(DDK.MHU_Reason) + " " + this.StringName(DDK.MHU_ThisPrinterIsNotResponding));
+                }
+                PrinterMib.CalcSuppliesPercents(this.p, this.snmpu.dKey2Value);
+                if (this.bDebug)
+                {
+                    foreach (KeyValuePair<int, string> pair in this.snmpu.dKey2Value)
+                    {
+                        KeyElement element = this.DataDict.GetKey(pair.Key);
+                        if (element != null)
+                        {
+                            this.w("<li>" + element.sDesc + " : " + pair.Key + " : " + element.sOID + " = " + ((pair.Value == null) ? "[null]" : ("<b>" + HttpUtility.HtmlEncode(pair.Value) + "</b>")) + "<br>");
+                        }
+                    }
+                }
+                using (PsvDatabase db = EditionOption.NewPsvDatabase())
+                {
+                    DateTime now = DateTime.Now;
+                    foreach (KeyValuePair<int, string> pair in this.snmpu.dKey2Value)
+                    {
+                        this.p.SaveVarVal(db, pair.Key, pair.Value, now);
+                    }
+                }
+                return true;
+            }
+            catch (Exception exception3)
+            {
+                this.w("<p><font color=red>Error getting data. ");
+                if (this.bDebug)
+                {
+                    this.w(exception3.Message + "<br>" + exception3.StackTrace);
+                }
+                this.w("<p>Showing cached values.");
+                this.w("<p></font>");
+            }
+            return false;
+        }
+
+        private string MacAddressValue() 
+        {
+            string r = snmpu.KeyValue(0x185);
+            if (string.IsNullOrEmpty(r))
+                r = snmpu.KeyValue(2768);
+            return r;
+        }
+
+        private void ShowRefreshButton()
+        {
+            string str = this.Request.ServerVariables["QUERY_STRING"];
+            if (str != "")
+            {
+                if (str.IndexOf("refresh=true") < 0)
+                {
+                    str = str + "&refresh=true";
+                }
+            }
+            else
+            {
+                str = "refresh=true";
+            }
+            if (this.bRefresh)
+            {
+                str = str + "&retry=true";
+            }
+            this.wButtonLink(this.StringName(0xbd8), "Printer1.aspx?" + str);
+        }
+
+        public string TranslateValue(KeyElement ke, string Value)
+        {
+            string str = (Value == null) ? "" : Value.Trim();
+            if ((Value != null) && (ke.alSubkeys != null))
+            {
+                string sDesc = null;
+                string sName = null;
+                foreach (KeyElement element in ke.alSubkeys)
+                {
+                    if (this.CheckCond(this.p, element.iCondition))
+                    {
+                        this.GetString1(element.iKey, 3, ref sDesc, ref sName);
+                        if (sDesc.Trim() == Value.Trim())
+                        {
+                            this.GetString(element.iKey, this.iLanguageId, ref str, ref sName);
+                            break;
+                        }
+                    }
+                }
+            }
+            return str;
+        }
+
+        private class MyPrinters
+        {
+            private const string csCookieName = "my";
+            private Dictionary<int, bool> dMy;
+            private PSVData psvdata;
+
+            public MyPrinters(PSVData d)
+            {
+                this.psvdata = d;
+                this.Load();
+            }
+
+            public void Add(int iP_ID)
+            {
+                this.dMy[iP_ID] = true;
+                this.Save();
+            }
+
+            public bool Contains(int iP_ID)
+            {
+                return this.dMy.ContainsKey(iP_ID);
+            }
+
+            public void Delete(int iP_ID)
+            {
+                if (this.dMy.ContainsKey(iP_ID))
+                {
+                    this.dMy.Remove(iP_ID);
+                    this.Save();
+                }
+            }
+
+            public void Load()
+            {
+                this.dMy = new Dictionary<int, bool>();
+                string cookie = Printer1.GetCookie(csCookieName);
+                if (!string.IsNullOrEmpty(cookie))
+                {
+                    string[] strArray = cookie.Split(new char[] { ',' });
+                    foreach (string str2 in strArray)
+                    {
+                        int num;
+                        if (int.TryParse(str2, out num))
+                        {
+                            this.dMy[num] = true;
+                        }
+                    }
+                }
+            }
+
+            public void Save()
+            {
+                string cookievalue = "";
+                foreach (int num in this.dMy.Keys)
+                {
+                    if (!string.IsNullOrEmpty(cookievalue))
+                    {
+                        cookievalue = cookievalue + ",";
+                    }
+                    cookievalue = cookievalue + num.ToString();
+                }
+                Printer1.SetCookie(csCookieName, cookievalue, 100);
+            }
+        }
+
+        private class PrinterRecord
+        {
+            public int iP_ID;
+            public string SerialNumber;
+            public string ModelName;
+            public string Address;
+        }
+    }
+}

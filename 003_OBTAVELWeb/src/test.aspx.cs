@@ -1,0 +1,6 @@
+namespace OBTAVEL.Web
+{
+	public class test : PageBase4
+	{
+	}
+}

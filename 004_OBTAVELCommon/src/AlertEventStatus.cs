@@ -1,0 +1,10 @@
+namespace OBTAVEL.Common {
+    /// <summary>
+    /// Stored as integers, so the numbers must not change.
+    /// </summary>
+    public enum AlertEventStatus {
+        Active=0,
+        Cleared=1,
+        Deleted=2,
+    } 
+}

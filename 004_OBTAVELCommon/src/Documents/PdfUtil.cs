@@ -1,0 +1,12 @@
+using PSVCore;
+using OBTAVEL.Common;
+
+namespace OBTAVEL.Common.Documents
+{
+    /// <summary>
+    /// Empty class.
+    /// </summary>
+    class PdfUtil
+    {
+    }
+}

@@ -1,0 +1,2691 @@
+namespace OBTAVEL.Common
+{
+    using Microsoft.VisualBasic;
+    using nsoftware.IPWorks;
+    using PSVCore;
+    using PSVCore.Common;
+    using OBTAVEL.DataDict;
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Data;
+    using System.Data.Common;
+    using System.Globalization;
+    using System.IO;
+    using System.Net;
+    using System.Security.Cryptography;
+    using System.Text;
+    using System.Web;
+
+    public class Engine
+    {
+        public const int ADMIN_GROUP = 1;
+        public const int BRAND_MELROVIK = 0x1b;
+        public const int BRAND_FLEET = 0x17;
+        public const int BRAND_GENERIC = 0x10;
+        public const int BRAND_SYVOZA = 0x12;
+        public const int BRAND_VELROTRO = 11;
+        public const int BRAND_SHARP_AMERICAS = 0x15;
+        public const int BRAND_IXVIVO = 0x11;
+        public const int COND_ERROR = 0x4d;
+        public const int COND_INFO = 0x41;
+        public const int COND_WARNING = 0x52;
+        public const string DEFAULT_COLUMNS = "715,126,125,122,123";
+        public const string DEFAULT_DEMO_FILE = "help";
+        public const string DEFAULT_HELP_FILE = "help";
+        public const int DEV_GROUP = 5;
+        public const string FRAMES = "frames";
+        public const string HEADER_PAGE = "Header";
+        public const string HelpHashTable = "HelpHashTable";
+        public const int KEY_CONTACTNAME = 0x1a6;
+        public const int KEY_CONTPNL = 0x7d;
+        public const int KEY_IPADDR = 450;
+        public const int KEY_IPXADDR = 0x1e1;
+        public const int KEY_LOCATION = 0x7b;
+        public const int KEY_MACADDR = 0x185;
+        public const int KEY_MODEL = 0x7e;
+        public const int KEY_NAME = 0x7a;
+        public const int KEY_NICTYPE = 0x1a1;
+        public const int KEY_PJLSTATUS = 0x255;
+        public const int KEY_STATUS = 0x7c;
+        public const int KEY_VENDOR = 0x1e1;
+        public const int LANG_FORMAT = 5;
+        public const int LANG_SNMP = 3;
+        public const string LOCALE_SDF = "LocaleShortDateFormat";
+        public const string OIDMACADDRESS = "1.3.6.1.2.1.2.2.1.6.1";
+        public const string OIDNetAddressESI = "1.3.6.1.4.1.2001.1.2.683.1.6.0";
+        public const string OIDNetAddressJCI = "1.3.6.1.4.1.2001.1.2.1.1.140.0";
+        public const string PRINTER_VAR_VIEW = "PrinterVarView";
+        public const string PRINTER_VAR_VIEW_NAME = "[PrinterVar]";
+        public const string PUBLICKEY = "SitePublicKey";
+        public const string ROLE = "SiteRole";
+        public static string RSIDCONDITION = " AND (RS_ID = 0 OR RS_ID IS Null) ";
+        public const string SCUSTOMIZE = "CustColumns";
+        public const string SQL_SERVER_USED = "UseSQLServer";
+        public const string TIMEOUTOTHER = "TimeOutOther";
+        public const string TIMEOUTSNMPGET = "TimeOutSnmpGet";
+        public const string TIMEOUTSTATUS = "TimeOutStatus";
+        public const int TRANSLATOR_GROUP = 0x18;
+        public static bool isEnterprise = false;
+        public const string WIN_DOMAIN = "WinDomain";
+        public const string WIN_USER_NAME = "WinUserName";
+
+        private static readonly RandomNumberGenerator SecureRandom = RandomNumberGenerator.Create();
+
+        public static string DEFAULT_COMMUNITY
+        {
+            get
+            {
+                return PsvConfig.SnmpGetCommunity;
+            }
+        }
+
+        public static string STATUS_CONDITION
+        {
+            get
+            {
+                return " AND (Printer.Status = 0 OR Printer.Status IS Null) ";
+            }
+        }
+
+        private static int NextSecure(int minValue, int maxValue)
+        {
+            if (maxValue <= minValue)
+            {
+                return minValue;
+            }
+            byte[] buffer = new byte[4];
+            lock (SecureRandom)
+            {
+                SecureRandom.GetBytes(buffer);
+            }
+            uint value = BitConverter.ToUInt32(buffer, 0);
+            return minValue + (int)(value % (uint)(maxValue - minValue));
+        }
+
+        public static string GetDataFolder()
+        {
+            string installPath = PsvConfig.GetRegistryValue("sTargetDirectory");
+            if (string.IsNullOrEmpty(installPath))
+            {
+                throw new Exception("Could not find installation path. please reinstall.");
+            }
+            return installPath + @"\data\";
+        }
+
+        public static void AddToGroupFromAutoGroupMask(int P_ID, string strPrinterName, PSVDB pdb)
+        {
+            try
+            {
+                string configValue = GetConfigValue(0xb35);
+                if ((configValue == null) || (configValue.Trim() == ""))
+                {
+                    return;
+                }
+                int index = configValue.IndexOf("GG");
+                if (index == -1)
+                {
+                    return;
+                }
+                string str2 = null;
+                try
+                {
+                    str2 = strPrinterName.Substring(index, 2);
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    return;
+                }
+                if (str2 != "")
+                {
+                    int val = 0;
+                    string[] textArray1 = new string[3] { "SELECT [P_ID] FROM [Printer] WHERE [Name] = 'Group ", EscapeSingleQuote(str2), "'" };
+                    string sSelect = string.Concat(textArray1);
+                    IDataReader reader = null;
+                    reader = pdb.db.GetReader(sSelect);
+                    if (reader.Read())
+                    {
+                        val = SafeCInt(reader["P_ID"]);
+                        reader.Close();
+                    }
+                    else
+                    {
+                        reader.Close();
+                        val = GetNextID(pdb, "Printer", "P_ID");
+                        pdb.db.Insert("Printer", new object[] { 
+                            "P_ID", val, "Type", 1, "Name", "Group " + str2, "Active", 1, "Address", str2, 
+                            "LastUpdate", DateTime.Now, "Status", 0, "RS_ID", 0, "RP_ID", 0
+                         }).Exec();
+                    }
+                    try
+                    {
+                        string[] textArray2 = new string[7] { 
+                            "INSERT INTO [PrinterGroup] ([ParentP_ID],[P_ID], [LastUpdate]) VALUES (", val.ToString(), ", ", P_ID.ToString(), ", '", DateTime.Now.ToString(), 
+                            "')"
+                         };
+                        sSelect = string.Concat(textArray2);
+                        pdb.db.ExecSql(sSelect);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+            catch (Exception exception2)
+            {
+                LogError(exception2);
+            }
+        }
+
+        public static void AutoLoginAsAdmin()
+        {
+            PSVDB psvdb = null;
+            try
+            {
+                if (((Convert.ToString(HttpContext.Current.Application["Edition"]) != "ez") || (Conversion.Val(HttpContext.Current.Session["U_ID"]) > 0.0)) || (HttpContext.Current.Request.UserHostAddress != "127.0.0.1"))
+                {
+                    return;
+                }
+                string strCmd = "SELECT [User].* FROM [User] INNER JOIN [UserGroup] ON [User].U_ID = UserGroup.U_ID WHERE [UserGroup].ParentU_ID = " + 1.ToString() + " ORDER BY [User].U_ID";
+                string connectionString = null;
+                PSVDBType dbtype = 0;
+                if (!GetConnectionString(out connectionString, out dbtype))
+                {
+                    throw new Exception("Can not find database");
+                }
+                using (psvdb = new PSVDB(connectionString, dbtype))
+                {
+                    IDataReader reader = psvdb.db.GetReader(strCmd);
+                    if (!reader.Read())
+                    {
+                        return;
+                    }
+                    int uid = 0;
+                    int iLanguage = 0;
+                    string strCustomize = null;
+                    uid = Convert.ToInt32(reader["U_ID"]);
+                    Convert.ToString(reader["Name"]);
+                    if (Convert.IsDBNull(reader["Language"]))
+                    {
+                        iLanguage = 0;
+                    }
+                    else
+                    {
+                        iLanguage = Convert.ToInt32(reader["Language"]);
+                    }
+                    if (Convert.IsDBNull(reader["Customize"]))
+                    {
+                        strCustomize = "";
+                    }
+                    else
+                    {
+                        strCustomize = Convert.ToString(reader["Customize"]);
+                    }
+                    reader.Close();
+                    SaveLoginData(uid, iLanguage, strCustomize, psvdb);
+                    psvdb.db.CloseConnection();
+                }
+            }
+            catch (Exception exception)
+            {
+                LogError(exception);
+            }
+        }
+
+        public static void AuthenticateWindowsUser()
+        {
+            PSVDB psvdb = null;
+            try
+            {
+                string identityName = HttpContext.Current.User.Identity.Name;
+                if (identityName.Length == 0)
+                {
+                    return;
+                }
+                string[] identityParts = identityName.Split(new char[] { '\\' });
+                string domainName = identityParts[0];
+                string loginName = identityParts[1];
+                string sSelect = "SELECT * FROM [User] WHERE Username = '" + EscapeSingleQuote(loginName) + "'";
+                string connectionString = null;
+                PSVDBType dbtype = 0;
+                if (!GetConnectionString(out connectionString, out dbtype))
+                {
+                    return;
+                }
+                using (psvdb = new PSVDB(connectionString, dbtype))
+                {
+                    IDataReader reader = psvdb.db.GetReader(sSelect);
+                    if (!reader.Read())
+                    {
+                        reader.Close();
+                        string userName = loginName;
+                        int nextID = GetNextID(psvdb, "User", "U_ID");
+                        sSelect = string.Concat(new object[] { "INSERT INTO [User] ([U_ID],[Type],[Username],[Name],[Email],[Tel],[Password]) Values(", nextID, ", 0, '", EscapeSingleQuote(loginName), "', '", EscapeSingleQuote(userName), "', ' ', ' ', '", GetEncodedString("password"), "' )" });
+                        psvdb.db.ExecSql(sSelect);
+                        SaveLoginData(nextID, 0, "", psvdb);
+                        HttpContext.Current.Session["WinDomain"] = domainName;
+                        HttpContext.Current.Session["WinUserName"] = loginName;
+                    }
+                    else
+                    {
+                        int num = psvdb.db.ReadInt0("U_ID");
+                        psvdb.db.ReadStrE("Name");
+                        int num2 = psvdb.db.ReadInt0("Status");
+                        int num3 = psvdb.db.ReadInt0("Language");
+                        string str4 = psvdb.db.ReadStrE("Customize");
+                        reader.Close();
+                        if (num2 == 0)
+                        {
+                            SaveLoginData(num, num3, str4, psvdb);
+                            HttpContext.Current.Session["WinDomain"] = domainName;
+                            HttpContext.Current.Session["WinUserName"] = loginName;
+                        }
+                        else
+                        {
+                            HttpContext.Current.Response.Write("<script>top.document.location.href='UserDisabled.aspx';</script>");
+                            HttpContext.Current.Response.End();
+                        }
+                    }
+                }
+            }
+            catch (Exception exception)
+            {
+                LogMessage("[AuthenticateWindowsUser] " + exception.Message);
+            }
+        }
+
+        public static void SaveLoginData(int intU_ID, int intLanguage, string strCustomize, PSVDB pdb)
+        {
+            HttpContext.Current.Session["U_ID"] = intU_ID;
+            int languageId = PsvConfig.GetLanguageId();
+            HttpContext.Current.Session["Language"] = languageId;
+            HttpContext.Current.Session[SCUSTOMIZE] = strCustomize;
+            HttpContext.Current.Session[HEADER_PAGE] = "";
+            HttpContext.Current.Application[HelpHashTable + languageId] = null;
+            if (intLanguage > 0)
+            {
+                DataDictReader datadict = PsvConfig.datadict;
+                if (datadict.GetString1(100, intLanguage).Name == "")
+                {
+                    datadict.LoadStrings(HttpContext.Current.Request.PhysicalApplicationPath + @"..\data\Strings" + intLanguage + ".xml", intLanguage);
+                }
+            }
+            string firstPage = GetDefaultFirstPage();
+            if (firstPage != "")
+            {
+                HttpContext.Current.Session["menu"] = firstPage;
+            }
+            if (!PsvConfig.ReadOnlyMode)
+            {
+                pdb.db.Insert("LoginLog", new object[] { "U_ID", intU_ID, "DateTime", DateTime.Now }).Exec();
+            }
+        }
+
+        public static string ComputerIPAddress()
+        {
+            string hostName = System.Net.Dns.GetHostName();
+            string str2 = string.Empty;
+            System.Net.IPAddress[] hostAddresses = System.Net.Dns.GetHostAddresses(hostName);
+            if ((hostAddresses != null) && (hostAddresses.Length > 0))
+            {
+                str2 = hostAddresses[0].ToString();
+            }
+            return str2;
+        }
+
+        public static string ConvertRAM(string vValue)
+        {
+            string str = null;
+            int num = 0;
+            if ((vValue == null) || (vValue == ""))
+            {
+                return vValue;
+            }
+            num = Convert.ToInt32(Convert.ToInt64(vValue) / 0x400L);
+            if (num > 0)
+            {
+                return (num.ToString() + " KB");
+            }
+            return (vValue + " Bytes");
+        }
+
+        public static string ConvertTime(string vValue)
+        {
+            int num = 0;
+            int num2 = 0;
+            int num3 = 0;
+            int num4 = 0;
+            string str = null;
+            string str2 = null;
+            string str3 = null;
+            string str4 = null;
+            double num5 = 0.0;
+            if ((vValue == null) || (vValue == ""))
+            {
+                return vValue;
+            }
+            num5 = Convert.ToInt32(vValue) / 100;
+            num = Convert.ToInt32(Conversion.Fix(num5 / 86400.0));
+            num4 = Convert.ToInt32((double)(num5 % 86400.0));
+            if (num > 0)
+            {
+                if (num == 1)
+                {
+                    str = "1 Day ";
+                }
+                else
+                {
+                    str = num.ToString() + " Days ";
+                }
+            }
+            num2 = Convert.ToInt32((double)Conversion.Int((double)(num4 / 0xe10)));
+            num4 %= 0xe10;
+            if (num2 > 0)
+            {
+                if (num2 == 1)
+                {
+                    str2 = "1 Hour ";
+                }
+                else
+                {
+                    str2 = num2.ToString() + " Hours ";
+                }
+            }
+            num3 = Convert.ToInt32(Conversion.Int(num4 / 60));
+            num4 %= 60;
+            if (num3 > 0)
+            {
+                if (num3 == 1)
+                {
+                    str3 = "1 Minute ";
+                }
+                else
+                {
+                    str3 = num3.ToString() + " Minutes ";
+                }
+            }
+            if (num4 > 0)
+            {
+                if (num4 == 1)
+                {
+                    str4 = "1 Second ";
+                }
+                else
+                {
+                    str4 = num4.ToString() + " Seconds ";
+                }
+            }
+            return (((str + str2) + str3) + str4);
+        }
+
+        public static DateTime DateTimeParse(string s)
+        {
+            IFormatProvider provider = new CultureInfo(CultureInfo.CurrentCulture.Name, true);
+            try
+            {
+                return DateTime.ParseExact(s, "d", provider);
+            }
+            catch
+            {
+                return DateTime.Parse(s, provider);
+            }
+        }
+
+        public static string DBFormatDate2(DateTime dt)
+        {
+            return dt.ToString("MM/dd/yyyy hh:mm:ss tt");
+        }
+
+        public static string DBFormatDate3(string dt)
+        {
+            DateTime minValue = DateTime.MinValue;
+            if (dt == "")
+            {
+                return dt;
+            }
+            minValue = DateTime.Parse(dt);
+            return minValue.ToString("MM/dd/yyyy hh:mm:ss tt");
+        }
+
+        public static string DecodeMACAddress(string MACAddress)
+        {
+            string str = "";
+            int index = 0;
+            string str2 = null;
+            try
+            {
+                index = 1;
+                while (index <= 6)
+                {
+                    str2 = Convert.ToString((int)MACAddress[index - 1], 0x10).ToUpper();
+                    if (str2.Length == 1)
+                    {
+                        str = str + "0";
+                    }
+                    str = str + str2;
+                    if (index < 6)
+                    {
+                        str = str + "-";
+                    }
+                    index++;
+                }
+                return str;
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+        }
+
+        public static string DnsAddress(string sIpAddress)
+        {
+            try
+            {
+                return System.Net.Dns.GetHostByAddress(sIpAddress).HostName;
+            }
+            catch (Exception)
+            {
+                return sIpAddress;
+            }
+        }
+
+        public static string DnsName(string sDnsAddress)
+        {
+            int index = sDnsAddress.IndexOf('.');
+            if (index <= 0)
+            {
+                return sDnsAddress;
+            }
+            return sDnsAddress.Substring(0, index);
+        }
+
+        public static string DNS2IPaddress(string sDnsName)
+        {
+            return NetUtil.DNS2IPaddress(sDnsName);
+        }
+
+        public static void DoSQLServerChanges(ref string SQL)
+        {
+            try
+            {
+                string str = null;
+                try
+                {
+                    str = Convert.ToString(HttpContext.Current.Session["demomode"]);
+                }
+                catch (Exception)
+                {
+                    str = "";
+                }
+                if (Convert.ToBoolean(HttpContext.Current.Application["UseSQLServer"]) && (str != "true"))
+                {
+                    SQL = SQL.Replace("CDate(", "CONVERT(datetime,");
+                    SQL = Strings.Replace(SQL, "true", "1", 1, -1, CompareMethod.Text);
+                    SQL = Strings.Replace(SQL, "false", "0", 1, -1, CompareMethod.Text);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public static string EscapeSingleQuote(string strValue)
+        {
+            if (strValue == null)
+            {
+                return strValue;
+            }
+            return strValue.Replace("'", "''");
+        }
+
+        public static string EventStatusIcon(string severity)
+        {
+            switch (severity)
+            {
+                case "1":
+                    return "<img border='0' alt='Information' src='icons/event_blue.gif'>";
+
+                case "2":
+                    return "<img border='0' alt='Warning' src='icons/event_yellow.gif'>";
+
+                case "3":
+                    return "<img border='0' alt='Error' src='icons/event_red.gif'>";
+            }
+            return "";
+        }
+
+        public static string XslSpace()
+        {
+            return XslSpace(1);
+        }
+
+        public static string XslSpace(int numSpaces)
+        {
+            string str = null;
+            int num = 0;
+            str = "<xsl:text disable-output-escaping=\"yes\"><![CDATA[";
+            for (num = 1; num <= numSpaces; num++)
+            {
+                str = str + "&nbsp;";
+            }
+            return (str + "]]></xsl:text>");
+        }
+
+        public static string FormatIPAddress(string strIPAddress)
+        {
+            if (!IsIPFormated(strIPAddress))
+            {
+                return strIPAddress;
+            }
+            string str = null;
+            string[] strArray = null;
+            int num = 0;
+            int num2 = 0;
+            strArray = strIPAddress.Split(new char[] { '.' });
+            num = strArray.GetUpperBound(0);
+            int index = num;
+            for (num2 = 0; num2 <= index; num2++)
+            {
+                strArray[num2] = Convert.ToInt32(strArray[num2]).ToString("000");
+            }
+            return Strings.Join(strArray, ".");
+        }
+
+        public static string GeneratePassword()
+        {
+            string str = "";
+            int num = 0;
+            for (num = 1; num <= 20; num++)
+            {
+                if ((num % 3) == 0)
+                {
+                    str = str + Convert.ToString((char)NextSecure(0x61, 0x7a));
+                }
+                else if ((num % 2) == 0)
+                {
+                    str = str + Convert.ToString((char)NextSecure(0x41, 90));
+                }
+                else
+                {
+                    str += NextSecure(0, 9).ToString();
+                }
+            }
+            return str;
+        }
+
+        public static bool GetConnectionString(out string sConnection, out PSVDBType dbType)
+        {
+            sConnection = PsvConfig.ConnectionString;
+            dbType = PsvConfig.DbType;
+            return true;
+        }
+
+        public static int GetCondition(DataDictReader DataDict, int Cond, ref string CondName, ref int Relation, ref int key, ref string Value, ref int Cond1, ref int Cond2)
+        {
+            int num = 0;
+            ConditionElement condition = null;
+            condition = DataDict.GetCondition(Cond);
+            if (condition == null)
+            {
+                num = 0;
+            }
+            else if (condition.Name == "")
+            {
+                num = 0;
+            }
+            else
+            {
+                num = 1;
+                CondName = condition.Name;
+                Relation = condition.Relation;
+                key = condition.Key;
+                Value = condition.Value;
+                Cond1 = condition.Cond1;
+                Cond2 = condition.Cond2;
+            }
+            condition = null;
+            return num;
+        }
+
+        public static bool IsReadable(string s)
+        {
+            foreach (char c in s.ToCharArray())
+            {
+                if ((c < ' ') || (c > '~'))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public static string GetConfigValue(int Key)
+        {
+            string sSelect = null;
+            string strNodeText = null;
+            try
+            {
+                string str2;
+                PSVDBType type;
+                if (!GetConnectionString(out str2, out type))
+                {
+                    return "";
+                }
+                using (PSVDB psvdb = new PSVDB(str2, type))
+                {
+                    sSelect = "SELECT * FROM [Config] WHERE [Key] = " + Key;
+                    psvdb.db.GetReader(sSelect);
+                    if (psvdb.db.Read() && !Convert.IsDBNull(psvdb.db.ReadStrN("Value")))
+                    {
+                        strNodeText = psvdb.db.ReadStrE("Value");
+                    }
+                    psvdb.db.CloseReader();
+                }
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+            return strNodeText;
+        }
+
+        public static int GetSiteRole()
+        {
+            string sSelect = null;
+            int role = 0;
+            try
+            {
+                try
+                {
+                    if (HttpContext.Current.Application[ROLE] != null)
+                    {
+                        return Convert.ToInt32(HttpContext.Current.Application[ROLE]);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                string connectionString;
+                PSVDBType type;
+                if (!GetConnectionString(out connectionString, out type))
+                {
+                    return 0;
+                }
+                using (PSVDB psvdb = new PSVDB(connectionString, type))
+                {
+                    sSelect = "SELECT * FROM [Config] WHERE [Key] = 1900";
+                    psvdb.db.GetReader(sSelect);
+                    if (psvdb.db.Read() && !Convert.IsDBNull(psvdb.db.ReadStrN("Value")))
+                    {
+                        role = psvdb.db.ReadInt0("Value");
+                    }
+                    psvdb.db.CloseReader();
+                }
+                try
+                {
+                    HttpContext.Current.Application[ROLE] = role;
+                }
+                catch (Exception)
+                {
+                }
+                return role;
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
+        }
+
+        public static string GetDateS(int iDays)
+        {
+            IFormatProvider provider = new CultureInfo(CultureInfo.CurrentCulture.Name, true);
+            DateTime now = DateTime.Now;
+            return now.AddDays((double)iDays).ToString("d", provider);
+        }
+
+        public static string GetDateS()
+        {
+            return GetDateS(0);
+        }
+
+        public static string GetDefaultFirstPage()
+        {
+            string[] strArray = null;
+            try
+            {
+                strArray = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+                return strArray[1];
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+        }
+
+        public static string GetEncodedString(string password)
+        {
+            int index = 0;
+            string str = password ?? "";
+            string str2 = "";
+            int index2 = str.Length;
+            string str3 = null;
+            index = 1;
+            while (index <= index2)
+            {
+                str3 = Conversion.Hex(Strings.Asc(Strings.Mid(str, index, 1))) + "NN";
+                str3 = Strings.Left(str3, 2);
+                if ((index % 2) == 1)
+                {
+                    str2 = str2 + str3;
+                }
+                else
+                {
+                    str2 = (str2 + Strings.Mid(str3, 2, 1)) + Strings.Mid(str3, 1, 1);
+                }
+                index++;
+            }
+            str = "";
+            int num3 = str2.Length;
+            for (index = 1; index < num3; index++)
+            {
+                if ((index % 3) != 0)
+                {
+                    str = str + Strings.Mid(str2, index, 1);
+                }
+                else
+                {
+                    str = str + Conversion.Hex(Conversion.Val(Convert.ToString(Conversion.Val(Strings.Mid(str2, index, 1))) + Convert.ToString(Conversion.Val(Strings.Mid(str2, index + 1, 1)))));
+                }
+            }
+            return Strings.Left(str, 30);
+        }
+
+        public static string GetErrorSourceFromException(Exception ex)
+        {
+            string str = null;
+            try
+            {
+                string[] strArray = ex.StackTrace.Split(new char[] { '\r' });
+                if (strArray.Length == 0)
+                {
+                    return null;
+                }
+                int index = 0;
+                int length = strArray.Length;
+                for (index = 0; index < length; index++)
+                {
+                    if (strArray[index].IndexOf("PSV.") >= 0)
+                    {
+                        break;
+                    }
+                }
+                return strArray[index];
+            }
+            catch
+            {
+                str = "";
+            }
+            return str;
+        }
+
+        public static void GetGroupsForDropDown(PSVDB pdb, int RS_ID, string strGroupLabel, int ParentP_ID, int MoveGroupID, List<PrinterDropDown> lstReturn)
+        {
+            string str = null;
+            string str2 = null;
+            string strParentGroupID = null;
+            string str4 = null;
+            string strName = null;
+            int index = 0;
+            DataSet ds = new DataSet();
+            if (RS_ID > 0)
+            {
+                str2 = " AND RS_ID = " + RS_ID.ToString() + " ";
+            }
+            else
+            {
+                str2 = RSIDCONDITION;
+            }
+            str = "SELECT * FROM [Printer] Where Type = 1 " + str2 + STATUS_CONDITION;
+            if (ParentP_ID != 0)
+            {
+                str = str + " AND P_ID IN (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE PrinterGroup.ParentP_ID = " + ParentP_ID.ToString() + " and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ))";
+            }
+            str = str + " ORDER BY Name";
+            pdb.db.GetAdapter(str, "select");
+            pdb.db.Fill(ref ds, "Groups");
+            str = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + str2 + STATUS_CONDITION;
+            pdb.db.GetAdapter(str, "select");
+            pdb.db.Fill(ref ds, "SubGroups");
+            foreach (DataRow row in ds.Tables["Groups"].Rows)
+            {
+                index = Convert.ToInt32(row["P_ID"]);
+                if (index != MoveGroupID)
+                {
+                    strName = row["Name"].ToString();
+                    str4 = GetSubgroupsCommaSeparatedList(index, ds.Tables["Subgroups"], strParentGroupID, strName, 0, strGroupLabel, MoveGroupID);
+                    string key = index.ToString() + "," + str4;
+                    string strValue = string.Empty;
+                    if (strGroupLabel != "")
+                    {
+                        strValue = strValue + strGroupLabel + ": ";
+                    }
+                    strValue = strValue + HttpContext.Current.Server.HtmlEncode(strName);
+                    PrinterDropDown down = new PrinterDropDown(key, strValue);
+                    lstReturn.Add(down);
+                }
+            }
+        }
+
+        public static string GetGroupsForDropDown(PSVDB pdb, int RS_ID, string strGroupLabel)
+        {
+            return GetGroupsForDropDown(pdb, RS_ID, strGroupLabel, 0, 0, 0);
+        }
+
+        public static string GetGroupsForDropDown(PSVDB pdb, int RS_ID, string strGroupLabel, int SelectP_ID)
+        {
+            return GetGroupsForDropDown(pdb, RS_ID, strGroupLabel, SelectP_ID, 0, 0);
+        }
+
+        public static string GetGroupsForDropDown(PSVDB pdb, int RS_ID, string strGroupLabel, int SelectP_ID, int ParentP_ID)
+        {
+            return GetGroupsForDropDown(pdb, RS_ID, strGroupLabel, SelectP_ID, ParentP_ID, 0);
+        }
+
+        public static string GetGroupsForDropDown(PSVDB pdb, int RS_ID, string strGroupLabel, int SelectP_ID, int ParentP_ID, int MoveGroupID)
+        {
+            string str = null;
+            string str2 = null;
+            string dropdownGroupsOptions = null;
+            string str4 = null;
+            string str6 = null;
+            StringBuilder builder = new StringBuilder(200);
+            int index = 0;
+            DataSet ds = new DataSet();
+            if (RS_ID > 0)
+            {
+                str2 = " AND RS_ID = " + RS_ID.ToString() + " ";
+            }
+            else
+            {
+                str2 = RSIDCONDITION;
+            }
+            str = "SELECT * FROM [Printer] Where Type = 1 " + str2 + STATUS_CONDITION;
+            if (ParentP_ID != 0)
+            {
+                str = str + " AND P_ID IN (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE  ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) and  PrinterGroup.ParentP_ID = " + ParentP_ID + ")";
+            }
+            str = str + " ORDER BY Name";
+            pdb.db.GetAdapter(str, "select");
+            pdb.db.Fill(ref ds, "Groups");
+            str = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + str2 + STATUS_CONDITION;
+            pdb.db.GetAdapter(str, "select");
+            pdb.db.Fill(ref ds, "SubGroups");
+            foreach (DataRow row in ds.Tables["Groups"].Rows)
+            {
+                index = Convert.ToInt32(row["P_ID"]);
+                if (index != MoveGroupID)
+                {
+                    str6 = row["Name"].ToString();
+                    str4 = GetSubgroupsCommaSeparatedList(index, ds.Tables["Subgroups"], dropdownGroupsOptions, str6, SelectP_ID, strGroupLabel, MoveGroupID);
+                    builder.Append(string.Concat(new object[] { "<option value='", index, str4, "'" }));
+                    if (index == SelectP_ID)
+                    {
+                        builder.Append(" SELECTED");
+                    }
+                    builder.Append(">");
+                    if (strGroupLabel != "")
+                    {
+                        builder.Append(strGroupLabel + ": ");
+                    }
+                    builder.Append(HttpContext.Current.Server.HtmlEncode(str6));
+                    builder.Append("</option>" + Environment.NewLine);
+                    if (ParentP_ID == 0)
+                    {
+                        builder.Append(dropdownGroupsOptions);
+                    }
+                }
+            }
+            return builder.ToString();
+        }
+
+        public static string GetSubgroupsCommaSeparatedList(int intParentGroupID, DataTable dtSubgroups, string strSubgroupsOptions, string strParentGroupName, int SelectP_ID, string strGroupLabel, int MoveGroupID)
+        {
+            return GetSubgroupsCommaSeparatedList(intParentGroupID, dtSubgroups, strSubgroupsOptions, strParentGroupName, SelectP_ID, strGroupLabel, MoveGroupID, new Dictionary<int, bool>());
+        }
+
+        private static string GetSubgroupsCommaSeparatedList(int intParentGroupID, DataTable dtSubgroups, string strSubgroupsOptions, string strParentGroupName, int SelectP_ID, string strGroupLabel, int MoveGroupID, Dictionary<int, bool> dP_ID2Used)
+        {
+            dP_ID2Used[intParentGroupID] = true;
+            int groupId = 0;
+            string groupName = null;
+            string subgroupList = null;
+            string commaSeparatedList = null;
+            string childOptions = null;
+            StringBuilder builder = new StringBuilder(100);
+            DataRow[] rowArray = null;
+            rowArray = dtSubgroups.Select("ParentP_ID=" + intParentGroupID);
+            foreach (DataRow row in rowArray)
+            {
+                groupId = Convert.ToInt32(row["P_ID"]);
+                if (!dP_ID2Used.ContainsKey(groupId) && (groupId != MoveGroupID))
+                {
+                    groupName = row["Name"].ToString();
+                    if (strParentGroupName != "")
+                    {
+                        groupName = strParentGroupName + ">" + groupName;
+                    }
+                    subgroupList = GetSubgroupsCommaSeparatedList(groupId, dtSubgroups, childOptions, groupName, SelectP_ID, strGroupLabel, MoveGroupID, dP_ID2Used);
+                    commaSeparatedList = commaSeparatedList + "," + groupId + subgroupList;
+                    builder.Append(string.Concat(new object[] { "<option value='", groupId, subgroupList, "'" }));
+                    if (groupId == SelectP_ID)
+                    {
+                        builder.Append(" SELECTED");
+                    }
+                    builder.Append(">");
+                    if (strGroupLabel != "")
+                    {
+                        builder.Append(strGroupLabel + ": ");
+                    }
+                    builder.Append(HttpContext.Current.Server.HtmlEncode(groupName));
+                    builder.Append("</option>" + Environment.NewLine);
+                    builder.Append(childOptions);
+                }
+            }
+            strSubgroupsOptions = builder.ToString();
+            return commaSeparatedList;
+        }
+
+        public static string GetSubgroupsCommaSeparatedList(int intParentGroupID, ref DataTable dtSubgroups)
+        {
+            string strSubgroupsOptions = null;
+            return GetSubgroupsCommaSeparatedList(intParentGroupID, dtSubgroups, strSubgroupsOptions, "", 0, "", 0);
+        }
+
+        public static string GetSubgroupsCommaSeparatedList(int intParentGroupID, PSVDB pdb)
+        {
+            return GetSubgroupsCommaSeparatedList(intParentGroupID, pdb, 0);
+        }
+
+        public static string GetSubgroupsCommaSeparatedList(int intParentGroupID, PSVDB pdb, int RS_ID)
+        {
+            string strSubgroupsOptions = null;
+            string str = null;
+            string str2 = null;
+            DataTable dtSubgroups = new DataTable();
+            if (RS_ID > 0)
+            {
+                str2 = " AND RS_ID = " + RS_ID + " ";
+            }
+            else
+            {
+                str2 = RSIDCONDITION;
+            }
+            str = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + str2 + STATUS_CONDITION;
+            pdb.db.GetAdapter(str, "select");
+            pdb.db.Fill(ref dtSubgroups);
+            return GetSubgroupsCommaSeparatedList(intParentGroupID, dtSubgroups, strSubgroupsOptions, "", 0, "", 0);
+        }
+
+        public static string GetHTMLCurrencyFormat(double strCurrency)
+        {
+            string str = null;
+            str = strCurrency.ToString("###,###,##0.00");
+            return (str.Substring(0, str.Length - 3) + "<sup>&nbsp;." + str.Substring(str.Length - 2) + "</sup>");
+        }
+
+        public static string GetHTMLDateFormat(string strDate)
+        {
+            return Convert.ToDateTime(strDate).ToString("M/d/yyyy");
+        }
+
+        public static string GetIpAddress(PSVPrinter p)
+        {
+            if (p.Protocol == "DNS")
+            {
+                string str = DNS2IPaddress(p.Address);
+                if (str == null)
+                {
+                    return p.Address;
+                }
+                return str;
+            }
+            return p.Address;
+        }
+
+        public static SnmpmgrObjTypes GetIPWObjType(string strDataType)
+        {
+            SnmpmgrObjTypes num;
+            try
+            {
+                string str = strDataType;
+                if (str != null)
+                {
+                    if (!(str == "OctetString"))
+                    {
+                        if (!((str == "INTEGER") || (str == "Integer32")))
+                        {
+                            if (str == "HexString")
+                            {
+                                return SnmpmgrObjTypes.otOpaque;
+                            }
+                            if (str == "ObjectID")
+                            {
+                                return SnmpmgrObjTypes.otObjectID;
+                            }
+                            if (str == "TimeTicks")
+                            {
+                                return SnmpmgrObjTypes.otTimeTicks;
+                            }
+                            if (str == "Gauge")
+                            {
+                                return SnmpmgrObjTypes.otGauge32;
+                            }
+                            if (str == "IpAddress")
+                            {
+                                return SnmpmgrObjTypes.otIPAddress;
+                            }
+                            if (!((str == "Counter") || (str == "Counter32")))
+                            {
+                                return SnmpmgrObjTypes.otOctetString;
+                            }
+                            return SnmpmgrObjTypes.otCounter32;
+                        }
+                        return SnmpmgrObjTypes.otInteger;
+                    }
+                    return SnmpmgrObjTypes.otOctetString;
+                }
+                num = SnmpmgrObjTypes.otOctetString;
+            }
+            catch (Exception)
+            {
+                num = SnmpmgrObjTypes.otOctetString;
+            }
+            return num;
+        }
+
+        public static string GetJavaScriptToRefeshLeftFrame()
+        {
+            return ("<script>" + Environment.NewLine + "<!--" + Environment.NewLine + "   try{top.psvmain.psvmenu.location.reload();}catch(e){}" + Environment.NewLine + "//-->" + Environment.NewLine + "</script>");
+        }
+
+        public static int GetKey(DataDictReader DataDict, int iKey, ref string kDesc, ref short kType, ref short kFlag, ref short kGui, ref string DataType, ref string kCond, ref string sStatusCodes)
+        {
+            KeyElement key = DataDict.GetKey(iKey);
+            if ((key == null) || string.IsNullOrEmpty(key.sDesc))
+            {
+                return 0;
+            }
+            kDesc = key.Desc;
+            kType = Convert.ToInt16(key.Type);
+            kFlag = Convert.ToInt16(key.Flag);
+            kGui = Convert.ToInt16(key.GUI);
+            DataType = key.DataType;
+            kCond = key.iCondition.ToString();
+            sStatusCodes = key.SubKeys;
+            return 1;
+        }
+
+        public static void GetPercentValues(int ValueNow, int MaxCount, ref string ValueNowPercent, ref string ValueNowPercentUsed)
+        {
+            if (MaxCount > 0)
+            {
+                double num;
+                if (MaxCount > ValueNow)
+                {
+                    num = (((double)(MaxCount - ValueNow)) / ((double)MaxCount)) * 100.0;
+                    ValueNowPercent = Convert.ToString(Math.Round(num));
+                    ValueNowPercentUsed = Convert.ToString(100 - Convert.ToInt32(ValueNowPercent));
+                }
+                else
+                {
+                    ValueNowPercent = "0";
+                    num = (((double)ValueNow) / ((double)MaxCount)) * 100.0;
+                    ValueNowPercentUsed = Convert.ToString(Math.Round(num));
+                }
+            }
+        }
+
+        public static string GetRandomPassword(int passwordLength)
+        {
+            string str = ",.-_#";
+            string str2 = "0123456789";
+            string chars = "abcdefghijkmnopqrstuvwxyzABCDEFGHJKLMNOPQRSTUVWXYZ" + str2 + str;
+            char[] data = new char[passwordLength];
+            if (passwordLength > 2)
+            {
+                data[0] = str2[NextSecure(0, str2.Length)];
+                data[1] = str[NextSecure(0, str.Length)];
+            }
+            for (int i = 2; i < passwordLength; i++)
+            {
+                data[i] = chars[NextSecure(0, chars.Length)];
+            }
+            return new string(data);
+        }
+
+        public static string GetRegistryValue(string sKey)
+        {
+            return PsvConfig.GetRegistryValue(sKey);
+        }
+
+        public static bool GetRegionData(string sRegion, string filename, ref string[] saRegion, ref int intMaxRegion, ref Hashtable htRegLang)
+        {
+            bool flag = false;
+            try
+            {
+                string str2 = null;
+                Stream stream = null;
+                string[] strArray = null;
+                htRegLang = new Hashtable();
+                stream = File.OpenRead(filename);
+                StreamReader reader = new StreamReader(stream, Encoding.UTF8);
+                do
+                {
+                    str2 = reader.ReadLine();
+                    if (str2 == null)
+                    {
+                        break;
+                    }
+                    strArray = str2.Split(new char[] { ',' });
+                    if ((strArray.Length >= 5) && (strArray[0] == sRegion))
+                    {
+                        saRegion = strArray;
+                        flag = true;
+                    }
+                    if (SafeCInt(strArray[0]) > intMaxRegion)
+                    {
+                        intMaxRegion = SafeCInt(strArray[0]);
+                    }
+                    htRegLang[SafeCInt(strArray[0])] = SafeCInt(strArray[3]);
+                }
+                while (true);
+                reader.Close();
+            }
+            catch (Exception exception)
+            {
+                LogError(exception);
+            }
+            if (!flag)
+            {
+                saRegion = null;
+            }
+            return flag;
+        }
+
+        public static string ApplyCondition(string sStatusCodes, int Relation, string Value)
+        {
+            string[] strArray = null;
+            string str = "";
+            bool matches = false;
+            bool first = false;
+            first = true;
+            strArray = sStatusCodes.Split(new char[] { ',' });
+            foreach (string item in strArray)
+            {
+                matches = false;
+                string code = item.Trim();
+                if (Relation == 10)
+                {
+                    if (Conversion.Val(code) > Conversion.Val(Value))
+                    {
+                        matches = true;
+                    }
+                }
+                else if (Relation == 11)
+                {
+                    if (Conversion.Val(code) < Conversion.Val(Value))
+                    {
+                        matches = true;
+                    }
+                }
+                else if (Relation == 12)
+                {
+                    if (Conversion.Val(code) >= Conversion.Val(Value))
+                    {
+                        matches = true;
+                    }
+                }
+                else if ((Relation == 13) && (Conversion.Val(code) <= Conversion.Val(Value)))
+                {
+                    matches = true;
+                }
+                if (matches)
+                {
+                    if (first)
+                    {
+                        first = false;
+                        str = code;
+                    }
+                    else
+                    {
+                        str = str + "," + code;
+                    }
+                }
+            }
+            return str;
+        }
+
+        public static string GetStatusCodeList(string Cond)
+        {
+            DataDictReader DataDict = null;
+            return GetStatusCodeList(Cond, ref DataDict);
+        }
+
+        public static string GetStatusCodeList(string Cond, ref DataDictReader DataDict)
+        {
+            string condName = null;
+            string condValue = null;
+            string[] strArray = null;
+            int relation = 0;
+            int relation1 = 0;
+            int relation2 = 0;
+            int key = 0;
+            int cond1 = 0;
+            int cond2 = 0;
+            int subCond1 = 0;
+            int subCond2 = 0;
+            int subCond3 = 0;
+            int subCond4 = 0;
+            string value1 = null;
+            string value2 = null;
+            string codes1 = null;
+            string codes2 = null;
+            string kDesc = null;
+            string dataType = null;
+            string kCond = null;
+            string sStatusCodes = null;
+            short kType = 0;
+            short kFlag = 0;
+            short kGui = 0;
+            string result = null;
+            string subList = null;
+            if (DataDict == null)
+            {
+                DataDict = PsvConfig.datadict;
+            }
+            result = "";
+            GetCondition(DataDict, Convert.ToInt32(Cond), ref condName, ref relation, ref key, ref condValue, ref cond1, ref cond2);
+            switch (relation)
+            {
+                case 3:
+                    GetKey(DataDict, KEY_PJLSTATUS, ref kDesc, ref kType, ref kFlag, ref kGui, ref dataType, ref kCond, ref sStatusCodes);
+                    condValue = GetStatusCodes(sStatusCodes, ref DataDict);
+                    GetCondition(DataDict, cond1, ref condName, ref relation1, ref key, ref value1, ref subCond1, ref subCond2);
+                    condValue = ApplyCondition(condValue, relation1, value1);
+                    GetCondition(DataDict, cond2, ref condName, ref relation2, ref key, ref value2, ref subCond3, ref subCond4);
+                    condValue = ApplyCondition(condValue, relation2, value2);
+                    result = condValue;
+                    break;
+
+                case 4:
+                    GetKey(DataDict, KEY_PJLSTATUS, ref kDesc, ref kType, ref kFlag, ref kGui, ref dataType, ref kCond, ref sStatusCodes);
+                    condValue = GetStatusCodes(sStatusCodes, ref DataDict);
+                    GetCondition(DataDict, cond1, ref condName, ref relation1, ref key, ref value1, ref subCond1, ref subCond2);
+                    codes1 = ApplyCondition(condValue, relation1, value1);
+                    GetCondition(DataDict, cond2, ref condName, ref relation2, ref key, ref value2, ref subCond3, ref subCond4);
+                    codes2 = ApplyCondition(condValue, relation2, value2);
+                    strArray = codes2.Split(new char[] { ',' });
+                    foreach (string item in strArray)
+                    {
+                        string code = item.Trim();
+                        if (codes1.ToUpper().IndexOf(code.ToUpper(), 0) + 1 <= 0)
+                        {
+                            codes1 = codes1 + "," + code;
+                        }
+                    }
+                    result = codes1;
+                    break;
+
+                case 8:
+                case 9:
+                    strArray = condValue.Split(new char[] { ',' });
+                    foreach (string item in strArray)
+                    {
+                        string subCond = item.Trim();
+                        subList = GetStatusCodeList(subCond, ref DataDict);
+                        if (subList != "")
+                        {
+                            if (result != "")
+                            {
+                                result = result + "," + subList;
+                            }
+                            else
+                            {
+                                result = subList;
+                            }
+                        }
+                    }
+                    break;
+
+                case 10:
+                case 11:
+                case 12:
+                case 13:
+                    GetKey(DataDict, KEY_PJLSTATUS, ref kDesc, ref kType, ref kFlag, ref kGui, ref dataType, ref kCond, ref sStatusCodes);
+                    codes1 = GetStatusCodes(sStatusCodes, ref DataDict);
+                    codes2 = ApplyCondition(codes1, relation, condValue);
+                    result = codes2;
+                    break;
+
+                default:
+                    result = condValue;
+                    break;
+            }
+            return result;
+        }
+
+        public static string GetStatusCodes(string sKeyCodes)
+        {
+            DataDictReader datadict = null;
+            return GetStatusCodes(sKeyCodes, ref datadict);
+        }
+
+        public static string GetStatusCodes(string sKeyCodes, ref DataDictReader DataDict)
+        {
+            string[] strArray = null;
+            string strDesc = null;
+            bool flag = false;
+            if (DataDict == null)
+            {
+                DataDict = PsvConfig.datadict;
+            }
+            string str3 = "";
+            flag = true;
+            if (Convert.ToString(sKeyCodes ?? "").Trim() != "")
+            {
+                strArray = sKeyCodes.Split(new char[] { ',' });
+                foreach (string str4 in strArray)
+                {
+                    string str5 = str4.Trim();
+                    strDesc = DataDict.StringName(Convert.ToInt32(str5), 3);
+                    if (flag)
+                    {
+                        flag = false;
+                        str3 = strDesc;
+                    }
+                    else
+                    {
+                        str3 = str3 + "," + strDesc;
+                    }
+                }
+            }
+            return str3;
+        }
+
+        public static bool IsColumnSelected(string strKey)
+        {
+            string str = null;
+            string[] strArray = null;
+            string[] strArray2 = null;
+            strArray = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "###").Split(new char[] { '#' });
+            str = strArray[0];
+            if (str.Trim() == "")
+            {
+                str = "715,126,125,122,123";
+            }
+            strArray2 = str.Split(new char[] { ',' });
+            return (Array.IndexOf(strArray2, strKey) >= 0);
+        }
+
+        public static bool IsDHTMLCompatible()
+        {
+            HttpBrowserCapabilities browser = HttpContext.Current.Request.Browser;
+            string str = browser.Type.ToUpper();
+            if (str.StartsWith("IE"))
+            {
+                if (browser.MajorVersion >= 4)
+                {
+                    return true;
+                }
+            }
+            else if (str.StartsWith("NETSCAPE"))
+            {
+                if (browser.MajorVersion >= 5)
+                {
+                    return true;
+                }
+            }
+            else if (str.StartsWith("FIREFOX"))
+            {
+                return true;
+            }
+            return false;
+        }
+
+        public static bool IsIPFormated(string sAddress)
+        {
+            return NetUtil.IsIPFormated(sAddress);
+        }
+
+        public static bool IsLocalSiteBehindFirewall()
+        {
+            return (PsvConfig.Read(0x76f) == "YES");
+        }
+
+        public static bool IsAddressColumnSelected()
+        {
+            return IsColumnSelected("715");
+        }
+
+        public static bool IsMACAddressColumnSelected()
+        {
+            return IsColumnSelected(389.ToString());
+        }
+
+        public static bool IsMSIE()
+        {
+            bool flag = false;
+            HttpContext current = HttpContext.Current;
+            if ((current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "").IndexOf("Opera") + 1 > 0)
+            {
+                flag = false;
+            }
+            else if ((current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "").IndexOf("MSIE", 0) + 1 > 0)
+            {
+                flag = true;
+            }
+            else
+            {
+                flag = false;
+            }
+            return flag;
+        }
+
+        public static bool IsMSIEOrFF()
+        {
+            bool flag2;
+            if ((HttpContext.Current != null) && (HttpContext.Current.Request != null))
+            {
+                string str = HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"];
+                flag2 = (str.IndexOf("MSIE") > 0) || (str.IndexOf("Firefox", StringComparison.CurrentCultureIgnoreCase) > 0);
+            }
+            else
+            {
+                flag2 = false;
+            }
+            return flag2;
+        }
+
+        public static bool IsMyPrintersDefault()
+        {
+            bool flag = false;
+            string[] strArray = null;
+            strArray = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+            flag = strArray[1] != "";
+            strArray = null;
+            return flag;
+        }
+
+        public static void LogError(Exception ex)
+        {
+            TraceUtil.LogError(ex);
+        }
+
+        public static void LogMessage(string s)
+        {
+            TraceUtil.LogMessage(s);
+        }
+
+        public static void LogTrace(string s)
+        {
+            if (PsvConfig.IsTraceEnabled)
+            {
+                LogMessage(s);
+            }
+        }
+
+        public static string ReadStr(DbDataReader reader, string ColumnName)
+        {
+            try
+            {
+                return reader[ColumnName].ToString();
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+        }
+
+        public static void ReadRegionTxt(string sDataFolder, out string sRegion, out int iBrand, out string sEdition, out string sVersion)
+        {
+            sRegion = "11";
+            iBrand = 11;
+            sEdition = "pro";
+            sVersion = "";
+            StreamReader reader = null;
+            Stream stream = null;
+            try
+            {
+                int num;
+                stream = File.OpenRead(System.StringExtension.RemoveTrailing(sDataFolder, '\\') + @"\Region.txt");
+                reader = new StreamReader(stream, Encoding.ASCII);
+                reader.BaseStream.Seek(0L, SeekOrigin.Begin);
+                try
+                {
+                    num = Convert.ToInt32(reader.ReadLine());
+                    if (num >= 11)
+                    {
+                        sRegion = num.ToString();
+                    }
+                }
+                catch
+                {
+                }
+                try
+                {
+                    int.TryParse(reader.ReadLine(), out iBrand);
+                    if (iBrand < 1)
+                    {
+                        sRegion = "11";
+                    }
+                }
+                catch
+                {
+                }
+                try
+                {
+                    sEdition = reader.ReadLine().ToLower();
+                    if (sEdition.Trim() == "")
+                    {
+                        sEdition = "pro";
+                    }
+                }
+                catch
+                {
+                }
+                try
+                {
+                    sVersion = reader.ReadLine();
+                    return;
+                }
+                catch
+                {
+                    sVersion = "";
+                    return;
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                    reader.Dispose();
+                }
+                if (stream != null)
+                {
+                    stream.Close();
+                    stream.Dispose();
+                }
+            }
+        }
+
+        public static void WriteRegionTxt(string sDataFolder, string sRegion, int iBrand, string sEdition, string sVersion)
+        {
+            using (StreamWriter writer = new StreamWriter(new FileStream(System.StringExtension.RemoveTrailing(sDataFolder, '\\') + @"\Region.txt", FileMode.Create), Encoding.ASCII))
+            {
+                writer.WriteLine(sRegion);
+                writer.WriteLine(iBrand);
+                writer.WriteLine(sEdition);
+            }
+        }
+
+        public static void RemoveLeadingZerosInIPAddress(ref string strAddress)
+        {
+            try
+            {
+                string[] strArray = null;
+                int num = 0;
+                strArray = strAddress.Split(new char[] { '.' });
+                int num2 = strArray.Length - 1;
+                for (num = 0; num <= num2; num++)
+                {
+                    strArray[num] = Convert.ToInt32(strArray[num]).ToString();
+                }
+                strAddress = string.Join(".", strArray);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public static void ShowSearchForm(int languageId, bool blnForLeftMenu)
+        {
+            HttpResponse response = HttpContext.Current.Response;
+            int num = 0;
+            string cssClassOnSearchButtonFormField = null;
+            StringElement element = null;
+            DataDictReader datadict = PsvConfig.datadict;
+            if (IsDHTMLCompatible())
+            {
+                num = 12;
+            }
+            else
+            {
+                num = 8;
+            }
+            response.Write("<tr valign='middle'><td colspan='2'>");
+            element = datadict.GetString(0x1df, languageId);
+            response.Write("<select name='SearchKey' class='menuDropDown'>");
+            string str2 = null;
+            string[] strArray = null;
+            string[] strArray2 = null;
+            strArray2 = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+            str2 = strArray2[0];
+            if (str2 == "")
+            {
+                str2 = "715,126,125,122,123";
+            }
+            strArray = str2.Split(new char[] { ',' });
+            foreach (string str4 in strArray)
+            {
+                response.Write("<option value='" + str4 + "'>" + datadict.StringName(int.Parse(str4), languageId) + "</option>");
+            }
+            response.Write("</select>");
+            if (blnForLeftMenu)
+            {
+                response.Write("<br>");
+                cssClassOnSearchButtonFormField = " class='menubutton' ";
+            }
+            else
+            {
+                response.Write("&nbsp;&nbsp;");
+                cssClassOnSearchButtonFormField = "";
+            }
+            response.Write("<nobr><input title='Substring to find' name='Search' size='" + num + "' maxlength='50'" + cssClassOnSearchButtonFormField + ">");
+            if (blnForLeftMenu)
+            {
+                response.Write("<br>");
+            }
+            else
+            {
+                response.Write("&nbsp;");
+            }
+            response.Write("&nbsp;<input type='image' src='icons/lupa.gif' alt='" + element.Name + "' id='submit' name='submit' align='MIDDLE' border='0'>");
+            if (blnForLeftMenu)
+            {
+                response.Write("&nbsp;<a href='javascript:document.form1.submit();' title='Search'>" + element.Name + "</a>");
+            }
+            response.Write("</nobr></td></tr>");
+        }
+
+        public static void ShowTabButton(string strMode, string sName, string sDesc, string strSelectedMode, string sLinkPage)
+        {
+            string str = null;
+            string str2 = null;
+            if (strMode == strSelectedMode)
+            {
+                str = "#FFFFFF";
+                str2 = "";
+            }
+            else
+            {
+                str = "#DDDDDD";
+                str2 = "class='menubutton'";
+            }
+            HttpContext.Current.Response.Write(string.Concat(new object[] { "<td width=50 ", str2, " bgcolor='", str, "' NOWRAP><nobr>&nbsp;&nbsp;&nbsp;<a title=\"", sDesc, "\" href='", sLinkPage, "'><SPAN class='textplain'>", sName, "</SPAN></a>&nbsp;&nbsp;&nbsp;</nobr></td>" }));
+            HttpContext.Current.Response.Write("<td bgcolor='gray' width='1'> </td>");
+        }
+
+        public static string GetTabHeader(string strSelectedMode, string[] arrTabs)
+        {
+            StringBuilder builder = new StringBuilder("");
+            int num = 0;
+            int upperBound = arrTabs.GetUpperBound(0);
+            builder.Append("<table border='0' cellspacing='0'>");
+            builder.Append("<tr height='2'>");
+            for (num = 0; num <= upperBound; num++)
+            {
+                if (arrTabs[num] == strSelectedMode)
+                {
+                    builder.Append("<td colspan=2 bgcolor='orange'></td>");
+                }
+                else
+                {
+                    builder.Append("<td colspan=2 bgcolor='silver'></td>");
+                }
+            }
+            builder.Append("<td bgcolor='gray' width='1'> </td></tr>");
+            builder.Append("<tr bgcolor='silver' height='24'>");
+            builder.Append("<td bgcolor='silver' width='1'> </td>");
+            return builder.ToString();
+        }
+
+        public static void ShowTabs(string strSelectedMode, string[] arrTabModes, string[] arrTabKeys, string[] arrTabURLs, int languageId)
+        {
+            ShowTabs(strSelectedMode, arrTabModes, arrTabKeys, arrTabURLs, languageId, "");
+        }
+
+        public static void ShowTabs(string strSelectedMode, string[] arrTabModes, string[] arrTabKeys, string[] arrTabURLs, int languageId, string strDesc)
+        {
+            DataDictReader datadict = PsvConfig.datadict;
+            StringElement element = null;
+            HttpContext.Current.Response.Write(GetTabHeader(strSelectedMode, arrTabModes));
+            int num = 0;
+            int length = arrTabKeys.Length;
+            for (num = 0; num < length; num++)
+            {
+                element = datadict.GetString(Convert.ToInt32(arrTabKeys[num]), languageId);
+                ShowTabButton(arrTabModes[num], element.Name, element.Desc, strSelectedMode, arrTabURLs[num]);
+            }
+            HttpContext.Current.Response.Write("</tr></table><p>");
+            if (strDesc != "")
+            {
+                HttpContext.Current.Response.Write(strDesc + "<P>");
+            }
+        }
+
+        public static void UpdatePrinterData(int iP_ID, bool blnUpdateName, bool blnUpdateModel, bool blnUpdateLocation, string sName, string sModel, string sLocation)
+        {
+            PSVDB psvdb = null;
+            try
+            {
+                if (blnUpdateName || blnUpdateModel || blnUpdateLocation)
+                {
+                    string connectionString = null;
+                    PSVDBType dbtype = 0;
+                    if (!GetConnectionString(out connectionString, out dbtype))
+                    {
+                        return;
+                    }
+                    using (psvdb = new PSVDB(connectionString, dbtype))
+                    {
+                        DotSqlBuilder builder = (psvdb.db.DotSql.Update.Tbl("Printer")).Set;
+                        if (blnUpdateName)
+                        {
+                            if (sName == "")
+                            {
+                                sName = " ";
+                            }
+                            builder = (builder.Fld("Name").EQ.Val(Strings.Left(sName, 50).Replace("'", "''"))).CM;
+                        }
+                        if (blnUpdateModel)
+                        {
+                            if (sModel == "")
+                            {
+                                sModel = " ";
+                            }
+                            builder = (builder.Fld("Model").EQ.Val(Strings.Left(sModel, 50).Replace("'", "''"))).CM;
+                        }
+                        if (blnUpdateLocation)
+                        {
+                            if (sLocation == "")
+                            {
+                                sLocation = " ";
+                            }
+                            builder = (builder.Fld("Location").EQ.Val(Strings.Left(sLocation, 0xff).Replace("'", "''"))).CM;
+                        }
+                        builder.Fld("LastUpdate").EQ.Val(DateTime.Now);
+                        builder.Where.Fld("P_ID").EQ.Val(iP_ID);
+                        builder.Exec();
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public static string GetLocalSiteName(ref string LocalSiteName)
+        {
+            LocalSiteName = PsvConfig.Read(0x688);
+            if (LocalSiteName != null)
+            {
+                return null;
+            }
+            return "Local Site Name is not configured. Please go to <A HREF=\"Distrib.aspx?mode=config\">Config</A> tab to configure it.";
+        }
+
+        public static string ValidateFromAndToDates(int languageId, string strFromDate, string strToDate)
+        {
+            DataDictReader datadict = PsvConfig.datadict;
+            if ((strToDate != "") && !Information.IsDate(strToDate))
+            {
+                return datadict.GetString(0x494, languageId).Desc;
+            }
+            if ((strFromDate != "") && !Information.IsDate(strFromDate))
+            {
+                return datadict.GetString(0x493, languageId).Desc;
+            }
+            if (((strFromDate != "") & (strToDate != "")) && (Convert.ToDateTime(strFromDate) > Convert.ToDateTime(strToDate)))
+            {
+                return datadict.StringName(0x5bc, languageId);
+            }
+            return "";
+        }
+
+        public static string SafeCStr(object arg)
+        {
+            return SafeCStr(arg, "");
+        }
+
+        public static string SafeCStr(object arg, string sDefault)
+        {
+            if (((arg != DBNull.Value) && (arg != null)) && (arg != (object)string.Empty))
+            {
+                try
+                {
+                    return Convert.ToString(arg);
+                }
+                catch
+                {
+                }
+            }
+            return sDefault;
+        }
+
+        public static int SafeCInt(object arg)
+        {
+            return SafeCInt(arg, 0);
+        }
+
+        public static int SafeCInt(object arg, int iDefault)
+        {
+            if (((arg != DBNull.Value) && (arg != null)) && (arg.ToString() != string.Empty))
+            {
+                try
+                {
+                    return Convert.ToInt32(arg);
+                }
+                catch
+                {
+                }
+            }
+            return iDefault;
+        }
+
+        public static bool SafeCBool(object arg)
+        {
+            bool flag = false;
+            if (((arg == DBNull.Value) || (arg == null)) || (arg == (object)string.Empty))
+            {
+                return false;
+            }
+            try
+            {
+                flag = Convert.ToBoolean(arg);
+            }
+            catch
+            {
+                flag = false;
+            }
+            return flag;
+        }
+
+        public static double SafeCDbl(object arg)
+        {
+            return SafeCDbl(arg, 0.0);
+        }
+
+        public static double SafeCDbl(object arg, double returnIfEmpty)
+        {
+            double num = 0.0;
+            if (((arg == DBNull.Value) || (arg == null)) || (arg == (object)string.Empty))
+            {
+                return returnIfEmpty;
+            }
+            try
+            {
+                num = Convert.ToDouble(arg);
+            }
+            catch
+            {
+                num = returnIfEmpty;
+            }
+            return num;
+        }
+
+        public static IDbCommand CreateCommand(string strSQL, ref IDbConnection conn)
+        {
+            if (conn is System.Data.OleDb.OleDbConnection)
+            {
+                return new System.Data.OleDb.OleDbCommand(strSQL, (System.Data.OleDb.OleDbConnection)conn);
+            }
+            return new System.Data.SqlClient.SqlCommand(strSQL, (System.Data.SqlClient.SqlConnection)conn);
+        }
+
+        public static bool CreatePrinterView(PSVDB pdb)
+        {
+            try
+            {
+                string sSql = "SELECT TABLE_NAME FROM INFORMATION_SCHEMA.VIEWS WHERE TABLE_NAME = '[PrinterVar]'";
+                DbDataReader reader = null;
+                reader = pdb.db.GetReader(sSql);
+                if (reader.Read())
+                {
+                    reader.Close();
+                    LogTrace("PrinterView already exits, return false");
+                    return false;
+                }
+                reader.Close();
+                LogTrace("Creating PrinterView at Engine.CreatePrinterView()...");
+                string dataFolder = GetDataFolder();
+                string[] saRegion = null;
+                int intMaxRegion = 0;
+                Hashtable htRegLang = null;
+                GetRegionData("11", dataFolder + "Regions.txt", ref saRegion, ref intMaxRegion, ref htRegLang);
+                List<string> keys = new List<string>();
+                keys.Add("126");
+                KeyElement key = PsvConfig.datadict.GetKey(2210);
+                string[] subKeys = key.SubKeys.Split(new char[] { ',' });
+                keys.AddRange(subKeys);
+                subKeys = PsvConfig.datadict.GetKey(2209).SubKeys.Split(new char[] { ',' });
+                keys.AddRange(subKeys);
+                subKeys = PsvConfig.datadict.GetKey(2266).SubKeys.Split(new char[] { ',' });
+                keys.AddRange(subKeys);
+                keys.Add("1321");
+                keys.Add("287");
+                keys.Add("125");
+                string columnName = null;
+                string keySubKeys = null;
+                string keyList = null;
+                string schema = null;
+                schema = "dbo.";
+                sSql = "CREATE VIEW " + schema + "[PrinterVar] AS Select P.[P_ID], P.[Address], P.[GUID], P.[LastUpdate] " + Environment.NewLine;
+                ArrayList usedNames = new ArrayList(keys.Count);
+                foreach (string keyId in keys)
+                {
+                    try
+                    {
+                        columnName = PsvConfig.datadict.GetString(SafeCInt(keyId), 11).Name;
+                        if (columnName.Length > 128)
+                        {
+                            columnName = columnName.Substring(0, 128);
+                        }
+                        if ((columnName != "") && !usedNames.Contains(columnName))
+                        {
+                            keySubKeys = PsvConfig.datadict.GetKey(SafeCInt(keyId)).SubKeys;
+                            keyList = keyId.ToString();
+                            if (keySubKeys != "")
+                            {
+                                subKeys = keySubKeys.Split(new char[] { ',' });
+                                foreach (string subKey in subKeys)
+                                {
+                                    if (PsvConfig.datadict.GetString1(SafeCInt(subKey), 3).Name != "")
+                                    {
+                                        keyList = keyList + "," + subKey;
+                                    }
+                                }
+                            }
+                            sSql = sSql + ", \"" + columnName + "\" = (SELECT TOP 1 [Value] FROM " + schema + "[VarVal] WHERE [P_ID]=P.[P_ID] AND [Key] IN (" + keyList + ") AND [Value]<>'' ORDER BY [DT] DESC)" + Environment.NewLine;
+                            usedNames.Add(columnName);
+                        }
+                    }
+                    catch (Exception exception)
+                    {
+                        LogMessage("Error1 : " + exception.Message + " stack:" + exception.StackTrace);
+                    }
+                }
+                sSql = sSql + "From " + schema + "[Printer] P Where P.[Type] = 0";
+                pdb.db.ExecSql(sSql, 0);
+                LogTrace("Done Creating PrinterView at CreatePrinterView()");
+                return true;
+            }
+            catch (Exception exception2)
+            {
+                LogError(exception2);
+                return false;
+            }
+        }
+
+        public static bool ReCreatePrinterView(PSVDB pdb)
+        {
+            return true;
+        }
+
+        public static string[] CSV2Array(string strIncludeStatus)
+        {
+            string[] strArray = strIncludeStatus.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < strArray.Length; i++)
+            {
+                strArray[i] = strArray[i].Trim();
+            }
+            return strArray;
+        }
+
+        public static bool CanTryCatch()
+        {
+            bool flag = false;
+            HttpContext current = HttpContext.Current;
+            if ((current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "").IndexOf("MSIE 4.01", 0) + 1 > 0)
+            {
+                flag = false;
+            }
+            else
+            {
+                flag = true;
+            }
+            return flag;
+        }
+
+        public static void ProgBarSet(string sLeftMargin, string sCellAlign)
+        {
+            ProgBarSet(sLeftMargin, sCellAlign, false);
+        }
+
+        public static void ProgBarSet(string sLeftMargin, string sCellAlign, bool bShowInitially)
+        {
+            string str = null;
+            string str2 = null;
+            HttpResponse response = HttpContext.Current.Response;
+            DataDictReader datadict = PsvConfig.datadict;
+            string str3 = datadict.StringName(0x8ff, Convert.ToInt32(Conversion.Val(HttpContext.Current.Session["Language"])));
+            string str4 = datadict.StringName(0x900, Convert.ToInt32(Conversion.Val(HttpContext.Current.Session["Language"])));
+            if (IsMSIE())
+            {
+                str = "img/WorkingB.gif";
+            }
+            else
+            {
+                str = "img/WorkingSpectrum.gif";
+            }
+            if (bShowInitially)
+            {
+                str = "img/WorkingSpectrum.gif";
+                str2 = " style='display:inline' ";
+            }
+            else
+            {
+                str2 = " style='display:none' ";
+            }
+            response.Write("<script language='JavaScript'>" + Environment.NewLine);
+            response.Write("<!--" + Environment.NewLine);
+            response.Write("workingimage1 = new Image(); workingimage1.src = 'img/WorkingSpectrum.gif';" + Environment.NewLine);
+            response.Write("var bProgress = false;" + Environment.NewLine);
+            response.Write("var progcount = 0;" + Environment.NewLine);
+            response.Write("var progseccount = 1;" + Environment.NewLine);
+            response.Write("var worklayer;" + Environment.NewLine);
+            response.Write("function fnImgReplace() {" + Environment.NewLine);
+            response.Write("  var i,j=0,objStr,obj,swapArray=new Array,oldArray=document.MM_swapImgData;" + Environment.NewLine);
+            response.Write("  for (i=0; i < (fnImgReplace.arguments.length-2); i+=3) {" + Environment.NewLine);
+            response.Write("    objStr = fnImgReplace.arguments[(navigator.appName == 'Netscape')?i:i+1];" + Environment.NewLine);
+            response.Write("    if ((objStr.indexOf('document.layers[')==0 && document.layers==null) ||" + Environment.NewLine);
+            response.Write("        (objStr.indexOf('document.all[')   ==0 && document.all   ==null))" + Environment.NewLine);
+            response.Write("      objStr = 'document'+objStr.substring(objStr.lastIndexOf('.'),objStr.length);" + Environment.NewLine);
+            response.Write("    obj = eval(objStr);" + Environment.NewLine);
+            response.Write("    if (obj != null) {" + Environment.NewLine);
+            response.Write("      swapArray[j++] = obj;" + Environment.NewLine);
+            response.Write("      swapArray[j++] = (oldArray==null || oldArray[j-1]!=obj)?obj.src:oldArray[j];" + Environment.NewLine);
+            response.Write("      obj.src = fnImgReplace.arguments[i+2];" + Environment.NewLine);
+            response.Write("  } }" + Environment.NewLine);
+            response.Write("  //document.MM_swapImgData = swapArray; //used for restore" + Environment.NewLine);
+            response.Write("}" + Environment.NewLine);
+            response.Write("function ShowHideWorking(layername, value) {" + Environment.NewLine + "try {var theObj;" + Environment.NewLine + "if (document.all) { //IE4+" + Environment.NewLine + "   theObj = document.all(layername).style;" + Environment.NewLine + "}" + Environment.NewLine + "else if (document.getElementById) { //NS6, IE5+" + Environment.NewLine + "   theObj = document.getElementById(layername).style;" + Environment.NewLine + "}" + Environment.NewLine + "if (theObj) {" + Environment.NewLine + "   theObj.display = value;" + Environment.NewLine + "} }catch(e){}" + Environment.NewLine + "}" + Environment.NewLine + "function changewidth(imagename) {" + Environment.NewLine + "try { if (document.workingspect) {" + Environment.NewLine + "   if (document.workingspect.width > 500) {document.workingspect.width = 0;}" + Environment.NewLine + "   document.workingspect.width = document.workingspect.width + 20;" + Environment.NewLine + "}" + Environment.NewLine + "progcount ++;" + Environment.NewLine + "if (progcount > 4 ) {" + Environment.NewLine + "   if (document.all) { worklayer = document.all('working');} else if (document.getElementById) { worklayer = document.getElementById('working');}" + Environment.NewLine + "   progseccount ++; if (worklayer) {worklayer.innerHTML='<B>" + str3 + "(' + progseccount + ' " + str4 + ")</B>&nbsp;';}" + Environment.NewLine + "   progcount=0;" + Environment.NewLine + "} }catch(e){}" + Environment.NewLine + "}" + Environment.NewLine);
+            response.Write("function progBarHide(){try { ShowHideWorking('working', 'none'); clearInterval(timerID);  fnImgReplace('document.workingspect','document.workingspect','img/WorkingB.gif'); }catch(e){}}" + Environment.NewLine);
+            response.Write("try { document.onstop=progBarHide; } catch(e){}" + Environment.NewLine);
+            if (bShowInitially)
+            {
+                response.Write("timerID = setInterval('changewidth()',200);" + Environment.NewLine);
+            }
+            response.Write("//-->" + Environment.NewLine);
+            response.Write("</script>" + Environment.NewLine);
+            response.Write("<table width=100% cellpadding=0 cellspacing=0 border=0><tr><td align='left' nowrap>" + Environment.NewLine);
+            response.Write(string.Concat(new object[] { "<img src='img/WorkingB.gif' width=", sLeftMargin, " border=0 height=1><DIV ID='working'", str2, "><B>", str3, "(1 ", str4, ")</B>&nbsp;</DIV><img src='", str, "' width=0 border=0 height=15 name='workingspect'>" }));
+            response.Write("</td></tr></table>" + Environment.NewLine);
+        }
+
+        public static void ProgBarShow()
+        {
+            HttpResponse response = HttpContext.Current.Response;
+            response.Write("<script>" + Environment.NewLine);
+            response.Write("if (('' + typeof(bProgress) == 'boolean') && (bProgress == false)) {" + Environment.NewLine);
+            response.Write("    bProgress = true; ShowHideWorking('working', ''); timerID = setInterval('changewidth()',200);}" + Environment.NewLine);
+            response.Write("</script>" + Environment.NewLine);
+            response.Flush();
+        }
+
+        public static void ProgBarHide()
+        {
+            HttpResponse response = HttpContext.Current.Response;
+            response.Write("<script>" + Environment.NewLine);
+            response.Write("<!--" + Environment.NewLine);
+            response.Write("progBarHide();" + Environment.NewLine);
+            response.Write("//-->" + Environment.NewLine);
+            response.Write("</script>" + Environment.NewLine);
+        }
+
+        public static string GetPrinterString(string sPrnAddress, string sPrnName, string sPrnModel, string sPrnLocation)
+        {
+            return GetPrinterString(sPrnAddress, sPrnName, sPrnModel, sPrnLocation, 14);
+        }
+
+        public static string GetPrinterString(string sPrnAddress, string sPrnName, string sPrnModel, string sPrnLocation, int iLength)
+        {
+            int num = 0;
+            bool flag = false;
+            IsAddressColumnSelected();
+            string str = "";
+            if (iLength < 15)
+            {
+                num = 40;
+            }
+            else
+            {
+                num = iLength;
+            }
+            flag = false;
+            str = sPrnAddress;
+            sPrnName = Convert.ToString(sPrnName ?? "").Trim();
+            if (sPrnName != "")
+            {
+                if (str != "")
+                {
+                    str = str + " - " + sPrnName;
+                }
+                else
+                {
+                    str = sPrnName;
+                }
+                flag = true;
+            }
+            sPrnModel = Convert.ToString(sPrnModel ?? "").Trim();
+            if (sPrnModel != "")
+            {
+                if (flag)
+                {
+                    str = str + ", " + sPrnModel;
+                }
+                else
+                {
+                    if (str != "")
+                    {
+                        str = str + " - ";
+                    }
+                    str = str + sPrnModel;
+                    flag = true;
+                }
+            }
+            sPrnLocation = Convert.ToString(sPrnLocation ?? "").Trim();
+            if (sPrnLocation != "")
+            {
+                if (flag)
+                {
+                    str = str + "; @" + sPrnLocation;
+                }
+                else
+                {
+                    str = str + " @" + sPrnLocation;
+                }
+            }
+            if (str.Length > num)
+            {
+                str = str.Substring(0, num) + "...";
+            }
+            return str;
+        }
+
+        public static int GetNextID(PSVDB pdb, string TableName, string ColumnName)
+        {
+            string sqlCmd = null;
+            int num = 0;
+            object obj2 = null;
+            sqlCmd = string.Concat(new object[] { "SELECT Max([", ColumnName, "]) FROM [", TableName, "] " });
+            obj2 = pdb.db.ExecSqlScalar(sqlCmd);
+            if (Convert.IsDBNull(obj2))
+            {
+                num = 0;
+            }
+            else
+            {
+                num = Convert.ToInt32(obj2);
+                if (num < 0)
+                {
+                    num = 0;
+                }
+            }
+            return (num + 1);
+        }
+
+        public static int GetNextNegativeID(PSVDB pdb, string TableName, string ColumnName)
+        {
+            string sqlCmd = null;
+            int num = 0;
+            object obj2 = null;
+            sqlCmd = "SELECT Min(" + ColumnName + ") FROM [" + TableName + "]";
+            obj2 = pdb.db.ExecSqlScalar(sqlCmd);
+            if (Convert.IsDBNull(obj2))
+            {
+                num = 0;
+            }
+            else
+            {
+                num = Convert.ToInt32(obj2);
+                if (num > 0)
+                {
+                    num = 0;
+                }
+            }
+            return (num - 1);
+        }
+
+        public static string GetPrinterModelList(PSVDB pdb)
+        {
+            return GetPrinterModelList(pdb, true);
+        }
+
+        public static string GetPrinterModelList(PSVDB pdb, bool blnForMenu)
+        {
+            string strSQL = null;
+            string str2 = null;
+            string strAttr = null;
+            IDataReader reader = null;
+            StringBuilder builder = new StringBuilder("");
+            try
+            {
+                strSQL = "SELECT DISTINCT Model FROM [Printer] WHERE Type = 0 " + RSIDCONDITION + STATUS_CONDITION + " ORDER BY Model";
+                reader = pdb.db.GetReader(strSQL);
+                if (blnForMenu)
+                {
+                    strAttr = " target='list'";
+                }
+                while (reader.Read())
+                {
+                    if (Convert.IsDBNull(reader["Model"]))
+                    {
+                        str2 = "";
+                    }
+                    else
+                    {
+                        str2 = reader["Model"].ToString().Trim();
+                    }
+                    if (str2 != "")
+                    {
+                        if (blnForMenu)
+                        {
+                            builder.Append("<nobr>&nbsp;&nbsp;");
+                        }
+                        else
+                        {
+                            builder.Append("<tr bgcolor='white'><td>");
+                        }
+                        string modelHtml = HttpUtility.HtmlEncode(str2);
+                        builder.Append("<a" + strAttr + " href='PrinterList.aspx?model=" + HttpContext.Current.Server.UrlEncode(str2) + "' title='" + modelHtml + "'>");
+                        if (blnForMenu)
+                        {
+                            builder.Append("<img src='icons/printer-folder16.gif' border='0'>");
+                            builder.Append("&nbsp;<font color='navy'>" + modelHtml + "</font></a></nobr><br>");
+                        }
+                        else
+                        {
+                            builder.Append("<img src='icons/printer-folder.gif' border='0'>");
+                            builder.Append("</a></td><td>" + modelHtml + "</td></tr>");
+                        }
+                    }
+                }
+                return builder.ToString();
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+            finally
+            {
+                pdb.db.CloseReader();
+                builder = null;
+            }
+        }
+
+        public static string GetPrinterFeatureList(int languageId)
+        {
+            return GetPrinterFeatureList(languageId, true);
+        }
+
+        public static string GetPrinterFeatureList(int languageId, bool blnForMenu)
+        {
+            DataDictReader datadict = PsvConfig.datadict;
+            string[] strArray = new string[] { datadict.StringName(0x8e, languageId), datadict.StringName(0x6c9, languageId) };
+            StringBuilder builder = new StringBuilder("");
+            int num = 0;
+            int upperBound = strArray.GetUpperBound(0);
+            string strAttr = "";
+            if (blnForMenu)
+            {
+                strAttr = " target='list'";
+            }
+            int num3 = upperBound;
+            for (num = 0; num <= num3; num++)
+            {
+                if (blnForMenu)
+                {
+                    builder.Append("<nobr>&nbsp;&nbsp;");
+                }
+                else
+                {
+                    builder.Append("<tr bgcolor='white'><td>");
+                }
+                builder.Append(string.Concat(new object[] { "<a", strAttr, " href='PrinterList.aspx?feature=", num, "' title='", strArray[num], "'>" }));
+                if (blnForMenu)
+                {
+                    builder.Append("<img src='icons/printer-folder16.gif' border='0'>");
+                    builder.Append("&nbsp;<font color='navy'>" + strArray[num] + "</font></a></nobr><br>");
+                }
+                else
+                {
+                    builder.Append("<img src='icons/printer-folder.gif' border='0'>");
+                    builder.Append("</a></td><td>" + strArray[num] + "</td></tr>");
+                }
+            }
+            return builder.ToString();
+        }
+
+        public static string GetPrinterGroupsTree(int sL_ID, PSVDB pdb)
+        {
+            return GetPrinterGroupsTree(sL_ID, pdb, false, 0, false);
+        }
+
+        public static string GetPrinterGroupsTree(int sL_ID, PSVDB pdb, bool blnForLeftMenu)
+        {
+            return GetPrinterGroupsTree(sL_ID, pdb, blnForLeftMenu, 0, false);
+        }
+
+        public static string GetPrinterGroupsTree(int sL_ID, PSVDB pdb, bool blnForLeftMenu, int intRS_ID)
+        {
+            return GetPrinterGroupsTree(sL_ID, pdb, blnForLeftMenu, intRS_ID, false);
+        }
+
+        public static string GetPrinterGroupsTree(int sL_ID, PSVDB pdb, bool blnForLeftMenu, int intRS_ID, bool blnForSearch)
+        {
+            string str = null;
+            string strParentGroupID = null;
+            string str3 = null;
+            string str4 = null;
+            StringBuilder builder = new StringBuilder(300);
+            DataDictReader datadict = PsvConfig.datadict;
+            if (intRS_ID > 0)
+            {
+                str4 = " AND RS_ID = " + intRS_ID + " ";
+            }
+            else
+            {
+                str4 = RSIDCONDITION;
+            }
+            if (!blnForLeftMenu)
+            {
+                builder.Append("<p><table cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse: collapse;'>");
+                builder.Append("<tr><th>" + datadict.StringName(0x7a, sL_ID) + "</th>");
+                builder.Append("<th>" + datadict.StringName(0x7b, sL_ID) + "</th>");
+                builder.Append("<th>" + datadict.StringName(0x1a6, sL_ID) + "</b></th>");
+                if (intRS_ID == 0)
+                {
+                    builder.Append("<th>" + datadict.StringName(0x2ca, sL_ID) + "</th>");
+                }
+                if (isEnterprise)
+                {
+                    builder.Append("<th>" + datadict.StringName(0xb4d, sL_ID) + "</b></th>");
+                }
+                builder.Append("<td></td>");
+                builder.Append("</tr><br>");
+            }
+            DataSet ds = new DataSet();
+            str = "SELECT * FROM [Printer] Where Type = 1 " + str4 + STATUS_CONDITION + " AND NOT EXISTS (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE PrinterGroup.P_ID = Printer.P_ID AND ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL )) ORDER BY Name";
+            pdb.db.GetAdapter(str, "select");
+            pdb.db.Fill(ref ds, "Groups");
+            str = "SELECT Name ,U_ID FROM [User] where Type = 0 And U_ID in (Select Admin FROM [Printer] where Type = 1 )";
+            pdb.db.GetAdapter(str, "select");
+            pdb.db.Fill(ref ds, "User");
+            str = "SELECT Printer.P_ID,Printer.Contact, Printer.Name,Printer.ADMIN, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL )  AND Printer.Type=1 " + str4 + STATUS_CONDITION;
+            pdb.db.GetAdapter(str, "select");
+            pdb.db.Fill(ref ds, "SubGroups");
+            foreach (DataRow row in ds.Tables["Groups"].Rows)
+            {
+                str3 = "";
+                strParentGroupID = GetPrinterSubGroups(Convert.ToInt32(row["P_ID"]), ds.Tables["Subgroups"], ds.Tables["User"], 1, ref str3, blnForLeftMenu, intRS_ID, blnForSearch);
+                if (intRS_ID > 0)
+                {
+                    builder.Append("<tr bgcolor='white'>");
+                    builder.Append(string.Concat(new object[] { "<td><a href='DPrinterList.aspx?rs_id=", intRS_ID, "&mode=group&P_ID=", row["P_ID"].ToString(), str3, "'><img src='icons/printer-folder.gif' border='0'></a>" }));
+                    builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()) + "</td>");
+                    builder.Append("<td>" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "&nbsp;</td>");
+                    builder.Append("</tr>");
+                }
+                else if (blnForLeftMenu)
+                {
+                    builder.Append("<nobr>");
+                    if (blnForSearch)
+                    {
+                        builder.Append("<a href='Search.aspx?P_ID=" + row["P_ID"].ToString() + str3 + "' title='" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "'>");
+                        builder.Append("<img src='icons/printer-folder16.gif' border='0'>&nbsp;");
+                        builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()));
+                    }
+                    else
+                    {
+                        builder.Append("<a target='list' href='PrinterList.aspx?P_ID=" + row["P_ID"].ToString() + str3 + "' title='" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "'>");
+                        builder.Append("<img src='icons/printer-folder16.gif' border='0'>&nbsp;");
+                        builder.Append("<font color='navy'>" + HttpUtility.HtmlEncode(row["Name"].ToString()) + "</font>");
+                    }
+                    builder.Append("</a></nobr><br>");
+                }
+                else
+                {
+                    builder.Append("<tr bgcolor='white'>");
+                    builder.Append("<td><a href='PrinterList.aspx?P_ID=" + row["P_ID"].ToString() + str3 + "'><img src='icons/printer-folder.gif' height=16 border='0'>");
+                    builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()) + "</a></td>");
+                    builder.Append("<td>" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "&nbsp;</td>");
+                    builder.Append("<td>" + HttpUtility.HtmlEncode(row["Contact"].ToString()) + "</td>");
+                    builder.Append("<td>&nbsp;");
+                    if ((row["MapFile"].ToString().Trim() ?? "").Length > 0)
+                    {
+                        builder.Append("<a href='MapShow.aspx?Group=" + row["P_ID"].ToString() + "'><img src='icons/map1.gif' height=16 border='0'></a>");
+                    }
+                    builder.Append("&nbsp;</td>");
+                    foreach (DataRow row2 in ds.Tables["User"].Rows)
+                    {
+                        if (row["ADMIN"].ToString() == row2["U_ID"].ToString())
+                        {
+                            if (!isEnterprise)
+                            {
+                                break;
+                            }
+                            builder.Append("<td>" + HttpUtility.HtmlEncode(row2["Name"].ToString()) + "</td>");
+                            break;
+                        }
+                    }
+                    int num = SafeCInt(row["P_ID"]);
+                    builder.Append(string.Concat(new object[] { "<td><a href='Printers.aspx?GroupP_ID=", num, "'>Printers</a>&nbsp;&nbsp;<a href='PrinterGroupEdit.aspx?P_ID=", num, "'>Edit</a>&nbsp;&nbsp;<a href='Discovery4.aspx?GroupP_ID=", num, "&btnSelectGroup=true'>Discovery</a></td>" }));
+                    builder.Append("</tr>");
+                }
+                builder.Append(strParentGroupID);
+            }
+            if (!blnForLeftMenu)
+            {
+                builder.Append("</table>");
+            }
+            return builder.ToString();
+        }
+
+        public static string GetPrinterSubGroups(int strParentGroup, DataTable dtSubgroups, DataTable dtUser, int level, ref string strCommaSepListOfSubgroups, bool blnForLeftMenu, int intRS_ID)
+        {
+            return GetPrinterSubGroups(strParentGroup, dtSubgroups, dtUser, level, ref strCommaSepListOfSubgroups, blnForLeftMenu, intRS_ID, false);
+        }
+
+        public static string GetPrinterSubGroups(int strParentGroup, DataTable dtSubgroups, DataTable dtUser, int level, ref string strCommaSepListOfSubgroups, bool blnForLeftMenu, int intRS_ID, bool blnForSearch)
+        {
+            StringBuilder builder = new StringBuilder(100);
+            DataRow[] rowArray = null;
+            int num = 0;
+            int num2 = 0;
+            string str = null;
+            string str2 = null;
+            rowArray = dtSubgroups.Select("ParentP_ID=" + strParentGroup);
+            foreach (DataRow row in rowArray)
+            {
+                if (!blnForLeftMenu)
+                {
+                    builder.Append("<tr bgcolor='white'><td>");
+                }
+                else
+                {
+                    builder.Append("<nobr>");
+                }
+                int num3 = level;
+                for (num = 2; num <= num3; num++)
+                {
+                    builder.Append("<img border=0 src='icons/bar.gif'> ");
+                }
+                num2 = Convert.ToInt32(row["P_ID"]);
+                str2 = "";
+                builder.Append("<img border=0 src='icons/sub.gif'>");
+                str = GetPrinterSubGroups(num2, dtSubgroups, dtUser, level + 1, ref str2, blnForLeftMenu, intRS_ID, blnForSearch);
+                strCommaSepListOfSubgroups = strCommaSepListOfSubgroups + "," + num2 + str2;
+                if (intRS_ID > 0)
+                {
+                    builder.Append(" <a href='DPrinterList.aspx?rs_id=" + intRS_ID + "&mode=group&P_ID=" + num2 + str2 + "'><img src='icons/printer-folder.gif' border='0'>");
+                    builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()) + "</a></td>");
+                    builder.Append("<td>" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "&nbsp;</td>");
+                    builder.Append("</tr>");
+                }
+                else if (!blnForLeftMenu)
+                {
+                    builder.Append(" <a href='PrinterList.aspx?P_ID=" + num2 + str2 + "'><img src='icons/printer-folder.gif' height=16 border='0'>&nbsp;");
+                    builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()) + "</a></td>");
+                    builder.Append("<td>" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "&nbsp;</td>");
+                    builder.Append("<td>" + HttpUtility.HtmlEncode(row["Contact"].ToString()) + "</td>");
+                    builder.Append("<td>&nbsp;");
+                    if ((row["MapFile"].ToString().Trim() ?? "").Length > 0)
+                    {
+                        builder.Append("<a href='MapShow.aspx?Group=" + num2 + "'><img src='icons/map1.gif' height=16 border='0'></a>");
+                    }
+                    builder.Append("&nbsp;</td>");
+                    if (isEnterprise)
+                    {
+                        builder.Append("<td>");
+                        foreach (DataRow row2 in dtUser.Rows)
+                        {
+                            if (!(row["ADMIN"].ToString() == row2["U_ID"].ToString()))
+                            {
+                                break;
+                            }
+                            builder.Append(HttpUtility.HtmlEncode(row2["Name"].ToString()));
+                            break;
+                        }
+                        builder.Append("</td>");
+                    }
+                    int num4 = SafeCInt(row["P_ID"]);
+                    builder.Append(string.Concat(new object[] { "<td><a href='Printers.aspx?GroupP_ID=", num4, "'>Printers</a>&nbsp;&nbsp;<a href='PrinterGroupEdit.aspx?P_ID=", num4, "'>Edit</a>&nbsp;&nbsp;<a href='Discovery4.aspx?GroupP_ID=", num4, "&btnSelectGroup=true'>Discovery</a></td>" }));
+                    builder.Append("</tr>");
+                }
+                else
+                {
+                    if (blnForLeftMenu && (blnForSearch != false))
+                    {
+                        builder.Append(string.Concat(new object[] { "<a href='Search.aspx?P_ID=", num2, str2, "' title='", HttpUtility.HtmlEncode(row["Location"].ToString()), "'>" }));
+                        builder.Append("<img src='icons/printer-folder16.gif' border='0'>&nbsp;");
+                        builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()));
+                    }
+                    else
+                    {
+                        builder.Append(string.Concat(new object[] { "<a target='list' href='PrinterList.aspx?P_ID=", num2, str2, "' title='", HttpUtility.HtmlEncode(row["Location"].ToString()), "'>" }));
+                        builder.Append("<img src='icons/printer-folder16.gif' border='0'>&nbsp;");
+                        builder.Append("<font color='navy'>" + HttpUtility.HtmlEncode(row["Name"].ToString()) + "</font>");
+                    }
+                    builder.Append("</a></nobr><br>");
+                }
+                builder.Append(str);
+            }
+            return builder.ToString();
+        }
+
+        public static string GetProtocol(string sAddress)
+        {
+            if (IsIPFormated(sAddress))
+            {
+                return "IP";
+            }
+            if (!string.IsNullOrEmpty(DNS2IPaddress(sAddress)))
+            {
+                return "DNS";
+            }
+            return null;
+        }
+
+        public static string[] GetPrinterStatusArray()
+        {
+            DataDictReader datadict = PsvConfig.datadict;
+            int languageId = 0;
+            languageId = Convert.ToInt32(Conversion.Val(HttpContext.Current.Session["Language"]));
+            return new string[] { datadict.StringName(0x480, languageId), datadict.StringName(0x9ee, languageId), datadict.StringName(0x47e, languageId), datadict.StringName(0x47d, languageId), datadict.StringName(0x87e, languageId), datadict.StringName(0x47b, languageId) };
+        }
+
+        public static string[] GetPrinterStatusIconsArray()
+        {
+            return GetPrinterStatusIconsArray(true);
+        }
+
+        public static string[] GetPrinterStatusIconsArray(bool ShowBigIcons)
+        {
+            if (ShowBigIcons)
+            {
+                return new string[] { "netprinter-green.gif", "netprinter-blue.gif", "netprinter-yellow.gif", "netprinter-red.gif", "netprinter-noaccess.gif", "netprinter-gray.gif" };
+            }
+            return new string[] { "event_green.gif", "event_blue.gif", "event_yellow.gif", "event_red.gif", "netprinter-noaccess.gif", "netprinter-gray.gif" };
+        }
+
+        public static string GetPrinterStatusList()
+        {
+            return GetPrinterStatusList(true);
+        }
+
+        public static string GetPrinterStatusList(bool blnForMenu)
+        {
+            string[] strArray = GetPrinterStatusArray();
+            string[] strArray2 = GetPrinterStatusIconsArray(false);
+            string[] strArray3 = GetPrinterStatusIconsArray();
+            StringBuilder builder = new StringBuilder("");
+            int index = 0;
+            int length = strArray.Length;
+            string strAttr = "";
+            if (blnForMenu)
+            {
+                strAttr = " target='list'";
+            }
+            int num3 = length;
+            for (index = 0; index < num3; index++)
+            {
+                if (blnForMenu)
+                {
+                    builder.Append("<nobr>&nbsp;&nbsp;");
+                }
+                else
+                {
+                    builder.Append("<tr bgcolor='white'><td>");
+                }
+                builder.Append("<a" + strAttr + " href='PrinterList.aspx?status=" + index + "' title='" + strArray[index] + "'>");
+                if (blnForMenu)
+                {
+                    builder.Append("<img width='16' height='16' src='icons/" + strArray2[index] + "' border='0'>");
+                    builder.Append("&nbsp;<font color='navy'>" + strArray[index] + "</font></a></nobr><br>");
+                }
+                else
+                {
+                    builder.Append("<img width='32' height='32' src='icons/" + strArray3[index] + "' border='0'>");
+                    builder.Append("</a></td><td>" + strArray[index] + "</td></tr>");
+                }
+            }
+            return builder.ToString();
+        }
+
+        public class PSVConfig
+        {
+            public string sDataFolder;
+            public string sConnection;
+            public int iRegion;
+            public int iLang;
+            public int iBrand;
+            public PSVDBType dbType = PSVDBType.SqlServer;
+        }
+
+        public struct PrinterDropDown
+        {
+            public string m_strKey;
+            public string m_strValue;
+
+            public PrinterDropDown(string strKey, string strValue)
+            {
+                m_strKey = strKey;
+                m_strValue = strValue;
+            }
+        }
+    }
+}
