@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Installs what the build and the tests need (Debian packages, NuGet restore), builds every
+# project and runs the tests under Mono. Usage: bash build/test.sh [extra dotnet build args]
+set -euo pipefail
+cd "$(dirname "$0")/.."
+need=()
+command -v mono >/dev/null || need+=(mono-complete)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+export MONO_IOMAP=all
+dotnet build PrintFleet.sln -nologo -v:q -clp:NoSummary "$@"
+runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow
