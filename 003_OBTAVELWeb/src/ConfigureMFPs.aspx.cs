@@ -1,9 +1,9 @@
 namespace OBTAVEL.Web {
 using OBTAVEL.Common;
 using OBTAVEL.Common.Data;
-using OBTAVELCore;
-using OBTAVELCore.Configs;
-using OBTAVELCore.Util.MJLutil;
+using PSVCore;
+using PSVCore.Configs;
+using PSVCore.Util.MJLutil;
 using OBTAVELForms;
 using System;
 using System.Collections.Generic;

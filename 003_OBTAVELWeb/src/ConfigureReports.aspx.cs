@@ -96,7 +96,7 @@ namespace OBTAVEL.Web
             w("");
             w("<input type='hidden' name='mode' value='properties'>");
             w("<input type='hidden' name='menu' value='reports'>");
-            w("<br><p>&nbsp;&nbsp;<input type='submit' class='menubutton' name='cmdSave' value='  " + StringName(OBTAVELCore.DDK.Save) + "  '>");
+            w("<br><p>&nbsp;&nbsp;<input type='submit' class='menubutton' name='cmdSave' value='  " + StringName(PSVCore.DDK.Save) + "  '>");
             w("<input type='hidden' name='_back' value='" + HttpUtility.HtmlAttributeEncode(q("_back")) + "'>");
 
             w("</td><td/></tr></table></form>");

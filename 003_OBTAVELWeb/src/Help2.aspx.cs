@@ -13,7 +13,7 @@ namespace OBTAVEL.Web
     using System.Web.UI.WebControls;
     using System.Xml;
     using OBTAVEL.Common;
-    using OBTAVELCore.Web;
+    using PSVCore.Web;
 
 
     /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Reports;
 using System.IO;

@@ -4,7 +4,7 @@ using System.Web;
 using System.Web.UI.WebControls;
 using System.IO;
 using System.Text.RegularExpressions;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.DataDict;
 using OBTAVEL.Common;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Web;
 using System.Web.UI.WebControls;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.Web;
 using OBTAVEL.Common;
 

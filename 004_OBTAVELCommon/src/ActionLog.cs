@@ -1,4 +1,4 @@
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common
 {

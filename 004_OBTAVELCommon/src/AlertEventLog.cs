@@ -13,29 +13,29 @@ namespace OBTAVEL.Common
 
         public const string TableName = "AlertEventLog";
 
-        public static OBTAVELCore.DbTable GetSchema()
+        public static PSVCore.DbTable GetSchema()
         {
-            OBTAVELCore.DbTable dbtEvent = new OBTAVELCore.DbTable(TableName);
-            dbtEvent.AddField("ID", OBTAVELCore.DType.Int, 4, false);
-            dbtEvent.AddField("A_ID", OBTAVELCore.DType.Int, 4, false);
-            dbtEvent.AddField("P_ID", OBTAVELCore.DType.Int, 4, false);
-            dbtEvent.AddField("E_ID", OBTAVELCore.DType.Int, 4, false);
-            dbtEvent.AddField("Key", OBTAVELCore.DType.Int, 4, false);
-            dbtEvent.AddField("Value", OBTAVELCore.DType.Str, 50, false);
-            dbtEvent.AddField("PageCount", OBTAVELCore.DType.Int, 4, Nullable: true);
-            dbtEvent.AddField("Detected", OBTAVELCore.DType.DateTime, 8, false);
-            dbtEvent.AddField("Updated", OBTAVELCore.DType.DateTime, 8, Nullable: true);
-            dbtEvent.AddField("Repeat", OBTAVELCore.DType.Int, 4, false);
-            dbtEvent.AddField("Status", OBTAVELCore.DType.Int, 4, false);
-            dbtEvent.AddField("VarKey", OBTAVELCore.DType.Int, 4, Nullable: true);
-            dbtEvent.AddField("VarVal100", OBTAVELCore.DType.Int, 4, Nullable: true);
-            dbtEvent.AddField("SupplyChanged", OBTAVELCore.DType.DateTime, 8, Nullable: true);
-            dbtEvent.AddField("SupplyChangeKey", OBTAVELCore.DType.Int, 4, Nullable: true);
+            PSVCore.DbTable dbtEvent = new PSVCore.DbTable(TableName);
+            dbtEvent.AddField("ID", PSVCore.DType.Int, 4, false);
+            dbtEvent.AddField("A_ID", PSVCore.DType.Int, 4, false);
+            dbtEvent.AddField("P_ID", PSVCore.DType.Int, 4, false);
+            dbtEvent.AddField("E_ID", PSVCore.DType.Int, 4, false);
+            dbtEvent.AddField("Key", PSVCore.DType.Int, 4, false);
+            dbtEvent.AddField("Value", PSVCore.DType.Str, 50, false);
+            dbtEvent.AddField("PageCount", PSVCore.DType.Int, 4, Nullable: true);
+            dbtEvent.AddField("Detected", PSVCore.DType.DateTime, 8, false);
+            dbtEvent.AddField("Updated", PSVCore.DType.DateTime, 8, Nullable: true);
+            dbtEvent.AddField("Repeat", PSVCore.DType.Int, 4, false);
+            dbtEvent.AddField("Status", PSVCore.DType.Int, 4, false);
+            dbtEvent.AddField("VarKey", PSVCore.DType.Int, 4, Nullable: true);
+            dbtEvent.AddField("VarVal100", PSVCore.DType.Int, 4, Nullable: true);
+            dbtEvent.AddField("SupplyChanged", PSVCore.DType.DateTime, 8, Nullable: true);
+            dbtEvent.AddField("SupplyChangeKey", PSVCore.DType.Int, 4, Nullable: true);
 
             // These indexes cover the lookups by ID, alert and printer used below.
-            dbtEvent.AddIndex("ID", false, false, OBTAVELCore.DbSchema.CSV2List("ID"));
-            dbtEvent.AddIndex("A_ID", false, false, OBTAVELCore.DbSchema.CSV2List("A_ID"));
-            dbtEvent.AddIndex("P_ID", false, false, OBTAVELCore.DbSchema.CSV2List("P_ID"));
+            dbtEvent.AddIndex("ID", false, false, PSVCore.DbSchema.CSV2List("ID"));
+            dbtEvent.AddIndex("A_ID", false, false, PSVCore.DbSchema.CSV2List("A_ID"));
+            dbtEvent.AddIndex("P_ID", false, false, PSVCore.DbSchema.CSV2List("P_ID"));
 
             return dbtEvent;
         }
@@ -48,12 +48,12 @@ namespace OBTAVEL.Common
         /// Returns the newest row for this printer, alert and key, or null if there is none or the
         /// query fails; strValue and bOnlyActive do not narrow the match.
         /// </summary>
-        internal static AlertEventLog_Data Select(OBTAVELCore.ObtavelDatabase pdb, int iPrinterID, 
+        internal static AlertEventLog_Data Select(PSVCore.ObtavelDatabase pdb, int iPrinterID, 
             StatusAlerts.OBTAVELAlert objAlert, int iAlertEventKey, string strValue, bool bOnlyActive)
         {
             try
             {
-                OBTAVELCore.DotSqlBuilder dsb = pdb.DotSql.Select.Top(1).All
+                PSVCore.DotSqlBuilder dsb = pdb.DotSql.Select.Top(1).All
                             .From.Tbl(TableName)
                             .Where.Fld("P_ID").EQ.Val(iPrinterID).And.Fld("E_ID").EQ.Val(objAlert.iE_ID).And
                                 .Fld("A_ID").EQ.Val(objAlert.iA_ID).And.Fld("Key").EQ.Val(iAlertEventKey);
@@ -76,7 +76,7 @@ namespace OBTAVEL.Common
             return null;
         }
 
-        private static AlertEventLog_Data ReadOneRecord(OBTAVELCore.ObtavelDatabase pdb)
+        private static AlertEventLog_Data ReadOneRecord(PSVCore.ObtavelDatabase pdb)
         {
 
             // Null PageCount and Repeat read as 0; VarKey and VarVal100 keep null.
@@ -91,9 +91,9 @@ namespace OBTAVEL.Common
         /// Only the changing fields are written; keys, VarKey and supply columns are left as
         /// stored.
         /// </summary>
-        internal static void Update(OBTAVELCore.ObtavelDatabase pdb, AlertEventLog_Data objAlertEvent)
+        internal static void Update(PSVCore.ObtavelDatabase pdb, AlertEventLog_Data objAlertEvent)
         {
-            OBTAVELCore.TraceUtil.TryLog(delegate()
+            PSVCore.TraceUtil.TryLog(delegate()
             {
                 pdb.DotSql.Update.Tbl(TableName)
                     .Set.Fld("Value").EQ.Val(objAlertEvent.Value)
@@ -110,9 +110,9 @@ namespace OBTAVEL.Common
         /// The caller must supply a unique ID; SupplyChanged and SupplyChangeKey are not inserted
         /// and stay null.
         /// </summary>
-        internal static void Insert(OBTAVELCore.ObtavelDatabase pdb, AlertEventLog_Data objAlertEvent)
+        internal static void Insert(PSVCore.ObtavelDatabase pdb, AlertEventLog_Data objAlertEvent)
         {
-            OBTAVELCore.TraceUtil.TryLog(delegate()
+            PSVCore.TraceUtil.TryLog(delegate()
             {
                 pdb.DotSql.Insert.Tbl(TableName)
                         .LP.Fld("ID").CM.Fld("A_ID").CM.Fld("P_ID").CM.Fld("E_ID")
@@ -136,7 +136,7 @@ namespace OBTAVEL.Common
         /// </summary>
         public static void UpdateStatus(PSVDB pdb, int iA_ID, AlertEventLog_Status eAlertStatus)
         {
-            OBTAVELCore.TraceUtil.TryLog(delegate()
+            PSVCore.TraceUtil.TryLog(delegate()
             {
                 pdb.db.DotSql.Update.Tbl(TableName).Set.Fld("Status").EQ.Val((int)eAlertStatus)
                             .Where.Fld("A_ID").EQ.Val(iA_ID).And.Fld("Status").EQ.Val((int)AlertEventLog_Status.Active).Exec();
@@ -149,11 +149,11 @@ namespace OBTAVEL.Common
         /// Clears the newest event for this alert, printer and key and returns the rows changed, 0
         /// if none.
         /// </summary>
-        public static int ClearAlert(OBTAVELCore.ObtavelDatabase pdb, int iPrinterID, int iKey, 
+        public static int ClearAlert(PSVCore.ObtavelDatabase pdb, int iPrinterID, int iKey, 
                     string strValue, bool bAllDataCollected, bool bUsageAlert, StatusAlerts.OBTAVELAlert objAlert)
         {
             int changed = 0;
-            OBTAVELCore.TraceUtil.TryLog(delegate()
+            PSVCore.TraceUtil.TryLog(delegate()
             {
                 //check if the printer is actually printing something before we clear the alert
                 int i = 0;
@@ -187,9 +187,9 @@ namespace OBTAVEL.Common
         /// <summary>
         /// Supply fields are set only when given, so passing null keeps their stored values.
         /// </summary>
-        public static int ClearAlertById(OBTAVELCore.ObtavelDatabase pdb, int alertEventLogid, DateTime? SupplyChanged, int? SupplyChangeKey)
+        public static int ClearAlertById(PSVCore.ObtavelDatabase pdb, int alertEventLogid, DateTime? SupplyChanged, int? SupplyChangeKey)
         {
-            OBTAVELCore.DotSqlBuilder dsb = pdb.DotSql.Update.Tbl(TableName)
+            PSVCore.DotSqlBuilder dsb = pdb.DotSql.Update.Tbl(TableName)
                 .Set.Fld("Status").EQ.Val((int)AlertEventLog_Status.Cleared)
                 .CM.Fld("Updated").EQ.Val(DateTime.Now);
             if (SupplyChanged != null)
@@ -207,12 +207,12 @@ namespace OBTAVEL.Common
         /// Keys are the event key, or "key,value" when bIncludeValue is set, e.g. "12,low";
         /// duplicates keep the last row's ID.
         /// </summary>
-        public static Dictionary<string, int> GetActive(OBTAVELCore.ObtavelDatabase pdb, int iP_ID, 
+        public static Dictionary<string, int> GetActive(PSVCore.ObtavelDatabase pdb, int iP_ID, 
                     bool bIncludeValue, StatusAlerts.OBTAVELAlert objAlert)
         {
             Dictionary<string, int> dActiveAlerts = new Dictionary<string, int>();
 
-            OBTAVELCore.TraceUtil.TryLog(delegate()
+            PSVCore.TraceUtil.TryLog(delegate()
             {
                 DbDataReader dbr = pdb.DotSql.Select.Fld("Key").CM.Fld("Value").CM.Fld("ID")
                     .From.Tbl(TableName).Where.Fld("Status").EQ.Val((int)AlertEventLog_Status.Active)
@@ -229,7 +229,7 @@ namespace OBTAVEL.Common
             return dActiveAlerts;
         }
 
-        public static IEnumerable<AlertEventLog_Data> Enum4PrinterDateRange(OBTAVELCore.ObtavelDatabase pdb, int iP_ID, DateTime? dtFrom, DateTime? dtTo)
+        public static IEnumerable<AlertEventLog_Data> Enum4PrinterDateRange(PSVCore.ObtavelDatabase pdb, int iP_ID, DateTime? dtFrom, DateTime? dtTo)
         {
             List<int> deletedAlerts = new List<int>();
             // Collects IDs of alerts whose state is not NOT_SAVED or is null.
@@ -240,7 +240,7 @@ namespace OBTAVEL.Common
                 deletedAlerts.Add(iID);
             }
             // Each optional filter is added only when given; P_ID 0 means all printers.
-            OBTAVELCore.DotSqlBuilder dsb = pdb.DotSql.Select.All.From.Tbl(TableName);
+            PSVCore.DotSqlBuilder dsb = pdb.DotSql.Select.All.From.Tbl(TableName);
 
 
             if (iP_ID != 0)

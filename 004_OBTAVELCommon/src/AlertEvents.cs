@@ -1,7 +1,7 @@
 using System;
 using System.Data.Common;
 
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common
 {
@@ -120,7 +120,7 @@ namespace OBTAVEL.Common
         /// </summary>
         protected string s(string id)
         {
-            return OBTAVELCore.Apps.Strings.String("OBTAVEL", id, ObtavelConfig.GetLanguageId());
+            return PSVCore.Apps.Strings.String("OBTAVEL", id, ObtavelConfig.GetLanguageId());
         }
 
 

@@ -4,8 +4,8 @@ using System.Text;
 using OBTAVEL.Email;
 using OutputManagement;
 using OBTAVEL.Cmd;
-using OBTAVELCore;
-using OBTAVELCore.Log;
+using PSVCore;
+using PSVCore.Log;
 
 namespace OBTAVEL.Common
 {

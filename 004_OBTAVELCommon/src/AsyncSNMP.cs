@@ -11,7 +11,7 @@ using System.Data;
 using OBTAVEL.Common;
 
 using nsoftware.IPWorks; //Snmpmgr
-using OBTAVELCore;
+using PSVCore;
 using OutputManagement;
 
 using OBTAVEL.DataDict;
@@ -284,7 +284,7 @@ namespace OBTAVEL.Common
 			try
 			{
 				wf(" "+SN(DDK.AttemptingToWakeUpPrinter));
-				OBTAVELCore.Network.Util.WakeUpPrinter( sAddress );
+				PSVCore.Network.Util.WakeUpPrinter( sAddress );
 			}catch( Exception xpt )
 			{
 				if( bDebug ) wf( " Error: "+xpt.Message );
@@ -492,11 +492,11 @@ namespace OBTAVEL.Common
 				sbPJL.Append("@PJL DINQUIRE "+pjlcmd+"\r\n");
 
 			string echo = "@PJL ECHO " + DateTime.Now;
-			string strPJLResponse = OBTAVELCore.Network.TCP9100.PJLWriteRead(p.Address, 9100, PJLUsageData.iPjlTimeoutSec, sbPJL.ToString()+echo, true, echo);
+			string strPJLResponse = PSVCore.Network.TCP9100.PJLWriteRead(p.Address, 9100, PJLUsageData.iPjlTimeoutSec, sbPJL.ToString()+echo, true, echo);
 			if (string.IsNullOrEmpty(strPJLResponse))
 				return false;
 
-			OBTAVELCore.PJLParser.PjlDictionary pjldict = OBTAVELCore.PJLParser.ParseMultiplePJLCommands(strPJLResponse, false);
+			PSVCore.PJLParser.PjlDictionary pjldict = PSVCore.PJLParser.ParseMultiplePJLCommands(strPJLResponse, false);
 			if(pjldict == null)
 				return false;
 

@@ -5,7 +5,7 @@ using System.Web;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Threading;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.DataDict;
 using OBTAVEL.Common.Web;
 using nsoftware.IPWorks;
@@ -81,7 +81,7 @@ namespace OBTAVEL.Common {
                     try {
                         isProcessing = true;
                         if (bExecutingAsThread) strTraceLogFile = ObtavelConfig.TargetDirectory + "\\data\\DataCollect.txt";
-                        if (bExecutingAsThread) WriteTraceLog("Thread CollectData started.\r\n #of Open Connectoins: " + OBTAVELCore.ObtavelDatabase.iOpenConnections, strTraceLogFile);
+                        if (bExecutingAsThread) WriteTraceLog("Thread CollectData started.\r\n #of Open Connectoins: " + PSVCore.ObtavelDatabase.iOpenConnections, strTraceLogFile);
                         idal = ActionLog.Insert(pdb.db, 0, 0, 3035, 1, "Started...");
                         InitStatusAlerts();
                         PopulateAddress2PrinterData();
@@ -119,7 +119,7 @@ namespace OBTAVEL.Common {
                         string strEnded = String.Format("Error; Started: {0}; Ended: {1}; {2}", dtStart.ToLongTimeString(), dtEnd.ToLongTimeString(), ex.Message);
                         if (idal > 0) ActionLog.Update(pdb.db, idal, -1, ex.Message);
                     } finally {
-                        if (bExecutingAsThread) WriteTraceLog("Thread CollectData Ended.\r\n #of Open Connectoins: " + OBTAVELCore.ObtavelDatabase.iOpenConnections, strTraceLogFile);
+                        if (bExecutingAsThread) WriteTraceLog("Thread CollectData Ended.\r\n #of Open Connectoins: " + PSVCore.ObtavelDatabase.iOpenConnections, strTraceLogFile);
                     }
                 }
             } catch (Exception ex) {
@@ -271,7 +271,7 @@ namespace OBTAVEL.Common {
             }
         }
         private void LogError(Exception e) {
-            if (bExecutingAsThread) WriteLog(e.Message + "\r\n" + e.StackTrace + "\r\n # of Open Connectoins: " + OBTAVELCore.ObtavelDatabase.iOpenConnections, strTraceLogFile);
+            if (bExecutingAsThread) WriteLog(e.Message + "\r\n" + e.StackTrace + "\r\n # of Open Connectoins: " + PSVCore.ObtavelDatabase.iOpenConnections, strTraceLogFile);
             else Engine.LogError(e);
         }
         /// <summary>

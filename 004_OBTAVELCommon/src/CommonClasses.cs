@@ -1,4 +1,4 @@
-using OBTAVELCore;
+using PSVCore;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 using OBTAVEL;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.DataDict;
 
 namespace OBTAVEL.Common {

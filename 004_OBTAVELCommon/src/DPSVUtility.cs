@@ -9,7 +9,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Security.Cryptography.Xml;
-using OBTAVELCore;
+using PSVCore;
 using Microsoft.VisualBasic;
 using OBTAVEL.Data;
 using OBTAVEL.Common.Web;
@@ -236,7 +236,7 @@ namespace OBTAVEL.Common
 			bool bShowPrnAddress =false;
 			bool bShowPrnMACAddress = false ;
 			object LastDate = null;
-            OBTAVELCore.DotSqlBuilder dotSql = null;
+            PSVCore.DotSqlBuilder dotSql = null;
 
             try
             {
@@ -2236,7 +2236,7 @@ namespace OBTAVEL.Common
 			bool bShowPrnAddress =false;
 			bool bShowPrnMACAddress = false ;
 			object LastDate = null;
-            OBTAVELCore.DotSqlBuilder dotSql = null;
+            PSVCore.DotSqlBuilder dotSql = null;
 
 			try
 			{
@@ -2440,7 +2440,7 @@ namespace OBTAVEL.Common
 		}		
 
 
-        public void PopulateXMLFromDB(OBTAVELCore.DotSqlBuilder dotSql, string TableName, ref XmlDocument Data, PSVDB pdb)
+        public void PopulateXMLFromDB(PSVCore.DotSqlBuilder dotSql, string TableName, ref XmlDocument Data, PSVDB pdb)
         {
             XmlElement xmlTableEl = null;
             XmlAttribute xmlAtt = null;

@@ -6,7 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Web;
-using OBTAVELCore;
+using PSVCore;
 using nsoftware.IPWorks;
 using Microsoft.VisualBasic;
 using System.Data.Common;
@@ -335,7 +335,7 @@ namespace OBTAVEL.Common
             {
                 using (PSVDB psvdb = new PSVDB())
                 {
-                    OBTAVELCore.DotSqlBuilder dotsql = psvdb.db.DotSql.Update.Tbl("DPrintLog")
+                    PSVCore.DotSqlBuilder dotsql = psvdb.db.DotSql.Update.Tbl("DPrintLog")
                         .Set.Fld("Sent").EQ.Val(DateTime.Now).CM.Fld("Status").EQ.Val(iStatus).CM.Fld("Message").EQ.Val(strMessage);
                     if (dSent != 0)
                     {

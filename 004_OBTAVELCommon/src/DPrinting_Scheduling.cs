@@ -1,7 +1,7 @@
 using System;
-using OBTAVELCore.NotifServer;
+using PSVCore.NotifServer;
 using System.Collections.Specialized;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.DataDict;
 namespace OBTAVEL.Common
 {

@@ -1,5 +1,5 @@
 using OBTAVEL.DataDict;
-using OBTAVELCore;
+using PSVCore;
 using System.Collections.Generic;
 
 namespace OBTAVEL.Common

@@ -214,7 +214,7 @@ namespace OBTAVEL.Common
         /// </summary>
         public void SendTestEmail()
         {
-            OBTAVELCore.FormatDataTable objFormatDataTable = new OBTAVELCore.FormatDataTable();
+            PSVCore.FormatDataTable objFormatDataTable = new PSVCore.FormatDataTable();
             objFormatDataTable.AddTestData();
             string strContent = objFormatDataTable.HtmlTable(true, false);
             string strMimeType = "application/octet-stream";
@@ -323,7 +323,7 @@ namespace OBTAVEL.Common
         /// </summary>
         public static string UsersEmails(int UserID)
         {
-            using (OBTAVELCore.ObtavelDatabase pdb = OBTAVELCore.EditionOption.NewObtavelDatabase())
+            using (PSVCore.ObtavelDatabase pdb = PSVCore.EditionOption.NewObtavelDatabase())
             {
                 var userEmails = GetEmailsOfUsers(UserID, pdb);
                 return userEmails == null? null: userEmails.Join(",");
@@ -334,7 +334,7 @@ namespace OBTAVEL.Common
         /// For a group, returns its members' non-empty addresses; for a plain user, returns the
         /// single address even when it is empty. Returns null when the user id is unknown.
         /// </summary>
-        public static List<string> GetEmailsOfUsers(int U_ID, OBTAVELCore.ObtavelDatabase pdb)
+        public static List<string> GetEmailsOfUsers(int U_ID, PSVCore.ObtavelDatabase pdb)
         {
             // The id is an int, so concatenating it into the SQL cannot inject text.
             pdb.GetReader("SELECT * FROM [User] Where U_ID = " + U_ID);
@@ -365,7 +365,7 @@ namespace OBTAVEL.Common
         public static List<string> UsersEmailsList(int UserID)
         {
             var lstEmails = new List<string>();
-            using (OBTAVELCore.ObtavelDatabase pdb = PSVDB.New())
+            using (PSVCore.ObtavelDatabase pdb = PSVDB.New())
             {
                 pdb.GetReader("SELECT * FROM [User] Where U_ID = " + UserID);
                 if (pdb.Read()){

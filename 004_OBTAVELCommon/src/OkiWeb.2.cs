@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Net;
-using OBTAVELCore.Web;
+using PSVCore.Web;
 using System.Web;
 
 namespace OBTAVEL.Common

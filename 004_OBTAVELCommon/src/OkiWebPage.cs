@@ -172,9 +172,9 @@ namespace OBTAVEL.Common
 		    /// </summary>
 		    public static Dictionary<string, int> dTITLE2Key = new Dictionary<string, int>()
 								{
-									{"NAME", (int)OBTAVELCore.ObtavelVar.HWName},
-									{"LOCATION", (int)OBTAVELCore.ObtavelVar.HWLocation},
-									{"CONTACT", (int)OBTAVELCore.ObtavelVar.HWContact}
+									{"NAME", (int)PSVCore.ObtavelVar.HWName},
+									{"LOCATION", (int)PSVCore.ObtavelVar.HWLocation},
+									{"CONTACT", (int)PSVCore.ObtavelVar.HWContact}
 								};
 		    public static int TITLE2Key(string sTitle)
 		    {

@@ -3,7 +3,7 @@ using OBTAVEL.DataDict;
 using System.IO;
 using System.Net.Sockets;
 using System.Web;
-using OBTAVELCore;
+using PSVCore;
 using nsoftware.IPWorks;
 using Microsoft.VisualBasic;
 using System.Data.Common;

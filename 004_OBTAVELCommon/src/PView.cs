@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using OBTAVELCore;
+using PSVCore;
 using System.Data.Common;
 
 namespace OBTAVEL.Common

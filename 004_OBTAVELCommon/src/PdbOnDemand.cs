@@ -11,14 +11,14 @@ namespace OBTAVEL.Common
 		/// The instance is created lazily on first get; an instance assigned through the setter
 		/// belongs to the caller and is not disposed here.
 		/// </summary>
-		private OBTAVELCore.ObtavelDatabase _pdb;
-		public OBTAVELCore.ObtavelDatabase pdb 
+		private PSVCore.ObtavelDatabase _pdb;
+		public PSVCore.ObtavelDatabase pdb 
 		{ 
 			get
 			{
 				if (_pdb == null) 
 				{
-					_pdb = OBTAVELCore.EditionOption.NewObtavelDatabase();
+					_pdb = PSVCore.EditionOption.NewObtavelDatabase();
 				}
 				return _pdb; 
 			} 

@@ -11,7 +11,7 @@ using System.Collections.Specialized;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Linq;
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common
 {
@@ -56,7 +56,7 @@ namespace OBTAVEL.Common
     /// <returns>Error</returns>
     public static string CreateUser(string ConnString, string dbName, string sLogin, string sPwd)
     {
-      using (PSVDB pdb = new PSVDB(ConnString, OBTAVELCore.PSVDBType.SQL))
+      using (PSVDB pdb = new PSVDB(ConnString, PSVCore.PSVDBType.SQL))
       {
         string sSQL = "";
         string errors = "";
@@ -198,7 +198,7 @@ namespace OBTAVEL.Common
 
       AddSqlNetworkUserPermissions(dbName, lSQL);
 
-      using (PSVDB pdb = new PSVDB(ConnString, OBTAVELCore.PSVDBType.SQL))
+      using (PSVDB pdb = new PSVDB(ConnString, PSVCore.PSVDBType.SQL))
       {
         return RunSqlStatements(pdb, lSQL);
       }
@@ -214,7 +214,7 @@ namespace OBTAVEL.Common
       }
       catch (Exception ex)
       {
-        OBTAVELCore.TraceUtil.LogError(ex);
+        PSVCore.TraceUtil.LogError(ex);
       }
 
       return machineName;
@@ -555,7 +555,7 @@ namespace OBTAVEL.Common
                      spid <> @@spid   
                 exec(@execSql)";
       string error = "";
-      using (PSVDB pdb = new PSVDB(sConn, OBTAVELCore.PSVDBType.SQL))
+      using (PSVDB pdb = new PSVDB(sConn, PSVCore.PSVDBType.SQL))
       {
         try
         {
@@ -583,7 +583,7 @@ namespace OBTAVEL.Common
                 SELECT ISNULL(@DefaultData, ISNULL(@SQLDataRoot + N'\Data', N''))";
       try
       {
-        using (OBTAVELCore.ObtavelDatabase pdb = OBTAVELCore.ObtavelDatabase.Load(serverConnStr, PSVDBType.SQL))
+        using (PSVCore.ObtavelDatabase pdb = PSVCore.ObtavelDatabase.Load(serverConnStr, PSVDBType.SQL))
         {
           pdb.GetReader(sql, 0);
 
@@ -606,7 +606,7 @@ namespace OBTAVEL.Common
 
       string sSQLTxt = "USE [master] DROP DATABASE [" + SqlBracket(dbName) + "]";
       string error = "";
-      using (PSVDB pdb = new PSVDB(sConn, OBTAVELCore.PSVDBType.SQL))
+      using (PSVDB pdb = new PSVDB(sConn, PSVCore.PSVDBType.SQL))
       {
         try
         {

@@ -1,5 +1,5 @@
 using System;
-using OBTAVELCore;
+using PSVCore;
 using System.Collections.Generic;
 using OBTAVEL.Common.Accounting;
 using System.Xml;

@@ -57,7 +57,7 @@ namespace OBTAVEL.Common
             // MatchTitle, which are joined the same way. Without it, "LaserJet 400 MFP" would test
             // "400" and "MFP" separately.
             sAllToMatch = sAllToMatch.ToUpper().Replace(" MFP", "MFP");
-            return OBTAVELCore.StringUtil.Split(sAllToMatch, ' ');
+            return PSVCore.StringUtil.Split(sAllToMatch, ' ');
         }
         public static IEnumerable<Supplies.Item> Match(string sAllToMatch)
         {

@@ -6,7 +6,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Text.RegularExpressions;
 
-namespace PeldaDex {
+namespace PSVCore {
 namespace Archive {
 
     public class DailyPKTV {

@@ -6,7 +6,7 @@ using System.Text;
 using System.Xml;
 using System.Security.Cryptography.Xml;
 
-namespace PeldaDex
+namespace PSVCore
 {
 	public class Crypto
 	{

@@ -2,9 +2,9 @@ using System;
 using System.Data.SqlClient;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using PeldaDex;
+using PSVCore;
 
-namespace PeldaDex
+namespace PSVCore
 {
 	/// <summary>
 	/// Interface to parse Irregular CSV Files.

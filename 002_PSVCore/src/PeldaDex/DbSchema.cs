@@ -8,7 +8,7 @@ using System.Xml.Serialization;
 using System.Text;
 using System.Globalization;
 
-namespace PeldaDex
+namespace PSVCore
 {
     /// <summary>
     /// Represents a database schema

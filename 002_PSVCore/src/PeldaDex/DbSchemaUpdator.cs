@@ -7,7 +7,7 @@ using System.Data.SqlClient;
 using System.Data.SqlServerCe;
 using System.Threading;
 
-namespace PeldaDex
+namespace PSVCore
 {
     /// <summary>
     /// Brings a target database in line with a template layout and copies data between databases.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace PeldaDex
+namespace PSVCore
 {
     /// <summary>
     /// Holds the shape of one table (its fields and indexes) as read from a database or a template

@@ -3,7 +3,7 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Web;
 
-namespace PeldaDex
+namespace PSVCore
 {
     public class ObtavelDataDict
     {
@@ -259,7 +259,7 @@ namespace PeldaDex
 
         public static string s(string app, string id)
         {
-            return PeldaDex.Apps.Strings.String(app, id, GetUserLanguage());
+            return PSVCore.Apps.Strings.String(app, id, GetUserLanguage());
         }
 
         public static ObtavelDataDict.Language GetLanguageFromCode(string code)

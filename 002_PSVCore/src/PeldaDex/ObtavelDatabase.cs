@@ -12,7 +12,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System.Collections.Generic;
 
-namespace PeldaDex
+namespace PSVCore
 {
     /// <summary>
     /// Abstract base for one database engine. Each instance owns at most one connection, one

@@ -1,6 +1,6 @@
 using System;
 
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common.Accounting
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common.Accounting
 {
@@ -239,14 +239,14 @@ namespace OBTAVEL.Common.Accounting
                             str1 += " from Address: " + pd.p.Address;
                         }
 
-                        OBTAVELCore.TraceUtil.InstanceLogTrace(str1);
-                        OBTAVELCore.TraceUtil.LogMessage(str1);
+                        PSVCore.TraceUtil.InstanceLogTrace(str1);
+                        PSVCore.TraceUtil.LogMessage(str1);
                     }
                 }
             }
             catch (Exception e)
             {
-                OBTAVELCore.TraceUtil.InstanceLogTrace("DeviceJobLog Error Collecting Logs " + Thread.CurrentThread.Name + ": " + e.Message);
+                PSVCore.TraceUtil.InstanceLogTrace("DeviceJobLog Error Collecting Logs " + Thread.CurrentThread.Name + ": " + e.Message);
             }
         }
 
@@ -278,11 +278,11 @@ namespace OBTAVEL.Common.Accounting
 
             if (p == null)
             {
-                OBTAVELCore.TraceUtil.LogMessage("DeviceJobLog Error: Printer with P_ID=" + iP_ID + " not found in OBTAVELData!!");
+                PSVCore.TraceUtil.LogMessage("DeviceJobLog Error: Printer with P_ID=" + iP_ID + " not found in OBTAVELData!!");
                 return;
             }
 
-            OBTAVELCore.TraceUtil.InstanceLogTrace("SNMP response received from Device: " + p.IPaddress);
+            PSVCore.TraceUtil.InstanceLogTrace("SNMP response received from Device: " + p.IPaddress);
 
             string strPaperDeliveredCounter = p.GetVarValValue((int)DataDictionary.JADeviceJobCount);
 
@@ -313,7 +313,7 @@ namespace OBTAVEL.Common.Accounting
 
             if (string.IsNullOrEmpty(responseMacAddress) || (string.Compare(responseMacAddress, MacAddress, StringComparison.InvariantCultureIgnoreCase) != 0))
             {
-                OBTAVELCore.TraceUtil.LogMessage("DeviceJobLog Error: Mac Address changed!! old: " + MacAddress + " New: " + responseMacAddress + " Address: " + response.address);
+                PSVCore.TraceUtil.LogMessage("DeviceJobLog Error: Mac Address changed!! old: " + MacAddress + " New: " + responseMacAddress + " Address: " + response.address);
                 return;
             }
 
@@ -343,7 +343,7 @@ namespace OBTAVEL.Common.Accounting
                 }
             }
 
-            OBTAVELCore.TraceUtil.InstanceLogTrace("DeviceJobLog SNMP check value of bQueryJAData: " + bQueryJAData + " Address: " + response.address + " PageCount: " + responsePaperDeliveredCounter);
+            PSVCore.TraceUtil.InstanceLogTrace("DeviceJobLog SNMP check value of bQueryJAData: " + bQueryJAData + " Address: " + response.address + " PageCount: " + responsePaperDeliveredCounter);
 
             #endregion finding and validating printer
 
@@ -450,7 +450,7 @@ namespace OBTAVEL.Common.Accounting
             iSnmpRequestsCount = 0;
             iSnmpResponseCount = 0;
 
-            OBTAVELCore.TraceUtil.InstanceLogTrace("DevJobLogs Sending SNMP requests to selected devices");
+            PSVCore.TraceUtil.InstanceLogTrace("DevJobLogs Sending SNMP requests to selected devices");
 
             int currListidx = ObtavelConfig.ReadInt((int)DDK.UIListIndex, 0);
 

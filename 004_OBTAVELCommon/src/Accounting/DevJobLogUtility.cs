@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common.Accounting
 {
@@ -256,7 +256,7 @@ namespace OBTAVEL.Common.Accounting
             }
             else if (Models.IsOutputManagementModel(modelName))
             {
-                OBTAVELCore.TraceUtil.InstanceLogTrace("DevJobLogs: Geting OutputManagement Job Logs...");
+                PSVCore.TraceUtil.InstanceLogTrace("DevJobLogs: Geting OutputManagement Job Logs...");
 
                 string strMsg;
                 Exception eo;

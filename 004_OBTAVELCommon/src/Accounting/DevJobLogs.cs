@@ -6,7 +6,7 @@ using System.IO;
 using System.Diagnostics;
 
 
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.DataDict;
 using OBTAVEL.Common.Accounting;
 
@@ -112,7 +112,7 @@ namespace OBTAVEL.Common.Accounting
                         };
                         // Writing the raw XML goes through TryLog, so a failed debug write does
                         // not stop collection.
-                        OBTAVELCore.TraceUtil.TryLog(dl);
+                        PSVCore.TraceUtil.TryLog(dl);
                     }
                 }
 

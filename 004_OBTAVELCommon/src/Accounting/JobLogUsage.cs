@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace OBTAVEL.Common.Accounting
 {
-    using OBTAVELCore;
+    using PSVCore;
 
     public class JobLogUsage
     {
@@ -14,7 +14,7 @@ namespace OBTAVEL.Common.Accounting
             dbd = new DbData(pdb);
         }
 
-        protected string s(string sID) { return OBTAVELCore.Apps.Strings.String("OBTAVEL", sID, OBTAVEL.Common.ObtavelConfig.GetLanguageId()); }
+        protected string s(string sID) { return PSVCore.Apps.Strings.String("OBTAVEL", sID, OBTAVEL.Common.ObtavelConfig.GetLanguageId()); }
         protected string SN(DDK eKey) { return ObtavelConfig.StringName(eKey); }
 
         public delegate void wDelegate(string s);
@@ -689,7 +689,7 @@ namespace OBTAVEL.Common.Accounting
 
                     string sOkiJA = null;
 
-                    pdb.DotSql.Select.Fld("Value").From.Tbl("VarVal").Where.Fld("P_ID").EQ.Val(iP_ID).And.Fld("Key").EQ.Val(OBTAVELCore.Assistant.DataDef.iKey_OKIJA).GetReader();
+                    pdb.DotSql.Select.Fld("Value").From.Tbl("VarVal").Where.Fld("P_ID").EQ.Val(iP_ID).And.Fld("Key").EQ.Val(PSVCore.Assistant.DataDef.iKey_OKIJA).GetReader();
                     if (pdb.Read()) sOkiJA = pdb.ReadStrN("Value");
                     p.sOkiJA = sOkiJA;
                 }

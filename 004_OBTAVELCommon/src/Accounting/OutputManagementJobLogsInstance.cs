@@ -68,7 +68,7 @@ namespace OBTAVEL.Common.Accounting
       catch (SoapException soapEx)
       {
         var fault = SoapExceptionUtil.Translate(soapEx);
-        OBTAVELCore.TraceUtil.LogError(soapEx);
+        PSVCore.TraceUtil.LogError(soapEx);
         // Set to null again because logsXml is out and may have been assigned before the
         // exception.
         logsXml = null;
@@ -77,7 +77,7 @@ namespace OBTAVEL.Common.Accounting
       }
       catch (Exception exception)
       {
-        OBTAVELCore.TraceUtil.LogError(exception);
+        PSVCore.TraceUtil.LogError(exception);
         logsXml = null;
         faultType = OutputManagementFault.OutputManageFaultType.UnknownException;
         ex = exception;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common.Accounting
 {

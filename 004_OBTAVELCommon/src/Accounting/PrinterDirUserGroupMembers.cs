@@ -4,7 +4,7 @@ using OBTAVEL.Common;
 using OBTAVEL.Common.PrinterMonitoring;
 using OBTAVEL.Common.SharePrinter;
 using OBTAVEL.Common.Accounting;
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common.Accounting
 {

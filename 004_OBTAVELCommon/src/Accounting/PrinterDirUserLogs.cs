@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.Common;
 using OBTAVEL.Common.PrinterMonitoring;
 using OBTAVEL.Common.SharePrinter;

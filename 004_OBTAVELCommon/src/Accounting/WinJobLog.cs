@@ -48,14 +48,14 @@ namespace OBTAVEL.Common.Accounting
 		public static string sAgentTable = "AgentSite";
 		public static string sUserTable = "DirUser";
 
-		public static void Add2Schema(OBTAVELCore.DbSchema dbs, OBTAVELCore.PSVDBType dbtype)
+		public static void Add2Schema(PSVCore.DbSchema dbs, PSVCore.PSVDBType dbtype)
 		{
-			OBTAVELCore.DbTable table = new OBTAVELCore.DbTable(sLogTable);
-			table.AddField("AgentSite", OBTAVELCore.DType.INTEGER, 4, false);
+			PSVCore.DbTable table = new PSVCore.DbTable(sLogTable);
+			table.AddField("AgentSite", PSVCore.DType.INTEGER, 4, false);
 			for(int i = 0; i < WinJobLogs.aWinJobLogColumnDataType.Length; i++)
 			{
 				string strColumn = WinJobLogs.aWinJobLogColumnName[i];
-				OBTAVELCore.DType dtype = WinJobLogs.aWinJobLogColumnDataType[i];
+				PSVCore.DType dtype = WinJobLogs.aWinJobLogColumnDataType[i];
 				// DateTime and Num are part of the primary key with AgentSite, so they get the
 				// same last AddField argument (false) as AgentSite.
 				bool bNullAllowed = (strColumn == "DateTime" || strColumn == "Num");
@@ -67,35 +67,35 @@ namespace OBTAVEL.Common.Accounting
 			table = DirUser.GetDbTable(dbtype);
 			dbs.AddTable(table);
 
-			table = new OBTAVELCore.DbTable("DirPrintUsage");
-			table.AddField("ID", OBTAVELCore.DType.INTEGER, 4, false);
-			table.AddField("DirItemID", OBTAVELCore.DType.INTEGER, 4, false);
-			table.AddField("From", OBTAVELCore.DType.DATETIME, 8, false);
-			table.AddField("To", OBTAVELCore.DType.DATETIME, 8, true);
-			table.AddField("WinPrintedMono", OBTAVELCore.DType.INTEGER, 4, false);
-			table.AddField("WinPrintedColor", OBTAVELCore.DType.INTEGER, 4, false);
-			table.AddField("DevPrintedMono", OBTAVELCore.DType.INTEGER, 4, false);
-			table.AddField("DevPrintedColor", OBTAVELCore.DType.INTEGER, 4, false);
+			table = new PSVCore.DbTable("DirPrintUsage");
+			table.AddField("ID", PSVCore.DType.INTEGER, 4, false);
+			table.AddField("DirItemID", PSVCore.DType.INTEGER, 4, false);
+			table.AddField("From", PSVCore.DType.DATETIME, 8, false);
+			table.AddField("To", PSVCore.DType.DATETIME, 8, true);
+			table.AddField("WinPrintedMono", PSVCore.DType.INTEGER, 4, false);
+			table.AddField("WinPrintedColor", PSVCore.DType.INTEGER, 4, false);
+			table.AddField("DevPrintedMono", PSVCore.DType.INTEGER, 4, false);
+			table.AddField("DevPrintedColor", PSVCore.DType.INTEGER, 4, false);
 			table.AddPK("ID");
 
 			dbs.AddTable(table);
 		}
 
-		public static void AddAgentSite2Schema(OBTAVELCore.DbSchema dbs)
+		public static void AddAgentSite2Schema(PSVCore.DbSchema dbs)
 		{
-			OBTAVELCore.DbTable table = new OBTAVELCore.DbTable(sAgentTable);
-			table.AddField("ID", OBTAVELCore.DType.INTEGER, 4, false);
-			table.AddField("MacAddress", OBTAVELCore.DType.STRING, 50, false);
-			table.AddField("ComputerName", OBTAVELCore.DType.STRING, 50, false);
-			table.AddField("FirstDataPosted", OBTAVELCore.DType.DATETIME, 8, false);
-			table.AddField("Version", OBTAVELCore.DType.STRING, 50, false);
-			table.AddField("LatestDataPosted", OBTAVELCore.DType.DATETIME, 8, false);
-			table.AddField("RS_ID", OBTAVELCore.DType.INTEGER, 8, true);
-			table.AddField("R_ID", OBTAVELCore.DType.INTEGER, 8, true);
+			PSVCore.DbTable table = new PSVCore.DbTable(sAgentTable);
+			table.AddField("ID", PSVCore.DType.INTEGER, 4, false);
+			table.AddField("MacAddress", PSVCore.DType.STRING, 50, false);
+			table.AddField("ComputerName", PSVCore.DType.STRING, 50, false);
+			table.AddField("FirstDataPosted", PSVCore.DType.DATETIME, 8, false);
+			table.AddField("Version", PSVCore.DType.STRING, 50, false);
+			table.AddField("LatestDataPosted", PSVCore.DType.DATETIME, 8, false);
+			table.AddField("RS_ID", PSVCore.DType.INTEGER, 8, true);
+			table.AddField("R_ID", PSVCore.DType.INTEGER, 8, true);
 			dbs.AddTable(table);
 		}
 
-		public static int GetAgentSiteID(OBTAVELCore.ObtavelDatabase pdb, XmlDocument xd,  out DateTime dtPreviousDataPosted)
+		public static int GetAgentSiteID(PSVCore.ObtavelDatabase pdb, XmlDocument xd,  out DateTime dtPreviousDataPosted)
 		{
 			dtPreviousDataPosted = DateTime.MinValue;
 			//	<InventoryAgent MachineName="..." MACAddress="...">
@@ -106,7 +106,7 @@ namespace OBTAVEL.Common.Accounting
 			int iAgentSiteID = 0;
 			// Sites are matched by MAC address alone, among rows whose RS_ID is 0 or null. A
 			// changed machine name updates the existing row instead of creating a new site.
-			OBTAVELCore.DotSqlBuilder dsqlb = pdb.DotSql.Select.Fld("ID").CM.Fld("LatestDataPosted").From.Tbl(sAgentTable).Where.Fld("MacAddress").EQ.Val(sMacAddress);
+			PSVCore.DotSqlBuilder dsqlb = pdb.DotSql.Select.Fld("ID").CM.Fld("LatestDataPosted").From.Tbl(sAgentTable).Where.Fld("MacAddress").EQ.Val(sMacAddress);
 			dsqlb = dsqlb.And.LP.Fld("RS_ID").EQ.Int(0).Or.Fld("RS_ID").Is.Null.RP;
 			// For a known site, the caller gets the previous LatestDataPosted before it is
 			// overwritten with now. For a new site it stays DateTime.MinValue.
@@ -125,7 +125,7 @@ namespace OBTAVEL.Common.Accounting
 			}
 			return iAgentSiteID;
 		}
-		public static void SaveLastPrintForPrintQueue(OBTAVELCore.ObtavelDatabase pdb, Dictionary<string, DateTime> dPrintQueue2LastPrint, int iAgentSite)
+		public static void SaveLastPrintForPrintQueue(PSVCore.ObtavelDatabase pdb, Dictionary<string, DateTime> dPrintQueue2LastPrint, int iAgentSite)
 		{
 			foreach(KeyValuePair<string, DateTime> pair in dPrintQueue2LastPrint)
 			{
@@ -135,7 +135,7 @@ namespace OBTAVEL.Common.Accounting
 				pdb.DotSql.Update.Tbl(sQueueTable).Set.Fld("LastPrinting").EQ.Val(pair.Value).CM.Fld("LastUpdate").EQ.Val(DateTime.Now).Where.Fld("Name").EQ.Val(pair.Key).And.Fld("AgentSite").EQ.Val(iAgentSite).Exec();
 			}
 		}
-		public static Dictionary<string, DateTime> LoadLastPrintDictionary(OBTAVELCore.ObtavelDatabase pdb, int iAgentSiteID)
+		public static Dictionary<string, DateTime> LoadLastPrintDictionary(PSVCore.ObtavelDatabase pdb, int iAgentSiteID)
 		{
 			Dictionary<string, DateTime> dictionary = new Dictionary<string, DateTime>();
 			pdb.DotSql.Select.Fld("Name").CM.Fld("LastPrinting").From.Tbl("PrintQueue").Where.Fld("AgentSite").EQ.Val(iAgentSiteID).GetReader();
@@ -151,7 +151,7 @@ namespace OBTAVEL.Common.Accounting
 			}
 			return dictionary;
 		}
-		public static void SavePrintQueues(OBTAVELCore.ObtavelDatabase pdb, int iAgentSiteID, XmlDocument xd, Dictionary<string, DateTime> dPrintQueueLastPrinting)
+		public static void SavePrintQueues(PSVCore.ObtavelDatabase pdb, int iAgentSiteID, XmlDocument xd, Dictionary<string, DateTime> dPrintQueueLastPrinting)
 		{
 			bool bAnyStatusUpdated = false;
 			foreach(XmlElement xe in xd.SelectNodes("//PrintQueue"))
@@ -188,7 +188,7 @@ namespace OBTAVEL.Common.Accounting
 					parms.Add("LastUpdate"); parms.Add(DateTime.Now);
 					parms.Add("QueueStatus"); parms.Add(0);
 
-					foreach(string strPropName in OBTAVELCore.PQDPSetup.aQueuePropertyNames)
+					foreach(string strPropName in PSVCore.PQDPSetup.aQueuePropertyNames)
 					{
 						string strPropName2 = strPropName;
 						// Property names with spaces are stored as attributes and columns with
@@ -206,17 +206,17 @@ namespace OBTAVEL.Common.Accounting
 			}
 		}
 
-		private static void UpdateStatus(OBTAVELCore.ObtavelDatabase pdb, int iAgentSiteID)
+		private static void UpdateStatus(PSVCore.ObtavelDatabase pdb, int iAgentSiteID)
 		{
 			// The status reset runs through TryLog, so the insert loop continues even if this
 			// update fails.
-			OBTAVELCore.TraceUtil.TryLog(()=>
+			PSVCore.TraceUtil.TryLog(()=>
 		        {
 		            pdb.DotSql.Update.Tbl(sQueueTable).Set.Fld("QueueStatus").EQ.Int(1).Where.Fld("AgentSite").EQ.Int(iAgentSiteID).Exec();
 		        });
 		}
 
-		public static void SaveWinJobLog(OBTAVELCore.ObtavelDatabase pdb, int iAgentSiteID, XmlDocument xd, Dictionary<string, DateTime> dPrintQueueLastPrint)
+		public static void SaveWinJobLog(PSVCore.ObtavelDatabase pdb, int iAgentSiteID, XmlDocument xd, Dictionary<string, DateTime> dPrintQueueLastPrint)
 		{
 			Dictionary<int, DateTime> dict = new Dictionary<int, DateTime>();
 			
@@ -243,7 +243,7 @@ namespace OBTAVEL.Common.Accounting
 					for(int i = 0; i < WinJobLogs.aWinJobLogColumnName.Length; i++)
 					{
 						string field = WinJobLogs.aWinJobLogColumnName[i];
-						OBTAVELCore.DType dType = WinJobLogs.aWinJobLogColumnDataType[i];
+						PSVCore.DType dType = WinJobLogs.aWinJobLogColumnDataType[i];
 						if(xe.HasAttribute(field))
 						{
 							object obj = null;
@@ -263,12 +263,12 @@ namespace OBTAVEL.Common.Accounting
 								iUser = DirUser.Load((string)obj, DirUser.UserAccountType.Standard, true).ID;
 								obj = iUser;
 							}
-							else if(dType == OBTAVELCore.DType.DATETIME)
+							else if(dType == PSVCore.DType.DATETIME)
 							{
 								dt = DateTime.ParseExact((String)obj, requestedFormat, null);
 								obj = dt;
 							}
-							else if(dType == OBTAVELCore.DType.INTEGER)
+							else if(dType == PSVCore.DType.INTEGER)
 							{
 								// A non-numeric integer attribute is kept as its original string
 								// in parms, and iPages stays 0.
@@ -330,7 +330,7 @@ namespace OBTAVEL.Common.Accounting
 						if(pq.iP_ID != 0)
 						{
 							string s1 = string.Empty;
-							VarValLog val = VarValLog.GetVarVal(pdb, pq.iP_ID, (int)OBTAVELCore.ObtavelVar.UseHardwareJobLog);
+							VarValLog val = VarValLog.GetVarVal(pdb, pq.iP_ID, (int)PSVCore.ObtavelVar.UseHardwareJobLog);
 							if(val != null) s1 = val.sValue;
 							if(!string.IsNullOrEmpty(s1) && s1 != "false") continue;
 						}
@@ -382,7 +382,7 @@ namespace OBTAVEL.Common.Accounting
 			}
 		}
 
-		private static PrintQueue GetPrinterQueue(OBTAVELCore.ObtavelDatabase pdb, int iAgentSiteID, object obj, XmlElement xe)
+		private static PrintQueue GetPrinterQueue(PSVCore.ObtavelDatabase pdb, int iAgentSiteID, object obj, XmlElement xe)
 		{
 			PrintQueue pq = null;
 			string sName = (string)obj;
@@ -415,7 +415,7 @@ namespace OBTAVEL.Common.Accounting
 			return pq;
 		}
 
-		private static bool IsDuplicatePrintQueueLog(OBTAVELCore.ObtavelDatabase pdb, XmlElement xe, int iAgentSiteID)
+		private static bool IsDuplicatePrintQueueLog(PSVCore.ObtavelDatabase pdb, XmlElement xe, int iAgentSiteID)
 		{
 			string strName = string.Empty;
 			// Returning true means the caller skips inserting this queue. A queue element without
@@ -434,7 +434,7 @@ namespace OBTAVEL.Common.Accounting
 				//using xe is not the perfect way to clean as the given xe may be different with the duplicated one in db
 				//but we would rather have a different one than keep the duplication in db forever
 				//use xe to insert a new row should be OK because we use this xe to find the 2 duplicated rows in db
-				OBTAVELCore.DotSqlBuilder dsqlb = pdb.DotSql.Update.Tbl(sQueueTable).Set.Fld("QueueStatus").EQ.Val(1).CM.Fld("LastUpdate").EQ.Val(DateTime.Now).Where.Fld("AgentSite").EQ.Val(iAgentSiteID).And.Fld("Name").EQ.Val(strName).And.Fld("QueueStatus").EQ.Val(0);
+				PSVCore.DotSqlBuilder dsqlb = pdb.DotSql.Update.Tbl(sQueueTable).Set.Fld("QueueStatus").EQ.Val(1).CM.Fld("LastUpdate").EQ.Val(DateTime.Now).Where.Fld("AgentSite").EQ.Val(iAgentSiteID).And.Fld("Name").EQ.Val(strName).And.Fld("QueueStatus").EQ.Val(0);
 				dsqlb.Exec();
 				return false;
 			}
@@ -455,7 +455,7 @@ namespace OBTAVEL.Common.Accounting
 				}
 			}
 			bool bDifference = true;
-			foreach(string strPropName in OBTAVELCore.PQDPSetup.aQueuePropertyNames)
+			foreach(string strPropName in PSVCore.PQDPSetup.aQueuePropertyNames)
 			{
 				string strPropName2 = strPropName;
 				strPropName2 = strPropName2.Replace(' ', '_');
@@ -477,15 +477,15 @@ namespace OBTAVEL.Common.Accounting
 			return false;
 		}
 
-		private static void RemoveQueue(OBTAVELCore.ObtavelDatabase pdb, int iPrintQueueID)
+		private static void RemoveQueue(PSVCore.ObtavelDatabase pdb, int iPrintQueueID)
 		{
-			OBTAVELCore.DotSqlBuilder dsqlb = pdb.DotSql.Update.Tbl(sQueueTable);
+			PSVCore.DotSqlBuilder dsqlb = pdb.DotSql.Update.Tbl(sQueueTable);
 			dsqlb = dsqlb.Set.Fld("QueueStatus").EQ.Val(1).CM.Fld("LastUpdate").EQ.Val(DateTime.Now);
 			dsqlb = dsqlb.Where.Fld("ID").EQ.Val(iPrintQueueID);
 			dsqlb.Exec();
 		}
 
-		private static bool IsDuplicateWinJobLog(OBTAVELCore.ObtavelDatabase pdb, XmlElement xe, int iAgentSiteID)
+		private static bool IsDuplicateWinJobLog(PSVCore.ObtavelDatabase pdb, XmlElement xe, int iAgentSiteID)
 		{
 			string strNum = string.Empty;
 			DateTime dt = DateTime.MinValue;
@@ -527,28 +527,28 @@ namespace OBTAVEL.Common.Accounting
 			/// Add the DbTable(s) to the DB Schema
 			/// </summary>
 			/// <param name="dbs"></param>
-			public static void Add2Schema(OBTAVELCore.DbSchema dbs)
+			public static void Add2Schema(PSVCore.DbSchema dbs)
 			{
-				OBTAVELCore.DbTable table = new OBTAVELCore.DbTable(WinJobLog.sQueueTable);
-				table.AddField("ID", OBTAVELCore.DType.INTEGER, 4, false);
-				table.AddField("AgentSite", OBTAVELCore.DType.INTEGER, 4, false);
-				for(int i = 0; i < OBTAVELCore.PQDPSetup.aQueuePropertyNames.Length; i++)
+				PSVCore.DbTable table = new PSVCore.DbTable(WinJobLog.sQueueTable);
+				table.AddField("ID", PSVCore.DType.INTEGER, 4, false);
+				table.AddField("AgentSite", PSVCore.DType.INTEGER, 4, false);
+				for(int i = 0; i < PSVCore.PQDPSetup.aQueuePropertyNames.Length; i++)
 				{
-					string strColumn = OBTAVELCore.PQDPSetup.aQueuePropertyNames[i];
-					OBTAVELCore.DType dtype = OBTAVELCore.PQDPSetup.aQueuePropertyDataType[i];
+					string strColumn = PSVCore.PQDPSetup.aQueuePropertyNames[i];
+					PSVCore.DType dtype = PSVCore.PQDPSetup.aQueuePropertyDataType[i];
 					strColumn = strColumn.Replace(' ', '_');
 					// Only Name gets true as the last AddField argument. Every other property
 					// column gets false.
 					bool bNullAllowed = (strColumn == "Name");
 					table.AddField(strColumn, dtype, 255, !bNullAllowed);
 				}
-				table.AddField("Price", OBTAVELCore.DType.DOUBLE, 8, true);
-				table.AddField("QueueStatus", OBTAVELCore.DType.INTEGER, 4, true);
-				table.AddField("P_ID", OBTAVELCore.DType.INTEGER, 4, true);
-				table.AddField("LastPrinting", OBTAVELCore.DType.DATETIME, 8, true);
-				table.AddField("LastUpdate", OBTAVELCore.DType.DATETIME, 8, true);
-				table.AddField("R_ID", OBTAVELCore.DType.INTEGER, 4, true);
-				table.AddField("RS_ID", OBTAVELCore.DType.INTEGER, 4, true);
+				table.AddField("Price", PSVCore.DType.DOUBLE, 8, true);
+				table.AddField("QueueStatus", PSVCore.DType.INTEGER, 4, true);
+				table.AddField("P_ID", PSVCore.DType.INTEGER, 4, true);
+				table.AddField("LastPrinting", PSVCore.DType.DATETIME, 8, true);
+				table.AddField("LastUpdate", PSVCore.DType.DATETIME, 8, true);
+				table.AddField("R_ID", PSVCore.DType.INTEGER, 4, true);
+				table.AddField("RS_ID", PSVCore.DType.INTEGER, 4, true);
 				table.AddPK(new List<string>(new string[]{"ID"}));
 				dbs.AddTable(table);
 			}

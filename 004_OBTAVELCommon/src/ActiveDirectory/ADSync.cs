@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 
-using OBTAVELCore;
-using OBTAVELCore.ActiveDirectory;
+using PSVCore;
+using PSVCore.ActiveDirectory;
 using OBTAVEL.Common.Accounting;
 
 namespace OBTAVEL.Common.ActiveDirectory

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using OBTAVELCore;
-using OBTAVELCore.Log;
+using PSVCore;
+using PSVCore.Log;
 using System.Collections;
 using System.Data.SqlClient;
 using OBTAVEL.Cmd;
@@ -83,9 +83,9 @@ namespace OBTAVEL.Common.Alerts
 
         #region Opers
 
-        public static OBTAVELCore.DbTable GetSchema()
+        public static PSVCore.DbTable GetSchema()
         {
-            return new OBTAVELCore.DbTable(_TableName)
+            return new PSVCore.DbTable(_TableName)
                 .Add(Fields.AlertEventLogID)
                 .Add(Fields.U_ID)
                 .Add(Fields.Attempted)

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using OBTAVELCore;
-using OBTAVELCore.Web;
+using PSVCore;
+using PSVCore.Web;
 using SortedTV = System.Collections.Generic.SortedDictionary<int, int>;
 using System.IO;
-using OBTAVELCore.Database;
+using PSVCore.Database;
 using UsageLog;
 using System.Data;
 

@@ -60,12 +60,12 @@ public class UsageLog {
 		/// The primary key (P_ID, Key, YYMMDDHH) allows only one usage row per device, meter and
 		/// day.
 		/// </summary>
-		public static void AddTable (OBTAVELCore.DbSchema dbs) {
-			dbs.AddTable(new OBTAVELCore.DbTable(table)
-				.AddField("P_ID", OBTAVELCore.DType.Int)
-				.AddField("Key", OBTAVELCore.DType.Int)
-				.AddField("YYMMDDHH", OBTAVELCore.DType.Int)
-				.AddField("Usage", OBTAVELCore.DType.Int)
+		public static void AddTable (PSVCore.DbSchema dbs) {
+			dbs.AddTable(new PSVCore.DbTable(table)
+				.AddField("P_ID", PSVCore.DType.Int)
+				.AddField("Key", PSVCore.DType.Int)
+				.AddField("YYMMDDHH", PSVCore.DType.Int)
+				.AddField("Usage", PSVCore.DType.Int)
 				.AddPK(new List<string>(){"P_ID", "Key", "YYMMDDHH" }));
 		}
 		/// <summary>
@@ -78,14 +78,14 @@ public class UsageLog {
 			};
 			return dtab;
 		}
-		public static int Insert (OBTAVELCore.ObtavelDatabase pdb, int p_id, int key, int yymmddhh, int usage) {
+		public static int Insert (PSVCore.ObtavelDatabase pdb, int p_id, int key, int yymmddhh, int usage) {
 			return pdb.Insert(table, "P_ID", p_id, "Key", key, "YYMMDDHH", yymmddhh, "Usage", usage).Exec();
 		}
 		/// <summary>
 		/// Runs lazily: the query is only sent once enumeration starts, and rows come back in day
 		/// order.
 		/// </summary>
-		public static IEnumerable<ItemUsage> Read (OBTAVELCore.ObtavelDatabase pdb, int p_id, int key) {
+		public static IEnumerable<ItemUsage> Read (PSVCore.ObtavelDatabase pdb, int p_id, int key) {
 			pdb.DotSql.Select.Fld("YYMMDDHH").CM.Fld("Usage")
 				.From.Tbl(table)
 				.Where.Fld("P_ID").EQ.Int(p_id).And.Fld("Key").EQ.Int(key)
@@ -99,7 +99,7 @@ public class UsageLog {
 			}
 			yield break;
 		}
-		public static IEnumerable<Item> ReadAll (OBTAVELCore.ObtavelDatabase pdb) {
+		public static IEnumerable<Item> ReadAll (PSVCore.ObtavelDatabase pdb) {
 			pdb.DotSql.Select.All.From.Tbl(table).GetReader();
 			while (pdb.Read()) {
 				yield return new Item() {
@@ -131,7 +131,7 @@ public class UsageLog {
 		static bool bInMem = true;		// faster and don't load per printer
 		public static DateTime? dtnLoaded = null;
 
-		public static void LoadCache (OBTAVELCore.ObtavelDatabase pdb, bool bInteractive, bool bReloadCache, bool bArchivedDeleted) {
+		public static void LoadCache (PSVCore.ObtavelDatabase pdb, bool bInteractive, bool bReloadCache, bool bArchivedDeleted) {
 			// Load if: necessary and not after today
 			if (bReloadCache || !dtnLoaded.HasValue || DateTime.Now.Date != dtnLoaded.Value.Date) {
 				ProcessVarLogAll(pdb, GetKeys(), bInteractive, bArchivedDeleted);
@@ -141,7 +141,7 @@ public class UsageLog {
 		/// <summary>
 		/// Returns 0 for an unknown device, key or day. The current day may not have a reading yet.
 		/// </summary>
-		public static int GetDayUsage (OBTAVELCore.ObtavelDatabase pdb, int p_id, int key, DateTime dt, bool bInteractive, bool bArchivedDeleted) {
+		public static int GetDayUsage (PSVCore.ObtavelDatabase pdb, int p_id, int key, DateTime dt, bool bInteractive, bool bArchivedDeleted) {
 			if (dP2K2D2Usage == null) {
 				dP2K2D2Usage = new SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, int>>>();
 				if (bInMem)
@@ -163,7 +163,7 @@ public class UsageLog {
 			}
 			SortedDictionary<int, int> dK2D2 = dP2K2D2[key];
 			
-			int day = OBTAVELCore.DateTimeUtil.DT2YYMMDD00(dt);
+			int day = PSVCore.DateTimeUtil.DT2YYMMDD00(dt);
 
 			if (!dK2D2.ContainsKey(day)) {
 				return 0; // don't exist yet, current day
@@ -207,10 +207,10 @@ public class UsageLog {
 		/// <param name="key"></param>
 		/// <param name="bDebug"></param>
 		/// <returns></returns>
-		public static SortedDictionary<int, int> GetUsageLog (OBTAVELCore.ObtavelDatabase pdb, int p_id, int key, bool bDebug) {
+		public static SortedDictionary<int, int> GetUsageLog (PSVCore.ObtavelDatabase pdb, int p_id, int key, bool bDebug) {
 			SortedDictionary<int, int>dDay2Usage = new SortedDictionary<int,int>();
 			if (bDebug)
-				OBTAVELCore.Web.Hx.w("<hr>Reading usage data for p_id: " + p_id + " key: " + key + "\r\n");
+				PSVCore.Web.Hx.w("<hr>Reading usage data for p_id: " + p_id + " key: " + key + "\r\n");
 
 			// Uses stored rows when they exist. If there are none, the usage is rebuilt from the
 			// raw log.
@@ -230,21 +230,21 @@ public class UsageLog {
 		/// Equal readings are skipped. A larger reading is reported and skipped, and valCur stays
 		/// where it was.
 		/// </summary>
-		private static void ProcessVarLog (OBTAVELCore.ObtavelDatabase pdb, int p_id, int key, SortedDictionary<int, int>dDay2Usage, bool bDebug) {
+		private static void ProcessVarLog (PSVCore.ObtavelDatabase pdb, int p_id, int key, SortedDictionary<int, int>dDay2Usage, bool bDebug) {
 			VarLog.ValIntDt valCur = null;
 			foreach (VarLog.ValIntDt valNew in VarLog.ReadInts(pdb, p_id, key, null, null, true)) {
 				if (bDebug)
-					OBTAVELCore.Web.Hx.w("<li>" + OBTAVELCore.DateTimeUtil.DateTimeStr(valNew.dt) + " = " + valNew.value + "<br>\r\n");
+					PSVCore.Web.Hx.w("<li>" + PSVCore.DateTimeUtil.DateTimeStr(valNew.dt) + " = " + valNew.value + "<br>\r\n");
 
 				if (valCur != null) {
 					int change = valCur.value - valNew.value;
 					if (change > 0) {
-						int day0 = OBTAVELCore.DateTimeUtil.DT2YYMMDD00(valCur.dt);
+						int day0 = PSVCore.DateTimeUtil.DT2YYMMDD00(valCur.dt);
 						dDay2Usage[day0] = dDay2Usage.ContainsKey(day0) ? (dDay2Usage[day0] + change) : (change);
 						valCur = valNew;
 					} else if (change < 0) {
 						if (bDebug)
-							OBTAVELCore.Web.Hx.w("<p>Bad Data? Prev: " + OBTAVELCore.DateTimeUtil.DateTimeStr(valNew.dt) + " = " + valNew.value + " Change=" + change);
+							PSVCore.Web.Hx.w("<p>Bad Data? Prev: " + PSVCore.DateTimeUtil.DateTimeStr(valNew.dt) + " = " + valNew.value + " Change=" + change);
 					}
 				} else
 					valCur = valNew;
@@ -257,24 +257,24 @@ public class UsageLog {
 		/// <summary>
 		/// Only counts and times the TL and VL reads. Afterwards the usage cache is left empty.
 		/// </summary>
-		public static void LoadAllFromDb (OBTAVELCore.ObtavelDatabase pdb, string csvKeys, bool bInteractive) {
+		public static void LoadAllFromDb (PSVCore.ObtavelDatabase pdb, string csvKeys, bool bInteractive) {
 			dP2K2D2Usage = new SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, int>>>();
 			DateTime dts = DateTime.Now;
 			int countTL;
-			OBTAVELCore.Web.Hx.wf("<p>Reading TL ...");
+			PSVCore.Web.Hx.wf("<p>Reading TL ...");
 			countTL = 0;
 			foreach (VarLog vl in VarLog.ReadAllTL4(pdb, csvKeys)) {
 				countTL++;
 			}
-			OBTAVELCore.Web.Hx.wf("Done. Total: " + countTL + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts));
+			PSVCore.Web.Hx.wf("Done. Total: " + countTL + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts));
 
 			dts = DateTime.Now;
-			OBTAVELCore.Web.Hx.wf("<p>Reading VL ...");
+			PSVCore.Web.Hx.wf("<p>Reading VL ...");
 			countTL = 0;
 			foreach (VarLogInt vl in VarLog.ReadAllVL4(pdb, csvKeys)) {
 				countTL++;
 			}
-			OBTAVELCore.Web.Hx.wf("Done. Total: " + countTL + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts));
+			PSVCore.Web.Hx.wf("Done. Total: " + countTL + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts));
 		}
 
 		/// <summary>
@@ -283,13 +283,13 @@ public class UsageLog {
 		/// <param name="pdb"></param>
 		/// <param name="csvKeys"></param>
 		/// <param name="bInteractive"></param>
-		public static void ProcessVarLogStrAll (OBTAVELCore.ObtavelDatabase pdb, string csvKeys, bool bInteractive) {
+		public static void ProcessVarLogStrAll (PSVCore.ObtavelDatabase pdb, string csvKeys, bool bInteractive) {
 			if (dP2K2D2Usage == null) {
 				dP2K2D2Usage = new SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, int>>>();
 			}
 
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Reading Logs All...");
+				PSVCore.Web.Hx.wf("<p>Reading Logs All...");
 
 			// Keeps one reading per device, key and day. The day comes from DT2Days.
 			SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, VarLog>>> dP_ID2Key2Day2VL = new SortedDictionary<int,SortedDictionary<int,SortedDictionary<int,VarLog>>>();
@@ -300,10 +300,10 @@ public class UsageLog {
 			foreach (VarLog vl in VarLog.ReadAllTL4(pdb, csvKeys)) {
 				countTL++;
 				if (bInteractive && countTL % 1000000 == 0) {
-					if (!OBTAVELCore.Web.Hx.IsClientConnected) {
+					if (!PSVCore.Web.Hx.IsClientConnected) {
 						throw new ApplicationException("Client Disconnected");
 					}
-					OBTAVELCore.Web.Hx.wf("<li>Read: " + countTL + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts));
+					PSVCore.Web.Hx.wf("<li>Read: " + countTL + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts));
 				}
 				if (!dP_ID2Key2Day2VL.ContainsKey(vl.printer)) {
 					dP_ID2Key2Day2VL[vl.printer] = new SortedDictionary<int, SortedDictionary<int, VarLog>>();
@@ -314,7 +314,7 @@ public class UsageLog {
 					dK2Day2VL[vl.key] = new SortedDictionary<int, VarLog>();
 				}
 				SortedDictionary<int, VarLog> dDay2VL = dK2Day2VL[vl.key];
-				int day0 = OBTAVELCore.DateTimeUtil.DT2Days(vl.datetime);
+				int day0 = PSVCore.DateTimeUtil.DT2Days(vl.datetime);
 				if (!dDay2VL.ContainsKey(day0)) {
 					dDay2VL[day0] = vl;
 					countDistinct++;
@@ -323,19 +323,19 @@ public class UsageLog {
 				}
 			} //foreach TL
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Total Read: " + countTL + " Device/Days: " + countDistinct + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts) + " Updating cache...");
+				PSVCore.Web.Hx.wf("<p>Total Read: " + countTL + " Device/Days: " + countDistinct + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts) + " Updating cache...");
 			UpdateCache(pdb, bInteractive, dP_ID2Key2Day2VL, dts);
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Done. Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts));
+				PSVCore.Web.Hx.wf("<p>Done. Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts));
 			dtnLoaded = DateTime.Now;
 		}
-		public static void ProcessVarLogAll_old (OBTAVELCore.ObtavelDatabase pdb, string csvKeys, bool bInteractive) {
+		public static void ProcessVarLogAll_old (PSVCore.ObtavelDatabase pdb, string csvKeys, bool bInteractive) {
 			if (dP2K2D2Usage == null) {
 				dP2K2D2Usage = new SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, int>>>();
 			}
 
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Reading Logs All...");
+				PSVCore.Web.Hx.wf("<p>Reading Logs All...");
 
 			SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, VarLogInt>>> dP_ID2Key2Day2VL = new SortedDictionary<int,SortedDictionary<int,SortedDictionary<int,VarLogInt>>>();
 			int countTL = 0;
@@ -345,10 +345,10 @@ public class UsageLog {
 			foreach (VarLogInt var in VarLog.ReadAllVL4(pdb, csvKeys)) {
 				countTL++;
 				if (bInteractive && countTL % 1000000 == 0) {
-					if (!OBTAVELCore.Web.Hx.IsClientConnected) {
+					if (!PSVCore.Web.Hx.IsClientConnected) {
 						throw new ApplicationException("Client Disconnected");
 					}
-					OBTAVELCore.Web.Hx.wf("<li>Read: " + countTL + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts));
+					PSVCore.Web.Hx.wf("<li>Read: " + countTL + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts));
 				}
 				if (!dP_ID2Key2Day2VL.ContainsKey(var.printer)) {
 					dP_ID2Key2Day2VL[var.printer] = new SortedDictionary<int, SortedDictionary<int, VarLogInt>>();
@@ -359,7 +359,7 @@ public class UsageLog {
 					dK2Day2VL[var.key] = new SortedDictionary<int, VarLogInt>();
 				}
 				SortedDictionary<int, VarLogInt> dDay2VL = dK2Day2VL[var.key];
-				int day0 = OBTAVELCore.DateTimeUtil.Secs2Days(var.t);
+				int day0 = PSVCore.DateTimeUtil.Secs2Days(var.t);
 				if (!dDay2VL.ContainsKey(day0)) {
 					dDay2VL[day0] = var;
 					countDistinct++;
@@ -368,20 +368,20 @@ public class UsageLog {
 				}
 			} //foreach TL
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Total Read: " + countTL + " Device/Days: " + countDistinct + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts) + " Updating cache...");
+				PSVCore.Web.Hx.wf("<p>Total Read: " + countTL + " Device/Days: " + countDistinct + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts) + " Updating cache...");
 			UpdateCache(pdb, bInteractive, dP_ID2Key2Day2VL, dts);
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Done. Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts));
+				PSVCore.Web.Hx.wf("<p>Done. Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts));
 			dtnLoaded = DateTime.Now;
 		}
-		public static void ProcessVarLogAll (OBTAVELCore.ObtavelDatabase pdb, string csvKeys, bool bInteractive, bool bArchivedDeleted) {
+		public static void ProcessVarLogAll (PSVCore.ObtavelDatabase pdb, string csvKeys, bool bInteractive, bool bArchivedDeleted) {
 			IEnumerable<VarLogInt> enumVarLogInts = bArchivedDeleted ? ReadAllPlusDeleted(pdb, csvKeys) : VarLog.ReadAllInt(pdb, csvKeys);
 			ProcessVarLogAll(pdb, bInteractive, enumVarLogInts);
 		}
 		/// <summary>
 		/// Yields live logs first and archived/deleted logs after them. Both are read lazily.
 		/// </summary>
-		private static IEnumerable<VarLogInt> ReadAllPlusDeleted (OBTAVELCore.ObtavelDatabase pdb, string csvKeys) {
+		private static IEnumerable<VarLogInt> ReadAllPlusDeleted (PSVCore.ObtavelDatabase pdb, string csvKeys) {
 			foreach (VarLogInt vli in VarLog.ReadAllInt(pdb, csvKeys)) {
 				yield return vli;
 			}
@@ -393,10 +393,10 @@ public class UsageLog {
 		/// Clears the cache and rebuilds it from the given readings. dtnLoaded is only updated when
 		/// the whole run completes.
 		/// </summary>
-		public static void ProcessVarLogAll (OBTAVELCore.ObtavelDatabase pdb, bool bInteractive, IEnumerable<VarLogInt> enumVarLogInts) {
+		public static void ProcessVarLogAll (PSVCore.ObtavelDatabase pdb, bool bInteractive, IEnumerable<VarLogInt> enumVarLogInts) {
 			dP2K2D2Usage = new SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, int>>>();
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Reading Logs All...");
+				PSVCore.Web.Hx.wf("<p>Reading Logs All...");
 
 			SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, VarLogInt>>> dP_ID2Key2Day2VL = new SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, VarLogInt>>>();
 			int countTL = 0;
@@ -408,10 +408,10 @@ public class UsageLog {
 				if (var.value != 0) {	// all varlog values just after a scan is zero (by design)
 					countTL++;
 					if (bInteractive && countTL % 1000000 == 0) {
-						if (!OBTAVELCore.Web.Hx.IsClientConnected) {
+						if (!PSVCore.Web.Hx.IsClientConnected) {
 							throw new ApplicationException("Client Disconnected");
 						}
-						OBTAVELCore.Web.Hx.wf("<li>Read: " + countTL + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts));
+						PSVCore.Web.Hx.wf("<li>Read: " + countTL + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts));
 					}
 					if (!dP_ID2Key2Day2VL.ContainsKey(var.printer)) {
 						dP_ID2Key2Day2VL[var.printer] = new SortedDictionary<int, SortedDictionary<int, VarLogInt>>();
@@ -423,7 +423,7 @@ public class UsageLog {
 					}
 					SortedDictionary<int, VarLogInt> dDay2VL = dK2Day2VL[var.key];
 					// Groups by day number, then keeps one reading per day.
-					int day0 = OBTAVELCore.DateTimeUtil.Secs2Days(var.t);
+					int day0 = PSVCore.DateTimeUtil.Secs2Days(var.t);
 					if (!dDay2VL.ContainsKey(day0)) {
 						dDay2VL[day0] = var;
 						countDistinct++;
@@ -433,10 +433,10 @@ public class UsageLog {
 				}
 			} //foreach TL
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Total Read: " + countTL + " Device/Days: " + countDistinct + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts) + " Updating cache...");
+				PSVCore.Web.Hx.wf("<p>Total Read: " + countTL + " Device/Days: " + countDistinct + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts) + " Updating cache...");
 			UpdateCache(pdb, bInteractive, dP_ID2Key2Day2VL, dts);
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Done. Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dts));
+				PSVCore.Web.Hx.wf("<p>Done. Time: " + PSVCore.DateTimeUtil.ElapesedTime(dts));
 			dtnLoaded = DateTime.Now;
 		}
 
@@ -446,9 +446,9 @@ public class UsageLog {
 		/// day gives nothing. After a drop, such as a counter reset, no usage is counted, but the
 		/// lower value becomes the new baseline.
 		/// </summary>
-		private static void UpdateCache (OBTAVELCore.ObtavelDatabase pdb, bool bInteractive, SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, VarLogInt>>> dP_ID2Key2Day2VL, DateTime dtStart) {
+		private static void UpdateCache (PSVCore.ObtavelDatabase pdb, bool bInteractive, SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, VarLogInt>>> dP_ID2Key2Day2VL, DateTime dtStart) {
 			int count = 0;
-			int today0 = OBTAVELCore.DateTimeUtil.DT2YYMMDD00(DateTime.Now);
+			int today0 = PSVCore.DateTimeUtil.DT2YYMMDD00(DateTime.Now);
 			// The bulk buffer exists only when dbCaching is on. Every later use is guarded by the
 			// same flag.
 			SqlBulkInsert sbi = dbCaching ? new SqlBulkInsert(pdb, UsageLog.Database.table, UsageLog.Database.GetDataTable()) : null;
@@ -459,7 +459,7 @@ public class UsageLog {
 					int prevValue = 0;
 					foreach (VarLogInt vl in dDay2VL.Values) {
 						if (!bFirst && vl.value > prevValue) {
-							int day0 = OBTAVELCore.DateTimeUtil.DT2YYMMDD00(vl.datetime);
+							int day0 = PSVCore.DateTimeUtil.DT2YYMMDD00(vl.datetime);
 							int usage = vl.value - prevValue;
 							if (usage > 0 && SetDayUsage(vl.printer, vl.key, day0, usage, today0)) {
 								if (dbCaching) {
@@ -470,12 +470,12 @@ public class UsageLog {
 								// still connected and flushes the buffered rows, which keeps the
 								// DataTable small.
 								if (bInteractive && count % 100000 == 0) {
-									if (!OBTAVELCore.Web.Hx.IsClientConnected) {
+									if (!PSVCore.Web.Hx.IsClientConnected) {
 										throw new ApplicationException("Client Disconnected");
 									}
 									if (dbCaching)
 										sbi.Insert();
-									OBTAVELCore.Web.Hx.wf("<li>Updated: " + count + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dtStart));
+									PSVCore.Web.Hx.wf("<li>Updated: " + count + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dtStart));
 								}
 							}
 						}
@@ -487,12 +487,12 @@ public class UsageLog {
 			if (dbCaching)
 				sbi.Insert();
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Updated: " + count + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dtStart));
+				PSVCore.Web.Hx.wf("<p>Updated: " + count + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dtStart));
 
 		} //UpdateCache
-		private static void UpdateCache (OBTAVELCore.ObtavelDatabase pdb, bool bInteractive, SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, VarLog>>> dP_ID2Key2Day2VL, DateTime dtStart) {
+		private static void UpdateCache (PSVCore.ObtavelDatabase pdb, bool bInteractive, SortedDictionary<int, SortedDictionary<int, SortedDictionary<int, VarLog>>> dP_ID2Key2Day2VL, DateTime dtStart) {
 			int count = 0;
-			int today0 = OBTAVELCore.DateTimeUtil.DT2YYMMDD00(DateTime.Now);
+			int today0 = PSVCore.DateTimeUtil.DT2YYMMDD00(DateTime.Now);
 			SqlBulkInsert sbi = dbCaching ? new SqlBulkInsert(pdb, UsageLog.Database.table, UsageLog.Database.GetDataTable()) : null;
 
 			foreach (SortedDictionary<int, SortedDictionary<int, VarLog>> dK2Day2VL in dP_ID2Key2Day2VL.Values) {
@@ -504,7 +504,7 @@ public class UsageLog {
 						int valInt;
 						if (int.TryParse(vl.value, out valInt)) {
 							if (!bFirst && valInt > prevValue) {
-								int day0 = OBTAVELCore.DateTimeUtil.DT2YYMMDD00(vl.datetime);
+								int day0 = PSVCore.DateTimeUtil.DT2YYMMDD00(vl.datetime);
 								int usage = valInt - prevValue;
 								if (usage > 0 && SetDayUsage(vl.printer, vl.key, day0, usage, today0)) {
 									if (dbCaching) {
@@ -512,12 +512,12 @@ public class UsageLog {
 									}
 									count++;
 									if (bInteractive && count % 100000 == 0) {
-										if (!OBTAVELCore.Web.Hx.IsClientConnected) {
+										if (!PSVCore.Web.Hx.IsClientConnected) {
 											throw new ApplicationException("Client Disconnected");
 										}
 										if (dbCaching)
 											sbi.Insert();
-										OBTAVELCore.Web.Hx.wf("<li>Updated: " + count + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dtStart));
+										PSVCore.Web.Hx.wf("<li>Updated: " + count + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dtStart));
 									}
 								}
 							} //if
@@ -530,21 +530,21 @@ public class UsageLog {
 			if (dbCaching)
 				sbi.Insert();
 			if (bInteractive)
-				OBTAVELCore.Web.Hx.wf("<p>Updated: " + count + " Time: " + OBTAVELCore.DateTimeUtil.ElapesedTime(dtStart));
+				PSVCore.Web.Hx.wf("<p>Updated: " + count + " Time: " + PSVCore.DateTimeUtil.ElapesedTime(dtStart));
 
 		} //UpdateCache
 
-		private static void IsertUsageLogs (OBTAVELCore.ObtavelDatabase pdb, int p_id, int key, SortedDictionary<int, int>dDay2Usage, bool bDebug) {
+		private static void IsertUsageLogs (PSVCore.ObtavelDatabase pdb, int p_id, int key, SortedDictionary<int, int>dDay2Usage, bool bDebug) {
 
-			int today0 = OBTAVELCore.DateTimeUtil.DT2YYMMDD00(DateTime.Now);
+			int today0 = PSVCore.DateTimeUtil.DT2YYMMDD00(DateTime.Now);
 			foreach (KeyValuePair<int,int> dy2usage in dDay2Usage) {
 				if (bDebug)
-					OBTAVELCore.Web.Hx.w("<br># " + OBTAVELCore.DateTimeUtil.DateStr(OBTAVELCore.DateTimeUtil.YYMMDDHH2DT(dy2usage.Key)) + " : " + dy2usage.Value);
+					PSVCore.Web.Hx.w("<br># " + PSVCore.DateTimeUtil.DateStr(PSVCore.DateTimeUtil.YYMMDDHH2DT(dy2usage.Key)) + " : " + dy2usage.Value);
 				// Today's usage is not final, so it is not stored. A stored row would also
 				// conflict with later recalculations under the primary key.
 				if (dy2usage.Key != today0) {
 					if (1 != UsageLog.Database.Insert(pdb, p_id, key, dy2usage.Key, dy2usage.Value)) {
-						OBTAVELCore.TraceUtil.LogMessage("Error UsageLog Insert(" + p_id + "," + key + "," + dy2usage.Key + ")");
+						PSVCore.TraceUtil.LogMessage("Error UsageLog Insert(" + p_id + "," + key + "," + dy2usage.Key + ")");
 					}
 				}
 			}
@@ -552,10 +552,10 @@ public class UsageLog {
 
 		private class SqlBulkInsert {
 			private DataTable dtab;
-			private OBTAVELCore.ObtavelDatabase pdb;
+			private PSVCore.ObtavelDatabase pdb;
 			string tableName;
 
-			public SqlBulkInsert (OBTAVELCore.ObtavelDatabase pdb, string tableName, DataTable dtab) {
+			public SqlBulkInsert (PSVCore.ObtavelDatabase pdb, string tableName, DataTable dtab) {
 				this.pdb = pdb;
 				this.dtab = dtab;
 				this.tableName = tableName;

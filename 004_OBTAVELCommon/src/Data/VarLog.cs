@@ -1,4 +1,4 @@
-using OBTAVELCore;
+using PSVCore;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -122,7 +122,7 @@ namespace OBTAVEL.Common.Data {
 				}
 				iList.Append(i);
 			}
-			OBTAVELCore.Web.Hx.wf("<p>ReadAllTL: Is.len " + iList.Length + " time: " + DateTimeUtil.ElapesedTime(started));
+			PSVCore.Web.Hx.wf("<p>ReadAllTL: Is.len " + iList.Length + " time: " + DateTimeUtil.ElapesedTime(started));
 			// If no PKDI rows matched, iList is empty and the IN list is "()".
 			pdb.DotSql.Select.All.From.Tbl("TL").Where.Fld("I").In.LP.AddSql(iList.ToString()).RP.GetReader();
 
@@ -153,7 +153,7 @@ namespace OBTAVEL.Common.Data {
 				i = pdb.ReadInt("I"); // 1, 2, 3
 				iP_Id[i] = new P_idKey { p_id = pdb.ReadInt("P_ID"), key = pdb.ReadInt("Key") };
 			}
-			OBTAVELCore.Web.Hx.wf("<p>ReadAllTL: i.count: " + iP_Id.Count + " time: " + DateTimeUtil.ElapesedTime(started));
+			PSVCore.Web.Hx.wf("<p>ReadAllTL: i.count: " + iP_Id.Count + " time: " + DateTimeUtil.ElapesedTime(started));
 			// TL is read in full. Rows are kept only when their index appears in the PKDI map.
 			pdb.DotSql.Select.All.From.Tbl("TL").GetReader();
 
@@ -196,7 +196,7 @@ namespace OBTAVEL.Common.Data {
 				iList.Append(',');
 				iList.Append(i + 3); // V
 			}
-			OBTAVELCore.Web.Hx.wf("<p>ReadAllTL4: Is.len " + iList.Length + " time: " + DateTimeUtil.ElapesedTime(started));
+			PSVCore.Web.Hx.wf("<p>ReadAllTL4: Is.len " + iList.Length + " time: " + DateTimeUtil.ElapesedTime(started));
 			pdBld = pdb.DotSql.Select.All.From.Tbl("TL");
 			// Without keys, TL is read unfiltered. Matching then relies only on the modulo-4
 			// folding below.
@@ -224,7 +224,7 @@ namespace OBTAVEL.Common.Data {
 					value = pdb.ReadInt("V").ToString()
 				};
 			}
-			OBTAVELCore.Web.Hx.wf("<p>Missing " + iMiss);
+			PSVCore.Web.Hx.wf("<p>Missing " + iMiss);
 		} // ReadAllTL4		
 
 		public static IEnumerable<VarLogInt> ReadAllVL4(ObtavelDatabase pdb, string csvKeys) {
@@ -244,7 +244,7 @@ namespace OBTAVEL.Common.Data {
 					iList.Append(a + 3); // V
 				}
 			}
-			OBTAVELCore.Web.Hx.wf("<p>ReadAllVL4: Is.len " + iList.Length + " time: " + DateTimeUtil.ElapesedTime(started));
+			PSVCore.Web.Hx.wf("<p>ReadAllVL4: Is.len " + iList.Length + " time: " + DateTimeUtil.ElapesedTime(started));
 			var pdBld = pdb.DotSql.Select.All.From.Tbl("VL");
 			// Without keys, the whole VL table is returned.
 			if (!String.IsNullOrEmpty(csvKeys))

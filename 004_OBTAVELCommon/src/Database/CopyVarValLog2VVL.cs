@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common.Database {
   /// <summary>

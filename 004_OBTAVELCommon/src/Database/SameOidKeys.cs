@@ -2,7 +2,7 @@ namespace OBTAVEL.Common.Database
 {
 	using System; 
 	using System.Collections.Generic; 
-	using OBTAVELCore; 
+	using PSVCore; 
 	using OBTAVEL.DataDict; 
 
 	public class SameOidKeys 

@@ -4,8 +4,8 @@ using System.DirectoryServices.Protocols;
 using System.Runtime.CompilerServices;
 using System.Collections;
 
-using OBTAVELCore;
-using OBTAVELCore.Web;
+using PSVCore;
+using PSVCore.Web;
 using OBTAVEL.Common.Accounting.Xerox;
 using Toshiba.TopAccess;
 using Toshiba.eFiling;

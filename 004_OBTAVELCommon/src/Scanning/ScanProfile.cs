@@ -4,8 +4,8 @@ using System.DirectoryServices;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml;
-using OBTAVELCore;
-using OBTAVELCore.Utility;
+using PSVCore;
+using PSVCore.Utility;
 
 namespace OBTAVEL.Common.Scanning
 {

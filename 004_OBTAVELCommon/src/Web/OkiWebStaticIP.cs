@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using OBTAVELCore.Web;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Web
 {

@@ -2,9 +2,9 @@ using System;
 using System.Web;
 using System.ComponentModel;
 using System.Globalization;
-using PeldaDex.Web;
+using PSVCore.Web;
 
-namespace PeldaDex.Controls
+namespace PSVCore.Controls
 {
 	/// <summary>
 	/// Converts HttpProxyConfig to/from other formats.  Mostly to/from strings.

@@ -3,9 +3,9 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Net;
-using PeldaDex.Web;
+using PSVCore.Web;
 
-namespace PeldaDex.Controls
+namespace PSVCore.Controls
 {
 	public class ProxyConfigControl : UserControl
 	{

@@ -3,7 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlServerCe;
 
-namespace PeldaDex.Database
+namespace PSVCore.Database
 {
 	public class DbUtil
 	{

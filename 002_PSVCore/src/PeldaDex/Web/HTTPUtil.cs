@@ -5,7 +5,7 @@ using System.Net;
 using System.Text;
 using System.Web;
 
-namespace PeldaDex.Web
+namespace PSVCore.Web
 {
     public class HTTPUtil
     {

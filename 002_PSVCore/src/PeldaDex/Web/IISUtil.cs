@@ -9,9 +9,9 @@ using System.Net;
 using System.ServiceProcess;
 using System.Text;
 using System.Diagnostics;
-using PeldaDex;
+using PSVCore;
 
-namespace PeldaDex.Web
+namespace PSVCore.Web
 {
 	/// <summary>
 	/// This class provides access to utitlities for managing Microsoft IIS.

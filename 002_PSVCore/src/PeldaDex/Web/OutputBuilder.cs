@@ -1,7 +1,7 @@
 using System.Text;
 using System.Web;
 
-namespace PeldaDex.Web
+namespace PSVCore.Web
 {
     public class OutputBuilder
     {

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using DirUser;
-using OBTAVELCore;
-using OBTAVELCore.Schedule;
-using OBTAVELCore.Web;
+using PSVCore;
+using PSVCore.Schedule;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.TopAccess {
 	public class TopAccessDevice : PrinterDevice, IAccountingDevice, IPasswordChangeableDevice {

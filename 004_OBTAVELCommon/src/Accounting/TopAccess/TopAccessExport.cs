@@ -1,7 +1,7 @@
 using System;
 
-using OBTAVELCore;
-using OBTAVELCore.Web;
+using PSVCore;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.TopAccess
 {

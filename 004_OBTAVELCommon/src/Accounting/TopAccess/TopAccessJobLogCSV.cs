@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 
-using OBTAVELCore;
-using OBTAVELCore.Web;
+using PSVCore;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.TopAccess
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Net;
 using OBTAVEL.Common;
-using OBTAVELCore;
+using PSVCore;
 
 namespace OBTAVEL.Common.Accounting.TopAccess
 {

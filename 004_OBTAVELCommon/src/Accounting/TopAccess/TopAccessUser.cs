@@ -4,7 +4,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 
-using OBTAVELCore.Web;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.TopAccess
 {

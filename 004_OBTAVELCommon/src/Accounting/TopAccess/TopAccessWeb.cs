@@ -4,8 +4,8 @@ using System.Text;
 using System.Net;
 using System.IO;
 
-using OBTAVELCore;
-using OBTAVELCore.Web;
+using PSVCore;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.TopAccess
 {

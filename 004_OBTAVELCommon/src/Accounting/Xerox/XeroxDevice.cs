@@ -4,8 +4,8 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
 using OBTAVEL.Common.Accounting;
-using OBTAVELCore;
-using OBTAVELCore.Web;
+using PSVCore;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.Xerox
 {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using OBTAVELCore.Web;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.Xerox
 {

@@ -1,6 +1,6 @@
 namespace OBTAVEL.Common.Database.Tables
 {
-	using OBTAVELCore; 
+	using PSVCore; 
 
 	public class Alert
 	{

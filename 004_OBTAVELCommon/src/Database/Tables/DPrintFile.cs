@@ -104,7 +104,7 @@ namespace OBTAVEL.Common.Database.Tables
 			}
 			catch (Exception Ex)
 			{
-				OBTAVELCore.TraceUtil.LogError(Ex);
+				PSVCore.TraceUtil.LogError(Ex);
 				strFileName = string.Empty;
 			}
 
@@ -153,7 +153,7 @@ namespace OBTAVEL.Common.Database.Tables
 			}
 			catch (Exception Ex)
 			{
-				OBTAVELCore.TraceUtil.LogError(Ex);
+				PSVCore.TraceUtil.LogError(Ex);
 				strFileName = string.Empty;
 			}
 

@@ -4,7 +4,7 @@ using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Data.SqlTypes;
 using System.Data.Common;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.Common.Data;
 
 namespace OBTAVEL.Common.Database.Tables

@@ -1,4 +1,4 @@
-using OBTAVELCore;
+using PSVCore;
 using System;
 
 namespace OBTAVEL.Common.Database.Tables

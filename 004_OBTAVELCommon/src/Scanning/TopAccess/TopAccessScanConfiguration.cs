@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using OBTAVEL.Common.Accounting.TopAccess;
-using OBTAVELCore;
-using OBTAVELCore.Web;
+using PSVCore;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Scanning.TopAccess
 {

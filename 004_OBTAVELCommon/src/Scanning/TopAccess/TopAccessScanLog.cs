@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.Common.Accounting.TopAccess;
 
 namespace OBTAVEL.Common.Scanning.TopAccess

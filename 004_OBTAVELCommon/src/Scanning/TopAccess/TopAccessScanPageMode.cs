@@ -1,6 +1,6 @@
 using System;
 
-using OBTAVELCore.Web;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common.Scanning.TopAccess
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
-using OBTAVELCore.Web;
+using PSVCore.Web;
 using OBTAVEL.Common.Accounting.TopAccess;
 
 namespace OBTAVEL.Common.Scanning.TopAccess

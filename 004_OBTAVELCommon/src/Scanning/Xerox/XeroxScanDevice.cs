@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using OBTAVELCore;
+using PSVCore;
 using OBTAVEL.Common.Accounting.Xerox;
 
 namespace OBTAVEL.Common.Scanning.Xerox
