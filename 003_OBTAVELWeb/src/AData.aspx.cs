@@ -7,7 +7,6 @@ using System.Web.UI;
 using System.Web.Services;
 using System.IO.Compression;
 using OBTAVEL.Web;
-using PSVCore.Persistence;
 using OBTAVEL.Common;
 using PSVCore.Archive;
 

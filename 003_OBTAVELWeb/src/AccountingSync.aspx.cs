@@ -8,7 +8,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using OBTAVEL.Common;
-using OBTAVEL.Common.DataServiceUtil;
+using static OBTAVEL.Common.DataServiceUtil;
 using PSVCore;
 using PSVCore.Remoting;
 using PSVCore.Web;

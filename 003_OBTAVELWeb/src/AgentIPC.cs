@@ -5,7 +5,6 @@ using System.Security.Principal;
 
 
 
-using PSVCore2.Remoting;
 
 using PSVCore.PSVAgent;
 

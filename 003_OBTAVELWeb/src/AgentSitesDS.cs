@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using PSVCore;
 using System.Data;
-using PSV.Comparers;
 using OBTAVEL.Common;
-using OBTAVEL.Web.UserControls;
 using OBTAVEL.Common.Database.Tables;
 
 namespace OBTAVEL.Web

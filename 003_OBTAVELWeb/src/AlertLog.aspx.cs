@@ -16,7 +16,7 @@ using System.Drawing;
 using Microsoft.VisualBasic;
 
 using PSVCore;
-using OBTAVEL.Common.Engine;
+using static OBTAVEL.Common.Engine;
 
 namespace OBTAVEL.Web
 {

@@ -10,7 +10,6 @@ namespace OBTAVEL.Web {
 	using System.Web.UI.WebControls.WebParts;
 	using PSVCore;
 	using PSVCore.Web;
-	using PSVCore.Forms;
 	using OBTAVEL.Common;
 	using OBTAVEL.Common.Reports;
 

@@ -6,7 +6,6 @@ namespace OBTAVEL.Web {
 	using System.Web.UI.WebControls.WebParts;
 	using System.Web.SessionState;
     using System.Web.Configuration;
-	using Portal;
     using System.Data.SqlClient;
     using System.Data.OleDb;
 	using System.Data.Odbc;

@@ -1,6 +1,4 @@
 using PSVCore;
-using PSVCore.Network;
-using PSVCore.PrinterWeb;
 using System;
 using System.Collections.Generic;
 using System.Linq;

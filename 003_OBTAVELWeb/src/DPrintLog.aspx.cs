@@ -12,12 +12,11 @@ using System.Xml.Linq;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Database;
 using OBTAVEL.Common.Database.Tables;
-using OBTAVEL.Common.Engine;
+using static OBTAVEL.Common.Engine;
 using System.Collections.Generic;
 using System.IO;
 using PSVCore;
 using PSVCore.Apps;
-using PSVCore.SqlClient;
 using DAMK = OBTAVEL.Common.Database.DataAccessMappingKeys.DataAccessMappingKey<OBTAVEL.Common.Database.DataAccessMappingKeys.DPF>;
 
 namespace OBTAVEL.Web

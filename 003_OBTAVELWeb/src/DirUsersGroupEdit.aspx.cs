@@ -5,17 +5,17 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
-using OBTAVEL.Common.Messages;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Database;
 using OBTAVEL.Common.Database.Tables;
 using System.Runtime.Remoting.Messaging;
 using System.Collections.Generic;
 using System.Security.Principal;
-using OBTAVEL.Common.Engine;
+using static OBTAVEL.Common.Engine;
 using PSVCore;
 using PSVCore.Apps;
 using OBTAVEL.Common.Accounting;
+using DAMK = OBTAVEL.Common.Database.DataAccessMappingKeys.DataAccessMappingKey<OBTAVEL.Common.Database.DataAccessMappingKeys.DPF>;
 
 namespace OBTAVEL.Web
 {

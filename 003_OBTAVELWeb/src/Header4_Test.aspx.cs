@@ -11,7 +11,6 @@ using OBTAVEL.DataDict;
 using System.Security.AccessControl;
 using System.Resources;
 using System.Runtime.Serialization.Formatters.Binary;
-using OBTAVEL.Web.Resources;
 using System.Globalization;
 using System.Web.Configuration;
 using System.Xml.Serialization;

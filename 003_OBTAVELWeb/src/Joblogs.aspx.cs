@@ -5,7 +5,7 @@ using System.Web;
 using PSVCore;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Accounting;
-using OBTAVEL.Common.Accounting.JobLogUsage;
+using static OBTAVEL.Common.Accounting.JobLogUsage;
 
 namespace OBTAVEL.Web
 {

@@ -2,13 +2,10 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Collections.Specialized;
-using OKIPSVInterface;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Data;
-using OBTAVEL.Common.Printer;
 using OBTAVEL.DataDict;
 using PSVCore;
-using PSVCore.Db;
 using PSVCore.Web;
 
 namespace OBTAVEL.Web

@@ -3,7 +3,6 @@ using OBTAVEL.Common;
 using OBTAVEL.Common.Accounting;
 using PSVCore;
 using PSVCore.Util;
-using PSVCore.Db;
 using PSVCore.Web;
 
 namespace OBTAVEL.Web

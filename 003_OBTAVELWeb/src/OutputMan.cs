@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using OBTAVEL.Common.Data;
-using OBTAVEL.Common.Printer;
 using PSVCore;
-using PSVCore.Db;
 using OutputManagement2;
 
 using OBTAVEL.Common;

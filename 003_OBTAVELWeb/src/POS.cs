@@ -1,9 +1,6 @@
 using System;
-using OBTAVEL.Common.Printer;
 using PSVCore;
-using PSVCore.Db;
 using PSVCore.Util;
-using PSVCore.Op;
 
 namespace OBTAVEL.Web
 {

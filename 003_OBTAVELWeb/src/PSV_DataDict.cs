@@ -5,10 +5,8 @@ using System.Data;
 using System.Text;
 using System.Collections.Generic;
 using OBTAVEL.Common;
-using OBTAVEL.Common.Printer;
 using OBTAVEL.DataDict;
 using PSVCore;
-using PSVCore.Db;
 
 namespace OBTAVEL.Web
 {

@@ -4,7 +4,6 @@ namespace OBTAVEL.Web
     using OBTAVEL.Common;
     using OBTAVEL.DataDict;
     using PSVCore;
-    using PSVCore.Network;
     using PSVCore.Web;
     using System;
     using System.Collections.Generic;

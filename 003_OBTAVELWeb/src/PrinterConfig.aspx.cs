@@ -4,7 +4,7 @@ using System.Threading;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Accounting;
 using OBTAVEL.Common.Accounting.TopAccess;
-using OBTAVEL.Common.OkiWebPage;
+using static OBTAVEL.Common.OkiWebPage;
 using OBTAVEL.Common.Web;
 using PSVCore;
 using PSVCore.PJLJobLog;

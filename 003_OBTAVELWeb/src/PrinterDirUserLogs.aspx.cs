@@ -6,7 +6,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using PSVCore;
-using PSVCore.Db;
 using PSVCore.Web;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Accounting;

@@ -6,7 +6,6 @@ using System.Web.UI.WebControls;
 using PSVCore;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Data;
-using OBTAVEL.Common.IO;
 
 namespace OBTAVEL.Web
 {

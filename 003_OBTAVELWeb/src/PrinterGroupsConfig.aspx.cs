@@ -14,7 +14,6 @@ using System.IO;
 using System.Text;
 using OBTAVEL.Common;
 using PSVCore.Web;
-using PSVDataDict;
 
 namespace OBTAVEL.Web
 {

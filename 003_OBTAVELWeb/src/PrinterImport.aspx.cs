@@ -14,7 +14,6 @@ using System.Reflection;
 using PSVCommon = OBTAVEL.Common;
 using System.Text.RegularExpressions;
 using PSVCore;
-using SyreTor;
 
 namespace OBTAVEL.Web
 {

@@ -7,7 +7,6 @@ using System.Web.UI.HtmlControls;
 using PSVCore;
 using OBTAVEL;
 using OBTAVEL.Common;
-using PSV.Routines;
 
 
 namespace OBTAVEL.Web

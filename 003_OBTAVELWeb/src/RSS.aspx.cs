@@ -8,7 +8,6 @@ using PSVCore;
 using OBTAVEL;
 using OBTAVEL.Common;
 using System.Xml;
-using PSV.Routines;
 
 namespace OBTAVEL.Web
 {

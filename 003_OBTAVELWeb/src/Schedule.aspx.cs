@@ -14,7 +14,7 @@ using Microsoft.VisualBasic;
 
 using OBTAVEL.Web;
 using OBTAVEL.Common;
-using SuppliesLevels;
+using static OBTAVEL.Web.SuppliesLevels;
 using OBTAVEL.Common.Database;
 using PSVCore;
 

@@ -212,7 +212,7 @@ namespace OBTAVEL.Web
                 sb.Append("&groupP_ID=" + groupP_ID);
                 return sb.ToString();
             }
-            public void ReadScheduleData(Schedule.Data sd)
+            public void ReadScheduleData(OBTAVEL.Common.Database.Schedule.Data sd)
             {
                 deviceSearch = sd.qs("deviceSearch");
                 groupP_ID = sd.iqs("groupP_ID") ?? 0;

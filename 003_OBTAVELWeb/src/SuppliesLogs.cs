@@ -8,8 +8,6 @@ using OBTAVEL.Common;
 using System.IO;
 using System.Data.SqlClient;
 using System.Xml.XPath;
-using Ipworksmail;
-using Namespace_DateTime;
 using PSVCore.Web;
 using System.Xml.Serialization;
 using Infragistics.WebUI.UltraWebChart;

@@ -15,8 +15,6 @@ using System.Xml.XPath;
 using System.Web.Configuration;
 using System.Net.Sockets;
 using nsoftware.IPWorks;
-using OBTAVEL.Web.PrintPool.PjlDevices;
-using Ipworksmail;
 using System.CodeDom.Compiler;
 using PSVCore.Web;
 using System.Net.NetworkInformation;

@@ -11,8 +11,6 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using nsoftware.IPWorks;
 using PSVCore;
-using PSVCore.Printers;
-using PSVCore.Network;
 using ModelxFiles = OBTAVEL.Common.VELROTROModelFiles2;
 using OBTAVEL.Common;
 

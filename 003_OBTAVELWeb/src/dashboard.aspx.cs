@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using System.Collections;
 using nsoftware.IPWorks;
 using PSVCore;
-using PSVSite;
 using OBTAVEL.DataDict;
 using OBTAVEL.Common;
 

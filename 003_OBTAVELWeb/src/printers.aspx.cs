@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
-using OKIPSVInterface;
 using nsoftware.IPWorks;
 using OBTAVEL.Common;
 using OBTAVEL.DataDict;
