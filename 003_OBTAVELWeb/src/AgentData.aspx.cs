@@ -12,6 +12,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Xml;
 using System.Xml.Linq;
 using PSVCore;
+using PSVCore.Network;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Database.Tables;
 using OBTAVEL.Common.Accounting;

@@ -5,6 +5,7 @@ using System.Security.Principal;
 
 
 
+using PSVCore.Remoting;
 
 using PSVCore.PSVAgent;
 

@@ -1,4 +1,5 @@
 using PSVCore;
+using PSVCore.Network;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,7 @@ using System.Web;
 using PSVCore;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Accounting;
-using static OBTAVEL.Common.Accounting.JobLogUsage;
+using DbData = OBTAVEL.Common.Accounting.JobLogUsage.DbData;
 
 namespace OBTAVEL.Web
 {

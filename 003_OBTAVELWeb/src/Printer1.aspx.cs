@@ -4,6 +4,7 @@ namespace OBTAVEL.Web
     using OBTAVEL.Common;
     using OBTAVEL.DataDict;
     using PSVCore;
+    using PSVCore.Network;
     using PSVCore.Web;
     using System;
     using System.Collections.Generic;

@@ -14,6 +14,7 @@ using System.IO;
 using System.Text;
 using OBTAVEL.Common;
 using PSVCore.Web;
+using DataDictionary = OBTAVEL.DataDict.DataDictReader;
 
 namespace OBTAVEL.Web
 {

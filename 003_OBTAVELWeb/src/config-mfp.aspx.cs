@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using nsoftware.IPWorks;
 using PSVCore;
+using PSVCore.Network;
 using ModelxFiles = OBTAVEL.Common.VELROTROModelFiles2;
 using OBTAVEL.Common;
 
