@@ -4,6 +4,8 @@ using PSVCore;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Accounting;
 using PSVCore.Remoting;
+using PSV.SiteSecurity;
+using PSV.Network;
 using OBTAVEL.DataDict;
 using System.Collections.Generic;
 using System.Web.UI.HtmlControls;

@@ -10,6 +10,7 @@ using System.Collections;
 using pdbx = OBTAVEL.Common.Database.PrintingDB;
 
 using OBTAVEL.Common.Database;
+using OBTAVEL.Common.Database.SqlBuilding;
 
 using PSVCore;
 using PSVCore.Web;
