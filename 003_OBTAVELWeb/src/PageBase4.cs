@@ -18,6 +18,8 @@ namespace OBTAVEL.Web
     {
         private const string TRAcolor = "#f0f0f0";
         public const string oidPrtGeneralReset = "1.3.6.1.2.1.43.5.1.1.3.1";
+        /// <summary>A non-breaking space, for empty cells and label gaps.</summary>
+        public const string nb = "&nbsp;";
         private string p_filter;
         private bool bIncludePrinters;
         public int iTrCount = 0;
