@@ -301,6 +301,7 @@ namespace PkgMgr
                 }
 
                 IIS7Progress.Value = 0;
+                ProgressTimer.Enabled = true;
 
                 CallNextBatchFile();
             }
