@@ -400,7 +400,7 @@ namespace OBTAVEL.Web
 
         }
 
-        private void DeleteEvent(PSVCore.PsvDatabase pdb, int iDeleteE_ID)
+        private void DeleteEvent(PSVCore.ObtavelDatabase pdb, int iDeleteE_ID)
         {
             try
             {

@@ -12,7 +12,7 @@ using DDK = PSVCore.DDK;
 
 using OBTAVEL.Common;
 using OBTAVEL.DataDict;
-using PSVCore.PsvDatabase;
+using PSVCore.ObtavelDatabase;
 using PSVCore.Remoting;
 
 namespace OBTAVEL.Web

@@ -759,7 +759,7 @@ namespace OBTAVEL.Web {
 		///  the data is loaded with a simple query from this object's gui object
 		///  then looped and loaded into the singleton for performance reasons
 		/// </summary>
-		public int LoadToVarLogCache(IEnumerable<int> keys, PSVCore.PsvDatabase pdb) {
+		public int LoadToVarLogCache(IEnumerable<int> keys, PSVCore.ObtavelDatabase pdb) {
 			if (vlData == null) vlData = new VarLogData();
 
 			//read usage

@@ -615,11 +615,11 @@ namespace OBTAVEL.Web {
 						return false;
 					}
 				}
-				PSVCore.PsvDatabase.SqlParams pset = new PSVCore.PsvDatabase.SqlParams("Printer");
+				PSVCore.ObtavelDatabase.SqlParams pset = new PSVCore.ObtavelDatabase.SqlParams("Printer");
 				pset.SetEq("Name", sName, DType.s);
 				pset.SetEq("Location", pGroup.Location, DType.s);
 				pset.SetEq("Contact", pGroup.Contact, DType.s);
-				pset.SetEq("LastUpdate", DateTime.Now, DType.n);
+				pset.SetEq("LastUpdate", DateTime.Now, DType.DATETIME);
 				pset.WhereEq("P_ID", p.P_ID, DType.i);
 				if (pdb.db.ExecSqlUpdateParams(pset) == 0) {
 					w("<br>Error updating database.");

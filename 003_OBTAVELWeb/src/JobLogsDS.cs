@@ -26,7 +26,7 @@ namespace OBTAVEL.Web
 			if (!Int32.TryParse(strMaxItems, out maxItems))
 				maxItems = 0;
 
-			using (PSVCore.PsvDatabase pdb=PSVCore.EditionOption.Current.GetPsvDatabase())
+			using (PSVCore.ObtavelDatabase pdb=PSVCore.EditionOption.Current.GetPsvDatabase())
 			{
 				PSVCore.DotSqlBuilder sql;
 				string listPrinters = string.Empty;
@@ -148,7 +148,7 @@ namespace OBTAVEL.Web
 			DateTime dtFrom = DateTime.MinValue;
 			DateTime dtTo = DateTime.MaxValue;
 
-			using (PSVCore.PsvDatabase pdb=PSVCore.EditionOption.Current.GetPsvDatabase())
+			using (PSVCore.ObtavelDatabase pdb=PSVCore.EditionOption.Current.GetPsvDatabase())
 			{
 
 				string listPrinters = string.Empty;
@@ -293,7 +293,7 @@ namespace OBTAVEL.Web
 			DateTime dtFrom = DateTime.MinValue;
 			DateTime dtTo = DateTime.MaxValue;
 
-			using (PSVCore.PsvDatabase pdb=PSVCore.EditionOption.Current.GetPsvDatabase())
+			using (PSVCore.ObtavelDatabase pdb=PSVCore.EditionOption.Current.GetPsvDatabase())
 			{
 
 				string listPrinters = string.Empty;
@@ -408,7 +408,7 @@ namespace OBTAVEL.Web
 			}
 			return ds.Tables[0];
 		}
-		string GetPrintersInGroup(int iP_ID,PSVCore.PsvDatabase pdb)
+		string GetPrintersInGroup(int iP_ID,PSVCore.ObtavelDatabase pdb)
 		{
 			
 			PSVPrinter printer = m_d.GetPrinter(iP_ID);

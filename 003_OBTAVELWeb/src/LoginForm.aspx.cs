@@ -83,7 +83,7 @@ namespace OBTAVEL.Web
             {
                 // Check valid Operator username, password
                 var SqlUser = new PsvDatabase.SqlParams(ps.dbType);
-                string SSQL = "select * from [User] where " + SqlUser.SqlEq("Username", username, DType.Byte);
+                string SSQL = "select * from [User] where " + SqlUser.SqlEq("Username", username, DType.STRING);
 
                 ps.db.GetReaderParams( SSQL, SqlUser);
                 if (!ps.db.Read())

@@ -216,7 +216,7 @@ namespace OBTAVEL.Web
                     prm.SetEq("Cost",Math.Round(Convert.ToDouble(cost),2),DType.number);
                     prm.SetEq("DateTime",datetime,DType.date);
                     prm.SetEq("Supplies",supplies, DType.integer);
-                    prm.SetEq("User",iU_ID,DType.chars);
+                    prm.SetEq("User",iU_ID,DType.INT);
 
                     if (mode == "edit")
                     {
@@ -225,7 +225,7 @@ namespace OBTAVEL.Web
                             comment = " ";
                         }
                         prm.SetEq("Comment",comment,DType.chars);
-                        prm.WhereEq("Printer",p_id, DType.chars);
+                        prm.WhereEq("Printer",p_id, DType.INT);
                         try
                         {
                             psvdb.db.ExecSqlUpdateParams(prm);
@@ -241,7 +241,7 @@ namespace OBTAVEL.Web
                         {
                             prm.SetEq("Comment",comment,DType.chars);
                         }
-                        prm.SetEq("Printer",p_id, DType.chars);
+                        prm.SetEq("Printer",p_id, DType.INT);
                         try
                         {
                             psvdb.db.ExecSqlInsertParams(prm);

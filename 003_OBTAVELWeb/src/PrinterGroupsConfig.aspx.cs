@@ -897,7 +897,7 @@ namespace OBTAVEL.Web
 				object strMACAddress=string.Empty; object strOperation=string.Empty; object strStatus=string.Empty;
 				using(PSVDB psvdb = NewPSVDB()) 
 				{
-					PSVCore.PsvDatabase.SqlParams pmDb =new PSVCore.PsvDatabase.SqlParams(psvdb.db.DBType);
+					PSVCore.ObtavelDatabase.SqlParams pmDb =new PSVCore.ObtavelDatabase.SqlParams(psvdb.db.DBType);
 					sSQl= "SELECT * FROM SmartConfigLog ";
 					if(strFromDate2 !="" ) 
 						sSQl+=" WHERE  SmartConfigLog.DateTime >=" + pmDb.NewParam(Engine.DateTimeParse(strFromDate2), PSVCore.DType.DTE);

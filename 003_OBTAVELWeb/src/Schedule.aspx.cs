@@ -800,7 +800,7 @@ namespace OBTAVEL.Web
                 {
                     // Add new schedule
                     var nextID = pdb.GetNextID("Schedule", "SC_ID");
-                    var sql = new PSVCore.PsvDatabase.SqlParams("Schedule");
+                    var sql = new PSVCore.ObtavelDatabase.SqlParams("Schedule");
                     sql.SetEq("SC_ID", nextID);
                     sql.SetEq("Type", int.Parse(strType));
                     sql.SetEq("DateTime", DateTime.Parse(sDatetime));
@@ -822,7 +822,7 @@ namespace OBTAVEL.Web
                 else
                 {
                     // Update schedule
-                    var sql = new PSVCore.PsvDatabase.SqlParams("Schedule");
+                    var sql = new PSVCore.ObtavelDatabase.SqlParams("Schedule");
                     sql.SetEq("DateTime", DateTime.Parse(sDatetime));
                     sql.SetEq("interval", int.Parse(sInterval));
                     sql.SetEq("ModifiedBy", iU_ID);

@@ -25,7 +25,7 @@ namespace OBTAVEL.Web
                     // All users are always part of the default group, even if nothing returned in the following datareader
                     _d[0] = new List<int>(); // 0 is the default the PSV group
 
-                using (PSVCore.PsvDatabase pdb2 = PSVCore.EditionOption.NewPsvDatabase())
+                using (PSVCore.ObtavelDatabase pdb2 = PSVCore.EditionOption.NewPsvDatabase())
                 {
                     pdb2.DotSql.Select.All.From.Tbl("UserGroup").GetReader();
                     while (pdb2.Read())

@@ -113,7 +113,7 @@ namespace OBTAVEL.Web
             }
         }
 
-        void ShowReport(PSVCore.PsvDatabase pdb)
+        void ShowReport(PSVCore.ObtavelDatabase pdb)
         {
             // Supplies codes
             List<int[]> k = new List<int[]>() {PSVPrinter.arrKeyToner, PSVPrinter.arrKeyDrum,
@@ -179,7 +179,7 @@ namespace OBTAVEL.Web
         /// Returns the number of integer-valued log rows for this key; the values themselves are
         /// discarded.
         /// </summary>
-        int ShowHistory(PSVCore.PsvDatabase pdb, PSVPrinter p, int key)
+        int ShowHistory(PSVCore.ObtavelDatabase pdb, PSVPrinter p, int key)
         {
             int iLogCount = 0;
 
@@ -200,7 +200,7 @@ namespace OBTAVEL.Web
         /// This is an iterator, so the query is sent only when enumeration starts, and the reader
         /// is closed only when enumeration runs past the last row.
         /// </summary>
-        IEnumerable<Val> EnumHistory(PSVCore.PsvDatabase pdb, PSVPrinter p, int key)
+        IEnumerable<Val> EnumHistory(PSVCore.ObtavelDatabase pdb, PSVPrinter p, int key)
         {
             pdb.DotSql.Select.All.From.Tbl("VarLog").Where.
                 Fld("Printer").EQ.Int(p.P_ID).And.Fld("Key").EQ.Int(key).OrderBy.Fld("DateTime").Desc.GetReader();

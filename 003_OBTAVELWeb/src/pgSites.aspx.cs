@@ -103,7 +103,7 @@ namespace OBTAVEL.Web
 				return;
 			}
 			w("<form action=sites.aspx method=post>");
-			using (PSVCore.PsvDatabase psv = PSVCore.EditionOption.NewPsvDatabase())
+			using (PSVCore.ObtavelDatabase psv = PSVCore.EditionOption.NewPsvDatabase())
 			{
 				psv.DotSql.Select.All.From.Tbl("RemoteSite").Where.Fld("RS_ID").EQ.Int(RS_ID).GetReader();
 				if (!psv.Read())

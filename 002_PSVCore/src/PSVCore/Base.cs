@@ -955,7 +955,15 @@ namespace PSVCore
         BOOLEAN = 4,
         SHORT = 5,  
         DOUBLE = 6,
-        BINARY
+        BINARY,
+        INTEGER = INT, Int = INT, Integer = INT, integer = INT, intType = INT, int_type = INT, I4 = INT, i = INT, DT_INTEGER = INT, Key = INT, Long = INT,
+        STR = STRING, Str = STRING, String = STRING, strType = STRING, string_type = STRING, s = STRING, chars = STRING, DT_VARSTRING = STRING, NVarChar = STRING, TEXT = STRING, Xml = STRING,
+        DateTime = DATETIME, DATE = DATETIME, Date = DATETIME, date = DATETIME, DT = DATETIME, dt = DATETIME, DTE = DATETIME, DTim = DATETIME, dtdt = DATETIME, dtType = DATETIME, DT_DATETIME = DATETIME, date_time_type = DATETIME, TIME = DATETIME, Time = DATETIME,
+        Memo = MEMO, memoType = MEMO, memo_type = MEMO, Text = MEMO, Txt = MEMO, BigStr = MEMO,
+        Bool = BOOLEAN, logType = BOOLEAN,
+        system_type = SHORT, dblType = SHORT,
+        Double = DOUBLE, realType = DOUBLE, number = DOUBLE,
+        Bin = BINARY, Binary = BINARY, TimeStamp = BINARY
     }
 
     /// <summary>
@@ -1035,7 +1043,11 @@ namespace PSVCore
         MySql,
         CSharp,
         Xml,
-        Unsupported
+        Unsupported,
+        SQLServer = SqlServer, SQL = SqlServer, SqlDb = SqlServer, MSSQL = SqlServer, MsSql = SqlServer,
+        AccessDb = MsAccess, MSACCESS = MsAccess,
+        SqlCe = SqlCompact, SQLCE = SqlCompact,
+        Schema = CSharp, Any = CSharp, NONE = CSharp
     }
 
     /// <summary>

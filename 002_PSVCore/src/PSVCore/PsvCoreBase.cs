@@ -1,3 +1,5 @@
+global using PeldaDexBase = PSVCore.PsvCoreBase;
+global using ObtavelCoreBase = PSVCore.PsvCoreBase;
 using System;
 using PSVCore.Apps;
 using PSVCore;

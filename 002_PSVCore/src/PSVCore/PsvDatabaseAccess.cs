@@ -1,3 +1,4 @@
+global using ObtavelDatabaseAccess = PSVCore.PsvDatabaseAccess;
 using System;
 using System.Collections;
 using System.Text;

@@ -1,3 +1,4 @@
+global using ObtavelDatabaseMySql = PSVCore.PsvDatabaseMySql;
 using System;
 using System.Data.Common;
 using System.Data.Odbc;

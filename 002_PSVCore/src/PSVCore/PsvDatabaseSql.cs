@@ -1,3 +1,4 @@
+global using ObtavelDatabaseSql = PSVCore.PsvDatabaseSql;
 namespace PSVCore
 {
 #region Using Directives

@@ -1,3 +1,4 @@
+global using ObtavelDatabaseSqlCe = PSVCore.PsvDatabaseSqlCe;
 using System;
 using System.Text;
 using PSVCore;

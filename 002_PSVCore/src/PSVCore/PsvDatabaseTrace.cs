@@ -1,3 +1,4 @@
+global using ObtavelDatabaseTrace = PSVCore.PsvDatabaseTrace;
 using System;
 using System.Collections.Generic;
 using System.Data;

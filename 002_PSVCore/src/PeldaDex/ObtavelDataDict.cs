@@ -1,3 +1,4 @@
+global using PsvDataDict = PSVCore.ObtavelDataDict;
 using System;
 using System.Xml;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+global using PsvDatabase = PSVCore.ObtavelDatabase;
 using System;
 using System.Data;
 using System.Data.Common;

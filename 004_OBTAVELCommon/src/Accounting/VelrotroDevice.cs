@@ -9,7 +9,7 @@ using Assistant = PSVCore.Assistant;
 using DDK = PSVCore.DDK;
 using EditionOption = PSVCore.EditionOption;
 using PsvCoreBase = PSVCore.PsvCoreBase;
-using PsvDatabase = PSVCore.PsvDatabase;
+using PsvDatabase = PSVCore.ObtavelDatabase;
 
 namespace OBTAVEL.Common.Accounting
 {
