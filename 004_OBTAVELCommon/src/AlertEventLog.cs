@@ -49,7 +49,7 @@ namespace OBTAVEL.Common
         /// query fails; strValue and bOnlyActive do not narrow the match.
         /// </summary>
         internal static AlertEventLog_Data Select(PSVCore.ObtavelDatabase pdb, int iPrinterID, 
-            StatusAlerts.OBTAVELAlert objAlert, int iAlertEventKey, string strValue, bool bOnlyActive)
+            StatusAlerts.PSVAlert objAlert, int iAlertEventKey, string strValue, bool bOnlyActive)
         {
             try
             {
@@ -150,7 +150,7 @@ namespace OBTAVEL.Common
         /// if none.
         /// </summary>
         public static int ClearAlert(PSVCore.ObtavelDatabase pdb, int iPrinterID, int iKey, 
-                    string strValue, bool bAllDataCollected, bool bUsageAlert, StatusAlerts.OBTAVELAlert objAlert)
+                    string strValue, bool bAllDataCollected, bool bUsageAlert, StatusAlerts.PSVAlert objAlert)
         {
             int changed = 0;
             PSVCore.TraceUtil.TryLog(delegate()
@@ -208,7 +208,7 @@ namespace OBTAVEL.Common
         /// duplicates keep the last row's ID.
         /// </summary>
         public static Dictionary<string, int> GetActive(PSVCore.ObtavelDatabase pdb, int iP_ID, 
-                    bool bIncludeValue, StatusAlerts.OBTAVELAlert objAlert)
+                    bool bIncludeValue, StatusAlerts.PSVAlert objAlert)
         {
             Dictionary<string, int> dActiveAlerts = new Dictionary<string, int>();
 

@@ -1,3 +1,4 @@
+global using AlertEventLog_Status = OBTAVEL.Common.AlertEventStatus;
 namespace OBTAVEL.Common {
     /// <summary>
     /// Stored as integers, so the numbers must not change.

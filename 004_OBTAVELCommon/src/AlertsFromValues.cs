@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using OBTAVEL.Email;
-using OutputManagement;
-using OBTAVEL.Cmd;
 using PSVCore;
-using PSVCore.Log;
 
 namespace OBTAVEL.Common
 {

@@ -12,7 +12,6 @@ using OBTAVEL.Common;
 
 using nsoftware.IPWorks; //Snmpmgr
 using PSVCore;
-using OutputManagement;
 
 using OBTAVEL.DataDict;
 

@@ -1,3 +1,5 @@
+global using PSVData = OBTAVEL.Common.OBTAVELData;
+global using PSVSubnet = OBTAVEL.Common.OBTAVELSubnet;
 using PSVCore;
 using System;
 using System.Collections;

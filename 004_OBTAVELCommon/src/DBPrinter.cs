@@ -2,7 +2,6 @@ using System;
 
 
 using PSVCore;
-using PSVViewer;
 
 
 namespace OBTAVEL.Common

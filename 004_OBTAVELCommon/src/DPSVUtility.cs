@@ -11,7 +11,6 @@ using System.Text;
 using System.Security.Cryptography.Xml;
 using PSVCore;
 using Microsoft.VisualBasic;
-using OBTAVEL.Data;
 using OBTAVEL.Common.Web;
 using System.Web;
 

@@ -10,7 +10,6 @@ using PSVCore;
 using nsoftware.IPWorks;
 using Microsoft.VisualBasic;
 using System.Data.Common;
-using OBTAVEL.DataDict.DBCommands;
 namespace OBTAVEL.Common
 {
     public class DPrinting : CommonBase

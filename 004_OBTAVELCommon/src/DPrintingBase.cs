@@ -48,4 +48,14 @@ namespace OBTAVEL.Common
 
         public string sErrDesc = string.Empty;
     }
+
+    /// <summary>
+    /// State of one transfer; Sending is the default, so a new transfer is not finished.
+    /// </summary>
+    public enum States
+    {
+        Sending,
+        Done,
+        Error
+    }
 }

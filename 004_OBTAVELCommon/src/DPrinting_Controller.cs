@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Threading;
 
-using SDKData;
-using SDKSNMP;
 using PSVCore;
 using OBTAVEL.Common.Network;
 using OBTAVEL.Common.Database.Tables;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using SDKData;
 using PSVCore;
 using OBTAVEL.Common.Network;
 

@@ -1,5 +1,4 @@
 using System;
-using PSVCore.NotifServer;
 using System.Collections.Specialized;
 using PSVCore;
 using OBTAVEL.DataDict;

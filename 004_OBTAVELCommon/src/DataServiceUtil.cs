@@ -162,7 +162,7 @@ namespace OBTAVEL.Common
         /// </summary>
         public class PsvBase : IDisposable
         {
-            private PSVCore.PsvDatabase _pdb;
+            private PSVCore.ObtavelDatabase _pdb;
             protected PsvDatabase pdb
             {
                 get
@@ -526,7 +526,7 @@ namespace OBTAVEL.Common
                 strError = string.Empty;
                 try
                 {
-                    using (PSVCore.PsvDatabase pdb = PSVCore.EditionOption.Current.GetPsvDatabase())
+                    using (PSVCore.ObtavelDatabase pdb = PSVCore.EditionOption.Current.GetPsvDatabase())
                     {
                         DateTime dt1 = DateTime.Now;
                         string strSiteName = PSVCore.PsvConfig.LocalSiteName;
@@ -628,7 +628,7 @@ namespace OBTAVEL.Common
                 return SendEmail(sURL, sCompData, "Test", null);
             }
 
-            private string PrepareData(PSVCore.PsvDatabase pdb, bool bResendingAllData, int iMessageCount, out bool bTooLarge, out string sMaxValXml)
+            private string PrepareData(PSVCore.ObtavelDatabase pdb, bool bResendingAllData, int iMessageCount, out bool bTooLarge, out string sMaxValXml)
             {
                 using (MemoryStream ms = new MemoryStream())
                 {

@@ -1,7 +1,3 @@
-using DataAccess;
-using Mars.Shared;
-using OBTAVEL.Common.Routing;
-using OBTAVEL.Common.TicketHelper;
 using OBTAVEL.DataDict;
 
 namespace OBTAVEL.Common

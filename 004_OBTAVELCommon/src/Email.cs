@@ -181,7 +181,7 @@ namespace OBTAVEL.Common
 			// Only the text "true", in any case, turns SSL on; anything else, including empty,
 			// leaves it off.
 			bool bSSL = sSSL.ToLower() == "true";
-			OBTAVEL.EMailMechanism emailMechanism = (OBTAVEL.EMailMechanism)ObtavelConfig.EmailMethod;
+			EMailMechanism emailMechanism = (EMailMechanism)ObtavelConfig.EmailMethod;
 			InitializeEmail(sTo, sFrom, sSMTP, sSubject, sMessage, mailType, sUserName, sPassword, iPort, bSSL, emailMechanism);
 		}
 		
@@ -192,13 +192,13 @@ namespace OBTAVEL.Common
 			// from memory streams instead of temporary files.
 			switch (emailMechanism)
 			{
-				case OBTAVEL.EMailMechanism.NetFile:
+				case EMailMechanism.NetFile:
 					m_objEmailSender = new Email_Net(sSMTP, iPort, sUserName, sPassword, mailType, bSSL, sFrom, sSubject, sMessage, false);
 					break;
-				case OBTAVEL.EMailMechanism.IPWorks:
+				case EMailMechanism.IPWorks:
 					m_objEmailSender = new Email_IPWorks(sSMTP, iPort, sFrom, sSubject, sMessage);
 					break;
-				case OBTAVEL.EMailMechanism.WebFile:
+				case EMailMechanism.WebFile:
 					m_objEmailSender = new Email_Web(sSMTP, iPort, mailType, sFrom, sSubject, sMessage);
 					break;
 				default: // NetStream:
@@ -388,5 +388,14 @@ namespace OBTAVEL.Common
             }
             return lstEmails;
         }
+    }
+
+    /// <summary>
+    /// One way of sending the message that Email holds (Email_Net, Email_Web, Email_IPWorks).
+    /// </summary>
+    public interface ISendEmail
+    {
+        List<Email.EmailAttachments> Attachments { get; set; }
+        void SendOneEmail(string sTo);
     }
 }

@@ -3,8 +3,6 @@ using System.Runtime.CompilerServices;
 using OBTAVEL.Common;
 using PSVCore;
 using System.Xml.Serialization;
-using PSVData;
-using PSVCore.Schedules;
 using Email = OBTAVEL.Common.Email;
 
 
@@ -29,7 +27,7 @@ namespace OBTAVEL.Common
         /// <param name="strPageLink"> The page that we are going to link to from the web site.</param>
         /// <param name="pdb">The database to read from.</param>
         /// <param name="strFileName">If not empty, then writes the results to a file first, and then send as an attachment.</param>
-        public void EmailScheduleReport(int UserID, string strReport, int iType, string strPageLink, PSVData.PSVDB pdb, string strFileName)
+        public void EmailScheduleReport(int UserID, string strReport, int iType, string strPageLink, PSVDB pdb, string strFileName)
         {
             // Without a file name, the array holds the raw report string.
             object[] attchSection = new object[] { strReport };
@@ -47,7 +45,7 @@ namespace OBTAVEL.Common
         /// <summary> Allows a variety of attachments to be sent with the message (eg. csv). </summary>
         /// <param name="attachments">Parameters to be passed to Email object; should only be additonal items to be attached.
         /// First element is the name of the attachment, second is the type and third is the content array</param>
-        public void EmailScheduleReport(int UserID, object[] attachments, int iType, string strPageLink, PSVData.PSVDB pdb)
+        public void EmailScheduleReport(int UserID, object[] attachments, int iType, string strPageLink, PSVDB pdb)
         {
             try
             {

@@ -1,5 +1,4 @@
 using System;
-using PSVData;
 using PSVCore;
 using System.Net.Sockets;
 using System.Xml.Serialization;

@@ -1,3 +1,4 @@
+global using PSVReturn = OBTAVEL.Common.OBTAVELReturn;
 using System;
 
 namespace OBTAVEL.Common

@@ -7,7 +7,6 @@ using PSVCore;
 using nsoftware.IPWorks;
 using Microsoft.VisualBasic;
 using System.Data.Common;
-using OBTAVEL.DataDict.DBCommands;
 using OBTAVEL.Common;
 using System.Text;
 using System.Xml;

@@ -12,10 +12,10 @@ namespace OBTAVEL.Common
 {
 	public class PSVDB : PSVCore.PsvCoreBase, IDisposable
 	{
-		PSVCore.PsvDatabase.SqlParams spInsertVarVal = null;
-		PSVCore.PsvDatabase.SqlParams spUpdateVarVal = null;
-		PSVCore.PsvDatabase.SqlParams spInsertVarLog = null;
-		PSVCore.PsvDatabase _DBCore;
+		PSVCore.ObtavelDatabase.SqlParams spInsertVarVal = null;
+		PSVCore.ObtavelDatabase.SqlParams spUpdateVarVal = null;
+		PSVCore.ObtavelDatabase.SqlParams spInsertVarLog = null;
+		PSVCore.ObtavelDatabase _DBCore;
 		public PSVCore.PSVDBType dbType;
 
 		/// <summary>
@@ -24,22 +24,22 @@ namespace OBTAVEL.Common
 		public PSVDB()
 		{
 			dbType = PsvConfig.DbType;
-			_DBCore = PSVCore.PsvDatabase.Load(PsvConfig.ConnectionString, dbType);
+			_DBCore = PSVCore.ObtavelDatabase.Load(PsvConfig.ConnectionString, dbType);
 		}
 
 		/// <summary>
 		/// Returns a separate PsvDatabase built from the configured connection; the caller must
 		/// dispose it.
 		/// </summary>
-		public static PSVCore.PsvDatabase New()
+		public static PSVCore.ObtavelDatabase New()
 		{
-			return PSVCore.PsvDatabase.Load(PsvConfig.ConnectionString, PsvConfig.DbType);
+			return PSVCore.ObtavelDatabase.Load(PsvConfig.ConnectionString, PsvConfig.DbType);
 		}
 
 		public PSVDB(string connection, PSVCore.PSVDBType dbtype)
 		{
 			dbType = dbtype;
-			_DBCore = PSVCore.PsvDatabase.Load(connection, dbtype);
+			_DBCore = PSVCore.ObtavelDatabase.Load(connection, dbtype);
 		}
 
 		public void Dispose()
@@ -78,7 +78,7 @@ namespace OBTAVEL.Common
 			return sValue == null ? null : Engine.EscapeSingleQuote(sValue);
 		}
 
-		public PSVCore.PsvDatabase db
+		public PSVCore.ObtavelDatabase db
 		{
 			get { return _DBCore; }
 		}

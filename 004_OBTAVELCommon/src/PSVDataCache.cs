@@ -41,7 +41,7 @@ namespace OBTAVEL.Common
                     }
                     if (!_cache.dRS_ID2PSVData.ContainsKey(RS_ID))
                     {
-                        _cache.dRS_ID2PSVData[RS_ID] = PSVData.NewPSVData(RS_ID, pdb);
+                        _cache.dRS_ID2PSVData[RS_ID] = PSVData.NewOBTAVELData(RS_ID, pdb);
                     }
                 }
             }

@@ -1,3 +1,4 @@
+global using OBTAVELPrinter = OBTAVEL.Common.PSVPrinter;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
@@ -6,7 +7,7 @@ using Microsoft.VisualBasic;
 using OBTAVEL.Common.Data;
 using OBTAVEL.DataDict;
 using PSVCore;
-using PSVCore.Crypto;
+using static PSVCore.Crypto;
 using System.Text.RegularExpressions;
 using System.Runtime.CompilerServices;
 using System.DirectoryServices;
@@ -1486,7 +1487,7 @@ namespace OBTAVEL.Common
         }
 
         // Read PSVPrinter from Database
-        public static PSVPrinter ReadPrinter(PSVCore.PsvDatabase pdb, PSVPrinter p)
+        public static PSVPrinter ReadPrinter(PSVCore.ObtavelDatabase pdb, PSVPrinter p)
         {
             if (p == null)
             {
@@ -1940,7 +1941,7 @@ namespace OBTAVEL.Common
         }
 
         // Save VarValLog
-        public void VarValLogSave(PSVCore.PsvDatabase pdb)
+        public void VarValLogSave(PSVCore.ObtavelDatabase pdb)
         {
             // Saving empties the pending list, so VarValLogStart must be called again before
             // adding more. MC560 entries with a null value are dropped rather than written.
@@ -1980,17 +1981,17 @@ namespace OBTAVEL.Common
         }
         #endregion
 
-        public bool SaveVarVal(PSVCore.PsvDatabase pdb, int iKey, string sValue, DateTime dt)
+        public bool SaveVarVal(PSVCore.ObtavelDatabase pdb, int iKey, string sValue, DateTime dt)
         {
             return SaveVarVal(pdb, iKey, sValue, dt, false);
         }
 
-        public bool SaveEncVarVal(PSVCore.PsvDatabase pdb, int iKey, string sValue, DateTime dt)
+        public bool SaveEncVarVal(PSVCore.ObtavelDatabase pdb, int iKey, string sValue, DateTime dt)
         {
             return SaveVarVal(pdb, iKey, PSVCore.Crypto.Pwd.Encrypt(sValue), dt);
         }
 
-        public bool SaveVarVal(PSVCore.PsvDatabase pdb, int iKey, string sValue, DateTime dt, bool logDuplicates)
+        public bool SaveVarVal(PSVCore.ObtavelDatabase pdb, int iKey, string sValue, DateTime dt, bool logDuplicates)
         {
             if (iKey == 1321)
             {
@@ -2004,7 +2005,7 @@ namespace OBTAVEL.Common
             return VarValLog.SaveVarVal(pdb, new VarValLog(P_ID, iKey, sValue, dt),logDuplicates);
         }
 
-        public bool SaveVarValBoolN(PSVCore.PsvDatabase pdb, int iKey, bool? value, DateTime dt)
+        public bool SaveVarValBoolN(PSVCore.ObtavelDatabase pdb, int iKey, bool? value, DateTime dt)
         {
             return SaveVarVal(pdb, iKey, 
                         value == null ? null : (value == true) ? "true" : "false", dt);

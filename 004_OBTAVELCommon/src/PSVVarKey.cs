@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using PSVCore;
-using PSVCore.Agents;
 using OBTAVEL.DataDict;
 
 namespace OBTAVEL.Common

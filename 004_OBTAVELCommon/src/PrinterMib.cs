@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PSVSyncLib;
 using PSVCore;
 
 namespace OBTAVEL.Common

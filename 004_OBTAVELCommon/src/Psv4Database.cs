@@ -202,7 +202,7 @@ namespace OBTAVEL.Common
             {
                 ReportStatus("Testing the connection to the database...");
 
-                using (PSVCore.PsvDatabase testDb = PSVCore.PsvDatabase.Load(this.ConnectionString, this.DbType))
+                using (PSVCore.ObtavelDatabase testDb = PSVCore.ObtavelDatabase.Load(this.ConnectionString, this.DbType))
                 {
                     testDb.CreateOpenConnection();
                     testDb.CloseConnection();
@@ -802,7 +802,7 @@ namespace OBTAVEL.Common
         /// </summary>
         public void UpdatePrinterStatusForUpgradeFrom24()
         {
-            using (PsvDatabase db = PSVCore.PsvDatabase.Load(this.ConnectionString, this.DbType))
+            using (PsvDatabase db = PSVCore.ObtavelDatabase.Load(this.ConnectionString, this.DbType))
             {
                 try
                 {

@@ -1,3 +1,4 @@
+global using ObtavelConfig = OBTAVEL.Common.PsvConfig;
 using System;
 using System.Web;
 using System.Text;
@@ -153,7 +154,7 @@ namespace OBTAVEL.Common
                         // The group ID is taken from Engine.GetNextID and saved to config only
                         // after the insert succeeds. A failed insert throws, so no ID is stored
                         // for a group that does not exist.
-                        PSVCore.PsvDatabase.SqlParams sp = new PSVCore.PsvDatabase.SqlParams("Printer");
+                        PSVCore.ObtavelDatabase.SqlParams sp = new PSVCore.ObtavelDatabase.SqlParams("Printer");
                         iDesktopGroupID = Engine.GetNextID(pdb, "Printer", "P_ID");
                         sp.SetEq("P_ID", iDesktopGroupID, PSVCore.DType.Int);
                         sp.SetEq("Type", (int)TypePrinter.LOCAL, PSVCore.DType.Int);
@@ -172,7 +173,7 @@ namespace OBTAVEL.Common
                             while (pdb.db.Read())
                             {
                                 int iPrinterID = pdb.db.ReadInt0("P_ID");
-                                sp = new PSVCore.PsvDatabase.SqlParams("PrinterGroup");
+                                sp = new PSVCore.ObtavelDatabase.SqlParams("PrinterGroup");
                                 sp.SetEq("ParentP_ID", iDesktopGroupID, PSVCore.DType.Int);
                                 sp.SetEq("P_ID", iPrinterID, PSVCore.DType.Int);
                                 sp.SetEq("LastUpdate", DateTime.Now, PSVCore.DType.DateTime);
@@ -332,7 +333,7 @@ namespace OBTAVEL.Common
 		}
 		public static void DbSave(PSVDB pdb, int iKey, string sValue)
 		{
-            PSVCore.PsvDatabase.SqlParams sqlParam = new PSVCore.PsvDatabase.SqlParams("Config");
+            PSVCore.ObtavelDatabase.SqlParams sqlParam = new PSVCore.ObtavelDatabase.SqlParams("Config");
             sqlParam.WhereEq("Key", iKey, PSVCore.DType.Int);
             sqlParam.SetEq("Value", sValue, PSVCore.DType.String);
             //  Try to update value
@@ -342,7 +343,7 @@ namespace OBTAVEL.Common
             }
 
             //  If updation returns 0 then insert a new row
-            sqlParam = new PSVCore.PsvDatabase.SqlParams("Config");
+            sqlParam = new PSVCore.ObtavelDatabase.SqlParams("Config");
             sqlParam.SetEq("Key", iKey, PSVCore.DType.Int);
             sqlParam.SetEq("Desc", datadict.StringName(iKey, GetLanguageId()), PSVCore.DType.Text);
             sqlParam.SetEq("Value", sValue, PSVCore.DType.String);
@@ -358,7 +359,7 @@ namespace OBTAVEL.Common
 				return DbRead(pdb.db, iKey, iDefault);
 		}
 
-		public static int DbRead(PSVCore.PsvDatabase pdb, int iKey, int iDefault)
+		public static int DbRead(PSVCore.ObtavelDatabase pdb, int iKey, int iDefault)
 		{
 			try
 			{
@@ -383,11 +384,11 @@ namespace OBTAVEL.Common
 
 		public static string DbRead(int iKey)
 		{
-			using (PSVCore.PsvDatabase pdb = PSVCore.EditionOption.NewPsvDatabase())
+			using (PSVCore.ObtavelDatabase pdb = PSVCore.EditionOption.NewPsvDatabase())
 				return DbRead(pdb, iKey);
 		}
 
-		public static string DbRead(PSVCore.PsvDatabase pdb, int iKey)
+		public static string DbRead(PSVCore.ObtavelDatabase pdb, int iKey)
 		{
 			try
 			{
@@ -1223,7 +1224,7 @@ namespace OBTAVEL.Common
             if (File.Exists(DataDirectory + @"\" + "Strings" + languageId + ".xml") == false)
                 throw new ArgumentOutOfRangeException("languageId", @"Invalid language id specified.  There must be corresponding strings xml file in the PSV data directory.");
 
-            using (PSVCore.PsvDatabase db = PSVCore.EditionOption.Current.GetPsvDatabase())
+            using (PSVCore.ObtavelDatabase db = PSVCore.EditionOption.Current.GetPsvDatabase())
             {
                 db.Update("User", "Language", languageId)
                   .Where.Fld("U_ID").EQ.Int(userId)
@@ -1685,7 +1686,7 @@ namespace OBTAVEL.Common
 
         public static PSVCore.PSVDBType DbType
         {
-            get { return PSVCore.PsvDatabase.GetDbType(ConnectionString); }
+            get { return PSVCore.ObtavelDatabase.GetDbType(ConnectionString); }
         }
 
         public static string SiteAddress
@@ -2594,7 +2595,7 @@ namespace OBTAVEL.Common
         {
             using (var pdb = CommonBase.NewPSVDB())
             {
-                PSVCore.PsvDatabase.SqlParams sp = new PSVCore.PsvDatabase.SqlParams("User");
+                PSVCore.ObtavelDatabase.SqlParams sp = new PSVCore.ObtavelDatabase.SqlParams("User");
                 sp.WhereEq("U_ID", iU_ID, PSVCore.DType.Int);
                 sp.SetEq("Customize", sCustomize, PSVCore.DType.String);
                 pdb.db.ExecSqlUpdateParams(sp);
@@ -2703,7 +2704,7 @@ namespace OBTAVEL.Common
     #endregion
 
     #region Is User In Group
-    private static bool IsUserInGroup(int U_ID, int group, PSVCore.PsvDatabase pdb)
+    private static bool IsUserInGroup(int U_ID, int group, PSVCore.ObtavelDatabase pdb)
     {
         pdb.DotSql.Select.Count.LP.All.RP.As.Fld("groupcount").From.Tbl("UserGroup").Where.Fld("ParentU_ID").EQ.Val(group).And.Fld("U_ID").EQ.Val(U_ID).GetReader();
 

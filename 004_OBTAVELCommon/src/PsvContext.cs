@@ -1,5 +1,4 @@
 using System;
-using PSVData;
 using PSVCore;
 using PSVCore.Apps;
 

@@ -6,10 +6,9 @@ namespace OBTAVEL.Common
     using OBTAVEL.DataDict;
     using PSVCore;
     using PSVCore.Web;
-    using PSVCore.SnmpDevice;
     using System.IO;
     using OBTAVEL.Common.Database.Tables;
-    using OBTAVEL.Common.Database.Vdb;
+    using static OBTAVEL.Common.Database.Vdb;
     using OBTAVEL.Common.Alerts;
     using OBTAVEL.Common.Database;
     using OBTAVEL.Common.Reports;

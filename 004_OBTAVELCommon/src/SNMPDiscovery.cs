@@ -9,7 +9,6 @@ using OBTAVEL.DataDict;
 using nsoftware.IPWorks;
 
 using PSVCore;
-using PSVCore.Network;
 
 
 namespace OBTAVEL.Common

@@ -1,11 +1,6 @@
-using PSV.xSNMP;
-using PSV.Php;
 using PSVCore;
-using agsXMPP.protocol.extensions.privatexml;
 using nsoftware.Async;
 using nsoftware.IPWorks;
-using OutputManagement;
-using PSV.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Data.Linq;
@@ -16,11 +11,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Web;
 using System.Xml;
-using PSV.JobQueueing;
-using PSVCore.Base;
 using PSVCore.ModelX;
 using OBTAVEL.DataDict;
-using Upd = OBTAVEL.Common.UpdateUsageData;
 using PSVCore.Web;
 using System.Threading;
 

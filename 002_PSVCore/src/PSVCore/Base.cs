@@ -1008,6 +1008,15 @@ namespace PSVCore
     }
 
     /// <summary>
+    /// The e-mail method setting's default, 1: sending through this server's own SMTP client
+    /// (OBTAVEL.Common.EMailMechanism.NetStream).
+    /// </summary>
+    public enum MailMethod
+    {
+        PSVServer = 1
+    }
+
+    /// <summary>
     /// Comparison operators with fixed values 0 to 5. If these numbers are stored or sent
     /// elsewhere, reordering the members would not change them, but renumbering would change what
     /// saved values mean.
@@ -1055,7 +1064,9 @@ namespace PSVCore
     { 
         Default,
         x86,
-        x64
+        x64,
+        Reg32Bit = x86,
+        bit32 = x86
     }
 
     /// <summary>
@@ -1074,7 +1085,10 @@ namespace PSVCore
         REG_LINK = 6,
         REG_MULTI_SZ = 7,
         REG_NONE = 0,
-        REG_SZ = 1
+        REG_SZ = 1,
+        String = REG_SZ,
+        Dword = REG_DWORD,
+        DWord = REG_DWORD
     }
 
     /// <summary>
@@ -1085,6 +1099,7 @@ namespace PSVCore
     { 
         StandardRegistryKey,
         UninstallRegistryKey,
-        Custom
+        Custom,
+        Root = StandardRegistryKey
     }
 }

@@ -8,7 +8,7 @@ using System.Security.Cryptography.Xml;
 
 namespace PSVCore
 {
-	public class Crypto
+	public partial class Crypto
 	{
 		/// <summary>
 		/// This key is used to encrypt the Private Key used during the RSA License Verification Processes.

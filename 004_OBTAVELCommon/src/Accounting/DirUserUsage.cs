@@ -2,10 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PSV.Accounting;
 using OBTAVEL.Common.Accounting;
-using PSV.Job;
-using PSV.Devices;
 using PSVCore;
 #else
 using System;

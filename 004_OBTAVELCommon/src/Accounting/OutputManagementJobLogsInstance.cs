@@ -1,4 +1,3 @@
-using OutputManagement2;
 using System;
 using System.Web.Services.Protocols;
 

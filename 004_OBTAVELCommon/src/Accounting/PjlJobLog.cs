@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PSVCore;
-using PSVCore.Reflection;
 
 namespace OBTAVEL.Common.Accounting
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using OBTAVEL.Common;
-using OBTAVEL.Common.PrinterMonitoring;
-using OBTAVEL.Common.SharePrinter;
 using OBTAVEL.Common.Accounting;
 using PSVCore;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PSVCore;
 using OBTAVEL.Common;
-using OBTAVEL.Common.PrinterMonitoring;
-using OBTAVEL.Common.SharePrinter;
 using OBTAVEL.Common.Accounting;
 
 namespace OBTAVEL.Common.Accounting

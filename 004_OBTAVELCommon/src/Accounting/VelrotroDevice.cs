@@ -9,7 +9,6 @@ using Assistant = PSVCore.Assistant;
 using DDK = PSVCore.DDK;
 using EditionOption = PSVCore.EditionOption;
 using PsvCoreBase = PSVCore.PsvCoreBase;
-using PsvDatabase = PSVCore.PsvDatabase;
 
 namespace OBTAVEL.Common.Accounting
 {

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using PSVCore;
-using PSVCore.Log;
 using System.Collections;
 using System.Data.SqlClient;
-using OBTAVEL.Cmd;
 
 namespace OBTAVEL.Common.Alerts
 {

@@ -6,7 +6,6 @@ using PSVCore.Web;
 using SortedTV = System.Collections.Generic.SortedDictionary<int, int>;
 using System.IO;
 using PSVCore.Database;
-using UsageLog;
 using System.Data;
 
 namespace OBTAVEL.Common.Data

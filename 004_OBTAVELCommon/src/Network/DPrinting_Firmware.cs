@@ -7,7 +7,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using PSVCore;
 using System.Collections.Generic;
-using ASNMP;
 using System.Threading;
 using OBTAVEL.Common.Web;
 

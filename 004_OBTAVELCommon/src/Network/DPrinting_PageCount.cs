@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using PSVCore;
-using OBTAVEL.Common.PrinterCommands.Interfaces;
-using OBTAVEL.Common.PrinterCommands;
 using System;
 
 namespace OBTAVEL.Common.Network

@@ -1,4 +1,3 @@
-using DotSQL;
 using PSVCore;
 using PSVCore.PSVAgent;
 using System;

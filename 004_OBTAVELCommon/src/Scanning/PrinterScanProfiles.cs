@@ -7,8 +7,6 @@ using System.Collections;
 using PSVCore;
 using PSVCore.Web;
 using OBTAVEL.Common.Accounting.Xerox;
-using Toshiba.TopAccess;
-using Toshiba.eFiling;
 
 using OBTAVEL.Common.Scanning.Xerox;
 using OBTAVEL.Common.Scanning.TopAccess;

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Xml;
 using PSVCore;
-using PSVCore.Utility;
 
 namespace OBTAVEL.Common.Scanning
 {

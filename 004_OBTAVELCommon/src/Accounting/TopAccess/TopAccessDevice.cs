@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
-using DirUser;
 using PSVCore;
-using PSVCore.Schedule;
 using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.TopAccess {

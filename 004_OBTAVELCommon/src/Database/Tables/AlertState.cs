@@ -1,4 +1,3 @@
-using OBTAVEL.Common.Utilities;
 
 namespace OBTAVEL.Common.Database.Tables
 {

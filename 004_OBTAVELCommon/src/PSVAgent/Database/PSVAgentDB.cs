@@ -4,7 +4,6 @@ using PSVCore;
 using System.Data.OleDb;
 using PSVCore.PSVAgent;
 using OBTAVEL.Common.Accounting;
-using DotSQL;
 
 namespace OBTAVEL.Common.PSVAgent.Database
 {

@@ -56,7 +56,7 @@ namespace OBTAVEL.Common.PSVAgent.Database
             table = new PSVCore.DbTable("VarVal");
 			table.AddField("P_ID", PSVCore.DType.Int, 4, false);
 			table.AddField("Key", PSVCore.DType.Int, 4, false);
-			table.AddField("Value", PSVCore.DType.String, PSVCore.PsvDatabase.MaxStringSize(dbType), true);
+			table.AddField("Value", PSVCore.DType.String, PSVCore.ObtavelDatabase.MaxStringSize(dbType), true);
 			table.AddField("DT", PSVCore.DType.DateTime, 8, true);
 			table.AddIndex("P_ID_Key", true, true, DbSchema.CSV2List("P_ID,Key"));
 
