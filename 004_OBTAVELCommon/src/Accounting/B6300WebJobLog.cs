@@ -1,7 +1,7 @@
 using System;
 namespace OBTAVEL.Common.Accounting
 {
-	public class B6300WebJobLog : PSVCore.ObtavelCoreBase
+	public class B6300WebJobLog : PSVCore.PsvCoreBase
 	{
 		public string page;
 		public string[] header;

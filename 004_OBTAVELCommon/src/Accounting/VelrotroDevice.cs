@@ -1,3 +1,4 @@
+global using OkiPjlDevice = OBTAVEL.Common.Accounting.VelrotroPjlDevice;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -8,7 +8,7 @@ namespace OBTAVEL.Common.Scanning
     /// Scan device whose profile operations go through a model-specific web client and comparer,
     /// both chosen by model name in the constructor.
     /// </summary>
-    public class OkiScanDevice : OBTAVEL.Common.Accounting.OkiPjlDevice, IScanDevice
+    public class OkiScanDevice : OBTAVEL.Common.Accounting.VelrotroPjlDevice, IScanDevice
     {
         private OkiWebScan m_objOkiWebScan;
         private IProfileCompare m_objProfileCompare;

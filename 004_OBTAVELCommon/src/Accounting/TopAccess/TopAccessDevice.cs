@@ -560,7 +560,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess {
 			return devUsers;
 		}
 
-		public string GetDeviceUserKey(DirUser.DirUser user) {
+		public string GetDeviceUserKey(DirUser user) {
 			return user.UserName;
 		}
 
