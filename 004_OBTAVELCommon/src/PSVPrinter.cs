@@ -1,3 +1,4 @@
+global using OBTAVELPrinter = OBTAVEL.Common.PSVPrinter;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
@@ -6,7 +7,7 @@ using Microsoft.VisualBasic;
 using OBTAVEL.Common.Data;
 using OBTAVEL.DataDict;
 using PSVCore;
-using PSVCore.Crypto;
+using static PSVCore.Crypto;
 using System.Text.RegularExpressions;
 using System.Runtime.CompilerServices;
 using System.DirectoryServices;

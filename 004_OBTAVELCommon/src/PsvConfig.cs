@@ -1,3 +1,4 @@
+global using ObtavelConfig = OBTAVEL.Common.PsvConfig;
 using System;
 using System.Web;
 using System.Text;

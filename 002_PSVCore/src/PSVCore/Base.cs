@@ -1016,6 +1016,15 @@ namespace PSVCore
     }
 
     /// <summary>
+    /// The e-mail method setting's default, 1: sending through this server's own SMTP client
+    /// (OBTAVEL.Common.EMailMechanism.NetStream).
+    /// </summary>
+    public enum MailMethod
+    {
+        PSVServer = 1
+    }
+
+    /// <summary>
     /// Comparison operators with fixed values 0 to 5. If these numbers are stored or sent
     /// elsewhere, reordering the members would not change them, but renumbering would change what
     /// saved values mean.
@@ -1067,7 +1076,9 @@ namespace PSVCore
     { 
         Default,
         x86,
-        x64
+        x64,
+        Reg32Bit = x86,
+        bit32 = x86
     }
 
     /// <summary>
@@ -1086,7 +1097,10 @@ namespace PSVCore
         REG_LINK = 6,
         REG_MULTI_SZ = 7,
         REG_NONE = 0,
-        REG_SZ = 1
+        REG_SZ = 1,
+        String = REG_SZ,
+        Dword = REG_DWORD,
+        DWord = REG_DWORD
     }
 
     /// <summary>
@@ -1097,6 +1111,7 @@ namespace PSVCore
     { 
         StandardRegistryKey,
         UninstallRegistryKey,
-        Custom
+        Custom,
+        Root = StandardRegistryKey
     }
 }
