@@ -14,7 +14,7 @@ using System.IO;
 using System.Text;
 using OBTAVEL.Common;
 using PSVCore.Web;
-using PSVDataDict;
+using DataDictionary = OBTAVEL.DataDict.DataDictReader;
 
 namespace OBTAVEL.Web
 {
