@@ -1,0 +1,106 @@
+#!/usr/bin/env bash
+# Starts the web application on 127.0.0.1: installs what is missing (Debian packages), builds,
+# lays out the install folder run/ (run/www = the web root 003_OBTAVELWeb/www, its bin/ holding
+# the assemblies; run/Data = the data directory, filled from 003_OBTAVELWeb/Data), starts
+# MariaDB (database and user), writes the settings and makes the tables and first rows through
+# the code's own classes (build/WebSetup), then starts fastcgi-mono-server4 behind nginx and
+# prints the address. Stop it with build/web-stop.sh.
+# Usage: bash build/web-start.sh            (WEB_PORT, FCGI_PORT, DB_NAME, DB_USER, DB_PASS may be set)
+set -euo pipefail
+cd "$(dirname "$0")/.."
+root=$(pwd)
+run="$root/run"
+www="$root/003_OBTAVELWeb/www"
+WEB_PORT=${WEB_PORT:-8080}
+FCGI_PORT=${FCGI_PORT:-9000}
+DB_NAME=${DB_NAME:-psv}
+DB_USER=${DB_USER:-psv}
+DB_PASS=${DB_PASS:-psv}
+sock=/run/mysqld/mysqld.sock
+
+# 1. What is missing
+need=()
+command -v mono >/dev/null || need+=(mono-complete)
+command -v nginx >/dev/null || need+=(nginx-light)
+command -v fastcgi-mono-server4 >/dev/null || need+=(mono-fastcgi-server4)
+command -v mariadbd >/dev/null || need+=(mariadb-server)
+command -v odbcinst >/dev/null || need+=(unixodbc)
+[ -e /usr/lib/x86_64-linux-gnu/odbc/libmaodbc.so ] || dpkg -s odbc-mariadb >/dev/null 2>&1 || need+=(odbc-mariadb)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+grep -q '^\[MariaDB Unicode\]' /etc/odbcinst.ini || { echo "ODBC driver 'MariaDB Unicode' missing in /etc/odbcinst.ini"; exit 1; }
+
+# 2. Build (the web assembly lands in 003_OBTAVELWeb/www/bin) and the settings step
+export MONO_IOMAP=all
+dotnet build PrintFleet.sln -nologo -v:q -clp:NoSummary
+dotnet build build/WebSetup/WebSetup.csproj -nologo -v:q -clp:NoSummary
+
+# 3. Install folder: www = the web root, Data = the data directory
+mkdir -p "$run/Data" "$run/tmp" "$run/nginx"
+ln -sfn "$www" "$run/www"
+cp -r "$root/003_OBTAVELWeb/Data/." "$run/Data/"
+
+# 4. MariaDB: started unless it already answers; database and user
+if ! mariadb-admin --socket="$sock" ping >/dev/null 2>&1; then
+  mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
+  [ -d /var/lib/mysql/mysql ] || mariadb-install-db --user=mysql --datadir=/var/lib/mysql >/dev/null
+  setsid mariadbd --user=mysql --socket="$sock" --bind-address=127.0.0.1 >"$run/mariadb.log" 2>&1 < /dev/null &
+  echo $! > "$run/mariadb.pid"
+  for _ in $(seq 60); do mariadb-admin --socket="$sock" ping >/dev/null 2>&1 && break; sleep 0.5; done
+fi
+mariadb --socket="$sock" -u root <<SQL
+CREATE DATABASE IF NOT EXISTS \`$DB_NAME\` CHARACTER SET utf8mb4;
+CREATE USER IF NOT EXISTS '$DB_USER'@'localhost' IDENTIFIED BY '$DB_PASS';
+GRANT ALL PRIVILEGES ON \`$DB_NAME\`.* TO '$DB_USER'@'localhost';
+SQL
+
+# 5. Settings (registry values through PsvConfig), tables (DbSchemaUpdator with Psv4Schema) and
+#    first rows. The socket path holds "mysql", by which ObtavelDatabase.GetDbType sees MySql.
+conn="Driver={MariaDB Unicode};Socket=$sock;database=$DB_NAME;User=$DB_USER;Password=$DB_PASS;"
+mono build/WebSetup/bin/WebSetup.exe "$run" "$conn"
+
+# 6. fastcgi-mono-server4 with the web root, nginx in front of it
+if [ -f "$run/fastcgi.pid" ] && kill -0 "$(cat "$run/fastcgi.pid")" 2>/dev/null; then
+  kill "$(cat "$run/fastcgi.pid")"; sleep 1
+fi
+(cd "$run" && MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$run/www" \
+  /socket=tcp:127.0.0.1:"$FCGI_PORT" /logfile="$run/fastcgi.log" /loglevels=Standard \
+  >"$run/fastcgi.out" 2>&1 < /dev/null & echo $! > "$run/fastcgi.pid")
+cat > "$run/nginx/nginx.conf" <<CONF
+pid $run/nginx/nginx.pid;
+error_log $run/nginx/error.log;
+events {}
+http {
+  access_log $run/nginx/access.log;
+  client_body_temp_path $run/nginx/body;
+  fastcgi_temp_path $run/nginx/fastcgi;
+  proxy_temp_path $run/nginx/proxy;
+  client_max_body_size 50m;
+  include /etc/nginx/mime.types;
+  server {
+    listen 127.0.0.1:$WEB_PORT;
+    root $run/www;
+    location / {
+      fastcgi_pass 127.0.0.1:$FCGI_PORT;
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_param PATH_INFO "";
+    }
+  }
+}
+CONF
+if [ -f "$run/nginx/nginx.pid" ] && kill -0 "$(cat "$run/nginx/nginx.pid")" 2>/dev/null; then
+  nginx -c "$run/nginx/nginx.conf" -s reload
+else
+  nginx -c "$run/nginx/nginx.conf"
+fi
+
+# 7. Wait for the first page (the first request compiles the markup)
+url="http://127.0.0.1:$WEB_PORT/"
+for _ in $(seq 120); do
+  code=$(curl -s -o /dev/null -w '%{http_code}' "${url}LoginForm.aspx" || true)
+  [ "$code" = 200 ] && break; sleep 1
+done
+echo "Web application: ${url}  (log in at ${url}LoginForm.aspx)"

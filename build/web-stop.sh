@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Stops what build/web-start.sh started: nginx, fastcgi-mono-server4 and MariaDB (only if the
+# start started it), each by the process id that the start wrote under run/.
+set -uo pipefail
+cd "$(dirname "$0")/.."
+run="$(pwd)/run"
+if [ -f "$run/nginx/nginx.pid" ]; then
+  nginx -c "$run/nginx/nginx.conf" -s stop 2>/dev/null || kill "$(cat "$run/nginx/nginx.pid")" 2>/dev/null
+fi
+for p in fastcgi mariadb; do
+  if [ -f "$run/$p.pid" ]; then
+    pid=$(cat "$run/$p.pid")
+    kill "$pid" 2>/dev/null && while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
+    rm -f "$run/$p.pid"
+  fi
+done
+echo "stopped"
