@@ -1,0 +1,45 @@
+<%@ Page Language="C#" Inherits="OBTAVEL.Web.B6300JobLogs" %>
+<form id="form1" runat="server">
+<asp:ObjectDataSource ID="JobLogsDS" runat="server" />
+<asp:ObjectDataSource ID="JobLogsSummaryByUserDS" runat="server" />
+<asp:ObjectDataSource ID="JobLogsSummaryByPrinterDS" runat="server" />
+<asp:Button ID="btnStatus" runat="server" OnClick="btnStatus_Click" />
+<asp:Panel ID="pnlConfigure" runat="server" />
+<asp:Label ID="lblPrinter" runat="server" />
+<asp:CheckBox ID="chkEnableJobLogs" runat="server" />
+<asp:CheckBox ID="Chk1145LogEnable" runat="server" />
+<asp:Label ID="lblMaxThreads" runat="server" />
+<asp:TextBox ID="txtMaxThreads" runat="server" />
+<asp:Label ID="lblCost" runat="server" />
+<asp:Label ID="lblPerPage" runat="server" />
+<asp:TextBox ID="txtPerPage" runat="server" />
+<asp:Label ID="lblPerSheet" runat="server" />
+<asp:TextBox ID="txtPerSheet" runat="server" />
+<asp:Button ID="Button1" runat="server" />
+<asp:Label ID="lblSite" runat="server" />
+<asp:DropDownList ID="rs_id" runat="server" OnSelectedIndexChanged="rs_id_SelectedIndexChanged" />
+<asp:Label ID="lblPrinterDropDown" runat="server" />
+<asp:DropDownList ID="cboPrinterList" runat="server" />
+<asp:Label ID="lblUser" runat="server" />
+<asp:DropDownList ID="cboUsers" runat="server" />
+<asp:Label ID="lblView" runat="server" />
+<asp:DropDownList ID="cboReportViews" runat="server" OnSelectedIndexChanged="cboReportViews_SelectedIndexChanged" />
+<asp:Label ID="lblDate" runat="server" />
+<asp:DropDownList ID="cboTimeRange" runat="server" OnSelectedIndexChanged="cboTimeRange_SelectedIndexChanged" />
+<asp:Label ID="lblFromDate" runat="server" />
+<asp:TextBox ID="txtFromDate" runat="server" />
+<asp:Label ID="lblToDate" runat="server" />
+<asp:TextBox ID="txtToDate" runat="server" />
+<asp:Label ID="lblFormat" runat="server" />
+<asp:RadioButton ID="optWeb" runat="server" />
+<asp:RadioButton ID="optCSV" runat="server" />
+<asp:Label ID="lblPageSize" runat="server" />
+<asp:DropDownList ID="cboPageSize" runat="server" />
+<asp:Label ID="lblMaxItems" runat="server" />
+<asp:TextBox ID="txtMaxItems" runat="server" />
+<asp:Button ID="btn_Apply" runat="server" OnClick="btn_Apply_Click" />
+<asp:GridView ID="dgJobLogs" runat="server" OnDataBound="dgJobLogs_DataBound" OnPreRender="dgJobLogs_PreRender" />
+<asp:GridView ID="dgJobLogsSummary" runat="server" OnDataBound="dgJobLogsSummary_DataBound" OnPreRender="dgJobLogsSummary_PreRender" />
+<asp:GridView ID="dgJobLogsSummaryByPrinter" runat="server" OnDataBound="dgJobLogsSummaryByPrinter_DataBound" />
+<asp:Label ID="lblMsg" runat="server" />
+</form>

@@ -1,0 +1,22 @@
+<%@ Page Language="C#" Inherits="OBTAVEL.Web.DPrintLog" %>
+<form id="form1" runat="server">
+<asp:ObjectDataSource ID="dsDPrintFileLog" runat="server" />
+<asp:Label ID="lblPrinter" runat="server" />
+<asp:DropDownList ID="cboPrinterList" runat="server" />
+<asp:Label ID="lblFileNemes" runat="server" />
+<asp:DropDownList ID="cboFileList" runat="server" />
+<asp:Label ID="lblDate" runat="server" />
+<asp:Label ID="lblFromDate" runat="server" />
+<asp:TextBox ID="txtFromDate" runat="server" OnTextChanged="txtFromDate_TextChanged" />
+<asp:Label ID="lblToDate" runat="server" />
+<asp:TextBox ID="txtToDate" runat="server" OnTextChanged="txtToDate_TextChanged" />
+<asp:Button ID="btn_Apply" runat="server" OnClick="btn_Apply_Click" />
+<asp:Label ID="lblStatus" runat="server" />
+<asp:CheckBox ID="chkSuccess" runat="server" />
+<asp:CheckBox ID="chkFailure" runat="server" />
+<asp:CheckBox ID="chkDisplayDeletedFileLogs" runat="server" />
+<asp:Label ID="lblPageSize" runat="server" />
+<asp:DropDownList ID="cboPageSize" runat="server" OnSelectedIndexChanged="cboPageSize_SelectedIndexChanged" />
+<asp:GridView ID="dgDPrintFileLog" runat="server" />
+<asp:Label ID="lblStatusMsg" runat="server" />
+</form>
