@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
-using DirUser;
 using PSVCore;
-using PSVCore.Schedule;
 using PSVCore.Web;
 
 namespace OBTAVEL.Common.Accounting.TopAccess {
@@ -562,7 +560,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess {
 			return devUsers;
 		}
 
-		public string GetDeviceUserKey(DirUser.DirUser user) {
+		public string GetDeviceUserKey(DirUser user) {
 			return user.UserName;
 		}
 
