@@ -5,4 +5,8 @@
 // pending: global using OBTAVELVarKey = OBTAVEL.Common.PSVVarKey;
 // pending: global using ObtavelConfig = OBTAVEL.Common.PsvConfig;
 // pending: global using ObtavelCoreBase = PSVCore.PsvCoreBase;
+// pending: global using PSVData = OBTAVEL.Common.OBTAVELData;
+// pending: global using PSVSubnet = OBTAVEL.Common.OBTAVELSubnet;
+// pending: global using OkiPjlDevice = OBTAVEL.Common.Accounting.VelrotroPjlDevice;
 global using PSVReturn = OBTAVEL.Common.OBTAVELReturn;
+global using AlertEventLog_Status = OBTAVEL.Common.AlertEventStatus;

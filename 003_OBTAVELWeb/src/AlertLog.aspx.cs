@@ -167,7 +167,7 @@ namespace OBTAVEL.Web
         /// Edits only the cached view row so the grid reflects a deletion without reloading; the
         /// database is updated separately by DeleteEvent.
         /// </summary>
-        private void UpdateDSLogItemStatus(int nLogItemID, OBTAVEL.Common.AlertEventLog_Status eStatus)
+        private void UpdateDSLogItemStatus(int nLogItemID, OBTAVEL.Common.AlertEventStatus eStatus)
         {               
             string sSortState;
             string sLogIdKey = "ID";
@@ -190,7 +190,7 @@ namespace OBTAVEL.Web
                     oRow = oView[nRowIndex];
                     oRow["Status"] = eStatus;
                     
-                    s = Enum.GetName(typeof(OBTAVEL.Common.AlertEventLog_Status), eStatus);
+                    s = Enum.GetName(typeof(OBTAVEL.Common.AlertEventStatus), eStatus);
                     oRow["AStatus"] = s;
                 }
 
@@ -204,9 +204,9 @@ namespace OBTAVEL.Web
         /// Returns Cleared when the ID is not in the cached view, which also leaves its selector
         /// disabled during rendering.
         /// </summary>
-        private OBTAVEL.Common.AlertEventLog_Status GetDSLogItemStatus(int nLogItemID)
+        private OBTAVEL.Common.AlertEventStatus GetDSLogItemStatus(int nLogItemID)
         {
-            OBTAVEL.Common.AlertEventLog_Status eStatus = OBTAVEL.Common.AlertEventLog_Status.Cleared;
+            OBTAVEL.Common.AlertEventStatus eStatus = OBTAVEL.Common.AlertEventStatus.Cleared;
             string sSavedSortState;
             string sLogIdKey = "ID";
 
@@ -223,7 +223,7 @@ namespace OBTAVEL.Web
                 if (nRowIndex >= 0)
                 {
                     oRow = oView[nRowIndex];
-                    eStatus = (OBTAVEL.Common.AlertEventLog_Status)(oRow["Status"]);
+                    eStatus = (OBTAVEL.Common.AlertEventStatus)(oRow["Status"]);
 
                 }
 
@@ -289,7 +289,7 @@ namespace OBTAVEL.Web
         {
             try
             {
-                string statusdescr = Enum.GetName(typeof(OBTAVEL.Common.AlertEventLog_Status), OBTAVEL.Common.AlertEventLog_Status.Deleted);
+                string statusdescr = Enum.GetName(typeof(OBTAVEL.Common.AlertEventStatus), OBTAVEL.Common.AlertEventStatus.Deleted);
 
                 using (var db = PSVCore.EditionOption.Current.GetPsvDatabase())
                 {
@@ -311,13 +311,13 @@ namespace OBTAVEL.Web
                                     var y = this.GetDSLogItemStatus(i);
                                     // Already-deleted rows are skipped so no repeat update is
                                     // issued.
-                                    if (y != OBTAVEL.Common.AlertEventLog_Status.Deleted)
+                                    if (y != OBTAVEL.Common.AlertEventStatus.Deleted)
                                     {
                                         this.DeleteEvent(db, i);
                                         // The cache is updated even when DeleteEvent swallowed a
                                         // database error, so the grid can show Deleted for a row
                                         // left unchanged.
-                                        this.UpdateDSLogItemStatus(i, OBTAVEL.Common.AlertEventLog_Status.Deleted);
+                                        this.UpdateDSLogItemStatus(i, OBTAVEL.Common.AlertEventStatus.Deleted);
                                         chkelector.Checked = false;
                                         chkelector.Enabled = false;
                                         grow.Cells[(int)DataGridColumnIndices.AlertStatus].Text = statusdescr;
@@ -406,7 +406,7 @@ namespace OBTAVEL.Web
             {
                 // Soft delete: only the Status field is changed; the row stays and still appears
                 // when deleted alerts are shown.
-                pdb.DotSql.Update.Tbl("AlertEventLog").Set.Fld("Status").EQ.Val((int)OBTAVEL.Common.AlertEventLog_Status.Deleted).Where.Fld("ID").EQ.Val(iDeleteE_ID).Exec();
+                pdb.DotSql.Update.Tbl("AlertEventLog").Set.Fld("Status").EQ.Val((int)OBTAVEL.Common.AlertEventStatus.Deleted).Where.Fld("ID").EQ.Val(iDeleteE_ID).Exec();
             }
 
             catch (Exception ex)
@@ -540,7 +540,7 @@ namespace OBTAVEL.Web
 
                 if (int.TryParse(sLogItemID, out nLogItemID))
                 {
-                    OBTAVEL.Common.AlertEventLog_Status eLogItemStatus = this.GetDSLogItemStatus(nLogItemID);
+                    OBTAVEL.Common.AlertEventStatus eLogItemStatus = this.GetDSLogItemStatus(nLogItemID);
 
                     CheckBox chkElector;
 
@@ -549,8 +549,8 @@ namespace OBTAVEL.Web
                     {
                         // Only New or Acknowledged events can be selected for deletion; cleared,
                         // deleted or not-found rows are locked.
-                        chkElector.Enabled = ((eLogItemStatus == OBTAVEL.Common.AlertEventLog_Status.New) ||
-                            (eLogItemStatus == OBTAVEL.Common.AlertEventLog_Status.Acknowledged));
+                        chkElector.Enabled = ((eLogItemStatus == OBTAVEL.Common.AlertEventStatus.New) ||
+                            (eLogItemStatus == OBTAVEL.Common.AlertEventStatus.Acknowledged));
                     }
 
                 }
