@@ -10,6 +10,9 @@ namespace OBTAVEL.Web {
 		private int lang = 11;
 
 		public PsvDatabase pdb;
+		/// <summary>Set by the page: tells whether the client still waits for the report.</summary>
+		public Func<bool> _IsConnected;
+		bool IsConnected() { return _IsConnected == null || _IsConnected(); }
 
 		/// <summary>
 		/// simple class to keep tract of how many times a value is seen
@@ -30,7 +33,7 @@ namespace OBTAVEL.Web {
 			public SortedDictionary<int, int> sd= new SortedDictionary<int,int>();
 		}
 
-		public enum Views {Drum, Fuser, Belt, All}
+		public enum Views {Drum, Fuser, Belt, All, Drums = Drum, Fusers = Fuser, Belts = Belt}
 
 		/// <summary>
 		/// singleton object (for performance) to cache the varlog data, it will be accessed many times so it must be readily fetchable

@@ -1766,7 +1766,7 @@ namespace OBTAVEL.Web
         {
             TraceUtil.LogMessage("Processing Scheduled SuppliesLevels Report, SC_ID=" + sc_id);
 
-            var sd = Schedule.ReadById(pdbx, sc_id);
+            var sd = OBTAVEL.Common.Database.Schedule.ReadById(pdbx, sc_id);
             if (sd == null)
             {
                 w("Error: Schedule not found.");
@@ -1802,7 +1802,7 @@ namespace OBTAVEL.Web
             wTag("p", "Scheduled report for interval From: " + hf.detectedLowFrom + " To: " + hf.detectedLowTo);
             SendReportByEmail(false);
 
-            Schedule.Update_CompletedTo(pdbx, sc_id, hf.detectedLowTo.Value);
+            OBTAVEL.Common.Database.Schedule.Update_CompletedTo(pdbx, sc_id, hf.detectedLowTo.Value);
 
 
             TraceUtil.LogMessage("Completed Scheduled SuppliesLevels Report, SC_ID=" + sc_id);
@@ -1810,7 +1810,7 @@ namespace OBTAVEL.Web
         }
         private void ProcessTemplate(int sc_id)
         {
-            var sd = Schedule.ReadById(pdbx, sc_id);
+            var sd = OBTAVEL.Common.Database.Schedule.ReadById(pdbx, sc_id);
             if (sd == null)
             {
                 w("Error: Template not found.");

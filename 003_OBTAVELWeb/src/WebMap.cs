@@ -19,7 +19,8 @@ namespace OBTAVEL.Web
 
         public enum MapTypes
         {
-            zip, state
+            zip, state,
+            Cities = zip, States = state
         }
 
         /// <summary>
