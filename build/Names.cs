@@ -8,5 +8,8 @@
 // pending: global using PSVData = OBTAVEL.Common.OBTAVELData;
 // pending: global using PSVSubnet = OBTAVEL.Common.OBTAVELSubnet;
 // pending: global using OkiPjlDevice = OBTAVEL.Common.Accounting.VelrotroPjlDevice;
+// pending: global using OkiDevice = OBTAVEL.Common.Accounting.VelrotroDevice;
+// pending: global using VelrotroWeb = OBTAVEL.Common.OkiWeb;
+// pending: global using VelrotroWebStaticIP = OBTAVEL.Common.Web.OkiWebStaticIP;
 global using PSVReturn = OBTAVEL.Common.OBTAVELReturn;
 global using AlertEventLog_Status = OBTAVEL.Common.AlertEventStatus;
