@@ -109,6 +109,9 @@ namespace OBTAVEL.Web
             get { return PSVDataCache.Get(RS_ID, null); }
         }
 
+        /// <summary>The same data as d (the DPrint page's name for it).</summary>
+        protected PSVData dPSV { get { return d; } }
+
         public string q(string name)
         {
             return HttpContext.Current.Request[name];

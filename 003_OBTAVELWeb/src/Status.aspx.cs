@@ -7,7 +7,6 @@ using System.Text;
 
 using System.Collections;
 
-using pdbx = OBTAVEL.Common.Database.PrintingDB;
 
 using OBTAVEL.Common.Database;
 using OBTAVEL.Common.Database.SqlBuilding;
