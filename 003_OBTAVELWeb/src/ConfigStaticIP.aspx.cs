@@ -42,7 +42,7 @@ namespace OBTAVEL.Web
 			string sessCacheName = "dtSessionStart";
 			// get session time info
 			DateTime? dtSessionStart = Session[sessCacheName] as DateTime?;
-			if(db == null || ! dtSessionStart.HasValue || DateTime.Now.Subtract(dtSessionStart.Value).TotalMinutes > maxCacheTimeMinutes)
+			if(d == null || ! dtSessionStart.HasValue || DateTime.Now.Subtract(dtSessionStart.Value).TotalMinutes > maxCacheTimeMinutes)
 			{
 				ReloadPSVData();
 				Session[sessCacheName] = DateTime.Now;

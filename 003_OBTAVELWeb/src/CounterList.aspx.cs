@@ -450,7 +450,7 @@ namespace OBTAVEL.Web {
             // If the connection string can't be read, the whole site block comes back empty. That
             // includes the array declaration and the "All printers" option already in sb, so
             // arrSite[intRS_ID] is never defined for this site.
-            if (! OBTAVEL.Common.Engine.GetConnectionString(ref sConnect, ref DBVendor)) return "";
+            if (! OBTAVEL.Common.Engine.GetConnectionString(out sConnect, out DBVendor)) return "";
             using (PSVDB pdb = new PSVDB(sConnect, DBVendor)) {
                 if (blnShowGroups) {
                     sResult = OBTAVEL.Common.Engine.GetGroupsForDropDown(pdb, intRS_ID, strGroupString, SelectP_ID);

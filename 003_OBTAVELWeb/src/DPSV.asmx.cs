@@ -820,7 +820,7 @@ namespace OBTAVEL.Web
         {
             string connectionString = null;
             PSVCore.PSVDBType type = default(PSVCore.PSVDBType);
-            if (OBTAVEL.Common.Engine.GetConnectionString(ref connectionString, ref type))
+            if (OBTAVEL.Common.Engine.GetConnectionString(out connectionString, out type))
             {
                 return new OBTAVEL.Common.PSVDB(connectionString, type);
             }

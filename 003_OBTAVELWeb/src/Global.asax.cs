@@ -63,7 +63,7 @@ namespace OBTAVEL.Web
                 Application["TimeOutStatus"] = 1;
                 Application["TimeOutOther"] = 10;
                 Application["TimeOutSnmpGet"] = 2;
-                if (!Engine.GetConnectionString(ref sConn, ref dbType))
+                if (!Engine.GetConnectionString(out sConn, out dbType))
                     return;
                 using (OBTAVEL.Common.PSVDB db = new OBTAVEL.Common.PSVDB(sConn,dbType))
                 {

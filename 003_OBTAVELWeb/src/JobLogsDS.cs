@@ -250,7 +250,7 @@ namespace OBTAVEL.Web
 				ds.Tables[0].Columns.Add("Cost",typeof(double), " (Pages * " + dCostPerPage.ToString(CultureInfo.InvariantCulture) +" ) + (Sheets * " + dCostPerSheet.ToString(CultureInfo.InvariantCulture) +") " );
 
 				
-				int[] props = PsvConfig.ReportProperties;
+				var props = PsvConfig.ReportProperties;
 				foreach(int prop in props) 
 				{
 					ds.Tables[0].Columns.Add(PsvConfig.datadict.StringName(prop, 11));

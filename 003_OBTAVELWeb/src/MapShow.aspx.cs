@@ -239,7 +239,7 @@ namespace OBTAVEL.Web
                             pLocAddr = pLocAddr + ", " + pLocation;
                         if (strSite != "")
                             pLocAddr = pLocAddr + " [" + strSite + "]";
-                        OBTAVEL.Common.PSVPrinter pr = engine.GetPrinter(intID);
+                        OBTAVEL.Common.PSVPrinter pr = d.GetPrinter(intID);
                         strImage = "icons/" + GetStatusIcon(pr);
                     }
                     else

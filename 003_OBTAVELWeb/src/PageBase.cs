@@ -2681,7 +2681,7 @@ namespace OBTAVEL.Web
 
                 string gCon = null;
                 PSVDBType gDBType = default(PSVDBType);
-                if (!Engine.GetConnectionString(ref gCon, ref gDBType))
+                if (!Engine.GetConnectionString(out gCon, out gDBType))
                     return false;
                 using (PSVDB pdb = new PSVDB(gCon, gDBType))
                 {

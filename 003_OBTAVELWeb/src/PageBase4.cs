@@ -180,6 +180,11 @@ namespace OBTAVEL.Web
             return value;
         }
 
+        public DateTime? qdt(string name)
+        {
+            return qdt(name, null);
+        }
+
         public DateTime? qdt(string name, DateTime? defaultValue)
         {
             string s = q(name);

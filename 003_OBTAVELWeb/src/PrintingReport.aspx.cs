@@ -1,5 +1,5 @@
 using System;
-using Wutil = OBTAVEL.Common.Wutil;
+using Wutil = OBTAVEL.Web.Wutil;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;

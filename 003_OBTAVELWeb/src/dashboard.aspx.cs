@@ -470,7 +470,7 @@ namespace OBTAVEL.Web
 			return wm;
 		}
 
-		private string GetSupplyInfo(PSVCore.PSVPrinter p, SuppliesLevels.SupplyKeys sk, int pagesFilter, out int pagesLeft)
+		private string GetSupplyInfo(PSVPrinter p, SuppliesLevels.SupplyKeys sk, int pagesFilter, out int pagesLeft)
 		{
 			SuppliesLevels.DtValKey vLevel = SuppliesLevels.GetCurrentValue(p, sk.keyLevel);
 			pagesLeft = 0;
