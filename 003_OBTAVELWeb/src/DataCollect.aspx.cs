@@ -12,7 +12,7 @@ using DDK = PSVCore.DDK;
 
 using OBTAVEL.Common;
 using OBTAVEL.DataDict;
-using PSVCore.ObtavelDatabase;
+using static PSVCore.ObtavelDatabase;
 using PSVCore.Remoting;
 
 namespace OBTAVEL.Web

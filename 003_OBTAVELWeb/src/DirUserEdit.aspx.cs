@@ -10,6 +10,7 @@ namespace OBTAVEL.Web
  using System.Web.UI.HtmlControls;
  using System.Xml.Xsl;
  using System.Web.Services.Protocols;
+ using Common;
  using OBTAVEL.Common.Accounting;
  using PSVCore;
 

@@ -1795,7 +1795,7 @@ namespace OBTAVEL.Web
 
         protected void UpdatePrinterLastUpdate(int iP_ID, DateTime dt)
         {
-            Database.Tables.Printer.UpdatePrinterLastUpdate(iP_ID, dt);
+            OBTAVEL.Common.Database.Tables.Printer.UpdatePrinterLastUpdate(iP_ID, dt);
         }
 
         protected void UpdateVarVal(PSVPrinter p, int iKey, string sValue)
@@ -2497,7 +2497,7 @@ namespace OBTAVEL.Web
                             string netAccessText = "";
                             try
                             {
-                                var np = (PrinterDevice.Load(p.P_ID) as VelrotroDevice).GetSnmpSettings();
+                                var np = (PrinterDevice.Load(p.P_ID) as OBTAVEL.Common.Accounting.VelrotroDevice).GetSnmpSettings();
                                 switch (np.Mode)
                                 {
                                     case SnmpMode.SNMPv1:

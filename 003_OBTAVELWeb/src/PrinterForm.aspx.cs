@@ -211,7 +211,7 @@ namespace OBTAVEL.Web {
                 int iP_ID = 0;
                 DDK ddk;
                 using (PsvDatabase datap = EditionOption.Current.GetPsvDatabase()) {
-                    ddk = Database.Tables.Printer.SavePrinter(datap, d, sAddress, string.Empty, dsnmpData["1.3.6.1.4.1.2001.1.1.1.1.1.3530.0"].value, null, "IP", sMacAddr, dsnmpData["1.3.6.1.2.1.1.5.0"].value, dsnmpData["1.3.6.1.2.1.1.6.0"].value, 
+                    ddk = OBTAVEL.Common.Database.Tables.Printer.SavePrinter(datap, d, sAddress, string.Empty, dsnmpData["1.3.6.1.4.1.2001.1.1.1.1.1.3530.0"].value, null, "IP", sMacAddr, dsnmpData["1.3.6.1.2.1.1.5.0"].value, dsnmpData["1.3.6.1.2.1.1.6.0"].value, 
                         string.Empty, 0, 0, null, false, out p, out iP_ID);
                     switch (ddk) {
                         case DDK.MACaddressIsNullOrEmptyInSavePrinter:

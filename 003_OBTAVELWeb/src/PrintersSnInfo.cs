@@ -2,6 +2,7 @@ namespace OBTAVEL.Web {
 	using System;
 	using System.Collections.Generic;
 	using OBTAVEL.Common;
+	using PSVCore;
 
 	public class PrintersSnInfo {
 		public class PrinterInfo {

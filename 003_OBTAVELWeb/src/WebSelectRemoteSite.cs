@@ -1,5 +1,6 @@
 using System.Text;
 using PSVCore;
+using OBTAVEL.Common;
 using System.Web;
 
 namespace OBTAVEL.Web
