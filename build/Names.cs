@@ -1,10 +1,10 @@
 // Other names by which the web application (003) calls classes declared in the libraries (issue 3).
 // A line stays commented ("// pending: ") until its target class is in the build.
-// pending: global using PsvDatabase = PSVCore.ObtavelDatabase;
+global using PsvDatabase = PSVCore.ObtavelDatabase;
 // pending: global using OBTAVELPrinter = OBTAVEL.Common.PSVPrinter;
 // pending: global using OBTAVELVarKey = OBTAVEL.Common.PSVVarKey;
 // pending: global using ObtavelConfig = OBTAVEL.Common.PsvConfig;
-// pending: global using ObtavelCoreBase = PSVCore.PsvCoreBase;
+global using ObtavelCoreBase = PSVCore.PsvCoreBase;
 // pending: global using PSVData = OBTAVEL.Common.OBTAVELData;
 // pending: global using PSVSubnet = OBTAVEL.Common.OBTAVELSubnet;
 // pending: global using OkiPjlDevice = OBTAVEL.Common.Accounting.VelrotroPjlDevice;
