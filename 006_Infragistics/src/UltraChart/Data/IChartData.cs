@@ -1,6 +1,5 @@
 using System;
 
-using Infragistics.UltraChart.Shared.Data;
 
 namespace Infragistics.UltraChart.Data
 {

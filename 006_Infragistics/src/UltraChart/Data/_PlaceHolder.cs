@@ -3,7 +3,6 @@ namespace Infragistics.UltraChart.Data
     using System.ComponentModel;
     using System.Web.UI;
     using Infragistics.UltraChart.Resources.Appearance;
-    using Infragistics.UltraChart.Data.Serialization;
 
     /// <summary>
     /// Placeholder that lets the designer register the tag prefix for the Data namespace. It is

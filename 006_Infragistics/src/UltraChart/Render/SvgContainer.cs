@@ -20,6 +20,7 @@ using System.Web.UI;
 
 namespace Infragistics.UltraChart.Render
 {
+	using UltraChart = Infragistics.WebUI.UltraWebChart.UltraChart;
 	/// <summary>
 	/// Writes chart primitives into an SVG document.
 	/// </summary>

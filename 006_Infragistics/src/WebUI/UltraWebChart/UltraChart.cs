@@ -4116,7 +4116,7 @@ namespace Infragistics.WebUI.UltraWebChart
 		/// </summary>  
 		[ LocalizedCategory( "Web_SR_1" ), EditorBrowsable( EditorBrowsableState.Never ), DesignerSerializationVisibility( DesignerSerializationVisibility.Hidden ) ]
 		[ LocalizedDescription( "Win_SR_32" )]
-		[Editor( "Infragistics.WebUI.Shared.AboutDialogEditor, " + AssemblyRef.DesignAssemblyRef, typeof( System.Drawing.Design.UITypeEditor ) )]
+		[Editor( "Infragistics.WebUI.Shared.AboutDialogEditor, " + AssemblyRef.DesignAssembly, typeof( System.Drawing.Design.UITypeEditor ) )]
 		[DesignOnly( true ),ParenthesizePropertyName( true )]
         public object About
 		{

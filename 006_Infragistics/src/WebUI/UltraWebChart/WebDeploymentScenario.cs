@@ -16,7 +16,6 @@ using Infragistics.UltraChart.Core;
 using Infragistics.UltraChart.Core.Primitives;
 using Infragistics.UltraChart.Core.Layers;
 using Infragistics.UltraChart.Shared;
-using Infragistics.UltraChart.Mapping;
 using System.ComponentModel;
 using Infragistics.UltraChart.Render;
 

@@ -11,7 +11,6 @@ using Infragistics.UltraChart.Data;
 using Infragistics.UltraChart.Core;
 using Infragistics.UltraChart.Resources;
 using Infragistics.UltraChart.Resources.Appearance;
-using Infragistics.UltraChart.Versioning;
 using Infragistics.WebUI.Design;
 
 #endregion // Using directives

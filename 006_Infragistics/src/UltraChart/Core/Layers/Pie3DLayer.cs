@@ -17,7 +17,6 @@ using Infragistics.UltraChart.Shared.Styles;
 using Infragistics.UltraChart.Resources;
 using Infragistics.UltraChart.Resources.Appearance;
 using Infragistics.UltraChart.Core.ColorModel;
-using Infragistics.UltraChart.Core.Util.ExplicitLabeling;
 #endregion Using directives
 
 namespace Infragistics.UltraChart.Core.Layers

@@ -9,6 +9,9 @@ namespace Infragistics.UltraChart.Core.Primitives
 		HitTest				=	0x01,
 		Skin				=	0x02,
 		Tooltip				=	0x04,
+		Top					=	0x08,
+		Bottom				=	0x10,
+		Exterior			=	0x20,
 
 		/// <summary>
 		/// Stands apart from the low capability bits.

@@ -6,7 +6,6 @@ using Infragistics.UltraChart.Core.Primitives;
 using Infragistics.UltraChart.Shared.Styles;
 
 using Infragistics.UltraChart.Resources;
-using Infragistics.UltraChart.Serializer;
 using Infragistics.UltraChart.Resources.Appearance;
 using Infragistics.UltraChart.Core.Util;
 

@@ -7,8 +7,6 @@ using System.Collections;
 
 using Infragistics.UltraChart.Core;
 using Infragistics.UltraChart.Core.Primitives;
-using Infragistics.UltraChart.Core.Events;
-using Infragistics.UltraChart.Core.Layout;
 using Infragistics.UltraChart.Core.Util;
 using Infragistics.UltraChart.Shared;
 using Infragistics.UltraChart.Shared.Events;
@@ -18,8 +16,6 @@ using Infragistics.UltraChart.Resources.Appearance;
 
 using Infragistics.UltraChart.Render.ActiveImage;
 
-using Infragistics.UltraChart.Serializer;
-using Infragistics.Shared;
 
 namespace Infragistics.UltraChart.Render.ActiveImage
 {
