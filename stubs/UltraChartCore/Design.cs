@@ -1,4 +1,4 @@
-// Plain stand-in for the design-time side of the chart engine core (a renderer, not rebuilt):
+// Plain stand-in for the chart engine core (a renderer, not rebuilt): its design-time side,
 // the type editors, dialogs and proxies that the chart control's designer and attributes name.
 // The proxies load the separate design assembly by name through reflection; where that assembly
 // is missing they report Error and the load failure's Message.
@@ -58,16 +58,30 @@ namespace Infragistics.UltraChart.Resources.Editor
 
 		protected DesignAssemblyProxy() { }
 
-		protected void Create(string assemblyName, string typeName, Type[] types, object[] args)
+		/// <summary>Makes the instance with the constructor of typeName that takes types, or,
+		/// when factory is given, with that static method of typeName.</summary>
+		protected void Create(string assemblyName, string typeName, string factory, Type[] types, object[] args)
 		{
 			try
 			{
 				Assembly asm = Assembly.Load(assemblyName);
 				Type t = asm.GetType(typeName, true);
-				ConstructorInfo ci = t.GetConstructor(types ?? Type.EmptyTypes);
-				if (ci == null)
-					throw new MissingMethodException(typeName, ".ctor");
-				this.instance = ci.Invoke(args ?? new object[0]);
+				if (factory != null)
+				{
+					MethodInfo mi = t.GetMethod(factory, BindingFlags.Public | BindingFlags.Static, null, types, null);
+					if (mi == null)
+						throw new MissingMethodException(typeName, factory);
+					this.instance = mi.Invoke(null, args);
+				}
+				else
+				{
+					ConstructorInfo ci = t.GetConstructor(types ?? Type.EmptyTypes);
+					if (ci == null)
+						throw new MissingMethodException(typeName, ".ctor");
+					this.instance = ci.Invoke(args ?? new object[0]);
+				}
+				if (this.instance == null)
+					this.message = typeName + " gave no instance.";
 			}
 			catch (Exception ex)
 			{
@@ -97,7 +111,7 @@ namespace Infragistics.UltraChart.Resources.Editor
 	{
 		public ChartWizardProxy(string assemblyName)
 		{
-			Create(assemblyName, "Infragistics.UltraChart.Design.ChartWizard", Type.EmptyTypes, null);
+			Create(assemblyName, "Infragistics.UltraChart.Design.ChartWizard", null, Type.EmptyTypes, null);
 		}
 
 		public void ShowDialog(IChartComponent component, bool outOfBox)
@@ -110,7 +124,7 @@ namespace Infragistics.UltraChart.Resources.Editor
 	{
 		public ChartDesignerDialogProxy(string assemblyName, Type[] types, object[] args)
 		{
-			Create(assemblyName, "Infragistics.UltraChart.Design.ChartDesignerDialog", types, args);
+			Create(assemblyName, "Infragistics.UltraChart.Design.ChartDesignerDialog", null, types, args);
 		}
 
 		public void ShowDialog()
@@ -123,12 +137,7 @@ namespace Infragistics.UltraChart.Resources.Editor
 	{
 		public DesignHelperProxy(string assemblyName, string typeName, string factory, Type[] types, object[] args)
 		{
-			Create(assemblyName, typeName, Type.EmptyTypes, null);
-			if (!Error)
-			{
-				try { Call(factory, args); }
-				catch (Exception) { }
-			}
+			Create(assemblyName, typeName, factory, types, args);
 		}
 
 		public bool IsXMLNSAttributePresent

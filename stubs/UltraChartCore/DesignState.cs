@@ -1,5 +1,5 @@
-// Plain stand-in for the chart engine core's design and state helpers (a renderer, not
-// rebuilt): the view state of the chart control (UltraWebChartDVS, DVS), the preset serializer,
+// Plain stand-in for the chart engine core (a renderer, not rebuilt): its design and state
+// helpers: the view state of the chart control (UltraWebChartDVS, DVS), the preset serializer,
 // the layout dialog, the about box and the designer's action list. View state and presets are
 // the control's public settings of plain types (text, numbers, enums, colours), reached by
 // dotted property paths through its appearance objects.

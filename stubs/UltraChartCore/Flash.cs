@@ -89,8 +89,6 @@ namespace Infragistics.UltraChart.Render.Flash
 	{
 		private bool buttonOpen;
 
-		internal bool ButtonOpen { get { return this.buttonOpen; } }
-
 		internal void OpenButton() { this.buttonOpen = true; }
 
 		internal void CloseButton() { this.buttonOpen = false; }

@@ -35,37 +35,15 @@ namespace Infragistics.UltraChart.Render
 
 		public void Dispose() { }
 
-		/// <summary>A pen of the colour and width that draws the line style's dashes and caps.</summary>
+		/// <summary>A pen of the colour and width that draws the line style's dashes.</summary>
 		public static Pen GetLinePen(Color color, int width, LineStyle style)
 		{
 			Pen pen = new Pen(color, Math.Max(1, width));
 			if (style == null)
 				return pen;
-			switch (style.DrawStyle)
-			{
-				case LineDrawStyle.Dash: pen.DashStyle = DashStyle.Dash; break;
-				case LineDrawStyle.Dot: pen.DashStyle = DashStyle.Dot; break;
-				case LineDrawStyle.DashDot: pen.DashStyle = DashStyle.DashDot; break;
-				case LineDrawStyle.DashDotDot: pen.DashStyle = DashStyle.DashDotDot; break;
-			}
-			pen.StartCap = Cap(style.StartStyle);
-			pen.EndCap = Cap(style.EndStyle);
+			if (style.DrawStyle == LineDrawStyle.Dot)
+				pen.DashStyle = DashStyle.Dot;
 			return pen;
-		}
-
-		private static LineCap Cap(LineCapStyle s)
-		{
-			switch (s)
-			{
-				case LineCapStyle.Round: return LineCap.Round;
-				case LineCapStyle.Square: return LineCap.Square;
-				case LineCapStyle.Triangle: return LineCap.Triangle;
-				case LineCapStyle.RoundAnchor: return LineCap.RoundAnchor;
-				case LineCapStyle.SquareAnchor: return LineCap.SquareAnchor;
-				case LineCapStyle.DiamondAnchor: return LineCap.DiamondAnchor;
-				case LineCapStyle.ArrowAnchor: return LineCap.ArrowAnchor;
-				default: return LineCap.Flat;
-			}
 		}
 
 		private static Color FillOf(PaintElement pe) { return Color.FromArgb(Math.Min((int)pe.FillOpacity, (int)pe.Fill.A), pe.Fill); }
@@ -149,19 +127,14 @@ namespace Infragistics.UltraChart.Render
 		{
 			if (ps.points == null)
 				return;
-			int size = ps.iconSize == SymbolIconSize.Small ? 3 : ps.iconSize == SymbolIconSize.Large ? 7 : 5;
+			const int size = 5;
 			foreach (DataPoint dp in ps.points)
 			{
 				if (dp == null)
 					continue;
 				Rectangle r = new Rectangle(dp.point.X - size, dp.point.Y - size, 2 * size, 2 * size);
 				using (Brush brush = new SolidBrush(StrokeOf(dp.PE)))
-				{
-					if (ps.icon == SymbolIcon.Square)
-						this.G.FillRectangle(brush, r);
-					else
-						this.G.FillEllipse(brush, r);
-				}
+					this.G.FillEllipse(brush, r);
 			}
 		}
 

@@ -1,5 +1,5 @@
-// Plain stand-in for the licence classes that the chart control's own files name (the chart
-// engine core is a renderer, not rebuilt). UltraLicenseProvider reads what the component's
+// Plain stand-in for the chart engine core (a renderer, not rebuilt): the licence classes that
+// the chart control's own files name. UltraLicenseProvider reads what the component's
 // UltraLicenseAttribute states and gives a licence only while every product it names is within
 // its terms: a beta edition past its end date is refused. There is no key and no setting.
 using System;
@@ -24,8 +24,6 @@ namespace Infragistics.WebUI.Shared
 		}
 
 		public string Name { get { return this.name; } }
-
-		public ProductType ProductType { get { return this.productType; } }
 
 		/// <summary>True while the product may be used on the given day.</summary>
 		public abstract bool IsValidOn(DateTime day);

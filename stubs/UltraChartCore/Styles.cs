@@ -12,29 +12,29 @@ namespace Infragistics.UltraChart.Shared.Styles
 	}
 
 	public enum AxisRangeType { Automatic, Custom }
-	public enum AxisTickStyle { Percentage, DataInterval, Smart, SpecifiedValue }
+	public enum AxisTickStyle { Percentage, Smart, SpecifiedValue }
 	public enum NumericAxisType { Linear, Logarithmic }
 	public enum TitleLocation { Top, Left, Right, Bottom }
-	public enum TextOrientation { Horizontal, VerticalLeftFacing, VerticalRightFacing, Custom }
-	public enum LineDrawStyle { Solid, Dash, Dot, DashDot, DashDotDot }
-	public enum LineCapStyle { NoAnchor, Flat, Square, Round, Triangle, RoundAnchor, SquareAnchor, DiamondAnchor, ArrowAnchor }
+	public enum TextOrientation { Horizontal, VerticalLeftFacing, VerticalRightFacing }
+	public enum LineDrawStyle { Solid, Dot }
+	public enum LineCapStyle { NoAnchor }
 	public enum AxisNumber { X_Axis, Y_Axis, Z_Axis, X2_Axis, Y2_Axis, Z2_Axis }
-	public enum RulerGenre { Numeric, Time }
-	public enum SupportedImageType { Bmp, Jpeg, Png, Tiff, Gif }
+	public enum RulerGenre { Numeric }
+	public enum SupportedImageType { Bmp, Jpeg, Png, Tiff }
 	public enum RenderingType { Image, Svg, Flash }
-	public enum GradientStyle { None, Horizontal, Vertical, ForwardDiagonal, BackwardDiagonal, Circular }
+	public enum GradientStyle { None }
 	public enum ScriptLanguage { JavaScript, VBScript }
 	public enum CacheLevel { ImageLevelCache, LayerLevelCache, AdornmentLayerCache }
 	public enum ImageFitStyle { Centered, StretchedFit }
 	public enum ImageDeploymentScenario { FileSystem, Session, File }
-	public enum PresetType { All, Appearance }
-	public enum SymbolIcon { Circle, Square }
-	public enum SymbolIconSize { Small, Medium, Large }
+	public enum PresetType { All }
+	public enum SymbolIcon { Circle }
+	public enum SymbolIconSize { Medium }
 	public enum TooltipDisplay { Never, MouseMove, MouseClick }
-	public enum TooltipFormat { None, DataValue, Custom }
-	public enum TooltipOverflow { None, ClientArea }
+	public enum TooltipFormat { None, DataValue }
+	public enum TooltipOverflow { None }
 	public enum SliceLabelStyle { None, Custom }
 	public enum LabelRenderLocation { ChartLayer }
-	public enum NullHandling { Zero, DontPlot }
-	public enum HeatMapRenderQuality { Low, Medium, High }
+	public enum NullHandling { Zero }
+	public enum HeatMapRenderQuality { Medium }
 }
