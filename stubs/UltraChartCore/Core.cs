@@ -121,15 +121,15 @@ namespace Infragistics.UltraChart.Core
 
 		public void Invalidate() { this.dirty = true; }
 
-		/// <summary>Drops the bound data; the chart then shows no data until DataBind.</summary>
+		/// <summary>The design-time sample is made afresh at each draw; this marks the chart for redrawing.</summary>
 		public void ResetDemoData()
 		{
 			this.dirty = true;
 		}
 
+		/// <summary>The stand-in draws a composite chart with the one chart layer of its type.</summary>
 		public void InitializeLayersAndLegendsForCompositeChart()
 		{
-			this.chartLayer = CreateChartLayer(this.chartType);
 			RegisterLayers();
 		}
 
