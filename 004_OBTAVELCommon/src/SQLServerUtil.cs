@@ -1,3 +1,4 @@
+global using SvcAPI = OBTAVEL.Common.LookupNetworkService;
 using System;
 using System.IO;
 using System.Data;

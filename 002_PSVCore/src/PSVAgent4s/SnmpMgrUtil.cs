@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using PSVCore;
 using System.Threading;
-using PSVCore.Printing.SpConfigXml;
+using static PSVCore.Printing.SpConfigXml;
 using nsoftware.IPWorksSSNMP;
 
 namespace PSVAgent4s

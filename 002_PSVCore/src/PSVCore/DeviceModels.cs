@@ -1,3 +1,4 @@
+using System;
 namespace PSVCore
 {
     public class DeviceModels

@@ -1,3 +1,4 @@
+global using RegistryKeys = PSVCore.RegistryUtility.RootKey;
 using System;
 using Microsoft.Win32;
 

@@ -28,5 +28,20 @@ namespace PSVCore
                 return MacAddress;
             }
         }     
+
+        /// <summary>
+        /// An id of this computer: the MAC address of its first working network adapter (not the
+        /// loopback), without separators.
+        /// </summary>
+        public static string GetCompId()
+        {
+            foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (nic.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback
+                    && nic.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up)
+                    return nic.GetPhysicalAddress().ToString();
+            }
+            return string.Empty;
+        }
     }
 }

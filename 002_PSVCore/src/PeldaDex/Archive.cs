@@ -401,7 +401,7 @@ namespace Archive {
             w("Importing trimmed logs ...");
             
             TsvxArchive adin = new TsvxArchive(archiveFolder);
-            SqlBulkInsert sb = new SqlBulkInsert() { datatab = TrimVarLogs.GetVarLogTable(), sqlConn = (SqlConnection) pdb.conn };
+            SqlBulkInsert sb = new SqlBulkInsert() { datatab = TrimVarLogs.GetVarLogTable(), sqlConn = (SqlConnection) pdb.Connection };
             int countAdd = 0;
             foreach (FileInfo fi in adin.GetArchiveFiles()) {
 	            w("Processing " + fi.Name.Replace(TsvxArchive.prefix, "").Replace(TsvxArchive.fileExt, "") + " ... ");
@@ -519,7 +519,7 @@ namespace Archive {
             int ktnow = dtnow.Year * 100 + dtnow.Month;
             try {
                 // Separate connection so the table can be read while updates happen.
-                using (ObtavelDatabase pdb = EditionOption.NewObtavelDatabase()) { // separate connection so can read while update happens
+                using (ObtavelDatabase pdb = EditionOption.NewPsvDatabase()) { // separate connection so can read while update happens
                     pdb.DotSql.Select.All.From.Tbl("VarLog").GetReader();
                     while (pdb.Read()) {
                         wProgress("...");

@@ -443,7 +443,7 @@ namespace OBTAVEL.Common
                     finally
                     {
                         if (bc != null)
-                            bc.Dispose();
+                            ((IDisposable)bc).Dispose();
                     }
                      
                 } // foreach

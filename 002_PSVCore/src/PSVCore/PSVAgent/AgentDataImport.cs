@@ -176,7 +176,7 @@ namespace PSVCore.PSVAgent
             var ud = new DbSchemaUpdator();
             ud.LoadSchemaCSharpCallback += LoadSchema;
             ud.SynchronizeSchemas(PSVDBType.CSharp, null, PSVDBType.MsAccess,
-                PSVAgentEditionOption.DbConnectionString, forceSynchronizeOff: true, runValidation: false);
+                PSVAgentEditionOption.DbConnectionString);
         }
 
         private static DbSchema LoadSchema(PSVDBType dbType)

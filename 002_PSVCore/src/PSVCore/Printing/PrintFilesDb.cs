@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using PSVCore.PSVAgent;
-using Dratelio.Data.Common;
 using System.Xml;
 using System.Data.Common;
 
@@ -219,6 +218,16 @@ namespace PSVCore.Printing
         {
             TraceUtil.LogMessage("Canceling print file: " + id);
             ChangeJobStatusAndUpdateP_ID(id, status_canceled, string.Empty);
+        }
+        /// <summary>
+        /// Cancels the user's waiting jobs for the model and returns how many.
+        /// </summary>
+        public static int CancelPrintJobs(string UserName, string Device_Name)
+        {
+            List<PrintFileJob> jobs = UserModelPrintFiles(UserName, Device_Name);
+            foreach (PrintFileJob job in jobs)
+                CancelPrintFile(job.id);
+            return jobs.Count;
         }
         public static void PrintFileNotFound(int id)
         {

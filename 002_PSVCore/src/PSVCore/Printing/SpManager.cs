@@ -299,7 +299,7 @@ namespace PSVCore.Printing
             }
             else
             {
-                if (dui.Status != DirUserInfo.UserStatus.Active)
+                if (dui.Status != DirUserInfo.Statuses.Active)
                 {
                     wInstLog("DirUserInfo Status is not Active");
                     success_msg_prefix = "Inactive: ";
@@ -516,7 +516,7 @@ namespace PSVCore.Printing
             if (spDevInfo != null)
             {
                 lock (spDevInfoLock)
-                    shouldRelease = spDevInfo.DeviceIsResponding(address) && spDevInfo.IsOkiDevice(address);
+                    shouldRelease = spDevInfo.DeviceIsResponding(address) && spDevInfo.IsVelrotroDevice(address);
             }
             return shouldRelease;
         }

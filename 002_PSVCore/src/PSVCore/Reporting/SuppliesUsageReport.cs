@@ -5,9 +5,8 @@ using System.Web;
 using System.Web.UI;
 using System.Xml;
 
-using PSVCore.Scheduling;
+using static PSVCore.Reporting.Scheduling;
 
-using PSVReporter;
 
 namespace PSVCore.Reporting
 {
@@ -345,7 +344,7 @@ namespace PSVCore.Reporting
 			EmailUtil.SendEmailWithAttachments(pdb, ud.Email, SN(DDK.PSVOnline) + " " + SN(DDK.Supplies_Usage), sSubject, objAttachments, ud.ID);
 		}
 
-		public static void ProcessSchedule(PSVCore.Scheduling.Schedule2 sch)
+		public static void ProcessSchedule(Scheduling.Schedule2 sch)
 		{
 			SuppliesUsageReport sur = new SuppliesUsageReport();
 			sur.sSelectedModel = sch.GetOptionStr("Model");

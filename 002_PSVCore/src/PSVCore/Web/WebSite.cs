@@ -2,7 +2,6 @@ using System;
 using System.DirectoryServices;
 using System.Net;
 
-using PSVCore.PsvAdmin;
 
 namespace PSVCore.Web
 {

@@ -13,7 +13,7 @@ namespace PSVCore.Windows
         /// </summary>
         public static void AddPrintQueuesToXml(XmlDocument xd)
         {
-            foreach (var dQueue in PSVCore.Windows.PQDPSetup.EnumPrintQueues())
+            foreach (var dQueue in PSVCore.PQDPSetup.EnumPrintQueues())
             {
                 xd.DocumentElement.AppendChild(xd.CreateWhitespace("\r\n"));
 

@@ -9,6 +9,11 @@ namespace PSVCore.Web
 {
     public class HTTPUtil
     {
+        public static string PostData(string sUrl, string sContentType, string sData)
+        {
+            return PostData(sUrl, sContentType, sData, null, null);
+        }
+
         public static string PostData(string sUrl, string sContentType, string sData, int? iTimeoutSeconds, NameValueCollection headers)
         {
             return PostData(sUrl, sContentType, sData, iTimeoutSeconds, headers, HttpProxyConfig.Default);

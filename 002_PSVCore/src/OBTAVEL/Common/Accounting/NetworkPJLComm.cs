@@ -12,7 +12,7 @@ namespace OBTAVEL.Common.Accounting
         {
             m_strIPAddress = strIPAddress;
             m_strManufacturer = strManufacturer;
-            if (NetUtil.IsIPFormated(strIPAddress))
+            if (PSVCore.Common.NetUtil.IsIPFormated(strIPAddress))
             {
                 m_eProtocol = PrinterProtocol.IP;
             }

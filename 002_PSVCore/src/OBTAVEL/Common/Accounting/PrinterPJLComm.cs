@@ -1,4 +1,3 @@
-using PSVCore.Management;
 using PSVCore;
 using PSVCore.Common;
 using System.Management;
