@@ -149,5 +149,6 @@ namespace OBTAVEL.Common
         public const int PJL = 2;
         public const int SNMP = 3;
         public const int English = 11;
+        public const int DEFAULT_ID = English;
     }
 }

@@ -304,6 +304,7 @@ namespace OBTAVEL.Common
             Active,
             Disabled,
             Inactive,
+            Deleted = Disabled,
         }
 
         // Types
@@ -354,6 +355,11 @@ namespace OBTAVEL.Common
         public static int iStatusActive = (int)Statuses.Active;
         public static int iStatusDisabled = (int)Statuses.Disabled;
         public static int iStatusInactive = (int)Statuses.Inactive;
+        public static int iStatusDeleted = (int)Statuses.Deleted;
+
+        // Types
+        public static int iTypePrinter = (int)Types.Printer;
+        public static int iTypeGroup = (int)Types.Group;
 
         public static DateTime dt0 = new DateTime(2000, 1, 1);
 

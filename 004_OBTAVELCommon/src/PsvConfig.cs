@@ -1611,7 +1611,7 @@ namespace OBTAVEL.Common
                     _IsEntEditionEnabled = IsEnt || IsLegacyKey;
                     // Enterprise is also enabled when the local agent config has a non-empty TE
                     // and a TD above zero.
-                    if (_IsEntEditionEnabled == false && !String.IsNullOrEmpty(PSVAgent.Local.TE) && PSVAgent.Local.TD > 0)
+                    if (_IsEntEditionEnabled == false && !String.IsNullOrEmpty(PSVAgentConfig.Local.TE) && PSVAgentConfig.Local.TD > 0)
                         _IsEntEditionEnabled = true;
                 }
                 return _IsEntEditionEnabled.Value;

@@ -367,6 +367,7 @@ namespace PSVCore
         /// </summary>
         SNMP_Community = 1899,
         SNMP_Read_Community = 4332,
+        SnmpGetCommunity = SNMP_Read_Community,
         SNMP_Prompt_Specify_Read_Community = 4322,
         SNMP_Write_Community = 4319,
         SNMP_Prompt_Specify_Write_Community = 4323,
@@ -681,13 +682,20 @@ namespace PSVCore
         Return_Status_When_Offline = 4489,
         Restart_Printer = 4490,
         Use_IE_Proxy_Settings = 4491,
+        iKeyUseIEProxySettings = Use_IE_Proxy_Settings,
         Auto_Detect_Proxy = 4492,
+        EmailServerProxyAutoDetect = Auto_Detect_Proxy,
         Use_Proxy_Server = 4493,
+        EmailServerProxyEnabled = Use_Proxy_Server,
         Proxy_Address = 4494,
+        EmailServerProxyAddress = Proxy_Address,
         Proxy_Port = 4495,
+        EmailServerProxyPort = Proxy_Port,
         Read_Only_Mode = 4497,
         Include_Device_status = 4498,
+        iKeyIncludeStatus = Include_Device_status,
         Include_Addresses = 4499,
+        iKeyIncludeAddresses = Include_Addresses,
         Configured = 4501,
         Scan_Profiles = 4503,
         Scan_Documents = 4504,
@@ -854,6 +862,7 @@ namespace PSVCore
         Pinging_Status = 4668,
         Ping_Responding = 4678,
         USE_VLI_Tables = 4686,
+        iKeyUsingVLI = USE_VLI_Tables,
         WinJobLogsReport = 4687,
         P_ID = 1878,
         Individual_Email_for_Every_Event = 4688,
@@ -937,6 +946,8 @@ namespace PSVCore
         DevJobLogs_Configuration = 5216,
         Color_Control_Tool = 5219,
         Color_Mode = 5220,
+        // The toner "replaced" threshold that PsvConfig.TonerReplacedValue reads.
+        iKeyToReplacedValue = 9003,
     }
 
 

@@ -698,7 +698,7 @@ namespace PSVCore
         /// <param name="tableName">The name of the table.</param>
         /// <param name="fields">An array of DbField objects containing the field name and values for the SQL insert query.</param>
         /// <returns></returns>
-        public DotSqlBuilder Insert(string tableName, object[] fields)
+        public DotSqlBuilder Insert(string tableName, params object[] fields)
         {
             return DotSql.Util.Insert(tableName, fields);
         }
@@ -708,7 +708,7 @@ namespace PSVCore
             fields.CopyTo(fieldsArray, 0);
             return DotSql.Util.Insert(tableName, fieldsArray);
         }
-        public DotSqlBuilder Update(string tableName, object[] fields)
+        public DotSqlBuilder Update(string tableName, params object[] fields)
         {
             return DotSql.Util.Update(tableName, fields);
         }

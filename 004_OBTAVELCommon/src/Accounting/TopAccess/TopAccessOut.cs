@@ -76,4 +76,20 @@ namespace OBTAVEL.Common.Accounting.TopAccess
         Spanish = 4,
         Italian = 5,
     }
+
+    /// <summary>
+    /// The energy saver timers of the admin setup page (SELENERGYCLEAR, SELENERAGYPOWERSAVE,
+    /// SELENAGYPOWEROFF): each holds the number the page's list selects and posts back.
+    /// </summary>
+    public enum AutoClear
+    {
+    }
+
+    public enum AutoPowerSave
+    {
+    }
+
+    public enum AutoShutOff
+    {
+    }
 }
