@@ -104,7 +104,7 @@ namespace OBTAVEL.Common
             {
                 // A new connection is opened for each call and disposed after code runs, even if
                 // it throws.
-                using (ObtavelDatabase pdb = EditionOption.NewObtavelDatabase())
+                using (ObtavelDatabase pdb = EditionOption.NewPsvDatabase())
                 {
                     code(pdb);
                 }

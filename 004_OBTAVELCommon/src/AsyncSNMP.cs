@@ -444,7 +444,7 @@ namespace OBTAVEL.Common
 						return;
 
 					string caAOutput = null;
-					using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+					using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
 					{
 						if (p.Model == "MC560")
 						{
@@ -928,7 +928,7 @@ namespace OBTAVEL.Common
 		}
 		public IEnumerable<OBTAVELPrinter> SnmpQueryDB(IEnumerable<OBTAVELPrinter> aOBTAVELPrinters, IEnumerable<int> aKeys)
 		{
-			using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+			using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
 			{
 				foreach (OBTAVELPrinter p in this.SnmpQuery(aOBTAVELPrinters, aKeys))
 					if (this.VerifyDeviceIsSame(pdb, p))

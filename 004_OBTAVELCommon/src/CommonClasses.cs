@@ -110,7 +110,7 @@ namespace OBTAVEL.Common
             // calls return the cached null.
             if (!dPrinters.ContainsKey(iP_ID))
             {
-                using (var pdb = EditionOption.NewObtavelDatabase())
+                using (var pdb = EditionOption.NewPsvDatabase())
                 {
                     dPrinters[iP_ID] = GetPrinterFromDb(iP_ID, pdb);
                 }
@@ -354,7 +354,7 @@ namespace OBTAVEL.Common
             ObtavelDatabase pdb = null;
             try
             {
-                pdb = isTemp ? EditionOption.NewObtavelDatabase() : pdb1;
+                pdb = isTemp ? EditionOption.NewPsvDatabase() : pdb1;
 
                 if (bRecreate || _dPrinters == null)
                     _dPrinters = new SortedDictionary<int, OBTAVELPrinter>();
@@ -420,7 +420,7 @@ namespace OBTAVEL.Common
                 var dt = p.LastRespondedDt;
                 if (dt != DateTime.MinValue && dt < dtCheck)
                 {
-                    TraceUtil.LogMessage("Seting device inactive, P_ID=" + p.P_ID + ", " + p.Title + " Last Responded: " + dt.DateTimeStr());
+                    TraceUtil.LogMessage("Seting device inactive, P_ID=" + p.P_ID + ", " + p.Title + " Last Responded: " + DateTimeUtil.DateTimeStr(dt));
                     p.Status = OBTAVELPrinter.iStatusInactive;
                 }
             }

@@ -323,7 +323,7 @@ namespace OBTAVEL.Common
         /// </summary>
         public static string UsersEmails(int UserID)
         {
-            using (PSVCore.ObtavelDatabase pdb = PSVCore.EditionOption.NewObtavelDatabase())
+            using (PSVCore.ObtavelDatabase pdb = PSVCore.EditionOption.NewPsvDatabase())
             {
                 var userEmails = GetEmailsOfUsers(UserID, pdb);
                 return userEmails == null? null: userEmails.Join(",");

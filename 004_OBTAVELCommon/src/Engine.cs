@@ -4,6 +4,7 @@ namespace OBTAVEL.Common
     using nsoftware.IPWorks;
     using PSVCore;
     using PSVCore.Common;
+    using NetUtil = PSVCore.Common.NetUtil;
     using OBTAVEL.DataDict;
     using System;
     using System.Collections;

@@ -45,7 +45,7 @@ namespace OBTAVEL.Common
             {
                 lPViews = new List<PView>();
 
-                using (ObtavelDatabase pdb = EditionOption.NewObtavelDatabase())
+                using (ObtavelDatabase pdb = EditionOption.NewPsvDatabase())
                 {
                     pdb.DotSql.Select.All.From.Tbl(TableName).GetReader();
                     while (pdb.Read())

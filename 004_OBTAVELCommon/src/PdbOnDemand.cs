@@ -18,7 +18,7 @@ namespace OBTAVEL.Common
 			{
 				if (_pdb == null) 
 				{
-					_pdb = PSVCore.EditionOption.NewObtavelDatabase();
+					_pdb = PSVCore.EditionOption.NewPsvDatabase();
 				}
 				return _pdb; 
 			} 

@@ -28,7 +28,7 @@ namespace OBTAVEL.Common
         /// </summary>
         public static void SaveReceivedData(string strCompressedData, int iRS_ID)
         {
-            using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+            using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
             {
                 // The ID is taken before the insert; two concurrent saves depend on GetNextID to
                 // avoid reusing it.
@@ -50,7 +50,7 @@ namespace OBTAVEL.Common
             TraceUtil.InstanceLogTrace("ProcessSiteData: Called");
             try
             {
-                using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+                using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
                 {
                     //get the new data
                     pdb.DotSql.Select.All.From.Tbl(sTable)
@@ -62,7 +62,7 @@ namespace OBTAVEL.Common
                         int iID = pdb.ReadInt0("ID");
                         // A second connection does the updates and import because pdb still holds
                         // the open reader.
-                        using (ObtavelDatabase dbEp = EditionOption.Current.GetObtavelDatabase())
+                        using (ObtavelDatabase dbEp = EditionOption.Current.GetPsvDatabase())
                         {
                             string strData = pdb.ReadStrE("Data");
 

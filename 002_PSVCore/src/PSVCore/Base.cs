@@ -948,6 +948,11 @@ namespace PSVCore
         Color_Mode = 5220,
         // The toner "replaced" threshold that PsvConfig.TonerReplacedValue reads.
         iKeyToReplacedValue = 9003,
+        // The data dictionary condition and key that Models checks (MJL option board, B6500
+        // toner levels). Their numbers are not given anywhere in this code; these two are
+        // unused ones and must equal the data dictionary's own.
+        COND_Models_Option_Board = 9201,
+        KEY_B6500_Toner_remaining_level = 9202,
     }
 
 
@@ -977,7 +982,9 @@ namespace PSVCore
     public enum DbAuthenticationType
     { 
         WindowsAuthentication,
-        UserNameAndPassword
+        UserNameAndPassword,
+        Windows = WindowsAuthentication,
+        SQL = UserNameAndPassword
     }
 
     /// <summary>

@@ -1743,7 +1743,7 @@ namespace PSVCore
         /// <summary>
         /// SaveType is independent of ExecMethod; SqlParams.Exec only dispatches on ExecMethod.
         /// </summary>
-        public enum SaveType { Insert, Update }
+        public enum SaveType { Insert, Update, INSERT = Insert, UPDATE = Update }
         public enum ExecMethod { Insert, Update, Delete, Unknown }
 
     }

@@ -271,7 +271,7 @@ namespace OBTAVEL.Common.Accounting
             // Runs for every model, even when nothing was collected. It stores the page count that
             // triggered this job, so the next SNMP poll compares against it and does not queue the
             // device again.
-            using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+            using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
             {
                 objPrinter.p.SaveVarVal(pdb, (int)DataDictionary.JADeviceJobCount, objPrinter.CurrentPageCount, objPrinter.dtCollection);
             }

@@ -43,7 +43,7 @@ namespace OBTAVEL.Common.Accounting
             SortedDictionary<int, Dictionary<string, string>> dLogEntries = null;
             OutputManagementJobLogsInstance job = null;
 
-            using (ObtavelDatabase pdb = EditionOption.NewObtavelDatabase())
+            using (ObtavelDatabase pdb = EditionOption.NewPsvDatabase())
             {
                 // get last time logs were collected. filter by that.
                 int nLastRegTimeVarKey = OBTAVELVarKey.GetOrAddVarKey(pdb, "OutputManagement", "LastRegisteredTime");

@@ -11,8 +11,9 @@ namespace OBTAVEL.Common
     /// <summary>
     /// A managed print device as the accounting and scanning code sees it: the printer's row
     /// (P_ID, model, address, MAC address), its stored admin password and how the software manages
-    /// it (setting 4270). Load picks the class from the model: TOSHIBA/e-STUDIO models are
-    /// TopAccess devices, Xerox models Xerox devices, all others Velrotro (PJL) devices.
+    /// it (setting 4270). Load picks the class from the model: Models.TopAccessModels and TOSHIBA
+    /// models are TopAccess devices, Models.XeroxModels and Xerox models Xerox devices, all others
+    /// Velrotro (PJL) devices.
     /// </summary>
     public abstract class PrinterDevice
     {
@@ -50,7 +51,7 @@ namespace OBTAVEL.Common
         /// <summary> Stores a password that the device now uses, as valid. </summary>
         protected void SavePassword(string password)
         {
-            using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+            using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
             {
                 PSVDataCache.Get().GetPrinter(_P_ID).SavePasswordStatus(pdb, PSVPrinter.PasswordStatuses.Valid, password);
             }
@@ -64,7 +65,7 @@ namespace OBTAVEL.Common
         {
             get
             {
-                using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+                using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
                 {
                     string value = VarValLog.GetVarValue(pdb, _P_ID, 4270);
                     if (value == "true")
@@ -95,9 +96,9 @@ namespace OBTAVEL.Common
         {
             bool scan = requiredInterface == typeof(IScanDevice);
             string model = p.Model ?? string.Empty;
-            if (model.IndexOf("TOSHIBA", StringComparison.OrdinalIgnoreCase) >= 0 || model.IndexOf("e-STUDIO", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (Models.Is1145MFP(model) || model.ContainsInv("TOSHIBA"))
                 return scan ? new TopAccessScanDevice(p.P_ID, p.Model, p.Address, p.MACaddress) : new TopAccessDevice(p.P_ID, p.Model, p.Address, p.MACaddress);
-            if (model.IndexOf("Xerox", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (model.ContainsInv(Models.XeroxModels) || model.ContainsInv("Xerox"))
                 return scan ? new XeroxScanDevice(p.P_ID, p.Model, p.Address, p.MACaddress) : new XeroxDevice(p.P_ID, p.Model, p.Address, p.MACaddress);
             string manufacturer = p.GetVarValValue(Key.Manufacturer);
             if (scan)

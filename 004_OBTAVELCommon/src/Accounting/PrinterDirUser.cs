@@ -39,7 +39,7 @@ namespace OBTAVEL.Common.Accounting
 			{
 				// Stays at DateTime.MinValue when the table is empty or every LastSync is null.
 				DateTime? dt = DateTime.MinValue;
-				using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+				using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
 				{
 					pdb.DotSql.Select.Max.LP.Fld("LastSync").RP.As.Fld("LatestSync").From.Tbl(PrinterDirUser.DbTable).GetReader();
 					if (pdb.Read())
@@ -170,7 +170,7 @@ namespace OBTAVEL.Common.Accounting
 			if (p_id != 0)
 			{
 				PrinterDevice pd = PrinterDevice.Load(p_id);
-				using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+				using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
 				{
 					DotSqlBuilder dsq = pdb.DotSql.Select
 						.Fld("P_ID").CM.Fld("IID").CM.Fld(DbTable, "DirUserID").CM.Fld("UserName").CM.Fld("NTDomainName").CM
@@ -232,7 +232,7 @@ namespace OBTAVEL.Common.Accounting
 		{
 			if (dirUserId != 0)
 			{
-				using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+				using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
 				{
 					DotSqlBuilder dsq = pdb.DotSql.Select
 						.Fld(PrinterDirUser.DbTable, "P_ID").CM.Fld("Printer", "Address")
@@ -306,7 +306,7 @@ namespace OBTAVEL.Common.Accounting
 
 		public static PrinterDirUserStatus GetStatus(int p_id, int dirUserId)
 		{
-			using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+			using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
 			{
 				return GetStatus(pdb, p_id, dirUserId);
 			}
@@ -329,7 +329,7 @@ namespace OBTAVEL.Common.Accounting
 
 		public static void SetStatus(int p_id, int dirUserId, PrinterDirUserStatus status)
 		{
-			using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+			using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
 			{
 				SetStatus(pdb, p_id, dirUserId, status, null);
 			}

@@ -104,7 +104,7 @@ namespace OBTAVEL.Common.Accounting
 		}
 		public static void SyncPrinterDirUsers()
 		{
-			using(ObtavelDatabase c = EditionOption.Current.GetObtavelDatabase())
+			using(ObtavelDatabase c = EditionOption.Current.GetPsvDatabase())
 				foreach(PrinterDevice pd in PrinterDevice.Load(true))
 					SyncPrinterDirUsers(c, pd.P_ID);
 		}

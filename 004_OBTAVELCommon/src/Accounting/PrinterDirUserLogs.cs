@@ -61,7 +61,7 @@ namespace OBTAVEL.Common.Accounting
 		/// </summary>
 		public static IEnumerable<PrinterDirUserLogs> Load(int? p_id, int? dirUserId, DateTime? from, DateTime? to, bool descendingOrder, bool loadNestedObjects)
 		{
-			using(ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+			using(ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
 				foreach(PrinterDirUserLogs rLog in Load(pdb, p_id, dirUserId, from, to, descendingOrder, loadNestedObjects))
 					yield return rLog;
 		}

@@ -76,7 +76,7 @@ namespace OBTAVEL.Common.Accounting
                 // Opened lazily on first use; a value assigned through the setter is used as is.
                 if (_pdb == null)
                 {
-                    _pdb = EditionOption.Current.GetObtavelDatabase();
+                    _pdb = EditionOption.Current.GetPsvDatabase();
                 }
                 return _pdb; 
             }

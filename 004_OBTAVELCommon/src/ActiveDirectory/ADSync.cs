@@ -20,7 +20,7 @@ namespace OBTAVEL.Common.ActiveDirectory
         public static int SyncUsers(IEnumerable<ADUser> users, string customPropertyField, bool validateCustomPropertyField, string[] requiredCustomProperties, bool overrideEditedUsers)
         {
             int syncedUsers = 0;
-            using (var pdb = EditionOption.Current.GetObtavelDatabase())
+            using (var pdb = EditionOption.Current.GetPsvDatabase())
             {
                 foreach (ADUser user in users)
                 {

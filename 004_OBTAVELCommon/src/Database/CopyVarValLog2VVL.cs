@@ -40,8 +40,8 @@ namespace OBTAVEL.Common.Database {
       var c = new CopyVarValLog2VVL();
       // Two connections: pdb holds the open reader while pdb2 takes the inserts and string
       // lookups.
-      using (var pdb = EditionOption.NewObtavelDatabase())
-      using (var pdb2 = EditionOption.NewObtavelDatabase()) {
+      using (var pdb = EditionOption.NewPsvDatabase())
+      using (var pdb2 = EditionOption.NewPsvDatabase()) {
         foreach (var p in c.CopyVarVal2VV(pdb, pdb2)) {
           yield return p;
         }

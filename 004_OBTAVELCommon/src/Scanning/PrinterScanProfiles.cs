@@ -91,7 +91,7 @@ namespace OBTAVEL.Common.Scanning
              var sp = dSPs[profileName];
              sp.Folder = folder;
              sp.Updated = DateTime.Now;
-             using (var pdbN = EditionOption.NewObtavelDatabase())
+             using (var pdbN = EditionOption.NewPsvDatabase())
              {
                  sp.UpdateFolder(pdbN);
              }

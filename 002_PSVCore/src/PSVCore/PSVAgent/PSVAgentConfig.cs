@@ -299,6 +299,28 @@ namespace PSVCore.PSVAgent
 		}
 
 		/// <summary>
+		/// The licence values stored with the agent's settings: LK the product key, TE and TD the
+		/// trial's edition and the days it has left.
+		/// </summary>
+		[CachedRegistryProperty(RegistryDataType.REG_SZ, RegistryLocation.UninstallRegistryKey)]
+		public string LK
+		{
+			get { return ReadS("LK"); }
+		}
+
+		[CachedRegistryProperty(RegistryDataType.REG_SZ, RegistryLocation.UninstallRegistryKey)]
+		public string TE
+		{
+			get { return ReadS("TE"); }
+		}
+
+		[CachedRegistryProperty(RegistryDataType.REG_DWORD, RegistryLocation.UninstallRegistryKey)]
+		public uint TD
+		{
+			get { return (uint)Read("TD", 0U); }
+		}
+
+		/// <summary>
 		/// Gets or sets the server GUID used to identify the remote server.
 		/// </summary>
 		[CachedRegistryProperty(RegistryDataType.REG_SZ, RegistryLocation.UninstallRegistryKey)]

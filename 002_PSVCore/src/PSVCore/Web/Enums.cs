@@ -25,7 +25,8 @@ namespace PSVCore.Web
 	public enum WebAuthenticationType
 	{
 		Anonymous = 1,
-		WindowsAuthentication = 4
+		WindowsAuthentication = 4,
+		Windows = WindowsAuthentication
 	}
 
 }

@@ -338,7 +338,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess {
 			string newTotalCounts = null;
 			string oldTotalCounts;
 
-			using (var pdb = EditionOption.Current.GetObtavelDatabase()) {
+			using (var pdb = EditionOption.Current.GetPsvDatabase()) {
 				// Variable 4260 holds the last total-count snapshot for this printer; a new row is
 				// only written when the snapshot text changes.
 				var varVal = VarValLog.GetVarVal(pdb, P_ID, 4260);
@@ -416,7 +416,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess {
 
 		public System.Data.DataSet GetTotalCounters() {
 			string json;
-			using (var pdb = EditionOption.Current.GetObtavelDatabase()) {
+			using (var pdb = EditionOption.Current.GetPsvDatabase()) {
 				var varVal = VarValLog.GetVarVal(pdb, P_ID, 4260);
 				json = varVal == null ? null : varVal.sValue;
 			}
@@ -448,7 +448,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess {
 			// layout may vary.
 			LoadCountFieldIndexes(rows[1].Split(','));
 
-			var pdb = EditionOption.Current.GetObtavelDatabase();
+			var pdb = EditionOption.Current.GetPsvDatabase();
 			try {
 				for (int i = 2; i < rows.Length; i++) {
 					SaveUserData(pdb, DateTime.Now, rows[i]);

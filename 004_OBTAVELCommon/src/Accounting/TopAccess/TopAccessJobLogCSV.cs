@@ -69,7 +69,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess
                 DateTime dtNow = DateTime.Now;
                 List<List<string>> DBActivityList = Parser.ParseFile();
 
-                using (ObtavelDatabase Psvdb = EditionOption.NewObtavelDatabase())
+                using (ObtavelDatabase Psvdb = EditionOption.NewPsvDatabase())
                 {
                     int iLatestLogIDInDB = 0;
                     DateTime dtLatestLogTimeInDB = DateTime.MinValue;

@@ -136,7 +136,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess
             List<PrintLog> lPrintLogs=new List<PrintLog>();
             try
             {
-                using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+                using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
                 {
                     // Downloads and parses the logs first, dropping any whose raw-data hash is
                     // already stored, so that only new jobs share the counter changes.

@@ -116,7 +116,7 @@ namespace OBTAVEL.Common.Accounting.Xerox
         {
             string sCounter;
             string lastCounter;
-            using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+            using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
             {
                 // The last saved counter is compared as a string, so a new row is written only
                 // when the text changes.
@@ -166,7 +166,7 @@ namespace OBTAVEL.Common.Accounting.Xerox
                 return;
             }
 
-            using (ObtavelDatabase pdb = EditionOption.Current.GetObtavelDatabase())
+            using (ObtavelDatabase pdb = EditionOption.Current.GetPsvDatabase())
             {
                 for (int r = 1; r < row.Length; r++)
                 {

@@ -624,7 +624,7 @@ namespace OBTAVEL.Common.Database.Tables
 
         public static void UpdatePrinterLastUpdate(int iP_ID, DateTime dt)
         {
-            using (ObtavelDatabase pdb = EditionOption.NewObtavelDatabase())
+            using (ObtavelDatabase pdb = EditionOption.NewPsvDatabase())
             {
                 UpdatePrinterLastUpdate(pdb, iP_ID, dt);
             }
@@ -667,7 +667,7 @@ namespace OBTAVEL.Common.Database.Tables
 
                 string strName = "Group " + strG;
 
-                using (ObtavelDatabase pdb = EditionOption.NewObtavelDatabase())
+                using (ObtavelDatabase pdb = EditionOption.NewPsvDatabase())
                 {
                     pdb.DotSql.Select.Fld("P_ID").From.Tbl("Printer").Where
                         .Fld("Type").EQ.Val(1).And.Fld("Name").EQ.Val(strName)
