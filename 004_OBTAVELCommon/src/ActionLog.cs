@@ -1,3 +1,4 @@
+using System;
 using PSVCore;
 
 namespace OBTAVEL.Common

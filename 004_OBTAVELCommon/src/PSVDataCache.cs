@@ -1,3 +1,4 @@
+global using OBTAVELDataCache = OBTAVEL.Common.PSVDataCache;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
 using OBTAVEL.DataDict;

@@ -50,10 +50,10 @@ namespace PSVCore
             return this;
         }
 
-        public DbTable AddField(string name, DType type, int maxLen, bool nullable)
+        public DbTable AddField(string name, DType type, int maxLen = 0, bool Nullable = false)
         {
             DbField dbf;
-            return AddField(name, type, maxLen, nullable, out dbf);
+            return AddField(name, type, maxLen, Nullable, out dbf);
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace PSVCore
         {
         }
 
-        public DbField(string name, DType type, int maxLen,bool nullable)
+        public DbField(string name, DType type, int maxLen,bool nullable = false)
         {
             this.name=name;
             this.type=type;

@@ -274,7 +274,7 @@ namespace OBTAVEL.Common.Accounting
             int iP_ID = -1;
             iP_ID = dAddress2PID[response.address];
 
-            OBTAVEL.Common.OBTAVELPrinter p = pData.GetPrinter(iP_ID);
+            OBTAVEL.Common.PSVPrinter p = pData.GetPrinter(iP_ID);
 
             if (p == null)
             {
@@ -454,7 +454,7 @@ namespace OBTAVEL.Common.Accounting
 
             int currListidx = ObtavelConfig.ReadInt((int)DDK.UIListIndex, 0);
 
-            foreach (OBTAVEL.Common.OBTAVELPrinter p in pData.GetPrinter(currListidx).Printers.Values)
+            foreach (OBTAVEL.Common.PSVPrinter p in pData.GetPrinter(currListidx).Printers.Values)
             {
                 TraceUtil.InstanceLogTrace("DevJobLogs Test: " + p.P_ID + " : " + p.Address + " : " + p.Model);
 

@@ -16,7 +16,7 @@ namespace OBTAVEL.Common.Accounting
     {
         public const string TableName = "DirUser";
         public enum UserStatus { Active = 0, Inactive = 1 }
-        public enum UserAccountType { Standard = 0, System = 1 }
+        public enum UserAccountType { Standard = 0, System = 1, User = Standard, Group = System, Guest = System }
 
         public static class DbFld
         {
@@ -150,7 +150,7 @@ namespace OBTAVEL.Common.Accounting
             {
                 int nColor;
                 return _QuotaColor.HasValue ? _QuotaColor :
-                    (int.TryParse(PsvConfig.Read("DefaultQuotaColor"), out nColor) ? (Nullable<int>)nColor : default(Nullable<int>));
+                    (int.TryParse(PsvConfig.Read(PSVCore.DDK.Quota_Color_Default), out nColor) ? (Nullable<int>)nColor : default(Nullable<int>));
             }
             set {_QuotaColor = value;}
         }
@@ -161,7 +161,7 @@ namespace OBTAVEL.Common.Accounting
             {
                 int nMono;
                 return _QuotaMono.HasValue ? _QuotaMono :
-                    (int.TryParse(PsvConfig.Read("DefaultQuotaMono"), out nMono) ? (Nullable<int>)nMono : default(Nullable<int>));
+                    (int.TryParse(PsvConfig.Read(PSVCore.DDK.Quota_Mono_Default), out nMono) ? (Nullable<int>)nMono : default(Nullable<int>));
             }
             set { _QuotaMono = value; }
         }
@@ -172,7 +172,7 @@ namespace OBTAVEL.Common.Accounting
             {
                 int nScan;
                 return _QuotaScan.HasValue ? _QuotaScan :
-                    (int.TryParse(PsvConfig.Read("QuotaScan"), out nScan) ? (Nullable<int>)nScan : default(Nullable<int>));
+                    (int.TryParse(PsvConfig.Read(PSVCore.DDK.Quota_Scan_Default), out nScan) ? (Nullable<int>)nScan : default(Nullable<int>));
             }
             set { _QuotaScan = value; }
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Web;
 
 namespace OBTAVEL.Common.Scanning.Xerox
