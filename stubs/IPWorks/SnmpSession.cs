@@ -13,7 +13,8 @@ namespace nsoftware.IPWorks
 {
     internal static class ErrCodes
     {
-        public const int Timeout = 301, BadOid = 502, BadPacket = 503, NotSupported = 504,
+        // 201: no answer within Timeout (a caller tests for it)
+        public const int Timeout = 201, BadOid = 502, BadPacket = 503, NotSupported = 504,
             BadHost = 505;
     }
 
