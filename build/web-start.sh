@@ -40,16 +40,22 @@ dotnet build build/WebSetup/WebSetup.csproj -nologo -v:q -clp:NoSummary
 # 3. Install folder: www = the web root, Data = the data directory
 mkdir -p "$run/Data" "$run/tmp" "$run/nginx"
 ln -sfn "$www" "$run/www"
+ln -sfn Data "$run/data"   # the code names the data directory both ways (\Data\, \data\DataDict.xml)
 cp -r "$root/003_OBTAVELWeb/Data/." "$run/Data/"
 
 # 4. MariaDB: started unless it already answers; database and user
 if ! mariadb-admin --socket="$sock" ping >/dev/null 2>&1; then
   mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
   [ -d /var/lib/mysql/mysql ] || mariadb-install-db --user=mysql --datadir=/var/lib/mysql >/dev/null
-  setsid mariadbd --user=mysql --socket="$sock" --bind-address=127.0.0.1 >"$run/mariadb.log" 2>&1 < /dev/null &
-  echo $! > "$run/mariadb.pid"
+  # the code names its tables in any case ([Config], [config]) and leaves columns out of inserts
+  setsid sh -c 'echo $$ > "$1"; exec mariadbd --user=mysql --socket="$2" --bind-address=127.0.0.1 \
+    --lower-case-table-names=1 --sql-mode=""' sh "$run/mariadb.pid" "$sock" >"$run/mariadb.log" 2>&1 < /dev/null &
   for _ in $(seq 60); do mariadb-admin --socket="$sock" ping >/dev/null 2>&1 && break; sleep 0.5; done
 fi
+if [ "$(mariadb --socket="$sock" -u root -N -e 'SELECT @@lower_case_table_names')" != 1 ]; then
+  echo "MariaDB runs without lower_case_table_names=1: stop it, then start again"; exit 1
+fi
+mariadb --socket="$sock" -u root -e "SET GLOBAL sql_mode=''"
 mariadb --socket="$sock" -u root <<SQL
 CREATE DATABASE IF NOT EXISTS \`$DB_NAME\` CHARACTER SET utf8mb4;
 CREATE USER IF NOT EXISTS '$DB_USER'@'localhost' IDENTIFIED BY '$DB_PASS';
@@ -63,11 +69,11 @@ mono build/WebSetup/bin/WebSetup.exe "$run" "$conn"
 
 # 6. fastcgi-mono-server4 with the web root, nginx in front of it
 if [ -f "$run/fastcgi.pid" ] && kill -0 "$(cat "$run/fastcgi.pid")" 2>/dev/null; then
-  kill "$(cat "$run/fastcgi.pid")"; sleep 1
+  pid=$(cat "$run/fastcgi.pid"); kill "$pid"; while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
 fi
-(cd "$run" && MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$run/www" \
-  /socket=tcp:127.0.0.1:"$FCGI_PORT" /logfile="$run/fastcgi.log" /loglevels=Standard \
-  >"$run/fastcgi.out" 2>&1 < /dev/null & echo $! > "$run/fastcgi.pid")
+(cd "$run" && MONO_IOMAP=all setsid sh -c 'echo $$ > fastcgi.pid; exec fastcgi-mono-server4 "$@"' sh \
+  /applications=/:"$run/www" /socket=tcp:127.0.0.1:"$FCGI_PORT" /logfile="$run/fastcgi.log" \
+  /loglevels=Standard >"$run/fastcgi.out" 2>&1 < /dev/null &)
 cat > "$run/nginx/nginx.conf" <<CONF
 pid $run/nginx/nginx.pid;
 error_log $run/nginx/error.log;
@@ -99,8 +105,11 @@ fi
 
 # 7. Wait for the first page (the first request compiles the markup)
 url="http://127.0.0.1:$WEB_PORT/"
-for _ in $(seq 120); do
+for _ in $(seq 60); do
   code=$(curl -s -o /dev/null -w '%{http_code}' "${url}LoginForm.aspx" || true)
   [ "$code" = 200 ] && break; sleep 1
 done
+if [ "$code" != 200 ]; then
+  echo "The login page answers $code: see run/fastcgi.log, run/Data/PSVWebLog.txt"; exit 1
+fi
 echo "Web application: ${url}  (log in at ${url}LoginForm.aspx)"
