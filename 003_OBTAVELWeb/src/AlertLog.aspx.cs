@@ -16,7 +16,7 @@ using System.Drawing;
 using Microsoft.VisualBasic;
 
 using PSVCore;
-using OBTAVEL.Common.Engine;
+using static OBTAVEL.Common.Engine;
 
 namespace OBTAVEL.Web
 {
@@ -400,7 +400,7 @@ namespace OBTAVEL.Web
 
         }
 
-        private void DeleteEvent(PSVCore.PsvDatabase pdb, int iDeleteE_ID)
+        private void DeleteEvent(PSVCore.ObtavelDatabase pdb, int iDeleteE_ID)
         {
             try
             {

@@ -955,7 +955,15 @@ namespace PSVCore
         BOOLEAN = 4,
         SHORT = 5,  
         DOUBLE = 6,
-        BINARY
+        BINARY,
+        INTEGER = INT, Int = INT, Integer = INT, integer = INT, intType = INT, int_type = INT, I4 = INT, i = INT, DT_INTEGER = INT, Key = INT, Long = INT,
+        STR = STRING, Str = STRING, String = STRING, strType = STRING, string_type = STRING, s = STRING, chars = STRING, DT_VARSTRING = STRING, NVarChar = STRING, TEXT = STRING, Xml = STRING,
+        DateTime = DATETIME, DATE = DATETIME, Date = DATETIME, date = DATETIME, DT = DATETIME, dt = DATETIME, DTE = DATETIME, DTim = DATETIME, dtdt = DATETIME, dtType = DATETIME, DT_DATETIME = DATETIME, date_time_type = DATETIME, TIME = DATETIME, Time = DATETIME,
+        Memo = MEMO, memoType = MEMO, memo_type = MEMO, Text = MEMO, Txt = MEMO, BigStr = MEMO,
+        Bool = BOOLEAN, logType = BOOLEAN,
+        system_type = SHORT, dblType = SHORT,
+        Double = DOUBLE, realType = DOUBLE, number = DOUBLE,
+        Bin = BINARY, Binary = BINARY, TimeStamp = BINARY
     }
 
     /// <summary>
@@ -1008,6 +1016,15 @@ namespace PSVCore
     }
 
     /// <summary>
+    /// The e-mail method setting's default, 1: sending through this server's own SMTP client
+    /// (OBTAVEL.Common.EMailMechanism.NetStream).
+    /// </summary>
+    public enum MailMethod
+    {
+        PSVServer = 1
+    }
+
+    /// <summary>
     /// Comparison operators with fixed values 0 to 5. If these numbers are stored or sent
     /// elsewhere, reordering the members would not change them, but renumbering would change what
     /// saved values mean.
@@ -1035,7 +1052,11 @@ namespace PSVCore
         MySql,
         CSharp,
         Xml,
-        Unsupported
+        Unsupported,
+        SQLServer = SqlServer, SQL = SqlServer, SqlDb = SqlServer, MSSQL = SqlServer, MsSql = SqlServer,
+        AccessDb = MsAccess, MSACCESS = MsAccess,
+        SqlCe = SqlCompact, SQLCE = SqlCompact,
+        Schema = CSharp, Any = CSharp, NONE = CSharp
     }
 
     /// <summary>
@@ -1055,7 +1076,9 @@ namespace PSVCore
     { 
         Default,
         x86,
-        x64
+        x64,
+        Reg32Bit = x86,
+        bit32 = x86
     }
 
     /// <summary>
@@ -1074,7 +1097,10 @@ namespace PSVCore
         REG_LINK = 6,
         REG_MULTI_SZ = 7,
         REG_NONE = 0,
-        REG_SZ = 1
+        REG_SZ = 1,
+        String = REG_SZ,
+        Dword = REG_DWORD,
+        DWord = REG_DWORD
     }
 
     /// <summary>
@@ -1085,6 +1111,7 @@ namespace PSVCore
     { 
         StandardRegistryKey,
         UninstallRegistryKey,
-        Custom
+        Custom,
+        Root = StandardRegistryKey
     }
 }

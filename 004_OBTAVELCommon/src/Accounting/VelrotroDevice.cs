@@ -1,3 +1,4 @@
+global using OkiPjlDevice = OBTAVEL.Common.Accounting.VelrotroPjlDevice;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -9,7 +10,6 @@ using Assistant = PSVCore.Assistant;
 using DDK = PSVCore.DDK;
 using EditionOption = PSVCore.EditionOption;
 using PsvCoreBase = PSVCore.PsvCoreBase;
-using PsvDatabase = PSVCore.PsvDatabase;
 
 namespace OBTAVEL.Common.Accounting
 {
