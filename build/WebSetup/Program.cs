@@ -40,13 +40,13 @@ namespace WebSetup
                 foreach (XmlElement row in rows.DocumentElement.SelectNodes("*"))
                 {
                     XmlAttribute first = row.Attributes[0];
-                    PsvDatabase.SqlParams where = new PsvDatabase.SqlParams(pdb.dbType);
+                    ObtavelDatabase.SqlParams where = new ObtavelDatabase.SqlParams(pdb.dbType);
                     pdb.db.GetReaderParams("SELECT * FROM [" + row.Name + "] WHERE " + where.SqlEq(first.Name, first.Value, DType.STRING), where);
                     bool there = pdb.db.Read();
                     pdb.db.CloseReader();
                     if (there)
                         continue;
-                    PsvDatabase.SqlParams sp = new PsvDatabase.SqlParams(row.Name);
+                    ObtavelDatabase.SqlParams sp = new ObtavelDatabase.SqlParams(row.Name);
                     foreach (XmlAttribute a in row.Attributes)
                     {
                         int i;
