@@ -13,6 +13,7 @@ ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 SRC = os.path.join(ROOT, '003_OBTAVELWeb', 'src')
 WWW = os.path.join(ROOT, '003_OBTAVELWeb', 'www')
 
+HAND = '<%-- by hand'
 PAGE_BASES = {'Page', 'System.Web.UI.Page'}
 SERVICE_BASES = {'WebService', 'System.Web.Services.WebService'}
 
@@ -184,6 +185,8 @@ def main():
             text = '<%@ WebService Language="C#" Class="' + name + '" %>\n'
         for a in addrs:
             path = os.path.join(WWW, sub, a)
+            if os.path.exists(path) and HAND in open(path).read():
+                continue   # its grid's columns, templates and data source are written by hand
             os.makedirs(os.path.dirname(path), exist_ok=True)
             with open(path, 'w', newline='\r\n') as out:
                 out.write(text)

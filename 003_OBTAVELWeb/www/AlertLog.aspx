@@ -1,6 +1,21 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.AlertLog" %>
+<%-- by hand (build/gen-markup.py keeps it): the grid's columns in the order of AlertLog.DataGridColumnIndices,
+     the data source AlertEventLogDS.GetAlertEventLogDS with the page's filters, the row selector cbAlertSelector --%>
 <form id="form1" runat="server">
-<asp:ObjectDataSource ID="dsAlertEvent" runat="server" />
+<asp:ObjectDataSource ID="dsAlertEvent" runat="server" TypeName="OBTAVEL.Web.AlertEventLogDS" SelectMethod="GetAlertEventLogDS" EnableCaching="true" CacheKeyDependency="AlertLogEvents">
+<SelectParameters>
+<asp:ControlParameter Name="iA_ID" ControlID="cboAlertList" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="bShowActiveAlerts" ControlID="chkShowActiveAlerts" PropertyName="Checked" Type="Boolean" />
+<asp:ControlParameter Name="strdtFromTime" ControlID="txtFromDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strdtToTime" ControlID="txtToDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="iP_ID" ControlID="cboPrinterList" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="bShowClearedAlerts" ControlID="chkShowClearedAlerts" PropertyName="Checked" Type="Boolean" />
+<asp:ControlParameter Name="bShowDeletedAlerts" ControlID="chkShowDeletedAlerts" PropertyName="Checked" Type="Boolean" />
+<asp:ControlParameter Name="bShowUpdateTime" ControlID="chkShowUpdateTime" PropertyName="Checked" Type="Boolean" />
+<asp:ControlParameter Name="bShowWorkingHours" ControlID="chkWorkingHours" PropertyName="Checked" Type="Boolean" />
+<asp:ControlParameter Name="bShowWorkingTime" ControlID="chkWorkingTime" PropertyName="Checked" Type="Boolean" />
+</SelectParameters>
+</asp:ObjectDataSource>
 <asp:Label ID="lblPrinter" runat="server" />
 <asp:DropDownList ID="cboPrinterList" runat="server" />
 <asp:Label ID="lblAlertID" runat="server" />
@@ -25,7 +40,25 @@
 <asp:Literal ID="lblCurrentPageHeader" runat="server" />
 <asp:Button ID="btnDeleteAlerts" runat="server" OnClick="btnDeleteAlerts_Click" />
 <asp:Button ID="btnSelectAll" runat="server" OnClick="btnSelectAll_Click" />
-<asp:GridView ID="dgAlertEvent" runat="server" />
+<asp:GridView ID="dgAlertEvent" runat="server" DataSourceID="dsAlertEvent" AutoGenerateColumns="false" AllowPaging="true">
+<Columns>
+<asp:BoundField DataField="ID" />
+<asp:BoundField DataField="A_ID" />
+<asp:BoundField DataField="IP Address" />
+<asp:BoundField DataField="Model" />
+<asp:BoundField DataField="Detected" />
+<asp:BoundField DataField="Updated" />
+<asp:BoundField DataField="Event Type" />
+<asp:BoundField DataField="Value" />
+<asp:BoundField DataField="AStatus" />
+<asp:TemplateField><ItemTemplate><asp:CheckBox ID="cbAlertSelector" runat="server" /></ItemTemplate></asp:TemplateField>
+<asp:BoundField DataField="PageCount" />
+<asp:BoundField DataField="Update Time" />
+<asp:BoundField DataField="Working Hours" />
+<asp:BoundField DataField="Working Time" />
+<asp:BoundField DataField="PrinterStatus" />
+</Columns>
+</asp:GridView>
 <asp:Literal ID="lblCurrentPageFooter" runat="server" />
 <asp:Literal ID="lblSummary" runat="server" />
 </form>
