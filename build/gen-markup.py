@@ -142,6 +142,16 @@ def control(c, t, fld):
         boxes = [f for t2, f in c['fields'][:c['fields'].index((t, fld))] if t2 == 'TextBox']
         ev = (' ControlToValidate="%s"' % boxes[-1] if boxes else '') + ev
     prefix = 'igchart' if t in CHART else 'asp'
+    found = re.findall(r'\b' + fld + r'\s*\.\s*(?:Top|Bottom)PagerRow\b[^;]*FindControl\("(\w+)"\)', c['text'])
+    order = ['lblMessage', 'btnFirst', 'btnPrev', 'btnNext', 'btnLast']
+    pager = sorted(set(found), key=lambda p: order.index(p) if p in order else len(order))
+    if t == 'GridView' and pager:
+        # the pager row's controls that the code looks up: a label and the page buttons
+        items = ['<asp:Label ID="%s" runat="server" />' % p if p.startswith('lbl') else
+                 '<asp:LinkButton ID="%s" runat="server" CommandName="Page" CommandArgument="%s" Text="%s" />'
+                 % (p, p[3:], p[3:]) for p in pager]
+        return ('<asp:GridView ID="%s" runat="server"%s>\n<PagerSettings Position="TopAndBottom" />\n'
+                '<PagerTemplate>%s</PagerTemplate>\n</asp:GridView>' % (fld, ev, ' '.join(items)))
     return '<%s:%s ID="%s" runat="server"%s />' % (prefix, t, fld, ev)
 
 

@@ -15,6 +15,9 @@
 <asp:Label ID="lblPageSize" runat="server" />
 <asp:DropDownList ID="cboPageSize" runat="server" OnSelectedIndexChanged="cboPageSize_SelectedIndexChanged" />
 <asp:Button ID="btn_Apply" runat="server" OnClick="btn_Apply_Click" />
-<asp:GridView ID="dgDirUsers" runat="server" OnDataBound="dgDirUsers_DataBound" />
+<asp:GridView ID="dgDirUsers" runat="server" OnDataBound="dgDirUsers_DataBound">
+<PagerSettings Position="TopAndBottom" />
+<PagerTemplate><asp:Label ID="lblMessage" runat="server" /> <asp:LinkButton ID="btnFirst" runat="server" CommandName="Page" CommandArgument="First" Text="First" /> <asp:LinkButton ID="btnPrev" runat="server" CommandName="Page" CommandArgument="Prev" Text="Prev" /> <asp:LinkButton ID="btnNext" runat="server" CommandName="Page" CommandArgument="Next" Text="Next" /> <asp:LinkButton ID="btnLast" runat="server" CommandName="Page" CommandArgument="Last" Text="Last" /></PagerTemplate>
+</asp:GridView>
 <asp:Button ID="AddUserButton" runat="server" OnClick="AddUserButton_Click" />
 </form>
