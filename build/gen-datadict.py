@@ -2,8 +2,9 @@
 """Writes the plainest data dictionary that the web application reads (DataDictReader.InitXml:
 <Key>, <String>, <Condition>) into 003_OBTAVELWeb/Data/DataDict.xml, from what the code names:
 - the DDK keys (002 PSVCore Base.cs), their text spelled from the member's name;
-- the keys that the web pages ask texts for: a page's header key named by the page's class,
-  else with the text that the code's comment beside the call gives (`StringName(1263) // Groups`);
+- the keys that the code asks texts for: a page's header key named by the page's class, else
+  with the text that the code's comment beside the call gives (`StringName(1263) // Groups`,
+  `StringName(527 /*"No"*/, ...)`);
   a key that the code names without any text gets an empty text (GetString needs the entry);
 - the header tabs (PageBase.DisplayHeader) and their menus (key 843, sub-keys with GUI 16,
   language 1 the page's address) with the pages that each page's own header key names;
@@ -19,6 +20,7 @@ from xml.sax.saxutils import quoteattr
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 WEB = os.path.join(ROOT, '003_OBTAVELWeb', 'src')
+PARTS = ['003_OBTAVELWeb', '004_OBTAVELCommon', '002_PSVCore', '001_OBTAVELDataDict']
 OUT = os.path.join(ROOT, '003_OBTAVELWeb', 'Data', 'DataDict.xml')
 
 LOGGED_ON, ADMIN, ENT = 1, 2, 266
@@ -71,18 +73,20 @@ def ddk():
 def web_keys():
     texts, pages = {}, {}
     call = r'(?:StringName1?|StringDesc|GetString1?|KeyString|ShowPageHeader\d?|CheckAccessCondition)\s*\(\s*(\d+)'
-    for f in sorted(os.listdir(WEB)):
-        if not f.endswith('.cs'):
-            continue
-        for line in open(os.path.join(WEB, f), encoding='utf-8-sig', errors='replace'):
+    files = [os.path.join(d, f) for part in PARTS for d, _, fs in os.walk(os.path.join(ROOT, part))
+             for f in fs if f.endswith('.cs')]
+    for path in sorted(files):
+        f = os.path.basename(path)
+        for line in open(path, encoding='utf-8-sig', errors='replace'):
             for m in re.finditer(call, line):
                 key = int(m.group(1))
-                c = re.search(r'//\s*(.*\S)', line[m.end():])
+                c = re.match(r'\s*/\*\s*"?([^"*]*[^"*\s])"?\s*\*/', line[m.end():]) or \
+                    re.search(r'//\s*(.*\S)', line[m.end():])
                 if c and not c.group(1).startswith("@@") and not texts.get(key):
                     texts[key] = c.group(1).strip()
                 texts.setdefault(key, None)
             p = re.search(r'ShowPageHeader\d?\s*\(\s*(\d+)', line)
-            if p:
+            if p and path.startswith(WEB):
                 pages.setdefault(int(p.group(1)), words(re.sub(r'\..*', '', f)))
     return texts, pages
 
