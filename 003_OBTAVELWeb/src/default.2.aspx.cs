@@ -11,7 +11,7 @@ namespace OBTAVEL.Web{
             if (Request.Cookies["COOKIEHEADER"] == null)
             {
                 System.Web.HttpCookie cookieheader = new System.Web.HttpCookie("COOKIEHEADER");
-                cookieheader.Values.Add("header", "Peltevia");
+                cookieheader.Values.Add("header", "Okips");
                 cookieheader.Expires = DateTime.MaxValue;
                 Response.Cookies.Add(cookieheader);
             }
@@ -27,7 +27,7 @@ namespace OBTAVEL.Web{
 			}
 			else
 			{
-				PageBase.headerType = "Peltevia";
+				PageBase.headerType = "Okips";
 			}
 
             using (PSVDB pdb = NewPSVDB())
@@ -105,10 +105,10 @@ namespace OBTAVEL.Web{
 						string sRows;
 						if (PageBase.headerType == "" || PageBase.headerType == null)
 						{
-							PageBase.headerType = "Peltevia";
+							PageBase.headerType = "Okips";
 						}
 						
-						if (PageBase.headerType == "Peltevia")
+						if (PageBase.headerType == "Okips")
 						{
 							sRows = "105,*";
 						}
