@@ -34,9 +34,9 @@ namespace Tests.PkgMgr
                 .Invoke(form, new object[] { null, EventArgs.Empty });
 
             Assert.True(done.WaitOne(30000));
-            // The stand-in GetProductInfo answers an edition that has Windows Authentication.
+            // This host has no IIS Windows Authentication component: the _NoWinAuth forms run.
             Version v = Environment.OSVersion.Version;
-            string expected = v.Major == 6 && v.Minor >= 2 ? "iis8_ASP45.bat" : "iis7.bat";
+            string expected = v.Major == 6 && v.Minor >= 2 ? "iis8_ASP45_NoWinAuth.bat" : "iis7_NoWinAuth.bat";
             Assert.Equal(new[] { expected }, File.ReadAllLines(log));
         }
     }
