@@ -23,7 +23,7 @@ namespace nsoftware.IPWorks
         /// <summary>Held while a response is stored and its event runs, and by the property setters.</summary>
         public readonly object Sync = new object();
         readonly Action<SnmpPdu, IPEndPoint> onResponse;
-        UdpClient udp;
+        volatile UdpClient udp;
         Thread reader;
         int nextRequestId = new Random().Next(1, 0x3FFFFFFF);
         int waitingFor;
@@ -78,10 +78,10 @@ namespace nsoftware.IPWorks
                 IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 byte[] packet;
                 try { packet = socket.Receive(ref from); }
-                catch (SocketException e)
+                catch (SocketException)
                 {
-                    if (e.SocketErrorCode == SocketError.ConnectionReset) continue;   // ICMP unreachable
-                    return;
+                    if (socket == udp) continue;   // e.g. an ICMP unreachable from an earlier send
+                    return;                        // closed by Dispose
                 }
                 catch (ObjectDisposedException) { return; }
                 SnmpPdu pdu;
