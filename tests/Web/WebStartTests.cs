@@ -37,6 +37,11 @@ namespace Tests.Web
                 })).Result;
                 Assert.Contains("default.aspx", post.Content.ReadAsStringAsync().Result);
 
+                // where the login sends the browser: default.aspx, without frames on to Intro.aspx
+                var home = client.GetAsync("default.aspx").Result;
+                Assert.Contains("Intro.aspx", home.RequestMessage.RequestUri.ToString());
+                Assert.Contains("intro.aspx?menu=printers", home.Content.ReadAsStringAsync().Result);
+
                 var intro = client.GetAsync("intro.aspx?menu=printers").Result;
                 Assert.Equal(HttpStatusCode.OK, intro.StatusCode);
                 Assert.Contains("intro.aspx", intro.RequestMessage.RequestUri.ToString());
