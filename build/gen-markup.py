@@ -3,8 +3,11 @@
 web root (003_OBTAVELWeb/www): an .aspx for each page class, an .asmx for each web service, at the
 address that the code's own links use (ADDRESS below), declaring just the controls that the
 code-behind declares (fields of control types), with their IDs, and the handlers that it names
-after them (ID_Event) and does not wire itself. The code is precompiled into bin/OBTAVELWeb.dll,
-so the markup names its class with Inherits (Class for services). Usage: python3 build/gen-markup.py
+after them (ID_Event) and does not wire itself, a validator's text box (the one declared before it)
+and a grid's pager controls that the code looks up. The code is precompiled into bin/OBTAVELWeb.dll,
+so the markup names its class with Inherits (Class for services). A page whose grid columns and data
+source are written by hand says so in its second line ("<%-- by hand") and is kept.
+Usage: python3 build/gen-markup.py
 """
 import os
 import re
