@@ -18,6 +18,8 @@ namespace OBTAVEL.Web
     {
         private const string TRAcolor = "#f0f0f0";
         public const string oidPrtGeneralReset = "1.3.6.1.2.1.43.5.1.1.3.1";
+        /// <summary>A non-breaking space, for empty cells and label gaps.</summary>
+        public const string nb = "&nbsp;";
         private string p_filter;
         private bool bIncludePrinters;
         public int iTrCount = 0;
@@ -107,6 +109,9 @@ namespace OBTAVEL.Web
             get { return PSVDataCache.Get(RS_ID, null); }
         }
 
+        /// <summary>The same data as d (the DPrint page's name for it).</summary>
+        protected PSVData dPSV { get { return d; } }
+
         public string q(string name)
         {
             return HttpContext.Current.Request[name];
@@ -173,6 +178,11 @@ namespace OBTAVEL.Web
 
             // ok
             return value;
+        }
+
+        public DateTime? qdt(string name)
+        {
+            return qdt(name, null);
         }
 
         public DateTime? qdt(string name, DateTime? defaultValue)
@@ -1785,7 +1795,7 @@ namespace OBTAVEL.Web
 
         protected void UpdatePrinterLastUpdate(int iP_ID, DateTime dt)
         {
-            Database.Tables.Printer.UpdatePrinterLastUpdate(iP_ID, dt);
+            OBTAVEL.Common.Database.Tables.Printer.UpdatePrinterLastUpdate(iP_ID, dt);
         }
 
         protected void UpdateVarVal(PSVPrinter p, int iKey, string sValue)
@@ -2487,7 +2497,7 @@ namespace OBTAVEL.Web
                             string netAccessText = "";
                             try
                             {
-                                var np = (PrinterDevice.Load(p.P_ID) as VelrotroDevice).GetSnmpSettings();
+                                var np = (PrinterDevice.Load(p.P_ID) as OBTAVEL.Common.Accounting.VelrotroDevice).GetSnmpSettings();
                                 switch (np.Mode)
                                 {
                                     case SnmpMode.SNMPv1:

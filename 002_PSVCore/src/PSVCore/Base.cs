@@ -367,6 +367,7 @@ namespace PSVCore
         /// </summary>
         SNMP_Community = 1899,
         SNMP_Read_Community = 4332,
+        SnmpGetCommunity = SNMP_Read_Community,
         SNMP_Prompt_Specify_Read_Community = 4322,
         SNMP_Write_Community = 4319,
         SNMP_Prompt_Specify_Write_Community = 4323,
@@ -572,6 +573,7 @@ namespace PSVCore
         NT_Domain_Name = 4198,
         Last_Printing = 4199,
         Default_Domain = 4187,
+        DirDefaultDomain = Default_Domain,
         Account_Num = 4204,
         Color_Mono = 4205,
         Color = 1737,
@@ -620,6 +622,7 @@ namespace PSVCore
         Refreshed_Color = 4361,
         Changed_Color = 4362,
         ServerID = 4363,
+        JaIdOffset = ServerID,
         Settings = 2090,
         Properties = 3038,
         Add_Group_Map = 805,
@@ -681,13 +684,20 @@ namespace PSVCore
         Return_Status_When_Offline = 4489,
         Restart_Printer = 4490,
         Use_IE_Proxy_Settings = 4491,
+        iKeyUseIEProxySettings = Use_IE_Proxy_Settings,
         Auto_Detect_Proxy = 4492,
+        EmailServerProxyAutoDetect = Auto_Detect_Proxy,
         Use_Proxy_Server = 4493,
+        EmailServerProxyEnabled = Use_Proxy_Server,
         Proxy_Address = 4494,
+        EmailServerProxyAddress = Proxy_Address,
         Proxy_Port = 4495,
+        EmailServerProxyPort = Proxy_Port,
         Read_Only_Mode = 4497,
         Include_Device_status = 4498,
+        iKeyIncludeStatus = Include_Device_status,
         Include_Addresses = 4499,
+        iKeyIncludeAddresses = Include_Addresses,
         Configured = 4501,
         Scan_Profiles = 4503,
         Scan_Documents = 4504,
@@ -841,6 +851,7 @@ namespace PSVCore
         Exclude = 4655,
         No_Printers_found_matching_filter_criteria = 4656,
         DevJobLogs_MaxThreads = 4659,
+        C_4659_JOBLOG_MAX_PROCESSOR_THREADS = DevJobLogs_MaxThreads,
         Firmware_Upgrade = 4660,
         File_name = 4661,
         Message = 4662,
@@ -853,7 +864,9 @@ namespace PSVCore
         Pinging_Models = 4667,
         Pinging_Status = 4668,
         Ping_Responding = 4678,
+        CMD_4678_ss_and_SetupReg_valid_plane_n_exist = 4678,
         USE_VLI_Tables = 4686,
+        iKeyUsingVLI = USE_VLI_Tables,
         WinJobLogsReport = 4687,
         P_ID = 1878,
         Individual_Email_for_Every_Event = 4688,
@@ -887,6 +900,7 @@ namespace PSVCore
         /// member, as values reach 5220.
         /// </summary>
         Enable_Quotas = 4774,
+        DirQuotasEnforced = Enable_Quotas,
         Supported_Pritners_from_All_subnets = 4787,
         Discover_single_subnet = 4788,
         Config_IP_Introduction = 4790,
@@ -930,6 +944,7 @@ namespace PSVCore
         DevJobLogs_CX4545 = 5202,
         Asset = 1352,
         DevJobLogs_GroupToMonitor = 5203,
+        UIListIndex = DevJobLogs_GroupToMonitor,
         Settings_HTTP_Timeout = 5209,
         Last_Update = 2473,
         SNMP_Discovery_Delay = 5213,
@@ -937,6 +952,13 @@ namespace PSVCore
         DevJobLogs_Configuration = 5216,
         Color_Control_Tool = 5219,
         Color_Mode = 5220,
+        // The toner "replaced" threshold that PsvConfig.TonerReplacedValue reads.
+        iKeyToReplacedValue = 9003,
+        // The data dictionary condition and key that Models checks (MJL option board, B6500
+        // toner levels). Their numbers are not given anywhere in this code; these two are
+        // unused ones and must equal the data dictionary's own.
+        COND_Models_Option_Board = 9201,
+        KEY_B6500_Toner_remaining_level = 9202,
     }
 
 
@@ -974,7 +996,9 @@ namespace PSVCore
     public enum DbAuthenticationType
     { 
         WindowsAuthentication,
-        UserNameAndPassword
+        UserNameAndPassword,
+        Windows = WindowsAuthentication,
+        SQL = UserNameAndPassword
     }
 
     /// <summary>
