@@ -65,7 +65,7 @@ def ddk():
     body = text[text.index('enum DDK'):]
     body = body[:body.index('\n    }')]
     keys = {}
-    for m in re.finditer(r'^\s*(\w+)\s*=\s*(0x[0-9A-Fa-f]+|\d+)\s*,?', body, re.M):
+    for m in re.finditer(r'^\s*@?(\w+)\s*=\s*(0x[0-9A-Fa-f]+|\d+)\s*,?', body, re.M):
         keys.setdefault(int(m.group(2), 0), words(m.group(1)))
     return keys
 

@@ -4,6 +4,7 @@ using PSVCore;
 using System.Data;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Database.Tables;
+using Strings = PSVCore.DDK;
 
 namespace OBTAVEL.Web
 {

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Text;
 using OBTAVEL.Common;
 using OBTAVEL.Common.Database.Tables;
+using Strings = PSVCore.DDK;
 
 namespace OBTAVEL.Web
 {

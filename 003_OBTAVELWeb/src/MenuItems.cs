@@ -4,7 +4,7 @@ namespace OBTAVEL.Web
 {
     /// <summary>
     /// Keys of the interface texts of the supplies order and password pages (StringName, bShowMenuItem):
-    /// each name ends with its key. The review labels are the same texts as DDK.To, DDK.From and DDK.Subject.
+    /// each name ends with its key. The others are DDK keys (To, From and Subject the same texts as there).
     /// </summary>
     public static class MenuItems
     {
@@ -55,5 +55,7 @@ namespace OBTAVEL.Web
         public const int Web_Review_Message_To = (int)DDK.To;
         public const int Web_Review_Message_From = (int)DDK.From;
         public const int Web_Review_Message_Subject = (int)DDK.Subject;
+        public const int Web_Review_Message_Body = (int)DDK.Web_Review_Message_Body;
+        public const int IMC_CreateOnline = (int)DDK.IMC_CreateOnline;
     }
 }
