@@ -634,7 +634,7 @@ namespace OBTAVEL.Web
 			System.DateTime dt = System.DateTime.Now;
 			string logComment = StringName(DDK.Send_now) + ".";
 			SendToDataService svc = new SendToDataService(this.Response);
-			svc.SendData(clearSavepoint, ref sError);
+			svc.SendData(clearSavepoint, out sError);
 			if (string.IsNullOrEmpty(sError))
 			{
 				// The action is logged with result 1 on success and -1 on error, with the error

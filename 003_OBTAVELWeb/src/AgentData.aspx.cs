@@ -349,7 +349,7 @@ namespace OBTAVEL.Web
                 DateTime dtPreviousDataPosted = DateTime.MinValue;
                 using (PsvDatabase pdb = EditionOption.Current.GetPsvDatabase())
                 {
-                    iAgentSiteID = WinJobLog.GetAgentSiteID(pdb, xd, ref dtPreviousDataPosted);
+                    iAgentSiteID = WinJobLog.GetAgentSiteID(pdb, xd, out dtPreviousDataPosted);
                     Dictionary<string, DateTime> dictLastPrintTimestamps = WinJobLog.LoadLastPrintDictionary(pdb, iAgentSiteID);
                     WinJobLog.SavePrintQueues(pdb, iAgentSiteID, xd, dictLastPrintTimestamps);
                     this.SavePjlPrintersAndPjlJobLogs(iAgentSiteID, xd);
@@ -483,11 +483,11 @@ namespace OBTAVEL.Web
 
                         if (bCountWindowsPrintAsColorPages)
                         {
-                            jlu.GetMonthlyUsageWin(iUserID, ref iMonthlyColor, ref iMonthlyMono);
+                            jlu.GetMonthlyUsageWin(iUserID, out iMonthlyColor, out iMonthlyMono);
                         }
                         else
                         {
-                            jlu.GetMonthlyUsageAll(iUserID, ref iMonthlyColor, ref iMonthlyMono, ref iMonthlyScan);
+                            jlu.GetMonthlyUsageAll(iUserID, out iMonthlyColor, out iMonthlyMono, out iMonthlyScan);
                         }
 
                         xd.DocumentElement.SetAttribute("UsageMono", iMonthlyMono.ToString());
@@ -988,7 +988,7 @@ namespace OBTAVEL.Web
                 {
                     OBTAVEL.Common.Database.Tables.Printer.SavePrinter(pdb, this.d, strIPAddress, strPort, sModelName,
                                                                 sModelNameType, protocol, sMacAddress, string.Empty, strLocation, string.Empty,
-                                                                null, 0, dNewData, false, ref p, ref iSavedP_ID, ref previousModelName);
+                                                                null, 0, dNewData, false, out p, out iSavedP_ID, out previousModelName);
 
                     if (p != null)
                     {

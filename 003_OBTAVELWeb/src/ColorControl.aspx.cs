@@ -364,7 +364,7 @@ public class ColorControl : PageBase4 //System.Web.UI.Page
         string prevState;
         foreach (var p in PSVC.PSVPrinter.SortByAddress(GetSelectedPrinters()).Values)
         {
-            prevState = p.GetVarValDt(DDK.Printer_Color_Mode, ref lastSetDateTime);
+            prevState = p.GetVarValDt(DDK.Printer_Color_Mode, out lastSetDateTime);
             w(hr() + "<div class=pTitle>" + p.Title + "</div>"
             + "<div class=pValue>" + prevState + "</div>" + lastSetDateTime);
         }

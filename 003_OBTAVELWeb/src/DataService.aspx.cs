@@ -56,7 +56,7 @@ namespace OBTAVEL.Web
                     int dummyID = 0;
                     DataServiceUtil.RemoteSite rs = new DataServiceUtil.RemoteSite();
                     string errorMsg = rs.ValidateSite(
-                        sSiteGuid, sSiteName, ref dummyID, ref retString);
+                        sSiteGuid, sSiteName, out dummyID, out retString);
 
                     if (string.IsNullOrEmpty(errorMsg))
                         errorMsg = "OK";
@@ -95,8 +95,8 @@ namespace OBTAVEL.Web
                     false,
                     1,
                     null,
-                    ref bStopped,
-                    ref sError);
+                    out bStopped,
+                    out sError);
             }
             finally
             {

@@ -534,7 +534,7 @@ namespace OBTAVEL.Web {
 								else {
 									w("<blockquote>");
 									bool bNeedRestart = false;
-									b6300.PostMemorySettings(p, ref bNeedRestart);
+									b6300.PostMemorySettings(p, out bNeedRestart);
 									w("</blockquote>");
 									if (bNeedRestart)
 										bApplied = bNeedRestart;

@@ -227,6 +227,11 @@ namespace OBTAVEL.Web
             return PsvConfig.StringDesc((int) eDDK, iLanguageId);
         }
         // get string with onlt one connection
+        protected void GetString(DDK eDDK, ref string name, ref string desc)
+        {
+            GetString((int)eDDK, ref name, ref desc);
+        }
+
         protected void GetString(int key, ref string name, ref string desc)
         {
             StringElement stringElement = PsvConfig.datadict.GetString(key, iLanguageId);
@@ -2556,6 +2561,11 @@ namespace OBTAVEL.Web
 
 
         #region Temporary Handle MAPS access
+        protected void showButtonLink(DDK eDDK)
+        {
+            showButtonLink((int)eDDK);
+        }
+
         protected void showButtonLink(int key)
         {
             string name = null;

@@ -841,7 +841,7 @@ namespace OBTAVEL.Web
                 if (this.bRefresh)
                 {
                     string message = string.Empty;
-                    PJLUsageData.CollectUsageReportDataForPrinter(db, this.p, this.bRefresh, ref message);
+                    PJLUsageData.CollectUsageReportDataForPrinter(db, this.p, this.bRefresh, out message);
                     if (!string.IsNullOrEmpty(message))
                     {
                         builder.Append("<br />" + message);

@@ -250,7 +250,7 @@ namespace OBTAVEL.Web
             {
                 try
                 {
-                    bool bInserted = OBTAVEL.Common.Database.Tables.PrinterGroup.AddNewPrinterGroup(pdbx, sName, sLocation, sContact, sCommunity, sMapFile, iParentP_ID, ref iP_ID);
+                    bool bInserted = OBTAVEL.Common.Database.Tables.PrinterGroup.AddNewPrinterGroup(pdbx, sName, sLocation, sContact, sCommunity, sMapFile, iParentP_ID, out iP_ID);
 
                     if (!bInserted)
                     {

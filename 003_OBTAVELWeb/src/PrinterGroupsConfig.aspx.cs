@@ -659,7 +659,7 @@ namespace OBTAVEL.Web
 						//Try to configure
 						string UserName=null;
 						psvdb.GetUserName(Convert.ToInt32(HttpContext.Current.Session["U_ID"]),
-								ref UserName);
+								out UserName);
 						psvReturn = b6300Util.ConfigureB6300StaticIP(plist[nIndex], strNewIPAddress,sCommunity);
 						if (psvReturn.ErrorCode.Equals("1"))
 						{
@@ -766,7 +766,7 @@ namespace OBTAVEL.Web
 				psvdb.db.CloseReader();
 				string UserName=null;
 				PSVReturn psvReturn=psvdb.GetUserName(Convert.ToInt32(HttpContext.Current.Session["U_ID"]),
-						ref UserName);
+						out UserName);
 				if (psvReturn.ErrorCode.Equals("1"))
 				{
 					w("<P class='pageRedTopic'>System error : "+ psvReturn.Message + ".</P>");

@@ -1817,7 +1817,7 @@ namespace OBTAVEL.Web
                 }
                 else
                 {
-                    s = p.VarValQC100E(iKey, false, ref age, ref iAge);
+                    s = p.VarValQC100E(iKey, false, out age, out iAge);
                 }
 
                 if (s == null || "" == s)
