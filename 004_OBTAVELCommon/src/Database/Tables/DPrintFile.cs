@@ -4,6 +4,11 @@ namespace OBTAVEL.Common.Database.Tables
 
 	public class DPrintFile
 	{
+		// The table name and the field names of DPrintFile and DPrintLog (Psv4Schema), as the log page reads them.
+		public const string ntName = "DPrintFile";
+		public const string dfID = "ID", dfName = "Name", dfSize = "Size", dfStatus = "Status";
+		public const string dfPID = "P_ID", dfSendStarted = "SendStarted", dfSent = "Sent", dfProtocol = "Protocol", dfBytesSent = "BytesSent";
+
 		public enum DPrintStatus
 		{
 			SUCCESS = 1,

@@ -15,6 +15,9 @@ namespace OBTAVEL.Common.Database.Tables
     /// </summary>
     public class Printer
     {
+        // Field names of the Printer table, as the DPrint log page reads them.
+        public const string dfPID = "P_ID", dfAddress = "Address", dfModel = "Model";
+
         /// <summary>
         /// Overload for callers that do not need the previous assistant version. That value is
         /// discarded here.
