@@ -98,7 +98,8 @@ def main():
     for k, v in texts.items():
         if v:
             names.setdefault(k, v)
-    for k, v in ddk().items():
+    ddk_names = ddk()
+    for k, v in ddk_names.items():
         names[k] = v or names.get(k, '')
     for k, v in PROPERTIES:
         names[k] = v
@@ -113,9 +114,10 @@ def main():
     names[843] = 'Menu'
     for t, menu, entries in TABS:
         key(t, gui='16', cond=LOGGED_ON, url='intro.aspx?menu=' + menu, sub=','.join(str(k) for k, _ in entries))
-        names[t] = names.get(t) or menu.capitalize()
+        names[t] = ddk_names.get(t) or menu.capitalize()
         for k, url in entries:
             key(k, gui='16', cond=ADMIN if menu == 'config' else LOGGED_ON, url=url)
+            names[k] = names.get(k) or words(url.split('.')[0])
     key(4103, gui='16', cond=ENT)
     key(755, sub=','.join(str(k) for k, _ in PROPERTIES[:6]))
     names.setdefault(755, 'Properties')
