@@ -16,6 +16,13 @@ namespace PSVCore
 		{
 			return new OdbcConnection(sConnection);
 		}
+
+		// Mono's ODBC reader crashes looking up key information through SQLStatistics when
+		// the query's columns leave out the table's primary key, so readers run without it.
+		protected override System.Data.CommandBehavior ReaderBehavior
+		{
+			get { return System.Data.CommandBehavior.Default; }
+		}
 		
 		public override DbConnectionStringBuilder ConnectionStringBuilder
 		{

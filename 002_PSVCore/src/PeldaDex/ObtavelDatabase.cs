@@ -509,6 +509,14 @@ namespace PSVCore
 
         }
 
+        /// <summary>
+        /// How the readers run their query: with key information, unless the provider can't.
+        /// </summary>
+        protected virtual CommandBehavior ReaderBehavior
+        {
+            get { return CommandBehavior.KeyInfo; }
+        }
+
         internal static event EventHandler DatabaseObjectCreated;
         internal static event EventHandler DatabaseObjectDisposed;
         internal static event EventHandler DatabaseConnectionOpened;
@@ -927,7 +935,7 @@ namespace PSVCore
             }
 
 
-            this.reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            this.reader = cmd.ExecuteReader(ReaderBehavior);
             return this.reader;
         }
         /// <summary>
@@ -958,7 +966,7 @@ namespace PSVCore
                     cmd.Parameters.Add(this.AddDtypeParameter("@" + p.name, p.value, p.dtype));
                 }
             }
-            this.reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            this.reader = cmd.ExecuteReader(ReaderBehavior);
             return this.reader;
         }
 
@@ -1126,7 +1134,7 @@ namespace PSVCore
             }
             // KeyInfo makes the provider return key and column metadata along with the rows, which
             // schema-aware callers of the reader can use.
-            reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            reader = cmd.ExecuteReader(ReaderBehavior);
             return reader;
         }
         /// <summary>
@@ -1142,7 +1150,7 @@ namespace PSVCore
             {
                 cmd.Transaction = this.transaction;
             }
-            reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            reader = cmd.ExecuteReader(ReaderBehavior);
             return reader;
         }
         /// <summary>
@@ -1157,7 +1165,7 @@ namespace PSVCore
             {
                 cmd.Transaction = this.transaction;
             }
-            return cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            return cmd.ExecuteReader(ReaderBehavior);
         }
 
         public DbDataReader GetReader(SPParams spParams)
