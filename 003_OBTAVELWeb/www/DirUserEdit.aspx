@@ -1,8 +1,20 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.DirUserEdit" %>
+<%-- by hand (build/gen-markup.py keeps it): the user's printers (PrinterDirUser.LoadPrinters, DataKeys the
+     printer ID, the Remove command with the row index) and the printers to add (PrinterDevice.Load) --%>
 <form id="form1" runat="server">
 <asp:HiddenField ID="UserID" runat="server" />
-<asp:ObjectDataSource ID="UserPrinterDataSource" runat="server" />
-<asp:ObjectDataSource ID="PrinterDataSource" runat="server" />
+<asp:ObjectDataSource ID="UserPrinterDataSource" runat="server" TypeName="OBTAVEL.Common.Accounting.PrinterDirUser" SelectMethod="LoadPrinters">
+<SelectParameters>
+<asp:ControlParameter Name="dirUserId" ControlID="UserID" PropertyName="Value" Type="Int32" DefaultValue="0" />
+<asp:Parameter Name="statusFilter" DefaultValue="Active" />
+<asp:Parameter Name="managedOnly" Type="Boolean" DefaultValue="false" />
+</SelectParameters>
+</asp:ObjectDataSource>
+<asp:ObjectDataSource ID="PrinterDataSource" runat="server" TypeName="OBTAVEL.Common.PrinterDevice" SelectMethod="Load">
+<SelectParameters>
+<asp:Parameter Name="managedOnly" Type="Boolean" DefaultValue="false" />
+</SelectParameters>
+</asp:ObjectDataSource>
 <asp:Button ID="DirUsersButton" runat="server" OnClick="DirUsersButton_Click" />
 <asp:Button ID="WindowsJobLogsButton" runat="server" OnClick="WindowsJobLogsButton_Click" />
 <asp:Button ID="DeviceJobLogsButton" runat="server" OnClick="DeviceJobLogsButton_Click" />
@@ -82,7 +94,14 @@
 <asp:Label ID="RemainingDescriptionLabel" runat="server" />
 <asp:Button ID="SaveButton" runat="server" OnClick="SaveButton_Click" />
 <asp:Label ID="PrinterLabel" runat="server" />
-<asp:GridView ID="UserPrinterGrid" runat="server" OnRowCommand="UserPrinterGrid_RowCommand" />
+<asp:GridView ID="UserPrinterGrid" runat="server" OnRowCommand="UserPrinterGrid_RowCommand" DataSourceID="UserPrinterDataSource" DataKeyNames="P_ID" AutoGenerateColumns="false">
+<Columns>
+<asp:BoundField DataField="Description" />
+<asp:ButtonField CommandName="Remove" Text="Remove" />
+</Columns>
+</asp:GridView>
 <asp:Label ID="AddPrinterLabel" runat="server" />
-<asp:DropDownList ID="AddPrinterList" runat="server" OnSelectedIndexChanged="AddPrinterList_SelectedIndexChanged" />
+<asp:DropDownList ID="AddPrinterList" runat="server" OnSelectedIndexChanged="AddPrinterList_SelectedIndexChanged" AutoPostBack="true" DataSourceID="PrinterDataSource" DataTextField="Description" DataValueField="P_ID" AppendDataBoundItems="true">
+<asp:ListItem Value="" Text="" />
+</asp:DropDownList>
 </form>
