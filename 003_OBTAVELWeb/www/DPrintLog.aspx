@@ -1,6 +1,17 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.DPrintLog" %>
+<%-- by hand (build/gen-markup.py keeps it): the data source DPrintLogDS.GetPrintLog with the page's filters --%>
 <form id="form1" runat="server">
-<asp:ObjectDataSource ID="dsDPrintFileLog" runat="server" />
+<asp:ObjectDataSource ID="dsDPrintFileLog" runat="server" TypeName="OBTAVEL.Web.DPrintLogDS" SelectMethod="GetPrintLog" EnableCaching="true" CacheKeyDependency="DPrintLog">
+<SelectParameters>
+<asp:ControlParameter Name="iFileID" ControlID="cboFileList" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="iPID" ControlID="cboPrinterList" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="strFromTime" ControlID="txtFromDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strToTime" ControlID="txtToDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="bSuccess" ControlID="chkSuccess" PropertyName="Checked" Type="Boolean" />
+<asp:ControlParameter Name="bFailure" ControlID="chkFailure" PropertyName="Checked" Type="Boolean" />
+<asp:ControlParameter Name="bShowLogsForDeletedFiles" ControlID="chkDisplayDeletedFileLogs" PropertyName="Checked" Type="Boolean" />
+</SelectParameters>
+</asp:ObjectDataSource>
 <asp:Label ID="lblPrinter" runat="server" />
 <asp:DropDownList ID="cboPrinterList" runat="server" />
 <asp:Label ID="lblFileNemes" runat="server" />
@@ -17,6 +28,6 @@
 <asp:CheckBox ID="chkDisplayDeletedFileLogs" runat="server" />
 <asp:Label ID="lblPageSize" runat="server" />
 <asp:DropDownList ID="cboPageSize" runat="server" OnSelectedIndexChanged="cboPageSize_SelectedIndexChanged" />
-<asp:GridView ID="dgDPrintFileLog" runat="server" />
+<asp:GridView ID="dgDPrintFileLog" runat="server" DataSourceID="dsDPrintFileLog" />
 <asp:Label ID="lblStatusMsg" runat="server" />
 </form>
