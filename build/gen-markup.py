@@ -78,6 +78,17 @@ def strip_comments(text):
     return re.sub(r'//[^\n]*', '', text)
 
 
+def block_end(text, start):
+    # the end of the class body that opens after start (braces in strings counted too: rough)
+    depth, i = 0, text.find('{', start)
+    while 0 <= i < len(text):
+        depth += {'{': 1, '}': -1}.get(text[i], 0)
+        if depth == 0:
+            return i + 1
+        i += 1
+    return len(text)
+
+
 def read_classes():
     classes = {}   # full name -> dict(base, fields, text, files)
     for dirpath, _, files in os.walk(SRC):
@@ -88,8 +99,8 @@ def read_classes():
             text = strip_comments(open(path, encoding='utf-8-sig', errors='replace').read())
             ns = re.search(r'^\s*namespace\s+([\w.]+)', text, re.M)
             decls = list(re.finditer(r'\bclass\s+(\w+)\s*(?::\s*([\w.]+))?', text))
-            for i, d in enumerate(decls):
-                body = text[d.start():decls[i + 1].start() if i + 1 < len(decls) else len(text)]
+            for d in decls:
+                body = text[d.start():block_end(text, d.end())]
                 name = (ns.group(1) + '.' if ns else '') + d.group(1)
                 c = classes.setdefault(name, {'base': None, 'fields': [], 'text': '', 'files': [],
                                               'short': d.group(1)})
@@ -146,6 +157,10 @@ def control(c, t, fld):
         ev = (' ControlToValidate="%s"' % boxes[-1] if boxes else '') + ev
     prefix = 'igchart' if t in CHART else 'asp'
     found = re.findall(r'\b' + fld + r'\s*\.\s*(?:Top|Bottom)PagerRow\b[^;]*FindControl\("(\w+)"\)', c['text'])
+    grids = [f for t2, f in c['fields'] if t2 == 'GridView']
+    for var, p in re.findall(r'\b(\w+)\s*\.\s*(?:Top|Bottom)PagerRow\b[^;]*FindControl\("(\w+)"\)', c['text']):
+        if var not in grids:   # a helper given any of the page's grids
+            found.append(p)
     order = ['lblMessage', 'btnFirst', 'btnPrev', 'btnNext', 'btnLast']
     pager = sorted(set(found), key=lambda p: order.index(p) if p in order else len(order))
     if t == 'GridView' and pager:

@@ -38,8 +38,17 @@
 <asp:Label ID="lblMaxItems" runat="server" />
 <asp:TextBox ID="txtMaxItems" runat="server" />
 <asp:Button ID="btn_Apply" runat="server" OnClick="btn_Apply_Click" />
-<asp:GridView ID="dgJobLogs" runat="server" OnDataBound="dgJobLogs_DataBound" OnPreRender="dgJobLogs_PreRender" />
-<asp:GridView ID="dgJobLogsSummary" runat="server" OnDataBound="dgJobLogsSummary_DataBound" OnPreRender="dgJobLogsSummary_PreRender" />
-<asp:GridView ID="dgJobLogsSummaryByPrinter" runat="server" OnDataBound="dgJobLogsSummaryByPrinter_DataBound" />
+<asp:GridView ID="dgJobLogs" runat="server" OnDataBound="dgJobLogs_DataBound" OnPreRender="dgJobLogs_PreRender">
+<PagerSettings Position="TopAndBottom" />
+<PagerTemplate><asp:Label ID="lblMessage" runat="server" /> <asp:LinkButton ID="btnFirst" runat="server" CommandName="Page" CommandArgument="First" Text="First" /> <asp:LinkButton ID="btnPrev" runat="server" CommandName="Page" CommandArgument="Prev" Text="Prev" /> <asp:LinkButton ID="btnNext" runat="server" CommandName="Page" CommandArgument="Next" Text="Next" /> <asp:LinkButton ID="btnLast" runat="server" CommandName="Page" CommandArgument="Last" Text="Last" /></PagerTemplate>
+</asp:GridView>
+<asp:GridView ID="dgJobLogsSummary" runat="server" OnDataBound="dgJobLogsSummary_DataBound" OnPreRender="dgJobLogsSummary_PreRender">
+<PagerSettings Position="TopAndBottom" />
+<PagerTemplate><asp:Label ID="lblMessage" runat="server" /> <asp:LinkButton ID="btnFirst" runat="server" CommandName="Page" CommandArgument="First" Text="First" /> <asp:LinkButton ID="btnPrev" runat="server" CommandName="Page" CommandArgument="Prev" Text="Prev" /> <asp:LinkButton ID="btnNext" runat="server" CommandName="Page" CommandArgument="Next" Text="Next" /> <asp:LinkButton ID="btnLast" runat="server" CommandName="Page" CommandArgument="Last" Text="Last" /></PagerTemplate>
+</asp:GridView>
+<asp:GridView ID="dgJobLogsSummaryByPrinter" runat="server" OnDataBound="dgJobLogsSummaryByPrinter_DataBound">
+<PagerSettings Position="TopAndBottom" />
+<PagerTemplate><asp:Label ID="lblMessage" runat="server" /> <asp:LinkButton ID="btnFirst" runat="server" CommandName="Page" CommandArgument="First" Text="First" /> <asp:LinkButton ID="btnPrev" runat="server" CommandName="Page" CommandArgument="Prev" Text="Prev" /> <asp:LinkButton ID="btnNext" runat="server" CommandName="Page" CommandArgument="Next" Text="Next" /> <asp:LinkButton ID="btnLast" runat="server" CommandName="Page" CommandArgument="Last" Text="Last" /></PagerTemplate>
+</asp:GridView>
 <asp:Label ID="lblMsg" runat="server" />
 </form>
