@@ -822,6 +822,8 @@ namespace PSVCore
             if (string.Compare(dataType, "DOUBLE", true) == 0) return DType.DOUBLE;
             if (string.Compare(dataType, "DATETIME", true) == 0) return DType.DATETIME;
             if (string.Compare(dataType, "BINARY", true) == 0) return DType.BINARY;
+            // Schema2Xml may write a member's other name (DType.Int, DType.Str, ...).
+            if (Enum.IsDefined(typeof(DType), dataType)) return (DType)Enum.Parse(typeof(DType), dataType);
             throw new Exception("unknown type: " + dataType);
         }
         /// <summary>

@@ -40,7 +40,7 @@ namespace PSVCore.Reporting
             if (iSMTPPort == 0)
                 iSMTPPort = 25;
 
-            Email_Net email = new Email_Net(sMailServer, iSMTPPort, sUserName, sPassword, OBTAVEL.Common.Email.MailType.Html, isSSLConnection, "PrintSuperVision Service<" + sFromEmail + ">", sSubject, sHtmlBody, false);
+            Email_Net email = new Email_Net(sMailServer, iSMTPPort, sUserName, sPassword, PSVCore.MailType.Html, isSSLConnection, "PrintSuperVision Service<" + sFromEmail + ">", sSubject, sHtmlBody, false);
             email.Attachments = lstEmailAttachments;
             email.SendOneEmail(sEmailAddress);
             return true;
