@@ -19,12 +19,9 @@ namespace PSVCore.Web
         /// </summary>
         public static bool IsValidOSEdition()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
-            {
-                string edition = key == null ? null : key.GetValue("EditionID") as string;
-                return !string.IsNullOrEmpty(edition) && edition.IndexOf("Starter", StringComparison.OrdinalIgnoreCase) < 0
-                    && edition.IndexOf("HomeBasic", StringComparison.OrdinalIgnoreCase) < 0;
-            }
+            string edition = EditionID();
+            return edition != null && !edition.StartsWith("Starter", StringComparison.OrdinalIgnoreCase)
+                && !edition.StartsWith("HomeBasic", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -43,15 +40,22 @@ namespace PSVCore.Web
         }
 
         /// <summary>
-        /// The Windows Authentication component of IIS is installed.
+        /// IIS 7's Windows Authentication is missing from the home and starter editions only.
         /// </summary>
         public static bool IsWindowsAuthSupported()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(InetStpKey + @"\Components"))
-            {
-                object value = key == null ? null : key.GetValue("WindowsAuthentication");
-                return value is int && (int)value == 1;
-            }
+            string edition = EditionID();
+            return edition == null || !(edition.StartsWith("Starter", StringComparison.OrdinalIgnoreCase)
+                || edition.StartsWith("Home", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The Windows edition's id (e.g. Professional, HomePremium), null where there is none.
+        /// </summary>
+        static string EditionID()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                return key == null ? null : key.GetValue("EditionID") as string;
         }
 
         /// <summary>
