@@ -3,8 +3,11 @@
 web root (003_OBTAVELWeb/www): an .aspx for each page class, an .asmx for each web service, at the
 address that the code's own links use (ADDRESS below), declaring just the controls that the
 code-behind declares (fields of control types), with their IDs, and the handlers that it names
-after them (ID_Event) and does not wire itself. The code is precompiled into bin/OBTAVELWeb.dll,
-so the markup names its class with Inherits (Class for services). Usage: python3 build/gen-markup.py
+after them (ID_Event) and does not wire itself, a validator's text box (the one declared before it)
+and a grid's pager controls that the code looks up. The code is precompiled into bin/OBTAVELWeb.dll,
+so the markup names its class with Inherits (Class for services). A page whose grid columns and data
+source are written by hand says so in its second line ("<%-- by hand") and is kept.
+Usage: python3 build/gen-markup.py
 """
 import os
 import re
@@ -13,6 +16,7 @@ ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 SRC = os.path.join(ROOT, '003_OBTAVELWeb', 'src')
 WWW = os.path.join(ROOT, '003_OBTAVELWeb', 'www')
 
+HAND = '<%-- by hand'
 PAGE_BASES = {'Page', 'System.Web.UI.Page'}
 SERVICE_BASES = {'WebService', 'System.Web.Services.WebService'}
 
@@ -141,6 +145,16 @@ def control(c, t, fld):
         boxes = [f for t2, f in c['fields'][:c['fields'].index((t, fld))] if t2 == 'TextBox']
         ev = (' ControlToValidate="%s"' % boxes[-1] if boxes else '') + ev
     prefix = 'igchart' if t in CHART else 'asp'
+    found = re.findall(r'\b' + fld + r'\s*\.\s*(?:Top|Bottom)PagerRow\b[^;]*FindControl\("(\w+)"\)', c['text'])
+    order = ['lblMessage', 'btnFirst', 'btnPrev', 'btnNext', 'btnLast']
+    pager = sorted(set(found), key=lambda p: order.index(p) if p in order else len(order))
+    if t == 'GridView' and pager:
+        # the pager row's controls that the code looks up: a label and the page buttons
+        items = ['<asp:Label ID="%s" runat="server" />' % p if p.startswith('lbl') else
+                 '<asp:LinkButton ID="%s" runat="server" CommandName="Page" CommandArgument="%s" Text="%s" />'
+                 % (p, p[3:], p[3:]) for p in pager]
+        return ('<asp:GridView ID="%s" runat="server"%s>\n<PagerSettings Position="TopAndBottom" />\n'
+                '<PagerTemplate>%s</PagerTemplate>\n</asp:GridView>' % (fld, ev, ' '.join(items)))
     return '<%s:%s ID="%s" runat="server"%s />' % (prefix, t, fld, ev)
 
 
@@ -184,6 +198,8 @@ def main():
             text = '<%@ WebService Language="C#" Class="' + name + '" %>\n'
         for a in addrs:
             path = os.path.join(WWW, sub, a)
+            if os.path.exists(path) and HAND in open(path).read():
+                continue   # its grid's columns, templates and data source are written by hand
             os.makedirs(os.path.dirname(path), exist_ok=True)
             with open(path, 'w', newline='\r\n') as out:
                 out.write(text)

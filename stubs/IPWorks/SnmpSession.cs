@@ -13,7 +13,8 @@ namespace nsoftware.IPWorks
 {
     internal static class ErrCodes
     {
-        public const int Timeout = 301, BadOid = 502, BadPacket = 503, NotSupported = 504,
+        // 201: no answer within Timeout (a caller tests for it)
+        public const int Timeout = 201, BadOid = 502, BadPacket = 503, NotSupported = 504,
             BadHost = 505;
     }
 
@@ -22,7 +23,7 @@ namespace nsoftware.IPWorks
         /// <summary>Held while a response is stored and its event runs, and by the property setters.</summary>
         public readonly object Sync = new object();
         readonly Action<SnmpPdu, IPEndPoint> onResponse;
-        UdpClient udp;
+        volatile UdpClient udp;
         Thread reader;
         int nextRequestId = new Random().Next(1, 0x3FFFFFFF);
         int waitingFor;
@@ -77,10 +78,10 @@ namespace nsoftware.IPWorks
                 IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 byte[] packet;
                 try { packet = socket.Receive(ref from); }
-                catch (SocketException e)
+                catch (SocketException)
                 {
-                    if (e.SocketErrorCode == SocketError.ConnectionReset) continue;   // ICMP unreachable
-                    return;
+                    if (socket == udp) continue;   // e.g. an ICMP unreachable from an earlier send
+                    return;                        // closed by Dispose
                 }
                 catch (ObjectDisposedException) { return; }
                 SnmpPdu pdu;
