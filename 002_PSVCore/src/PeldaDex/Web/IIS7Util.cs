@@ -19,9 +19,12 @@ namespace PSVCore.Web
         /// </summary>
         public static bool IsValidOSEdition()
         {
-            string edition = EditionID();
-            return edition != null && !edition.StartsWith("Starter", StringComparison.OrdinalIgnoreCase)
-                && !edition.StartsWith("HomeBasic", StringComparison.OrdinalIgnoreCase);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+            {
+                string edition = key == null ? null : key.GetValue("EditionID") as string;
+                return !string.IsNullOrEmpty(edition) && edition.IndexOf("Starter", StringComparison.OrdinalIgnoreCase) < 0
+                    && edition.IndexOf("HomeBasic", StringComparison.OrdinalIgnoreCase) < 0;
+            }
         }
 
         /// <summary>
@@ -40,22 +43,15 @@ namespace PSVCore.Web
         }
 
         /// <summary>
-        /// IIS 7's Windows Authentication is missing from the home and starter editions only.
+        /// The Windows Authentication component of IIS is installed.
         /// </summary>
         public static bool IsWindowsAuthSupported()
         {
-            string edition = EditionID();
-            return edition == null || !(edition.StartsWith("Starter", StringComparison.OrdinalIgnoreCase)
-                || edition.StartsWith("Home", StringComparison.OrdinalIgnoreCase));
-        }
-
-        /// <summary>
-        /// The Windows edition's id (e.g. Professional, HomePremium), null where there is none.
-        /// </summary>
-        static string EditionID()
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
-                return key == null ? null : key.GetValue("EditionID") as string;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(InetStpKey + @"\Components"))
+            {
+                object value = key == null ? null : key.GetValue("WindowsAuthentication");
+                return value is int && (int)value == 1;
+            }
         }
 
         /// <summary>
