@@ -5,7 +5,7 @@ namespace PSVCore
 		/// <summary>
 		/// Device passwords as they are stored: DES with deskey, base-64 encoded. Null stays null.
 		/// </summary>
-		public static class Pwd
+		public class Pwd
 		{
 			public static string Encrypt(string password)
 			{
@@ -19,6 +19,11 @@ namespace PSVCore
 			public static string Decrypt(string encrypted)
 			{
 				return encrypted == null ? null : DES_B64_Dec(encrypted, deskey);
+			}
+
+			public string Dec(string encrypted)
+			{
+				return Decrypt(encrypted);
 			}
 		}
 	}
