@@ -1,3 +1,4 @@
+global using Condition = OBTAVEL.DataDict.ConditionElement;
 using System;
 using System.Collections.Generic;
 namespace OBTAVEL.DataDict

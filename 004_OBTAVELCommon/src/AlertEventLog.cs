@@ -9,6 +9,15 @@ namespace OBTAVEL.Common
 {
     public class AlertEventLog : CommonBase
     {
+        /// <summary>
+        /// Row Status of a usage alert whose supply change has been checked; the number follows
+        /// AlertEventStatus's (Active 0, Cleared 1, Deleted 2) and is not given in this code.
+        /// </summary>
+        public enum States
+        {
+            Verified = 3
+        }
+
         #region Schema
 
         public const string TableName = "AlertEventLog";
@@ -187,7 +196,7 @@ namespace OBTAVEL.Common
         /// <summary>
         /// Supply fields are set only when given, so passing null keeps their stored values.
         /// </summary>
-        public static int ClearAlertById(PSVCore.ObtavelDatabase pdb, int alertEventLogid, DateTime? SupplyChanged, int? SupplyChangeKey)
+        public static int ClearAlertById(PSVCore.ObtavelDatabase pdb, int alertEventLogid, DateTime? SupplyChanged = null, int? SupplyChangeKey = null)
         {
             PSVCore.DotSqlBuilder dsb = pdb.DotSql.Update.Tbl(TableName)
                 .Set.Fld("Status").EQ.Val((int)AlertEventLog_Status.Cleared)

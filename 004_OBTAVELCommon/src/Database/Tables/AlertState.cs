@@ -1,3 +1,4 @@
+global using AlertState = OBTAVEL.Common.Database.Tables.AlertState;
 
 namespace OBTAVEL.Common.Database.Tables
 {
@@ -14,6 +15,8 @@ namespace OBTAVEL.Common.Database.Tables
         /// changes the stored values.
         /// </summary>
         Active,
-        Deleted
+        Deleted,
+        Enabled = Active,
+        NOT_SAVED = Deleted
     }
 }

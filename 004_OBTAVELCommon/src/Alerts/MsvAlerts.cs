@@ -1,0 +1,87 @@
+namespace OBTAVEL.Common
+{
+    /// <summary>
+    /// The option numbers that an alert row stores (Alert_Action, Alert_BasedOn).
+    /// </summary>
+    public static class MsvAlerts
+    {
+        /// <summary> What the alert does: send e-mail (0) or run a program / log (1). </summary>
+        public enum Types
+        {
+            Email = Alert_Action.SendEmail_0,
+            ProgramOrLog = Alert_Action.RunProgram_1
+        }
+
+        public enum BasedOnOptions
+        {
+            StatusCodeMatching = Alert_BasedOn.Status_0,
+            UsageAlert = Alert_BasedOn.Usage_1
+        }
+
+        /// <summary> One e-mail with the details of all printers, or one e-mail per printer. </summary>
+        public enum Formats
+        {
+            Details,
+            Alone
+        }
+    }
+
+    /// <summary>
+    /// The alert e-mail settings, numbered as the e-mail settings page stores them (Email,
+    /// CollectDataDirect): 671 the administrator's address, 675 the sender's name, 676 the
+    /// subject, then the SMTP user, password and port.
+    /// </summary>
+    public enum MsvConfigurationKeys
+    {
+        msv_admin_email = 671,
+        msv_email_from = 675,
+        msv_email_subject = 676,
+        msv_smtp_server_username = 2873,
+        msv_smtp_server_password = 2874,
+        msv_smtp_server_port = 2517
+    }
+
+    /// <summary>
+    /// Data dictionary keys that the alerts read (see Key). The alert code keys have no number
+    /// anywhere in this code: those are unused ones and must equal the data dictionary's own.
+    /// </summary>
+    public enum PsvKeys
+    {
+        serial_number = Key.SerialNumber,
+        modelname = Key.keyVelrotroModelName,
+        email = 1259,
+        event_log_page_count = Key.TotalPages,
+        alert_codes = 9260,
+        alert_status_codes = 9261,
+        AlertToners = 9262,
+        AlertTonersOrange = 9263,
+        AlertTonersGreen = 9264
+    }
+
+    /// <summary> Severity of an alert code: string 1 of its key holds 1, 2 or 3. </summary>
+    public enum PsvSeverityType
+    {
+        Red = 1,
+        Orange = 2,
+        Green = 3
+    }
+
+    /// <summary> A key's string numbers: 11 holds its name. </summary>
+    public enum TranslationFields
+    {
+        Name = 11
+    }
+
+    /// <summary>
+    /// Alert rows' State: 0 active, 1 deleted (Database.Tables.AlertState), 2 inactive.
+    /// </summary>
+    public class AView
+    {
+        public enum States
+        {
+            Active,
+            Deleted,
+            Inactive
+        }
+    }
+}
