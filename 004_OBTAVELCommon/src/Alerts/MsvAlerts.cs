@@ -42,15 +42,16 @@ namespace OBTAVEL.Common
     }
 
     /// <summary>
-    /// Data dictionary keys that the alerts read (see Key). The alert code keys have no number
+    /// Data dictionary keys that the alerts read (Key.SerialNumber, keyVelrotroModelName,
+    /// TotalPages). The alert code keys have no number
     /// anywhere in this code: those are unused ones and must equal the data dictionary's own.
     /// </summary>
     public enum PsvKeys
     {
-        serial_number = Key.SerialNumber,
-        modelname = Key.keyVelrotroModelName,
+        serial_number = 1351,
+        modelname = 194,
         email = 1259,
-        event_log_page_count = Key.TotalPages,
+        event_log_page_count = 342,
         alert_codes = 9260,
         alert_status_codes = 9261,
         AlertToners = 9262,
