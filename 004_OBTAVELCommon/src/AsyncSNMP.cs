@@ -257,7 +257,7 @@ namespace OBTAVEL.Common
 					iRetries+" retries; "+iCountValValid+" valid; "+iCountNulls+" nulls; in "+
 					ts.TotalSeconds+" sec.");
 
-				if (ObtavelConfig.ObtavelVersion > "3.7")
+				if (ObtavelConfig.PsvVersion > "3.7")
 				{
 					if (PJLUsageData.UsageReportVisible())
 					{

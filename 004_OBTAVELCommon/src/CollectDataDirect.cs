@@ -169,7 +169,7 @@ namespace OBTAVEL.Common {
 
         private List<OBTAVELPrinter> PreparePrinterList() {
             List<OBTAVELPrinter> lp = new List<OBTAVELPrinter>();
-            foreach (OBTAVELPrinter p in d.htPrinter.Values) {
+            foreach (OBTAVELPrinter p in d.dPrinters.Values) {
                 lp.Add(p);
             }
             return lp;
@@ -178,7 +178,7 @@ namespace OBTAVEL.Common {
         protected Dictionary<string, PrinterData> dAddress2PrinterData;
 
         private void PopulateAddress2PrinterData() {
-            d = new OBTAVELData();
+            d = OBTAVELData.NewOBTAVELData(0, null);
             dAddress2PrinterData = new Dictionary<string, PrinterData>();
             List<OBTAVELPrinter> lPrinters = PreparePrinterList();
             KeyElement ke1;

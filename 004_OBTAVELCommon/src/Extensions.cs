@@ -16,6 +16,12 @@ namespace System
         {
             return string.Join(separator, values, startIndex, count);
         }
+
+        /// <summary> The text contains one of the values, ignoring case (see ContainsInv). </summary>
+        public static bool ContainsPartOf(this string[] values, string text)
+        {
+            return text != null && text.ContainsInv(values);
+        }
     }
 
     /// <summary> "{0}?GROUP={1:000}".Fill(a, b) is string.Format with the string as the format. </summary>

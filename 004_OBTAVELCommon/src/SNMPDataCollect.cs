@@ -11,6 +11,7 @@ namespace OBTAVEL.Common
     using static OBTAVEL.Common.Database.Vdb;
     using OBTAVEL.Common.Alerts;
     using OBTAVEL.Common.Database;
+    using SameOidKeys = OBTAVEL.Common.Database.SameOidKeys;
     using OBTAVEL.Common.Reports;
 
     /// <summary>
@@ -487,7 +488,7 @@ namespace OBTAVEL.Common
             try
             {
                 pdb.DotSql.Update.Tbl("Printer")
-                    .Set.Fld("Status").EQ.Int((int)PSVPrinter.enumStatus.Inactive)
+                    .Set.Fld("Status").EQ.Int((int)PSVPrinter.Statuses.Inactive)
                     .Where.Fld("P_ID").EQ.Int(p.P_ID)
                     .Exec();
                 // This call has no null check on w, unlike the catch block.
@@ -496,7 +497,7 @@ namespace OBTAVEL.Common
                 //Status properties is not reloaded,
                 //so subsequent queries will return old status,
                 //for cache update purpose set it to Inactive
-                p.Status = (int)PSVPrinter.enumStatus.Inactive;
+                p.Status = (int)PSVPrinter.Statuses.Inactive;
             }
             catch (Exception ex)
             {

@@ -9,6 +9,7 @@ using OBTAVEL.DataDict;
 using nsoftware.IPWorks;
 
 using PSVCore;
+using PSVCore.Network;
 
 
 namespace OBTAVEL.Common

@@ -222,7 +222,7 @@ namespace PSVCore
         /// <param name="strJobLogs">device response pjl</param>
         /// <param name="iEngineCount">device engine count - the count of pages printed - might be used to supplement the PJL page count</param>
         /// <returns></returns>
-        public static IEnumerable<PJLJobLogForDB> EnumPjlJobLogs(int iP_id, string strJobLogs, List<string> lstUserIDs, int iEngineCount, double dDeviceOffset)
+        public static IEnumerable<PJLJobLogForDB> EnumPjlJobLogs(int iP_id, string strJobLogs, List<string> lstUserIDs = null, int iEngineCount = 0, double dDeviceOffset = 0)
         {
             // The text before the first LOGSTART is a header, not a job, so the loop below starts
             // at index 1. With no LOGSTART, nothing is yielded.

@@ -171,6 +171,11 @@ namespace PSVCore
 		/// Logs an exception to the instance log
 		/// </summary>
 		/// <param name="ex"></param>
+		public static void InstanceLogTrace(string Message, Exception ex)
+		{
+			InstanceLogTrace(Message + " Error: " + ex.Message + "\r\n" + ex.StackTrace);
+		}
+
 		public static void InstanceLogTrace(Exception ex)
 		{
 			InstanceLogTrace("Error: " + ex.Message + "\r\n" + ex.StackTrace);

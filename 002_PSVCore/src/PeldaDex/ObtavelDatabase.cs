@@ -744,6 +744,24 @@ namespace PSVCore
 
         }
 
+        /// <summary>
+        /// The smallest positive id that the column does not hold yet (1, or the first gap), for
+        /// callers that must reuse freed ids instead of growing past the maximum.
+        /// </summary>
+        public int GetNextMinID(string TableName, string ColumnName)
+        {
+            DotSql.Select.Fld(ColumnName).From.Tbl(TableName).Where.Fld(ColumnName).GT.Val(0).OrderBy.Fld(ColumnName).GetReader();
+            int iNextID = 1;
+            while (Read())
+            {
+                int id = ReadInt0(ColumnName);
+                if (id > iNextID)
+                    break;
+                iNextID = id + 1;
+            }
+            return iNextID;
+        }
+
         [Obsolete("Use DotSql instead.")]
         public SqlParams Update(string sTableName)
         {

@@ -14,7 +14,7 @@ namespace OBTAVEL.Common.Accounting
             dbd = new DbData(pdb);
         }
 
-        protected string s(string sID) { return PSVCore.Apps.Strings.String("OBTAVEL", sID, OBTAVEL.Common.ObtavelConfig.GetLanguageId()); }
+        protected string s(string sID) { return PSVCore.Apps.Strings.String("OBTAVEL", sID, OBTAVEL.Common.PsvConfig.GetLanguageId()); }
         protected string SN(DDK eKey) { return ObtavelConfig.StringName(eKey); }
 
         public delegate void wDelegate(string s);

@@ -5,6 +5,8 @@ using OBTAVEL.Common.Accounting;
 using OBTAVEL.Common.Accounting.TopAccess;
 using OBTAVEL.Common.Accounting.Xerox;
 using OBTAVEL.Common.Scanning;
+using OBTAVEL.Common.Scanning.TopAccess;
+using OBTAVEL.Common.Scanning.Xerox;
 
 namespace OBTAVEL.Common
 {

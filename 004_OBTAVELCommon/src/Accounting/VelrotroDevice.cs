@@ -57,7 +57,7 @@ namespace OBTAVEL.Common.Accounting
 
         public static string GetDefaultDomain()
         {
-            return PsvConfig.DbRead(DDK.DirDefaultDomain);
+            return PsvConfig.DbRead((int)DDK.DirDefaultDomain);
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace PSVCore.Remoting
         /// <param name="action">Name of the action to be performed by the recipient.</param>
         /// <param name="message">Message to send in an array of strings.</param>
         /// <param name="senderListeningPortName">The port name the the message is being sent from.</param>
-        public static IpcMessageResponse SendMessage(string portName, string action, string[] message, string senderListeningPortName)
+        public static IpcMessageResponse SendMessage(string portName, string action, string[] message = null, string senderListeningPortName = null)
         {
             IpcMessage ipcMessage = OpenPort(portName);
             IpcMessageResponse response = ipcMessage.Send(action, message, senderListeningPortName);

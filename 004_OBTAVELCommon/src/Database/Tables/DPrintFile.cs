@@ -8,7 +8,9 @@ namespace OBTAVEL.Common.Database.Tables
 		{
 			SUCCESS = 1,
 			FAILURE = 2,
-			PRINT_STARTED = 3
+			PRINT_STARTED = 3,
+			Success = SUCCESS,
+			Failed = FAILURE
 		}
 
 		/// <summary>

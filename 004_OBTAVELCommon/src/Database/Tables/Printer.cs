@@ -833,7 +833,7 @@ namespace OBTAVEL.Common.Database.Tables
         public static bool AddNewPrinterGroup(ObtavelDatabase pdb, string sName, string sLocation,
             string sContact, string sCommunity, string sMapFile, int? iParentP_ID, out int iP_ID)
         {
-            if (ObtavelConfig.isBCF_MPS)
+            if (ObtavelConfig.isBRAVERIA_MPS)
                 iP_ID = pdb.GetNextMinID("Printer", "P_ID");
             else
                 iP_ID = pdb.GetNextID("Printer", "P_ID");

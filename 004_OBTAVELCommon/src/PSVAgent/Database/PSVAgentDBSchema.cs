@@ -44,7 +44,7 @@ namespace OBTAVEL.Common.PSVAgent.Database
 			schema.dTables[table.name] = table;
 
 			// PSV Directory User table
-			PrinterDirUser.Add2PSVAgentDbSchema(schema);
+			PrinterDirUser.Add2OBTAVELAgentDbSchema(schema);
 
 			table = DirUser.GetDbTableForPSVAgent();
 
