@@ -5,7 +5,7 @@ using System.Security.Principal;
 
 
 
-using PSVCore2.Remoting;
+using PSVCore.Remoting;
 
 using PSVCore.PSVAgent;
 

@@ -1,6 +1,5 @@
 using PSVCore;
 using PSVCore.Network;
-using PSVCore.PrinterWeb;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using System.Collections;
 using nsoftware.IPWorks;
 using PSVCore;
-using PSVSite;
 using OBTAVEL.DataDict;
 using OBTAVEL.Common;
 
@@ -471,7 +470,7 @@ namespace OBTAVEL.Web
 			return wm;
 		}
 
-		private string GetSupplyInfo(PSVCore.PSVPrinter p, SuppliesLevels.SupplyKeys sk, int pagesFilter, out int pagesLeft)
+		private string GetSupplyInfo(PSVPrinter p, SuppliesLevels.SupplyKeys sk, int pagesFilter, out int pagesLeft)
 		{
 			SuppliesLevels.DtValKey vLevel = SuppliesLevels.GetCurrentValue(p, sk.keyLevel);
 			pagesLeft = 0;
