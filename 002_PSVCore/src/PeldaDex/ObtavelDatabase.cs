@@ -509,6 +509,14 @@ namespace PSVCore
 
         }
 
+        /// <summary>
+        /// How the readers run their query: with key information, unless the provider can't.
+        /// </summary>
+        protected virtual CommandBehavior ReaderBehavior
+        {
+            get { return CommandBehavior.KeyInfo; }
+        }
+
         internal static event EventHandler DatabaseObjectCreated;
         internal static event EventHandler DatabaseObjectDisposed;
         internal static event EventHandler DatabaseConnectionOpened;
@@ -745,6 +753,24 @@ namespace PSVCore
 
         }
 
+        /// <summary>
+        /// The smallest positive id that the column does not hold yet (1, or the first gap), for
+        /// callers that must reuse freed ids instead of growing past the maximum.
+        /// </summary>
+        public int GetNextMinID(string TableName, string ColumnName)
+        {
+            DotSql.Select.Fld(ColumnName).From.Tbl(TableName).Where.Fld(ColumnName).GT.Val(0).OrderBy.Fld(ColumnName).GetReader();
+            int iNextID = 1;
+            while (Read())
+            {
+                int id = ReadInt0(ColumnName);
+                if (id > iNextID)
+                    break;
+                iNextID = id + 1;
+            }
+            return iNextID;
+        }
+
         [Obsolete("Use DotSql instead.")]
         public SqlParams Update(string sTableName)
         {
@@ -927,7 +953,7 @@ namespace PSVCore
             }
 
 
-            this.reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            this.reader = cmd.ExecuteReader(ReaderBehavior);
             return this.reader;
         }
         /// <summary>
@@ -958,7 +984,7 @@ namespace PSVCore
                     cmd.Parameters.Add(this.AddDtypeParameter("@" + p.name, p.value, p.dtype));
                 }
             }
-            this.reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            this.reader = cmd.ExecuteReader(ReaderBehavior);
             return this.reader;
         }
 
@@ -1126,7 +1152,7 @@ namespace PSVCore
             }
             // KeyInfo makes the provider return key and column metadata along with the rows, which
             // schema-aware callers of the reader can use.
-            reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            reader = cmd.ExecuteReader(ReaderBehavior);
             return reader;
         }
         /// <summary>
@@ -1142,7 +1168,7 @@ namespace PSVCore
             {
                 cmd.Transaction = this.transaction;
             }
-            reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            reader = cmd.ExecuteReader(ReaderBehavior);
             return reader;
         }
         /// <summary>
@@ -1157,7 +1183,7 @@ namespace PSVCore
             {
                 cmd.Transaction = this.transaction;
             }
-            return cmd.ExecuteReader(CommandBehavior.KeyInfo);
+            return cmd.ExecuteReader(ReaderBehavior);
         }
 
         public DbDataReader GetReader(SPParams spParams)
