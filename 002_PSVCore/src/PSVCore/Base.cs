@@ -15,9 +15,11 @@ namespace PSVCore
     public enum DDK
     {
         // The keys that the web pages (003) name and this enum lacked. A name that spells an
-        // existing key is that key; a name that carries its number (C710, _4640) is that key;
+        // existing key is that key; a name that carries its number (C710, _4640, s2204) is that key;
         // the others take numbers from 9400 up, which no other key uses (the data dictionary
-        // spells their texts from the names, see build/gen-datadict.py).
+        // spells their texts from the names, see build/gen-datadict.py). Where such a key names a
+        // value that another program writes (a collected VarLog key such as SystemName, an agent's
+        // K attribute such as __Canon_ModelNameKeyId), its number must equal that program's own.
         _125_AlertEventType_Monitor = 125,
         C710 = Back,
         C713 = Edit,
@@ -656,23 +658,23 @@ namespace PSVCore
         nomyprinter = 9922,
         psvClient_Driver_Download = 9923,
         reservation = 9924,
-        s1149 = 9925,
-        s1220 = 9926,
-        s1221 = 9927,
-        s1223 = 9928,
-        s1321 = 9929,
-        s1322 = 9930,
-        s1382 = 9931,
-        s1383 = 9932,
-        s1550 = 9933,
-        s2204 = 9934,
-        s2207 = 9935,
-        s2535 = 9936,
-        s3750 = 9937,
-        s4159 = 9938,
-        s4160 = 9939,
-        s4161 = 9940,
-        s720 = 9941,
+        s1149 = Error,
+        s1220 = Days,
+        s1221 = Hours,
+        s1223 = Date,
+        s1321 = _1321_AlertEventType_Printer,
+        s1322 = _1322_AlertEventType_Organizer,
+        s1382 = From,
+        s1383 = To,
+        s1550 = Source,
+        s2204 = 2204,
+        s2207 = 2207,
+        s2535 = 2535,
+        s3750 = 3750,
+        s4159 = Status_Log,
+        s4160 = Alerts_Log,
+        s4161 = Working,
+        s720 = Show,
         tEmailAddress = 9942,
         tGetPass = 9943,
         tInvalidPw = 9944,
