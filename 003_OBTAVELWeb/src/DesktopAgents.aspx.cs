@@ -138,7 +138,7 @@ namespace OBTAVEL.Web
             }
             iCount++;
             PSVPrinter p = d.GetPrinter(iP_ID);
-            if (p == null || p.Status != PRINTER_STATUS.ACTIVE)
+            if (p == null || p.Status != PSVPrinter.iStatusActive)
                 return;
             w("<tr bgcolor=white align=center>");
                 wtd("<a href='Printer1.aspx?P_ID=" + p.P_ID + "'><img src=icons/printer.gif border=0></a>");

@@ -642,7 +642,7 @@ namespace OBTAVEL.Web
 
             try
             {
-                if (p != null && p.Type == PSVmodule.Alerts.AlertHlp.PrinterType.RealPrinter)
+                if (p != null && p.Type == (int)PSVPrinter.Types.Printer)
                 {
                     ShowAlertAndEmailLogs(pdb, p.P_ID, dtFrom, dtTo);
                 }

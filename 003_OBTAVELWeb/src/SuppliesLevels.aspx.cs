@@ -15,6 +15,7 @@ using PSVCore;
 using OBTAVEL.DataDict;
 
 using PSVCore.Web;
+using DD = PSVCore.DDK;
 
 namespace OBTAVEL.Web
 {

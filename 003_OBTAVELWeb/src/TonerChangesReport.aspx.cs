@@ -1272,7 +1272,7 @@ namespace OBTAVEL.Web
 				return;
 			}
             string sPrinters;
-			if (objPrn.Type == (int)PType.Group)
+			if (objPrn.Type == (int)PSVPrinter.Types.Group)
 			{
 				sPrinters = GetNoDuplicateDevicesInGroup(iGroupP_ID);
 			}

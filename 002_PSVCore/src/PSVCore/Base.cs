@@ -782,6 +782,7 @@ namespace PSVCore
         SetPrinterSet = 10041,
         ToolDiscovery = 10042,
         ToolReports = 10043,
+        Scheduling_CMD_AddItem = 10044,
 
         /// <summary>
         /// The first block holds long-standing keys scattered across the numeric range; the order
