@@ -11,6 +11,7 @@ using OBTAVEL.DataDict;
 using PSVCore.Apps;
 using PSVCore;
 using DateTimeUtil = PSVCore.DateTimeUtil;
+using SameOidKeys = OBTAVEL.Common.Database.SameOidKeys;
 
 namespace OBTAVEL.Web
 {
