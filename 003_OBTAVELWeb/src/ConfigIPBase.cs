@@ -12,6 +12,7 @@ using OBTAVEL.Common.Database;
 using PSVCore;
 using PSVCore.Common;
 using PSVCore.Web;
+using NetUtil = PSVCore.Common.NetUtil;
 
 
 

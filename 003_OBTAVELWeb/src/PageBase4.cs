@@ -1941,6 +1941,11 @@ namespace OBTAVEL.Web
             return SN((int)ddkey);
         }
 
+        protected void wPrinterGroupOption(PSVPrinter pGroup, int iSelectedGrp)
+        {
+            wPrinterGroupOption(pGroup, iSelectedGrp, 0);
+        }
+
         protected void wPrinterGroupOption(PSVPrinter pGroup, int iSelectedGrp, int iLevel)
         {
             if (pGroup.P_ID != 0)
@@ -2040,7 +2045,7 @@ namespace OBTAVEL.Web
             ReloadConfigKeysInEngine(keys);
         }
 
-        protected void ReloadConfigKeysInEngine(string[] keysToReload)
+        protected void ReloadConfigKeysInEngine(params string[] keysToReload)
         {
             Ipc2Engine("ReloadConfigKeys", keysToReload);
         }
