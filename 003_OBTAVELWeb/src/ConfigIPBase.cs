@@ -1012,7 +1012,7 @@ namespace OBTAVEL.Web
 				{
 					foreach (PSVPrinter objPrinter_ in objPrinterFolder.Printers.Values)
 					{
-						if ((objPrinter_ == null) || objPrinter_.Type != (int)TxType.SNMP || objPrinter_.Status != (int)PollingStatus.OK || !VelrotroWebStaticIP.IsModelSupported(objPrinter_.Model))
+						if ((objPrinter_ == null) || objPrinter_.Type != (int)PSVPrinter.Types.Printer || objPrinter_.Status != PSVPrinter.iStatusActive || !VelrotroWebStaticIP.IsModelSupported(objPrinter_.Model))
 							continue;
 						VelrotroWebStaticIP objNetworkConfig = new VelrotroWebStaticIP(objPrinter_.Address, objPrinter_.GetPassword(), objPrinter_.Model);
 						try
