@@ -140,7 +140,7 @@ namespace OBTAVEL.Web
 				}
 
 			
-				ShowPageHeader2(DDK.C.LicenseSite_aspx_Event, DDK.C.LicenseSite_aspx_AddNew);
+				ShowPageHeader2((int)DDK.LicenseSite_aspx_Event, (int)DDK.LicenseSite_aspx_AddNew);
 				w("<form name='frmEvent' method='POST' action='EventAdd.aspx' "
 				+ "onSubmit='return validate(this)'>");
 				w("<input type='hidden' value='" + eName + "' name='EName' >");

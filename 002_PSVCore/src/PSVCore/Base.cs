@@ -783,6 +783,7 @@ namespace PSVCore
         ToolDiscovery = 10042,
         ToolReports = 10043,
         Scheduling_CMD_AddItem = 10044,
+        LicenseSite_aspx_Event = 10045,
 
         /// <summary>
         /// The first block holds long-standing keys scattered across the numeric range; the order
