@@ -111,7 +111,7 @@ namespace OBTAVEL.Web
                 }
                 txtPerSheet.Text = PsvConfig.Read(DDK._4646);
                 txtPerPage.Text = PsvConfig.Read(DDK._4645);
-                txtMaxThreads.Text = PsvConfig.ReadInt(DDK._4659, 2).ToString();
+                txtMaxThreads.Text = PsvConfig.ReadInt((int)DDK._4659, 2).ToString();
 
                 cboReportViews.Items.Add(new ListItem(s("Sum_by_User"), "0"));
                 cboReportViews.Items.Add(new ListItem(s("Sum_by_Printer"), "1"));
@@ -388,7 +388,7 @@ namespace OBTAVEL.Web
                 FillUsersList(0);
                 w("<b>" + StringName(DDK._3958) + "<b>");
 
-                int iOldMaxThreads = PsvConfig.ReadInt(DDK._4659, 2);
+                int iOldMaxThreads = PsvConfig.ReadInt((int)DDK._4659, 2);
                 int iNewMaxThreads = 2;
                 if (!int.TryParse(txtMaxThreads.Text, out iNewMaxThreads))
                     throw new Exception("Please enter valid integer for " + StringName(DDK._4659));

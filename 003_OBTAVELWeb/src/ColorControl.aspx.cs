@@ -198,7 +198,7 @@ public class ColorControl : PageBase4 //System.Web.UI.Page
                 string currColorMode = ShowDevice(p);
                 if (currColorMode == "MONO" || currColorMode == "COLOR")
                 {
-                    p.SaveVarVal(pdbx, DDK.Printer_Color_Mode, currColorMode, DateTime.Now);
+                    p.SaveVarVal(pdbx, (int)DDK.Printer_Color_Mode, currColorMode, DateTime.Now);
                     currColorMode = "Color Mode " + currColorMode;
                 }
                 dManaged.Increment(currColorMode);
@@ -223,7 +223,7 @@ public class ColorControl : PageBase4 //System.Web.UI.Page
         w("<br><hr size=1>Setting Color Mode to: " + colorMode + " at: " + p.Title + " ... ");
         bool SUCCESS = SetDeviceMode(p, colorMode == "MONO");
         if (SUCCESS)
-            p.SaveVarVal(pdbx, DDK.Printer_Color_Mode, colorMode, DateTime.Now);
+            p.SaveVarVal(pdbx, (int)DDK.Printer_Color_Mode, colorMode, DateTime.Now);
         string results = SUCCESS ? "Success" : "Failed";
         w("Done. " + results);
         return results;
@@ -364,7 +364,7 @@ public class ColorControl : PageBase4 //System.Web.UI.Page
         string prevState;
         foreach (var p in PSVC.PSVPrinter.SortByAddress(GetSelectedPrinters()).Values)
         {
-            prevState = p.GetVarValDt(DDK.Printer_Color_Mode, out lastSetDateTime);
+            prevState = p.GetVarValDt((int)DDK.Printer_Color_Mode, out lastSetDateTime);
             w(hr() + "<div class=pTitle>" + p.Title + "</div>"
             + "<div class=pValue>" + prevState + "</div>" + lastSetDateTime);
         }
@@ -384,7 +384,7 @@ public class ColorControl : PageBase4 //System.Web.UI.Page
         {
             pdbx.DotSql.Select.All
             .From.Tbl("VarLog")
-            .Where.Fld("Key").EQ.Int(DDK.Printer_Color_Mode).And.Fld("Printer").In.LP.AddSql(p_ids).RP
+            .Where.Fld("Key").EQ.Int((int)DDK.Printer_Color_Mode).And.Fld("Printer").In.LP.AddSql(p_ids).RP
             .OrderBy.Fld("DateTime").Desc.GetReader();
         }
 

@@ -145,8 +145,8 @@ namespace OBTAVEL.Web
                 if (!DigitalSignature.ValidateDigSig(sData, Request.Headers["DigSig1"]))
                 {
                     string sErrorMsg = "Error in Data Recived.";
-                    OBTAVEL.Common.PSVDB.LogAction(DateTime.Now, DDK.DSDataTampered,
-                        (DDK)(-1), sErrorMsg);
+                    OBTAVEL.Common.PSVDB.LogAction(DateTime.Now, (int)DDK.DSDataTampered,
+                        (int)(DDK)(-1), sErrorMsg);
 
                     throw new Exception("Error in Data Recived.");
                 }

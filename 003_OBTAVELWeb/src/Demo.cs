@@ -14,7 +14,7 @@ public class Demo : PageBase4 {
 				w("<BODY>");
 				CreatePageHeader("netprinter.gif", StringName(DDK.s2204)); // Demo Guide
 				createLineSpace();
-				w(DataDict.GetString(DDK.s2207, iLanguageId).Desc); // demo guide intro text
+				w(DataDict.GetString((int)DDK.s2207, iLanguageId).Desc); // demo guide intro text
 				w("<Form target='_top' action='Default.aspx'><input type=hidden name='mode' value='demo'><INPUT Type='Submit' class='menubutton' Value=' "+StringName(DDK.s2535)+" '></Form>"); // Start Demo
 				w("</BODY></HTML>");
 				return;
@@ -90,7 +90,7 @@ public class Demo : PageBase4 {
 				IsUserAdmin = UserIsAdmin();
 
 				// Show List of demopages in select
-				demopages = DataDict.GetKey(DDK.s2204).SubKeys.Split(',');
+				demopages = DataDict.GetKey((int)DDK.s2204).SubKeys.Split(',');
 				int ub = demopages.Length;
 				for ( i = 0; i < ub; i++ ){ 
 					try

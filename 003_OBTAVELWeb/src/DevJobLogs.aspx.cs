@@ -210,7 +210,7 @@ namespace OBTAVEL.Web
                 }
                 txtPerSheet.Text = PsvConfig.Read(DDK.Per_Sheet);
                 txtPerPage.Text = PsvConfig.Read(DDK.Per_Page);
-                txtMaxThreads.Text = PsvConfig.ReadInt(DDK.MaxPrinterMonitoringThreads, 2).ToString();
+                txtMaxThreads.Text = PsvConfig.ReadInt((int)DDK.MaxPrinterMonitoringThreads, 2).ToString();
 
                 cboReportViews.Items.Add(new ListItem("Total by User", Name.TotalByUser));
                 cboReportViews.Items.Add(new ListItem("Total by Printer", Name.TotalByPrinter));
@@ -256,7 +256,7 @@ namespace OBTAVEL.Web
                 lblFromDate.Text = StringName(DDK.From_Date) + "(" + StringName(DDK.Example) + ")";
                 lblToDate.Text = StringName(DDK.To_Date) + "(" + StringName(DDK.Today) + ")";
 
-                selectGroupToMonitor.SelectedIndex = PsvConfig.ReadInt(DDK.PrinterGroupForJobLogCollection, 0);
+                selectGroupToMonitor.SelectedIndex = PsvConfig.ReadInt((int)DDK.PrinterGroupForJobLogCollection, 0);
                 InvalidateCache();
 
                 prev_PID = q("PID");
@@ -700,7 +700,7 @@ namespace OBTAVEL.Web
                 FillUsersList(0);
                 w("<b>" + StringName(DDK.Configuration_Record_Updated) + "</b>");
 
-                int iMaxThreads = PsvConfig.ReadInt(DDK.MaxPrinterMonitoringThreads, 2);
+                int iMaxThreads = PsvConfig.ReadInt((int)DDK.MaxPrinterMonitoringThreads, 2);
                 int iThreads;
                 if (!int.TryParse(txtMaxThreads.Text, out iThreads))
                 {
@@ -785,7 +785,7 @@ namespace OBTAVEL.Web
             {
                 selectGroupToMonitor.Items.Add(new ListItem(p.Title, p.P_ID.ToString()));
             }
-            selectGroupToMonitor.SelectedValue = PsvConfig.ReadInt(DDK.PrinterGroupForJobLogCollection, 0).ToString();
+            selectGroupToMonitor.SelectedValue = PsvConfig.ReadInt((int)DDK.PrinterGroupForJobLogCollection, 0).ToString();
         }
 
         private void InvalidateJobLogsDSCache()

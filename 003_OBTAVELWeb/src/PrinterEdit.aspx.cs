@@ -171,7 +171,7 @@ namespace OBTAVEL.Web
 			wButtonLink(StringName(DDK.Printer_Details), "Printer.aspx?P_ID=" + p.P_ID);
 			if (string.Compare(Edition, "ez", StringComparison.InvariantCultureIgnoreCase) != 0)
 			{
-				if (this.UserIsAdmin() || Features.HasAppAccess(DDK.PrinterConfig))
+				if (this.UserIsAdmin() || Features.HasAppAccess((int)DDK.PrinterConfig))
 				{
 					wButtonLink(StringName(DDK.PrinterConfig), "PrinterConfig.aspx?P_ID=" + p.P_ID);
 				}

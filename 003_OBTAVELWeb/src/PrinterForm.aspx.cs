@@ -348,7 +348,7 @@ namespace OBTAVEL.Web {
 		private void LoadModelNameOids() {
 			if (dModelOids2Key == null) {
 				dModelOids2Key = new Dictionary<string, int>();
-				KeyElement ke = DataDict.GetKey(DDK.ModelName);
+				KeyElement ke = DataDict.GetKey((int)DDK.ModelName);
 				foreach (KeyElement k in ke.alSubVars) {
 					if (k.sOID != null && k.sOID != "" &&
 						k.iKey != (int)DDK.Model && k.iKey != (int)DDK.SerialNumberPassword) {
@@ -378,7 +378,7 @@ namespace OBTAVEL.Web {
 				if (p.Protocol == "" || p.Protocol == "IP" || p.Protocol == "DNS" || p.Protocol == "XML") {
 					dAddress2PSVPrinter[p.Address] = p;
 					dMacAddr2PSVPrinter[p.MACaddress] = p;
-                    string sWAddr = p.VarVal(DDK.wMacAdress2);
+                    string sWAddr = p.VarVal((int)DDK.wMacAdress2);
                     if (sWAddr != null) {
                         dMacAddr2PSVPrinter[sWAddr] = p;
                     }
