@@ -305,6 +305,8 @@ namespace OBTAVEL.Common
             Disabled,
             Inactive,
             Deleted = Disabled,
+            available = Active,
+            Inactivated = Inactive,
         }
 
         // Types
@@ -348,7 +350,11 @@ namespace OBTAVEL.Common
         {
             Unknown = 0,
             Valid = 1,
-            Invalid = 2
+            Invalid = 2,
+            Good = Valid,
+            Verified = Valid,
+            Bad = Invalid,
+            UnknownError = Unknown
         }
 
         // Statuses
