@@ -10,6 +10,7 @@ using PSVCore.Web;
 using OBTAVEL.Common;
 using PSVCore.Util;
 using System.Web;
+using wDelegate = PSVCore.PsvCoreBase.wDelegate;
 
 namespace OBTAVEL.Web
 {

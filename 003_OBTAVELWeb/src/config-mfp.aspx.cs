@@ -14,6 +14,7 @@ using PSVCore;
 using PSVCore.Network;
 using ModelxFiles = OBTAVEL.Common.VELROTROModelFiles2;
 using OBTAVEL.Common;
+using wDelegate = PSVCore.PsvCoreBase.wDelegate;
 
 namespace OBTAVEL.Web
 {

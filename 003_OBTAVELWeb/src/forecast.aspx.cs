@@ -142,7 +142,7 @@ namespace OBTAVEL.Web
                     int iKey = sk[j];
                     int iLimit = sl[j];
 
-                    List<int> eqk = p.GetEqVarKeys(iKey);
+                    var eqk = p.GetEqVarKeys(iKey);
 
                     foreach (int n in eqk)
                     {
