@@ -13,3 +13,4 @@ global using ObtavelCoreBase = PSVCore.PsvCoreBase;
 // pending: global using VelrotroWebStaticIP = OBTAVEL.Common.Web.OkiWebStaticIP;
 global using PSVReturn = OBTAVEL.Common.OBTAVELReturn;
 global using AlertEventLog_Status = OBTAVEL.Common.AlertEventStatus;
+global using PSVWebServiceType = OBTAVEL.Common.OBTAVELWebServiceType;

@@ -186,7 +186,7 @@ namespace OBTAVEL.Web
             {
                 if (Result == "") { plogstatus = 1; } else { plogstatus = -1; }
                 if (pdb != null)
-                    pdb.PopulateActionLog(SiteID, 0, Convert.ToInt32(OBTAVEL.Common.PSVWebServiceType.PSVSiteAuthentication), plogstatus, Result);
+                    pdb.PopulateActionLog(SiteID, 0, Convert.ToInt32(OBTAVEL.Common.OBTAVELWebServiceType.PSVSiteAuthentication), plogstatus, Result);
             }
         }
 
@@ -343,7 +343,7 @@ namespace OBTAVEL.Web
         [WebMethod]
         public String DistributedData(ref DataSet Data)
         {
-            OBTAVEL.Common.PSVWebServiceType CommandType=OBTAVEL.Common.PSVWebServiceType.PSVAuthenticate;
+            OBTAVEL.Common.OBTAVELWebServiceType CommandType=OBTAVEL.Common.OBTAVELWebServiceType.PSVAuthenticate;
             string SiteName = null;
             string UserName = null;
             string Password = null;
@@ -372,7 +372,7 @@ namespace OBTAVEL.Web
                     {
                         try
                         {
-                            CommandType = (OBTAVEL.Common.PSVWebServiceType)(Data.Tables["Commands"].Rows[i]["Type"]);
+                            CommandType = (OBTAVEL.Common.OBTAVELWebServiceType)(Data.Tables["Commands"].Rows[i]["Type"]);
                             drs = Data.Tables["Parameters"].Select("Type=" + CommandType);
                             ParaCount = drs.Length;
                             for (int j = 0; j < ParaCount; j++)
@@ -394,7 +394,7 @@ namespace OBTAVEL.Web
                             }
 
                             //Verify Signature of remote site ignore pull Public Key
-                            if (CommandType != OBTAVEL.Common.PSVWebServiceType.PSVPullPublicKey)
+                            if (CommandType != OBTAVEL.Common.OBTAVELWebServiceType.PSVPullPublicKey)
                                 if (!clsDPSVUtil.MessageSignVerify(SiteName, ref Data, CommandType))
                                 {
                                     return SiteError(this.StringName(2582));
@@ -403,14 +403,14 @@ namespace OBTAVEL.Web
                             // do function as per command received
                             switch (CommandType)
                             {
-                                case OBTAVEL.Common.PSVWebServiceType.PSVSendData: // Data being sent from remote site just call the function and leave
+                                case OBTAVEL.Common.OBTAVELWebServiceType.PSVSendData: // Data being sent from remote site just call the function and leave
                                     StrMessage = SendData(SiteName, UserName, Password, ref Data);
                                     Data = new DataSet();
                                     break;
-                                case OBTAVEL.Common.PSVWebServiceType.PSVGetData: // Data request from remote site so call function to retrieve data to send                        
+                                case OBTAVEL.Common.OBTAVELWebServiceType.PSVGetData: // Data request from remote site so call function to retrieve data to send                        
                                     StrMessage = GetData(SiteName, UserName, Password, ref Data);
                                     break;
-                                case OBTAVEL.Common.PSVWebServiceType.PSVAuthenticate:// Site Requesting Authenticatioan
+                                case OBTAVEL.Common.OBTAVELWebServiceType.PSVAuthenticate:// Site Requesting Authenticatioan
                                     //Get Decrypted username and password
                                     string DESKey;
                                     string RemotePublicKey;
@@ -452,7 +452,7 @@ namespace OBTAVEL.Web
 
                                     break;
 
-                                case OBTAVEL.Common.PSVWebServiceType.PSVPullPublicKey:
+                                case OBTAVEL.Common.OBTAVELWebServiceType.PSVPullPublicKey:
 
                                     Data = new DataSet();
                                     StrReturnMessage = clsDPSVUtil.AddRemotePublicKeyToReturn(ref Data);
@@ -595,7 +595,7 @@ namespace OBTAVEL.Web
             XmlDocument Data;
             string FromSiteName = null;
             string SessionID = null;
-            OBTAVEL.Common.PSVWebServiceType Type = OBTAVEL.Common.PSVWebServiceType.PSVError;
+            OBTAVEL.Common.OBTAVELWebServiceType Type = OBTAVEL.Common.OBTAVELWebServiceType.PSVError;
             OBTAVEL.Common.DPSVUtility clsDPSVUtil = new OBTAVEL.Common.DPSVUtility();
             
             try
@@ -605,16 +605,16 @@ namespace OBTAVEL.Web
                 GetInputInformation(ref Data, ref Type, ref FromSiteName);
                 switch (Type)
                 {
-                    case OBTAVEL.Common.PSVWebServiceType.PSVGetData:
+                    case OBTAVEL.Common.OBTAVELWebServiceType.PSVGetData:
                         ErrorMsg = this.GetData(FromSiteName, ref Data, ref Signature);
                         PSVData = Data.OuterXml;
                         break;
-                    case OBTAVEL.Common.PSVWebServiceType.PSVSendData:
+                    case OBTAVEL.Common.OBTAVELWebServiceType.PSVSendData:
                         ErrorMsg = this.SendData(FromSiteName, Data, Signature);
                         Signature = "";
                         PSVData = "";
                         break;
-                    case OBTAVEL.Common.PSVWebServiceType.SecureSession:
+                    case OBTAVEL.Common.OBTAVELWebServiceType.SecureSession:
                         SessionID = GetSessionString(FromSiteName);
                         PSVData = "<Data xmlns=\"\"><Session ID=\"" + SessionID + "\"/></Data>";
                         break;
@@ -727,7 +727,7 @@ namespace OBTAVEL.Web
         //Purpose     : Read site name and Type of operation
         //              Read operation type and reset value to that operation to carry further
         //Called From : To Decode/Encode  Operation type
-        private void GetInputInformation(ref XmlDocument Data, ref OBTAVEL.Common.PSVWebServiceType Type, ref string FromSiteName)
+        private void GetInputInformation(ref XmlDocument Data, ref OBTAVEL.Common.OBTAVELWebServiceType Type, ref string FromSiteName)
         {
             XmlElement InfoElement = null;
 
@@ -735,7 +735,7 @@ namespace OBTAVEL.Web
 
             if (InfoElement != null)
             {
-                Type = (OBTAVEL.Common.PSVWebServiceType)Convert.ToInt32(InfoElement.GetAttribute("Type"));
+                Type = (OBTAVEL.Common.OBTAVELWebServiceType)Convert.ToInt32(InfoElement.GetAttribute("Type"));
             }
 
             InfoElement = (XmlElement)Data.SelectSingleNode("/Data/FromSite");

@@ -9,6 +9,15 @@ namespace OBTAVEL.Common
         Login,
         GetData,
         SendData,
-        GetSession
+        GetSession,
+        // The names by which the web service (DPSV.asmx) and its client call the commands, and
+        // the two types it logs besides them.
+        PSVPullPublicKey = GetPubKey,
+        PSVAuthenticate = Login,
+        PSVGetData = GetData,
+        PSVSendData = SendData,
+        SecureSession = GetSession,
+        PSVError,
+        PSVSiteAuthentication
     }
 }
