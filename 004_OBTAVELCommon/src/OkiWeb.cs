@@ -16,6 +16,11 @@ namespace OBTAVEL.Common
             return Get(address, relativePath, adminPassword, null, false);
         }
         
+        public static string Get(string address, string relativePath, string adminPassword, CredentialCache credentialCache)
+        {
+            return Get(address, relativePath, adminPassword, credentialCache, false);
+        }
+
         public static string Get(string address, string relativePath, string adminPassword, bool useHTTPS)
         {
             return Get(address, relativePath, adminPassword, null, useHTTPS);
@@ -161,6 +166,11 @@ namespace OBTAVEL.Common
         	return Post(address, relativePath, postData, adminPassword, null, false, "root", false);
         }
         
+        public static string Post(string address, string relativePath, string postData, string adminPassword, CredentialCache credentialCache)
+        {
+        	return Post(address, relativePath, postData, adminPassword, credentialCache, false, "root", false);
+        }
+
         public static string Post(string address, string relativePath, string postData, string adminPassword, bool useHTTPS, bool useDigest)
         {
         	return Post(address, relativePath, postData, adminPassword, null, useHTTPS, "root", useDigest);

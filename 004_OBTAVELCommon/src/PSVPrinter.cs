@@ -348,7 +348,10 @@ namespace OBTAVEL.Common
         {
             Unknown = 0,
             Valid = 1,
-            Invalid = 2
+            Invalid = 2,
+            NotSure = Unknown,
+            PasswordWorked = Valid,
+            PasswordFailed = Invalid
         }
 
         // Statuses

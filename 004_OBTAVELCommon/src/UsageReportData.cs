@@ -1,4 +1,5 @@
 using PSVCore;
+using agsXMPP.protocol.extensions.privatexml;
 using nsoftware.Async;
 using nsoftware.IPWorks;
 using System;

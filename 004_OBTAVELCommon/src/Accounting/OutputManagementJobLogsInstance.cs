@@ -1,3 +1,4 @@
+using OutputManagement2;
 using System;
 using System.Web.Services.Protocols;
 

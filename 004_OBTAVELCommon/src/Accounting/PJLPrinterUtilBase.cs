@@ -352,7 +352,7 @@ namespace OBTAVEL.Common.Accounting
 
         public static bool ConfigureJA(PrinterPJLComm objPrinter, PjlDictionary dResponse, string sManaging, bool bUserLoggedIntoDevice)
         {
-            return PJLJobLogCollector.ConfigureJA(objPrinter.WriteReadPJL, dResponse, sManaging, bUserLoggedIntoDevice);
+            return PJLJobLogCollector.ConfigureJA(objPrinter.WriteReadPJL, dResponse, sManaging);
         }
 
         private static string GetPJLJobLogs(PrinterPJLComm objPrinter)

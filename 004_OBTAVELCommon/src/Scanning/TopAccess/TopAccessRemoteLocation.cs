@@ -14,6 +14,7 @@ namespace OBTAVEL.Common.Scanning.TopAccess
             FTP = 1,
             IPX_SPX = 3,
             TCP_IP = 4,
+            Windows = SMB,
         }
 
         public TransferProtocol Protocol { get; set; }
