@@ -1,3 +1,4 @@
+global using OBTAVELVarKey = OBTAVEL.Common.PSVVarKey;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

@@ -67,7 +67,7 @@ namespace OBTAVEL.Common.Accounting
 		public static void EnableJobLogs(bool enable, PSVData d)
 		{
 			// enable/disable job log only for job accounting models - OVE2-2968
-			int iP_ID = PsvConfig.ReadInt(DDK.ddkItemId);
+			int iP_ID = PsvConfig.ReadInt((int)DDK.ddkItemId);
 			// Only master printers with a known model that is a job accounting model get switched
 			// on or off; an error on one printer is logged and the loop continues.
 			foreach (PSVPrinter p in d.GetPrinter(iP_ID).Printers.Values)

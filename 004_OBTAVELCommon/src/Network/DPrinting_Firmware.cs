@@ -9,6 +9,7 @@ using PSVCore;
 using System.Collections.Generic;
 using System.Threading;
 using OBTAVEL.Common.Web;
+using static OBTAVEL.Common.ASNMP;
 
 namespace OBTAVEL.Common.Network
 {
@@ -66,7 +67,7 @@ namespace OBTAVEL.Common.Network
 
             using (PsvDatabase db = PSVCore.EditionOption.NewPsvDatabase())
             {
-                List<PrinterResponse> pr = CollectSnmpData(lP, lOids, 10, true);
+                List<PrinterResponse> pr = new List<PrinterResponse>(CollectSnmpData(lP, lOids, 10, true));
                 foreach (PrinterResponse p1 in pr)
                 {
                     string sMacAddress = string.Empty;

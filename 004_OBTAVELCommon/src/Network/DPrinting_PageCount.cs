@@ -53,7 +53,7 @@ namespace OBTAVEL.Common.Network
             }
 
             string strMac, strPageCount, strPrinterState;
-            List<ASNMP.PrinterResponse> responses = ASNMP.CollectSnmpData(lstPrinters, oids);
+            List<ASNMP.PrinterResponse> responses = new List<ASNMP.PrinterResponse>(ASNMP.CollectSnmpData(lstPrinters, oids));
             foreach (ASNMP.PrinterResponse r in responses)
             {
                 strMac = string.Empty;

@@ -19,6 +19,29 @@ namespace PSVCore.Web
             return PostData(sUrl, sContentType, sData, iTimeoutSeconds, headers, HttpProxyConfig.Default);
         }
 
+        /// <summary> As PostData, with a body of bytes sent as they are. </summary>
+        public static string PostDataBytes(string sUrl, string sContentType, byte[] data, int? iTimeoutSeconds, NameValueCollection headers, HttpProxyConfig proxyConfig)
+        {
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(sUrl);
+            webRequest.Proxy = proxyConfig.Enabled ? new WebProxy(proxyConfig.Address, (int)proxyConfig.Port) : null;
+            webRequest.Method = "POST";
+            webRequest.ContentLength = data.Length;
+            webRequest.ContentType = sContentType;
+            if (headers != null)
+                webRequest.Headers.Add(headers);
+            webRequest.ReadWriteTimeout = 1000 * (iTimeoutSeconds == null ? 120 : (int)iTimeoutSeconds);
+            webRequest.Timeout = webRequest.ReadWriteTimeout;
+            using (Stream requestStream = webRequest.GetRequestStream())
+            {
+                requestStream.Write(data, 0, data.Length);
+            }
+            using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
+            using (StreamReader responseReader = new StreamReader(response.GetResponseStream()))
+            {
+                return responseReader.ReadToEnd();
+            }
+        }
+
         public static string PostData(string sUrl, string sContentType, string sData, int? iTimeoutSeconds, NameValueCollection headers, HttpProxyConfig proxyConfig)
         {
             HttpWebResponse response = null;

@@ -6,6 +6,7 @@ namespace OBTAVEL.Common.Scanning.TopAccess
     public enum TopAccessScanColorMode
     {
         Black = 0,
+        BlackAndWhite = Black,
         Gray = 1,
         FullColor = 5,
         AutoColor = 9
