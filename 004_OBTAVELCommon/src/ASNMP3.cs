@@ -8,6 +8,14 @@ namespace OBTAVEL.Common
 {
     public partial class ASNMP
     {
+        public const string oidMacAddress = Oid.MACAddress;
+        public const string oidMacAddress2 = Oid.MACAddress2;
+
+        /// <summary> The OID of the printer state key (Key.PrinterState) in the data dictionary. </summary>
+        public static string oidPrinterState
+        {
+            get { return PsvConfig.datadict.GetKey(Key.PrinterState).sOID; }
+        }
 
 
         // fast multiple query including batching and retries

@@ -45,4 +45,49 @@ namespace OBTAVEL.Common
             public const int KEY_ExcludeManufacturers = (int)DDK.ExcludeManufacturers;
         }
     }
+
+    /// <summary>
+    /// ActionLog status: -1 an error (as DPrinting logs failures), 1 a message.
+    /// </summary>
+    public enum ResultStatus
+    {
+        Error = -1,
+        Info = 1
+    }
+
+    /// <summary>
+    /// ActionLog type of the data service's own messages. The other types are DDK numbers; this
+    /// one has no number anywhere in this code: it is an unused one.
+    /// </summary>
+    public enum ActionType
+    {
+        OtherActivity = 9300
+    }
+
+    /// <summary>
+    /// RemoteSite Status: 0 active, 1 inactive (numbered as printers' Active and Disabled; the
+    /// code gives no number).
+    /// </summary>
+    public enum SiteStatus
+    {
+        Active = 0,
+        Inactive = 1
+    }
+
+    /// <summary> PrinterGroup row Status: 0 a live membership, 1 a removed one (PSVPrinter's Deleted). </summary>
+    public class PSVWebGroupInfo
+    {
+        public enum eGroupStatus
+        {
+            ALIVE = 0,
+            DEAD = 1
+        }
+    }
+
+    /// <summary> Printer Status numbers by name (PSVPrinter.Statuses: Disabled 1, Inactive 2). </summary>
+    public enum WQID
+    {
+        STATUS_DISABLED = 1,
+        STATUS_INACTIVE = 2
+    }
 }

@@ -529,8 +529,8 @@ namespace OBTAVEL.Common
                     using (PSVCore.ObtavelDatabase pdb = PSVCore.EditionOption.Current.GetPsvDatabase())
                     {
                         DateTime dt1 = DateTime.Now;
-                        string strSiteName = PSVCore.PsvConfig.LocalSiteName;
-                        string strSiteGuid = PSVCore.PsvConfig.SiteGuidForAgent;
+                        string strSiteName = OBTAVEL.Common.PsvConfig.LocalSiteName;
+                        string strSiteGuid = OBTAVEL.Common.PsvConfig.SiteGuidForAgent;
                         NameValueCollection objCollection = new NameValueCollection(); //add site's name and guid in header
                         objCollection.Add("SiteGuid", strSiteGuid);
                         objCollection.Add("SiteName", strSiteName);
@@ -608,9 +608,9 @@ namespace OBTAVEL.Common
                 try
                 {
                     string sToAddress = sURL.Substring("mailto:".Length);
-                    string sSubject = "PSV Data from " + PSVCore.PsvConfig.LocalSiteName;
-                    emailText += "\r\nSite Name: " + PSVCore.PsvConfig.LocalSiteName + "\r\n" +
-                                 "Site GUID: " + PSVCore.PsvConfig.SiteGuidForAgent + "\r\n";
+                    string sSubject = "PSV Data from " + OBTAVEL.Common.PsvConfig.LocalSiteName;
+                    emailText += "\r\nSite Name: " + OBTAVEL.Common.PsvConfig.LocalSiteName + "\r\n" +
+                                 "Site GUID: " + OBTAVEL.Common.PsvConfig.SiteGuidForAgent + "\r\n";
                     OBTAVEL.Common.Email email = new Email(sToAddress, sSubject, emailText, Email.MailType.Text);
                     email.AddAttachment("Data_" + DateTimeUtil.NowDateTimeName(), sCompData,"text/custom");
                     // A null status means the mail was sent.

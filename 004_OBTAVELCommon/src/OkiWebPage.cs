@@ -1,3 +1,4 @@
+global using VelrotroWebPage = OBTAVEL.Common.OkiWebPage;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

@@ -351,14 +351,14 @@ namespace OBTAVEL.Common {
             // P_ID sequence as printers.
             int iPrinterGroup = pdb.GetNextID("Printer", "P_ID");
             pdb.DotSql.Insert.Tbl("Printer").LP.Fld("P_ID").CM.Fld("Type").CM.Fld("Name").CM.Fld("LastUpdate").RP
-                .Values.LP.Val(iPrinterGroup).CM.Val((int)PSVPrinter.registeredTypes.Group).CM.Val(groupName).CM.Val(DateTime.Now).RP.Exec();
+                .Values.LP.Val(iPrinterGroup).CM.Val((int)PSVPrinter.Types.Group).CM.Val(groupName).CM.Val(DateTime.Now).RP.Exec();
             return iPrinterGroup;
         }
         static bool ReadPrinterGroupP_ID(PsvDatabase pdb, string name, ref int iPrinterGroup) {
             // Only ALIVE groups, or groups with no status, whose RS_ID is null or 0 match. If
             // several share the name, the first row read wins.
             bool result = pdb.DotSql.Select.Fld("P_ID").From.Tbl("Printer").Where.Fld("Name").EQ.Val(name)
-                .And.Fld("Type").EQ.Val((int)PSVPrinter.registeredTypes.Group)
+                .And.Fld("Type").EQ.Val((int)PSVPrinter.Types.Group)
                 .And.LP.Fld("RS_ID").Is.Null.Or.Fld("RS_ID").EQ.Val(0).RP
                 .And.LP.Fld("Status").Is.Null.Or.Fld("Status").EQ.Val((int)PSVWebGroupInfo.eGroupStatus.ALIVE).RP
                 .Read();

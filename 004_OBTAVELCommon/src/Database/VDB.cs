@@ -109,17 +109,17 @@ namespace OBTAVEL.Common.Database
       return null;
     }
 
-    public static int Insert(ObtavelDatabase pdb, string table, int id, int key, object val, int ts)
+    public static int Insert(ObtavelDatabase pdb, string table, int id, int key, object value, int ts)
     {
-       return pdb.Insert(table, Vdb.dfID, id, Vdb.dfKey, key, "Val", val, Vdb.dfTS, ts).Exec();
+       return pdb.Insert(table, Vdb.dfID, id, Vdb.dfKey, key, "Val", value, Vdb.dfTS, ts).Exec();
     }
-    public static int Insert(ObtavelDatabase pdb, string table, int lid, object val, int ts)
+    public static int Insert(ObtavelDatabase pdb, string table, int lid, object value, int ts)
     {
-      return pdb.Insert(table, Vdb.dfLID, lid, Vdb.dfTS, ts, "Val", val).Exec();
+      return pdb.Insert(table, Vdb.dfLID, lid, Vdb.dfTS, ts, "Val", value).Exec();
     }
-    public static int Insert(ObtavelDatabase pdb, string table, int id, int key, object val, int ts, int lid)
+    public static int Insert(ObtavelDatabase pdb, string table, int id, int key, object value, int ts, int lid)
     {
-       return pdb.Insert(table, Vdb.dfID, id, Vdb.dfKey, key, "Val", val, Vdb.dfTS, ts, Vdb.dfLID, lid).Exec();
+       return pdb.Insert(table, Vdb.dfID, id, Vdb.dfKey, key, "Val", value, Vdb.dfTS, ts, Vdb.dfLID, lid).Exec();
     }
 
     public static int Update(ObtavelDatabase pdb, string table, int id, int key, object val, int ts)

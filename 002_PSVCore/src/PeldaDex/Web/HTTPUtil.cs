@@ -19,6 +19,15 @@ namespace PSVCore.Web
             return PostData(sUrl, sContentType, sData, iTimeoutSeconds, headers, HttpProxyConfig.Default);
         }
 
+        /// <summary> The page at sUrl, fetched with a GET. </summary>
+        public static string GetWebPage(string sUrl)
+        {
+            using (WebClient client = new WebClient())
+            {
+                return client.DownloadString(sUrl);
+            }
+        }
+
         /// <summary> As PostData, with a body of bytes sent as they are. </summary>
         public static string PostDataBytes(string sUrl, string sContentType, byte[] data, int? iTimeoutSeconds, NameValueCollection headers, HttpProxyConfig proxyConfig)
         {

@@ -814,7 +814,7 @@ namespace OBTAVEL.Common.Database.Tables
     public class PrinterGroup
     {
         public static int AddPrinterGroup(ObtavelDatabase pdb, string sName, string sLocation,
-            string sContact, string sCommunity, string sMapFile, int? iParentP_ID)
+            string sContact, string sCommunity, string sMapFile, int? iParentP_ID = null)
         {
             int iP_ID = GetPrinterGroupWithSameName(pdb, "", sName);
             if (iP_ID != 0)
