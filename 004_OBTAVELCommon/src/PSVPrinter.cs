@@ -354,7 +354,10 @@ namespace OBTAVEL.Common
             Good = Valid,
             Verified = Valid,
             Bad = Invalid,
-            UnknownError = Unknown
+            UnknownError = Unknown,
+            NotSure = Unknown,
+            PasswordWorked = Valid,
+            PasswordFailed = Invalid
         }
 
         // Statuses
