@@ -72,7 +72,7 @@ def ddk():
 
 def web_keys():
     texts, pages = {}, {}
-    call = r'(?:StringName1?|StringDesc|GetString1?|KeyString|ShowPageHeader\d?|CheckAccessCondition)\s*\(\s*(\d+)'
+    call = r'(?:StringName1?|StringDesc|GetString1?|KeyString|GetKey|ShowPageHeader\d?|CheckAccessCondition)\s*\(\s*(\d+)'
     files = [os.path.join(d, f) for part in PARTS for d, _, fs in os.walk(os.path.join(ROOT, part))
              for f in fs if f.endswith('.cs')]
     for path in sorted(files):
@@ -120,7 +120,7 @@ def main():
             names[k] = names.get(k) or words(url.split('.')[0])
     key(4103, gui='16', cond=ENT)
     key(755, sub=','.join(str(k) for k, _ in PROPERTIES[:6]))
-    names.setdefault(755, 'Properties')
+    names[755] = names.get(755) or 'Properties'
 
     out = ['<?xml version="1.0" encoding="utf-8"?>',
            '<!-- Written by build/gen-datadict.py from what the code names (see there). -->',

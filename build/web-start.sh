@@ -47,15 +47,16 @@ cp -r "$root/003_OBTAVELWeb/Data/." "$run/Data/"
 if ! mariadb-admin --socket="$sock" ping >/dev/null 2>&1; then
   mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
   [ -d /var/lib/mysql/mysql ] || mariadb-install-db --user=mysql --datadir=/var/lib/mysql >/dev/null
-  # the code names its tables in any case ([Config], [config]) and leaves columns out of inserts
+  # the code names its tables in any case ([Config], [config]), leaves columns out of inserts
+  # and writes a space between a function and its bracket (COUNT ( * ))
   setsid sh -c 'echo $$ > "$1"; exec mariadbd --user=mysql --socket="$2" --bind-address=127.0.0.1 \
-    --lower-case-table-names=1 --sql-mode=""' sh "$run/mariadb.pid" "$sock" >"$run/mariadb.log" 2>&1 < /dev/null &
+    --lower-case-table-names=1 --sql-mode=IGNORE_SPACE' sh "$run/mariadb.pid" "$sock" >"$run/mariadb.log" 2>&1 < /dev/null &
   for _ in $(seq 60); do mariadb-admin --socket="$sock" ping >/dev/null 2>&1 && break; sleep 0.5; done
 fi
 if [ "$(mariadb --socket="$sock" -u root -N -e 'SELECT @@lower_case_table_names')" != 1 ]; then
   echo "MariaDB runs without lower_case_table_names=1: stop it, then start again"; exit 1
 fi
-mariadb --socket="$sock" -u root -e "SET GLOBAL sql_mode=''"
+mariadb --socket="$sock" -u root -e "SET GLOBAL sql_mode='IGNORE_SPACE'"
 mariadb --socket="$sock" -u root <<SQL
 CREATE DATABASE IF NOT EXISTS \`$DB_NAME\` CHARACTER SET utf8mb4;
 CREATE USER IF NOT EXISTS '$DB_USER'@'localhost' IDENTIFIED BY '$DB_PASS';
@@ -73,7 +74,7 @@ if [ -f "$run/fastcgi.pid" ] && kill -0 "$(cat "$run/fastcgi.pid")" 2>/dev/null;
 fi
 (cd "$run" && MONO_IOMAP=all setsid sh -c 'echo $$ > fastcgi.pid; exec fastcgi-mono-server4 "$@"' sh \
   /applications=/:"$run/www" /socket=tcp:127.0.0.1:"$FCGI_PORT" /logfile="$run/fastcgi.log" \
-  /loglevels=Standard >"$run/fastcgi.out" 2>&1 < /dev/null &)
+  /loglevels=Standard &) >"$run/fastcgi.out" 2>&1 < /dev/null
 cat > "$run/nginx/nginx.conf" <<CONF
 pid $run/nginx/nginx.pid;
 error_log $run/nginx/error.log;
