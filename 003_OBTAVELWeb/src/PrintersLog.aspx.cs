@@ -11,6 +11,7 @@ using OBTAVEL.DataDict;
 using PSVCore.Apps;
 using PSVCore;
 using DateTimeUtil = PSVCore.DateTimeUtil;
+using SameOidKeys = OBTAVEL.Common.Database.SameOidKeys;
 
 namespace OBTAVEL.Web
 {
@@ -642,7 +643,7 @@ namespace OBTAVEL.Web
 
             try
             {
-                if (p != null && p.Type == PSVmodule.Alerts.AlertHlp.PrinterType.RealPrinter)
+                if (p != null && p.Type == (int)PSVPrinter.Types.Printer)
                 {
                     ShowAlertAndEmailLogs(pdb, p.P_ID, dtFrom, dtTo);
                 }
