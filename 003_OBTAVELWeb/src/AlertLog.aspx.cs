@@ -421,7 +421,7 @@ namespace OBTAVEL.Web
         {
             try
             {
-                var q = GetPrinterList(0, myAccount: true, includeAll: true, includeLog: true, myAccountID: 0,includeShowAll:false,WithModelGrouping:false, filterByDevicetype: 0);
+                var q = GetPrinterList(0, true, true, true, 0, false, false, 0);
                 foreach (Common.Engine.PrinterDropDown q_item in q)
                 {
                     string k =string.Empty;

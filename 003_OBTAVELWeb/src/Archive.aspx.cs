@@ -69,7 +69,7 @@ namespace OBTAVEL.Web {
 			if (yearMonth!=null) {
 				w("<p>Already archived (year-month) First: <b>"+yearMonth + "</b> Last: <b>"+yearMonthLast+"</b>");
 			}
-			DateTime nextYearMonth = ArchiveFiles.DT2YearMonth(DateTime.Now.AddMonths(-1));
+			string nextYearMonth = ArchiveFiles.DT2YearMonth(DateTime.Now.AddMonths(-1));
 			DateTime? dtFirst = yearMonth==null? null : new DateTime?(ArchiveFiles.YearMonth2DT(yearMonth));
 			DateTime? dtLast = yearMonthLast==null? null : new DateTime?(ArchiveFiles.YearMonth2DT(yearMonthLast).AddMonths(1));
 			DateTime? dtArchive = dtLast;

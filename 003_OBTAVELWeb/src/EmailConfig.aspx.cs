@@ -427,7 +427,7 @@ namespace OBTAVEL.Web
             bool bTitle = true, bTitle2 = true;
 
             var oPrinterCond = kva.alSubkeys.GetEnumerator();
-            var oVarKeys = OBTAVEL.Common.PSVVarKey.Key2VarKey.GetEnumerator();
+            var oVarKeys = OBTAVEL.Common.PSVVarKey.GetUserAttributes().GetEnumerator();
 
             foreach (OBTAVEL.DataDict.KeyElement key in kpc.alSubkeys)
             {

@@ -5,6 +5,8 @@ using OBTAVEL.Common;
 namespace OBTAVEL.Web {
 	public class FilePrint : PageBase4 {
 		private string sFolderPath;
+		// The data directory, whose printing folder takes the uploaded files.
+		private string adsPath = PsvConfig.DataDirectory;
 		protected System.Web.UI.HtmlControls.HtmlForm Form1;
 		protected System.Web.UI.HtmlControls.HtmlInputFile File1;
 		protected System.Web.UI.HtmlControls.HtmlInputSubmit Upload;

@@ -351,7 +351,7 @@ namespace OBTAVEL.Web
                         w(", " + HttpUtility.HtmlEncode(sName));
                     }
 
-                    if (sNTDomainName != String.Empty && iAccountType != (int)AccountTypes.Local)
+                    if (sNTDomainName != String.Empty && iAccountType != (int)DirUser.UserAccountType.System)
                     {
                         w(", " + HttpUtility.HtmlEncode(sNTDomainName));
                     }

@@ -8,6 +8,9 @@ namespace OBTAVEL.Web
 {
     public class MeterReading : PageBase4
     {
+        // The Continue link's key: the Reports menu, which lists this page.
+        const int ContinueKey = (int)DDK.Reports;
+
         protected void Page_Load(object sender, EventArgs e)
         {
             TryCatch(delegate

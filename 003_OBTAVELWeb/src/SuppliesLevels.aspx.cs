@@ -16,6 +16,7 @@ using OBTAVEL.DataDict;
 
 using PSVCore.Web;
 using DD = PSVCore.DDK;
+using SameOidKeys = OBTAVEL.Common.Database.SameOidKeys;
 
 namespace OBTAVEL.Web
 {

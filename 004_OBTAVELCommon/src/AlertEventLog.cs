@@ -18,6 +18,16 @@ namespace OBTAVEL.Common
             Verified = 3
         }
 
+        /// <summary>
+        /// An alert's AlertType as AlertForm stores it: 0 e-mail to a user, 1 a program run at
+        /// the alert's Location (the list shows it as "Run: location").
+        /// </summary>
+        public enum AlertEventAlertType
+        {
+            User = MsvAlerts.Types.Email,
+            RemoteSite = MsvAlerts.Types.ProgramOrLog
+        }
+
         #region Schema
 
         public const string TableName = "AlertEventLog";

@@ -7,5 +7,10 @@ namespace OBTAVEL.Common {
         Active=0,
         Cleared=1,
         Deleted=2,
+        // New is an event still active; Removed, one whose alert was deleted (stored as Deleted).
+        New=Active,
+        Removed=Deleted,
+        // Acknowledged: seen but not cleared; 3 is AlertEventLog.States.Verified, so it takes 4.
+        Acknowledged=4,
     } 
 }

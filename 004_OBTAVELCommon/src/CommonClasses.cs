@@ -52,7 +52,8 @@ namespace OBTAVEL.Common
             Valid,
             Old,
             GroupsOld,
-            Loading
+            Loading,
+            Load2 = Old     // read all the tables again
         }
 
         public States state;

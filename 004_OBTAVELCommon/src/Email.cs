@@ -128,7 +128,12 @@ namespace OBTAVEL.Common
         public enum MailType : int
 		{
 			Html,
-			Text
+			Text,
+			// The pages' kinds of plain-text mail: every kind but Html goes out as text.
+			Test,
+			Custom,
+			Attachment,
+			csv
 		}
 		
 		

@@ -15,6 +15,7 @@ namespace OBTAVEL.Common
         public const string pjlUsageReportStatus = "@PJL DINQUIRE OKIUSAGEREPORT";
         public const string pjlUsageReportStatusKey = "OKIUSAGEREPORT";
         public const string pjlUsageReportEnable = "@PJL DEFAULT OKIUSAGEREPORT=ON";
+        public const string pjlUsageReportDisable = "@PJL DEFAULT OKIUSAGEREPORT=OFF";
         public const string pjlDuplex = "@PJL INQUIRE DUPLEX";
     }
 }

@@ -316,6 +316,14 @@ namespace OBTAVEL.Common
             Group,
         }
 
+        /// <summary> Types as the alert pages name them; an organizer is a group. </summary>
+        public enum PSVPrinterType
+        {
+            Printer = Types.Printer,
+            Group = Types.Group,
+            Organizer = Types.Group
+        }
+
         public delegate bool FilterDelegate(PSVPrinter p);
 
         public class DtValue

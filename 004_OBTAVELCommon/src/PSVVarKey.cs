@@ -163,6 +163,17 @@ namespace OBTAVEL.Common
             return string.IsNullOrEmpty(type) ? name : (type + ":" + name);
         }
 
+        /// <summary> The user attributes (GetUserAttrKeys) by key, with their names. </summary>
+        public static SortedDictionary<int, string> GetUserAttributes()
+        {
+            SortedDictionary<int, string> attrs = new SortedDictionary<int, string>();
+            foreach (int key in GetUserAttrKeys())
+            {
+                attrs[key] = UserAttributeName(key);
+            }
+            return attrs;
+        }
+
         public static IEnumerable<int> GetUserAttrKeys()
         {
             foreach (VarKey vk in Key2VarKey.Values)

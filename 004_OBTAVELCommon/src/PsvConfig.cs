@@ -1586,6 +1586,15 @@ namespace OBTAVEL.Common
                 return _Brand;
             }
         }
+
+        /// <summary>
+        /// Brand numbers (Region.txt's second line): 11 is the maker's own, which the pages give
+        /// the Americas menu items and the default footer.
+        /// </summary>
+        public enum PrintBrand
+        {
+            Velrotro = 11
+        }
         public static string Edition
         {
             get

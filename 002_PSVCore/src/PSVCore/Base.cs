@@ -795,6 +795,7 @@ namespace PSVCore
         Email = 1259,
         Email_To = 1488,
         Supplies_Usage = 1735,
+        Supplies_Empty = 10060,
         Total = 2130,
         Printers = 100,
         Server = 2499,

@@ -95,6 +95,14 @@ namespace PSVCore
             return HMSstr(DateTime.Now.Subtract(dtStart));
         }
 
+        /// <summary>
+        /// The time from dtStart to dtEnd, as HMSstr shows it.
+        /// </summary>
+        public static string ElapesedTime(DateTime dtStart, DateTime dtEnd)
+        {
+            return HMSstr(dtEnd.Subtract(dtStart));
+        }
+
         public static DateTime StartTomorrow()
         {
             return DateTime.Today.AddDays(1);

@@ -254,6 +254,15 @@ namespace PSVCore {
 		}
 
 		/// <summary>
+		/// Method to add a field name token with a table name, given as { table, field }
+		/// </summary>
+		/// <param name="tblFld">The table name and the column name</param>
+		/// <returns>The current dot sql object to allow method chaining</returns>
+		public DotSqlBuilder Fld(string[] tblFld) {
+			return Fld(tblFld[0], tblFld[1]);
+		}
+
+		/// <summary>
 		/// Method to add a field name token with a table name to the current query string
 		/// </summary>
 		/// <param name="tblName">The table name to use for this field token</param>

@@ -17,6 +17,10 @@ namespace OBTAVEL.Common.Database.Tables
         Active,
         Deleted,
         Enabled = Active,
-        NOT_SAVED = Deleted
+        NOT_SAVED = Deleted,
+        /// <summary>
+        /// A locked alert, which AlertForm shows but does not let change (2 is AView.States' Inactive).
+        /// </summary>
+        Locked = 3
     }
 }
