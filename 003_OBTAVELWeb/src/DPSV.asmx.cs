@@ -148,13 +148,13 @@ namespace OBTAVEL.Web
                         }
 
                         // Add the site
-                        Distrib objDistrib = null;
+                        Distrib objDistrib = new Distrib();
                         objDistrib.InsertSite(SiteName, "", Addr, Port, VirDir, Username, Password, Firewal, 1, Role, pdb, PublicKey, StrProtocol, Version, UserID);
                     }
                     else
                     {
                         SiteID = Convert.ToInt32(dr["RS_ID"]);
-                        clsDPSVUtil.SaveRemoteSiteDetails(SiteID, Data); //Save Site Details
+                        clsDPSVUtil.SaveRemoteSiteDetails(SiteID, Data, pdb); //Save Site Details
 
                         //' Check if site is enabled
                         if (Convert.IsDBNull(dr["Status"]))

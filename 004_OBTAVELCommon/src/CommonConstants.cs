@@ -9,6 +9,18 @@ namespace OBTAVEL.Common
         GROUP = 1
     }
 
+    /// <summary>
+    /// Site roles (Config key 1900, Engine.GetSiteRole) whose sites do not serve the data
+    /// service: the menus know 0 main, 1 remote, 2 external and 3 none; the numbers of these are
+    /// not given in this code, so they follow those.
+    /// </summary>
+    public enum SiteRole
+    {
+        ClientApp = 4,
+        EmrSite = 5,
+        MedicalTracker = 6
+    }
+
     /// <summary> Data dictionary conditions, by the number their names carry. </summary>
     public static class PSVCondition
     {
@@ -16,6 +28,15 @@ namespace OBTAVEL.Common
         {
             public const int LOW_20083 = 20083;
         }
+    }
+
+    /// <summary>
+    /// Data dictionary conditions by name: ColorDevice holds for a colour print device. Its number
+    /// is not given in this code; it takes one that no key or condition uses.
+    /// </summary>
+    public static class COND
+    {
+        public const int ColorDevice = 10061;
     }
 
     /// <summary> Printer properties stored in VarValue by key: the printer's name (sysName, 122). </summary>
