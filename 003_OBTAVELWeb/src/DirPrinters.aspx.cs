@@ -235,7 +235,7 @@ namespace OBTAVEL.Web
                 if (objPrinterInfo != null)
                 {
                     sModel = objPrinterInfo.sModel;
-                    sCountersMonitored = objPrinterInfo.sVelrotroJA;
+                    sCountersMonitored = objPrinterInfo.sOkiJA;
                     sSerialNumber = objPrinterInfo.sSerialNumber;
                 }
                 if (sModel == null)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Text.RegularExpressions;
 using OBTAVEL.Common;
+using OBTAVEL.Common.Accounting;
 using PSVCore;
 
 namespace OBTAVEL.Web {
@@ -370,6 +371,11 @@ namespace OBTAVEL.Web {
 				sd[model] = bkv;
 				return bkv;
 			}
+		}
+
+		/// <summary> Settings go to active printers only. </summary>
+		private static bool IsCompatibleStatus(int status) {
+			return status == PSVPrinter.iStatusActive;
 		}
 
 		private bool IsPrinterSelected(PSVPrinter p) {

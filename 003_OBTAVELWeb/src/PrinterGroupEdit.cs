@@ -659,7 +659,7 @@ namespace OBTAVEL.Web
                 w("<b>" + SN(1606) + "</b>");
             }
             /// If read only mode do not show the Add menu items
-            if (!PsvConfig.ReadOnlyMode || PsvConfig.isBCF_MPS)
+            if (!PsvConfig.ReadOnlyMode || PsvConfig.isBRAVERIA_MPS)
             {
                 wSeparator();
                 w("<a href=" + (iGroupP_ID == 0 ? "'PrinterForm.aspx'" : "'AddPrinterToGroup.aspx?GroupP_ID=" + iGroupP_ID + "&mode=group'") + ">" + SN(711) + "</a>");
@@ -736,7 +736,7 @@ namespace OBTAVEL.Web
             {
                 w("</table>");
                 /// If read only mode do not show the buttons
-                if (!PsvConfig.ReadOnlyMode || PsvConfig.isBCF_MPS)
+                if (!PsvConfig.ReadOnlyMode || PsvConfig.isBRAVERIA_MPS)
                 {
                     w("<input type=hidden name=p_id value=" + iP_ID + ">");
                     w("<input type=hidden name=ShowAll value=" + q("ShowAll") + ">");

@@ -52,7 +52,8 @@ namespace OBTAVEL.Common
             Valid,
             Old,
             GroupsOld,
-            Loading
+            Loading,
+            DeviceListQueried = GroupsOld
         }
 
         public States state;

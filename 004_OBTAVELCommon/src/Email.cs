@@ -128,7 +128,8 @@ namespace OBTAVEL.Common
         public enum MailType : int
 		{
 			Html,
-			Text
+			Text,
+			Attachment = Text
 		}
 		
 		

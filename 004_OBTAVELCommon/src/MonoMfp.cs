@@ -32,6 +32,37 @@ namespace OBTAVEL.Common
             }
         }
 
+        /// <summary> The model name that the printer at address gives by SNMP (its description if none). </summary>
+        public static string GetModelName(string address)
+        {
+            SnmpUtil snmpu = new SnmpUtil(4);
+            try
+            {
+                string model = snmpu.Get(address, PsvConfig.SnmpGetCommunity, PSVAgent4s.OID.okiModelName);
+                return string.IsNullOrEmpty(model) ? snmpu.Get(address, PsvConfig.SnmpGetCommunity, PSVAgent4s.OID.printerDeviceDesc) : model;
+            }
+            finally
+            {
+                snmpu.Dispose();
+            }
+        }
+
+        /// <summary> Reads the printer's MAC address by SNMP: the wired one, else the wireless one. </summary>
+        public static void GetParameters(string address, ref string sMacAddr)
+        {
+            SnmpUtil snmpu = new SnmpUtil(4);
+            try
+            {
+                sMacAddr = snmpu.Get(address, PsvConfig.SnmpGetCommunity, SnmpUtil.oidMacAddress);
+                if (string.IsNullOrEmpty(sMacAddr) || sMacAddr == "00-00-00-00-00-00")
+                    sMacAddr = snmpu.Get(address, PsvConfig.SnmpGetCommunity, SnmpUtil.oidMacAddress2);
+            }
+            finally
+            {
+                snmpu.Dispose();
+            }
+        }
+
         /// <summary>
         /// The values of those keys read from the printer at address by SNMP (their OIDs), by key;
         /// empty when no known printer has that address or it does not answer.

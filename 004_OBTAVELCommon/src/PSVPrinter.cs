@@ -1764,6 +1764,12 @@ namespace OBTAVEL.Common
         public string Address;
         public string Model;
         public string Protocol;
+
+        /// <summary> Values of Protocol: PJL for a printer reached by PJL only (e.g. USB). </summary>
+        public static class Protocols
+        {
+            public const string PJL = "PJL";
+        }
         public string _Pwd;
         public string MACaddress;
         public string Community;

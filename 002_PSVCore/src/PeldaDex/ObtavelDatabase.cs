@@ -1770,7 +1770,7 @@ namespace PSVCore
         /// <summary>
         /// SaveType is independent of ExecMethod; SqlParams.Exec only dispatches on ExecMethod.
         /// </summary>
-        public enum SaveType { Insert, Update, INSERT = Insert, UPDATE = Update }
+        public enum SaveType { Insert, Update, INSERT = Insert, UPDATE = Update, ADD = Insert, EDIT = Update }
         public enum ExecMethod { Insert, Update, Delete, Unknown }
 
     }

@@ -11,7 +11,7 @@ namespace OBTAVEL.Common.Accounting
     public class ColorMonoModels
     {
 
-        public enum ColorType { Color, Mono, OtherDrivers, OtherPorts }
+        public enum ColorType { Color, Mono, OtherDrivers, OtherPorts, Invalid = OtherPorts }
 
        
         String[] aColor = ObtavelConfig.Read(4179).Split(',');

@@ -15,8 +15,8 @@ namespace OBTAVEL.Common.Accounting
     public class DirUser
     {
         public const string TableName = "DirUser";
-        public enum UserStatus { Active = 0, Inactive = 1 }
-        public enum UserAccountType { Standard = 0, System = 1, User = Standard, Group = System, Guest = System }
+        public enum UserStatus { Active = 0, Inactive = 1, enabled = Active, disabled = Inactive }
+        public enum UserAccountType { Standard = 0, System = 1, User = Standard, Group = System, Guest = System, DirectoryUser = Standard, LocalUser = System }
 
         public static class DbFld
         {

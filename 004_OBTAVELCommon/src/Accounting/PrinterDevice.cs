@@ -90,6 +90,21 @@ namespace OBTAVEL.Common
             return Load(PSVDataCache.Get().GetPrinter(p_id), null);
         }
 
+        public static PrinterDevice Load(PSVPrinter p)
+        {
+            return Load(p, null);
+        }
+
+        /// <summary> Models whose devices take a new admin password: the TopAccess and Xerox ones. </summary>
+        public static IEnumerable<string> PasswordChangeableModels
+        {
+            get
+            {
+                foreach (string model in Models.TopAccessModels) yield return model;
+                foreach (string model in Models.XeroxModels) yield return model;
+            }
+        }
+
         /// <summary>
         /// The device for the printer; with requiredInterface typeof(IScanDevice) the scanning
         /// class of the same kind.

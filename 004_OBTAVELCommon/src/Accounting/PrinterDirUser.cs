@@ -339,7 +339,7 @@ namespace OBTAVEL.Common.Accounting
 		/// Pass exists when the caller already knows whether the row is there, to skip the lookup
 		/// query.
 		/// </summary>
-		public static void SetStatus(ObtavelDatabase pdb, int p_id, int dirUserId, PrinterDirUserStatus status, bool? exists)
+		public static void SetStatus(ObtavelDatabase pdb, int p_id, int dirUserId, PrinterDirUserStatus status, bool? exists = null)
 		{
 			if (exists == null)
 				exists = pdb.DotSql.Select.Fld(DbFld.IID).From.Tbl(DbTable).Where.Fld(DbFld.P_ID).EQ.Int(p_id).And.Fld(DbFld.DirUserID).EQ.Int(dirUserId).Read();

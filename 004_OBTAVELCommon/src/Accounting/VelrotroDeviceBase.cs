@@ -6,7 +6,7 @@ namespace OBTAVEL.Common.Accounting
     /// A Velrotro device (the web pages call it OkiDevice): its admin web pages take the admin
     /// password, whose factory default is the last six characters of the MAC address.
     /// </summary>
-    public abstract class VelrotroDevice : PrinterDevice
+    public abstract partial class VelrotroDevice : PrinterDevice
     {
         protected VelrotroDevice(int p_id, string model, string address, string macAddress)
             : base(p_id, model, address, macAddress)

@@ -348,6 +348,12 @@ namespace PSVCore.PJLJobLog
             sLogExpectedValue = sManaging != "false" ? ON : OFF;
         }
 
+        /// <summary> As ConfigureJA does, the device's login state leaves the expectation as it is. </summary>
+        public static void GetExpectedJAValues(string sManaging, string sJobAcctLog, bool bUserLoggedIntoDevice, out string sSystemExpectedValue, out string sLogExpectedValue)
+        {
+            GetExpectedJAValues(sManaging, sJobAcctLog, out sSystemExpectedValue, out sLogExpectedValue);
+        }
+
         static string ON_OFF(string value) { return value == "ON" ? "OFF" : "ON"; }
     }
 }

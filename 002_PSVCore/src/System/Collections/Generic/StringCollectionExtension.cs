@@ -2,6 +2,11 @@ namespace System.Collections.Generic
 {
     public static class StringCollectionExtension
     {
+        public static bool Contains(this IEnumerable<string> list, string value)
+        {
+            return list.Contains(value, StringComparison.Ordinal);
+        }
+
         public static bool Contains(this IEnumerable<string> list, string value, StringComparison comparisonType)
         {
             foreach (string s in list)
