@@ -83,7 +83,7 @@ namespace OBTAVEL.Common.Accounting
             {
                 Match m = Regex.Match(page, "<input[^>]*\\sname=\"" + name + "\"[^>]*\\svalue=\"(?<value>[^\"]*)\"", RegexOptions.IgnoreCase);
                 if (!m.Success)
-                    m = Regex.Match(page, "<select[^>]*\\sname=\"" + name + "\".*?<option[^>]*\\svalue=\"(?<value>[^\"]*)\"[^>]*\\sselected", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    m = Regex.Match(page, "<select[^>]*\\sname=\"" + name + "\"(?:(?!</select>).)*?<option[^>]*\\svalue=\"(?<value>[^\"]*)\"[^>]*\\sselected", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (m.Success)
                     values[name] = HttpUtility.HtmlDecode(m.Groups["value"].Value);
             }
