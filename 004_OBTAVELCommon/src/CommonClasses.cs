@@ -53,7 +53,8 @@ namespace OBTAVEL.Common
             Old,
             GroupsOld,
             Loading,
-            Load2 = Old     // read all the tables again
+            Load2 = Old,    // read all the tables again
+            DeviceListQueried = GroupsOld
         }
 
         public States state;

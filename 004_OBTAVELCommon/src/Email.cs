@@ -130,10 +130,10 @@ namespace OBTAVEL.Common
 			Html,
 			Text,
 			// The pages' kinds of plain-text mail: every kind but Html goes out as text.
-			Test,
-			Custom,
-			Attachment,
-			csv
+			Attachment = Text,
+			Test = Text,
+			Custom = Text,
+			csv = Text
 		}
 		
 		
