@@ -536,7 +536,7 @@ namespace OBTAVEL.Web
             
             // Sort printers
             SortedDictionary<string, PSVPrinter> sortedPrinters = new SortedDictionary<string, PSVPrinter>();
-            foreach (PSVPrinter obj in PSVDataCache.Get().AllPritnerItems)
+            foreach (PSVPrinter obj in this.d.AllPritnerItems)
             {
                 // Only printers with normal status
                 if (obj.Status == 0)   

@@ -351,7 +351,7 @@ namespace OBTAVEL.Web
                         w(", " + HttpUtility.HtmlEncode(sName));
                     }
 
-                    if (sNTDomainName != String.Empty && iAccountType != (int)DirUser.UserAccountType.System)
+                    if (sNTDomainName != String.Empty && iAccountType != (int)DirUser.UserAccountType.LocalUser)
                     {
                         w(", " + HttpUtility.HtmlEncode(sNTDomainName));
                     }
