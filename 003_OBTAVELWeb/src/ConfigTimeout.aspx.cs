@@ -6,7 +6,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
-using PSVWeb.App_Code;
 using OBTAVEL.Common;
 using OBTAVEL.DataDict;
 using PSVCore;
@@ -15,6 +14,12 @@ namespace OBTAVEL.Web
 {
 	public class ConfigTimeout : PageBase4
 	{
+        // The keys of this page's texts.
+        const int id_psvnet_ConfigTimeout = (int)DDK.PrinterMonitorSettings;
+        const int id_att_invalid = (int)DDK.InvalidEntry;
+        const int id_Services__Min = (int)DDK.Min;
+        const int id_Services__Max = (int)DDK.Max;
+
         protected void Page_Load(object sender, EventArgs e)
         {
             PsvPage(id_psvnet_ConfigTimeout, delegate(PSVDB pdb)

@@ -2,9 +2,6 @@ namespace OBTAVEL.Web {
 using OBTAVEL.Common;
 using OBTAVEL.Common.Data;
 using PSVCore;
-using PSVCore.Configs;
-using PSVCore.Util.MJLutil;
-using OBTAVELForms;
 using System;
 using System.Collections.Generic;
 using System.Web;

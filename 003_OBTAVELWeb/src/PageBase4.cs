@@ -112,6 +112,9 @@ namespace OBTAVEL.Web
         /// <summary>The same data as d (the DPrint page's name for it).</summary>
         protected PSVData dPSV { get { return d; } }
 
+        /// <summary>The same data as d (the ConfigTimeout page's name for it).</summary>
+        protected PSVData psvdata { get { return d; } }
+
         public string q(string name)
         {
             return HttpContext.Current.Request[name];
@@ -2299,6 +2302,12 @@ namespace OBTAVEL.Web
         protected void ReloadPSVData()
         {
             PSVDataCache.Clear(RS_ID);
+        }
+
+        /// <summary>Loads d, the site's printers, into the cache if it is not there yet.</summary>
+        protected void LoadPSVData()
+        {
+            PSVDataCache.Get(RS_ID, null);
         }
 
         protected void ShowSelectPrinters(PSVPrinter pGroup, string sSelectModel, string sTemplate)

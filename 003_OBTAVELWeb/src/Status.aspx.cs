@@ -9,7 +9,6 @@ using System.Collections;
 
 
 using OBTAVEL.Common.Database;
-using OBTAVEL.Common.Database.SqlBuilding;
 
 using PSVCore;
 using PSVCore.Web;

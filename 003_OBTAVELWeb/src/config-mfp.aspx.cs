@@ -12,7 +12,6 @@ using System.Net.Sockets;
 using nsoftware.IPWorks;
 using PSVCore;
 using PSVCore.Network;
-using ModelxFiles = OBTAVEL.Common.VELROTROModelFiles2;
 using OBTAVEL.Common;
 using wDelegate = PSVCore.PsvCoreBase.wDelegate;
 

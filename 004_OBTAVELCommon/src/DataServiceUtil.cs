@@ -13,6 +13,11 @@ namespace OBTAVEL.Common
 {
     public class DataServiceUtil
     {
+        /// <summary> Printer.Protocol values: a locally attached (PJL) printer, an IP or a DNS address. </summary>
+        public const string PROTOCOL_PJL = "PJL";
+        public const string PROTOCOL_IP = "IP";
+        public const string PROTOCOL_DNS = "DNS";
+
         private static string sFolder = @"c:\tmp\psvagent\";
 
         private static bool bSkipStatusData = true;
@@ -389,6 +394,8 @@ namespace OBTAVEL.Common
         }
         public class RemoteSite : PsvBase
         {
+            public const string TableName = "RemoteSite";
+
             public string ValidateSite(string strSiteGuid, string strName, out int iRS_ID, out string strExistingSiteName)
             {
                 string strError = string.Empty;

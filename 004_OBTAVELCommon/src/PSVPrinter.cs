@@ -316,6 +316,12 @@ namespace OBTAVEL.Common
             Group,
         }
 
+        /// <summary> The values of Type, as ints. </summary>
+        public static class PrintDeviceType
+        {
+            public const int Printer = Type_Printer_0;
+        }
+
         public delegate bool FilterDelegate(PSVPrinter p);
 
         public class DtValue

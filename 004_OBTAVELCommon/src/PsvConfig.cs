@@ -48,6 +48,11 @@ namespace OBTAVEL.Common
         public static int iKeyStatusIconTimeout = 3368;
         public static int iKeyAutoRefreshTimeout = 4312;
         public static int iKeyAutoSetOnline = 4318;
+        public static int iKeyRetryInterval = (int)DDK.Retry_Interval;
+        public static int iKeyRetryMaxIntervalForPrinter = (int)DDK.Retry_Max_Interval_For_Printer;
+        public static int iKeyQueryPJL = (int)DDK.Enable_PJL_Collection;
+        public static int iKeyVLIEnabled = (int)DDK.USE_VLI_Tables;
+        public static int iKeyUseDnsAddresses = (int)DDK.UseDnsAddresses;
         public static int iKeyDesktopGroup = 3366;
         public static int iKeyVELSAREXService = 3367;
         public static int iKeyVELSAREXSubGroup = 2869;

@@ -784,6 +784,8 @@ namespace PSVCore
         ToolReports = 10043,
         Scheduling_CMD_AddItem = 10044,
         LicenseSite_aspx_Event = 10045,
+        Min = 10046,
+        Max = 10047,
 
         /// <summary>
         /// The first block holds long-standing keys scattered across the numeric range; the order
@@ -1849,7 +1851,8 @@ namespace PSVCore
         Bool = BOOLEAN, logType = BOOLEAN,
         system_type = SHORT, dblType = SHORT,
         Double = DOUBLE, realType = DOUBLE, number = DOUBLE,
-        Bin = BINARY, Binary = BINARY, TimeStamp = BINARY
+        Bin = BINARY, Binary = BINARY, TimeStamp = BINARY,
+        DateTime24 = DATETIME
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ namespace OBTAVEL.Common.Accounting
     {
         public const string TableName = "DirUser";
         public enum UserStatus { Active = 0, Inactive = 1 }
-        public enum UserAccountType { Standard = 0, System = 1, User = Standard, Group = System, Guest = System }
+        public enum UserAccountType { Standard = 0, System = 1, User = Standard, Group = System, Guest = System, Username = Standard }
 
         public static class DbFld
         {

@@ -14,6 +14,7 @@ namespace OBTAVEL.Common.Accounting
 		/// The username is not a unique key in this table; IDs are handed out by GetNextID.
 		/// </summary>
 		public static string TableName = "JobLogUser";
+		public const string RS_ID = "RS_ID";
 
 		public static DbField dfID 			= new DbField("ID", DType.Integer, 4, false);
 		public static DbField dfUserName	= new DbField("Username", DType.String, 100, true);

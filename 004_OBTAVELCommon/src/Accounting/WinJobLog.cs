@@ -5,6 +5,9 @@ using System.Xml;
 
 namespace OBTAVEL.Common.Accounting
 {
+	/// <summary> PrintQueue.QueueStatus: the agent's current report of a queue has 0 (older rows are set to 1). </summary>
+	public enum PSV_QueueStatus { Enabled = 0 }
+
 	public class WinJobLog
 	{
 		#region User Group List

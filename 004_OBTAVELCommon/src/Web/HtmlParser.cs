@@ -1,16 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using PSVCore.Web;
 
 namespace OBTAVEL.Common
 {
-    /// <summary> A form field of a device's web page: its name and tag (input or select). </summary>
-    public class ElementType
-    {
-        public string name;
-        public string type;
-    }
-
     /// <summary> Form field names of a scan profile on the device's web page. </summary>
     public static class ScanProfileAttrib
     {
@@ -103,7 +97,13 @@ namespace OBTAVEL.Common
             Dictionary<string, string> values = new Dictionary<string, string>();
             foreach (ElementType element in elements)
             {
-                if (string.Equals(element.type, "select", StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(element.regexGetValue))
+                {
+                    Match m = Regex.Match(_Html, element.regexGetValue);
+                    if (m.Success)
+                        values[element.name] = m.Groups.Count > 1 ? m.Groups[1].Value : m.Value;
+                }
+                else if (string.Equals(element.type, "select", StringComparison.OrdinalIgnoreCase))
                 {
                     string value = GetListBoxSelectedValue(element.name);
                     if (value != null)

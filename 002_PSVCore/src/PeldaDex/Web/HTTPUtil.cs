@@ -109,6 +109,14 @@ namespace PSVCore.Web
             }
         }
 
+        /// <summary> The body of the request, read from its start in the request's encoding. </summary>
+        public static string ReadPostedString(HttpRequest request)
+        {
+            request.InputStream.Position = 0;
+            StreamReader reader = new StreamReader(request.InputStream, request.ContentEncoding);
+            return reader.ReadToEnd();
+        }
+
         public static bool IsMSIE()
         {
             if(HttpContext.Current == null || HttpContext.Current.Request == null)
