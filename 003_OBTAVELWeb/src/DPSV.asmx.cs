@@ -154,7 +154,7 @@ namespace OBTAVEL.Web
                     else
                     {
                         SiteID = Convert.ToInt32(dr["RS_ID"]);
-                        clsDPSVUtil.SaveRemoteSiteDetails(SiteID, Data); //Save Site Details
+                        clsDPSVUtil.SaveRemoteSiteDetails(SiteID, Data, pdb); //Save Site Details
 
                         //' Check if site is enabled
                         if (Convert.IsDBNull(dr["Status"]))

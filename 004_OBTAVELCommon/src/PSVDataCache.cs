@@ -48,6 +48,12 @@ namespace OBTAVEL.Common
             }
             return _cache.dRS_ID2PSVData[RS_ID];
         }
+        /// <summary> As Get(): the local site's entry (RS_ID 0). </summary>
+        public static void Clear()
+        {
+            Clear(0);
+        }
+
         public static void Clear(int RS_ID)
         {
             if (_cache != null && _cache.dRS_ID2PSVData.ContainsKey(RS_ID))

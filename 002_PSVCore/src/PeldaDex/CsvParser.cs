@@ -15,7 +15,7 @@ namespace PSVCore
 	/// 
 	/// Uses the functionality of ParseCSV class
 	/// Does extra processing in up current methods.
-	public class CsvParser
+	public static class CsvParser
 	{
 		/// <summary>
 		/// Takes CSV Text as input and Returns as 2-dimensional list of strings (both arrray implementation)
@@ -23,7 +23,7 @@ namespace PSVCore
 		/// </summary>
 		/// <param name="text">CSV Text</param>
 		/// <returns>List of Arrays</returns>
-		public static IEnumerable<string[]> ParseCsvTextToEnumArrays( string text ){
+		public static IEnumerable<string[]> ParseCsvTextToEnumArrays(this string text ){
 			if( string.IsNullOrEmpty(text) ) { yield break; }
 
 			foreach( string line in Regex.Split(text, "\r\n") ) {
@@ -35,7 +35,7 @@ namespace PSVCore
 			}
 		}
 
-		public static IEnumerable<Dictionary<string,string>> ParseCsvTextToEnumDicts(string csvText) {
+		public static IEnumerable<Dictionary<string,string>> ParseCsvTextToEnumDicts(this string csvText) {
 			IEnumerable<string[]> csv = ParseCsvTextToEnumArrays(csvText);
 			List<string> header = null;
 			foreach (var row in csv) {  
@@ -112,7 +112,7 @@ namespace PSVCore
 		/// Parse a CSV file, returning each line's fields as a separate iterable
 		/// Alleviates the need to store everythig in memory first
 		/// </summary>
-		public static IEnumerable<string[]> ParseCsvLines_SkipFirst( string text ){
+		public static IEnumerable<string[]> ParseCsvLines_SkipFirst(this string text ){
 			int i = 0;
 			foreach( var x in ParseCsvTextToEnumArrays(text) ) {
 				i++;

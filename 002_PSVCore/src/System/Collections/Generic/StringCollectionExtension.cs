@@ -2,6 +2,12 @@ namespace System.Collections.Generic
 {
     public static class StringCollectionExtension
     {
+        /// <summary> Whether the list holds value (ordinal comparison). </summary>
+        public static bool Contains(this IEnumerable<string> list, string value)
+        {
+            return Contains(list, value, StringComparison.Ordinal);
+        }
+
         public static bool Contains(this IEnumerable<string> list, string value, StringComparison comparisonType)
         {
             foreach (string s in list)
