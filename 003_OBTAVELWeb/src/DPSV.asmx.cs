@@ -148,7 +148,7 @@ namespace OBTAVEL.Web
                         }
 
                         // Add the site
-                        Distrib objDistrib = null;
+                        Distrib objDistrib = new Distrib();
                         objDistrib.InsertSite(SiteName, "", Addr, Port, VirDir, Username, Password, Firewal, 1, Role, pdb, PublicKey, StrProtocol, Version, UserID);
                     }
                     else
