@@ -2,10 +2,9 @@ namespace System.Collections.Generic
 {
     public static class StringCollectionExtension
     {
-        /// <summary> Whether the list holds value (ordinal comparison). </summary>
         public static bool Contains(this IEnumerable<string> list, string value)
         {
-            return Contains(list, value, StringComparison.Ordinal);
+            return list.Contains(value, StringComparison.Ordinal);
         }
 
         public static bool Contains(this IEnumerable<string> list, string value, StringComparison comparisonType)
