@@ -101,6 +101,11 @@ def main():
     ddk_names = ddk()
     for k, v in ddk_names.items():
         names[k] = v or names.get(k, '')
+    # PsvConfig's numbered keys (iKeyStatusIconTimeout = 3368): the settings pages ask their texts
+    cfg = open(os.path.join(ROOT, '004_OBTAVELCommon', 'src', 'PsvConfig.cs'), encoding='utf-8-sig').read()
+    for m in re.finditer(r'\bint\s+iKey(\w+)\s*=\s*(\d+)\s*;', cfg):
+        if not names.get(int(m.group(2))):
+            names[int(m.group(2))] = words(m.group(1))
     for k, v in PROPERTIES:
         names[k] = v
     for k in texts:
