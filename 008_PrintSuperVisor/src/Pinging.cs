@@ -32,8 +32,8 @@ namespace PrintSuperVisor
                     Db.DotSql.Select.Fld("Address").CM.Fld("Protocol")
                         .From.Tbl("Printer")
                         .Where.LP.Fld("RS_ID").EQ.Int(0).Or.Fld("RS_ID").Is.Null.RP.And
-                                .Fld("Type").EQ.Int((int)PrinterType.ptPrinter).And
-                                .Fld("Status").EQ.Int((int)Printer.StatusType.psRunning)
+                                .Fld("Type").EQ.Int((int)PSVPrinter.Types.Printer).And
+                                .Fld("Status").EQ.Int((int)PSVPrinter.Statuses.Active)
                         .GetReader();
 
                     while (Db.Read())
