@@ -52,7 +52,9 @@ namespace OBTAVEL.Common
             Valid,
             Old,
             GroupsOld,
-            Loading
+            Loading,
+            Load2 = Old,    // read all the tables again
+            DeviceListQueried = GroupsOld
         }
 
         public States state;

@@ -128,7 +128,12 @@ namespace OBTAVEL.Common
         public enum MailType : int
 		{
 			Html,
-			Text
+			Text,
+			// The pages' kinds of plain-text mail: every kind but Html goes out as text.
+			Attachment = Text,
+			Test = Text,
+			Custom = Text,
+			csv = Text
 		}
 		
 		

@@ -316,6 +316,20 @@ namespace OBTAVEL.Common
             Group,
         }
 
+        /// <summary> Types as the alert pages name them; an organizer is a group. </summary>
+        public enum PSVPrinterType
+        {
+            Printer = Types.Printer,
+            Group = Types.Group,
+            Organizer = Types.Group
+        }
+
+        /// <summary> The values of Type, as ints. </summary>
+        public static class PrintDeviceType
+        {
+            public const int Printer = Type_Printer_0;
+        }
+
         public delegate bool FilterDelegate(PSVPrinter p);
 
         public class DtValue
@@ -1764,6 +1778,12 @@ namespace OBTAVEL.Common
         public string Address;
         public string Model;
         public string Protocol;
+
+        /// <summary> Values of Protocol: PJL for a printer reached by PJL only (e.g. USB). </summary>
+        public static class Protocols
+        {
+            public const string PJL = "PJL";
+        }
         public string _Pwd;
         public string MACaddress;
         public string Community;
