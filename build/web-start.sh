@@ -38,7 +38,7 @@ dotnet build PrintFleet.sln -nologo -v:q -clp:NoSummary
 dotnet build build/WebSetup/WebSetup.csproj -nologo -v:q -clp:NoSummary
 
 # 3. Install folder: www = the web root, Data = the data directory
-mkdir -p "$run/Data" "$run/tmp" "$run/nginx"
+mkdir -p "$run/Data" "$run/tmp" "$run/nginx" "$run/reports/supplies" "$www/calimg"   # the service's supply logs, the calendar's pictures
 ln -sfn "$www" "$run/www"
 ln -sfn Data "$run/data"   # the code names the data directory both ways (\Data\, \data\DataDict.xml)
 cp -r "$root/003_OBTAVELWeb/Data/." "$run/Data/"

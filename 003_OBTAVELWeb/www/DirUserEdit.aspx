@@ -1,9 +1,16 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.DirUserEdit" %>
 <%-- by hand (build/gen-markup.py keeps it): the user's printers (PrinterDirUser.LoadPrinters, DataKeys the
      printer ID, the Remove command with the row index) and the printers to add (PrinterDevice.Load) --%>
+<script runat="server">
+// Mono's data source passes the status text as it stands (a PrinterDirUserStatus? is asked for)
+void UserPrinterDataSource_Selecting(object sender, ObjectDataSourceSelectingEventArgs e)
+{
+    e.InputParameters["statusFilter"] = (OBTAVEL.Common.Accounting.PrinterDirUserStatus?)OBTAVEL.Common.Accounting.PrinterDirUserStatus.Active;
+}
+</script>
 <form id="form1" runat="server">
 <asp:HiddenField ID="UserID" runat="server" />
-<asp:ObjectDataSource ID="UserPrinterDataSource" runat="server" TypeName="OBTAVEL.Common.Accounting.PrinterDirUser" SelectMethod="LoadPrinters">
+<asp:ObjectDataSource ID="UserPrinterDataSource" runat="server" TypeName="OBTAVEL.Common.Accounting.PrinterDirUser" SelectMethod="LoadPrinters" OnSelecting="UserPrinterDataSource_Selecting">
 <SelectParameters>
 <asp:ControlParameter Name="dirUserId" ControlID="UserID" PropertyName="Value" Type="Int32" DefaultValue="0" />
 <asp:Parameter Name="statusFilter" DefaultValue="Active" />
