@@ -48,6 +48,9 @@ TABS = [
                      (1066, 'ClearLogs.aspx')]),
     (107, 'help', [(2898, 'ManagedServices.aspx'), (4385, 'PrintHelp.aspx')]),
 ]
+# Keys whose sub-keys the code walks (status codes 597, report attributes 3251, the printing
+# help's topics 4385, the printing report's views 4390)
+WALKED = [597, 3251, 4385, 4390]
 # Engine's KEY_ constants (the printer list's default properties, PsvConfig csvKeysDefaultProperties)
 PROPERTIES = [(450, 'IP Address'), (126, 'Model'), (125, 'Control Panel'), (123, 'Location'),
               (422, 'Contact Name'), (1351, 'Printer Serial Number'), (122, 'Name'), (124, 'Status')]
@@ -125,6 +128,16 @@ def main():
             names[k] = names.get(k) or words(url.split('.')[0])
     key(4103, gui='16', cond=ENT)
     key(755, sub=','.join(str(k) for k, _ in PROPERTIES[:6]))
+    # the printer properties that can be shown (ConfigureReports, PViews, ExportData: key 756's
+    # sub-keys, variables); the other groups whose sub-keys the code walks get an empty list
+    # ("," : no sub-key; an absent list is null to DataDictReader)
+    # (a group; CustomizeForm reads it whole through Engine.GetKey: description, numbers)
+    key(756, sub=','.join(str(k) for k, _ in PROPERTIES), type='2', gui='0', flags='0', desc='Default Properties')
+    for k, _ in PROPERTIES:
+        key(k, type='3')
+    for k in WALKED:
+        if not keys.get(k, {}).get('sub'):
+            key(k, sub=',')
     names[755] = names.get(755) or 'Properties'
 
     out = ['<?xml version="1.0" encoding="utf-8"?>',
@@ -135,6 +148,12 @@ def main():
     for k in sorted(keys):
         d = keys[k]
         attrs = ' ID="%d"' % k
+        if d.get('desc'):
+            attrs += ' Desc=%s' % quoteattr(d['desc'])
+        if d.get('type'):
+            attrs += ' KType="%s"' % d['type']
+        if d.get('flags'):
+            attrs += ' KFlags="%s"' % d['flags']
         if d['gui']:
             attrs += ' KGUI="%s"' % d['gui']
         if d['cond']:
