@@ -10,6 +10,7 @@ namespace Tests.DataDict
     // The data dictionary as the settings load it (PsvConfig.LoadDataDictionary): InitXml with the
     // highest region id of Regions.txt (Engine.GetRegionData) and an empty region map, then
     // LoadLanguages, from the shipped data folder 003_OBTAVELWeb/Data.
+    [Collection("DataDict")]
     public class DataDictReaderTests
     {
         static readonly string Data = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
