@@ -112,5 +112,24 @@ namespace Tests.Common
                 Assert.Equal(3, agent.Requests.Count);
             }
         }
+    
+        // The printer page's status messages (keys 1321/1322: OBTAVEL.Web.SnmpUtil.GetIndexed)
+        // walk a table with GetNext and join its values until the walk leaves the table.
+        [Fact]
+        public void PrinterPageWalksATableUntilItLeavesIt()
+        {
+            const string Alerts = "1.3.6.1.2.1.43.18.1.1.8.1";
+            using (var agent = new SnmpAgent())
+            using (var snmpu = new OBTAVEL.Web.SnmpUtil(3))
+            {
+                snmpu.snmp1.RemotePort = agent.Port;
+                agent.Str(Alerts + ".1", "Toner low").Str(Alerts + ".2", "Paper jam").Int("1.3.6.1.2.1.43.18.1.1.9.1.1", 4);
+
+                Assert.True(snmpu.GetIndexed("127.0.0.1", "public", 1322, Alerts));
+
+                Assert.Equal("Toner low,Paper jam", snmpu.KeyValue(1322));
+                Assert.Equal(3, agent.Requests.Count);
+            }
+        }
     }
 }
