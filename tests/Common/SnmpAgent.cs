@@ -9,8 +9,8 @@ using System.Threading;
 
 namespace Tests.Common
 {
-    // A printer's SNMP v1 agent on 127.0.0.1 for the tests: answers Get and GetNext from its own
-    // table with minimal BER (noSuchName, error index of the first unknown OID, for a missing
+    // A printer's SNMP v1 agent on 127.0.0.1 for the tests: answers Get, GetNext and Set from its
+    // own table with minimal BER (noSuchName, error index of the first unknown OID, for a missing
     // one) and records the OIDs of every request.
     public sealed class SnmpAgent : IDisposable
     {
@@ -39,6 +39,7 @@ namespace Tests.Common
             return Set(oid, 0x02, b);
         }
         SnmpAgent Set(string oid, byte tag, byte[] value) { table[oid] = Tuple.Create(tag, value); return this; }
+        public string Text(string oid) => Encoding.ASCII.GetString(table[oid].Item2);
 
         void Serve()
         {
@@ -72,11 +73,15 @@ namespace Tests.Common
             Read(pdu, ref pos, out _);
             byte[] vbs = Read(pdu, ref pos, out _);
             var oids = new List<string>();
+            var sent = new List<Tuple<byte, byte[]>>();
             for (int p = 0; p < vbs.Length;)
             {
                 byte[] vb = Read(vbs, ref p, out _);
                 int q = 0;
                 oids.Add(DecodeOid(Read(vb, ref q, out _)));
+                byte tag;
+                byte[] v = Read(vb, ref q, out tag);
+                sent.Add(Tuple.Create(tag, v));
             }
             lock (Requests) Requests.Add(oids);
 
@@ -93,9 +98,12 @@ namespace Tests.Common
                 }
                 else table.TryGetValue(oid, out value);
                 if (value == null && error == 0) { error = 2; index = i + 1; }
+                if (pduType == 0xA3 && value != null) value = sent[i];
                 Write(outVbs, 0x30, Tlv(0x06, EncodeOid(oid ?? oids[i])).Concat(
                     value == null ? new byte[] { 0x05, 0 } : Tlv(value.Item1, value.Item2)).ToArray());
             }
+            if (pduType == 0xA3 && error == 0)
+                for (int i = 0; i < oids.Count; i++) table[oids[i]] = sent[i];
             if (error != 0)   // v1: on an error the request's bindings come back as sent
             {
                 outVbs = new MemoryStream();

@@ -131,5 +131,23 @@ namespace Tests.Common
                 Assert.Equal(3, agent.Requests.Count);
             }
         }
+    
+        // Device settings written by SNMP (PrinterConfig: OBTAVEL.Web.SnmpUtil.SetRequest): no
+        // error text when the printer takes the value, the printer's error when it refuses.
+        [Fact]
+        public void SettingIsWrittenOrTheRefusalReported()
+        {
+            const string Contact = "1.3.6.1.2.1.1.4.0";
+            using (var agent = new SnmpAgent())
+            using (var snmpu = new OBTAVEL.Web.SnmpUtil(3))
+            {
+                snmpu.snmp1.RemotePort = agent.Port;
+                agent.Str(Contact, "nobody");
+
+                Assert.Equal("", snmpu.SetRequest("127.0.0.1", "private", Contact, "ops desk"));
+                Assert.Equal("ops desk", agent.Text(Contact));
+                Assert.Equal("noSuchName", snmpu.SetRequest("127.0.0.1", "private", "1.3.6.1.4.1.99.9.0", "x"));
+            }
+        }
     }
 }
