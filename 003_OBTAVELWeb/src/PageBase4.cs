@@ -115,6 +115,9 @@ namespace OBTAVEL.Web
         /// <summary>The same data as d (the ConfigTimeout page's name for it).</summary>
         protected PSVData psvdata { get { return d; } }
 
+        /// <summary>The folder of the assistants' files in the web root (pjldata/, where pjldata.aspx keeps its traces).</summary>
+        protected string AssistantFolderPath { get { return Server.MapPath("pjldata/"); } }
+
         public string q(string name)
         {
             return HttpContext.Current.Request[name];

@@ -786,6 +786,7 @@ namespace PSVCore
         LicenseSite_aspx_Event = 10045,
         Min = 10046,
         Max = 10047,
+        ConfigureMfps = 10070,
 
         /// <summary>
         /// The first block holds long-standing keys scattered across the numeric range; the order

@@ -34,6 +34,21 @@ namespace OBTAVEL.Common.Database.Tables
         }
 
         /// <summary>
+        /// Overload for the assistant's PJL data (pjldata): saves the printer into the local site's
+        /// data with no P_ID to update. The assistant's folder and the client type that the caller
+        /// passes are not used: what they do is not in the code.
+        /// </summary>
+        public static DDK SavePrinter(ObtavelDatabase pdb, string strAssistantFolderPath, string strAddress, string strPort,
+            string strModelname, string strSerialNumber, string strProtocol, string strMacAddress,
+            string name, string location, string contact, int? SubnetID, int iClientType,
+            Dictionary<int, string> dNewData, bool bProcessAlerts, ref OBTAVELPrinter p, ref int iConflictingP_ID, ref string strOldAssistantVersion)
+        {
+            return SavePrinter(pdb, OBTAVELDataCache.Get(0, pdb), strAddress, strPort, strModelname, strSerialNumber,
+                strProtocol, strMacAddress, name, location, contact, SubnetID, 0, dNewData, bProcessAlerts,
+                out p, out iConflictingP_ID, out strOldAssistantVersion);
+        }
+
+        /// <summary>
         /// Matches the discovered device against stored rows, then updates the matched row or
         /// inserts a new one. Returns the DDK outcome of matching. p stays null only on an early
         /// return. iConflictingP_ID names the record that caused a refusal.
@@ -915,5 +930,18 @@ namespace OBTAVEL.Common.Database.Tables
             {
             }
         }
+    }
+
+    /// <summary> The source of an agent's printer data, as SavePrinter's protocol (PJL: the assistant's PJL data). </summary>
+    public enum AgentSource
+    {
+        PJL
+    }
+
+    /// <summary> The kind of client that sent a printer's data (SavePrinter). The code names only Unknown and
+    /// gives no number: it takes 0. </summary>
+    public enum EnumClientType
+    {
+        Unknown = 0
     }
 }
