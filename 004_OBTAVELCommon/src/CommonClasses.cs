@@ -53,6 +53,7 @@ namespace OBTAVEL.Common
             Old,
             GroupsOld,
             Loading,
+            Load2 = Old,    // read all the tables again
             DeviceListQueried = GroupsOld
         }
 

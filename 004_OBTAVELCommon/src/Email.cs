@@ -129,7 +129,11 @@ namespace OBTAVEL.Common
 		{
 			Html,
 			Text,
-			Attachment = Text
+			// The pages' kinds of plain-text mail: every kind but Html goes out as text.
+			Attachment = Text,
+			Test = Text,
+			Custom = Text,
+			csv = Text
 		}
 		
 		
