@@ -38,8 +38,9 @@ dotnet build PrintFleet.sln -nologo -v:q -clp:NoSummary
 dotnet build build/WebSetup/WebSetup.csproj -nologo -v:q -clp:NoSummary
 
 # 3. Install folder: www = the web root, Data = the data directory
-mkdir -p "$run/Data" "$run/tmp" "$run/nginx" "$run/reports/supplies" "$www/calimg"   # the service's supply logs, the calendar's pictures
+mkdir -p "$run/Data" "$run/tmp" "$run/nginx" "$run/reports/supplies" "$www/calimg" "$www/upload"   # the service's supply logs, the calendar's pictures, uploads to print
 ln -sfn "$www" "$run/www"
+ln -sfn "$root/003_OBTAVELWeb/ModelX" "$run/ModelX"   # the device forms (ModelX\Apps)
 ln -sfn Data "$run/data"   # the code names the data directory both ways (\Data\, \data\DataDict.xml)
 cp -r "$root/003_OBTAVELWeb/Data/." "$run/Data/"
 
