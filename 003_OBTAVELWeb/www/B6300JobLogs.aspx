@@ -1,8 +1,42 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.B6300JobLogs" %>
+<%-- by hand (build/gen-markup.py keeps it): the three grids with their data sources (JobLogsDS:
+     the list, the totals by user, by printer) and the columns whose places the code counts on
+     (the site first, the counts 5th to 10th and the cost 11th in the list, 9th in the totals) --%>
 <form id="form1" runat="server">
-<asp:ObjectDataSource ID="JobLogsDS" runat="server" />
-<asp:ObjectDataSource ID="JobLogsSummaryByUserDS" runat="server" />
-<asp:ObjectDataSource ID="JobLogsSummaryByPrinterDS" runat="server" />
+<asp:ObjectDataSource ID="JobLogsDS" runat="server" TypeName="OBTAVEL.Web.JobLogsDS" SelectMethod="GetJobLogs" EnableCaching="true" CacheKeyDependency="JobLogsDSKey">
+<SelectParameters>
+<asp:ControlParameter Name="iP_ID" ControlID="cboPrinterList" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="strdtFrom" ControlID="txtFromDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strdtTo" ControlID="txtToDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="iJobLogUserID" ControlID="cboUsers" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="strMaxItems" ControlID="txtMaxItems" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strCostPerPage" ControlID="txtPerPage" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strCostPerSheet" ControlID="txtPerSheet" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="iRS_ID" ControlID="rs_id" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+</SelectParameters>
+</asp:ObjectDataSource>
+<asp:ObjectDataSource ID="JobLogsSummaryByUserDS" runat="server" TypeName="OBTAVEL.Web.JobLogsDS" SelectMethod="GetJobLogsSummaryByUser" EnableCaching="true" CacheKeyDependency="JobLogsSummaryByUserDSKey">
+<SelectParameters>
+<asp:ControlParameter Name="iP_ID" ControlID="cboPrinterList" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="strdtFrom" ControlID="txtFromDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strdtTo" ControlID="txtToDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="iJobLogUserID" ControlID="cboUsers" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="strCostPerPage" ControlID="txtPerPage" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strCostPerSheet" ControlID="txtPerSheet" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="iRS_ID" ControlID="rs_id" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+</SelectParameters>
+</asp:ObjectDataSource>
+<asp:ObjectDataSource ID="JobLogsSummaryByPrinterDS" runat="server" TypeName="OBTAVEL.Web.JobLogsDS" SelectMethod="GetJobLogsSummaryByPrinter" EnableCaching="true" CacheKeyDependency="JobLogsSummaryByPrinterDSKey">
+<SelectParameters>
+<asp:ControlParameter Name="iP_ID" ControlID="cboPrinterList" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="strdtFrom" ControlID="txtFromDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strdtTo" ControlID="txtToDate" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="iJobLogUserID" ControlID="cboUsers" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+<asp:ControlParameter Name="strCostPerPage" ControlID="txtPerPage" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="strCostPerSheet" ControlID="txtPerSheet" PropertyName="Text" Type="String" />
+<asp:ControlParameter Name="iRS_ID" ControlID="rs_id" PropertyName="SelectedValue" Type="Int32" DefaultValue="0" />
+</SelectParameters>
+</asp:ObjectDataSource>
 <asp:Button ID="btnStatus" runat="server" OnClick="btnStatus_Click" />
 <asp:Panel ID="pnlConfigure" runat="server" />
 <asp:Label ID="lblPrinter" runat="server" />
@@ -38,17 +72,53 @@
 <asp:Label ID="lblMaxItems" runat="server" />
 <asp:TextBox ID="txtMaxItems" runat="server" />
 <asp:Button ID="btn_Apply" runat="server" OnClick="btn_Apply_Click" />
-<asp:GridView ID="dgJobLogs" runat="server" OnDataBound="dgJobLogs_DataBound" OnPreRender="dgJobLogs_PreRender">
+<asp:GridView ID="dgJobLogs" runat="server" OnDataBound="dgJobLogs_DataBound" OnPreRender="dgJobLogs_PreRender" DataSourceID="JobLogsDS" AutoGenerateColumns="false" AllowPaging="true" ShowFooter="true">
 <PagerSettings Position="TopAndBottom" />
 <PagerTemplate><asp:Label ID="lblMessage" runat="server" /> <asp:LinkButton ID="btnFirst" runat="server" CommandName="Page" CommandArgument="First" Text="First" /> <asp:LinkButton ID="btnPrev" runat="server" CommandName="Page" CommandArgument="Prev" Text="Prev" /> <asp:LinkButton ID="btnNext" runat="server" CommandName="Page" CommandArgument="Next" Text="Next" /> <asp:LinkButton ID="btnLast" runat="server" CommandName="Page" CommandArgument="Last" Text="Last" /></PagerTemplate>
+<Columns>
+<asp:BoundField DataField="Name" HeaderText="Site" />
+<asp:BoundField DataField="Address" HeaderText="Address" />
+<asp:BoundField DataField="Username" HeaderText="User" />
+<asp:BoundField DataField="JobName" HeaderText="Job" />
+<asp:BoundField DataField="Pages" HeaderText="Pages" />
+<asp:BoundField DataField="Sheets" HeaderText="Sheets" />
+<asp:BoundField DataField="Simplex" HeaderText="Simplex" />
+<asp:BoundField DataField="Duplex" HeaderText="Duplex" />
+<asp:BoundField DataField="Color" HeaderText="Color" />
+<asp:BoundField DataField="Mono" HeaderText="Mono" />
+<asp:BoundField DataField="Cost" HeaderText="Cost" />
+<asp:BoundField DataField="Retrieved" HeaderText="Retrieved" />
+</Columns>
 </asp:GridView>
-<asp:GridView ID="dgJobLogsSummary" runat="server" OnDataBound="dgJobLogsSummary_DataBound" OnPreRender="dgJobLogsSummary_PreRender">
+<asp:GridView ID="dgJobLogsSummary" runat="server" OnDataBound="dgJobLogsSummary_DataBound" OnPreRender="dgJobLogsSummary_PreRender" DataSourceID="JobLogsSummaryByUserDS" AutoGenerateColumns="false" AllowPaging="true" ShowFooter="true">
 <PagerSettings Position="TopAndBottom" />
 <PagerTemplate><asp:Label ID="lblMessage" runat="server" /> <asp:LinkButton ID="btnFirst" runat="server" CommandName="Page" CommandArgument="First" Text="First" /> <asp:LinkButton ID="btnPrev" runat="server" CommandName="Page" CommandArgument="Prev" Text="Prev" /> <asp:LinkButton ID="btnNext" runat="server" CommandName="Page" CommandArgument="Next" Text="Next" /> <asp:LinkButton ID="btnLast" runat="server" CommandName="Page" CommandArgument="Last" Text="Last" /></PagerTemplate>
+<Columns>
+<asp:BoundField DataField="Name" HeaderText="Site" />
+<asp:BoundField DataField="Username" HeaderText="User" />
+<asp:BoundField DataField="Pages" HeaderText="Pages" />
+<asp:BoundField DataField="Sheets" HeaderText="Sheets" />
+<asp:BoundField DataField="Simplex" HeaderText="Simplex" />
+<asp:BoundField DataField="Duplex" HeaderText="Duplex" />
+<asp:BoundField DataField="Color" HeaderText="Color" />
+<asp:BoundField DataField="Mono" HeaderText="Mono" />
+<asp:BoundField DataField="Cost" HeaderText="Cost" />
+</Columns>
 </asp:GridView>
-<asp:GridView ID="dgJobLogsSummaryByPrinter" runat="server" OnDataBound="dgJobLogsSummaryByPrinter_DataBound">
+<asp:GridView ID="dgJobLogsSummaryByPrinter" runat="server" OnDataBound="dgJobLogsSummaryByPrinter_DataBound" DataSourceID="JobLogsSummaryByPrinterDS" AutoGenerateColumns="false" AllowPaging="true" ShowFooter="true">
 <PagerSettings Position="TopAndBottom" />
 <PagerTemplate><asp:Label ID="lblMessage" runat="server" /> <asp:LinkButton ID="btnFirst" runat="server" CommandName="Page" CommandArgument="First" Text="First" /> <asp:LinkButton ID="btnPrev" runat="server" CommandName="Page" CommandArgument="Prev" Text="Prev" /> <asp:LinkButton ID="btnNext" runat="server" CommandName="Page" CommandArgument="Next" Text="Next" /> <asp:LinkButton ID="btnLast" runat="server" CommandName="Page" CommandArgument="Last" Text="Last" /></PagerTemplate>
+<Columns>
+<asp:BoundField DataField="Site Name" HeaderText="Site" />
+<asp:BoundField DataField="Address" HeaderText="Address" />
+<asp:BoundField DataField="Pages" HeaderText="Pages" />
+<asp:BoundField DataField="Sheets" HeaderText="Sheets" />
+<asp:BoundField DataField="Simplex" HeaderText="Simplex" />
+<asp:BoundField DataField="Duplex" HeaderText="Duplex" />
+<asp:BoundField DataField="Color" HeaderText="Color" />
+<asp:BoundField DataField="Mono" HeaderText="Mono" />
+<asp:BoundField DataField="Cost" HeaderText="Cost" />
+</Columns>
 </asp:GridView>
 <asp:Label ID="lblMsg" runat="server" />
 </form>
