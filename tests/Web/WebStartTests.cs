@@ -11,7 +11,7 @@ namespace Tests.Web
     // first operator (admin / password, 003_OBTAVELWeb/Data/FirstRows.xml).
     public class WebStartTests
     {
-        const string Skip = "needs the web start: remove once the web code builds and .ci/run runs build/web-start.sh";
+        const string Skip = "default.aspx fails on a first visit under Mono (its header cookie is read back from the request): remove once it is mended and .ci/run runs build/web-start.sh";
 
         static readonly Uri Site = new Uri(Environment.GetEnvironmentVariable("WEB_URL") ?? "http://127.0.0.1:8080/");
 
