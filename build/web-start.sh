@@ -90,6 +90,9 @@ http {
   server {
     listen 127.0.0.1:$WEB_PORT;
     root $run/www;
+    # the code names a page in any case (Intro.aspx, intro.aspx), as IIS serves it: each page's
+    # address in any case leads to its file (ASP.NET under Mono finds only the exact name)
+$(cd "$www" && for f in *.aspx *.asmx; do echo "    rewrite \"(?i)^/${f//./\\.}\$\" /$f last;"; done)
     location / {
       fastcgi_pass 127.0.0.1:$FCGI_PORT;
       include /etc/nginx/fastcgi_params;
