@@ -41,6 +41,8 @@ dotnet build build/WebSetup/WebSetup.csproj -nologo -v:q -clp:NoSummary
 mkdir -p "$run/Data" "$run/tmp" "$run/nginx" "$run/reports/supplies" "$www/calimg" "$www/upload"   # the service's supply logs, the calendar's pictures, uploads to print
 ln -sfn "$www" "$run/www"
 ln -sfn "$root/003_OBTAVELWeb/ModelX" "$run/ModelX"   # the device forms (ModelX\Apps)
+ln -sfn ModelX "$run/modelx"   # named both ways too; its device templates' folder: none yet
+mkdir -p "$root/003_OBTAVELWeb/ModelX/Devices/MB4x0"
 ln -sfn Data "$run/data"   # the code names the data directory both ways (\Data\, \data\DataDict.xml)
 cp -r "$root/003_OBTAVELWeb/Data/." "$run/Data/"
 
