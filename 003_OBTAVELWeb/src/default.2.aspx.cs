@@ -14,6 +14,7 @@ namespace OBTAVEL.Web{
                 cookieheader.Values.Add("header", "Okips");
                 cookieheader.Expires = DateTime.MaxValue;
                 Response.Cookies.Add(cookieheader);
+                Request.Cookies.Add(cookieheader); // ASP.NET shows a response cookie in the request; Mono does not
             }
 			System.Web.HttpCookie CookieFrame = Request.Cookies["COOKIEFRAME"];
             string theheader = null;

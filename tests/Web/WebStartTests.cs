@@ -11,11 +11,9 @@ namespace Tests.Web
     // first operator (admin / password, 003_OBTAVELWeb/Data/FirstRows.xml).
     public class WebStartTests
     {
-        const string Skip = "default.aspx fails on a first visit under Mono (its header cookie is read back from the request): remove once it is mended and .ci/run runs build/web-start.sh";
-
         static readonly Uri Site = new Uri(Environment.GetEnvironmentVariable("WEB_URL") ?? "http://127.0.0.1:8080/");
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void LoginPageThenIntroBehindIt()
         {
             var handler = new HttpClientHandler { CookieContainer = new CookieContainer() };
