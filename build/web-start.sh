@@ -38,7 +38,7 @@ dotnet build PrintFleet.sln -nologo -v:q -clp:NoSummary
 dotnet build build/WebSetup/WebSetup.csproj -nologo -v:q -clp:NoSummary
 
 # 3. Install folder: www = the web root, Data = the data directory
-mkdir -p "$run/Data" "$run/tmp" "$run/nginx" "$run/reports/supplies" "$www/calimg" "$www/upload"   # the service's supply logs, the calendar's pictures, uploads to print
+mkdir -p "$run/Data" "$run/Data/Agent4sLog" "$run/tmp" "$run/nginx" "$run/reports/supplies" "$www/calimg" "$www/upload"   # the agent page's logs, the service's supply logs, the calendar's pictures, uploads to print
 ln -sfn "$www" "$run/www"
 ln -sfn "$root/003_OBTAVELWeb/ModelX" "$run/ModelX"   # the device forms (ModelX\Apps)
 ln -sfn ModelX "$run/modelx"   # named both ways too; its device templates' folder: none yet

@@ -39,7 +39,7 @@ namespace OBTAVEL.Web
             }
         }
         
-        private string LogFolder { get { return @"d:\tmp\Agent4sLog\"; } }
+        private string LogFolder { get { return OBTAVEL.Common.PsvConfig.DataDirectory + @"\Agent4sLog\"; } }
 
         private string LogPath(string fileName)
         {

@@ -31,7 +31,7 @@ public class Demo : PageBase4 {
 				
 				// Func to show description in div-tag, and open the page in frames
 				w("<script>function showd(){var x=document.forms[0].demo; var link=x.options[x.selectedIndex].value; ShowDescription(); SwapImage();");
-				if (Session["frames"].ToString() == "yes")
+				if (Convert.ToString(Session["frames"]) == "yes")
 					w("top.psvmain.list.location=link;");
 				else
 					w("top.psvframe.location=link;");

@@ -59,8 +59,8 @@ namespace OBTAVEL.Web
 			if (sLangauge == null || sLangauge == "" || sLangauge == "0" || sLangauge == "11")
 				return;
 
-			sLocalePath = Request.ServerVariables["APPL_PHYSICAL_PATH"] + "..\\data\\DataDict.xml";
-			sTranslatedFilePath = Request.ServerVariables["APPL_PHYSICAL_PATH"] + "..\\data\\Strings" + sLangauge + ".xml";
+			sLocalePath = OBTAVEL.Common.PsvConfig.DataDirectory + "\\DataDict.xml";
+			sTranslatedFilePath = OBTAVEL.Common.PsvConfig.DataDirectory + "\\Strings" + sLangauge + ".xml";
 
 			if (Application["DataDictDOM"] != null)
 				dom = (XmlDocument)Application["DataDictDOM"] ;
@@ -387,7 +387,7 @@ namespace OBTAVEL.Web
             try
             {
                 XmlDocument dom = new XmlDocument();
-                string languagesPath = System.IO.Path.GetFullPath(Request.ServerVariables["APPL_PHYSICAL_PATH"] + "..\\data\\languages.xml");
+                string languagesPath = System.IO.Path.GetFullPath(OBTAVEL.Common.PsvConfig.DataDirectory + "\\languages.xml");
                 dom.Load(languagesPath);
 
                 w("<form action='" + modulename + "'>");

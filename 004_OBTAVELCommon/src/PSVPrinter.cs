@@ -1767,7 +1767,7 @@ namespace OBTAVEL.Common
                 { sb.Append(','); }
                 sb.Append(p.P_ID);
             }
-            return sb.ToString();
+            return sb.Length > 0 ? sb.ToString() : "0";
         }
         #region Printer Fields
         public int P_ID;
