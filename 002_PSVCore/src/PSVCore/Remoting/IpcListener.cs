@@ -33,9 +33,13 @@ namespace PSVCore.Remoting
 
             IDictionary properties = new System.Collections.Hashtable();
             properties["portName"] = portName;
-            properties["authorizedGroup"] = SvcAPI.GetName("S-1-1-0");
+            properties["name"] = "ipc server";   // Windows' default name, which Stop looks for (Mono names it otherwise)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)   // a Windows account lookup
+                properties["authorizedGroup"] = SvcAPI.GetName("S-1-1-0");
             properties["exclusiveAddressUse"] = false;
-            ChannelServices.RegisterChannel(new IpcServerChannel(properties, null), false);
+            // the formatters that Windows gives a server channel by default, binary then SOAP (IpcSender sends SOAP)
+            ChannelServices.RegisterChannel(new IpcServerChannel(properties,
+                new BinaryServerFormatterSinkProvider { Next = new SoapServerFormatterSinkProvider() }), false);
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(IpcMessage), "IPCMessage", WellKnownObjectMode.SingleCall);
 
             _ListeningPortName = portName;
