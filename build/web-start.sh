@@ -68,7 +68,7 @@ SQL
 
 # 5. Settings (registry values through PsvConfig), tables (DbSchemaUpdator with Psv4Schema) and
 #    first rows. The socket path holds "mysql", by which ObtavelDatabase.GetDbType sees MySql.
-conn="Driver={MariaDB Unicode};Socket=$sock;database=$DB_NAME;User=$DB_USER;Password=$DB_PASS;"
+conn="Driver={MariaDB Unicode};Socket=$sock;database=$DB_NAME;User=$DB_USER;Password=$DB_PASS;Option=2;"
 mono build/WebSetup/bin/WebSetup.exe "$run" "$conn"
 
 # 6. fastcgi-mono-server4 with the web root, nginx in front of it

@@ -7,7 +7,7 @@ namespace Tests.Core
     // DES_B64_Enc, GetConnectionString with the static DES_B64_Dec).
     public class CryptoTests
     {
-        const string Conn = "Driver={MariaDB Unicode};Socket=/run/mysqld/mysqld.sock;database=psv;User=psv;Password=s3cret;";
+        const string Conn = "Driver={MariaDB Unicode};Socket=/run/mysqld/mysqld.sock;database=psv;User=psv;Password=s3cret;Option=2;";
 
         [Fact]
         public void ConnectionStringRoundTripsAndIsNotStoredInPlain()

@@ -8,7 +8,7 @@ namespace Tests.Core
     // server: the MySql provider binds by position, so every value is a "?" in field order.
     public class DotSqlTests
     {
-        const string Conn = "Driver={MariaDB Unicode};Socket=/run/mysqld/mysqld.sock;database=psv;User=psv;Password=psv;";
+        const string Conn = "Driver={MariaDB Unicode};Socket=/run/mysqld/mysqld.sock;database=psv;User=psv;Password=psv;Option=2;";
 
         [Fact]
         public void InsertForMySqlHasPositionalMarkersAndRefusesAFieldWithoutValue()
