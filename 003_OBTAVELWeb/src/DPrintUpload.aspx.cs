@@ -139,7 +139,7 @@ public class DPrintUpload : OBTAVEL.Web.PageBase
             if (bFilterFileType)
                 if (sExtension != ".txt" && sExtension != ".prn" && sExtension != ".pdf" && sExtension != ".pjl")
                     throw (new Exception(StringName(3413)));
-            string filePathName = sFolderPath + "\\" + sFilename;
+            string filePathName = Path.Combine(sFolderPath, sFilename);   // as DPrint.aspx lists the folder
             if (file.PostedFile.ContentLength == 0)
                 throw (new Exception(StringName(3532)));
             file.PostedFile.SaveAs(filePathName);	// save the file on the server
@@ -159,7 +159,7 @@ public class DPrintUpload : OBTAVEL.Web.PageBase
                 if (bDuplex) sPDF += "-duplex";
                 if (!String.IsNullOrEmpty(sTray)) sPDF += "-" + sTray;
                 sPDF += ".prn";
-                string sFolderPathOutputFile = sFolderPath + "\\" + sPDF;
+                string sFolderPathOutputFile = Path.Combine(sFolderPath, sPDF);
                 wf(" " + StringName(PSVCore.DDK.DPRINT_OPTION) + ": <b>" + HttpUtility.HtmlEncode(sPDF) + "</b> ");
                 ph.AddOptionsHeader(sFilename, filePathName, sFolderPathOutputFile, bDuplex, sTray);
                 wf(" " + StringName(PSVCore.DDK.DPRINT_OPTION_OK));

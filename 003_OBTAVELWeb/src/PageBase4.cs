@@ -829,12 +829,20 @@ namespace OBTAVEL.Web
                 dFileExists = new SortedDictionary<string, bool>();
 
             if (!(dFileExists.ContainsKey(fileName)))
-                dFileExists[fileName] = File.Exists(Server.MapPath(fileName));
+                dFileExists[fileName] = FileExistsAnyCase(Server.MapPath(fileName));
 
             return dFileExists[fileName];
         }
 
         private static SortedDictionary<string, bool> dFileExists = null;
+
+        // as on Windows, a file name in any letter case
+        static bool FileExistsAnyCase(string path)
+        {
+            string dir = Path.GetDirectoryName(path);
+            return File.Exists(path) || (Directory.Exists(dir) && Array.Exists(Directory.GetFiles(dir),
+                f => string.Equals(Path.GetFileName(f), Path.GetFileName(path), StringComparison.OrdinalIgnoreCase)));
+        }
 
         public void wButtonLink(int iKey)
         {

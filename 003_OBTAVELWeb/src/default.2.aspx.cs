@@ -17,6 +17,8 @@ namespace OBTAVEL.Web{
                 Request.Cookies.Add(cookieheader); // ASP.NET shows a response cookie in the request; Mono does not
             }
 			System.Web.HttpCookie CookieFrame = Request.Cookies["COOKIEFRAME"];
+			if (CookieFrame == null) // a new browser has none yet (as Frames.aspx makes it)
+				CookieFrame = new System.Web.HttpCookie("COOKIEFRAME");
             string theheader = null;
             System.Collections.Specialized.NameValueCollection theCookieheader = null;
 
