@@ -511,6 +511,7 @@ namespace OBTAVEL.Common
             Accounting.DevJobLog.Add2Schema(s, dbType);
             Accounting.TopAccess.TopAccessJobLogCSV.Add2Schema(s, dbType);
             Accounting.JobLogUser.Add2Schema(s, dbType);
+            Scanning.ScanProfile.Add2Schema(s, dbType);   // ScanProfiles.aspx's table
 
             #region " VLI "
             // Vdb tables are only present when UsingVLI is set.
