@@ -45,6 +45,7 @@ ln -sfn ModelX "$run/modelx"   # named both ways too; its device templates' fold
 mkdir -p "$root/003_OBTAVELWeb/ModelX/Devices/MB4x0"
 ln -sfn Data "$run/data"   # the code names the data directory both ways (\Data\, \data\DataDict.xml)
 cp -r "$root/003_OBTAVELWeb/Data/." "$run/Data/"
+mkdir -p "$run/Data/printing" "$run/backup"   # FilePrint's uploads; the archives of printers deleted from the database
 
 # 4. MariaDB: started unless it already answers; database and user
 if ! mariadb-admin --socket="$sock" ping >/dev/null 2>&1; then
