@@ -14,7 +14,7 @@ namespace Tests.Common
     public class EmailTests
     {
         // Plays an SMTP server for one message; returns what came after DATA.
-        static Task<string> SmtpServer(TcpListener listener)
+        internal static Task<string> SmtpServer(TcpListener listener)
         {
             return Task.Run(() =>
             {

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Tests.Web
+{
+    // EmailConfig.aspx as build/web-start.sh serves it (address in WEB_URL): its settings are saved
+    // twice with the same values (on MariaDB an UPDATE that changes nothing must still find its
+    // Config row, else the page inserts a duplicate), then its test mail goes to the test's own
+    // SMTP server on 127.0.0.1.
+    public class EmailConfigTests
+    {
+        static readonly Uri Site = new Uri(Environment.GetEnvironmentVariable("WEB_URL") ?? "http://127.0.0.1:8080/");
+
+        // the page's posted fields: its hidden state and text boxes, then the given ones
+        static FormUrlEncodedContent Form(string page, params string[] nameValues)
+        {
+            var fields = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(page, "<input[^>]*type=\"(?:hidden|text|password)\"[^>]*>"))
+            {
+                string name = Regex.Match(m.Value, "name=\"([^\"]*)\"").Groups[1].Value;
+                fields[name] = WebUtility.HtmlDecode(Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value);
+            }
+            for (int i = 0; i < nameValues.Length; i += 2)
+                fields[nameValues[i]] = nameValues[i + 1];
+            return new FormUrlEncodedContent(fields);
+        }
+
+        [Fact]
+        public void SavesTwiceThenItsTestMailReachesTheServer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var handler = new HttpClientHandler { CookieContainer = new CookieContainer() };
+            using (var client = new HttpClient(handler) { BaseAddress = Site, Timeout = TimeSpan.FromMinutes(2) })
+            {
+                try
+                {
+                    client.GetAsync("LoginForm.aspx").Wait();
+                    client.PostAsync("LoginForm.aspx", new FormUrlEncodedContent(new Dictionary<string, string>
+                    {
+                        { "username", "admin" }, { "password", "password" }, { "submit", "Login" }, { "redir", "" }, { "mode", "" },
+                    })).Wait();
+
+                    string port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+                    string page = client.GetStringAsync("EmailConfig.aspx").Result;
+                    for (int i = 0; i < 2; i++)
+                    {
+                        page = client.PostAsync("EmailConfig.aspx", Form(page, "txtMailServer", "127.0.0.1",
+                            "txtEmail", "ops@example.test", "txtFrom", "Fleet", "txtPort", port, "txtSubject", "Fleet test",
+                            "txtRetry", "1", "cboMailMethod", "1", "btnSave", "Save")).Result.Content.ReadAsStringAsync().Result;
+                        Assert.DoesNotContain("Error", page);
+                        Assert.Contains("value=\"ops@example.test\"", page);
+                    }
+
+                    Task<string> server = Common.EmailTests.SmtpServer(listener);
+                    client.PostAsync("EmailConfig.aspx", Form(page, "btnSendEmail", "Send Email")).Wait();
+                    Assert.True(server.Wait(TimeSpan.FromSeconds(30)));
+                    Assert.Contains("<ops@example.test>", server.Result);
+                }
+                finally { listener.Stop(); }
+            }
+        }
+    }
+}
