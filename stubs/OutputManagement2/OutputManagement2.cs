@@ -1,12 +1,20 @@
 // Stand-in for the OutputManagement2 library: the client of the job-log web service that Output
-// Management devices run (port 49629). That service's messages are not known here, so the calls
-// that would reach a device fail with NotSupportedException; the reading of a job-log document
+// Management devices run (port 49629). That service's messages are not known here, so a call that
+// would reach a device answers from a plain device stand-in's data instead: the files of the
+// device's folder under the data directory (Data\Devices\<address>\, the folder the MFP
+// stand-ins use; the install folder read from the registry value InstallLocation, as PsvConfig
+// reads it). A device answers while its folder exists; JobLogs.xml is its job-log document (none:
+// no entries), Login.txt its admin login as "name,password" (none: admin and the factory password
+// 123456 that Models.OutputManagementDefaultPassword names; a client given no login uses it). The reading of a job-log document
 // (dates, the entries of a logs XML) is done for real.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Net;
 using System.Web.Services.Protocols;
 using System.Xml;
+using Microsoft.Win32;
 
 namespace OutputManagement2
 {
@@ -48,19 +56,70 @@ namespace OutputManagement2
 
     public class WebServiceClient
     {
-        public string loginName;
-        public string password;
-        public string port;
+        // a client that is given no login uses the devices' factory login
+        public string loginName = Device.FactoryLogin[0];
+        public string password = Device.FactoryLogin[1];
+        public string port = "49629";
         public DateTime? dtRegisterTimeFilter;
 
+        /// <summary>
+        /// The device's job-log document, only the entries registered at or after
+        /// dtRegisterTimeFilter when it is set. A refused login is a SOAP fault that speaks of it.
+        /// </summary>
         public string GetLogs(string ipAddress)
         {
-            throw new NotSupportedException("The job-log web service of " + ipAddress + " cannot be reached: its client is not available here.");
+            string folder = Device.Folder(ipAddress);
+            if (!Directory.Exists(folder))
+                throw new WebException("Unable to connect to " + ipAddress + ":" + port, WebExceptionStatus.ConnectFailure);
+            if (TestLogin(ipAddress, loginName, password) != OutputManagementFault.OutputManageFaultType.None)
+                throw new SoapException("Login failed for " + loginName, SoapException.ClientFaultCode);
+
+            string path = Path.Combine(folder, "JobLogs.xml");
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(File.Exists(path) ? File.ReadAllText(path) : "<JobLogs/>");
+            if (dtRegisterTimeFilter.HasValue)
+            {
+                DateTime from = dtRegisterTimeFilter.Value.ToUniversalTime();
+                List<XmlNode> older = new List<XmlNode>();
+                foreach (XmlNode entry in doc.DocumentElement.ChildNodes)
+                {
+                    XmlNode time = entry.NodeType == XmlNodeType.Element ? entry.SelectSingleNode("RegisteredTime") : null;
+                    if (time != null && XmlData.SchemaDateToUtc(time.InnerText) < from)
+                        older.Add(entry);
+                }
+                foreach (XmlNode entry in older)
+                    doc.DocumentElement.RemoveChild(entry);
+            }
+            return doc.OuterXml;
         }
 
         public static OutputManagementFault.OutputManageFaultType TestLogin(string ipAddress, string loginName, string password)
         {
-            throw new NotSupportedException("The job-log web service of " + ipAddress + " cannot be reached: its client is not available here.");
+            string folder = Device.Folder(ipAddress);
+            if (!Directory.Exists(folder))
+                return OutputManagementFault.OutputManageFaultType.UnknownException;
+            string path = Path.Combine(folder, "Login.txt");
+            string[] login = File.Exists(path) ? File.ReadAllText(path).Trim().Split(new char[] { ',' }, 2) : Device.FactoryLogin;
+            return login.Length == 2 && login[0] == loginName && login[1] == password
+                ? OutputManagementFault.OutputManageFaultType.None
+                : OutputManagementFault.OutputManageFaultType.LoginFailed;
+        }
+    }
+
+    /// <summary> Where the device stand-in keeps a device's data. </summary>
+    static class Device
+    {
+        public static readonly string[] FactoryLogin = { "admin", "123456" };
+        const string installKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{BB14497F-0E1B-4E79-8B02-DEC377154856}";
+
+        public static string Folder(string address)
+        {
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey key = baseKey.OpenSubKey(installKey))
+            {
+                string install = key == null ? null : key.GetValue("InstallLocation") as string;
+                return Path.Combine(install ?? "", "Data", "Devices", address);
+            }
         }
     }
 
