@@ -1149,7 +1149,7 @@ namespace OBTAVEL.Web
             {
                 this.wButtonLink(this.SN(0xbcc), "PrintersLog.aspx?P_ID=" + this.iP_ID + "&mode=single");
                 KeyElement element = this.DataDict.GetKey(0xcb3);
-                if (this.CheckCond(null, element.iCondition))
+                if (this.CheckCond(this.p, element.iCondition))
                 {
                     this.wButtonLink("Attributes", "Attr.aspx?P_ID=" + this.iP_ID);
                 }

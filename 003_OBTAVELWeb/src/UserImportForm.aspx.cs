@@ -250,7 +250,7 @@ namespace OBTAVEL.Web
 								}
 								
 								iNewU_ID = OBTAVEL.Common.Engine.GetNextID(DB, "User", "U_ID");
-								sql = "INSERT INTO [User] ([U_ID],[Type],[Username],[Name],[Email],[Tel],[Password]) Values(" + iNewU_ID + ", 0, '" + OBTAVEL.Common.Engine.EscapeSingleQuote(strUsername) + "', '" + OBTAVEL.Common.Engine.EscapeSingleQuote(strName) + "', " + strTel + ", " + strEmail + ", '" + OBTAVEL.Common.Engine.GetEncodedString(strPassword) + "' )";
+								sql = "INSERT INTO [User] ([U_ID],[Type],[Username],[Name],[Tel],[Email],[Password]) Values(" + iNewU_ID + ", 0, '" + OBTAVEL.Common.Engine.EscapeSingleQuote(strUsername) + "', '" + OBTAVEL.Common.Engine.EscapeSingleQuote(strName) + "', " + strTel + ", " + strEmail + ", '" + OBTAVEL.Common.Engine.GetEncodedString(strPassword) + "' )";
 								DB.db.ExecSql(sql);
 								iError++;   //Number of rows imported		
 							}
