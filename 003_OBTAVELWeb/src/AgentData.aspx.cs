@@ -40,6 +40,26 @@ namespace OBTAVEL.Web
                     return;
                 }
 
+                // the agent's calls: a login at a device (SpManager), its printers (SpConfigXml),
+                // the directory users (DirUserInfo.Http)
+                if (sMode == "auth")
+                {
+                    ProcessAuth();
+                    return;
+                }
+
+                if (sMode == "GetPrintDevices")
+                {
+                    GetPrintDevices();
+                    return;
+                }
+
+                if (sMode == "DirUserInfo")
+                {
+                    ReturnDirUserInfo();
+                    return;
+                }
+
                 RetrieveAndSaveData();
             }
             catch (Exception ex)
