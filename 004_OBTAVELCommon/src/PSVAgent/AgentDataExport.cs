@@ -20,7 +20,7 @@ namespace OBTAVEL.Common.PSVAgent
         public static void ExportToXml(XmlDocument xd)
         {
             string path = PSVAgentConfig.Local.InstallLocation + "\\data\\psva.mdb";
-            if (!File.Exists(path)) return;
+            if (PsvDatabase.GetDbType(PSVAgentEditionOption.DbConnectionString) == PSVDBType.MsAccess && !File.Exists(path)) return;
 
             // for manual update script, this somehow uses the folder of dll, bin folder instead of the install location.
             DbSchema dbSchema = PSVAgent.Database.PSVAgentDBSchema.LoadSchemaCSharp(PSVCore.PSVDBType.MSACCESS);

@@ -158,12 +158,12 @@ namespace PSVCore.PSVAgent
     public class AgentDB : PsvCoreBase
     {
         /// <summary>
-        /// Copies the empty database template only when the database file is missing, then always
-        /// brings the schema up to date.
+        /// For an Access database copies the empty template only when the file is missing, then
+        /// always brings the schema up to date.
         /// </summary>
         public static void CreateOrUpdateDb()
         {
-            if (!System.IO.File.Exists(PSVAgentEditionOption.DBFile))
+            if (PsvDatabase.GetDbType(PSVAgentEditionOption.DbConnectionString) == PSVDBType.MsAccess && !System.IO.File.Exists(PSVAgentEditionOption.DBFile))
             {
                 System.IO.File.Copy(PSVAgentConfig.Local.InstallLocation + "\\data\\PSVA_empty.mdb", PSVAgentEditionOption.DBFile);
             }
@@ -175,7 +175,7 @@ namespace PSVCore.PSVAgent
         {
             var ud = new DbSchemaUpdator();
             ud.LoadSchemaCSharpCallback += LoadSchema;
-            ud.SynchronizeSchemas(PSVDBType.CSharp, null, PSVDBType.MsAccess,
+            ud.SynchronizeSchemas(PSVDBType.CSharp, null, PsvDatabase.GetDbType(PSVAgentEditionOption.DbConnectionString),
                 PSVAgentEditionOption.DbConnectionString);
         }
 

@@ -26,6 +26,9 @@ namespace PSVCore.PSVAgent
 				}
 				return _connectionString;
 			}
+			// the agent's start gives its database here (one on MariaDB, see README) in place of
+			// the Access file
+			set { _connectionString = value; }
 		}
 
 		/// <summary>
@@ -33,7 +36,7 @@ namespace PSVCore.PSVAgent
 		/// </summary>
 		public override PsvDatabase GetPsvDatabase()
 		{
-			return PsvDatabase.Load(DbConnectionString, PSVDBType.MsAccess);
+			return PsvDatabase.Load(DbConnectionString, PsvDatabase.GetDbType(DbConnectionString));
 		}
 
 		public override string ApplicationPath

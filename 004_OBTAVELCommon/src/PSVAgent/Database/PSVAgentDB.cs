@@ -16,7 +16,7 @@ namespace OBTAVEL.Common.PSVAgent.Database
         public PSVAgentDB() : base()
         {
 
-            if (!File.Exists(PSVAgentEditionOption.DBFile))
+            if (PsvDatabase.GetDbType(PSVAgentEditionOption.DbConnectionString) == PSVDBType.MsAccess && !File.Exists(PSVAgentEditionOption.DBFile))
             {
                 File.Copy(PSVAgentConfig.Local.InstallLocation + "\\data\\PSVA_empty.mdb", PSVAgentEditionOption.DBFile);
             }
@@ -57,7 +57,7 @@ namespace OBTAVEL.Common.PSVAgent.Database
             DbSchemaUpdator updator = new DbSchemaUpdator();
             updator.AttachEventsTo(this);
             updator.LoadSchemaCSharpCallback = PSVAgentDBSchema.LoadSchemaCSharp;
-            updator.SynchronizeSchemas(PSVDBType.NONE, null, PSVDBType.MSACCESS, PSVAgentEditionOption.DbConnectionString, true, dropOldObjects);
+            updator.SynchronizeSchemas(PSVDBType.NONE, null, PsvDatabase.GetDbType(PSVAgentEditionOption.DbConnectionString), PSVAgentEditionOption.DbConnectionString, true, dropOldObjects);
             
             UpdateSchemaVersionInDB();
         }
