@@ -308,7 +308,7 @@ namespace PSVCore.Printing
                     printQueue.AddPrintJob(new PrintQueue.PrintJob()
                     {
                         address = printerAddress,
-                        filename = filepath,
+                        filename = pjob.filename,   // the print queue puts the print files' folder before it
                         id = pjob.id,
                         deviceModel = modelName,
                         port = modelName.Contains("CX3641") ? SpListeners.serverPortMin + 2 : SpListeners.serverPortMin
