@@ -1,6 +1,7 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.DirUserEdit" %>
 <%-- by hand (build/gen-markup.py keeps it): the user's printers (PrinterDirUser.LoadPrinters, DataKeys the
-     printer ID, the Remove command with the row index) and the printers to add (PrinterDevice.Load) --%>
+     printer ID, the Remove command with the row index) and the printers to add (PrinterDevice.Load);
+     the PIN's validator takes digits (the code saves the PIN as a number, ParseIntStr) --%>
 <script runat="server">
 // Mono's data source passes the status text as it stands (a PrinterDirUserStatus? is asked for)
 void UserPrinterDataSource_Selecting(object sender, ObjectDataSourceSelectingEventArgs e)
@@ -71,7 +72,7 @@ void UserPrinterDataSource_Selecting(object sender, ObjectDataSourceSelectingEve
 <asp:Label ID="AccountNumDescriptionLabel" runat="server" />
 <asp:Label ID="PINLabel" runat="server" />
 <asp:TextBox ID="PINTextBox" runat="server" />
-<asp:RegularExpressionValidator ID="PINRegularExpressionValidator" runat="server" ControlToValidate="PINTextBox" />
+<asp:RegularExpressionValidator ID="PINRegularExpressionValidator" runat="server" ControlToValidate="PINTextBox" ValidationExpression="\d*" />
 <asp:Label ID="PINDescriptionLabel" runat="server" />
 <asp:Label ID="CardIDLabel" runat="server" />
 <asp:TextBox ID="CardIDTextBox" runat="server" />
