@@ -120,3 +120,29 @@ if [ "$code" != 200 ]; then
   echo "The login page answers $code: see run/fastcgi.log, run/Data/PSVWebLog.txt"; exit 1
 fi
 echo "Web application: ${url}  (log in at ${url}LoginForm.aspx)"
+
+# 8. The agent (009_PSVAgent4s, IPC port PSVAgent4s), posting to the web application: its own
+#    database beside the web's (its Printer, DirUser and Config tables would clash), its settings
+#    (Mono's registry), SpConfig.xml and print files (Print/) in run/, its log in
+#    run/Data/PSVAgent4sLog.txt; the first start puts its print listener at AGENT_ADDRESS:9100.
+#    The Windows event log of printed jobs that it reads is Mono's local one.
+AGENT_ADDRESS=${AGENT_ADDRESS:-127.0.0.2}
+mariadb --socket="$sock" -u root <<SQL
+CREATE DATABASE IF NOT EXISTS \`${DB_NAME}_agent\` CHARACTER SET utf8mb4;
+GRANT ALL PRIVILEGES ON \`${DB_NAME}_agent\`.* TO '$DB_USER'@'localhost';
+SQL
+if [ -f "$run/agent.pid" ] && kill -0 "$(cat "$run/agent.pid")" 2>/dev/null; then
+  pid=$(cat "$run/agent.pid"); kill "$pid"; while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
+fi
+log="$run/Data/PSVAgent4sLog.txt"
+started=$(grep -c "PSVAgent4s started" "$log" 2>/dev/null || true)
+(cd "$run" && MONO_EVENTLOG_TYPE=local:"$run/eventlog" setsid sh -c 'echo $$ > agent.pid; exec mono "$@"' sh \
+  "$root/009_PSVAgent4s/bin/Debug/net48/PSVAgent4s.exe" "$run" "${url%/}" \
+  "${conn/database=$DB_NAME;/database=${DB_NAME}_agent;}" "$AGENT_ADDRESS" &) >"$run/agent.out" 2>&1 < /dev/null
+for _ in $(seq 60); do
+  [ "$(grep -c "PSVAgent4s started" "$log" 2>/dev/null || true)" -gt "${started:-0}" ] && break; sleep 1
+done
+if [ "$(grep -c "PSVAgent4s started" "$log" 2>/dev/null || true)" -le "${started:-0}" ]; then
+  echo "The agent did not start: see run/agent.out, $log"; exit 1
+fi
+echo "Agent PSVAgent4s: print listener in run/SpConfig.xml, log $log"

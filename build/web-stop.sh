@@ -4,6 +4,11 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 run="$(pwd)/run"
+if [ -f "$run/agent.pid" ]; then   # the agent (PSVAgent4s), started last
+  pid=$(cat "$run/agent.pid")
+  kill "$pid" 2>/dev/null && while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
+  rm -f "$run/agent.pid"
+fi
 if [ -f "$run/nginx/nginx.pid" ]; then
   nginx -c "$run/nginx/nginx.conf" -s stop 2>/dev/null || kill "$(cat "$run/nginx/nginx.pid")" 2>/dev/null
 fi
