@@ -11,6 +11,7 @@ namespace Tests.Common
 {
     // PJL queries over a printer's port 9100 (printer list refresh, MC560 data collection:
     // AsyncPJLClient.StartClient), to the test's own printer on 127.0.0.1:9100.
+    [Collection("Port9100")]
     public class PjlPort9100Tests
     {
         const string Esc = "\x1B%-12345X";
