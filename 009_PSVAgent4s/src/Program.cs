@@ -33,7 +33,7 @@ namespace PSVAgent4s
             cfg.InstallLocation = args[0];
             cfg.ServerUrl = args[1];
             cfg.PrintFilesLocation = args[0] + @"\Print";
-            cfg.Interval = 60;
+            cfg.Interval = 60;   // seconds here: the code names no unit
             cfg.Features = Features.PSV_SERVER_COMM + "," + Features.SECURE_PRINTING;
             string region, edition, version;
             int brand;
