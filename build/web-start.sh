@@ -135,14 +135,14 @@ if [ -f "$run/agent.pid" ] && kill -0 "$(cat "$run/agent.pid")" 2>/dev/null; the
   pid=$(cat "$run/agent.pid"); kill "$pid"; while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
 fi
 log="$run/Data/PSVAgent4sLog.txt"
-started=$(grep -c "PSVAgent4s started" "$log" 2>/dev/null || true)
+since=$(date '+%Y-%m-%d %H:%M:%S')
 (cd "$run" && MONO_EVENTLOG_TYPE=local:"$run/eventlog" setsid sh -c 'echo $$ > agent.pid; exec mono "$@"' sh \
   "$root/009_PSVAgent4s/bin/Debug/net48/PSVAgent4s.exe" "$run" "${url%/}" \
   "${conn/database=$DB_NAME;/database=${DB_NAME}_agent;}" "$AGENT_ADDRESS" &) >"$run/agent.out" 2>&1 < /dev/null
-for _ in $(seq 60); do
-  [ "$(grep -c "PSVAgent4s started" "$log" 2>/dev/null || true)" -gt "${started:-0}" ] && break; sleep 1
-done
-if [ "$(grep -c "PSVAgent4s started" "$log" 2>/dev/null || true)" -le "${started:-0}" ]; then
-  echo "The agent did not start: see run/agent.out, $log"; exit 1
+started() { awk -v t="$since" 'substr($0, 1, 19) >= t && /PSVAgent4s started/ { f = 1 } END { exit !f }' "$log" 2>/dev/null; }
+for _ in $(seq 60); do started && break; sleep 1; done
+if started; then
+  echo "Agent PSVAgent4s: print listener in run/SpConfig.xml, log $log"
+else
+  echo "The agent did not start (the web application runs): see run/agent.out, $log"
 fi
-echo "Agent PSVAgent4s: print listener in run/SpConfig.xml, log $log"
