@@ -210,7 +210,7 @@ public class DataCollect : PageBase4
    protected void btnCollect_Click(object sender, System.EventArgs e)
    {
        // Submit DataAlerts with data collection command
-       Response.Redirect("DataAlerts.aspx?status=true&data=true");
+       Response.Redirect("DataAlerts.aspx?status=true&data=true&cmd=true");
    }
 
     protected void TestEngineDataCollect(bool start)

@@ -619,6 +619,8 @@ namespace OBTAVEL.Web
             }
             w("</select>");
             w("&nbsp;&nbsp;<input type=button class='menubutton' value='Upload New Map' name='btnUpload' onClick='javascript:Upload();'></td></tr>");
+            // the map upload page; it hands the group on to UploadSave, whose Back returns here
+            w("<script>function Upload(){ document.location.href='UploadForm.aspx" + (iP_ID != 0 ? "?P_ID=" + iP_ID : "") + "'; }</script>");
         }
 
         void wPrinterList(int iGroupP_ID)
