@@ -43,6 +43,11 @@ ADDRESS = {
     'OBTAVEL.Web.Printers': ['Printers.aspx'],
     'OBTAVEL.Web.PrintQueue': ['PrintQueues.aspx'],
     'OBTAVEL.Web.JobLogs': ['Joblogs.aspx'],
+    # SmartConfig links and posts its tabs to SmartConfig.aspx; the menu (DataDict key 2954) names it
+    # PrinterGroupsConfig.aspx, the page's file
+    'OBTAVEL.Web.SmartConfig': ['SmartConfig.aspx', 'PrinterGroupsConfig.aspx'],
+    # the schedule logs of one action type, linked as Distrib.aspx?mode=logs&actiontype=N
+    'OBTAVEL.Web.ScheduleLogs': ['ScheduleLogs.aspx', 'Distrib.aspx'],
     # second version of default.aspx (empty Page_Load): default.2's class holds the address
     'OBTAVEL.Web.Default': [],
 }

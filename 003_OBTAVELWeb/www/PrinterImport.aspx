@@ -1,4 +1,6 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.PrinterImport" %>
+<%-- by hand (build/gen-markup.py keeps it): as build/gen-markup.py writes it, and the Import button's
+     handler, PrinterImport.Upload_ServerClick, which is not named after the button --%>
 <form id="frmPrinterImport" runat="server">
 <asp:Panel ID="pnlTable" runat="server" />
 <asp:Label ID="lblAttributes" runat="server" />
@@ -31,7 +33,7 @@
 <asp:CheckBox ID="chkConfigurePrintDevices" runat="server" />
 <asp:Label ID="labelConfigurePrintDevices" runat="server" />
 <input type="submit" id="btnPreview" runat="server" OnServerClick="btnPreview_Click" />
-<input type="submit" id="btnUpload" runat="server" />
+<input type="submit" id="btnUpload" runat="server" OnServerClick="Upload_ServerClick" />
 <asp:LinkButton ID="lnkScheduleDiscovery" runat="server" />
 <asp:Literal ID="LiteralTable" runat="server" />
 </form>
