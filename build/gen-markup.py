@@ -29,7 +29,7 @@ ADDRESS = {
     'OBTAVEL.Web.CalendarForm': ['CalendarForm.aspx'],
     'OBTAVEL.Web.CalendarUpload': ['CalendarUpload.aspx'],
     'OBTAVEL.Web.ConfigStaticIP': ['ConfigStaticIPAddress.aspx'],
-    'OBTAVEL.Web.CounterListForm': ['CounterList.aspx', 'CounterListForm.aspx'],
+    'OBTAVEL.Web.CounterListForm': ['CounterListForm.aspx'],
     'OBTAVEL.Web.CustomWebService': ['CustomWS.asmx'],
     'OBTAVEL.Web.Demo': ['demo.aspx'],
     'OBTAVEL.Web.Features': ['features.aspx'],

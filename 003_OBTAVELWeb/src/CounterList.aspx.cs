@@ -523,4 +523,196 @@ namespace OBTAVEL.Web {
 		#endregion
 	}
 	#endregion
+
+	#region Report Class
+	/// <summary>
+	/// The counter report that CounterListForm's form posts to (CounterList.aspx): the total page
+	/// counter (key 342, or the equivalent key that the printer reports) of the chosen printer, group
+	/// or all printers over a period, read from VarLog. chkData gives each printer's first and last
+	/// reading, the pages in between and their average per unit of pagesper (-1 hour, 0 day, 1 week,
+	/// 2 month); chkDataByDate the pages per unit; chkChart a bar of each printer's pages (HTML only).
+	/// radFormat names the format, written as ExportData writes its table. A scheduled run
+	/// (daterange=interval) takes the last noofunits days, weeks or months.
+	/// </summary>
+	public class CounterList : PageBase4 {
+		const int keyTotalPages = 342;
+
+		protected void Page_Load(object sender, EventArgs e) {
+			try {
+				ShowReport();
+			} catch (Exception E) {
+				PopError(E.Message);
+			}
+		}
+
+		private void ShowReport() {
+			string sFormat = RequestStr("radFormat");
+			bool bHtml = sFormat == "" || sFormat == "fHTML";
+			int P_ID = Convert.ToInt32(Conversion.Val(RequestStr("Printer")));
+			int iPagesPer = Convert.ToInt32(Conversion.Val(RequestStr("pagesper")));
+			DateTime? dtFrom = null, dtTo = null;   // dtTo: the day after the last one
+			if (RequestStr("daterange") == "interval") {
+				int n = Math.Max(1, Convert.ToInt32(Conversion.Val(RequestStr("noofunits"))));
+				string sPeriod = RequestStr("period");
+				dtTo = DateTime.Today.AddDays(1);
+				dtFrom = sPeriod == "months" ? DateTime.Today.AddMonths(-n) : DateTime.Today.AddDays(sPeriod == "weeks" ? -7 * n : -n);
+			} else {
+				string sFrom = RequestStr("DateFrom"), sTo = RequestStr("DateTo");
+				string sError = OBTAVEL.Common.Engine.ValidateFromAndToDates(iLanguageId, sFrom, sTo);
+				if (sError != "") {
+					PopError(sError);
+					return;
+				}
+				if (sFrom != "") dtFrom = OBTAVEL.Common.Engine.DateTimeParse(sFrom).Date;
+				if (sTo != "") dtTo = OBTAVEL.Common.Engine.DateTimeParse(sTo).Date.AddDays(1);
+			}
+			PSVPrinter pSelected = d.GetPrinter(P_ID);
+			if (pSelected == null) {
+				PopError(StringName(1230));    //Not found
+				return;
+			}
+			IEnumerable<PSVPrinter> printers = P_ID == 0 ? d.ActivePrintDevices :
+				pSelected.IsGroup ? (IEnumerable<PSVPrinter>)d.GetAllPrintersInGroupDict(P_ID, pdbx).Values : new PSVPrinter[] { pSelected };
+
+			string sUnit = new string[] { "Hour", "Day", "Week", "Month" }[Math.Max(-1, Math.Min(2, iPagesPer)) + 1];
+			FormatDataTable data = new FormatDataTable();
+			data.iCountHeader = 1;
+			data.AddRow();
+			foreach (string s in new string[] { StringName(715), StringName(126), StringName(122), "Start Date", "Start Counter", "End Date", "End Counter", "Pages", "Pages per " + sUnit })
+				data.AddCell(s);
+			List<PSVPrinter> lCounted = new List<PSVPrinter>();
+			SortedDictionary<DateTime, Dictionary<int, int>> dUnit2Pages = new SortedDictionary<DateTime, Dictionary<int, int>>();
+			Dictionary<int, int> dP_ID2Pages = new Dictionary<int, int>();
+
+			foreach (PSVPrinter p in printers) {
+				if (!p.IsDevice)
+					continue;
+				int key = p.GetKeyUsed(keyTotalPages);
+				OBTAVEL.Common.Data.VarLog.ValIntDt first = null, last = null;
+				int pages = 0;
+				foreach (OBTAVEL.Common.Data.VarLog.ValIntDt v in OBTAVEL.Common.Data.VarLog.ReadInts(pdbx, p.P_ID, key == 0 ? keyTotalPages : key, dtFrom, dtTo, false)) {
+					if (first == null)
+						first = v;
+					else if (v.value > last.value) {   // a counter that went back (a new board) adds nothing
+						DateTime unit = Unit(v.dt, iPagesPer);
+						if (!dUnit2Pages.ContainsKey(unit)) dUnit2Pages[unit] = new Dictionary<int, int>();
+						dUnit2Pages[unit][p.P_ID] = (dUnit2Pages[unit].ContainsKey(p.P_ID) ? dUnit2Pages[unit][p.P_ID] : 0) + v.value - last.value;
+						pages += v.value - last.value;
+					}
+					last = v;
+				}
+				if (first == null)
+					continue;
+				lCounted.Add(p);
+				dP_ID2Pages[p.P_ID] = pages;
+				double units = Math.Max(1.0, Units(first.dt, last.dt, iPagesPer));
+				data.AddRow();
+				foreach (string s in new string[] { p.Address, p.Model, p.Name, first.dt.ToString("yyyy-MM-dd HH:mm"), first.value.ToString(),
+					last.dt.ToString("yyyy-MM-dd HH:mm"), last.value.ToString(), pages.ToString(), Math.Round(pages / units, 1).ToString() })
+					data.AddCell(s);
+			}
+
+			FormatDataTable byDate = new FormatDataTable();
+			byDate.iCountHeader = 1;
+			byDate.AddRow();
+			byDate.AddCell(sUnit);
+			foreach (PSVPrinter p in lCounted)
+				byDate.AddCell(p.Address);
+			byDate.AddCell(StringName(DDK.Total));
+			foreach (KeyValuePair<DateTime, Dictionary<int, int>> kv in dUnit2Pages) {
+				byDate.AddRow();
+				byDate.AddCell(iPagesPer < 0 ? kv.Key.ToString("yyyy-MM-dd HH:00") : iPagesPer == 2 ? kv.Key.ToString("yyyy-MM") : kv.Key.ToString("yyyy-MM-dd"));
+				int total = 0;
+				foreach (PSVPrinter p in lCounted) {
+					int n = kv.Value.ContainsKey(p.P_ID) ? kv.Value[p.P_ID] : 0;
+					byDate.AddCell(n.ToString());
+					total += n;
+				}
+				byDate.AddCell(total.ToString());
+			}
+
+			bool bData = RequestStr("chkData") != "", bByDate = RequestStr("chkDataByDate") != "", bChart = RequestStr("chkChart") != "";
+			string filename = "filename=PSVCounters_" + DateTime.Now.ToString("yyyyMMdd-hhmm");
+			switch (sFormat) {
+				default:
+					ShowPageHeader(2175);
+					w("<p>" + (dtFrom.HasValue ? dtFrom.Value.ToString("yyyy-MM-dd") : "") + " - " + (dtTo.HasValue ? dtTo.Value.AddDays(-1).ToString("yyyy-MM-dd") : "") + "</p>");
+					if (lCounted.Count == 0) {
+						w("<p><b>" + StringName(DDK.NoDataAvailable) + ".</b></p>");
+						break;
+					}
+					if (bChart) {
+						int max = 1;
+						foreach (int n in dP_ID2Pages.Values) max = Math.Max(max, n);
+						w("<p><table border=0 cellspacing=2>");
+						foreach (PSVPrinter p in lCounted)
+							w("<tr><td>" + HttpUtility.HtmlEncode(p.Address) + "</td><td><div style='background-color:#3366cc; height:15px; width:" + (400 * dP_ID2Pages[p.P_ID] / max) + "px'></div></td><td>" + dP_ID2Pages[p.P_ID] + "</td></tr>");
+						w("</table>");
+					}
+					if (bData) w("<p>" + data.HtmlTable(true, false));
+					if (bByDate) w("<p>" + byDate.HtmlTable(true, true));
+					w("</body></html>");
+					break;
+
+				case "fTEXT":
+					Response.ContentType = "text/plain";
+					Response.AddHeader("Content-Disposition", filename + ".txt");
+					data.llData = FormatDataTable.InvertTable(data.llData);
+					w(data.GetText());
+					break;
+
+				case "fCSV":
+					Response.ContentType = "text/csv";
+					Response.AddHeader("Content-Disposition", filename + ".csv");
+					w(data.GetCSV());
+					break;
+
+				case "fXML":
+				case "fXML2":
+					Response.ContentType = "text/xml";
+					Response.AddHeader("Content-Disposition", filename + ".xml");
+					data.iCountHeader = 0;
+					data.llData = FormatDataTable.InvertTable(data.llData);
+					w(sFormat == "fXML" ? data.GetXML(null) : data.GetXML2(null));
+					break;
+
+				case "fExcel":
+					Response.ContentType = "application/vnd.ms-excel";
+					Response.AddHeader("Content-Disposition", filename + ".xls");
+					w(data.SimpleHtmlTable(true));
+					break;
+
+				case "fExcelXML":
+					Response.ContentType = "application/vnd.ms-excel";
+					Response.AddHeader("Content-Disposition", filename + ".xml");
+					ExcelXML excelxml = new ExcelXML();
+					if (bData || !bByDate) excelxml.AddWorksheet(StringName(2175), data.llData);
+					if (bByDate) excelxml.AddWorksheet(sUnit, byDate.llData);
+					w(excelxml.GetXmlString());
+					break;
+			}
+		}
+
+		/// <summary>The start of the hour, day, week or month (pagesper -1, 0, 1, 2) that dt falls in.</summary>
+		private static DateTime Unit(DateTime dt, int iPagesPer) {
+			switch (iPagesPer) {
+				case -1: return dt.Date.AddHours(dt.Hour);
+				case 1: return dt.Date.AddDays(-(int)dt.DayOfWeek);
+				case 2: return new DateTime(dt.Year, dt.Month, 1);
+				default: return dt.Date;
+			}
+		}
+
+		/// <summary>The hours, days, weeks or months (pagesper -1, 0, 1, 2) from dt0 to dt1.</summary>
+		private static double Units(DateTime dt0, DateTime dt1, int iPagesPer) {
+			TimeSpan span = dt1 - dt0;
+			switch (iPagesPer) {
+				case -1: return span.TotalHours;
+				case 1: return span.TotalDays / 7;
+				case 2: return span.TotalDays * 12 / 365.25;
+				default: return span.TotalDays;
+			}
+		}
+	}
+	#endregion
 }

@@ -1,1 +1,1 @@
-<%@ Page Language="C#" Inherits="OBTAVEL.Web.CounterListForm" %>
+<%@ Page Language="C#" Inherits="OBTAVEL.Web.CounterList" %>
