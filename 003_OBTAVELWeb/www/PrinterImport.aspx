@@ -1,6 +1,5 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.PrinterImport" %>
-<%-- by hand (build/gen-markup.py keeps it): as build/gen-markup.py writes it, and the Import button's
-     handler, PrinterImport.Upload_ServerClick, which is not named after the button --%>
+<%-- by hand (build/gen-markup.py keeps it): btnUpload runs Upload_ServerClick, a handler named apart from its button --%>
 <form id="frmPrinterImport" runat="server">
 <asp:Panel ID="pnlTable" runat="server" />
 <asp:Label ID="lblAttributes" runat="server" />

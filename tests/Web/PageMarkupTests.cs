@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using PSVCore;
+using Xunit;
+
+namespace Tests.Web
+{
+    // Pages whose markup, address or client script must let a browser reach their code, on the
+    // running web application: what a click or post there starts.
+    public class PageMarkupTests
+    {
+        static string Value(string page, string name) => Regex.Match(page, "name=\"" + name + "\" [^>]*value=[\"']([^\"']*)[\"']").Groups[1].Value;
+
+        // Style: "Classic" is one of the two header styles and is saved. PViews: the field order
+        // posted in SelKeys (as its script sends it) is saved and the printer list shows it.
+        [Fact]
+        public void StyleSavesClassicAndFieldViewsSaveTheirOrder()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                string style = web.Get("Style.aspx");
+                Assert.Contains("name=\"header\" value=\"RadioButton2\"", style);
+                web.PostBack("Style.aspx", style, new Dictionary<string, string> { { "header", "RadioButton2" }, { "Button1", "Save" } });
+                Assert.Contains("value=\"RadioButton2\" checked=\"checked\"", web.Get("Style.aspx"));
+
+                int p_id = ReportPagesTests.AddPrinter(db);
+                try
+                {
+                    string views = web.Get("PViews.aspx");
+                    Assert.Contains("id=\"SelKeys\"", views);
+                    Assert.Contains("Saved!", web.PostBack("PViews.aspx", views, new Dictionary<string, string> { { "SelKeys", "126,450" } }));
+                    web.Get("Reports.aspx?action=ClearCache");
+                    string list = web.Get("printers.aspx");
+                    Assert.InRange(list.IndexOf("SortBy('126'"), 0, list.IndexOf("SortBy('450'"));
+                }
+                finally
+                {
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                }
+            }
+        }
+
+        // SmartConfig's tabs link to SmartConfig.aspx, where it is served.
+        [Fact]
+        public void SmartConfigTabsOpen()
+        {
+            using (var web = new WebSession())
+            {
+                Assert.Contains("SmartConfig.aspx?mode=3", web.Get("SmartConfig.aspx?mode=1"));
+                Assert.Contains("name=\"FromDate\"", web.Get("SmartConfig.aspx?mode=3"));
+                Assert.EndsWith("/SmartConfig.aspx", web.Last.AbsolutePath);
+            }
+        }
+
+        // A report's "Schedule Logs" button (Distrib.aspx?mode=logs&actiontype=5) shows the logs
+        // of that action type only.
+        [Fact]
+        public void ScheduleLogsButtonShowsItsActionType()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int id = db.GetNextID("ActionLog", "ID");
+                db.Insert("ActionLog", "ID", id, "Started", DateTime.Now, "DateTime", DateTime.Now, "RS_ID", 0, "SC_ID", 0, "Type", 5, "Status", 1, "Message", "usage " + tag).Exec();
+                db.Insert("ActionLog", "ID", id + 1, "Started", DateTime.Now, "DateTime", DateTime.Now, "RS_ID", 0, "SC_ID", 0, "Type", 4, "Status", 1, "Message", "counters " + tag).Exec();
+                try
+                {
+                    string form = web.Get("Distrib.aspx?mode=logs&actiontype=5");
+                    Assert.Contains("<OPTION VALUE=\"5\" selected >", form);
+                    string logs = web.Post("ScheduleLogs.aspx", new Dictionary<string, string>
+                    {
+                        { "mode", "logs" }, { "filter", "" }, { "FromDate", Value(form, "FromDate") }, { "ToDate", "" }, { "actiontype", "5" }, { "showlogs", "Show" },
+                    });
+                    Assert.Contains("usage " + tag, logs);
+                    Assert.DoesNotContain("counters " + tag, logs);
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [ActionLog] WHERE ID IN (" + id + ", " + (id + 1) + ")");
+                }
+            }
+        }
+
+        // PrinterImport: a two-printer CSV is previewed, then its Import button starts the import
+        // of the previewed file.
+        [Fact]
+        public void PreviewedCsvIsImported()
+        {
+            string file = "import" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".csv";
+            using (var web = new WebSession())
+            {
+                string page = web.Get("PrinterImport.aspx");
+                var fields = new Dictionary<string, string>
+                {
+                    { "RadInteractive", "RadInteractive" }, { "group", "0" }, { "format", "utf-8" },
+                    { "cboDelimiter", Regex.Match(page, "name=\"cboDelimiter\"[^>]*>\\s*<option value=\"([^\"]*)\"").Groups[1].Value },
+                    { "btnPreview", Value(page, "btnPreview") },
+                };
+                byte[] csv = Encoding.UTF8.GetBytes("Address,Cost Center\r\n127.0.0.1,CC-1\r\n127.0.0.2,CC-2\r\n");
+                string preview = web.PostBack("PrinterImport.aspx", page, fields, Tuple.Create("MyFile", file, csv));
+                Assert.Contains("<td>127.0.0.2</td><td>CC-2</td>", preview);
+
+                fields.Remove("btnPreview");
+                fields["btnUpload"] = Value(preview, "btnUpload");
+                string import = web.PostBack("PrinterImport.aspx", preview, fields, Tuple.Create("MyFile", "", new byte[0]));
+                Assert.Contains(" &nbsp; " + file, import);   // ProcessInput: import started, file ...
+            }
+        }
+
+        // PrinterGroupEdit's "Upload New Map" opens UploadForm for the group, which saves the
+        // picture among the maps the group can take.
+        [Fact]
+        public void UploadNewMapUploadsAMap()
+        {
+            string map = "map" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".png";
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = db.GetNextID("Printer", "P_ID");
+                db.Insert("Printer", "P_ID", p_id, "Type", 1, "Status", 0, "RS_ID", 0, "Name", "map test").Exec();
+                db.Insert("PrinterGroup", "ParentP_ID", 0, "P_ID", p_id).Exec();
+                try
+                {
+                    web.Get("Reports.aspx?action=ClearCache");
+                    string upload = Regex.Match(web.Get("PrinterGroupEdit.aspx?P_ID=" + p_id), "function Upload\\(\\)\\{ document.location.href='([^']*)'").Groups[1].Value;
+                    Assert.Equal("UploadForm.aspx?P_ID=" + p_id, upload);
+                    web.PostBack(upload, web.Get(upload), new Dictionary<string, string> { { "Upload", "Upload" } }, Tuple.Create("MyFile", map, new byte[] { 0x89, 0x50, 0x4E, 0x47 }));
+                    Assert.Equal("?count=1&P_ID=" + p_id, web.Last.Query);
+                    Assert.Contains("<option>" + map + "</option>", web.Get("PrinterGroupEdit.aspx?P_ID=" + p_id));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID = " + p_id);
+                    db.ExecSql("DELETE FROM [Printer] WHERE P_ID = " + p_id);
+                    File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "003_OBTAVELWeb", "www", "maps", map));
+                }
+            }
+        }
+
+        // DataCollect's "Collect Data Now" goes to DataAlerts with the command that runs a data
+        // collection, which logs its run.
+        [Fact]
+        public void CollectDataNowStartsARun()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                const string runs = "SELECT COUNT(*) FROM [ActionLog] WHERE [Type] = 3034";
+                int before = Convert.ToInt32(db.ExecSqlScalar(runs));
+                string page = web.Get("DataCollect.aspx");
+                web.PostBack("DataCollect.aspx", page, new Dictionary<string, string> { { "btnCollect", Value(page, "btnCollect") } });
+                Assert.Contains("cmd=", web.Last.Query);
+                Assert.Equal(before + 1, Convert.ToInt32(db.ExecSqlScalar(runs)));
+            }
+        }
+    }
+}

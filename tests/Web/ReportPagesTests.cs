@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using PSVCore;
+using Xunit;
+
+namespace Tests.Web
+{
+    // The report pages that TonerForm and CounterListForm post to (Reports.aspx, CounterList.aspx),
+    // on the running web application, for a printer whose collected values the test writes as the
+    // collector does (VarVal: the value now, VarLog: its history); the printer list is reloaded
+    // through the report's Clear Cache.
+    public class ReportPagesTests
+    {
+        internal static int AddPrinter(ObtavelDatabase db, params object[] keyTimeValues)
+        {
+            int p_id = db.GetNextID("Printer", "P_ID");
+            db.Insert("Printer", "P_ID", p_id, "Type", 0, "Status", 0, "RS_ID", 0, "Address", "report-test-" + p_id, "Model", "Test Model", "Name", "test").Exec();
+            for (int i = 0; i < keyTimeValues.Length; i += 3)
+            {
+                db.Insert("VarLog", "Printer", p_id, "Key", keyTimeValues[i], "DateTime", keyTimeValues[i + 1], "Value", keyTimeValues[i + 2]).Exec();
+                db.ExecSql("DELETE FROM [VarVal] WHERE P_ID = " + p_id + " AND [Key] = " + keyTimeValues[i]);
+                db.Insert("VarVal", "P_ID", p_id, "Key", keyTimeValues[i], "DT", keyTimeValues[i + 1], "Value", keyTimeValues[i + 2]).Exec();
+            }
+            return p_id;
+        }
+
+        internal static void RemovePrinter(ObtavelDatabase db, int p_id)
+        {
+            db.ExecSql("DELETE FROM [VarLog] WHERE Printer = " + p_id);
+            db.ExecSql("DELETE FROM [VarVal] WHERE P_ID = " + p_id);
+            db.ExecSql("DELETE FROM [Printer] WHERE P_ID = " + p_id);
+        }
+
+        // Cyan toner (key 466, percent left): a new cartridge at 100% 20 days ago, 70% 10 days ago,
+        // 40% now: 3% a day, so it runs out in about 13 days; a bad number field is refused.
+        [Fact]
+        public void SuppliesUsageShowsLevelStartAndRunOutDay()
+        {
+            DateTime now = DateTime.Now.AddMinutes(-5);
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = AddPrinter(db, 466, now.AddDays(-21), "15", 466, now.AddDays(-20), "100", 466, now.AddDays(-10), "70", 466, now, "40");
+                try
+                {
+                    web.Get("Reports.aspx?action=ClearCache");
+                    var xd = new XmlDocument();
+                    xd.LoadXml(web.Get("Reports.aspx?mode=usage&P_ID=" + p_id + "&supplytype=toner&format=xml&dataolderdays=30"));
+                    var supply = (XmlElement)xd.SelectSingleNode("//printer[@p_id='" + p_id + "']/supply");
+                    Assert.Equal("40%", supply.GetAttribute("percentLeft"));
+                    Assert.Equal("100%", supply.GetAttribute("startValue"));
+                    Assert.InRange(int.Parse(supply.GetAttribute("daysLeft")), 12, 14);
+                    Assert.Contains("40%", web.Get("Reports.aspx?mode=usage&P_ID=" + p_id + "&supplytype=toner&format=htmlchart"));
+                    Assert.Contains("class=textError", web.Get("Reports.aspx?mode=usage&P_ID=" + p_id + "&showredpercent=ten"));
+                }
+                finally
+                {
+                    RemovePrinter(db, p_id);
+                }
+            }
+        }
+
+        // The total page counter (key 342) read 1000, 1250, 1600 on three days: 600 pages in the
+        // period, 300 a day; a From date that is no date is refused.
+        [Fact]
+        public void CounterReportShowsPagesOfThePeriod()
+        {
+            DateTime day = DateTime.Today.AddDays(-3).AddHours(10);
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = AddPrinter(db, 342, day, "1000", 342, day.AddDays(1), "1250", 342, day.AddDays(2), "1600");
+                try
+                {
+                    web.Get("Reports.aspx?action=ClearCache");
+                    string query = "CounterList.aspx?Printer=" + p_id + "&DateFrom=" + day.ToString("yyyy-MM-dd") + "&DateTo=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pagesper=0&chkData=on&radFormat=";
+                    string[] row = web.Get(query + "fCSV").Split('\n').Select(l => l.Split(',')).First(c => c[0] == "report-test-" + p_id);
+                    Assert.Equal(new[] { "1000", "1600", "600", "300" }, new[] { row[4], row[6], row[7], row[8] });
+                    Assert.Contains("600", web.Get(query + "fHTML&chkDataByDate=on&chkChart=on"));
+                    Assert.Contains("class=textError", web.Get(query.Replace("DateFrom=" + day.ToString("yyyy-MM-dd"), "DateFrom=2026-13-45") + "fHTML"));
+                }
+                finally
+                {
+                    RemovePrinter(db, p_id);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests.Web
+{
+    // Operators and operator groups through UserList's buttons (UserForm.aspx, UserGroupForm.aspx),
+    // on the running web application.
+    public class UserPagesTests
+    {
+        [Fact]
+        public void OperatorAndGroupAreAddedEditedAndAMemberRemoved()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var web = new WebSession())
+            {
+                Assert.Contains("UserForm.aspx", web.Get("UserList.aspx"));
+                var user = new Dictionary<string, string>
+                {
+                    { "U_ID", "0" }, { "Username", "op" + tag }, { "Name", "Operator " + tag }, { "Email", tag + "@example.test" },
+                    { "Tel", "555" }, { "Password", "secret1" }, { "ConPass", "secret1" }, { "btnSave", "Save" },
+                };
+                web.Post("UserForm.aspx", user);
+                string list = web.Get("UserList.aspx");
+                Assert.Contains("Operator " + tag, list);
+                string id = Regex.Match(list, "UserForm.aspx\\?U_ID=(\\d+)'><img[^>]*></a> </td><td> op" + tag + " ").Groups[1].Value;
+
+                // the same username again is refused
+                user["Name"] = "Other";
+                Assert.Contains("class=textError", web.Post("UserForm.aspx", user));
+
+                // edited without a password: the name changes
+                web.Post("UserForm.aspx", new Dictionary<string, string>
+                {
+                    { "U_ID", id }, { "Username", "op" + tag }, { "Name", "Edited " + tag }, { "Email", "" }, { "Tel", "" },
+                    { "Password", "" }, { "ConPass", "" }, { "btnSave", "Save" },
+                });
+                Assert.Contains("Edited " + tag, web.Get("UserList.aspx"));
+
+                // a group, renamed, with the operator added and removed
+                web.Post("UserForm.aspx", new Dictionary<string, string> { { "mode", "addgroup" }, { "U_ID", "0" }, { "Name", "Group " + tag }, { "btnSave", "Save" } });
+                string group = Regex.Match(web.Last.Query, "U_ID=(\\d+)").Groups[1].Value;
+                web.Post("UserForm.aspx", new Dictionary<string, string> { { "U_ID", group }, { "Name", "Shift " + tag }, { "btnSave", "Save" } });
+                Assert.Contains("Shift " + tag, web.Get("UserList.aspx?mode=groups"));
+                Assert.Contains("value='" + id + "'", web.Get("UserGroupForm.aspx?ParentU_ID=" + group));
+                string members = web.Post("UserGroupForm.aspx", new Dictionary<string, string> { { "ParentU_ID", group }, { "U_ID", id }, { "btnSave", "Save" } });
+                Assert.Contains("Edited " + tag, members);
+                Assert.Contains("UserGroupForm.aspx?mode=remove&ParentU_ID=" + group, members);
+                members = web.Post("UserGroupForm.aspx", new Dictionary<string, string> { { "mode", "remove" }, { "ParentU_ID", group }, { "U_ID", id }, { "btnSave", "Save" } });
+                Assert.DoesNotContain("Edited " + tag, members);
+            }
+        }
+    }
+}
