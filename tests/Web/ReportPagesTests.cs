@@ -49,6 +49,7 @@ namespace Tests.Web
                     var xd = new XmlDocument();
                     xd.LoadXml(web.Get("Reports.aspx?mode=usage&P_ID=" + p_id + "&supplytype=toner&format=xml&dataolderdays=30"));
                     var supply = (XmlElement)xd.SelectSingleNode("//printer[@p_id='" + p_id + "']/supply");
+                    Assert.NotNull(supply);   // the data dictionary names key 466 with its OID (the collector's)
                     Assert.Equal("40%", supply.GetAttribute("percentLeft"));
                     Assert.Equal("100%", supply.GetAttribute("startValue"));
                     Assert.InRange(int.Parse(supply.GetAttribute("daysLeft")), 12, 14);
