@@ -104,7 +104,7 @@ namespace OBTAVEL.Web
 
                 InitializePrinterImportUtil();
 
-                if (q("btnPreview") == null && q("Upload") != null)
+                if (q("btnPreview") == null && q("btnUpload") != null)
                 {
                     //you don't need to show the CSV table again
                     pnlTable.Attributes.Add("Style", "display:none;");
