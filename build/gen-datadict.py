@@ -135,8 +135,8 @@ def main():
     key(756, sub=','.join(str(k) for k, _ in PROPERTIES), type='2', gui='0', flags='0', desc='Default Properties')
     for k, _ in PROPERTIES:
         key(k, type='3')
-    # the status codes that an event may watch (EventAdd reads key 9529 whole): none
-    key(9529, sub=',', type='2', gui='0', flags='0', desc=names.get(9529) or 'Event')
+    # the status codes that an event may watch (EventAdd reads the alert codes, PsvKeys 9260, whole)
+    key(9260, sub=keys.get(9260, {}).get('sub') or ',', type='2', gui='0', flags='0', desc=names.get(9260) or 'Alert codes')
     for k in WALKED:
         if not keys.get(k, {}).get('sub'):
             key(k, sub=',')

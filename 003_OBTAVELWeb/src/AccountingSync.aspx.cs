@@ -616,7 +616,7 @@ namespace OBTAVEL.Web
 			bool clearSavepoint = false;
 			if (chkClear.Checked)
 			{
-				PsvConfig.Save(DDK.Last_Data_Send_Date, String.Empty);
+				PsvConfig.Save(DDK.DataLastTimeMsgIdSent, String.Empty);
 				clearSavepoint = true;
 			}
 

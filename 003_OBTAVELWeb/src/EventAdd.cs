@@ -192,7 +192,7 @@ namespace OBTAVEL.Web
 				wSaveButton(iE_ID);
 				w("");
 				w("</table>");
-				GetKey(Convert.ToInt32(DDK.EventList_aspx_Event), ref sDesc, ref iValueRow, ref iValueCol, ref iValueLen, ref sLanguage, ref sFam, ref sCodeList);
+				GetKey((int)PsvKeys.alert_codes, ref sDesc, ref iValueRow, ref iValueCol, ref iValueLen, ref sLanguage, ref sFam, ref sCodeList);
 				
 				string sTmp = null;
 				sCodes = sCodeList.Split(',');

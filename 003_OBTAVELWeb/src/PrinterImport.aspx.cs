@@ -267,7 +267,7 @@ namespace OBTAVEL.Web
             PsvConfig.Save((int)PSVCore.DDK.CSVFilePath, strFileName);
             PsvConfig.Save((int)PSVCore.DDK.Scheduled_FieldDelimeter, cboDelimiter.SelectedIndex.ToString());
             PsvConfig.Save((int)PSVCore.DDK.Scheduled_Encoding, this.format.SelectedValue.ToString());
-            PsvConfig.Save((int)PSVCore.DDK.timeoutRequestsIP, this.group.SelectedValue);
+            PsvConfig.Save((int)PSVCore.DDK.m_iPrinterGroup, this.group.SelectedValue);
             PsvConfig.Save(PSVCore.DDK.ImportKnownDevicesIgnoredAddresses, this.chkSkipKnownAddresses.Checked);
             PsvConfig.Save(PSVCore.DDK.ImportPrintersConfigurePrintDevices, this.chkConfigurePrintDevices.Checked);
 
@@ -277,7 +277,7 @@ namespace OBTAVEL.Web
 
         private void SavePrinterInOnlyOneGroup()
         {
-            PsvConfig.Save(PSVCore.DDK.ImportPrintersGroupPath, chkPrinterInOnlyOneGroup.Checked);
+            PsvConfig.Save(PSVCore.DDK.FISCAL_IMPORT_SINGLE_GROUP, chkPrinterInOnlyOneGroup.Checked);
         }
 
 
@@ -428,7 +428,7 @@ namespace OBTAVEL.Web
                 lnkScheduleDiscovery.Visible = false;
 
                 chkSkipKnownAddresses.Checked = false;
-                chkPrinterInOnlyOneGroup.Checked = PsvConfig.ReadBool(PSVCore.DDK.ImportPrintersGroupPath);
+                chkPrinterInOnlyOneGroup.Checked = PsvConfig.ReadBool(PSVCore.DDK.FISCAL_IMPORT_SINGLE_GROUP);
             }
             else if (eMode == OBTAVEL.Common.Mode.scheduled)
             {
@@ -454,10 +454,10 @@ namespace OBTAVEL.Web
                 }
 
                 chkSkipKnownAddresses.Checked = PsvConfig.ReadBool(PSVCore.DDK.ImportKnownDevicesIgnoredAddresses);
-                chkPrinterInOnlyOneGroup.Checked = PsvConfig.ReadBool(PSVCore.DDK.ImportPrintersGroupPath);
+                chkPrinterInOnlyOneGroup.Checked = PsvConfig.ReadBool(PSVCore.DDK.FISCAL_IMPORT_SINGLE_GROUP);
                 chkConfigurePrintDevices.Checked = PsvConfig.ReadBool(PSVCore.DDK.ImportPrintersConfigurePrintDevices);
 
-                string sGroup = PsvConfig.Read((int)PSVCore.DDK.timeoutRequestsIP);
+                string sGroup = PsvConfig.Read((int)PSVCore.DDK.m_iPrinterGroup);
                 if (!string.IsNullOrEmpty(sGroup))
                 {
                     this.group.SelectedValue = sGroup;

@@ -76,7 +76,7 @@ namespace OBTAVEL.Common {
                 m_cDelimiter = arrcDelimiters[iDelimiter];
 
                 skipKnownAddresses = PsvConfig.ReadBool(DDK.IP_IMPORT_SKIP_KNOWN_ADDRESS);
-                configurePrintDevices = PsvConfig.ReadBool(DDK.IMPORT_CONFIGURE_PRINT_DEVICES);
+                configurePrintDevices = PsvConfig.ReadBool(DDK.ImportPrintersConfigurePrintDevices);
 
                 string strDefaultPrinterGroupID = PsvConfig.Read(DDK.m_iPrinterGroup);
                 // If the setting does not parse, TryParse sets m_iGroup to 0, so rows with no

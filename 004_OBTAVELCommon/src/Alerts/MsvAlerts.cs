@@ -43,7 +43,8 @@ namespace OBTAVEL.Common
 
     /// <summary>
     /// Data dictionary keys that the alerts read (Key.SerialNumber, keyVelrotroModelName,
-    /// TotalPages). The alert code keys have no number
+    /// TotalPages); alert_status_codes is the key of the events made from status messages
+    /// (EventAdd stores them under 287). The other alert code keys have no number
     /// anywhere in this code: those are unused ones and must equal the data dictionary's own.
     /// </summary>
     public enum PsvKeys
@@ -53,7 +54,7 @@ namespace OBTAVEL.Common
         email = 1259,
         event_log_page_count = 342,
         alert_codes = 9260,
-        alert_status_codes = 9261,
+        alert_status_codes = 287,
         AlertToners = 9262,
         AlertTonersOrange = 9263,
         AlertTonersGreen = 9264
