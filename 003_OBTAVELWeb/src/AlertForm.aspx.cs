@@ -361,7 +361,7 @@ namespace OBTAVEL.Web
                     this.w("<tr class='opscolor' valign='top'><td>" + s + ": *</td><td class='textPlain'>");
                     this.w("<select name='E_ID' onchange='document.formAlert.submit();'>");
                     if (this.iE_ID == 0) this.w("<option></option>");
-                    s = "SELECT * FROM [Event]  WHERE [Key] > 0 ORDER BY [E_ID]";
+                    s = "SELECT * FROM [Event]  WHERE [Key] > 0 OR [Type] = 1 ORDER BY [E_ID]";
                     pdb.db.GetReader(s);
                     string sEventKeyShownForForm = null;
                     while (pdb.db.Read())

@@ -399,7 +399,7 @@ namespace OBTAVEL.Web
 						if ((i == 0 | intP_ID != intP_cur))
 						{
 
-							strLink = strLink + "<BR><A HREF=\"MaintList.aspx?Printer=" + intP_ID + "\">" + htPrinters[intP_ID].ToString() + "</A>";
+							strLink = strLink + "<BR><A HREF=\"MaintList.aspx?P_ID=" + intP_ID + "\">" + htPrinters[intP_ID].ToString() + "</A>";
 						}
 						strCost = Engine.GetHTMLCurrencyFormat(Convert.ToDouble(drFilteredRows[i]["Cost"]));
 

@@ -25,8 +25,8 @@ namespace OBTAVEL.Web {
 				cky.Expires = DateTime.MaxValue;
 				Response.Cookies.Add(cky);
 			}
-			if (Context.Application["features"] != null)
-				features = Convert.ToString(Context.Application["features"]);
+			if (sFeatures != null)
+				features = sFeatures;
 
 			if (Request["fromdemo"] != null && Request["fromdemo"].ToString() == "true") {
 				strTargetPage = "menu.aspx?menu=printers";

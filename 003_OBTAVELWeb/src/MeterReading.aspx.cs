@@ -152,7 +152,7 @@ namespace OBTAVEL.Web
             wOption("HTML", "HTML", format);
             wOption("XML", "XML", format);
             wOption("CSV", "CSV", format);
-            wOption("Dallavex.CSV", "Dallavex German CSV", format);
+            wOption("Evatic.CSV", "Dallavex German CSV", format);
             w("</select>");
         }
 

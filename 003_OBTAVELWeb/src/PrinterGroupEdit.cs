@@ -212,7 +212,7 @@ namespace OBTAVEL.Web
             PSVPrinter pThis = d.GetPrinter(iP_ID);
             PSVPrinter pParent = d.GetPrinter(iParentP_ID);
 
-            if (!PSVData.NotRecursiveGroup(pParent, pThis))
+            if (this.iP_ID != 0 && !PSVData.NotRecursiveGroup(pParent, pThis))
             {
                 wc("Invalid Parent Group Selection", "red");
                 return false;

@@ -62,7 +62,7 @@ namespace OBTAVEL.Web
 				sTitle = StringName(DDK.Print_Counter_History);
 				w("<p><li> <a href='CounterListForm.aspx?Printer=" + iP_ID + "'>" + sTitle + "</a>");
 				GetString(DDK.Maintenance_Record, ref sTitle, ref sDesc);
-				w("<p><li> <a href='MaintList.aspx?Printer=" + iP_ID + "'>" + sTitle + "</a>");
+				w("<p><li> <a href='MaintList.aspx?P_ID=" + iP_ID + "'>" + sTitle + "</a>");
 				if (Edition == "ent")
 				{
 					GetString(DDK.Network_Print_Statistics, ref sTitle, ref sDesc);

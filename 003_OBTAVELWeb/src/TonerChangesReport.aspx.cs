@@ -1195,7 +1195,7 @@ namespace OBTAVEL.Web
 		void GetUsersSelection()
 		{
 			int.TryParse(q("rs_id"), out iRS_ID);
-			int.TryParse(q(""), out iGroupP_ID);
+			int.TryParse(q("PrnGrp"), out iGroupP_ID);
 			if (bSchedule)
 			{
 				return;

@@ -32,7 +32,7 @@ namespace OBTAVEL.Web
 			int k;
             XmlNodeList nodes;
             XmlDocument dom, domDict;
-            object[] strs=new object[6001];
+            System.Collections.Hashtable strs = new System.Collections.Hashtable();
 			string sSourceLanguageId;
 			string sLangauge;
 			
