@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests.Web
+{
+    // Pages of the web application as build/web-start.sh serves it (WEB_URL, as WebStartTests),
+    // logged in as admin: what one page saves is what the other page reads, and the pages whose
+    // own fields named another thing. Values carry the time, so a second run saves new ones.
+    public class SavedAndReadTests
+    {
+        static readonly Uri Site = new Uri(Environment.GetEnvironmentVariable("WEB_URL") ?? "http://127.0.0.1:8080/");
+        static readonly string Stamp = (DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 100000000).ToString();
+
+        static HttpClient LoggedIn()
+        {
+            var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
+                { BaseAddress = Site, Timeout = TimeSpan.FromMinutes(2) };
+            Post(client, "LoginForm.aspx", "username", "admin", "password", "password", "submit", "Login", "redir", "", "mode", "");
+            return client;
+        }
+
+        static string Get(HttpClient client, string path) => client.GetAsync(path).Result.Content.ReadAsStringAsync().Result;
+
+        static string Post(HttpClient client, string path, params string[] fields)
+        {
+            var form = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i < fields.Length; i += 2)
+                form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
+            return client.PostAsync(path, new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        // A WebForms page: its own hidden state (__VIEWSTATE, __EVENTVALIDATION) with the fields
+        static string PostBack(HttpClient client, string path, params string[] fields)
+        {
+            var hidden = Regex.Matches(Get(client, path), "<input type=\"hidden\" name=\"(__\\w+)\" id=\"\\w+\" value=\"([^\"]*)\"")
+                .Cast<Match>().SelectMany(m => new[] { m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value) });
+            return Post(client, path, hidden.Concat(fields).ToArray());
+        }
+
+        // DataCollect saves the alerts interval where the alerts read it (Config 673) and shows
+        // it from there; a value that is not a number is refused.
+        [Fact]
+        public void AlertsIntervalSavedOnDataCollectShowsAgain()
+        {
+            using (var client = LoggedIn())
+            {
+                string minutes = (1 + long.Parse(Stamp) % 9999).ToString();
+                PostBack(client, "DataCollect.aspx", "txtInterval", Stamp, "txtAlertInterval", minutes, "btnSave", "Save");
+                Assert.Contains("value=\"" + minutes + "\" name=\"txtAlertInterval\"", Get(client, "DataCollect.aspx"));
+
+                string bad = PostBack(client, "DataCollect.aspx", "txtInterval", Stamp + "1", "txtAlertInterval", "ten", "btnSave", "Save");
+                Assert.Contains("Invalid Interval", bad);
+                Assert.Contains("value=\"" + minutes + "\" name=\"txtAlertInterval\"", Get(client, "DataCollect.aspx"));
+            }
+        }
+
+        // The default web password saved on security.aspx is the one that GroupConfig applies
+        // ("apply default password"); a short one is refused and the saved one stays.
+        [Fact]
+        public void DefaultPasswordSavedOnSecurityIsTheOneGroupConfigApplies()
+        {
+            using (var client = LoggedIn())
+            {
+                string password = "pw" + Stamp;
+                string saved = Get(client, "security.aspx?view=defaultPassword&cmdSavePassword=1&newPassword=" + password + "&confirmPassword=" + password);
+                Assert.Contains("New default password is saved.", saved);
+                Assert.Contains("Password lenght must be at least 6",
+                    Get(client, "security.aspx?view=defaultPassword&cmdSavePassword=1&newPassword=abc&confirmPassword=abc"));
+
+                string apply = Get(client, "GroupConfig.aspx?template=Web_Password_Change&pwd=default&GroupP_ID=0&btnSelectGroup=Show+Printers");
+                Assert.Contains("Default Password: " + password, apply);
+            }
+        }
+
+        // A new group is made under another one directly; a group is not put under its own sub-group.
+        [Fact]
+        public void SubGroupIsMadeDirectly()
+        {
+            using (var client = LoggedIn())
+            {
+                string[] group = { "P_ID", "0", "Mode", "addgroup", "linkfrom", "", "Location", "", "Contact", "", "MapFile", "",
+                                   "Community", "", "ModelsInGroup", "", "btnSave", "  Save  " };
+                Post(client, "PrinterGroupEdit.aspx", group.Concat(new[] { "Name", "Floor " + Stamp, "ParentP_ID", "0" }).ToArray());
+                string parent = GroupId(client, "Floor " + Stamp);
+
+                string sub = Post(client, "PrinterGroupEdit.aspx", group.Concat(new[] { "Name", "Room " + Stamp, "ParentP_ID", parent }).ToArray());
+                Assert.DoesNotContain("Invalid Parent Group Selection", sub);
+                string room = GroupId(client, "Room " + Stamp);
+
+                string[] edit = group.Select(f => f == "addgroup" ? "" : f).ToArray();
+                edit[1] = parent;
+                Assert.Contains("Invalid Parent Group Selection",
+                    Post(client, "PrinterGroupEdit.aspx", edit.Concat(new[] { "Name", "Floor " + Stamp, "ParentP_ID", room }).ToArray()));
+            }
+        }
+
+        static string GroupId(HttpClient client, string name)
+        {
+            var m = Regex.Match(Get(client, "PrinterGroupEdit.aspx?mode=addgroup&ParentP_ID=0"), "<option value='(\\d+)'  >(&nbsp;)*" + name + ";");
+            Assert.True(m.Success, name);
+            return m.Groups[1].Value;
+        }
+
+        // An event group made on EventForm (a row without a key) is offered for an alert.
+        [Fact]
+        public void EventGroupIsOfferedOnAlertForm()
+        {
+            using (var client = LoggedIn())
+            {
+                Get(client, "EventForm.aspx?Type=1&Name=Group" + Stamp + "&severity=0&btnSave=Save");
+                Assert.Matches("<option value='\\d+'>\\d+\\. Group: Group" + Stamp + "</option>", Get(client, "AlertForm.aspx"));
+            }
+        }
+
+        // Without a menu feature the frames page still shows the menu of its edition.
+        [Fact]
+        public void FramesPageShowsTheMenu()
+        {
+            using (var client = LoggedIn())
+                Assert.Contains("src='menu.aspx?menu=printers'", Get(client, "Frames.aspx"));
+        }
+
+        // Translate lists a locale's strings, the keys past 6000 too, and saves one of them.
+        [Fact]
+        public void TranslateListsAndSavesALocalesStrings()
+        {
+            using (var client = LoggedIn())
+            {
+                Assert.Contains("?Key=10070&mode=form'", Get(client, "translate.aspx?Lang2=12&mode=all"));
+                string saved = Post(client, "translate.aspx", "Key", "9009", "Lang1", "11", "Lang2", "12", "mode", "save",
+                    "Name", "Kennwort " + Stamp, "Desc", "", "save", "Save");
+                Assert.Contains("Saved.", saved);
+                Assert.Contains("Kennwort " + Stamp, Get(client, "translate.aspx?Lang2=12&mode=all"));
+            }
+        }
+
+        // The meter reading's CSV format is one that its report makes.
+        [Fact]
+        public void MeterReadingCsvFormatGivesTheCsv()
+        {
+            using (var client = LoggedIn())
+            {
+                string format = Regex.Match(Get(client, "MeterReading.aspx?mode=Interactive"), "<option value='([^']*)'>Dallavex German CSV").Groups[1].Value;
+                string report = Post(client, "MeterReading.aspx", "mode", "Interactive", "printerGroup", "0", "format", format,
+                    "emailTo", "", "beforeDate", "2099-01-01", "actionShowReport", "Show Report");
+                Assert.Contains("TYPE,MACHINE_NO,METER_TYPE,VALUE,READING_DATE,READING_TYPE", report);
+            }
+        }
+    }
+}
