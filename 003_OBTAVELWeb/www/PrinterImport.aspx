@@ -1,4 +1,5 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.PrinterImport" %>
+<%-- by hand (build/gen-markup.py keeps it): btnUpload runs Upload_ServerClick, a handler named apart from its button --%>
 <form id="frmPrinterImport" runat="server">
 <asp:Panel ID="pnlTable" runat="server" />
 <asp:Label ID="lblAttributes" runat="server" />
@@ -31,7 +32,7 @@
 <asp:CheckBox ID="chkConfigurePrintDevices" runat="server" />
 <asp:Label ID="labelConfigurePrintDevices" runat="server" />
 <input type="submit" id="btnPreview" runat="server" OnServerClick="btnPreview_Click" />
-<input type="submit" id="btnUpload" runat="server" />
+<input type="submit" id="btnUpload" runat="server" OnServerClick="Upload_ServerClick" />
 <asp:LinkButton ID="lnkScheduleDiscovery" runat="server" />
 <asp:Literal ID="LiteralTable" runat="server" />
 </form>
