@@ -1,7 +1,8 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.DevJobLogs" %>
 <%-- by hand (build/gen-markup.py keeps it): the three grids with their data sources (JobLogsDS:
      the list, the totals by user, by printer) and the columns whose places the code counts on
-     (the site first, the cost 13th in the list and 9th in the totals) --%>
+     (the site first, the cost 13th in the list and 9th in the totals); the settings' button runs
+     SaveButton_Click --%>
 <form id="form1" runat="server">
 <asp:ObjectDataSource ID="JobLogsDS" runat="server" TypeName="OBTAVEL.Web.JobLogsDS" SelectMethod="GetJobLogs" EnableCaching="true" CacheKeyDependency="JobLogsDSKey">
 <SelectParameters>
@@ -55,7 +56,7 @@
 <asp:TextBox ID="txtPerPage" runat="server" />
 <asp:Label ID="lblPerSheet" runat="server" />
 <asp:TextBox ID="txtPerSheet" runat="server" />
-<asp:Button ID="Button1" runat="server" />
+<asp:Button ID="Button1" runat="server" Text="Save" OnClick="SaveButton_Click" />
 <asp:Label ID="lblSite" runat="server" />
 <asp:DropDownList ID="rs_id" runat="server" OnSelectedIndexChanged="rs_id_SelectedIndexChanged" />
 <asp:Label ID="lblPrinterDropDown" runat="server" />
