@@ -11,7 +11,10 @@
 - the conditions that the pages check (CheckCondition1: 17 logged on, 18 administrator,
   21 edition "EE"; 266 the accounting tab);
 - the default properties of the printer list (key 755, PsvConfig.DefaultProperties), named by
-  Engine's KEY_ constants.
+  Engine's KEY_ constants;
+- the printer's values with their SNMP OIDs, the key lists that collection and the pages walk,
+  the status codes and a colour-device condition (VARIABLES, GROUPS, STATUS below), and the texts
+  of the labels, buttons and errors that the pages show without a text in the code (TEXTS).
 Usage: python3 build/gen-datadict.py
 """
 import os
@@ -55,10 +58,105 @@ WALKED = [597, 3251, 4385, 4390]
 PROPERTIES = [(450, 'IP Address'), (126, 'Model'), (125, 'Control Panel'), (123, 'Location'),
               (422, 'Contact Name'), (1351, 'Printer Serial Number'), (122, 'Name'), (124, 'Status')]
 
+# The printer's values: variables (KType 3) with their SNMP OID in language 3 (DataDictReader
+# copies it into KeyElement.sOID), the standard objects of MIB-II (RFC 1213), Host Resources
+# (RFC 2790) and the Printer MIB (RFC 3805), and the maker's own where the code states them
+# (OBTAVEL.Common.Oid, PSVCore.Assistant). A variable without an OID takes its value from its
+# variable sub-keys, in their order (PSVPrinter.VarValQC). key: (text, OID, sub-keys, condition,
+# GUI: 18 a table column read by GetNext, the status codes and their texts).
+# Keys that no line of the code numbers take 934x-935x.
+SYS, IF, HR, PRT = '1.3.6.1.2.1.1.', '1.3.6.1.2.1.2.2.1.', '1.3.6.1.2.1.25.3.', '1.3.6.1.2.1.43.'
+OWN = '1.3.6.1.4.1.2001.1.1.1.1.'
+SUPPLY = PRT + '11.1.1.'       # prtMarkerSuppliesEntry: 6 description, 8 maximum, 9 level; .1.<supply>
+COLOUR, MONO = 590, 591        # COND.ColorDevice; not a colour device (DataDictReader keeps ids < 600)
+
+
+def var(text, oid=None, sub=(), cond=0, gui=''):
+    return (text, oid, list(sub), cond, gui)
+
+
+VARIABLES = {
+    122: var('Name', SYS + '5.0'), 123: var('Location', SYS + '6.0'), 422: var('Contact Name', SYS + '4.0'),
+    4426: var('System Name', SYS + '5.0'), 4424: var('System Location', SYS + '6.0'),   # Key.keySysName1 ...
+    4425: var('System Contact', SYS + '4.0'),
+    126: var('Model', sub=[194, 484]), 194: var('Model Name', OWN + '1.3530.0'),
+    484: var('Description', HR + '2.1.3.1'), 481: var('Manufacturer', PRT + '8.2.1.14.1.1'),
+    1351: var('Serial Number', sub=[3425, 2640]), 3425: var('Printer Serial Number', PRT + '5.1.1.17.1'),
+    2640: var('Serial Number', OWN + '11.1.10.45.0'),
+    389: var('MAC Address', IF + '6.1'), 2768: var('MAC Address 2', IF + '6.2'),
+    125: var('Control Panel', OWN + '2.20.0', [9343]), 9343: var('Console Display', PRT + '16.5.1.2.1.1'),
+    1321: var('Status Codes', PRT + '18.1.1.6.1', gui='18'), 1322: var('Status Messages', PRT + '18.1.1.8.1', gui='18'),
+    342: var('Total Pages', sub=[2347]), 2347: var('Total Page Count', PRT + '10.2.1.4.1.1'),
+    2738: var('Color Pages', sub=[1693]), 1693: var('Color Page Count', OWN + '11.1.10.140.0'),
+    2739: var('Mono Pages', sub=[1694, 9344]), 1694: var('Mono Page Count', OWN + '11.1.10.130.0'),
+    9344: var('Mono Page Count', PRT + '10.2.1.4.1.1', cond=MONO),
+    9341: var('Process Colorants', PRT + '10.2.1.6.1.1'),
+    469: var('Black Toner', sub=[1539]), 1539: var('Black Toner Level', SUPPLY + '9.1.1'),
+    466: var('Cyan Toner', SUPPLY + '9.1.2'), 467: var('Magenta Toner', SUPPLY + '9.1.3'),
+    468: var('Yellow Toner', SUPPLY + '9.1.4'),
+    464: var('Belt'), 465: var('Fuser'),      # Printer1 adds them to the supplies' list
+    2685: var('Black Toner Size', SUPPLY + '8.1.1'), 2686: var('Cyan Toner Size', SUPPLY + '8.1.2'),
+    2687: var('Magenta Toner Size', SUPPLY + '8.1.3'), 2688: var('Yellow Toner Size', SUPPLY + '8.1.4'),
+    9042: var('Date Added'),
+    # the tray (prtInputEntry .1.1): Printer1 tells its values by these texts
+    9346: var('Paper Size', PRT + '8.2.1.12.1.1'), 9347: var('Media Type', PRT + '8.2.1.21.1.1'),
+    9348: var('Media Weight', PRT + '8.2.1.20.1.1'), 9349: var('Capacity', PRT + '8.2.1.9.1.1'),
+}
+# PrinterMib's supply rows 1-4 (level, maximum, description), PrinterMib.CalcSuppliesPercents
+for row, (level, top, desc) in enumerate([(5166, 5167, 5184), (5168, 5169, 6230), (5170, 5171, 6231),
+                                          (5172, 5173, 6232)], 1):
+    VARIABLES[level] = var('Supply %d Level' % row, SUPPLY + '9.1.%d' % row)
+    VARIABLES[top] = var('Supply %d Maximum' % row, SUPPLY + '8.1.%d' % row)
+    VARIABLES[desc] = var('Supply %d Description' % row, SUPPLY + '6.1.%d' % row)
+
+# a colour device has more than one colorant (prtMarkerProcessColorants, key 9341)
+CONDITIONS += [(COLOUR, 'Colour device', 10, '1', {'Key': 9341}), (MONO, 'Not a colour device', 5, '', {'Cond1': COLOUR})]
+
+# The key lists that collection and the pages walk: key: (text, sub-keys)
+GROUPS = {
+    116: ('Printer Data', [2210, 2209, 2266, 148, 9340]),     # collection: its groups' keys
+    2210: ('Printer Properties', [1351, 342, 2738, 2739, 122, 123, 422, 389, 481]),   # Printer1's status side
+    2209: ('Printer Details', [484, 9341, 125]),               # Printer1's left side (125 refreshed only)
+    2266: ('Supplies', [469, 466, 467, 468]),                  # Printer1's supply levels
+    258: ('Toners', [466, 467, 468, 469]),                     # TonerChangesReport
+    148: ('Trays', [9345]), 9345: ('Tray 1', [9346, 9347, 9348, 9349]),
+    9340: ('Printer MIB Supplies', [2685, 2686, 2687, 2688, 5184, 5166, 5167, 6230, 5168, 5169,
+                                   6231, 5170, 5171, 6232, 5172, 5173]),
+    9648: ('Model Name', [484]),           # PrinterForm's model OIDs (DDK.ModelName)
+    2095: ('Printer IDs', []),             # sysObjectIDs of printers without the Printer MIB: none
+    2223: ('Discovery Methods', [2217, 829, 2216]),
+    4339: ('Configure Mode', [1073, 4644, 2901, 4315, 4053, 4321, 4666, 4489, 4490, 4505]),
+    9260: ('Alert Codes', []),
+}
+# The status codes (key 597: language 1 the default severity, 0 OK .. 3 error, language 3 the
+# code, DataDictReader.StatusCode2Key): the printers' (PJL) codes that the code names, "-27" not
+# responding (SNMPDataCollect, key 2174); the ones that AlertsFromValues sets carry their key.
+STATUS = [(9350, '10001', 0, 'Ready'), (9351, '10002', 2, 'Offline'), (9352, '10091', 0, 'Ready / power save'),
+          (9353, '40021', 3, 'Door open'), (2174, '-27', 3, 'Not responding'), (2236, '2236', 3, 'MAC address changed')]
+for base, what in [(1641, 'Toner low'), (1645, 'Toner replaced'), (1660, 'Toner empty'), (1652, 'Drum near end of life'),
+                   (1656, 'Drum replaced'), (1664, 'Drum end of life')]:
+    sev = 1 if 'replaced' in what else 2 if 'low' in what or 'near' in what else 3
+    colours = ['Black', 'Cyan', 'Magenta', 'Yellow']
+    for i, c in enumerate(colours):
+        STATUS.append((base + i, str(base + i), sev, c + ' ' + what.lower()))
+# texts (and descriptions) of the keys that the pages show as a label, button or error
+TEXTS = {
+    1227: 'Run Now', 3033: 'Collect status', 3034: 'Collect all data', 3035: 'Process alerts',
+    3570: 'Please select at least one item', 829: ('IP Subnet', 'Discover the printers of an IP subnet: address and mask.'),
+    2216: ('Single Printer', 'Add one printer by its address.'),
+    2217: ('IP Address Range', 'Discover the printers between two addresses.'),
+    2225: 'From Address', 2226: 'To Address', 1171: ('Date', 'Wrong From date format'),
+    1172: ('Date', 'Wrong To date format'), 1468: 'From date is later than To date',
+    1352: 'Asset Number', 4143: 'Printers', 3251: 'Attributes',
+}
+# Printer1 colours a supply's bar by the first word of its description
+TEXTS.update({k: (VARIABLES[k][0], VARIABLES[k][0]) for k in (466, 467, 468, 469)})
+
 
 def words(name):
     name = re.sub(r'^t(?=[A-Z])', '', name)            # tLogin_Retry: a text key
     name = re.sub(r'^_?\d+_?', '', name)                # _4196_Data_Forwaring_Schedule
+    name = re.sub(r'^(VA|MHU|DC)_', '', name)           # VA_Requested: a page's prefix
     name = re.sub(r'(?<=[a-z])(?=[A-Z])', ' ', name)    # PrinterAdd
     return re.sub(r'[_\s]+', ' ', name).strip()
 
@@ -137,6 +235,28 @@ def main():
         key(k, type='3')
     # the status codes that an event may watch (EventAdd reads key 9529 whole): none
     key(9529, sub=',', type='2', gui='0', flags='0', desc=names.get(9529) or 'Event')
+    # the printer's values, the key lists that collection and the pages walk, the status codes
+    strings = {}
+    for k, (text, oid, sub, cond, gui) in VARIABLES.items():
+        key(k, type='3', sub=','.join(map(str, sub)), cond=cond, gui=gui)
+        names[k] = text
+        if oid:
+            strings[(k, 3)] = oid
+    for k, (text, sub) in GROUPS.items():
+        key(k, type='2', sub=','.join(map(str, sub)) or ',')
+        names[k] = names.get(k) or text
+    key(597, type='2', sub=','.join(str(k) for k, _, _, _ in STATUS))
+    for k, code, severity, text in STATUS:
+        key(k)
+        names[k] = text
+        strings[(k, 1)], strings[(k, 3)] = str(severity), code
+    key(3251, sub='1352')      # the attributes: an asset number (KType 7: a value a user enters)
+    key(1352, type='7')
+    key(4143, url='Printers.aspx')
+    descs = {}
+    for k, t in TEXTS.items():
+        key(k)
+        names[k], descs[k] = t if isinstance(t, tuple) else (t, '')
     for k in WALKED:
         if not keys.get(k, {}).get('sub'):
             key(k, sub=',')
@@ -145,8 +265,9 @@ def main():
     out = ['<?xml version="1.0" encoding="utf-8"?>',
            '<!-- Written by build/gen-datadict.py from what the code names (see there). -->',
            '<DataDict>']
-    for cid, name, rel, value in CONDITIONS:
-        out.append('  <Condition ID="%d" Name=%s Relation="%d" Value=%s />' % (cid, quoteattr(name), rel, quoteattr(value)))
+    for cid, name, rel, value, *more in CONDITIONS:
+        extra = ''.join(' %s="%d"' % kv for kv in (more[0] if more else {}).items())
+        out.append('  <Condition ID="%d" Name=%s Relation="%d"%s Value=%s />' % (cid, quoteattr(name), rel, extra, quoteattr(value)))
     for k in sorted(keys):
         d = keys[k]
         attrs = ' ID="%d"' % k
@@ -165,7 +286,10 @@ def main():
         out.append('  <Key%s />' % attrs)
         if d['url']:
             out.append('  <String Key="%d" Language="1" Name=%s />' % (k, quoteattr(d['url'])))
-        out.append('  <String Key="%d" Language="11" Name=%s Desc="" />' % (k, quoteattr(names.get(k, ''))))
+        for lang in (1, 3):
+            if (k, lang) in strings:
+                out.append('  <String Key="%d" Language="%d" Name=%s />' % (k, lang, quoteattr(strings[(k, lang)])))
+        out.append('  <String Key="%d" Language="11" Name=%s Desc=%s />' % (k, quoteattr(names.get(k, '')), quoteattr(descs.get(k, ''))))
     out.append('</DataDict>')
     os.makedirs(os.path.dirname(OUT), exist_ok=True)
     with open(OUT, 'w', encoding='utf-8', newline='\r\n') as f:

@@ -250,7 +250,7 @@ namespace OBTAVEL.Web {
                             }
                         }
                     }
-                    DBSaveVar(datap, iP_ID);
+                    DBSaveVar(datap, p.P_ID);
                 }
 
                 dAddress2PSVPrinter[p.Address] = p;

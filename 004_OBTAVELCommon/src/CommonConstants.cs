@@ -32,11 +32,12 @@ namespace OBTAVEL.Common
 
     /// <summary>
     /// Data dictionary conditions by name: ColorDevice holds for a colour print device. Its number
-    /// is not given in this code; it takes one that no key or condition uses.
+    /// is not given in this code; it takes one that no key or condition uses, below 600 (the
+    /// highest condition id that DataDictReader keeps is 599).
     /// </summary>
     public static class COND
     {
-        public const int ColorDevice = 10061;
+        public const int ColorDevice = 590;
     }
 
     /// <summary> Printer properties stored in VarValue by key: the printer's name (sysName, 122). </summary>

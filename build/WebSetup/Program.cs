@@ -61,6 +61,15 @@ namespace WebSetup
                 }
             }
 
+            // The data dictionary's status codes and printer variables into their tables
+            // (StatusCode, VarKey), as the code's database updates do (DD2DB, Psv4Database.SyncWithDataDict)
+            using (PSVDB pdb = new PSVDB())
+            {
+                DD2DB dd2db = new DD2DB();
+                dd2db.StatusCodes(PsvConfig.datadict, pdb);
+                dd2db.VarKeys(PsvConfig.datadict, pdb);
+            }
+
             // The Config rows that the code makes on first read
             Console.WriteLine("Site: " + PsvConfig.SiteGUID);
             Console.WriteLine("Settings, tables and first rows in place (" + PsvConfig.DbType + ")");
