@@ -3,8 +3,8 @@
 # lays out the install folder run/ (run/www = the web root 003_OBTAVELWeb/www, its bin/ holding
 # the assemblies; run/Data = the data directory, filled from 003_OBTAVELWeb/Data), starts
 # MariaDB (database and user), writes the settings and makes the tables and first rows through
-# the code's own classes (build/WebSetup), then starts fastcgi-mono-server4 behind nginx and
-# prints the address. Stop it with build/web-stop.sh.
+# the code's own classes (build/WebSetup), then starts fastcgi-mono-server4 behind nginx, then
+# the engine (008_PrintSuperVisor), and prints the address. Stop it with build/web-stop.sh.
 # Usage: bash build/web-start.sh            (WEB_PORT, FCGI_PORT, DB_NAME, DB_USER, DB_PASS may be set)
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -69,7 +69,8 @@ SQL
 # 5. Settings (registry values through PsvConfig), tables (DbSchemaUpdator with Psv4Schema) and
 #    first rows. The socket path holds "mysql", by which ObtavelDatabase.GetDbType sees MySql.
 conn="Driver={MariaDB Unicode};Socket=$sock;database=$DB_NAME;User=$DB_USER;Password=$DB_PASS;"
-mono build/WebSetup/bin/WebSetup.exe "$run" "$conn"
+engine="$root/008_PrintSuperVisor/bin/Debug/net48/PrintSuperVisor.exe"
+mono build/WebSetup/bin/WebSetup.exe "$run" "$conn" "http://127.0.0.1:$WEB_PORT" "$engine"
 
 # 6. fastcgi-mono-server4 with the web root, nginx in front of it
 if [ -f "$run/fastcgi.pid" ] && kill -0 "$(cat "$run/fastcgi.pid")" 2>/dev/null; then
@@ -119,4 +120,12 @@ done
 if [ "$code" != 200 ]; then
   echo "The login page answers $code: see run/fastcgi.log, run/Data/PSVWebLog.txt"; exit 1
 fi
+
+# 8. The engine (IPC port PSVEngine, the periodic work) after the web application, logging to
+#    run/engine.log besides its PSVEngineLog.txt in the data directory
+if [ -f "$run/engine.pid" ] && kill -0 "$(cat "$run/engine.pid")" 2>/dev/null; then
+  pid=$(cat "$run/engine.pid"); kill "$pid"; while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
+fi
+(cd "$run" && MONO_IOMAP=all setsid sh -c 'echo $$ > engine.pid; exec mono "$1"' sh "$engine" \
+  >"$run/engine.log" 2>&1 < /dev/null &)
 echo "Web application: ${url}  (log in at ${url}LoginForm.aspx)"

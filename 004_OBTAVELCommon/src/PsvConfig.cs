@@ -748,7 +748,7 @@ namespace OBTAVEL.Common
                 // Nothing is sent when the Engine service is missing or stopped, and any error is
                 // swallowed.
                 if (ServiceControllerExtension.IsInstalled("PrintSuperVision Engine")
-                    && new ServiceController("PrintSuperVision Engine").Status == ServiceControllerStatus.Running)
+                    && ServiceControllerExtension.GetStatus("PrintSuperVision Engine") == ServiceControllerStatus.Running)
                     
                     PSVCore.Remoting.IpcSender.SendMessage("PSVEngine", "ClearCache", (string[])null, null, TimeSpan.FromSeconds(15));
 
@@ -761,7 +761,7 @@ namespace OBTAVEL.Common
         {
             // Unlike ClearEngineCache, this throws when the Engine is missing or not running.
             if (ServiceControllerExtension.IsInstalled("PrintSuperVision Engine")
-                && new ServiceController("PrintSuperVision Engine").Status == ServiceControllerStatus.Running)
+                && ServiceControllerExtension.GetStatus("PrintSuperVision Engine") == ServiceControllerStatus.Running)
 
                 return PSVCore.Remoting.IpcSender.SendMessage(
                                     "PSVEngine", 

@@ -78,6 +78,8 @@ lpSvcName,int dwNumServiceArgs);
         /// </summary>
         public static ServiceController GetService(string name)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)   // the service manager's stand-in
+                return ServiceControllerExtension.IsInstalled(name) ? new ServiceController(name) : null;
             ServiceController[] services = ServiceController.GetServices();
             foreach (ServiceController service in services)
             {
@@ -120,8 +122,8 @@ lpSvcName,int dwNumServiceArgs);
         {
             try
             {
-                ServiceController sc = new ServiceController(servicename);
-                switch (sc.Status)
+                ServiceControllerStatus status = ServiceControllerExtension.GetStatus(servicename);
+                switch (status)
                 {
                     case ServiceControllerStatus.Running:
                         return "Running";
@@ -130,7 +132,7 @@ lpSvcName,int dwNumServiceArgs);
                     case ServiceControllerStatus.Paused:
                         return "Paused";
                     default:
-                        return Enum.GetName(typeof(ServiceControllerStatus), sc.Status);
+                        return Enum.GetName(typeof(ServiceControllerStatus), status);
                 }
             }
             catch

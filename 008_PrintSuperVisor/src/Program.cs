@@ -1,5 +1,5 @@
 using System;
-using System.Threading;
+using System.Net;
 
 using PSVCore;
 using OBTAVEL.Common;
@@ -7,23 +7,19 @@ using OBTAVEL.Common;
 namespace PrintSuperVisor
 {
     /// <summary>
-    /// The service's start: logs to the data directory's engine log and pings the printers every
-    /// 2 minutes, each run with a new Pinging, until the process is stopped.
+    /// The service's start: set up as the web application's start is (engine log in the data
+    /// directory, edition option), trusts the certificates that show no problem (as DPSVUtility does
+    /// for its remote sites), then runs the engine on IPC port PSVEngine until the process is stopped.
     /// </summary>
     static class Program
     {
         static void Main()
         {
             TraceUtil.EnableTrace(PsvConfig.DataDirectory + "\\PSVEngineLog.txt", 1000000);
+            TraceUtil.LogMessage("Version: " + PsvConfig.Version);
             EditionOption.Current = new PSVEditionOption();
-            while (true)
-            {
-                DateTime dtNext = DateTime.Now.AddMinutes(2);
-                new Pinging().PingAll();
-                TimeSpan tsWait = dtNext - DateTime.Now;
-                if (tsWait > TimeSpan.Zero)
-                    Thread.Sleep(tsWait);
-            }
+            ServicePointManager.CertificatePolicy = new PSVTrustCertificatePolicy();
+            new EngineService().Run("PSVEngine");
         }
     }
 }

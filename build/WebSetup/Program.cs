@@ -1,6 +1,6 @@
 // The start's settings step, run by build/web-start.sh: what an installer of the web application
 // leaves behind, done through the code's own setters and classes.
-// Usage: mono WebSetup.exe <install folder> <connection string>
+// Usage: mono WebSetup.exe <install folder> <connection string> [<site address> <engine program>]
 using System;
 using System.Xml;
 using OBTAVEL.Common;
@@ -59,6 +59,17 @@ namespace WebSetup
                     }
                     pdb.db.ExecSqlInsertParams(sp);
                 }
+            }
+
+            // The web application's address, at which the engine requests the scheduled reports,
+            // and the engine as a Windows service's installer leaves it in the registry (the service
+            // manager's stand-in, stubs/ServiceManager, reads it): under the two names the code asks
+            if (args.Length > 3)
+            {
+                PsvConfig.InternalSiteUrl = args[2];
+                foreach (string service in new[] { "PrintSuperVision Engine", ServiceUtil.PSVisor })
+                    using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\" + service))
+                        key.SetValue("ImagePath", args[3]);
             }
 
             // The Config rows that the code makes on first read

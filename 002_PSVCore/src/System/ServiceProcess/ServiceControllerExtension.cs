@@ -223,8 +223,18 @@ namespace System.ServiceProcess
             return true;
         }
 
+        /// <summary> The local service's status; off Windows from the service manager's stand-in. </summary>
+        public static ServiceControllerStatus GetStatus(string serviceName)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return WindowsServiceManager.GetStatus(serviceName);
+            return new ServiceController(serviceName).Status;
+        }
+
         public static bool IsInstalled(string serviceName)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return WindowsServiceManager.IsInstalled(serviceName);
             foreach (ServiceController s in ServiceController.GetServices())
                 if (s.ServiceName == serviceName)
                     return true;
