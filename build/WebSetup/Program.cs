@@ -61,6 +61,15 @@ namespace WebSetup
                 }
             }
 
+            // The data dictionary's status codes and printer variables into their tables
+            // (StatusCode, VarKey), as the code's database updates do (DD2DB, Psv4Database.SyncWithDataDict)
+            using (PSVDB pdb = new PSVDB())
+            {
+                DD2DB dd2db = new DD2DB();
+                dd2db.StatusCodes(PsvConfig.datadict, pdb);
+                dd2db.VarKeys(PsvConfig.datadict, pdb);
+            }
+
             // The web application's address, at which the engine requests the scheduled reports,
             // and the engine as a Windows service's installer leaves it in the registry (the service
             // manager's stand-in, stubs/ServiceManager, reads it): under the two names the code asks
