@@ -476,6 +476,7 @@ namespace OBTAVEL.Common
 
             // Add in things only added in 3.2 or later
             VarResponse.Add2Schema(s); // In 3.2
+            PSVCore.Reporting.Scheduling.Add2Schema(s);   // the reporting tasks that the engine processes (Schedule2)
 
             #region " 3.7 "
             // The tables added below depend on the configured version.
