@@ -176,10 +176,16 @@ namespace PrintSuperVisor
             return TimeSpan.FromMinutes(Math.Max(1, PsvConfig.ReadInt(key, 60)));
         }
 
+        static readonly object collecting = new object();
+
+        /// <summary> One collection at a time: the two cycles poll the same printers. </summary>
         static void Collect(bool data, bool alerts)
         {
-            PSVDataCache.Clear();   // the printers as the web pages left them in the database
-            TraceUtil.LogMessage(SNMPDataCollect.CollectDataAndProcessAlerts(true, data, alerts, false, false, true, null, null));
+            lock (collecting)
+            {
+                PSVDataCache.Clear();   // the printers as the web pages left them in the database
+                TraceUtil.LogMessage(SNMPDataCollect.CollectDataAndProcessAlerts(true, data, alerts, false, false, true, null, null));
+            }
         }
 
         /// <summary> Device job logs of the families that the job-log pages enable (DevJobLogUtility); always when asked. </summary>
