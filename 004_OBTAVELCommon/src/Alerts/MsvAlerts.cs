@@ -43,9 +43,8 @@ namespace OBTAVEL.Common
 
     /// <summary>
     /// Data dictionary keys that the alerts read (Key.SerialNumber, keyVelrotroModelName,
-    /// TotalPages). The other alert code keys have no number anywhere in this code: those are
-    /// unused ones and must equal the data dictionary's own. An event made from status messages
-    /// (EventAdd) has the key 287, which the event pages check.
+    /// TotalPages). The alert code keys have no number
+    /// anywhere in this code: those are unused ones and must equal the data dictionary's own.
     /// </summary>
     public enum PsvKeys
     {
@@ -54,7 +53,7 @@ namespace OBTAVEL.Common
         email = 1259,
         event_log_page_count = 342,
         alert_codes = 9260,
-        alert_status_codes = 287,
+        alert_status_codes = 9261,
         AlertToners = 9262,
         AlertTonersOrange = 9263,
         AlertTonersGreen = 9264
