@@ -69,8 +69,7 @@ SQL
 # 5. Settings (registry values through PsvConfig), tables (DbSchemaUpdator with Psv4Schema) and
 #    first rows. The socket path holds "mysql", by which ObtavelDatabase.GetDbType sees MySql.
 conn="Driver={MariaDB Unicode};Socket=$sock;database=$DB_NAME;User=$DB_USER;Password=$DB_PASS;"
-engine="$root/008_PrintSuperVisor/bin/Debug/net48/PrintSuperVisor.exe"
-mono build/WebSetup/bin/WebSetup.exe "$run" "$conn" "http://127.0.0.1:$WEB_PORT" "$engine"
+mono build/WebSetup/bin/WebSetup.exe "$run" "$conn"
 
 # 6. fastcgi-mono-server4 with the web root, nginx in front of it
 if [ -f "$run/fastcgi.pid" ] && kill -0 "$(cat "$run/fastcgi.pid")" 2>/dev/null; then
@@ -122,7 +121,10 @@ if [ "$code" != 200 ]; then
 fi
 
 # 8. The engine (IPC port PSVEngine, the periodic work) after the web application, logging to
-#    run/engine.log besides its PSVEngineLog.txt in the data directory
+#    run/engine.log besides its PSVEngineLog.txt in the data directory; first its settings: the
+#    web application's address and its program as the service manager (stand-in) knows it
+engine="$root/008_PrintSuperVisor/bin/Debug/net48/PrintSuperVisor.exe"
+mono build/WebSetup/bin/WebSetup.exe --engine "${url%/}" "$engine"
 if [ -f "$run/engine.pid" ] && kill -0 "$(cat "$run/engine.pid")" 2>/dev/null; then
   pid=$(cat "$run/engine.pid"); kill "$pid"; while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
 fi

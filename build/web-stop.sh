@@ -4,13 +4,13 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 run="$(pwd)/run"
-if [ -f "$run/engine.pid" ]; then   # the engine first, by its process id
+if [ -f "$run/nginx/nginx.pid" ]; then
+  nginx -c "$run/nginx/nginx.conf" -s stop 2>/dev/null || kill "$(cat "$run/nginx/nginx.pid")" 2>/dev/null
+fi
+if [ -f "$run/engine.pid" ]; then   # the engine, by its process id
   pid=$(cat "$run/engine.pid")
   kill "$pid" 2>/dev/null && while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
   rm -f "$run/engine.pid"
-fi
-if [ -f "$run/nginx/nginx.pid" ]; then
-  nginx -c "$run/nginx/nginx.conf" -s stop 2>/dev/null || kill "$(cat "$run/nginx/nginx.pid")" 2>/dev/null
 fi
 for p in fastcgi mariadb; do
   if [ -f "$run/$p.pid" ]; then

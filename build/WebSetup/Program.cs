@@ -1,6 +1,7 @@
 // The start's settings step, run by build/web-start.sh: what an installer of the web application
 // leaves behind, done through the code's own setters and classes.
-// Usage: mono WebSetup.exe <install folder> <connection string> [<site address> <engine program>]
+// Usage: mono WebSetup.exe <install folder> <connection string>
+//        mono WebSetup.exe --engine <site address> <engine program>
 using System;
 using System.Xml;
 using OBTAVEL.Common;
@@ -12,6 +13,18 @@ namespace WebSetup
     {
         static int Main(string[] args)
         {
+            if (args[0] == "--engine")
+            {
+                // The web application's address, at which the engine requests the scheduled
+                // reports, and the engine as a Windows service's installer leaves it in the
+                // registry (read by the service manager's stand-in, stubs/ServiceManager) under
+                // the two names that the code asks
+                PsvConfig.InternalSiteUrl = args[1];
+                foreach (string service in new[] { "PrintSuperVision Engine", ServiceUtil.PSVisor })
+                    using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\" + service))
+                        key.SetValue("ImagePath", args[2]);
+                return 0;
+            }
             string installDir = args[0], connection = args[1];
 
             // The install folder (www\ the web root, Data\ the data directory): PsvConfig.TargetDirectory
@@ -68,17 +81,6 @@ namespace WebSetup
                 DD2DB dd2db = new DD2DB();
                 dd2db.StatusCodes(PsvConfig.datadict, pdb);
                 dd2db.VarKeys(PsvConfig.datadict, pdb);
-            }
-
-            // The web application's address, at which the engine requests the scheduled reports,
-            // and the engine as a Windows service's installer leaves it in the registry (the service
-            // manager's stand-in, stubs/ServiceManager, reads it): under the two names the code asks
-            if (args.Length > 3)
-            {
-                PsvConfig.InternalSiteUrl = args[2];
-                foreach (string service in new[] { "PrintSuperVision Engine", ServiceUtil.PSVisor })
-                    using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\" + service))
-                        key.SetValue("ImagePath", args[3]);
             }
 
             // The Config rows that the code makes on first read
