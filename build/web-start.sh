@@ -133,7 +133,7 @@ fi
   >"$run/engine.log" 2>&1 < /dev/null &)
 echo "Web application: ${url}  (log in at ${url}LoginForm.aspx)"
 
-# 8. The agent (009_PSVAgent4s, IPC port PSVAgent4s), posting to the web application: its own
+# 9. The agent (009_PSVAgent4s, IPC port PSVAgent4s), posting to the web application: its own
 #    database beside the web's (its Printer, DirUser and Config tables would clash), its settings
 #    (Mono's registry), SpConfig.xml and print files (Print/) in run/, its log in
 #    run/Data/PSVAgent4sLog.txt; the first start puts its print listener at AGENT_ADDRESS:9100.
