@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Printer stand-in: starts two printers on this machine, each on its own loopback address: a
 # monochrome one (mono.snmprec) and a colour one (colour.snmprec), each answering SNMP v1/v2c
-# (community "public") on <address>:161 through Debian's snmpsim (one snmpsimd a printer), and a
+# (community "public" to read, "private" to write) on <address>:161 through Debian's snmpsim (one
+# snmpsimd a printer; the objects marked writecache take a set, e.g. a new toner level), and a
 # raw print port <address>:9100 (port9100.py) that keeps what it receives in
 # run/printer/<address>.9100. Stop them with stubs/printer/stop.sh.
 # Usage: bash stubs/printer/start.sh [mono address] [colour address]
@@ -17,10 +18,12 @@ mkdir -p "$state"
 i=0
 for data in mono colour; do
   a=${addrs[$i]}; i=$((i + 1))
-  # the community is the data file's name; the simulator runs as nobody and indexes into its cache
+  # a community is a data file's name (a set through either is seen by both); the simulator runs
+  # as nobody and indexes into its cache
   rm -rf "${state:?}/$a"
   mkdir -p "$state/$a/data" "$state/$a/cache"
   cp "$here/$data.snmprec" "$state/$a/data/public.snmprec"
+  cp "$here/$data.snmprec" "$state/$a/data/private.snmprec"
   chown -R nobody:nogroup "$state/$a"
   setsid snmpsimd --v2c-arch --data-dir="$state/$a/data" --cache-dir="$state/$a/cache" \
     --agent-udpv4-endpoint="$a:161" --process-user=nobody --process-group=nogroup \
@@ -38,4 +41,4 @@ for a in "${addrs[@]}"; do
   done
   [ -n "$ok" ] || { echo "printer $a does not answer: see $state/$a/snmpsimd.log"; exit 1; }
 done
-echo "printers: mono ${addrs[0]}, colour ${addrs[1]} (SNMP community public; port 9100 kept in run/printer/<address>.9100)"
+echo "printers: mono ${addrs[0]}, colour ${addrs[1]} (SNMP community public, private to set; port 9100 kept in run/printer/<address>.9100)"
