@@ -156,7 +156,7 @@ TEXTS.update({k: (VARIABLES[k][0], VARIABLES[k][0]) for k in (466, 467, 468, 469
 def words(name):
     name = re.sub(r'^t(?=[A-Z])', '', name)            # tLogin_Retry: a text key
     name = re.sub(r'^_?\d+_?', '', name)                # _4196_Data_Forwaring_Schedule
-    name = re.sub(r'^(VA|MHU|DC)_', '', name)           # VA_Requested: a page's prefix
+    name = re.sub(r'^(VA|MHU|DC|SET)_', '', name)       # VA_Requested: a page's prefix
     name = re.sub(r'(?<=[a-z])(?=[A-Z])', ' ', name)    # PrinterAdd
     return re.sub(r'[_\s]+', ' ', name).strip()
 
@@ -173,7 +173,7 @@ def ddk():
 
 def web_keys():
     texts, pages = {}, {}
-    call = r'(?:StringName1?|StringDesc|GetString1?|KeyString|GetKey|ShowPageHeader\d?|CheckAccessCondition)\s*\(\s*(\d+)'
+    call = r'(?:StringName1?|SN|StringDesc|GetString1?|KeyString|GetKey|ShowPageHeader\d?|CheckAccessCondition)\s*\(\s*(\d+)'
     files = [os.path.join(d, f) for part in PARTS for d, _, fs in os.walk(os.path.join(ROOT, part))
              for f in fs if f.endswith('.cs')]
     for path in sorted(files):
