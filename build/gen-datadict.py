@@ -112,6 +112,9 @@ for row, (level, top, desc) in enumerate([(5166, 5167, 5184), (5168, 5169, 6230)
 # a colour device has more than one colorant (prtMarkerProcessColorants, key 9341)
 CONDITIONS += [(COLOUR, 'Colour device', 10, '1', {'Key': 9341}), (MONO, 'Not a colour device', 5, '', {'Cond1': COLOUR})]
 
+# the collected values that the reports may show besides the properties (key 756)
+REPORTED = [342, 2739, 2738, 469, 466, 467, 468, 389, 481, 484, 1322]
+
 # The key lists that collection and the pages walk: key: (text, sub-keys)
 GROUPS = {
     116: ('Printer Data', [2210, 2209, 2266, 148, 9340]),     # collection: its groups' keys
@@ -127,6 +130,7 @@ GROUPS = {
     2223: ('Discovery Methods', [2217, 829, 2216]),
     4339: ('Configure Mode', [1073, 4644, 2901, 4315, 4053, 4321, 4666, 4489, 4490, 4505]),
     9260: ('Alert Codes', []),
+    2671: ('Tray Page Counts', []),       # collected only for one customer (PsvConfig.CollectTrayPageCounts)
 }
 # The status codes (key 597: language 1 the default severity, 0 OK .. 3 error, language 3 the
 # code, DataDictReader.StatusCode2Key): the printers' (PJL) codes that the code names, "-27" not
@@ -149,6 +153,102 @@ TEXTS = {
     1172: ('Date', 'Wrong To date format'), 1468: 'From date is later than To date',
     1352: 'Asset Number', 4143: 'Printers', 3251: 'Attributes',
 }
+# the pages' other labels, buttons, messages and errors that the code names without a text
+# (key: text, or (text, description) where the page shows the description)
+TEXTS.update({
+    101: 'Maps', 105: 'Maintenance', 127: ('Printer Tree', 'Printers by group'), 195: 'Power Save',
+    196: 'Power Save Timeout', 265: 'Drum', 398: ('User', 'is disabled'),
+    403: ('Please contact your administrator', ''), 424: 'Printer Name', 429: 'Firmware', 430: 'Model',
+    455: ('Alert ID', ''), 474: 'Printer Groups', 714: 'Printers', 778: ('Show Printers', ''),
+    781: ('Groups of this map', ''), 782: ('No map for this group', ''), 783: ('Show Map', 'Please wait'),
+    784: ('The position could not be saved', ''), 786: ('Select the columns of the printer list', ''),
+    794: ('Login', 'Logout'), 796: 'Select a printer', 807: 'Upload Map',
+    813: ('You must enter a name', ''), 814: ('Delete', 'The event can not be deleted: it is in use'),
+    817: 'Succeeded', 856: ('Printer not found', ''), 859: ('Language', 'The language is changed'),
+    1074: 'Maintenance List', 1083: 'Printer Tree', 1144: ('Printers', 'Printers'), 1150: 'Warning',
+    1152: 'deleted', 1163: ('Name', 'Enter a name'), 1164: ('Event', 'Select an event'),
+    1165: ('Printer', 'Select a printer or group'), 1174: 'Show', 1185: ('Logs', ''),
+    1186: ('Logs cleared', 'in the selected range'), 1187: ('seconds', ''),
+    1188: ('Counters', 'Page counters of a printer for a period'), 1190: 'HTML', 1191: 'CSV', 1193: 'Text',
+    1194: 'XML', 1235: 'Comment', 1239: 'Sort', 1258: 'Full Name', 1260: 'Group', 1278: ('Update', ''),
+    1279: ('Data dictionary address', ''), 1280: 'Update', 1285: 'Search', 1286: 'Key words',
+    1287: 'All text', 1288: 'Search results for', 1290: ('Help', 'Show all topics'), 1291: 'Show',
+    1292: 'Related Topics', 1295: 'Help', 1296: 'Contents', 1297: ('Close', ''),
+    1298: 'No help topic found', 1299: 'No help topic found', 1300: 'Please enter a search text',
+    1301: 'Error', 1302: 'Error', 1303: 'No topic found', 1304: 'No topic found', 1314: 'Mask',
+    1317: 'Start Discovery', 1373: ('Clone', 'Copy the settings of a printer to the printers'),
+    1374: ('Clone', 'Select the settings to copy'), 1377: 'Next', 1378: 'No printer selected',
+    1379: 'No answer from', 1380: 'Apply', 1388: ('Source Printer', 'Select the printer to copy from'),
+    1389: 'No settings selected', 1398: ('The supply is in use', ''), 1399: ('The supply could not be saved', ''),
+    1412: 'All', 1455: ('Alerts', 'No alerts defined'), 1462: ('Demo', 'Please install the player'),
+    1480: 'Add Discovery Schedule', 1483: 'No discovery scheduled', 1485: 'Error',
+    1497: 'Welcome', 1562: 'Calendar', 1563: 'Today',
+    1564: 'January', 1565: 'February', 1566: 'March', 1567: 'April', 1568: 'May', 1569: 'June',
+    1570: 'July', 1571: 'August', 1572: 'September', 1573: 'October', 1574: 'November', 1575: 'December',
+    1576: 'Sunday', 1577: 'Monday', 1578: 'Tuesday', 1579: 'Wednesday', 1580: 'Thursday', 1581: 'Friday',
+    1582: 'Saturday', 1584: 'Supply Type', 1587: 'Toner', 1589: 'Percent Used', 1590: 'Change by Date',
+    1591: 'Days Left', 1592: 'Start Value', 1593: 'Current Value', 1594: 'Maximum Value',
+    1597: ('Show red below', 'or less than days'), 1604: 'Data older than days', 1617: 'Help', 1618: 'Help',
+    1638: 'Printers', 1700: 'Default Page', 1701: ('Upload Files', ''), 1702: 'File', 1703: 'Size',
+    1704: 'Date', 1705: 'Delete', 1706: 'Delete File', 1709: 'No file selected', 1710: 'Files sent',
+    1714: 'No printer selected', 1715: 'The file could not be sent', 1716: 'Failed', 1717: 'Total',
+    1718: 'Failed', 1740: 'The e-mail could not be sent', 1750: 'Agent',
+    1781: 'Add Supplies Usage Schedule', 1782: 'No supplies usage report scheduled',
+    1783: 'Scheduled Supplies Usage Reports', 1786: 'Add Pages Per Day Schedule',
+    1787: 'No pages per day report scheduled', 1788: 'Scheduled Pages Per Day Reports',
+    1792: 'Add File Printing Schedule', 1806: 'Next Run', 1823: 'New version available',
+    1828: 'Once', 1829: 'Daily', 1830: 'Weekly', 1832: 'Yearly', 1836: 'Scheduled Discovery',
+    1837: 'Scheduled Data Collection', 1838: 'Supplies Update', 1839: 'Pages Per Day Report',
+    1840: 'Supplies Usage Report', 1841: 'File Printing', 1842: 'Scheduled report attached',
+    1848: 'Error', 1862: 'Empty supplies', 1863: 'Maintenance', 1864: 'Upload Calendar Picture',
+    1865: 'Show in the calendar', 1866: ('Calendar', 'Change the pictures'), 1867: 'Show',
+    1911: 'Calendar options', 1914: 'Every 12 hours', 1916: 'Pictures', 1917: 'Picture width',
+    1918: 'The calendar could not be shown', 2004: 'Please log in', 2006: 'Import',
+    2015: 'Import users from a text file', 2024: 'Add Subgroup', 2094: ('Maps', 'Printer group maps'),
+    2126: ('Help', ''), 2127: 'Help topic not found', 2189: 'Pages per', 2191: 'Week', 2192: 'Month',
+    2198: 'Printer Groups', 2259: 'Please log in to see', 2284: 'Every 6 hours',
+    2285: ('Reports', 'Printer reports'), 2349: 'Discovery settings', 2505: 'Error',
+    2521: ('Test message', 'This is a test message'), 2550: 'Unknown user',
+    2568: 'Access denied', 2575: 'The site has no status', 2576: 'The site is disabled',
+    2577: 'The site does not accept data', 2579: 'The site does not send data',
+    2580: 'The site does not take requests', 2582: 'The signature is not valid',
+    2583: 'The user name could not be decrypted', 2584: 'The password could not be decrypted',
+    2591: 'Unknown site', 2592: 'The site is disabled', 2593: 'The message could not be signed',
+    2594: 'Error:', 2596: 'The data could not be sent', 2597: 'The data could not be read',
+    2598: 'The data could not be saved', 2599: 'The data could not be saved',
+    2600: 'The data could not be saved', 2601: 'The data could not be saved',
+    2602: 'The data could not be read', 2632: 'Print', 2855: 'Color/Mono Page Report',
+    2906: ('Warning', ''), 2907: ('The selected logs will be deleted', ''), 2908: ('Done', ''),
+    2909: 'Access denied', 3045: 'Discovered after', 3046: 'Address', 3047: 'Show also all active addresses',
+    3049: 'Desktop agents send their data to this site', 3355: 'Usage Report Schedule',
+    3382: 'Printer Import', 3383: ('File', 'File path on the server'), 3385: 'Scheduled Usage Reports',
+    3386: 'Add Usage Report Schedule', 3388: 'No usage report scheduled', 3389: 'Usage Report Schedule',
+    3413: 'The file could not be uploaded', 3422: ('Usage Report Feature', 'Turn the usage report on or off'),
+    3493: 'Excel XML', 3495: 'Data', 3496: 'Data by date', 3497: 'Excel', 3498: 'Compact XML',
+    3507: ('The settings are saved', ''), 3511: 'No printers in this group', 3512: 'The file could not be read',
+    3515: 'Print Device changed', 3522: 'Please select a printer', 3531: 'The address is excluded',
+    3532: 'No attributes', 3533: 'Please select a supply type', 3551: 'Please enter a valid e-mail address',
+    3573: 'Scheduled Printer Data Exports', 3574: 'Add Printer Data Export Schedule',
+    3575: 'Printer Data Export Schedule', 3576: 'Scheduled Color/Mono Page Reports',
+    3578: 'Add Color/Mono Page Report Schedule', 3579: 'Color/Mono Page Report Schedule',
+    3603: 'Done', 3605: 'Importing', 3606: 'Serial number', 3607: 'Serial numbers found',
+    3608: 'Lines', 3609: ', found', 3618: 'Error', 3622: 'Test', 3624: 'Custom Web Service',
+    3628: 'MAC address missing', 3629: 'expected MAC address', 3630: 'found MAC address',
+    3631: 'No printer data keys in the data dictionary', 3632: 'Request size: ', 3633: 'Make a backup first',
+    3634: 'Delete', 3638: 'not in', 3639: 'moved to', 3641: 'Done', 3643: 'Error: ',
+    3644: 'moved to group', 3645: 'Error', 3646: 'errors,', 3647: 'corrected', 3649: 'Models pinged only',
+    3651: 'Key saved', 3652: 'Version', 3653: 'Agent', 3654: 'Computer', 3655: 'Last Contact',
+    3657: 'No discovery methods', 3662: 'Filter', 3663: 'File filter', 3664: 'Source', 3665: 'Target',
+    3667: 'Files', 3671: 'Requested from', 3672: 'LPR queue', 3673: 'default print', 3674: 'case sensitive',
+    3743: 'Upload failed', 4314: 'Refresh Status', 4328: 'List', 4329: 'Icons',
+    4475: 'Scheduled Supplies Levels Export', 4476: 'Supplies Levels Export Schedule',
+    4477: 'Supplies Levels Export Schedule', 4478: 'Add Supplies Levels Export Schedule',
+    4479: 'No supplies levels export scheduled', 4480: 'Scheduled Supplies Levels Exports',
+    4634: 'Scheduled Monthly Reports', 4636: 'Add Monthly Report Schedule', 4637: 'Monthly Report',
+    4653: 'FTP', 4664: 'Buffer size (bytes)', 4665: 'Maximum threads', 4820: 'Date', 4821: 'Pages',
+    9013: 'Last sent', 9053: 'Access Key', 160: 'Paper Source', 597: 'Status Codes', 1777: 'Date',
+    2570: 'Fixed dates', 3595: 'Saved', 2671: 'Tray Page Counts',
+})
 # Printer1 colours a supply's bar by the first word of its description
 TEXTS.update({k: (VARIABLES[k][0], VARIABLES[k][0]) for k in (466, 467, 468, 469)})
 
@@ -230,7 +330,8 @@ def main():
     # sub-keys, variables); the other groups whose sub-keys the code walks get an empty list
     # ("," : no sub-key; an absent list is null to DataDictReader)
     # (a group; CustomizeForm reads it whole through Engine.GetKey: description, numbers)
-    key(756, sub=','.join(str(k) for k, _ in PROPERTIES), type='2', gui='0', flags='0', desc='Default Properties')
+    key(756, sub=','.join(str(k) for k, _ in PROPERTIES + [(k, '') for k in REPORTED]), type='2', gui='0',
+        flags='0', desc='Default Properties')
     for k, _ in PROPERTIES:
         key(k, type='3')
     # the status codes that an event may watch (EventAdd reads key 9529 whole): none

@@ -149,7 +149,6 @@ namespace OBTAVEL.Common.Database.Tables
             if (!string.IsNullOrEmpty(strIPAddress))
             {
                 docFieldsForUpdate.SetEq("IPaddres", strIPAddress, DType.String);
-                VarValLog.SaveVarVal(pdb, new VarValLog(iP_ID, 450, strIPAddress, DateTime.Now));
             }
 
             if (iP_ID != 0)     // found
@@ -241,6 +240,10 @@ namespace OBTAVEL.Common.Database.Tables
                     pa2.SaveVarVal(pdb, 4700, iP_ID.ToString(), dtNow);     // 4700 - Upgraded to moved P_ID
                 }
             }
+
+            // the address is kept under the printer's P_ID, which a new printer has only now
+            if (!string.IsNullOrEmpty(strIPAddress))
+                VarValLog.SaveVarVal(pdb, new VarValLog(iP_ID, 450, strIPAddress, DateTime.Now));
 
             p.dtStatusUpdated = dtNow;          // always update this date even if it's the same time as prev.
 
