@@ -248,6 +248,9 @@ TEXTS.update({
     4653: 'FTP', 4664: 'Buffer size (bytes)', 4665: 'Maximum threads', 4820: 'Date', 4821: 'Pages',
     9013: 'Last sent', 9053: 'Access Key', 160: 'Paper Source', 597: 'Status Codes', 1777: 'Date',
     2570: 'Fixed dates', 3595: 'Saved', 2671: 'Tray Page Counts',
+    # the outcomes of saving a printer (Printer.SavePrinter: DDK iDBE_*) that Discovery shows
+    9239: 'Inactive printer reactivated', 9240: 'New printer', 9241: 'New printer at a new address',
+    9242: 'Disabled printer', 9243: 'Printers reinstalled (DHCP)', 9244: 'Address used by another printer',
 })
 # Printer1 colours a supply's bar by the first word of its description
 TEXTS.update({k: (VARIABLES[k][0], VARIABLES[k][0]) for k in (466, 467, 468, 469)})
