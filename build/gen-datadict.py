@@ -64,7 +64,7 @@ PROPERTIES = [(450, 'IP Address'), (126, 'Model'), (125, 'Control Panel'), (123,
 # (OBTAVEL.Common.Oid, PSVCore.Assistant). A variable without an OID takes its value from its
 # variable sub-keys, in their order (PSVPrinter.VarValQC). key: (text, OID, sub-keys, condition,
 # GUI: 18 a table column read by GetNext, the status codes and their texts).
-# Keys that no line of the code numbers take 934x-935x.
+# Keys that no line of the code numbers take 9340, 9341 and 9344-9353.
 SYS, IF, HR, PRT = '1.3.6.1.2.1.1.', '1.3.6.1.2.1.2.2.1.', '1.3.6.1.2.1.25.3.', '1.3.6.1.2.1.43.'
 OWN = '1.3.6.1.4.1.2001.1.1.1.1.'
 SUPPLY = PRT + '11.1.1.'       # prtMarkerSuppliesEntry: 6 description, 8 maximum, 9 level; .1.<supply>
@@ -84,7 +84,8 @@ VARIABLES = {
     1351: var('Serial Number', sub=[3425, 2640]), 3425: var('Printer Serial Number', PRT + '5.1.1.17.1'),
     2640: var('Serial Number', OWN + '11.1.10.45.0'),
     389: var('MAC Address', IF + '6.1'), 2768: var('MAC Address 2', IF + '6.2'),
-    125: var('Control Panel', OWN + '2.20.0', [9343]), 9343: var('Console Display', PRT + '16.5.1.2.1.1'),
+    125: var('Control Panel', OWN + '2.20.0', [4409]),
+    4409: var('Console Display', PRT + '16.5.1.2.1.1'),        # SnmpUtil.QueueGet1: its lines, key 4409
     1321: var('Status Codes', PRT + '18.1.1.6.1', gui='18'), 1322: var('Status Messages', PRT + '18.1.1.8.1', gui='18'),
     342: var('Total Pages', sub=[2347]), 2347: var('Total Page Count', PRT + '10.2.1.4.1.1'),
     2738: var('Color Pages', sub=[1693]), 1693: var('Color Page Count', OWN + '11.1.10.140.0'),
