@@ -48,6 +48,8 @@ namespace OBTAVEL.Web
             var i = 0;
             foreach (var csv in CsvParser.ParseCsvTextToEnumArrays(csvText))
             {
+                if (csv.Length > 0 && csv[0].StartsWith("#"))
+                    continue;   // the notes that ReadCsv's text starts with
                 try
                 {
                     if (i > 0)
