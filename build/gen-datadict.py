@@ -60,10 +60,10 @@ PROPERTIES = [(450, 'IP Address'), (126, 'Model'), (125, 'Control Panel'), (123,
 
 # The printer's values: variables (KType 3) with their SNMP OID in language 3 (DataDictReader
 # copies it into KeyElement.sOID), the standard objects of MIB-II (RFC 1213), Host Resources
-# (RFC 2790) and the Printer MIB (RFC 3805), and the maker's own where the code states them
-# (OBTAVEL.Common.Oid, PSVCore.Assistant). A variable without an OID takes its value from its
-# variable sub-keys, in their order (PSVPrinter.VarValQC). key: (text, OID, sub-keys, condition,
-# GUI: 18 a table column read by GetNext, the status codes and their texts).
+# (RFC 2790), the Printer MIB (RFC 3805) and ENTITY-MIB (RFC 6933), and the maker's own where
+# the code states them (OBTAVEL.Common.Oid, PSVCore.Assistant). A variable without an OID takes
+# its value from its variable sub-keys, in their order (PSVPrinter.VarValQC). key: (text, OID,
+# sub-keys, condition, GUI: 18 a table column read by GetNext, the status codes and their texts).
 # Keys that no line of the code numbers take 9340, 9341 and 9344-9353.
 SYS, IF, HR, PRT = '1.3.6.1.2.1.1.', '1.3.6.1.2.1.2.2.1.', '1.3.6.1.2.1.25.3.', '1.3.6.1.2.1.43.'
 OWN = '1.3.6.1.4.1.2001.1.1.1.1.'
@@ -84,6 +84,7 @@ VARIABLES = {
     1351: var('Serial Number', sub=[3425, 2640]), 3425: var('Printer Serial Number', PRT + '5.1.1.17.1'),
     2640: var('Serial Number', OWN + '11.1.10.45.0'),
     389: var('MAC Address', IF + '6.1'), 2768: var('MAC Address 2', IF + '6.2'),
+    2641: var('Asset Number', '1.3.6.1.2.1.47.1.1.1.1.15.1'),     # Key.keyAssetNumber: entPhysicalAssetID
     125: var('Control Panel', OWN + '2.20.0', [4409]),
     4409: var('Console Display', PRT + '16.5.1.2.1.1'),        # SnmpUtil.QueueGet1: its lines, key 4409
     1321: var('Status Codes', PRT + '18.1.1.6.1', gui='18'), 1322: var('Status Messages', PRT + '18.1.1.8.1', gui='18'),

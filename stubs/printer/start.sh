@@ -25,7 +25,7 @@ for data in mono colour; do
   cp "$here/$data.snmprec" "$state/$a/data/public.snmprec"
   cp "$here/$data.snmprec" "$state/$a/data/private.snmprec"
   chown -R nobody:nogroup "$state/$a"
-  setsid snmpsimd --v2c-arch --data-dir="$state/$a/data" --cache-dir="$state/$a/cache" \
+  setsid snmpsimd --data-dir="$state/$a/data" --cache-dir="$state/$a/cache" \
     --agent-udpv4-endpoint="$a:161" --process-user=nobody --process-group=nogroup \
     --logging-method=file:"$state/$a/snmpsimd.log" </dev/null >/dev/null 2>&1 &
   echo $! > "$state/$a.snmp.pid"
