@@ -159,7 +159,7 @@ namespace nsoftware.IPWorks
 
         public static byte[] EncodeOid(string oid)
         {
-            string[] parts = oid.Trim().TrimStart('.').Split('.');
+            string[] parts = oid.Trim().Trim('.').Split('.');   // a caller walks a column by its prefix ("...2.1.")
             if (parts.Length < 2) throw new IPWorksException(ErrCodes.BadOid, "Invalid OID: " + oid);
             List<ulong> arcs = new List<ulong>();
             foreach (string p in parts) arcs.Add(ulong.Parse(p, CultureInfo.InvariantCulture));
