@@ -81,7 +81,7 @@ VARIABLES = {
     4425: var('System Contact', SYS + '4.0'),
     126: var('Model', sub=[194, 484]), 194: var('Model Name', OWN + '1.3530.0'),
     484: var('Description', HR + '2.1.3.1'), 481: var('Manufacturer', PRT + '8.2.1.14.1.1'),
-    1351: var('Serial Number', sub=[3425, 2640]), 3425: var('Printer Serial Number', PRT + '5.1.1.17.1'),
+    1351: var('Printer Serial Number', sub=[3425, 2640]), 3425: var('Printer MIB Serial Number', PRT + '5.1.1.17.1'),
     2640: var('Serial Number', OWN + '11.1.10.45.0'),
     389: var('MAC Address', IF + '6.1'), 2768: var('MAC Address 2', IF + '6.2'),
     2641: var('Asset Number', '1.3.6.1.2.1.47.1.1.1.1.15.1'),     # Key.keyAssetNumber: entPhysicalAssetID
