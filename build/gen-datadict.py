@@ -250,6 +250,13 @@ TEXTS.update({
     4653: 'FTP', 4664: 'Buffer size (bytes)', 4665: 'Maximum threads', 4820: 'Date', 4821: 'Pages',
     9013: 'Last sent', 9053: 'Access Key', 160: 'Paper Source', 597: 'Status Codes', 1777: 'Date',
     2570: 'Fixed dates', 3595: 'Saved', 2671: 'Tray Page Counts',
+    # MenuItems' keys (PasswordForm's errors, the supply pages' labels)
+    1244: 'Old Password', 1245: 'New Password', 1247: 'Save', 1248: 'The new password cannot be blank',
+    1249: 'The new password must have at least 6 characters', 1250: 'The new passwords are different',
+    1251: 'The account is disabled', 1252: 'The old password is not correct',
+    1253: 'The password is changed', 2544: 'List the models', 2545: 'List the supplies',
+    2546: 'List all supplies', 2547: 'Find the supplies of a model', 2552: 'Supply source',
+    2560: 'Print', 2562: 'Supply source', 2563: 'Default', 2564: 'No supply', 2566: 'Preview',
     # the outcomes of saving a printer (Printer.SavePrinter: DDK iDBE_*) that Discovery shows
     9239: 'Inactive printer reactivated', 9240: 'New printer', 9241: 'New printer at a new address',
     9242: 'Disabled printer', 9243: 'Printers reinstalled (DHCP)', 9244: 'Address used by another printer',
