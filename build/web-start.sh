@@ -129,8 +129,8 @@ mono build/WebSetup/bin/WebSetup.exe --engine "${url%/}" "$engine"
 if [ -f "$run/engine.pid" ] && kill -0 "$(cat "$run/engine.pid")" 2>/dev/null; then
   pid=$(cat "$run/engine.pid"); kill "$pid"; while kill -0 "$pid" 2>/dev/null; do sleep 0.5; done
 fi
-(cd "$run" && MONO_IOMAP=all setsid sh -c 'echo $$ > engine.pid; exec mono "$1"' sh "$engine" \
-  >"$run/engine.log" 2>&1 < /dev/null &)
+(cd "$run" && MONO_IOMAP=all setsid sh -c 'echo $$ > engine.pid; exec mono "$1"' sh "$engine" &) \
+  >"$run/engine.log" 2>&1 < /dev/null
 echo "Web application: ${url}  (log in at ${url}LoginForm.aspx)"
 
 # 9. The agent (009_PSVAgent4s, IPC port PSVAgent4s), posting to the web application: its own

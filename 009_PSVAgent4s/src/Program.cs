@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Xml;
@@ -52,7 +53,11 @@ namespace PSVAgent4s
             if (!SpConfigXml.EnumPrintListeners().Any())
                 SpConfigXml.SavePrintListener(args[3], "9100", "", "");
             TraceUtil.TryLog(delegate { TraceUtil.LogMessage(SpConfigXml.UpdatePrintDevicesFromServer()); });
-            SpManager.Start(null, PrintDevices(), out _);
+            // a printer that does not answer (or whose name does not resolve) leaves the list empty
+            // until the next refresh, as the periodic refresh below does
+            SPPrintDeviceInfo devices = new SPPrintDeviceInfo(new Dictionary<string, SpConfigXml.PrintDevice>());
+            TraceUtil.TryLog(delegate { devices = PrintDevices(); });
+            SpManager.Start(null, devices, out _);
             // its print service listener takes this machine's address (LocalHostAddress): not at
             // port 9100, which a printer on this machine answers
             new SpListeners { serverPort = SpListeners.serverPortMin + 1 }.EnsureListenerIsRunning();

@@ -56,8 +56,12 @@ namespace nsoftware.IPWorks
             IPAddress ip;
             if (string.IsNullOrEmpty(host)) throw new IPWorksException(ErrCodes.BadHost, "RemoteHost is not set");
             if (IPAddress.TryParse(host, out ip)) return ip;
-            foreach (IPAddress a in Dns.GetHostAddresses(host))
-                if (a.AddressFamily == AddressFamily.InterNetwork) return a;
+            try
+            {
+                foreach (IPAddress a in Dns.GetHostAddresses(host))
+                    if (a.AddressFamily == AddressFamily.InterNetwork) return a;
+            }
+            catch (SocketException) { }
             throw new IPWorksException(ErrCodes.BadHost, "Cannot resolve host " + host);
         }
 
