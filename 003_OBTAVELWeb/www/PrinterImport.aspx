@@ -1,5 +1,6 @@
 <%@ Page Language="C#" Inherits="OBTAVEL.Web.PrinterImport" %>
-<%-- by hand (build/gen-markup.py keeps it): btnUpload runs Upload_ServerClick, a handler named apart from its button --%>
+<%-- by hand (build/gen-markup.py keeps it): btnUpload runs Upload_ServerClick, a handler named apart from its button;
+     Interactive and Scheduled are one choice (GroupName) that shows its fields when made --%>
 <form id="frmPrinterImport" runat="server">
 <asp:Panel ID="pnlTable" runat="server" />
 <asp:Label ID="lblAttributes" runat="server" />
@@ -13,8 +14,8 @@
 <asp:Label ID="Label7" runat="server" />
 <asp:Label ID="lblNote" runat="server" />
 <asp:Label ID="lblDesc" runat="server" />
-<asp:RadioButton ID="RadInteractive" runat="server" OnCheckedChanged="RadInteractive_CheckedChanged" />
-<asp:RadioButton ID="RadScheduled" runat="server" OnCheckedChanged="RadScheduled_CheckedChanged" />
+<asp:RadioButton ID="RadInteractive" runat="server" GroupName="ImportMode" AutoPostBack="true" OnCheckedChanged="RadInteractive_CheckedChanged" />
+<asp:RadioButton ID="RadScheduled" runat="server" GroupName="ImportMode" AutoPostBack="true" OnCheckedChanged="RadScheduled_CheckedChanged" />
 <asp:Label ID="lblFilePath1" runat="server" />
 <input type="text" id="txtFilePath" runat="server" />
 <input type="file" id="MyFile" runat="server" />

@@ -97,7 +97,7 @@ namespace Tests.Web
                 string page = web.Get("PrinterImport.aspx");
                 var fields = new Dictionary<string, string>
                 {
-                    { "RadInteractive", "RadInteractive" }, { "group", "0" }, { "format", "utf-8" },
+                    { "ImportMode", "RadInteractive" }, { "group", "0" }, { "format", "utf-8" },
                     { "cboDelimiter", Regex.Match(page, "name=\"cboDelimiter\"[^>]*>\\s*<option value=\"([^\"]*)\"").Groups[1].Value },
                     { "btnPreview", Value(page, "btnPreview") },
                 };
@@ -109,6 +109,37 @@ namespace Tests.Web
                 fields["btnUpload"] = Value(preview, "btnUpload");
                 string import = web.PostBack("PrinterImport.aspx", preview, fields, Tuple.Create("MyFile", "", new byte[0]));
                 Assert.Contains(" &nbsp; " + file, import);   // ProcessInput: import started, file ...
+            }
+        }
+
+        // PrinterImport: Scheduled is chosen in the same choice as Interactive (its click posts the
+        // page back), which then takes the file's path on the server and saves it for the scheduled
+        // discovery; a path to no file is refused.
+        [Fact]
+        public void ScheduledImportSavesItsFilePath()
+        {
+            string csv = Path.Combine(Path.GetTempPath(), "import" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".csv");
+            File.WriteAllText(csv, "Address\r\n127.0.0.1\r\n");
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            try
+            {
+                string page = web.Get("PrinterImport.aspx");
+                Assert.Contains("name=\"ImportMode\" value=\"RadScheduled\"", page);
+                var fields = new Dictionary<string, string> { { "__EVENTTARGET", "RadScheduled" }, { "ImportMode", "RadScheduled" }, { "group", "0" }, { "format", "utf-8" } };
+                page = web.PostBack("PrinterImport.aspx", page, fields, Tuple.Create("MyFile", "", new byte[0]));
+                fields["__EVENTTARGET"] = "";
+                fields["btnUpload"] = Value(page, "btnUpload");
+                fields["txtFilePath"] = csv + ".none";
+                Assert.Contains("File does not exist", web.PostBack("PrinterImport.aspx", page, fields));
+                fields["txtFilePath"] = csv;
+                web.PostBack("PrinterImport.aspx", page, fields);
+                Assert.Equal(csv, db.ExecSqlScalar("SELECT [Value] FROM [Config] WHERE [Key] = 4433"));
+            }
+            finally
+            {
+                db.ExecSql("DELETE FROM [Config] WHERE [Key] = 4433");
+                File.Delete(csv);
             }
         }
 
