@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -74,6 +75,43 @@ namespace Tests.Web
                 using (ObtavelDatabase db = EditionOption.Current.GetPsvDatabase())
                     db.DotSql.Delete.Tbl("Printer").Where.Fld("P_ID").EQ.Val(p.P_ID).Exec();
                 client.GetAsync("ClearCache.aspx?ClearPSVDataForRefresh=1").Wait();
+            }
+        }
+
+        // ConfigMFP.aspx, for a browser of the device's subnet: an MB470's fax book, kept by its PJL on
+        // port 9100 (stubs/MfpDevice/pjl_device.py), is set through the page's form and read back.
+        [Fact]
+        public void FaxBookIsSetOnTheDeviceAndReadBack()
+        {
+            const string Mfp = "127.0.0.198";
+            string data = Path.Combine(Path.GetTempPath(), "mfp" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "MfpDevice", "pjl_device.py");
+            using (var device = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + Mfp + " MB470 \"" + data + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                device.StandardOutput.ReadLine();   // listening
+                int p_id = db.GetNextID("Printer", "P_ID");
+                db.Insert("Printer", "P_ID", p_id, "Type", 0, "Status", 0, "RS_ID", 0, "Address", Mfp, "IPaddres", Mfp, "Model", "MB470", "Name", "fax test").Exec();
+                try
+                {
+                    web.Get("Reports.aspx?action=ClearCache");
+                    var form = new Dictionary<string, string> { { "P_ID", p_id.ToString() }, { "configForm", "fax" }, { "cmdGet", "Get" } };
+                    Assert.DoesNotContain("0123456789", web.Post("ConfigMFP.aspx", form));
+                    form["Fax_Phone_Numbers"] = "EntryNumber,Name,FaxNumber\r\n001,Office,0123456789";
+                    form["cmdSet"] = "Set Device";
+                    web.Post("ConfigMFP.aspx", form);
+                    form.Remove("Fax_Phone_Numbers");
+                    form.Remove("cmdSet");
+                    Assert.Contains("001,Office,0123456789</textarea>", web.Post("ConfigMFP.aspx", form));
+                }
+                finally
+                {
+                    device.Kill();
+                    db.ExecSql("DELETE FROM [Printer] WHERE P_ID = " + p_id);
+                    web.Get("Reports.aspx?action=ClearCache");
+                    Directory.Delete(data, true);
+                }
             }
         }
 
