@@ -332,18 +332,20 @@ namespace OBTAVEL.Common
             {
                 if (alert.iBasedOn == 0)
                 {
-                    pdb.GetReader("select [Name],[Key],[Value],[Status] from [Event] where [E_ID]=" + alert.iE_ID);
+                    pdb.GetReader("select [Name],[Key],[Value],[Status],[Type] from [Event] where [E_ID]=" + alert.iE_ID);
                     if (pdb.Read())
                     {
                         alert.iKey = pdb.ReadInt0("Key");
                         alert.sValue = pdb.ReadStrE("Value");
+                        alert.sName = pdb.ReadStrE("Name");
+                        alert.sStatusDescription = pdb.ReadStrE("Status");
+                        if (pdb.ReadInt0("Type") == 1)
+                            ReadEventGroup(alert);
                         // An event keyed on alert_status_codes carries its own comma lists of
                         // codes and descriptions. Blank entries are dropped, so "12,,13 " yields
                         // the codes 12 and 13.
                         if (alert.iKey == (int)PsvKeys.alert_status_codes)
                         {
-                            alert.sName = pdb.ReadStrE("Name");
-                            alert.sStatusDescription = pdb.ReadStrE("Status");
                             alert.dStatusDescription = new Dictionary<string, int>();
                             alert.dStatusCodes = new Dictionary<string, int>();
                             // alert.sValue comes from ReadStrE, the same reader used for strings
@@ -464,6 +466,22 @@ namespace OBTAVEL.Common
                 }
             }
             w("# Alerts configuration locaded from database #");
+        }
+
+        /// <summary>
+        /// An event group (EventForm, EventGroupForm) is matched as one event from status
+        /// messages that holds the status codes and messages of its member events.
+        /// </summary>
+        private void ReadEventGroup(PSVAlert alert)
+        {
+            alert.iKey = (int)PsvKeys.alert_status_codes;
+            PsvDatabase.SqlParams sp = new PsvDatabase.SqlParams(pdb);
+            pdb.GetReaderParams("select [Event].[Value],[Event].[Status] from [Event] inner join [EventGroup] on [EventGroup].[E_ID] = [Event].[E_ID] where [EventGroup].[ParentE_ID]=" + sp.NewParam(alert.iE_ID, DType.Int), sp);
+            while (pdb.Read())
+            {
+                alert.sValue += "," + pdb.ReadStrE("Value");
+                alert.sStatusDescription += "," + pdb.ReadStrE("Status");
+            }
         }
 
         /// <summary>
@@ -1284,7 +1302,9 @@ namespace OBTAVEL.Common
 
                 if (pa.iAlertType == (int)MsvAlerts.Types.Email)
                 {
-                    if (pa.iFormat == (int)MsvAlerts.Formats.Details)
+                    // a status alert has no matched keys: its details go into the combined e-mail,
+                    // as in the processing without the event log
+                    if (pa.iFormat == (int)MsvAlerts.Formats.Details && lstKeysMatched != null)
                     {
                         iCountEmail += SendEmails_PrinterAlertEvents(pa, p, lstKeysMatched, lstVarVals100Matched, aNewCodes, dEventKey2AlertEventLog);
                     }
@@ -1950,6 +1970,7 @@ namespace OBTAVEL.Common
                         if (pa.iBasedOn == (int)MsvAlerts.BasedOnOptions.StatusCodeMatching)
                         {
                             w("<br> Status Codes: ");
+                            if (pa.dStatusCodes != null)
                             foreach (string strCode in pa.dStatusCodes.Keys)
                             {
                                 w(strCode + ", ");
