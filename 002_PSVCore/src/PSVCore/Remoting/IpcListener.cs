@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
@@ -33,7 +34,6 @@ namespace PSVCore.Remoting
 
             IDictionary properties = new System.Collections.Hashtable();
             properties["portName"] = portName;
-            properties["name"] = "ipc server";   // Windows' default name, which Stop looks for (Mono names it otherwise)
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)   // a Windows account lookup
                 properties["authorizedGroup"] = SvcAPI.GetName("S-1-1-0");
             properties["exclusiveAddressUse"] = false;
@@ -75,7 +75,8 @@ namespace PSVCore.Remoting
         /// </summary>
         public static void Stop()
         {
-            IpcServerChannel channel = (IpcServerChannel)ChannelServices.GetChannel("ipc server");
+            // Windows names it "ipc server", Mono "unix"
+            IpcServerChannel channel = (IpcServerChannel)ChannelServices.GetChannel("ipc server") ?? ChannelServices.RegisteredChannels.OfType<IpcServerChannel>().FirstOrDefault();
             if (channel != null)
             {
                 foreach (IChannel regchannel in ChannelServices.RegisteredChannels)
