@@ -7,7 +7,8 @@ namespace PSVCore
     /// <summary>
     /// Reads and writes registry values of a root key given by its native handle value
     /// (HKEY_LOCAL_MACHINE is 0x80000002), in the 32-bit, 64-bit or default view, on this machine
-    /// or on a named one. A missing key or value reads as null.
+    /// or on a named one. A missing key or value reads as null, a REG_DWORD as uint (as its callers
+    /// cast it).
     /// </summary>
     public static class RegistryUtility
     {
@@ -53,7 +54,8 @@ namespace PSVCore
             using (RegistryKey baseKey = OpenBaseKey(machineName, hKey, bitVersion))
             using (RegistryKey key = baseKey.OpenSubKey(subKeyPath))
             {
-                return key == null ? null : key.GetValue(valueName);
+                object value = key == null ? null : key.GetValue(valueName);
+                return value is int ? unchecked((uint)(int)value) : value;
             }
         }
 
