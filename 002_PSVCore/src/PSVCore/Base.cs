@@ -467,8 +467,8 @@ namespace PSVCore
         Printer_QuotaMonthlyMono = 9732,
         Printer_QuotaMonthlyScan = 9733,
         Printer_Restart_Key = 9734,
-        Printer_SecurePrintEnabled = 9735,
-        Printer_SecurePrint_FileStorageInterval = 9736,
+        Printer_SecurePrintEnabled = Enable_Secure_Print_In_Agent,
+        Printer_SecurePrint_FileStorageInterval = Print_Files_Storage_Interval,
         Printer_Toolbox = 9737,
         Printer_TotalCounter = 342, // Key.TotalPages
         Printer_WinLogsOn = 9739,
