@@ -14,7 +14,7 @@ namespace PSVAgent4s
     /// server and saved in the agent's database. Any other action, or a failure, answers a status
     /// other than OK.
     /// </summary>
-    static class AgentIpc
+    public static class AgentIpc
     {
         public static void MessageReceived(object sender, IpcMessageReceivedEventArgs e)
         {

@@ -52,6 +52,7 @@ namespace Tests.Core
                     DirUserInfo.Db.Insert(pdb, new DirUserInfo { UserName = user, Status = DirUserInfo.Statuses.Active, Created = DateTime.Now });
                 File.WriteAllText(Path.Combine(dir, "SpConfig.xml"), "<PsvSpConfig><PrintListener address='127.0.0.1' port='" + port
                     + "' actions='' /><PrintDevice address='127.0.0.1' model='MB480' macAddress='00-11-22-33-44-55' /></PsvSpConfig>");
+                SpConfigXml.Load();   // read again when another test read another one first
                 var device = new SpConfigXml.PrintDevice { address = "127.0.0.1", model = "MB480" };
                 printer.Start();
                 Task<byte[]> printed = Task.Run(() =>
