@@ -111,6 +111,22 @@ for row, (level, top, desc) in enumerate([(5166, 5167, 5184), (5168, 5169, 6230)
     VARIABLES[top] = var('Supply %d Maximum' % row, SUPPLY + '8.1.%d' % row)
     VARIABLES[desc] = var('Supply %d Description' % row, SUPPLY + '6.1.%d' % row)
 
+# UsageReportData.PrepareKeys' white and clear supplies: no standard MIB object holds them (the
+# Printer MIB numbers a device's supplies its own way), so each names the standard null identifier
+# zeroDotZero (RFC 2578), which the report asks for and a printer answers with noSuchName
+for k, text in [(5264, 'White Toner'), (5265, 'Clear Toner'), (5266, 'White Drum Count'), (5267, 'Clear Drum Count'),
+                (5268, 'White Drum Max Level'), (5269, 'Clear Drum Max Level'), (5273, 'White Toner Replace Count'),
+                (5274, 'Clear Toner Replace Count'), (5275, 'White Drum Replacement Count'),
+                (5276, 'Clear Drum Replacement Count')]:
+    VARIABLES[k] = var(text, '0.0')
+# the PJL names (language 2) that an assistant's post carries the model and serial under
+# (Assistant.VarList), which pjldata.aspx reads
+PJL = {194: 'ID', 2640: 'PRINTERSERIALNUMBER'}
+# GroupConfig's paper source and Cloning (ConfigX.PaperSource): six trays, each shown by its Desc,
+# with its paper size, media type and media weight (the columns 156, 3620, 3621)
+TRAYS = [(158, 160, 161, 162), (159, 271, 272, 273), (679, 678, 680, 681), (684, 685, 686, 687),
+         (689, 690, 691, 692), (688, 1089, 1090, 1091)]
+
 # a colour device has more than one colorant (prtMarkerProcessColorants, key 9341)
 CONDITIONS += [(COLOUR, 'Colour device', 10, '1', {'Key': 9341}), (MONO, 'Not a colour device', 5, '', {'Cond1': COLOUR})]
 
@@ -131,8 +147,10 @@ GROUPS = {
     2095: ('Printer IDs', []),             # sysObjectIDs of printers without the Printer MIB: none
     2223: ('Discovery Methods', [2217, 829, 2216]),
     4339: ('Configure Mode', [1073, 4644, 2901, 4315, 4053, 4321, 4666, 4489, 4490, 4505]),
-    9260: ('Alert Codes', []),
     2671: ('Tray Page Counts', []),       # collected only for one customer (PsvConfig.CollectTrayPageCounts)
+    # the colour MFP's counters (PX724LMFP: the meter's counters by their offsets, and the sections
+    # that it heads Scan, Print and Fax Counters); no counter is known
+    3426: ('Meter', []), 3427: ('Scan Counters', []), 3428: ('Print Counters', []), 3429: ('Fax Counters', []),
 }
 # The status codes (key 597: language 1 the default severity, 0 OK .. 3 error, language 3 the
 # code, DataDictReader.StatusCode2Key): the printers' (PJL) codes that the code names, "-27" not
@@ -257,6 +275,7 @@ TEXTS.update({
     1253: 'The password is changed', 2544: 'List the models', 2545: 'List the supplies',
     2546: 'List all supplies', 2547: 'Find the supplies of a model', 2552: 'Supply source',
     2560: 'Print', 2562: 'Supply source', 2563: 'Default', 2564: 'No supply', 2566: 'Preview',
+    4649: 'All Users',         # B6300JobLogs' user list
     # the outcomes of saving a printer (Printer.SavePrinter: DDK iDBE_*) that Discovery shows
     9239: 'Inactive printer reactivated', 9240: 'New printer', 9241: 'New printer at a new address',
     9242: 'Disabled printer', 9243: 'Printers reinstalled (DHCP)', 9244: 'Address used by another printer',
@@ -328,14 +347,18 @@ def main():
     def key(k, **kw):
         keys.setdefault(k, {'cond': 0, 'gui': '', 'sub': '', 'url': None}).update(kw)
 
+    # the menus; language 8 is a help id (Help2's topic tree from key 843, "Root", and the page's help)
+    strings = {(843, 8): 'Root'}
     key(843, cond=LOGGED_ON, sub=','.join(str(t) for t, _, _ in TABS))
     names[843] = 'Menu'
     for t, menu, entries in TABS:
         key(t, gui='16', cond=LOGGED_ON, url='intro.aspx?menu=' + menu, sub=','.join(str(k) for k, _ in entries))
         names[t] = ddk_names.get(t) or menu.capitalize()
+        strings[(t, 8)] = 'intro_' + menu
         for k, url in entries:
             key(k, gui='16', cond=ADMIN if menu == 'config' else LOGGED_ON, url=url)
             names[k] = names.get(k) or words(url.split('.')[0])
+            strings[(k, 8)] = url.split('.')[0]
     key(4103, gui='16', cond=ENT)
     key(755, sub=','.join(str(k) for k, _ in PROPERTIES[:6]))
     # the printer properties that can be shown (ConfigureReports, PViews, ExportData: key 756's
@@ -346,10 +369,11 @@ def main():
         flags='0', desc='Default Properties')
     for k, _ in PROPERTIES:
         key(k, type='3')
-    # the status codes that an event may watch (EventAdd reads the alert codes, PsvKeys 9260, whole)
-    key(9260, sub=keys.get(9260, {}).get('sub') or ',', type='2', gui='0', flags='0', desc=names.get(9260) or 'Alert codes')
+    # the status codes that an event may watch (EventAdd reads the alert codes, PsvKeys 9260, whole;
+    # StatusAlerts matches a printer's codes against them): the status codes of 597, same layout
+    key(9260, sub=','.join(str(k) for k, _, _, _ in STATUS), type='2', gui='0', flags='0', desc='Alert codes')
+    names[9260] = names.get(9260) or 'Alert Codes'
     # the printer's values, the key lists that collection and the pages walk, the status codes
-    strings = {}
     for k, (text, oid, sub, cond, gui) in VARIABLES.items():
         key(k, type='3', sub=','.join(map(str, sub)), cond=cond, gui=gui)
         names[k] = text
@@ -358,6 +382,14 @@ def main():
     for k, (text, sub) in GROUPS.items():
         key(k, type='2', sub=','.join(map(str, sub)) or ',')
         names[k] = names.get(k) or text
+    for k, name in PJL.items():
+        strings[(k, 2)] = name
+    for i, (tray, *paper) in enumerate(TRAYS, 1):
+        key(tray, desc='Tray %d' % i)
+        names[tray] = names.get(tray) or 'Tray %d' % i
+        for k, text in zip(paper, ('Paper Size', 'Media Type', 'Media Weight')):
+            key(k)
+            names[k] = names.get(k) or text
     key(597, type='2', sub=','.join(str(k) for k, _, _, _ in STATUS))
     for k, code, severity, text in STATUS:
         key(k)
@@ -373,6 +405,8 @@ def main():
     for k in WALKED:
         if not keys.get(k, {}).get('sub'):
             key(k, sub=',')
+        if keys[k]['sub'] == ',':      # Help2 reads a topic's sub-keys as numbers: an empty list is no topic
+            strings.pop((k, 8), None)
     names[755] = names.get(755) or 'Properties'
 
     out = ['<?xml version="1.0" encoding="utf-8"?>',
@@ -399,7 +433,7 @@ def main():
         out.append('  <Key%s />' % attrs)
         if d['url']:
             out.append('  <String Key="%d" Language="1" Name=%s />' % (k, quoteattr(d['url'])))
-        for lang in (1, 3):
+        for lang in (1, 2, 3, 8):
             if (k, lang) in strings:
                 out.append('  <String Key="%d" Language="%d" Name=%s />' % (k, lang, quoteattr(strings[(k, lang)])))
         out.append('  <String Key="%d" Language="11" Name=%s Desc=%s />' % (k, quoteattr(names.get(k, '')), quoteattr(descs.get(k, ''))))
