@@ -1943,6 +1943,7 @@ namespace OBTAVEL.Web
 
         protected void UnloadAlertsCache()
         {
+            PsvConfig.ClearEngineCache();   // the engine runs the alerts with the settings it has read
         }
 
         protected string SN(int iKey)

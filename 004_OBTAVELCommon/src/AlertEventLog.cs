@@ -10,12 +10,12 @@ namespace OBTAVEL.Common
     public class AlertEventLog : CommonBase
     {
         /// <summary>
-        /// Row Status of a usage alert whose supply change has been checked; the number follows
-        /// AlertEventStatus's (Active 0, Cleared 1, Deleted 2) and is not given in this code.
+        /// Row Status of a usage alert whose supply change is checked on the next match: the row
+        /// still active (a cleared one gives way to a new event).
         /// </summary>
         public enum States
         {
-            Verified = 3
+            Verified = (int)AlertEventStatus.Active
         }
 
         /// <summary>

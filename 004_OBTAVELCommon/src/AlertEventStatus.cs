@@ -10,7 +10,7 @@ namespace OBTAVEL.Common {
         // New is an event still active; Removed, one whose alert was deleted (stored as Deleted).
         New=Active,
         Removed=Deleted,
-        // Acknowledged: seen but not cleared; 3 is AlertEventLog.States.Verified, so it takes 4.
+        // Acknowledged: seen but not cleared.
         Acknowledged=4,
     } 
 }

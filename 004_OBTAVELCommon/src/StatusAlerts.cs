@@ -1003,7 +1003,7 @@ namespace OBTAVEL.Common
             bool asc = !IsTonerKeys(ael.AlertEventKey);
             int? prevReadValue = null;
 
-            // When the key has no subvariables this is empty and the IN list becomes "()".
+            // The key's subvariables, or the key itself when it has none (it holds its values).
             string vKeys = MarchedVarSubkeys(ael.P_ID, ael.AlertEventKey); // e,g. 121,122,123
             pdb.DotSql
                 .Select.All
@@ -1033,7 +1033,7 @@ namespace OBTAVEL.Common
         {
             KeyElement mainKeyElement = PsvConfig.datadict.GetKey(key);
             if (mainKeyElement == null || mainKeyElement.alSubVars == null || mainKeyElement.alSubVars.Count == 0)
-                return string.Empty;  
+                return key.ToString();
             string res = string.Empty;
             PSVPrinter objPrinter = d.GetPrinter(p_id);
             foreach (KeyElement ke in mainKeyElement.alSubVars)

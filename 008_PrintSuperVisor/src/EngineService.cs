@@ -35,9 +35,10 @@ namespace PrintSuperVisor
 
         public EngineService()
         {
-            // SNMP data collection (status and values, then the meter-reading reports) at the polling
-            // interval, status and alerts at the alerts interval: minutes, 60 when not set
-            polling = new Cycle("Data collection", () => Minutes((int)DDK.PollingInterval), () => Collect(true, false));
+            // SNMP data collection (status and values, then the meter-reading reports and the alerts,
+            // whose usage alerts read the values just collected) at the polling interval, status and
+            // alerts at the alerts interval: minutes, 60 when not set
+            polling = new Cycle("Data collection", () => Minutes((int)DDK.PollingInterval), () => Collect(true, true));
             alerts = new Cycle("Alerts", () => Minutes(PsvConfig.iKeyAlertsInterval), () => Collect(false, true));
             pinging = new Cycle("Pinging", () => TimeSpan.FromMinutes(2), () =>
             {

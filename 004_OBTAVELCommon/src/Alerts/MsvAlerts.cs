@@ -18,11 +18,14 @@ namespace OBTAVEL.Common
             UsageAlert = Alert_BasedOn.Usage_1
         }
 
-        /// <summary> One e-mail with the details of all printers, or one e-mail per printer. </summary>
+        /// <summary>
+        /// AlertForm's Format: 1 one e-mail per printer, 2 (offered for usage alerts only) one e-mail
+        /// per matched value; any other (0, the default) one e-mail for all printers.
+        /// </summary>
         public enum Formats
         {
-            Details,
-            Alone
+            Details = 2,
+            Alone = 1
         }
     }
 
