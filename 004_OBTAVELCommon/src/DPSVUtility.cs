@@ -43,7 +43,7 @@ namespace OBTAVEL.Common
 		}
 		void w(string s)
 		{
-			HttpContext.Current.Response.Write(s);
+			HttpContext.Current?.Response.Write(s);   // none when the engine runs a schedule
 		}
 		void wError(Exception ex)
 		{
