@@ -150,7 +150,7 @@ namespace OBTAVEL.Common.Network {
 
 		/// <summary>
 		/// One run: reads printers, sends pings 5 ms apart, waits 15 seconds for replies, then
-		/// logs, saves and disposes the ping objects.
+		/// logs, saves (when enabled) and disposes the ping objects.
 		/// </summary>
 		public void PingAll() {
 			TryCatch(delegate {
@@ -169,7 +169,8 @@ namespace OBTAVEL.Common.Network {
 				// before results are saved.
 				Thread.Sleep(15000);
 				LogResponses();
-				SaveToDb();
+				if (IsEnabled)   // the replies' table (VVI) is there only with the VLI tables
+					SaveToDb();
 				Dispose();
 			});
 		}
