@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using OBTAVEL.Common;
+using OBTAVEL.Web;
+using PSVCore;
+using Xunit;
+
+namespace Tests.Service
+{
+    // The engine's periodic jobs as it runs them, outside the web application, on the database that
+    // build/web-start.sh made (its settings in the registry): a due schedule, the alerts.
+    public class EngineJobsTests
+    {
+        static int ClosedPort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        // A due one-time schedule collecting a remote site's data: the site does not answer, and
+        // the run (no web response to write to) logs that error under the schedule and its site, as
+        // ScheduleLogs.aspx reads it, and the schedule is marked as run.
+        [Fact]
+        public void DueRemoteSiteScheduleLogsTheSitesError()
+        {
+            EditionOption.Current = new PSVEditionOption();
+            using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
+            {
+                int rs = db.GetNextID("RemoteSite", "RS_ID"), sc = db.GetNextID("Schedule", "SC_ID");
+                db.Insert("RemoteSite", "RS_ID", rs, "Name", "test-site", "Status", 0, "Role", 1, "URL_Server", "127.0.0.1",
+                    "URL_PortNumber", ClosedPort(), "URL_VirDir", "", "Protocol", "http", "PublicKey", "").Exec();
+                db.Insert("Schedule", "SC_ID", sc, "Type", 2, "DateTime", DateTime.Now.AddMinutes(-1), "Interval", 0, "ActionID", rs, "EmailTo", 0).Exec();
+                try
+                {
+                    SchedEngine.ProcessSchedules();
+
+                    db.GetReader("SELECT * FROM [ActionLog] WHERE [SC_ID] = " + sc);
+                    Assert.True(db.Read());
+                    Assert.Equal(rs, db.ReadInt0("RS_ID"));
+                    Assert.Equal(-1, db.ReadInt0("Status"));
+                    Assert.Contains("Connect", db.ReadStrE("Message"));
+                    db.GetReader("SELECT * FROM [Schedule] WHERE [SC_ID] = " + sc);
+                    Assert.True(db.Read());
+                    Assert.NotEqual(DateTime.MinValue, db.ReadDt("LastProcessingFinished"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [ActionLog] WHERE [SC_ID] = " + sc);
+                    db.ExecSql("DELETE FROM [Schedule] WHERE [SC_ID] = " + sc);
+                    db.ExecSql("DELETE FROM [RemoteSite] WHERE [RS_ID] = " + rs);
+                }
+            }
+        }
+
+        // A status alert of AlertForm's default format (0) on an event's status message: the
+        // printer showing it goes out in the one e-mail of all printers, to the alert's user.
+        [Fact]
+        public void StatusAlertOfTheDefaultFormatMailsThePrinter()
+        {
+            EditionOption.Current = new PSVEditionOption();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string[] keys = { "670", "671", "2517" };
+            string[] old = Array.ConvertAll(keys, k => PsvConfig.Read(int.Parse(k)));
+            using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
+            {
+                int p = db.GetNextID("Printer", "P_ID"), u = db.GetNextID("User", "U_ID"), e = db.GetNextID("Event", "E_ID"), a = db.GetNextID("Alert", "A_ID");
+                db.Insert("Printer", "P_ID", p, "Type", 0, "Status", 0, "RS_ID", 0, "Address", "alert-test-" + p, "Model", "Test Model", "Name", "test").Exec();
+                db.Insert("User", "U_ID", u, "Type", 0, "Username", "alert-test", "Name", "alert-test", "Email", "ops@example.test").Exec();
+                db.Insert("Event", "E_ID", e, "Type", 0, "Key", 287, "Name", "Door", "Severity", 0, "Status", "door open").Exec();
+                db.Insert("Alert", "A_ID", a, "U_ID", u, "E_ID", e, "P_ID", p, "RS_ID", 0, "Interval", 0, "Format", 0, "AlertType", 0, "BasedOn", 0).Exec();
+                try
+                {
+                    PsvConfig.Save(670, "127.0.0.1");
+                    PsvConfig.Save(671, "psv@example.test");
+                    PsvConfig.Save(2517, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+                    PSVDataCache.Clear();
+                    var d = PSVDataCache.Get();
+                    d.GetPrinter(p).dVarValNew = new Dictionary<int, string> { { 1321, "40021" }, { 1322, "Front door open" } };
+                    Task<string> server = Common.EmailTests.SmtpServer(listener);
+
+                    new StatusAlerts(d, db).ProcessPeriodicalAlerts(false);
+
+                    Assert.True(server.Wait(TimeSpan.FromSeconds(30)));
+                    string mail = server.Result, body = Regex.Replace(Regex.Split(mail, "\r?\n\r?\n")[1], "\\s", "");
+                    Assert.Matches("Subject:.*: Door", mail);   // the alert's name
+                    try { mail += Encoding.UTF8.GetString(Convert.FromBase64String(body)); } catch (FormatException) { }   // a body sent in base64
+                    Assert.Contains("Address: alert-test-" + p, mail);
+                }
+                finally
+                {
+                    listener.Stop();
+                    for (int i = 0; i < keys.Length; i++)
+                        PsvConfig.Save(int.Parse(keys[i]), old[i]);
+                    db.ExecSql("DELETE FROM [AlertEventLog] WHERE [A_ID] = " + a);
+                    db.ExecSql("DELETE FROM [Alert] WHERE [A_ID] = " + a);
+                    db.ExecSql("DELETE FROM [Event] WHERE [E_ID] = " + e);
+                    db.ExecSql("DELETE FROM [User] WHERE [U_ID] = " + u);
+                    db.ExecSql("DELETE FROM [Printer] WHERE [P_ID] = " + p);
+                    PSVDataCache.Clear();
+                }
+            }
+        }
+    }
+}
