@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using OBTAVEL.Common;
 using OBTAVEL.Web;
@@ -75,7 +78,7 @@ namespace Tests.Service
                 int p = db.GetNextID("Printer", "P_ID"), u = db.GetNextID("User", "U_ID"), e = db.GetNextID("Event", "E_ID"), a = db.GetNextID("Alert", "A_ID");
                 db.Insert("Printer", "P_ID", p, "Type", 0, "Status", 0, "RS_ID", 0, "Address", "alert-test-" + p, "Model", "Test Model", "Name", "test").Exec();
                 db.Insert("User", "U_ID", u, "Type", 0, "Username", "alert-test", "Name", "alert-test", "Email", "ops@example.test").Exec();
-                db.Insert("Event", "E_ID", e, "Type", 0, "Key", 287, "Name", "Door", "Severity", 0, "Status", "door open").Exec();
+                db.Insert("Event", "E_ID", e, "Type", 0, "Key", 287, "Name", "Door " + e, "Severity", 0, "Status", "door open").Exec();
                 db.Insert("Alert", "A_ID", a, "U_ID", u, "E_ID", e, "P_ID", p, "RS_ID", 0, "Interval", 0, "Format", 0, "AlertType", 0, "BasedOn", 0).Exec();
                 try
                 {
@@ -85,13 +88,16 @@ namespace Tests.Service
                     PSVDataCache.Clear();
                     var d = PSVDataCache.Get();
                     d.GetPrinter(p).dVarValNew = new Dictionary<int, string> { { 1321, "40021" }, { 1322, "Front door open" } };
-                    Task<string> server = Common.EmailTests.SmtpServer(listener);
+                    var mails = new ConcurrentQueue<string>();   // each mail that the alerts send, until the listener stops
+                    Task.Run(() => { try { while (true) mails.Enqueue(Common.EmailTests.SmtpServer(listener).Result); } catch (AggregateException) { } });
 
                     new StatusAlerts(d, db).ProcessPeriodicalAlerts(false);
 
-                    Assert.True(server.Wait(TimeSpan.FromSeconds(30)));
-                    string mail = server.Result, body = Regex.Replace(Regex.Split(mail, "\r?\n\r?\n")[1], "\\s", "");
-                    Assert.Matches("Subject:.*: Door", mail);   // the alert's name
+                    string mail = null;   // the one of this alert, by its name
+                    for (int i = 0; i < 50 && mail == null; i++, Thread.Sleep(100))
+                        mail = mails.FirstOrDefault(m => Regex.IsMatch(m, "^Subject:.*: Door " + e + "\r?$", RegexOptions.Multiline));
+                    Assert.NotNull(mail);
+                    string body = Regex.Replace(Regex.Split(mail, "\r?\n\r?\n")[1], "\\s", "");
                     try { mail += Encoding.UTF8.GetString(Convert.FromBase64String(body)); } catch (FormatException) { }   // a body sent in base64
                     Assert.Contains("Address: alert-test-" + p, mail);
                 }
