@@ -92,7 +92,7 @@ namespace Tests.Web
             {
                 device.StandardOutput.ReadLine();   // listening
                 int p_id = db.GetNextID("Printer", "P_ID");
-                db.Insert("Printer", "P_ID", p_id, "Type", 0, "Status", 0, "RS_ID", 0, "Address", Mfp, "IPaddres", Mfp, "Model", "MB470", "Name", "fax test").Exec();
+                db.Insert("Printer", "P_ID", p_id, "Type", 0, "Status", 0, "RS_ID", 0, "Address", Mfp, "IPaddres", Mfp, "Protocol", "IP", "MACaddress", "02-00-00-00-01-98", "Model", "MB470", "Name", "fax test").Exec();
                 try
                 {
                     web.Get("Reports.aspx?action=ClearCache");
