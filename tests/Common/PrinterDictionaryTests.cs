@@ -16,15 +16,9 @@ namespace Tests.Common
     [Collection("DataDict")]
     public class PrinterDictionaryTests
     {
-        static readonly string Data = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "003_OBTAVELWeb", "Data"));
-
         static DataDictReader Load()
         {
-            int maxRegion = File.ReadAllLines(Path.Combine(Data, "Regions.txt"))
-                .Where(l => l.Trim() != "").Max(l => int.Parse(l.Split(',')[0]));
-            DataDictReader dd = DataDictReader.GetDataDict();
-            Assert.True(dd.InitXml(Path.Combine(Data, "DataDict.xml"), maxRegion, new Hashtable()));
+            DataDictReader dd = Tests.DataDict.DataDictReaderTests.Load();
             PsvConfig.datadict = dd;
             return dd;
         }

@@ -13,10 +13,10 @@ namespace Tests.DataDict
     [Collection("DataDict")]
     public class DataDictReaderTests
     {
-        static readonly string Data = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+        internal static readonly string Data = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
             "..", "..", "..", "..", "003_OBTAVELWeb", "Data"));
 
-        static DataDictReader Load()
+        internal static DataDictReader Load()
         {
             int maxRegion = File.ReadAllLines(Path.Combine(Data, "Regions.txt"))
                 .Where(l => l.Trim() != "").Max(l => int.Parse(l.Split(',')[0]));
