@@ -14,17 +14,20 @@
   Engine's KEY_ constants;
 - the printer's values with their SNMP OIDs, the key lists that collection and the pages walk,
   the status codes and a colour-device condition (VARIABLES, GROUPS, STATUS below), and the texts
-  of the labels, buttons and errors that the pages show without a text in the code (TEXTS).
+  of the labels, buttons and errors that the pages show without a text in the code (TEXTS);
+- the pages that the code links to by their key (LINKS) and the events' severities (SEVERITIES);
+and Help2's topics, one a help id, into 003_OBTAVELWeb/www/docs/help11.xml.
 Usage: python3 build/gen-datadict.py
 """
 import os
 import re
-from xml.sax.saxutils import quoteattr
+from xml.sax.saxutils import escape, quoteattr
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 WEB = os.path.join(ROOT, '003_OBTAVELWeb', 'src')
 PARTS = ['003_OBTAVELWeb', '004_OBTAVELCommon', '002_PSVCore', '001_OBTAVELDataDict']
 OUT = os.path.join(ROOT, '003_OBTAVELWeb', 'Data', 'DataDict.xml')
+HELP = os.path.join(ROOT, '003_OBTAVELWeb', 'www', 'docs', 'help11.xml')
 
 LOGGED_ON, ADMIN, ENT = 1, 2, 266
 CONDITIONS = [(LOGGED_ON, 'Logged on', 17, ''), (ADMIN, 'Administrator', 18, ''),
@@ -190,7 +193,7 @@ TEXTS.update({
     1165: ('Printer', 'Select a printer or group'), 1174: 'Show', 1185: ('Logs', ''),
     1186: ('Logs cleared', 'in the selected range'), 1187: ('seconds', ''),
     1188: ('Counters', 'Page counters of a printer for a period'), 1190: 'HTML', 1191: 'CSV', 1193: 'Text',
-    1194: 'XML', 1235: 'Comment', 1239: 'Sort', 1258: 'Full Name', 1260: 'Group', 1278: ('Update', ''),
+    1194: 'XML', 1235: 'Comment', 1239: 'Sort', 1258: 'Full Name', 1260: 'Telephone', 1278: ('Update', ''),
     1279: ('Data dictionary address', ''), 1280: 'Update', 1285: 'Search', 1286: 'Key words',
     1287: 'All text', 1288: 'Search results for', 1290: ('Help', 'Show all topics'), 1291: 'Show',
     1292: 'Related Topics', 1295: 'Help', 1296: 'Contents', 1297: ('Close', ''),
@@ -245,7 +248,7 @@ TEXTS.update({
     3386: 'Add Usage Report Schedule', 3388: 'No usage report scheduled', 3389: 'Usage Report Schedule',
     3413: 'The file could not be uploaded', 3422: ('Usage Report Feature', 'Turn the usage report on or off'),
     3493: 'Excel XML', 3495: 'Data', 3496: 'Data by date', 3497: 'Excel', 3498: 'Compact XML',
-    3507: ('The settings are saved', ''), 3511: 'No printers in this group', 3512: 'The file could not be read',
+    3507: ('The settings are changed: please save them first', ''), 3511: 'No printers in this group', 3512: 'The file could not be read',
     3515: 'Print Device changed', 3522: 'Please select a printer', 3531: 'The address is excluded',
     3532: 'No attributes', 3533: 'Please select a supply type', 3551: 'Please enter a valid e-mail address',
     3573: 'Scheduled Printer Data Exports', 3574: 'Add Printer Data Export Schedule',
@@ -279,7 +282,27 @@ TEXTS.update({
     # the outcomes of saving a printer (Printer.SavePrinter: DDK iDBE_*) that Discovery shows
     9239: 'Inactive printer reactivated', 9240: 'New printer', 9241: 'New printer at a new address',
     9242: 'Disabled printer', 9243: 'Printers reinstalled (DHCP)', 9244: 'Address used by another printer',
+    # texts whose comment beside the call is no label (a truncated word, a placeholder, a note)
+    1238: 'Back to the user list', 1256: 'Remove from group', 785: 'Reset to Defaults', 1146: 'Delete',
+    452: 'Remote Sites', 2013: 'Exception on row number', 2631: 'Add a New Record', 1883: 'Supply Purchase',
+    1884: 'Edit Top Search Items', 2543: 'Click', 2884: 'to make this page your start page',
+    2571: 'Last', 2572: 'Days', 2573: 'Weeks', 2574: 'Months', 2585: 'The verification failed',
+    2586: "The site's public key is not downloaded",
+    1181: ('Send Email', 'The test e-mail is sent'),      # EmailConfig shows the description when sent
+    1080: 'Status Monitor', 853: 'Event List',
+    9881: 'Create User', 9883: 'Edit User', 9887: 'A user with this name and domain already exists',
+    9888: 'The user is saved', 9889: 'Only a local user can be edited here',
 })
+# the pages that the code links to by their key (language 1): the password form (key 1079, where
+# PageBase.GetSetupWizardPageList sends an administrator who still has the first password) and
+# AlertList's buttons (the e-mail's properties as EmailConfig opens them, the status monitor,
+# alerts processed now as EmailConfig's button asks)
+LINKS = {1079: 'PasswordForm.aspx', 4628: 'PViews.aspx?View=756', 1080: 'Status.aspx',
+         3698: 'DataAlerts.aspx?status=true&alerts=true'}
+# the events' severities (EventAdd's key 9625, EventForm's key 865): sub-keys whose language 1 is
+# the value that Event.Severity keeps (PSVEvent.PSVEventSeverity, EventList's icons); keys 9381-9383
+# are chosen here
+SEVERITIES = [(9381, '1', 'Information'), (9382, '2', 'Warning'), (9383, '3', 'Error')]
 # Printer1 colours a supply's bar by the first word of its description
 TEXTS.update({k: (VARIABLES[k][0], VARIABLES[k][0]) for k in (466, 467, 468, 469)})
 
@@ -287,9 +310,19 @@ TEXTS.update({k: (VARIABLES[k][0], VARIABLES[k][0]) for k in (466, 467, 468, 469
 def words(name):
     name = re.sub(r'^t(?=[A-Z])', '', name)            # tLogin_Retry: a text key
     name = re.sub(r'^_?\d+_?', '', name)                # _4196_Data_Forwaring_Schedule
-    name = re.sub(r'^(VA|MHU|DC|SET)_', '', name)       # VA_Requested: a page's prefix
+    name = re.sub(r'^(VA|MHU|DC|SET|Common|Web_DirUserEdit(_msg)?)_', '', name)   # VA_Requested: a page's prefix
+    name = re.sub(r'^(\w+)_lc$', lambda m: m.group(1).lower(), name)        # Common_Done_lc: lower case
+    name = re.sub(r'^\w+?_aspx_(\w+_Click_)?', '', name)  # LogonHard_aspx_Severity: the page's name
     name = re.sub(r'(?<=[a-z])(?=[A-Z])', ' ', name)    # PrinterAdd
     return re.sub(r'[_\s]+', ' ', name).strip()
+
+
+def comment_text(s):
+    """A comment's text without its quotes and statement's end ("Text"); ), the key's number
+    (1396 - ;In Stock) or a resource name's parts (L_Help_Text, ${Help_SelectLanguage})."""
+    s = re.sub(r'^\d+\s*-\s*;|^"|"\)?;?$|;$', '', s.strip()).strip()
+    m = re.match(r'^(?:L_|\$\{Help_)(\w+?)(?:_Text)?\}?$', s)
+    return words(m.group(1)) if m else None if s.isdigit() else s
 
 
 def ddk():
@@ -315,7 +348,7 @@ def web_keys():
                 c = re.match(r'\s*/\*\s*"?([^"*]*[^"*\s])"?\s*\*/', line[m.end():]) or \
                     re.search(r'//\s*(.*\S)', line[m.end():])
                 if c and not c.group(1).startswith("@@") and not texts.get(key):
-                    texts[key] = c.group(1).strip()
+                    texts[key] = comment_text(c.group(1))
                 texts.setdefault(key, None)
             p = re.search(r'ShowPageHeader\d?\s*\(\s*(\d+)', line)
             if p and path.startswith(WEB):
@@ -398,6 +431,13 @@ def main():
     key(3251, sub='1352')      # the attributes: an asset number (KType 7: a value a user enters)
     key(1352, type='7')
     key(4143, url='Printers.aspx')
+    for k, url in LINKS.items():
+        key(k, url=url)
+    for k in (9625, 865):
+        key(k, sub=','.join(str(s) for s, _, _ in SEVERITIES), type='2', gui='0', flags='0', desc='Severities')
+    for k, value, text in SEVERITIES:
+        key(k)
+        names[k], strings[(k, 1)] = text, value
     descs = {}
     for k, t in TEXTS.items():
         key(k)
@@ -442,6 +482,19 @@ def main():
     with open(OUT, 'w', encoding='utf-8', newline='\r\n') as f:
         f.write('\n'.join(out) + '\n')
     print('%d keys written into %s' % (len(keys), os.path.relpath(OUT, ROOT)))
+    # Help2's topics: one a help id (language 8), its keywords the menu item's title, its text the
+    # page's description where the dictionary has one, else the title
+    out = ['<?xml version="1.0" encoding="utf-8"?>',
+           '<!-- The English help (Help2.aspx), written by build/gen-datadict.py: one topic div a help id',
+           "     of the data dictionary (language 8), the menu item's title and the page's description. -->",
+           '<html>', '  <body>']
+    for (k, lang), hid in sorted(strings.items()):
+        if lang == 8:
+            out += ['    <div class="topic" id=%s>' % quoteattr(hid),
+                    '      <div class="keywords">%s</div>' % escape(names.get(k, '')),
+                    '      <div class="text">%s</div>' % escape(descs.get(k) or names.get(k, '')), '    </div>']
+    with open(HELP, 'w', encoding='utf-8') as f:
+        f.write('\n'.join(out + ['  </body>', '</html>']) + '\n')
 
 
 if __name__ == '__main__':

@@ -109,8 +109,8 @@ namespace OBTAVEL.DataDict
             {
                 // Arrays are reallocated on every call, so any previously loaded strings and
                 // languages are lost. LoadLanguages and LoadStrings must run after this.
-                seArray = new StringElement[maxKeys, intMaxRegion];
-                leArray = new LanguageElement[intMaxRegion];
+                seArray = new StringElement[maxKeys, intMaxRegion + 1];
+                leArray = new LanguageElement[intMaxRegion + 1];
                 htRegLang = htRegionLang;
                 reader = new XmlTextReader(filename);
                 // Null resolver stops the reader from fetching external DTDs or entities.

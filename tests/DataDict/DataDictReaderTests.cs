@@ -49,10 +49,21 @@ namespace Tests.DataDict
         {
             DataDictReader dd = Load();
 
-            // a language within the table (0..highest region id - 1) with no texts of its own
+            // a language within the table (0..highest region id) with no texts of its own
             Assert.Null(dd.GetStringName(843, 12));
             Assert.Equal("Menu", dd.StringName(843, 12));
             Assert.Equal("Menu", dd.GetString(843, 12).Name);
+        }
+
+        // Spanish, the highest region id of Regions.txt, has its language and takes a text (Translate's save)
+        [Fact]
+        public void HighestRegionIdIsALanguage()
+        {
+            DataDictReader dd = Load();
+
+            Assert.Equal("es", dd.GetLanguage(13).ShortName);
+            Assert.True(dd.SetString(843, 13, "Menú", ""));
+            Assert.Equal("Menú", dd.StringName(843, 13));
         }
     }
 }

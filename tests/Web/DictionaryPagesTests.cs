@@ -20,6 +20,7 @@ namespace Tests.Web
                 string tree = web.Get("Help2.aspx");
                 Assert.Contains("hid=Discovery\">Discovery</a>", tree);
                 Assert.Contains("hid=StatusCodes\">Status Codes</a>", tree);
+                Assert.DoesNotContain("Help topic not found", web.Get("Help2.aspx?hid=Discovery"));
             }
         }
 
@@ -73,6 +74,22 @@ namespace Tests.Web
             }
         }
 
+        // the pages that the code links to by their key (language 1): AlertList's buttons, and the
+        // password form, where the login sends on for its key
+        [Fact]
+        public void KeysLinkToTheirPages()
+        {
+            using (var web = new WebSession())
+            {
+                string page = web.Get("AlertList.aspx");
+                Assert.Contains("<a href='PViews.aspx?View=756'>Select Properties For Email</a>", page);
+                Assert.Contains("<a href='Status.aspx'>Status Monitor</a>", page);
+                Assert.Contains("<a href='DataAlerts.aspx?status=true&alerts=true'>Process Alerts Now</a>", page);
+                Assert.Contains("top.document.location='PasswordForm.aspx'", web.Post("LoginForm.aspx", new Dictionary<string, string>
+                    { { "username", "admin" }, { "password", "password" }, { "submit", "Login" }, { "redir", "1079" }, { "mode", "" } }));
+            }
+        }
+
         // the alert codes (key 9260) are the status codes: a printer's (door open) and a supply's
         // that the collected values set (magenta toner low), which an event may then watch
         [Fact]
@@ -83,6 +100,7 @@ namespace Tests.Web
                 string page = web.Get("EventAdd.aspx");
                 Assert.Contains("name='codes' value='40021'", page);
                 Assert.Contains("name='codes' value='1643'", page);
+                Assert.Contains("<option value='3'>Error</option>", page);     // the severities (key 9625)
             }
         }
     }

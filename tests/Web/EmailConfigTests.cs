@@ -59,7 +59,11 @@ namespace Tests.Web
                     }
 
                     Task<string> server = Common.EmailTests.SmtpServer(listener);
-                    client.PostAsync("EmailConfig.aspx", Form(page, "btnSendEmail", "Send Email")).Wait();
+                    // unsaved changes are not sent: the page asks to save them first
+                    Assert.Contains("please save them first", client.PostAsync("EmailConfig.aspx", Form(page, "txtSubject", "Changed",
+                        "btnSendEmail", "Send Email")).Result.Content.ReadAsStringAsync().Result);
+                    Assert.Contains("The test e-mail is sent", client.PostAsync("EmailConfig.aspx", Form(page,
+                        "btnSendEmail", "Send Email")).Result.Content.ReadAsStringAsync().Result);
                     Assert.True(server.Wait(TimeSpan.FromSeconds(30)));
                     Assert.Contains("<ops@example.test>", server.Result);
                 }

@@ -16,6 +16,7 @@ namespace Tests.Web
             using (var web = new WebSession())
             {
                 Assert.Contains("UserForm.aspx", web.Get("UserList.aspx"));
+                Assert.Contains("<tr><td>Telephone:</td>", web.Get("UserForm.aspx"));   // the field's label (key 1260)
                 var user = new Dictionary<string, string>
                 {
                     { "U_ID", "0" }, { "Username", "op" + tag }, { "Name", "Operator " + tag }, { "Email", tag + "@example.test" },
