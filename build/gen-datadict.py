@@ -79,7 +79,7 @@ VARIABLES = {
     122: var('Name', SYS + '5.0'), 123: var('Location', SYS + '6.0'), 422: var('Contact Name', SYS + '4.0'),
     4426: var('System Name', SYS + '5.0'), 4424: var('System Location', SYS + '6.0'),   # Key.keySysName1 ...
     4425: var('System Contact', SYS + '4.0'),
-    126: var('Model', sub=[194, 484]), 194: var('Model Name', OWN + '1.3530.0'),
+    126: var('Model', sub=[194, 484, 9358, 9359]), 194: var('Model Name', OWN + '1.3530.0'),
     484: var('Description', HR + '2.1.3.1'), 481: var('Manufacturer', PRT + '8.2.1.14.1.1'),
     1351: var('Printer Serial Number', sub=[3425, 2640]), 3425: var('Printer MIB Serial Number', PRT + '5.1.1.17.1'),
     2640: var('Serial Number', OWN + '11.1.10.45.0'),
@@ -103,7 +103,36 @@ VARIABLES = {
     # the tray (prtInputEntry .1.1): Printer1 tells its values by these texts
     9346: var('Paper Size', PRT + '8.2.1.12.1.1'), 9347: var('Media Type', PRT + '8.2.1.21.1.1'),
     9348: var('Media Weight', PRT + '8.2.1.20.1.1'), 9349: var('Capacity', PRT + '8.2.1.9.1.1'),
+    # the printer and network tabs' values besides the ones above
+    9355: var('System Description', SYS + '1.0'), 9356: var('Interface', IF + '2.1'), 9357: var('Interface Type', IF + '3.1'),
+    # the on-line state (0 on line, 1 off line), the maker's object of Assistant.VarList's Online (124)
+    4315: var('Printer Online Status', OWN + '2.30.0'),
+    # the black drum (Assistant.VarList: its count, the counts it is read from, the limit), which
+    # AlertsFromValues reads before it sets the supplies' status codes
+    472: var('Black Drum', OWN + '100.4.1.1.3.0', [332, 336, 2297]), 332: var('Black Drum Count', OWN + '100.4.1.1.3.1'),
+    2297: var('Black Drum Level', SUPPLY + '9.1.8'),
 }
+# the maker's counters that the usage report asks (UsageReportData.PrepareKeys, the OIDs it states)
+# and that its collection writes
+for k, text, oid in [(844, 'Total Page Count', '1.1.1.3.1'), (326, 'Cyan Toner Count', '3.1.1.3.2.0'),
+                     (327, 'Magenta Toner Count', '3.1.1.3.3.0'), (328, 'Yellow Toner Count', '3.1.1.3.4.0'),
+                     (329, 'Black Toner Count', '3.1.1.3.1.0'), (333, 'Cyan Drum Count', '4.1.1.3.2.0'),
+                     (334, 'Magenta Drum Count', '4.1.1.3.3.0'), (335, 'Yellow Drum Count', '4.1.1.3.4.0'),
+                     (336, 'Black Drum Count', '4.1.1.3.1.0'), (1418, 'Cyan Drum Max Level', '4.1.1.4.2'),
+                     (1419, 'Magenta Drum Max Level', '4.1.1.4.3'), (1420, 'Yellow Drum Max Level', '4.1.1.4.4'),
+                     (1417, 'Black Drum Max Level', '4.1.1.4.1'), (340, 'Belt Usage', '5.1.1.3.1'),
+                     (1421, 'Belt Max Level', '5.1.1.4.1'), (341, 'Fuser Count', '6.1.1.3.1.0'),
+                     (1422, 'Fuser Max Level', '6.1.1.4.1'), (3391, 'Black Toner Replacement Count', '3.1.1.7.1'),
+                     (3392, 'Cyan Toner Replacement Count', '3.1.1.7.2'), (3393, 'Magenta Toner Replacement Count', '3.1.1.7.3'),
+                     (3394, 'Yellow Toner Replace Count', '3.1.1.7.4'), (3395, 'Black Drum Replacement Count', '4.1.1.7.1'),
+                     (3396, 'Cyan Drum Replacement Count', '4.1.1.7.2'), (3397, 'Magenta Drum Replacement Count', '4.1.1.7.3'),
+                     (3398, 'Yellow Drum Replacement Count', '4.1.1.7.4'), (3399, 'Belt Replacement Count', '5.1.1.7.1'),
+                     (3400, 'Fuser Replacement Count', '6.1.1.7.1')]:
+    VARIABLES[k] = var(text, OWN + '100.' + oid)
+for k, text, oid in [(3571, 'Equivalent A4/Letter Total Impressions', '8.1'), (4350, 'Equivalent A4/Letter Color Impressions', '6.1'),
+                     (4351, 'Equivalent A4/Letter Mono Impressions', '7.1')]:
+    VARIABLES[k] = var(text, OWN + '11.1.10.170.1.' + oid)
+VARIABLES[9010] = var('Attempted Password')       # PrinterConfig keeps the password it tried (Key.AttemptedPassword)
 # PrinterMib's supply rows 1-4 (level, maximum, description), PrinterMib.CalcSuppliesPercents
 for row, (level, top, desc) in enumerate([(5166, 5167, 5184), (5168, 5169, 6230), (5170, 5171, 6231),
                                           (5172, 5173, 6232)], 1):
@@ -126,6 +155,17 @@ PJL = {194: 'ID', 2640: 'PRINTERSERIALNUMBER'}
 # with its paper size, media type and media weight (the columns 156, 3620, 3621)
 TRAYS = [(158, 160, 161, 162), (159, 271, 272, 273), (679, 678, 680, 681), (684, 685, 686, 687),
          (689, 690, 691, 692), (688, 1089, 1090, 1091)]
+# their values are the tray's row of the Printer MIB's input table (prtInputMediaName,
+# prtInputMediaType, prtInputMediaWeight: .1.<tray>), which the form sets; the choices it offers
+# are the sections of Data/pjl/C9800PJL_variables.txt named by the keys' PJL names (language 2)
+TRAY_VALUES = [('Paper Size', '12', 'PAPER'), ('Media Type', '21', 'MEDIATYPE'), ('Media Weight', '20', 'MEDIAWEIGHT')]
+# condition 141: the models whose paper size the paper source form does not set (PaperSource.CanSetKey,
+# a comma list): none
+CONDITIONS += [(141, 'Paper size not set', 0, '')]
+# the model pictures (DataDictX.ModelPicture: key 126's sub-keys, a picture in img/printers in
+# language 9, the name that a printer's model contains in language 11), with which Printer1 shows
+# the trays: the printer stand-ins' models
+MODELS = {9358: ('Stand-in Mono Laser', 'StandInMono.gif'), 9359: ('Stand-in Colour Laser', 'StandInColour.gif')}
 
 # a colour device has more than one colorant (prtMarkerProcessColorants, key 9341)
 CONDITIONS += [(COLOUR, 'Colour device', 10, '1', {'Key': 9341}), (MONO, 'Not a colour device', 5, '', {'Cond1': COLOUR})]
@@ -138,11 +178,13 @@ GROUPS = {
     116: ('Printer Data', [2210, 2209, 2266, 148, 9340]),     # collection: its groups' keys
     2210: ('Printer Properties', [1351, 342, 2738, 2739, 122, 123, 422, 389, 481]),   # Printer1's status side
     2209: ('Printer Details', [484, 9341, 125]),               # Printer1's left side (125 refreshed only)
-    2266: ('Supplies', [469, 466, 467, 468]),                  # Printer1's supply levels
+    2266: ('Supplies', [469, 466, 467, 468, 472]),             # Printer1's supply levels
     258: ('Toners', [466, 467, 468, 469]),                     # TonerChangesReport
     148: ('Trays', [9345]), 9345: ('Tray 1', [9346, 9347, 9348, 9349]),
     9340: ('Printer MIB Supplies', [2685, 2686, 2687, 2688, 5184, 5166, 5167, 6230, 5168, 5169,
-                                   6231, 5170, 5171, 6232, 5172, 5173]),
+                                   6231, 5170, 5171, 6232, 5172, 5173, 1417]),
+    115: ('Printer', [122, 123, 422, 9355, 484, 481, 3425, 2641, 2347, 9341, 4409]),   # Printer1's printer tab
+    118: ('Network', [450, 389, 2768, 9356, 9357]),                # Printer1's network tab
     9648: ('Model Name', [484]),           # PrinterForm's model OIDs (DDK.ModelName)
     2095: ('Printer IDs', []),             # sysObjectIDs of printers without the Printer MIB: none
     2223: ('Discovery Methods', [2217, 829, 2216]),
@@ -387,9 +429,13 @@ def main():
     for i, (tray, *paper) in enumerate(TRAYS, 1):
         key(tray, desc='Tray %d' % i)
         names[tray] = names.get(tray) or 'Tray %d' % i
-        for k, text in zip(paper, ('Paper Size', 'Media Type', 'Media Weight')):
-            key(k)
+        for k, (text, column, pjl) in zip(paper, TRAY_VALUES):
+            key(k, type='3')
             names[k] = names.get(k) or text
+            strings[(k, 2)], strings[(k, 3)] = pjl, PRT + '8.2.1.%s.1.%d' % (column, i)
+    for k, (text, picture) in MODELS.items():
+        key(k)
+        names[k], strings[(k, 9)] = text, picture
     key(597, type='2', sub=','.join(str(k) for k, _, _, _ in STATUS))
     for k, code, severity, text in STATUS:
         key(k)
@@ -433,7 +479,7 @@ def main():
         out.append('  <Key%s />' % attrs)
         if d['url']:
             out.append('  <String Key="%d" Language="1" Name=%s />' % (k, quoteattr(d['url'])))
-        for lang in (1, 2, 3, 8):
+        for lang in (1, 2, 3, 8, 9):
             if (k, lang) in strings:
                 out.append('  <String Key="%d" Language="%d" Name=%s />' % (k, lang, quoteattr(strings[(k, lang)])))
         out.append('  <String Key="%d" Language="11" Name=%s Desc=%s />' % (k, quoteattr(names.get(k, '')), quoteattr(descs.get(k, ''))))

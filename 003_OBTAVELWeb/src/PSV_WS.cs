@@ -198,7 +198,9 @@ namespace OBTAVEL.Web
 					string name = dd.StringName(key, 11);
 					if (name == "") {
 						KeyElement ke = dd.GetKey(key);
-						if (ke.keEqToVar != null) name = dd.StringName(ke.keEqToVar.iKey, 11);
+						// a key that collection numbered itself (the usage report's counters, negative) is the VarKey table's
+						if (ke == null) name = PSVVarKey.GetAttrName(key);
+						else if (ke.keEqToVar != null) name = dd.StringName(ke.keEqToVar.iKey, 11);
 					}
 					prop.Name = name;
 					prop.Value = pdb.db.ReadStrE("Value");

@@ -333,6 +333,7 @@ namespace OBTAVEL.Web {
                     if (dOid2Key.ContainsKey(s)) {
                         int k = dOid2Key[s];
                         pdb1.InsertVarVal(iP_ID, k, dsnmpData[s].value, Time1);
+                        pdb1.InsertVarLog(iP_ID, k, dsnmpData[s].value, Time1);   // logged as collection logs a new value (the log's start is the printer's added date)
                     }
                 }
             } catch (Exception ex) {

@@ -3,7 +3,7 @@
 # monochrome one (mono.snmprec) and a colour one (colour.snmprec), each answering SNMP v1/v2c
 # (community "public" to read, "private" to write) on <address>:161 through Debian's snmpsim (one
 # snmpsimd a printer; the objects marked writecache take a set, e.g. a new toner level), and a
-# raw print port <address>:9100 (port9100.py) that keeps what it receives in
+# raw print port <address>:9100 (port9100.py) that answers PJL and keeps what it receives in
 # run/printer/<address>.9100. Stop them with stubs/printer/stop.sh.
 # Usage: bash stubs/printer/start.sh [mono address] [colour address]
 #        (or PRINTER_ADDRESSES="<mono> <colour>"; default 127.0.0.10 127.0.0.11; as root, for port 161)

@@ -610,7 +610,7 @@ namespace PSVCore
         VA_Seconds = 9874,
         VA_ShowingCachedValues = 9875,
         VA_ValuesIn = 9876,
-        VendorStatusMsg = 9877,
+        VendorStatusMsg = 1322, // the printers' status messages as collected (prtAlertDescription, key 1322)
         WebAttributes = 9878,
         WebPrinterImport = 9879,
         WebServiceInstructions = 9880,
