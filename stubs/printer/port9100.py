@@ -9,7 +9,8 @@ the text; and the job accounting that ColorControl.aspx sets and reads: "@PJL OK
 JOBACCOUNTID=<id> ATTRIBUTE="<name>=<value> ..."" keeps an account's attributes,
 "@PJL OKIJOBACCOUNTINQUIRE JOBACCOUNTID=<id>" answers them (a line each), "@PJL OKIJOBACCOUNTID
 DELETE=<id>" deletes one. Account 0 of a printer with more than one colorant
-(prtMarkerProcessColorants) starts with COLOR=ON. Each answer ends with a form feed.
+(prtMarkerProcessColorants) starts with COLOR=ON; the job accounting starts off (OKIJOBACCOUNTSYSTEM,
+OKIACCOUNTLOG OFF, OKIJOBACCOUNTSERVERID 0). Each answer ends with a form feed.
 Usage: python3 port9100.py <folder> <address> [<address> ...]   (started by start.sh)
        python3 port9100.py --ask <address>   (start.sh's readiness check: exits 0 when the
        printer's SNMP agent answers a v1 get of prtGeneralReset, 1.3.6.1.2.1.43.5.1.1.3.1)
@@ -93,7 +94,8 @@ def printer_of(folder, address):
             if len(parts) == 3:
                 values[parts[0]] = parts[2]
     colour = values.get('1.3.6.1.2.1.43.10.2.1.6.1.1', '1') not in ('', '1')
-    return {'model': values.get('1.3.6.1.2.1.25.3.2.1.3.1', ''), 'vars': {},
+    return {'model': values.get('1.3.6.1.2.1.25.3.2.1.3.1', ''),
+            'vars': {'OKIJOBACCOUNTSYSTEM': 'OFF', 'OKIACCOUNTLOG': 'OFF', 'OKIJOBACCOUNTSERVERID': '0'},
             'accounts': {'0': {'COLOR': 'ON'} if colour else {}}}
 
 
