@@ -93,6 +93,40 @@ namespace Tests.Common
             }
         }
 
+        // The printer page's Printer and Network tabs (keys 115, 118) ask the OIDs of their values;
+        // a model that the dictionary gives a picture (key 126's sub-keys) is one whose trays it shows.
+        [Fact]
+        public void PrinterAndNetworkTabsReadTheirValuesAndAModelWithAPictureShowsTheTrays()
+        {
+            Load();
+            using (var agent = Printer().Str("1.3.6.1.2.1.2.2.1.2.1", "eth0"))
+            using (var snmpu = new OBTAVEL.Web.SnmpUtil(3))
+            {
+                snmpu.snmp1.RemotePort = agent.Port;
+                var p = new PSVPrinter("127.0.0.1", "IP") { Community = "public" };
+                typeof(PSVPrinter).GetField("_dVarV", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .SetValue(p, new System.Collections.Generic.SortedDictionary<int, PSVPrinter.VarV>());
+                var page = (OBTAVEL.Web.Printer1)FormatterServices.GetUninitializedObject(typeof(OBTAVEL.Web.Printer1));
+                foreach (var f in new[] { Tuple.Create("p", (object)p), Tuple.Create("snmpu", (object)snmpu), Tuple.Create("iRefreshLevel", (object)1) })
+                    typeof(OBTAVEL.Web.Printer1).GetField(f.Item1, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .SetValue(page, f.Item2);
+
+                page.RefreshKey(115);
+                page.RefreshKey(118);
+                snmpu.QueueGetSync("127.0.0.1", "public");
+
+                Assert.Equal("lobby-printer", snmpu.dKey2Value[122]);
+                Assert.Equal("SN-0042", snmpu.dKey2Value[3425]);
+                Assert.Equal("02-50-4E-00-0A-01", snmpu.dKey2Value[389]);
+                Assert.Equal("eth0", snmpu.dKey2Value[9356]);
+                bool fromDictionary;
+                Assert.Equal("img/printers/StandInColour.gif", OBTAVEL.Web.DataDictX.ModelPicture("Stand-in Colour Laser C4", p, out fromDictionary));
+                Assert.True(fromDictionary);
+                OBTAVEL.Web.DataDictX.ModelPicture("Laser M1", p, out fromDictionary);
+                Assert.False(fromDictionary);
+            }
+        }
+
         // Status codes (Printer1's icons, StatusCodes' table) are found by their code, wildcard
         // codes by their prefix; a colour device (ColorControl) has more than one colorant.
         [Fact]

@@ -19,7 +19,7 @@ namespace Tests.Common
             "..", "..", "..", "..", "003_OBTAVELWeb", "Data"));
 
         const string Extra =
-            "<Key ID=\"466\" /><Key ID=\"469\" /><Key ID=\"1417\" />" +
+            "<Key ID=\"466\" /><Key ID=\"469\" />" +
             "<Key ID=\"1660\" /><String Key=\"1660\" Language=\"3\" Name=\"40311\" /><String Key=\"1660\" Language=\"11\" Name=\"Black toner empty\" />" +
             "<Key ID=\"1641\" /><String Key=\"1641\" Language=\"3\" Name=\"40310\" /><String Key=\"1641\" Language=\"11\" Name=\"Black toner low\" />" +
             "<Key ID=\"1652\" /><String Key=\"1652\" Language=\"3\" Name=\"40320\" /><String Key=\"1652\" Language=\"11\" Name=\"Black drum low\" />";
@@ -38,7 +38,8 @@ namespace Tests.Common
         }
 
         // Supplies at or under their limits add their codes after the device's own (cleaned of
-        // negative and non-numeric entries); the drum's share is its use against its maximum.
+        // negative and non-numeric entries); the drum's share is its use (its count as collected,
+        // key 332) against its maximum (1417).
         // Nothing is done until all values are in.
         [Fact]
         public void SuppliesUnderTheirLimitsAddTheirStatusCodes()
@@ -46,7 +47,7 @@ namespace Tests.Common
             LoadDictionary();
             var p = new PSVPrinter("127.0.0.1", "PJL") { MACaddress = "00-1A-4B-0A-FF-01" };
             p.dVarValNew = new Dictionary<int, string> {
-                { 389, "00-1a-4b-0a-ff-01" }, { 469, "1" }, { 472, "85000" }, { 1417, "90000" }, { 1321, "5,-1,x,7" } };
+                { 389, "00-1a-4b-0a-ff-01" }, { 469, "1" }, { 332, "85000" }, { 1417, "90000" }, { 1321, "5,-1,x,7" } };
             var afv = new AlertsFromValues();
 
             afv.UpsateStatusBasedOnValuesForOnePrinter(p);
