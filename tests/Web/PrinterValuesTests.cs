@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using Tests.Common;
@@ -7,8 +8,9 @@ using Xunit;
 namespace Tests.Web
 {
     // A printer's values on the running web application: the web service's GetProperties
-    // (psv.asmx) names every collected key, and a printer added by PrinterForm, the test's own
-    // SNMP agent on 127.0.0.1, has its added date (dashboard) from the log of the values it read.
+    // (psv.asmx) names every collected key; with the test's own SNMP agent on 127.0.0.1, a printer
+    // added by PrinterForm has its added date (dashboard) from the log of the values it read, and
+    // PrinterConfig's Online Status and GroupConfig's paper source read and set its objects.
     public class PrinterValuesTests
     {
         // a usage report counter (844) and a key that the collection numbered itself (negative, VarKey's)
@@ -29,6 +31,59 @@ namespace Tests.Web
                     Assert.DoesNotContain("Error", answer);
                     Assert.Contains("Key=\"844\" Name=\"Total Page Count\" Value=\"1200\"", answer);
                     Assert.Contains("Key=\"-99999\"", answer);
+                }
+                finally { ReportPagesTests.RemovePrinter(db, p_id); }
+            }
+        }
+
+        static int AddPrinter(PSVCore.ObtavelDatabase db)
+        {
+            db.ExecSql("DELETE FROM [Printer] WHERE [Address] = '127.0.0.1'");
+            int p_id = db.GetNextID("Printer", "P_ID");
+            db.Insert("Printer", "P_ID", p_id, "Type", 0, "Status", 0, "RS_ID", 0, "Address", "127.0.0.1", "IPaddres", "127.0.0.1",
+                "Protocol", "IP", "MACaddress", "02-50-4E-00-0D-02", "Model", "Test Model", "Name", "config-test").Exec();
+            return p_id;
+        }
+
+        // the on-line state is the maker's object (0 on line), set to 1 for off line
+        [Fact]
+        public void PrinterConfigShowsAndSetsTheOnlineState()
+        {
+            using (var agent = new SnmpAgent(161))
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                agent.Int("1.3.6.1.4.1.2001.1.1.1.1.2.30.0", 0);
+                int p_id = AddPrinter(db);
+                try
+                {
+                    var form = new Dictionary<string, string> { { "ConfigMode", "4315" } };
+                    Assert.Contains("Printer Online Status: Printer ONLINE", web.Post("PrinterConfig.aspx?P_ID=" + p_id, form));
+                    form["cmdOffline"] = "Set";
+                    Assert.Contains("Printer Online Status: Printer OFFLINE", web.Post("PrinterConfig.aspx?P_ID=" + p_id, form));
+                }
+                finally { ReportPagesTests.RemovePrinter(db, p_id); }
+            }
+        }
+
+        // the choices of Data/pjl/C9800PJL_variables.txt; tray 1's paper size is its prtInputMediaName
+        [Fact]
+        public void PaperSourceOffersChoicesAndAppliesOne()
+        {
+            using (var agent = new SnmpAgent(161))
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                agent.Str("1.3.6.1.2.1.43.8.2.1.12.1.1", "A4");
+                int p_id = AddPrinter(db);
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    Assert.Contains("<select name=key160><option></option><option>A4</option><option>A5</option>",
+                        web.Get("GroupConfig.aspx?template=Oki_Paper_Source&GroupP_ID=0&btnSelectGroup=Select"));
+                    web.Post("GroupConfig.aspx", new Dictionary<string, string> { { "template", "Oki_Paper_Source" }, { "btnApply", "Apply" },
+                        { "P_ID", p_id.ToString() }, { "key160", "LETTER" } });
+                    Assert.Equal("LETTER", agent.Text("1.3.6.1.2.1.43.8.2.1.12.1.1"));
                 }
                 finally { ReportPagesTests.RemovePrinter(db, p_id); }
             }
