@@ -93,7 +93,7 @@ namespace PSVAgent4s
 
         /// <summary>
         /// Posts what AgentData.aspx reads (WinJobLog.GetAgentSiteID, RespondCommands): this
-        /// machine, its print queues, the printed jobs of its event log and the device job logs of
+        /// machine, its print queues and their printers, the printed jobs of its event log and the device job logs of
         /// its database, gzipped, as DataServiceUtil posts; applies the switches and the secure
         /// print data (printers, users) of the answer.
         /// </summary>
@@ -101,11 +101,18 @@ namespace PSVAgent4s
         {
             PSVAgentConfig cfg = PSVAgentConfig.Local;
             XmlDocument xd = XmlUtil.NewXmlDocument("InventoryAgent");
-            xd.DocumentElement.SetAttribute("MachineName", Environment.MachineName);
-            xd.DocumentElement.SetAttribute("MACAddress", WMIutil.GetCompId());
-            xd.DocumentElement.SetAttribute("Version", cfg.DisplayVersion);
+            VelrotroPjlDevice.AppendSiteAttributes(xd, WMIutil.GetCompId(), Environment.MachineName, cfg.DisplayVersion, PSVCore.Network.Util.LocalHostAddress().ToString());
             xd.DocumentElement.SetAttribute("SecurePrintEnabled", cfg.EnableSecurePrint ? "true" : "false");
             WinPrintQueues.AddPrintQueuesToXml(xd);
+            // the printers of its print queues (PjlPrinter: Port, their address, ties a queue to a
+            // printer of the server, found by the MAC address and model that SNMP answers)
+            foreach (var pd in SnmpMgrUtil.PollPrintDevices(PQDPSetup.EnumNetworkPrinters().Select(pq => pq[PQDPSetup.sQueueIpAddress]).Distinct().ToList(), 0).Values)
+            {
+                NetworkPJLComm comm = new NetworkPJLComm(pd.address, pd.model, string.Empty);
+                comm.dProperties[(int)DDK.__Canon_ModelMacAddressKeyId] = pd.macAddress;
+                comm.dProperties[(int)DDK.__Canon_ModelNameKeyId] = pd.model;
+                VelrotroPjlDevice.AppendDeviceLogs(xd, PJLPrinterUtilBase.CheckAgnentConfigAndGetPJLPrinterData(comm, cfg.EnableDeviceLogs), comm, false);
+            }
             if (cfg.EnableWindowsLogs)
                 WinJobLogs.AddJobLogs(xd);
             if (cfg.EnableDeviceLogs)

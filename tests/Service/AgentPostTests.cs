@@ -1,0 +1,75 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml;
+using Microsoft.Win32;
+using PSVAgent4s;
+using PSVCore;
+using PSVCore.PSVAgent;
+using Tests.Common;
+using Xunit;
+
+namespace Tests.Service
+{
+    // The agent's post to AgentData.aspx (009's Program.PostData), kept by a stand-in server: a
+    // Windows print queue of the registry whose printer answers SNMP (the test's agent on
+    // 127.0.0.1:161) gives a PjlPrinter element, whose Port (the printer's address) ties the
+    // queue to the server's printer, found by the MAC address and model that AgentData reads.
+    public class AgentPostTests
+    {
+        [Fact]
+        public void PostTiesItsPrintQueueToItsPrinter()
+        {
+            const string queue = @"SYSTEM\CurrentControlSet\Control\Print\Printers\AgentPostTest";
+            PSVAgentConfig cfg = PSVAgentConfig.Local;
+            string serverUrl = cfg.ServerUrl;
+            bool windowsLogs = cfg.EnableWindowsLogs, deviceLogs = cfg.EnableDeviceLogs, securePrint = cfg.EnableSecurePrint;
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            var server = new HttpListener();
+            using (new SnmpAgent(161).Str(OID.okiModelName, "Test Laser T1").Str(OID.lexmarkModelName, "").Str(OID.printerManufacturer, "Test")
+                .Str(OID.printerDeviceDesc, "Test Laser T1").Bytes(OID.sysMacAddress, 2, 0x50, 0x4E, 0, 0x0A, 7).Bytes(OID.sysMacAddress2, 2, 0x50, 0x4E, 0, 0x0A, 8))
+            try
+            {
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(queue))
+                    k.SetValue("Port", @"\\127.0.0.1\AgentPostTest");
+                cfg.ServerUrl = url.TrimEnd('/');
+                cfg.EnableWindowsLogs = cfg.EnableDeviceLogs = false;
+                server.Prefixes.Add(url);
+                server.Start();
+                Task<string> posted = Task.Run(() =>
+                {
+                    HttpListenerContext c = server.GetContext();
+                    string body = new StreamReader(c.Request.InputStream).ReadToEnd();
+                    byte[] answer = Encoding.UTF8.GetBytes("<commands/>");
+                    c.Response.OutputStream.Write(answer, 0, answer.Length);
+                    c.Response.Close();
+                    return body;
+                });
+                typeof(AgentIpc).Assembly.GetType("PSVAgent4s.Program").GetMethod("PostData", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+                var xd = new XmlDocument();
+                xd.LoadXml(ZipUtil.GzDecompressBase64Utf8(posted.Result));
+                Assert.NotNull(xd.SelectSingleNode("//PrintQueue[@IP_Address='127.0.0.1']"));
+                var printer = (XmlElement)xd.SelectSingleNode("//PjlPrinter[@Port='127.0.0.1']");
+                Assert.Equal("IP", printer.GetAttribute("Protocol"));
+                Assert.Equal("02-50-4E-00-0A-07", printer.GetAttribute("K" + (int)DDK.__Canon_ModelMacAddressKeyId));
+                Assert.Equal("Test Laser T1", printer.GetAttribute("K" + (int)DDK.__Canon_ModelNameKeyId));
+            }
+            finally
+            {
+                server.Close();
+                Registry.LocalMachine.DeleteSubKey(queue, false);
+                cfg.ServerUrl = serverUrl;
+                cfg.EnableWindowsLogs = windowsLogs;
+                cfg.EnableDeviceLogs = deviceLogs;
+                cfg.EnableSecurePrint = securePrint;
+            }
+        }
+    }
+}
