@@ -93,9 +93,9 @@ namespace PSVAgent4s
 
         /// <summary>
         /// Posts what AgentData.aspx reads (WinJobLog.GetAgentSiteID, RespondCommands): this
-        /// machine, its print queues and their printers, the printed jobs of its event log and the device job logs of
-        /// its database, gzipped, as DataServiceUtil posts; applies the switches and the secure
-        /// print data (printers, users) of the answer.
+        /// machine, its print queues and their printers, the printed jobs of its event log and the
+        /// device job logs of its database, gzipped, as DataServiceUtil posts; applies the switches
+        /// and the secure print data (printers, users) of the answer.
         /// </summary>
         static void PostData()
         {
