@@ -505,13 +505,17 @@ namespace OBTAVEL.Web
                 KeyElement k = DataDict.GetKey(iKey);
                 if (!CheckAccessCondition(iKey) && iKey != 1733)
                 {
-                    Response.Redirect("LoginForm.aspx?redir=" + iKey, false);
+                    Response.Redirect("LoginForm.aspx?redir=" + iKey);
                 }
                 string IconImg = StringName1(iKey, 9);
                 IconImg = IconImg.Replace("icons/", "");
                 PrintTextHead();
                 CreatePageHeader(IconImg, "&nbsp;" + sTitle, "help", sHelp, true);
                 w("<b>" + sDesc + "</b><br>");
+            }
+            catch (System.Threading.ThreadAbortException)
+            {
+                throw;   // the refused request's redirect ends the response
             }
             catch (Exception ex)
             {

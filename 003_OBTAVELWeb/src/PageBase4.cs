@@ -71,6 +71,10 @@ namespace OBTAVEL.Web
                 code();
                 return null;
             }
+            catch (System.Threading.ThreadAbortException)
+            {
+                throw;   // a redirect that ends the response
+            }
             catch (Exception ex)
             {
                 if (Response.IsClientConnected)
