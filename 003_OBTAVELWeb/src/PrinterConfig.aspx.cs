@@ -424,7 +424,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 
 		private void SnmpSet(SnmpUtil snmpu, PSVPrinter p, int iKey, string sValue)
 		{
-			string sCommunity = PsvConfig.Read((DDK)4319);
+			string sCommunity = p.GetSnmpWriteCommunity();
 			string sErrMsg = snmpu.SetRequest(p.Address, sCommunity, GetOID(iKey), sValue);
 			if (sErrMsg != "")
 			{
