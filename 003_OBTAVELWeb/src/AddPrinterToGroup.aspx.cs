@@ -129,6 +129,7 @@ namespace OBTAVEL.Web
                     try
                     {
                         db.db.ExecSqlInsertParams(sql);
+                        ReloadPSVData();    // refresh the memory copy
                     }
                     catch
                     {
