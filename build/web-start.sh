@@ -44,7 +44,13 @@ ln -sfn "$root/003_OBTAVELWeb/ModelX" "$run/ModelX"   # the device forms (ModelX
 ln -sfn ModelX "$run/modelx"   # named both ways too; its device templates' folder: none yet
 mkdir -p "$root/003_OBTAVELWeb/ModelX/Devices/MB4x0"
 ln -sfn Data "$run/data"   # the code names the data directory both ways (\Data\, \data\DataDict.xml)
-cp -r "$root/003_OBTAVELWeb/Data/." "$run/Data/"
+# what the pages save in the data directory (config.xml, Translate's Strings<n>.xml, Drivers'
+# drivers.xml, the supplies lists) is kept: such a file comes from 003_OBTAVELWeb/Data only when
+# missing; the others also when the shipped one is newer (a build or checkout changed it)
+(cd "$root/003_OBTAVELWeb/Data" && find . -type f) | while read -r f; do
+  case "${f##*/}" in config.xml|Strings*.xml|drivers.xml|supplies*.xml) [ -e "$run/Data/$f" ] && continue ;; esac
+  mkdir -p "$(dirname "$run/Data/$f")" && cp -u "$root/003_OBTAVELWeb/Data/$f" "$run/Data/$f"
+done
 mkdir -p "$run/Data/printing" "$run/backup"   # FilePrint's uploads; the archives of printers deleted from the database
 
 # 4. MariaDB: started unless it already answers; database and user
