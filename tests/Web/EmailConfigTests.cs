@@ -12,7 +12,7 @@ namespace Tests.Web
     // EmailConfig.aspx as build/web-start.sh serves it (address in WEB_URL): its settings are saved
     // twice with the same values (on MariaDB an UPDATE that changes nothing must still find its
     // Config row, else the page inserts a duplicate), then its test mail goes to the test's own
-    // SMTP server on 127.0.0.1.
+    // SMTP server on 127.0.0.1. The settings (Config, the guest user's e-mail) are put back at the end.
     public class EmailConfigTests
     {
         static readonly Uri Site = new Uri(Environment.GetEnvironmentVariable("WEB_URL") ?? "http://127.0.0.1:8080/");
@@ -37,6 +37,13 @@ namespace Tests.Web
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var handler = new HttpClientHandler { CookieContainer = new CookieContainer() };
+            Dictionary<int, string> config;
+            object guestEmail;
+            using (var db = WebSession.Db())
+            {
+                config = WebSession.Values(db, "Config");
+                guestEmail = db.ExecSqlScalar("SELECT [Email] FROM [User] WHERE U_ID = 48");
+            }
             using (var client = new HttpClient(handler) { BaseAddress = Site, Timeout = TimeSpan.FromMinutes(2) })
             {
                 try
@@ -63,7 +70,16 @@ namespace Tests.Web
                     Assert.True(server.Wait(TimeSpan.FromSeconds(30)));
                     Assert.Contains("<ops@example.test>", server.Result);
                 }
-                finally { listener.Stop(); }
+                finally
+                {
+                    listener.Stop();
+                    using (var db = WebSession.Db())
+                    {
+                        WebSession.PutBack(db, "Config", config);
+                        db.Update("User", "Email", guestEmail is DBNull ? null : guestEmail).Where.Fld("U_ID").EQ.Int(48).Exec();
+                    }
+                    client.GetAsync("ClearCache.aspx").Wait();
+                }
             }
         }
     }

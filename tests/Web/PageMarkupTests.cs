@@ -28,6 +28,7 @@ namespace Tests.Web
                 Assert.Contains("value=\"RadioButton2\" checked=\"checked\"", web.Get("Style.aspx"));
 
                 int p_id = ReportPagesTests.AddPrinter(db);
+                object fields = db.ExecSqlScalar("SELECT [Customize] FROM [User] WHERE U_ID = 2");   // admin's printer list fields
                 try
                 {
                     string views = web.Get("PViews.aspx");
@@ -40,6 +41,7 @@ namespace Tests.Web
                 finally
                 {
                     ReportPagesTests.RemovePrinter(db, p_id);
+                    db.Update("User", "Customize", fields is DBNull ? null : fields).Where.Fld("U_ID").EQ.Int(2).Exec();
                 }
             }
         }
@@ -87,12 +89,20 @@ namespace Tests.Web
         }
 
         // PrinterImport: a two-printer CSV is previewed, then its Import button starts the import
-        // of the previewed file.
+        // of the previewed file. The import's settings and its run's log go again at the end.
         [Fact]
         public void PreviewedCsvIsImported()
         {
             string file = "import" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".csv";
+            Dictionary<int, string> config;
+            int last;
+            using (var db = WebSession.Db())
+            {
+                config = WebSession.Values(db, "Config");
+                last = db.GetNextID("ActionLog", "ID") - 1;
+            }
             using (var web = new WebSession())
+            try
             {
                 string page = web.Get("PrinterImport.aspx");
                 var fields = new Dictionary<string, string>
@@ -110,6 +120,14 @@ namespace Tests.Web
                 string import = web.PostBack("PrinterImport.aspx", preview, fields, Tuple.Create("MyFile", "", new byte[0]));
                 Assert.Contains(" &nbsp; " + file, import);   // ProcessInput: import started, file ...
             }
+            finally
+            {
+                using (var db = WebSession.Db())
+                {
+                    WebSession.PutBack(db, "Config", config);
+                    db.ExecSql("DELETE FROM [ActionLog] WHERE [Type] = 1 AND [ID] > " + last);
+                }
+            }
         }
 
         // PrinterImport: Scheduled is chosen in the same choice as Interactive (its click posts the
@@ -120,6 +138,9 @@ namespace Tests.Web
         {
             string csv = Path.Combine(Path.GetTempPath(), "import" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".csv");
             File.WriteAllText(csv, "Address\r\n127.0.0.1\r\n");
+            Dictionary<int, string> config;
+            using (var db = WebSession.Db())
+                config = WebSession.Values(db, "Config");
             using (var db = WebSession.Db())
             using (var web = new WebSession())
             try
@@ -138,7 +159,7 @@ namespace Tests.Web
             }
             finally
             {
-                db.ExecSql("DELETE FROM [Config] WHERE [Key] = 4433");
+                WebSession.PutBack(db, "Config", config);   // the file's path (4433) and the import's settings
                 File.Delete(csv);
             }
         }
@@ -182,11 +203,18 @@ namespace Tests.Web
             using (var web = new WebSession())
             {
                 const string runs = "SELECT COUNT(*) FROM [ActionLog] WHERE [Type] = 3034";
-                int before = Convert.ToInt32(db.ExecSqlScalar(runs));
-                string page = web.Get("DataCollect.aspx");
-                web.PostBack("DataCollect.aspx", page, new Dictionary<string, string> { { "btnCollect", Value(page, "btnCollect") } });
-                Assert.Contains("cmd=", web.Last.Query);
-                Assert.Equal(before + 1, Convert.ToInt32(db.ExecSqlScalar(runs)));
+                int before = Convert.ToInt32(db.ExecSqlScalar(runs)), last = db.GetNextID("ActionLog", "ID") - 1;
+                try
+                {
+                    string page = web.Get("DataCollect.aspx");
+                    web.PostBack("DataCollect.aspx", page, new Dictionary<string, string> { { "btnCollect", Value(page, "btnCollect") } });
+                    Assert.Contains("cmd=", web.Last.Query);
+                    Assert.Equal(before + 1, Convert.ToInt32(db.ExecSqlScalar(runs)));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [ActionLog] WHERE [Type] = 3034 AND [ID] > " + last);
+                }
             }
         }
     }

@@ -4,13 +4,15 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using PSVCore;
 using Xunit;
 
 namespace Tests.Web
 {
     // Pages of the web application as build/web-start.sh serves it (WEB_URL, as WebStartTests),
     // logged in as admin: what one page saves is what the other page reads, and the pages whose
-    // own fields named another thing. Values carry the time, so a second run saves new ones.
+    // own fields named another thing. Values carry the time, so a second run saves new ones. What a
+    // test saved is put back as it was (Restore), so the application shows what it showed before.
     public class SavedAndReadTests
     {
         static readonly Uri Site = new Uri(Environment.GetEnvironmentVariable("WEB_URL") ?? "http://127.0.0.1:8080/");
@@ -42,12 +44,25 @@ namespace Tests.Web
             return Post(client, path, hidden.Concat(fields).ToArray());
         }
 
+        // The rows and values put back in the database, then the application's settings and printers read again
+        static void Restore(HttpClient client, Action<ObtavelDatabase> undo)
+        {
+            using (var db = WebSession.Db())
+                undo(db);
+            Get(client, "ClearCache.aspx");
+            Get(client, "ClearCache.aspx?ClearPSVDataForRefresh=1");
+        }
+
         // DataCollect saves the alerts interval where the alerts read it (Config 673) and shows
         // it from there; a value that is not a number is refused.
         [Fact]
         public void AlertsIntervalSavedOnDataCollectShowsAgain()
         {
+            Dictionary<int, string> config;
+            using (var db = WebSession.Db())
+                config = WebSession.Values(db, "Config");
             using (var client = LoggedIn())
+            try
             {
                 string minutes = (1 + long.Parse(Stamp) % 9999).ToString();
                 PostBack(client, "DataCollect.aspx", "txtInterval", Stamp, "txtAlertInterval", minutes, "btnSave", "Save");
@@ -57,6 +72,10 @@ namespace Tests.Web
                 Assert.Contains("Invalid Interval", bad);
                 Assert.Contains("value=\"" + minutes + "\" name=\"txtAlertInterval\"", Get(client, "DataCollect.aspx"));
             }
+            finally
+            {
+                Restore(client, db => WebSession.PutBack(db, "Config", config));
+            }
         }
 
         // The default web password saved on security.aspx is the one that GroupConfig applies
@@ -64,7 +83,12 @@ namespace Tests.Web
         [Fact]
         public void DefaultPasswordSavedOnSecurityIsTheOneGroupConfigApplies()
         {
+            Dictionary<int, string> root;   // the printers' root (P_ID 0) keeps the default password (9009), its log VarLog
+            using (var db = WebSession.Db())
+                root = WebSession.Values(db, "VarVal", 0);
+            DateTime start = DateTime.Now.AddSeconds(-1);
             using (var client = LoggedIn())
+            try
             {
                 string password = "pw" + Stamp;
                 string saved = Get(client, "security.aspx?view=defaultPassword&cmdSavePassword=1&newPassword=" + password + "&confirmPassword=" + password);
@@ -75,27 +99,49 @@ namespace Tests.Web
                 string apply = Get(client, "GroupConfig.aspx?template=Web_Password_Change&pwd=default&GroupP_ID=0&btnSelectGroup=Show+Printers");
                 Assert.Contains("Default Password: " + password, apply);
             }
+            finally
+            {
+                Restore(client, db =>
+                {
+                    WebSession.PutBack(db, "VarVal", root, 0);
+                    db.DotSql.Delete.Tbl("VarLog").Where.Fld("Printer").EQ.Int(0).And.Fld("Key").EQ.Int(9009).And.Fld("DateTime").GE.Val(start).Exec();
+                });
+            }
         }
 
         // A new group is made under another one directly; a group is not put under its own sub-group.
         [Fact]
         public void SubGroupIsMadeDirectly()
         {
+            string parent = null, room = null;
             using (var client = LoggedIn())
+            try
             {
                 string[] group = { "P_ID", "0", "Mode", "addgroup", "linkfrom", "", "Location", "", "Contact", "", "MapFile", "",
                                    "Community", "", "ModelsInGroup", "", "btnSave", "  Save  " };
                 Post(client, "PrinterGroupEdit.aspx", group.Concat(new[] { "Name", "Floor " + Stamp, "ParentP_ID", "0" }).ToArray());
-                string parent = GroupId(client, "Floor " + Stamp);
+                parent = GroupId(client, "Floor " + Stamp);
 
                 string sub = Post(client, "PrinterGroupEdit.aspx", group.Concat(new[] { "Name", "Room " + Stamp, "ParentP_ID", parent }).ToArray());
                 Assert.DoesNotContain("Invalid Parent Group Selection", sub);
-                string room = GroupId(client, "Room " + Stamp);
+                room = GroupId(client, "Room " + Stamp);
 
                 string[] edit = group.Select(f => f == "addgroup" ? "" : f).ToArray();
                 edit[1] = parent;
                 Assert.Contains("Invalid Parent Group Selection",
                     Post(client, "PrinterGroupEdit.aspx", edit.Concat(new[] { "Name", "Floor " + Stamp, "ParentP_ID", room }).ToArray()));
+            }
+            finally
+            {
+                Restore(client, db =>
+                {
+                    foreach (string id in new[] { room, parent })
+                        if (id != null)
+                        {
+                            db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID = " + id);
+                            ReportPagesTests.RemovePrinter(db, int.Parse(id));
+                        }
+                });
             }
         }
 
@@ -111,9 +157,14 @@ namespace Tests.Web
         public void EventGroupIsOfferedOnAlertForm()
         {
             using (var client = LoggedIn())
+            try
             {
                 Get(client, "EventForm.aspx?Type=1&Name=Group" + Stamp + "&severity=0&btnSave=Save");
                 Assert.Matches("<option value='\\d+'>\\d+\\. Group: Group" + Stamp + "</option>", Get(client, "AlertForm.aspx"));
+            }
+            finally
+            {
+                Restore(client, db => db.DotSql.Delete.Tbl("Event").Where.Fld("Name").EQ.Val("Group" + Stamp).Exec());
             }
         }
 
@@ -131,11 +182,22 @@ namespace Tests.Web
         {
             using (var client = LoggedIn())
             {
-                Assert.Contains("?Key=10070&mode=form'", Get(client, "translate.aspx?Lang2=12&mode=all"));
-                string saved = Post(client, "translate.aspx", "Key", "9009", "Lang1", "11", "Lang2", "12", "mode", "save",
-                    "Name", "Kennwort " + Stamp, "Desc", "", "save", "Save");
-                Assert.Contains("Saved.", saved);
-                Assert.Contains("Kennwort " + Stamp, Get(client, "translate.aspx?Lang2=12&mode=all"));
+                string form = Get(client, "translate.aspx?Key=9009&Lang1=11&Lang2=12&mode=form");
+                string[] before = new[] { "Name", "Desc" }.Select(f =>
+                    WebUtility.HtmlDecode(Regex.Match(form, "<textarea name='" + f + "'[^>]*>([^<]*)").Groups[1].Value.Trim())).ToArray();
+                try
+                {
+                    Assert.Contains("?Key=10070&mode=form'", Get(client, "translate.aspx?Lang2=12&mode=all"));
+                    string saved = Post(client, "translate.aspx", "Key", "9009", "Lang1", "11", "Lang2", "12", "mode", "save",
+                        "Name", "Kennwort " + Stamp, "Desc", "", "save", "Save");
+                    Assert.Contains("Saved.", saved);
+                    Assert.Contains("Kennwort " + Stamp, Get(client, "translate.aspx?Lang2=12&mode=all"));
+                }
+                finally   // the string as it was
+                {
+                    Post(client, "translate.aspx", "Key", "9009", "Lang1", "11", "Lang2", "12", "mode", "save",
+                        "Name", before[0], "Desc", before[1], "save", "Save");
+                }
             }
         }
 

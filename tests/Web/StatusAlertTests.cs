@@ -22,7 +22,7 @@ namespace Tests.Web
                 agent.Bytes("1.3.6.1.2.1.2.2.1.6.1", 2, 0x50, 0x4E, 0, 0x0C, 1)
                     .Int("1.3.6.1.2.1.43.18.1.1.6.1.1", 40021).Str("1.3.6.1.2.1.43.18.1.1.8.1.1", "Front door open");
                 db.ExecSql("DELETE FROM [Printer] WHERE [Address] = '127.0.0.1'");
-                int p_id = db.GetNextID("Printer", "P_ID");
+                int p_id = db.GetNextID("Printer", "P_ID"), lastLog = db.GetNextID("ActionLog", "ID") - 1;
                 db.Insert("Printer", "P_ID", p_id, "Type", 0, "Status", 0, "RS_ID", 0, "Address", "127.0.0.1", "IPaddres", "127.0.0.1",
                     "Protocol", "IP", "MACaddress", "02-50-4E-00-0C-01", "Model", "Test Model", "Name", "alert-test").Exec();
                 try
@@ -47,6 +47,11 @@ namespace Tests.Web
                 finally
                 {
                     db.ExecSql("DELETE FROM [Alert] WHERE [P_ID] = " + p_id);
+                    db.ExecSql("DELETE FROM [AlertEventLog] WHERE [P_ID] = " + p_id);
+                    db.ExecSql("DELETE FROM [ActionLog] WHERE [ID] > " + lastLog + " AND [Type] IN (3033, 3035)");   // DataAlerts' status and alerts runs
+                    string events = "'Door " + stamp + "', 'Jam " + stamp + "', 'Faults" + stamp + "'";
+                    db.ExecSql("DELETE FROM [EventGroup] WHERE [ParentE_ID] IN (SELECT [E_ID] FROM [Event] WHERE [Name] IN (" + events + "))");
+                    db.ExecSql("DELETE FROM [Event] WHERE [Name] IN (" + events + ")");
                     ReportPagesTests.RemovePrinter(db, p_id);
                 }
             }

@@ -6,14 +6,15 @@ using Xunit;
 namespace Tests.Web
 {
     // Operators and operator groups through UserList's buttons (UserForm.aspx, UserGroupForm.aspx),
-    // on the running web application.
+    // on the running web application; the operator and the group are removed at the end.
     public class UserPagesTests
     {
         [Fact]
         public void OperatorAndGroupAreAddedEditedAndAMemberRemoved()
         {
-            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8), id = null, group = null;
             using (var web = new WebSession())
+            try
             {
                 Assert.Contains("UserForm.aspx", web.Get("UserList.aspx"));
                 var user = new Dictionary<string, string>
@@ -24,7 +25,7 @@ namespace Tests.Web
                 web.Post("UserForm.aspx", user);
                 string list = web.Get("UserList.aspx");
                 Assert.Contains("Operator " + tag, list);
-                string id = Regex.Match(list, "UserForm.aspx\\?U_ID=(\\d+)'><img[^>]*></a> </td><td> op" + tag + " ").Groups[1].Value;
+                id = Regex.Match(list, "UserForm.aspx\\?U_ID=(\\d+)'><img[^>]*></a> </td><td> op" + tag + " ").Groups[1].Value;
 
                 // the same username again is refused
                 user["Name"] = "Other";
@@ -40,7 +41,7 @@ namespace Tests.Web
 
                 // a group, renamed, with the operator added and removed
                 web.Post("UserForm.aspx", new Dictionary<string, string> { { "mode", "addgroup" }, { "U_ID", "0" }, { "Name", "Group " + tag }, { "btnSave", "Save" } });
-                string group = Regex.Match(web.Last.Query, "U_ID=(\\d+)").Groups[1].Value;
+                group = Regex.Match(web.Last.Query, "U_ID=(\\d+)").Groups[1].Value;
                 web.Post("UserForm.aspx", new Dictionary<string, string> { { "U_ID", group }, { "Name", "Shift " + tag }, { "btnSave", "Save" } });
                 Assert.Contains("Shift " + tag, web.Get("UserList.aspx?mode=groups"));
                 Assert.Contains("value='" + id + "'", web.Get("UserGroupForm.aspx?ParentU_ID=" + group));
@@ -49,6 +50,16 @@ namespace Tests.Web
                 Assert.Contains("UserGroupForm.aspx?mode=remove&ParentU_ID=" + group, members);
                 members = web.Post("UserGroupForm.aspx", new Dictionary<string, string> { { "mode", "remove" }, { "ParentU_ID", group }, { "U_ID", id }, { "btnSave", "Save" } });
                 Assert.DoesNotContain("Edited " + tag, members);
+            }
+            finally
+            {
+                using (var db = WebSession.Db())
+                    foreach (string u in new[] { id, group })
+                        if (!string.IsNullOrEmpty(u))
+                        {
+                            db.ExecSql("DELETE FROM [UserGroup] WHERE U_ID = " + u + " OR ParentU_ID = " + u);
+                            db.ExecSql("DELETE FROM [User] WHERE U_ID = " + u);
+                        }
             }
         }
     }

@@ -12,7 +12,8 @@ namespace Tests.Web
     // WEB_URL, else http://127.0.0.1:8080/), logged in as the first operator (admin / password):
     // pages fetched and forms posted with the cookies, and a WebForms page's own hidden fields
     // (__VIEWSTATE, __EVENTVALIDATION) posted back with the fields given. Db opens the database
-    // that the start made (DB_NAME, DB_USER, DB_PASS, else psv), for the rows a test sets up.
+    // that the start made (DB_NAME, DB_USER, DB_PASS, else psv), for the rows a test sets up;
+    // Values and PutBack put settings that a test changes back as they were.
     public sealed class WebSession : IDisposable
     {
         public static readonly Uri Site = new Uri(Environment.GetEnvironmentVariable("WEB_URL") ?? "http://127.0.0.1:8080/");
@@ -93,6 +94,31 @@ namespace Tests.Web
             string Env(string name) => Environment.GetEnvironmentVariable(name) ?? "psv";
             string conn = "Driver={MariaDB Unicode};Socket=/run/mysqld/mysqld.sock;database=" + Env("DB_NAME") + ";User=" + Env("DB_USER") + ";Password=" + Env("DB_PASS") + ";";
             return ObtavelDatabase.Load(conn, ObtavelDatabase.GetDbType(conn));
+        }
+
+        /// <summary>The [Key], [Value] rows of Config, or of VarVal for one printer, as PutBack puts them back.</summary>
+        public static Dictionary<int, string> Values(ObtavelDatabase db, string table, int p_id = -1)
+        {
+            var values = new Dictionary<int, string>();
+            db.GetReader("SELECT [Key], [Value] FROM [" + table + "]" + (p_id < 0 ? "" : " WHERE P_ID = " + p_id));
+            while (db.Read())
+                values[db.ReadInt0("Key")] = db.ReadStrN("Value");
+            db.CloseReader();
+            return values;
+        }
+
+        /// <summary>The rows as Values read them: a row added since is deleted, a changed value set back.</summary>
+        public static void PutBack(ObtavelDatabase db, string table, Dictionary<int, string> before, int p_id = -1)
+        {
+            foreach (var row in Values(db, table, p_id))
+            {
+                string was;
+                bool had = before.TryGetValue(row.Key, out was);
+                if (had && was == row.Value)
+                    continue;
+                var sql = (had ? db.Update(table, "Value", was) : db.DotSql.Delete.Tbl(table)).Where.Fld("Key").EQ.Int(row.Key);
+                (p_id < 0 ? sql : sql.And.Fld("P_ID").EQ.Int(p_id)).Exec();
+            }
         }
 
         public void Dispose() => client.Dispose();

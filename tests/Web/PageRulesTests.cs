@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using Tests.Common;
+using Xunit;
+
+namespace Tests.Web
+{
+    // Rules of the pages on the running web application: a refused request does nothing more, the
+    // first rows that the pages expect (the demo user, subnet 1), the printer list reloaded after a
+    // save, and a printer's own community for SNMP sets. Each test removes the rows it adds.
+    public class PageRulesTests
+    {
+        // Without logging in, features.aspx sends to the login page and saves nothing.
+        [Fact]
+        public void RefusedPageSavesNothing()
+        {
+            using (var db = WebSession.Db())
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = WebSession.Site })
+            {
+                object before = db.ExecSqlScalar("SELECT [Value] FROM [Config] WHERE [Key] = 4058");
+                var answer = client.PostAsync("features.aspx", new FormUrlEncodedContent(new Dictionary<string, string>
+                    { { "cmdAdd", "Add" }, { "key", "4058" }, { "u_id", "999999" } })).Result;
+                Assert.Contains("LoginForm.aspx", answer.Headers.Location.ToString());
+                Assert.Equal(before, db.ExecSqlScalar("SELECT [Value] FROM [Config] WHERE [Key] = 4058"));
+            }
+        }
+
+        // A printer added to a group on AddPrinterToGroup counts in its group on PrinterGroups at once.
+        [Fact]
+        public void PrinterAddedToGroupShowsInItAtOnce()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = ReportPagesTests.AddPrinter(db), group = db.GetNextID("Printer", "P_ID");
+                db.Insert("Printer", "P_ID", group, "Type", 1, "Status", 0, "RS_ID", 0, "Name", "Lab " + group).Exec();
+                db.Insert("PrinterGroup", "ParentP_ID", 0, "P_ID", group).Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    string row = "GroupP_ID=" + group + "'><img[^>]*>Lab " + group + "</a></td><td>[^<]*</td><td>[^<]*</td><td>";
+                    Assert.Matches(row + "0<", web.Get("PrinterGroups.aspx"));
+                    web.Get("AddPrinterToGroup.aspx?GroupP_ID=" + group + "&PrinterP_ID=" + p_id + "&btnSave=Save");
+                    Assert.Matches(row + "1<", web.Get("PrinterGroups.aspx"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID IN (" + p_id + ", " + group + ")");
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    ReportPagesTests.RemovePrinter(db, group);
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                }
+            }
+        }
+
+        // Demo mode logs in as its own user (48): the page shows the header with that user and the menu.
+        [Fact]
+        public void DemoModeShowsHeaderAndMenu()
+        {
+            using (var web = new WebSession())
+            {
+                Assert.Contains("Intro.aspx?fromdemo=true", web.Get("default.aspx?mode=demo"));
+                string intro = web.Get("Intro.aspx?fromdemo=true");
+                Assert.Contains("User: Guest", intro);
+                Assert.Contains("igUrl=\"Printers.aspx\"", intro);
+            }
+        }
+
+        // The first address range saved on Discovery can be deleted; subnet 1, the local broadcast, stays.
+        [Fact]
+        public void FirstSavedRangeIsDeletedAndSubnetOneStays()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                web.Get("Discovery.aspx?mode=save&protocol=2217&address=192.0.2.1&address2=192.0.2.9&group=0");
+                object id = db.ExecSqlScalar("SELECT MAX([ID]) FROM [Subnet]");
+                try
+                {
+                    Assert.Contains("id=" + id + "'>192.0.2.1 - 192.0.2.9", web.Get("Discovery.aspx"));
+                    web.Get("Discovery.aspx?mode=delete&id=" + id);
+                    Assert.Null(db.ExecSqlScalar("SELECT [ID] FROM [Subnet] WHERE [ID] = " + id));
+                    Assert.Contains("Cannot delete default exclude address", web.Get("Discovery.aspx?mode=delete&id=1"));
+                    Assert.Equal("255.255.255.255", db.ExecSqlScalar("SELECT [Address] FROM [Subnet] WHERE [ID] = 1"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [Subnet] WHERE [ID] = " + id + " AND [ID] <> 1");
+                }
+            }
+        }
+
+        // PrinterConfig sets a printer's name over SNMP with the printer's write community (none
+        // saved: its community), not with a setting that nothing saves.
+        [Fact]
+        public void PrinterConfigSetsTheNameWithThePrintersCommunity()
+        {
+            using (var agent = new SnmpAgent(161) { Community = "fleet" })
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                agent.Str("1.3.6.1.2.1.1.5.0", "old name");
+                int p_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", new object[] { "Address", "127.0.0.1", "Protocol", "IP", "community", "fleet" }).Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    web.Post("PrinterConfig.aspx?P_ID=" + p_id, new Dictionary<string, string>
+                        { { "ConfigMode", "1073" }, { "key4426", "Front desk" }, { "cmdApply", "Apply" } });
+                    Assert.Equal("Front desk", agent.Text("1.3.6.1.2.1.1.5.0"));
+                }
+                finally
+                {
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                }
+            }
+        }
+    }
+}
