@@ -8,11 +8,14 @@ namespace PSVCore
     /// Reads and writes registry values of a root key given by its native handle value
     /// (HKEY_LOCAL_MACHINE is 0x80000002), in the 32-bit, 64-bit or default view, on this machine
     /// or on a named one. A missing key or value reads as null, a REG_DWORD as uint (as its callers
-    /// cast it).
+    /// cast it). Every access holds one lock: Mono's registry, opened and closed from several
+    /// threads at once, reads a stored value as null.
     /// </summary>
     public static class RegistryUtility
     {
         public const uint HKEY_LOCAL_MACHINE = 0x80000002;
+
+        private static readonly object registryLock = new object();
 
         public static class RootKey
         {
@@ -51,6 +54,7 @@ namespace PSVCore
 
         public static object GetValue(string machineName, uint hKey, string subKeyPath, string valueName, RegistryBitVersion bitVersion)
         {
+            lock (registryLock)
             using (RegistryKey baseKey = OpenBaseKey(machineName, hKey, bitVersion))
             using (RegistryKey key = baseKey.OpenSubKey(subKeyPath))
             {
@@ -66,6 +70,7 @@ namespace PSVCore
 
         public static void SetValue(string machineName, uint hKey, string subKeyPath, RegistryBitVersion bitVersion, string valueName, RegistryDataType dataType, object value)
         {
+            lock (registryLock)
             using (RegistryKey baseKey = OpenBaseKey(machineName, hKey, bitVersion))
             using (RegistryKey key = baseKey.CreateSubKey(subKeyPath))
             {
@@ -80,6 +85,7 @@ namespace PSVCore
 
         public static void DeleteValue(string machineName, uint hKey, string subKeyPath, RegistryBitVersion bitVersion, string valueName)
         {
+            lock (registryLock)
             using (RegistryKey baseKey = OpenBaseKey(machineName, hKey, bitVersion))
             using (RegistryKey key = baseKey.OpenSubKey(subKeyPath, true))
             {
@@ -95,6 +101,7 @@ namespace PSVCore
 
         public static bool KeyContainsSubKey(uint hKey, string subKeyPath, RegistryBitVersion bitVersion)
         {
+            lock (registryLock)
             using (RegistryKey baseKey = OpenBaseKey(null, hKey, bitVersion))
             using (RegistryKey key = baseKey.OpenSubKey(subKeyPath))
             {
@@ -104,6 +111,7 @@ namespace PSVCore
 
         public static bool SubKeyExists(string machineName, uint hKey, string subKeyPath, RegistryBitVersion bitVersion, string subKeyName)
         {
+            lock (registryLock)
             using (RegistryKey baseKey = OpenBaseKey(machineName, hKey, bitVersion))
             using (RegistryKey key = baseKey.OpenSubKey(subKeyPath + "\\" + subKeyName))
             {
@@ -113,6 +121,7 @@ namespace PSVCore
 
         public static void CreateSubKey(string machineName, uint hKey, string subKeyPath, bool writable, RegistryBitVersion bitVersion)
         {
+            lock (registryLock)
             using (RegistryKey baseKey = OpenBaseKey(machineName, hKey, bitVersion))
             using (RegistryKey key = baseKey.CreateSubKey(subKeyPath, writable ? RegistryKeyPermissionCheck.ReadWriteSubTree : RegistryKeyPermissionCheck.Default))
             {
