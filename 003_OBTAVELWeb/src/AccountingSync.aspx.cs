@@ -696,6 +696,8 @@ namespace OBTAVEL.Web
 
 			// Clears the public site cache after all saves so pages read the new configuration.
 			OBTAVEL.Common.Web.WebConfig.Current.ClearPublicSiteCache();
+			// The engine runs the sync and the data forwarding at the saved times: it rereads them.
+			PsvConfig.ClearEngineCache();
     }
 	}
 }

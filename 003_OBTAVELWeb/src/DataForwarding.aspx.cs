@@ -124,6 +124,8 @@ namespace OBTAVEL.Web
             {
                 lblStatus.Text = exp.Message;
             }
+            // The engine forwards the data at the saved time, to the saved site: it rereads them.
+            PsvConfig.ClearEngineCache();
         }
 
         protected void btnSendData_Click(object sender, System.EventArgs e)

@@ -2,7 +2,7 @@
 <form id="form1" runat="server">
 <asp:Label ID="Label1" runat="server" />
 <asp:TextBox ID="SyncTimeTextBox" runat="server" />
-<asp:RegularExpressionValidator ID="RegularExpressionValidator1" runat="server" ControlToValidate="SyncTimeTextBox" />
+<asp:RegularExpressionValidator ID="RegularExpressionValidator1" runat="server" ControlToValidate="SyncTimeTextBox" ValidationExpression="([01]?\d|2[0-3]):[0-5]?\d" ErrorMessage="HH:MM" />
 <asp:RequiredFieldValidator ID="RequiredFieldValidator1" runat="server" ControlToValidate="SyncTimeTextBox" />
 <asp:Label ID="Label2" runat="server" />
 <asp:Label ID="Label15" runat="server" />
@@ -23,7 +23,7 @@
 <asp:Label ID="Label14" runat="server" />
 <asp:Label ID="Label19" runat="server" />
 <asp:TextBox ID="CustomPropertyFieldTextBox" runat="server" />
-<asp:RegularExpressionValidator ID="RegularExpressionValidator2" runat="server" ControlToValidate="CustomPropertyFieldTextBox" />
+<asp:RegularExpressionValidator ID="RegularExpressionValidator2" runat="server" ControlToValidate="CustomPropertyFieldTextBox" ValidationExpression="[A-Za-z][A-Za-z0-9-]*" ErrorMessage="A-Z, 0-9, -" />
 <asp:Label ID="Label20" runat="server" />
 <asp:Label ID="Label21" runat="server" />
 <asp:CheckBox ID="ValidateCustomPropertyFieldCheckBox" runat="server" />
