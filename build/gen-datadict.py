@@ -334,6 +334,14 @@ TEXTS.update({
     1080: 'Status Monitor', 853: 'Event List',
     9881: 'Create User', 9883: 'Edit User', 9887: 'A user with this name and domain already exists',
     9888: 'The user is saved', 9889: 'Only a local user can be edited here',
+    # labels of the menu's pages whose names read as code (run together, a prefix, a file name)
+    9956: 'Alert Action', 9960: 'Back To List', 9814: 'Show events as below', 9416: 'Active alerts',
+    9455: 'Cleared alerts', 9500: 'Deleted alerts', 9687: 'Items per page', 9430: 'All', 9894: 'Select',
+    9744: 'Printer Groups', 9747: 'Last time updated', 2956: 'Printers', 1878: 'Printer ID',
+    1588: 'Percent Remaining', 9774: 'SNMP Get Community', 10044: 'Add Schedule', 9914: 'Search Exclude List',
+    9915: 'Install Windows Printers', 9021: 'Dashboard', 1800: 'Sites', 4691: 'Config IP Address',
+    4640: 'B6300 Job Logs', 2869: 'VELSAREX Sub Group', 3367: 'VELSAREX Service',
+    9384: ('Printer drivers', 'The printer drivers and the models they serve'),   # PrintHelp's intro (4385)
 })
 # the pages that the code links to by their key (language 1): the password form (key 1079, where
 # PageBase.GetSetupWizardPageList sends an administrator who still has the first password) and
@@ -476,6 +484,7 @@ def main():
         strings[(k, 1)], strings[(k, 3)] = str(severity), code
     key(3251, sub='1352')      # the attributes: an asset number (KType 7: a value a user enters)
     key(1352, type='7')
+    key(4385, sub='9384')      # the printing help's intro paragraph (chosen here): a list Help2 reads
     key(4143, url='Printers.aspx')
     for k, url in LINKS.items():
         key(k, url=url)

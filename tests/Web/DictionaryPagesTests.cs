@@ -20,6 +20,7 @@ namespace Tests.Web
                 string tree = web.Get("Help2.aspx");
                 Assert.Contains("hid=Discovery\">Discovery</a>", tree);
                 Assert.Contains("hid=StatusCodes\">Status Codes</a>", tree);
+                Assert.Contains("hid=PrintHelp\">Print Help</a>", tree);     // a topic whose page walks its sub-keys
                 Assert.DoesNotContain("Help topic not found", web.Get("Help2.aspx?hid=Discovery"));
             }
         }
