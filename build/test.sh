@@ -12,6 +12,7 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 export MONO_IOMAP=all
+export WEB_URL=${WEB_URL:-http://127.0.0.1:${WEB_PORT:-8080}/}   # the web tests request the application that web-start.sh started
 # Windows Forms (PkgMgr's test) needs an X display: a virtual one when there is none
 if [ -z "${DISPLAY:-}" ]; then
   dfile=$(mktemp)

@@ -30,6 +30,7 @@ namespace Tests.Web
         {
             db.ExecSql("DELETE FROM [VarLog] WHERE Printer = " + p_id);
             db.ExecSql("DELETE FROM [VarVal] WHERE P_ID = " + p_id);
+            db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID = " + p_id);   // a printer added by PrinterForm is in the root group
             db.ExecSql("DELETE FROM [Printer] WHERE P_ID = " + p_id);
         }
 

@@ -183,6 +183,8 @@ namespace Tests.Web
             using (var client = LoggedIn())
             {
                 string form = Get(client, "translate.aspx?Key=9009&Lang1=11&Lang2=12&mode=form");
+                string strings = OBTAVEL.Common.PsvConfig.DataDirectory + @"\Strings12.xml";   // the locale's file, which a save makes
+                bool had = System.IO.File.Exists(strings);
                 string[] before = new[] { "Name", "Desc" }.Select(f =>
                     WebUtility.HtmlDecode(Regex.Match(form, "<textarea name='" + f + "'[^>]*>([^<]*)").Groups[1].Value.Trim())).ToArray();
                 try
@@ -197,6 +199,7 @@ namespace Tests.Web
                 {
                     Post(client, "translate.aspx", "Key", "9009", "Lang1", "11", "Lang2", "12", "mode", "save",
                         "Name", before[0], "Desc", before[1], "save", "Save");
+                    if (!had) System.IO.File.Delete(strings);
                 }
             }
         }
