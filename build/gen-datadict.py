@@ -271,9 +271,11 @@ TEXTS.update({
     1918: 'The calendar could not be shown', 2004: 'Please log in', 2006: 'Import',
     2015: 'Import users from a text file', 2024: 'Add Subgroup', 2094: ('Maps', 'Printer group maps'),
     2126: ('Help', ''), 2127: 'Help topic not found', 2189: 'Pages per', 2191: 'Week', 2192: 'Month',
-    2198: 'Printer Groups', 2259: 'Please log in to see', 2284: 'Every 15 minutes',
+    2198: 'Printer Groups', 2204: 'Demo Guide',
+    2207: ('Demo Guide', 'The demo guide shows the tabs of the menu one after another.'),
+    2259: 'Please log in to see', 2284: 'Every 15 minutes',
     2285: ('Reports', 'Printer reports'), 2349: 'Discovery settings', 2505: 'Error',
-    2521: ('Test message', 'This is a test message'), 2550: 'Unknown user',
+    2521: ('Test message', 'This is a test message'), 2535: 'Start Demo', 2550: 'Unknown user',
     2568: 'Access denied', 2575: 'The site has no status', 2576: 'The site is disabled',
     2577: 'The site does not accept data', 2579: 'The site does not send data',
     2580: 'The site does not take requests', 2582: 'The signature is not valid',
@@ -484,6 +486,7 @@ def main():
         strings[(k, 1)], strings[(k, 3)] = str(severity), code
     key(3251, sub='1352')      # the attributes: an asset number (KType 7: a value a user enters)
     key(1352, type='7')
+    key(2204, sub=','.join(str(t) for t, _, _ in TABS))   # the demo guide's pages (Demo.cs): the menu's tabs
     key(4385, sub='9384')      # the printing help's intro paragraph (chosen here): a list Help2 reads
     key(4143, url='Printers.aspx')
     for k, url in LINKS.items():

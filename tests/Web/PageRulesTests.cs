@@ -54,7 +54,8 @@ namespace Tests.Web
             }
         }
 
-        // Demo mode logs in as its own user (48): the page shows the header with that user and the menu.
+        // Demo mode logs in as its own user (48): the page shows the header with that user and the menu,
+        // and the demo bar offers the menu's tabs.
         [Fact]
         public void DemoModeShowsHeaderAndMenu()
         {
@@ -64,6 +65,7 @@ namespace Tests.Web
                 string intro = web.Get("Intro.aspx?fromdemo=true");
                 Assert.Contains("User: Guest", intro);
                 Assert.Contains("igUrl=\"Printers.aspx\"", intro);
+                Assert.Contains("<option value='intro.aspx?menu=printers'>", web.Get("demo.aspx"));   // the demo bar's pages
             }
         }
 
