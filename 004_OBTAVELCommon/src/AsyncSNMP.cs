@@ -144,6 +144,7 @@ namespace OBTAVEL.Common
 				int iWait = 0;
 				while( true )
 				{
+					Thread.Sleep( 1000 ); //Give device time to respond
 					while( qSnmpResponses.Count > 0 )
 					{
 						if( !IsClientConnected() )
@@ -236,7 +237,6 @@ namespace OBTAVEL.Common
 					}
 					if( bNone ) break;
 					if( bShowDetails ) wf(" * ");
-					Thread.Sleep( 1000 ); //Give device time to respond
 				}
 
 				ShowLKeys( dAddress2PrinterData );

@@ -11,7 +11,7 @@ namespace Tests.Common
 {
     // A printer's SNMP v1 agent on 127.0.0.1 for the tests: answers Get, GetNext and Set from its
     // own table with minimal BER (noSuchName, error index of the first unknown OID, for a missing
-    // one) and records the OIDs of every request.
+    // one) and records the OIDs of every request; Delay (ms) makes it answer as a slow printer.
     public sealed class SnmpAgent : IDisposable
     {
         readonly UdpClient udp;
@@ -20,6 +20,7 @@ namespace Tests.Common
             new SortedDictionary<string, Tuple<byte, byte[]>>(Comparer<string>.Create(CompareOid));
         public readonly List<List<string>> Requests = new List<List<string>>();
         public string Community;
+        public int Delay;
 
         public SnmpAgent(int port = 0)
         {
@@ -51,6 +52,7 @@ namespace Tests.Common
                 try
                 {
                     byte[] reply = Answer(packet);
+                    Thread.Sleep(Delay);
                     if (reply != null) udp.Send(reply, reply.Length, from);
                 }
                 catch (Exception) { }

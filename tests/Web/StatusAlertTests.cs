@@ -8,14 +8,15 @@ namespace Tests.Web
     // An alert on an event group (EventForm, EventGroupForm) of events made from status messages
     // (EventAdd), on the running web application: DataAlerts collects the status of the test's
     // printer, the test's own SNMP agent on 127.0.0.1, which reports "Front door open", and the
-    // alert (log only, no mail) matches that message, with details shown.
+    // alert (log only, no mail) matches that message, with details shown. The agent answers after
+    // 0.2 s, as a slow printer does: its status code is collected once.
     public class StatusAlertTests
     {
         [Fact]
         public void AlertOnEventGroupOfStatusMessagesFires()
         {
             string stamp = (DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 100000000).ToString();
-            using (var agent = new SnmpAgent(161))
+            using (var agent = new SnmpAgent(161) { Delay = 200 })
             using (var db = WebSession.Db())
             using (var web = new WebSession())
             {
@@ -41,6 +42,7 @@ namespace Tests.Web
                     string run = web.Get("DataAlerts.aspx?status=on&alerts=on&ShowDetails=on&cmd=Go");
 
                     Assert.Matches("Alert: \\[Faults" + stamp + "\\][^\\[]*127\\.0\\.0\\.1 MATCH STATUS DESCRIPTION: Front door open", run);
+                    Assert.Equal("40021", db.ExecSqlScalar("SELECT [Value] FROM [VarVal] WHERE [P_ID] = " + p_id + " AND [Key] = 1321"));
                     Assert.Equal(1, Convert.ToInt32(db.ExecSqlScalar("SELECT COUNT(*) FROM [AlertEventLog] WHERE [P_ID] = " + p_id
                         + " AND [E_ID] = " + group + " AND [Value] = 'Front door open'")));
                 }
