@@ -49,6 +49,7 @@ TABS = [
                      (4691, 'ConfigIpAddress.aspx'), (4813, 'ConfigureDevices.aspx'), (4816, 'ExportImport.aspx'),
                      (2954, 'PrinterGroupsConfig.aspx'), (1162, 'UpdateXML.aspx')]),
     (103, 'config', [(695, 'UserList.aspx'), (1880, 'features.aspx'), (1078, 'LanguageForm.aspx'),
+                     (1079, 'PasswordForm.aspx'),
                      (2952, 'Style.aspx'), (477, 'CustomizeForm.aspx'), (4624, 'PViews.aspx'),
                      (1800, 'Sites.aspx'), (2897, 'DesktopAgents.aspx'), (3023, 'DataCleanup.aspx'),
                      (1066, 'ClearLogs.aspx')]),
@@ -444,6 +445,7 @@ def main():
             key(k, gui='16', cond=ADMIN if menu == 'config' else LOGGED_ON, url=url)
             names[k] = names.get(k) or words(url.split('.')[0])
             strings[(k, 8)] = url.split('.')[0]
+    key(1079, cond=LOGGED_ON)   # the password form: each user's own password
     key(4103, gui='16', cond=ENT)
     key(755, sub=','.join(str(k) for k, _ in PROPERTIES[:6]))
     # the printer properties that can be shown (ConfigureReports, PViews, ExportData: key 756's

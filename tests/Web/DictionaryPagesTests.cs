@@ -76,7 +76,7 @@ namespace Tests.Web
         }
 
         // the pages that the code links to by their key (language 1): AlertList's buttons, and the
-        // password form, where the login sends on for its key
+        // password form, where the login sends on for its key and the config menu links
         [Fact]
         public void KeysLinkToTheirPages()
         {
@@ -88,6 +88,7 @@ namespace Tests.Web
                 Assert.Contains("<a href='DataAlerts.aspx?status=true&alerts=true'>Process Alerts Now</a>", page);
                 Assert.Contains("top.document.location='PasswordForm.aspx'", web.Post("LoginForm.aspx", new Dictionary<string, string>
                     { { "username", "admin" }, { "password", "password" }, { "submit", "Login" }, { "redir", "1079" }, { "mode", "" } }));
+                Assert.Contains("<a href='PasswordForm.aspx'>Change Password</a>", web.Get("intro.aspx?menu=config"));
             }
         }
 
