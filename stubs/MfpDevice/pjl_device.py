@@ -1,9 +1,8 @@
 #!/usr/bin/env python3
 """Plain stand-in for an MFP's PJL on its raw port (9100), as the device config forms use it
-(ConfigMFP.aspx; the address books of ModelX/Devices/MB4x0): it keeps each PJL variable that is set
-with "@PJL DEFAULT <name> SIZE=n" and the n bytes after it in <data>/Devices/<address>/<name>.txt
-and answers "@PJL DINQUIRE <name>" (or INQUIRE) with it, empty while unset; "@PJL INFO ID" answers
-the model, "@PJL ECHO <text>" the text. Each answer ends with a form feed. Starting it makes the
+(ConfigMFP.aspx; the address books of ModelX/Devices/MB4x0): it answers a job's PJL as the printer
+stand-in does (stubs/printer/port9100.py: DEFAULT, DINQUIRE, INFO ID with the model, ECHO), and
+keeps each variable set in <data>/Devices/<address>/<NAME>.txt. Starting it makes the
 device's folder, which the MJL stand-in (MfpDeviceFiles.cs) takes as the device answering there.
 
 Usage: python3 stubs/MfpDevice/pjl_device.py <address> <model> <data directory>
@@ -15,39 +14,27 @@ import socket
 import sys
 import threading
 
-UEL = b"\x1b%-12345X"
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "printer"))
+from port9100 import UEL, answer  # the printer stand-in's PJL answers
 
 
-def answer(job, folder, model):
-    """The answer to one job (the bytes between two UELs); values set are written to files."""
-    out = []
-    pos = 0
-    while pos < len(job):
-        end = job.find(b"\n", pos)
-        end = len(job) if end < 0 else end
-        line = job[pos:end].rstrip(b"\r").decode("latin-1")
-        pos = end + 1
-        words = line.split()
-        if len(words) < 2 or words[0].upper() != "@PJL":
-            continue
-        cmd = words[1].upper()
-        name = words[2] if len(words) > 2 else ""
-        if cmd == "INFO" and name.upper() == "ID":
-            out.append('@PJL INFO ID\r\n"%s"\r\n\f' % model)
-        elif cmd == "ECHO":
-            out.append(line + "\r\n\f")
-        elif cmd in ("DINQUIRE", "INQUIRE") and re.fullmatch(r"\w+", name):
-            path = os.path.join(folder, name + ".txt")
-            value = open(path, encoding="latin-1").read() if os.path.exists(path) else ""
-            out.append("@PJL %s %s\r\n%s\r\n\f" % (cmd, name, value))
-        elif cmd in ("DEFAULT", "SET") and re.fullmatch(r"\w+", name) and re.search(r"SIZE=\d+", line, re.I):
-            data = job[pos:pos + int(re.search(r"SIZE=(\d+)", line, re.I).group(1))]
-            pos += len(data)
-            value = data.decode("latin-1")
-            value = value[:-2] if value.endswith("\r\n") else value
-            with open(os.path.join(folder, name + ".txt"), "w", encoding="latin-1", newline="") as f:
+class Variables:
+    """The device's PJL variables as files of its folder, <name>.txt, where answer() keeps them."""
+
+    def __init__(self, folder):
+        self.folder = folder
+
+    def path(self, name):
+        return os.path.join(self.folder, name + ".txt") if re.fullmatch(r"\w+", name) else None
+
+    def get(self, name, default=""):
+        path = self.path(name)
+        return open(path, encoding="latin-1").read() if path and os.path.exists(path) else default
+
+    def __setitem__(self, name, value):
+        if self.path(name):
+            with open(self.path(name), "w", encoding="latin-1", newline="") as f:
                 f.write(value)
-    return "".join(out).encode("latin-1")
 
 
 def serve(conn, folder, model):
@@ -64,7 +51,7 @@ def serve(conn, folder, model):
         except socket.timeout:
             pass
         job = got.split(UEL)[1] if got.count(UEL) >= 1 else got
-        reply = answer(job, folder, model)
+        reply = answer(job, {"model": model, "vars": Variables(folder), "accounts": {}})
         if reply:
             try:
                 conn.sendall(reply)

@@ -39,9 +39,9 @@ namespace Tests.Web
         static int AddPrinter(PSVCore.ObtavelDatabase db)
         {
             db.ExecSql("DELETE FROM [Printer] WHERE [Address] = '127.0.0.1'");
-            int p_id = db.GetNextID("Printer", "P_ID");
-            db.Insert("Printer", "P_ID", p_id, "Type", 0, "Status", 0, "RS_ID", 0, "Address", "127.0.0.1", "IPaddres", "127.0.0.1",
-                "Protocol", "IP", "MACaddress", "02-50-4E-00-0D-02", "Model", "Test Model", "Name", "config-test").Exec();
+            int p_id = ReportPagesTests.AddPrinter(db);
+            db.Update("Printer", new object[] { "Address", "127.0.0.1", "IPaddres", "127.0.0.1", "Protocol", "IP", "MACaddress", "02-50-4E-00-0D-02",
+                "Name", "config-test" }).Where.Fld("P_ID").EQ.Int(p_id).Exec();
             return p_id;
         }
 
