@@ -304,7 +304,7 @@ TEXTS.update({
     3628: 'MAC address missing', 3629: 'expected MAC address', 3630: 'found MAC address',
     3631: 'No printer data keys in the data dictionary', 3632: 'Request size: ', 3633: 'Make a backup first',
     3634: 'Delete', 3638: 'not in', 3639: 'moved to', 3641: 'Done', 3643: 'Error: ',
-    3644: 'moved to group', 3645: 'Error', 3646: 'errors,', 3647: 'corrected', 3649: 'Models pinged only',
+    3644: 'moved to group', 3645: 'Error', 3646: 'errors,', 3647: 'corrected', 3649: 'All data collection',
     3651: 'Key saved', 3652: 'Version', 3653: 'Agent', 3654: 'Computer', 3655: 'Last Contact',
     3657: 'No discovery methods', 3662: 'Filter', 3663: 'File filter', 3664: 'Source', 3665: 'Target',
     3667: 'Files', 3671: 'Requested from', 3672: 'LPR queue', 3673: 'default print', 3674: 'case sensitive',

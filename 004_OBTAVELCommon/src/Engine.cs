@@ -298,6 +298,7 @@ namespace OBTAVEL.Common
         public static void SaveLoginData(int intU_ID, int intLanguage, string strCustomize, PSVDB pdb)
         {
             HttpContext.Current.Session["U_ID"] = intU_ID;
+            HttpContext.Current.Session[PsvConfig.session_UserIsAdmin] = null;
             int languageId = PsvConfig.GetLanguageId();
             HttpContext.Current.Session["Language"] = languageId;
             HttpContext.Current.Session[SCUSTOMIZE] = strCustomize;

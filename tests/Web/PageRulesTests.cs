@@ -26,6 +26,31 @@ namespace Tests.Web
             }
         }
 
+        // A login in a browser where an admin is still logged in starts with the new user's own
+        // rights: features.aspx sends a user who is no admin to the login page.
+        [Fact]
+        public void SecondLoginDropsTheFirstUsersAdminRights()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int id = db.GetNextID("User", "U_ID");
+                db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
+                try
+                {
+                    Assert.Contains("cmdAdd", web.Get("features.aspx"));
+                    Assert.Contains("Operator " + id, web.Post("LoginForm.aspx", new Dictionary<string, string>
+                        { { "username", "op" + id }, { "password", "secret1" }, { "submit", "Login" }, { "redir", "" }, { "mode", "" } }));
+                    web.Get("features.aspx");
+                    Assert.Contains("LoginForm.aspx", web.Last.ToString());
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [User] WHERE U_ID = " + id);
+                }
+            }
+        }
+
         // A printer added to a group on AddPrinterToGroup counts in its group on PrinterGroups at once.
         [Fact]
         public void PrinterAddedToGroupShowsInItAtOnce()
