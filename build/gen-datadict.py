@@ -53,8 +53,10 @@ TABS = [
                      (2952, 'Style.aspx'), (477, 'CustomizeForm.aspx'), (4624, 'PViews.aspx'),
                      (1800, 'Sites.aspx'), (2897, 'DesktopAgents.aspx'), (3023, 'DataCleanup.aspx'),
                      (1066, 'ClearLogs.aspx')]),
-    (107, 'help', [(2898, 'ManagedServices.aspx'), (4385, 'PrintHelp.aspx')]),
+    (107, 'help', [(2898, 'ManagedServices.aspx'), (4385, 'PrintHelp.Aspx')]),
 ]
+# (PrintHelp's address is spelled ".Aspx": the help menu turns "Help.aspx" into "Help2.aspx" (PageBase),
+# and the server serves an address in any letter case)
 # Keys whose sub-keys the code walks (status codes 597, report attributes 3251, the printing
 # help's topics 4385, the printing report's views 4390)
 WALKED = [597, 3251, 4385, 4390]
@@ -446,6 +448,8 @@ def main():
             names[k] = names.get(k) or words(url.split('.')[0])
             strings[(k, 8)] = url.split('.')[0]
     key(1079, cond=LOGGED_ON)   # the password form: each user's own password
+    for k in (4104, 3902, 4813, 3015):   # the pages that features.aspx grants: an administrator's, or
+        key(k, cond=ADMIN)               # a user's granted there (PageBase.CheckAccessCondition)
     key(4103, gui='16', cond=ENT)
     key(755, sub=','.join(str(k) for k, _ in PROPERTIES[:6]))
     # the printer properties that can be shown (ConfigureReports, PViews, ExportData: key 756's

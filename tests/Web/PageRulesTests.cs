@@ -26,6 +26,32 @@ namespace Tests.Web
             }
         }
 
+        // Without logging in, PrinterEdit.aspx (key 3015: an administrator's, or a user's granted on
+        // features.aspx) sends to the login page and leaves the printer's community as it was.
+        [Fact]
+        public void PrinterEditRefusedWithoutLogin()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = WebSession.Site })
+            {
+                int p_id = ReportPagesTests.AddPrinter(db);
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    var answer = client.PostAsync("PrinterEdit.aspx", new FormUrlEncodedContent(new Dictionary<string, string>
+                        { { "P_ID", p_id.ToString() }, { "status", "0" }, { "Community", "anonymous" }, { "btnSave", "Save" } })).Result;
+                    Assert.NotEqual("anonymous", db.ExecSqlScalar("SELECT [Community] FROM [Printer] WHERE P_ID = " + p_id));
+                    Assert.Contains("LoginForm.aspx", "" + answer.Headers.Location);
+                }
+                finally
+                {
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                }
+            }
+        }
+
         // A printer added to a group on AddPrinterToGroup counts in its group on PrinterGroups at once.
         [Fact]
         public void PrinterAddedToGroupShowsInItAtOnce()
