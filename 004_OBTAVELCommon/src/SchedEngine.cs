@@ -138,8 +138,8 @@ namespace OBTAVEL.Web
                     string page;
                     if (!ReportPages.TryGetValue(type, out page))
                         throw new ApplicationException("No page makes the report of schedule type " + type);
-                    // the usage report page makes its report only when asked to
-                    report = GetPage(page + "?" + query + (type == 3374 ? "&cmdReport=1" : ""), out file);
+                    // the usage report page makes its report only when asked to, under its header that needs no one signed in
+                    report = GetPage(page + "?" + query + (type == 3374 ? "&format=webNew&cmdReport=1" : ""), out file);
                     break;
             }
             if (emailTo > 0)
@@ -148,9 +148,9 @@ namespace OBTAVEL.Web
         }
 
         /// <summary>
-        /// Requests a page of the web application (PsvConfig.InternalSiteUrl). A report page whose
-        /// header finds no one signed in sends to the login page but writes its report all the same
-        /// (Response.Redirect(url, false)): the redirect is not followed, its body is the report.
+        /// Requests a page of the web application (PsvConfig.InternalSiteUrl) with no one signed in:
+        /// each page is asked in a form that it makes for such a request (a page whose header
+        /// refuses it ends with its redirect to the login page).
         /// </summary>
         static string GetPage(string pageAndQuery, out string file)
         {

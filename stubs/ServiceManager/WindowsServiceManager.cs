@@ -6,7 +6,7 @@
 // the service running while a process runs that program (a /proc/<pid>/cmdline naming it).
 // ServiceControllerExtension asks it only off Windows. Compiled into OBTAVELCommon.dll.
 using System.IO;
-using Microsoft.Win32;
+using PSVCore;
 
 namespace System.ServiceProcess
 {
@@ -14,8 +14,7 @@ namespace System.ServiceProcess
     {
         static string ImagePath(string serviceName)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + serviceName))
-                return key == null ? null : key.GetValue("ImagePath") as string;
+            return RegistryUtility.GetValue(RegistryUtility.HKEY_LOCAL_MACHINE, @"SYSTEM\CurrentControlSet\Services\" + serviceName, "ImagePath", RegistryBitVersion.Default) as string;
         }
 
         public static bool IsInstalled(string serviceName)

@@ -63,6 +63,56 @@ namespace Tests.Service
             }
         }
 
+        // A due usage report schedule as Schedule.aspx stores it (type 3374, engine counts asked):
+        // the engine, signed in to no page, mails the schedule's user the report with the printer's count.
+        [Fact]
+        public void DueUsageReportScheduleMailsThePrintersCount()
+        {
+            EditionOption.Current = new PSVEditionOption();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string[] keys = { "670", "671", "2517" };
+            string[] old = Array.ConvertAll(keys, k => PsvConfig.Read(int.Parse(k)));
+            using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
+            using (var web = new Web.WebSession())
+            {
+                int p = Web.ReportPagesTests.AddPrinter(db, 1694, DateTime.Now, "424242"), u = db.GetNextID("User", "U_ID"), sc = db.GetNextID("Schedule", "SC_ID");
+                db.Insert("User", "U_ID", u, "Type", 0, "Username", "report-test", "Name", "report-test", "Email", "ops@example.test").Exec();
+                db.Insert("Schedule", "SC_ID", sc, "Type", 3374, "DateTime", DateTime.Now.AddMinutes(-1), "Interval", 0, "EmailTo", u,
+                    "QueryString", "Schedule=true&rs_id=&PG_ID=0&bShowEngineCounts=on").Exec();
+                try
+                {
+                    PsvConfig.Save(670, "127.0.0.1");
+                    PsvConfig.Save(671, "psv@example.test");
+                    PsvConfig.Save(2517, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+                    web.Get("Reports.aspx?action=ClearCache");
+                    Task<string> mail = Common.EmailTests.SmtpServer(listener);
+
+                    SchedEngine.ProcessSchedules();
+
+                    Assert.True(mail.Wait(TimeSpan.FromSeconds(30)));
+                    string report = string.Concat(Regex.Split(mail.Result, "\r?\n\r?\n").Select(part =>
+                    {
+                        try { return Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Replace(part, "\\s", ""))); }
+                        catch (FormatException) { return part; }   // a header, a part in plain text
+                    }));
+                    Assert.Contains("report-test-" + p, report);
+                    Assert.Contains("424242", report);
+                }
+                finally
+                {
+                    listener.Stop();
+                    for (int i = 0; i < keys.Length; i++)
+                        PsvConfig.Save(int.Parse(keys[i]), old[i]);
+                    db.ExecSql("DELETE FROM [ActionLog] WHERE [SC_ID] = " + sc);
+                    db.ExecSql("DELETE FROM [Schedule] WHERE [SC_ID] = " + sc);
+                    db.ExecSql("DELETE FROM [User] WHERE [U_ID] = " + u);
+                    Web.ReportPagesTests.RemovePrinter(db, p);
+                    web.Get("Reports.aspx?action=ClearCache");
+                }
+            }
+        }
+
         // A status alert of AlertForm's default format (0) on an event's status message: the
         // printer showing it goes out in the one e-mail of all printers, to the alert's user.
         [Fact]
