@@ -118,9 +118,7 @@ namespace OBTAVEL.Common
         }
 
         /// <summary>
-        /// Copies every returned object into an SnmpResponse and queues it. It reads snmp1's object
-        /// lists, so a new request that overwrites those lists before this handler runs would mix
-        /// up the values.
+        /// Copies every returned object into an SnmpResponse and queues it.
         /// </summary>
         void snmp1_OnGetResponse(object sender, nsoftware.IPWorks.SnmpmgrResponseEventArgs e)
         {

@@ -73,11 +73,12 @@ namespace nsoftware.IPWorksSSNMP
         public event OnResponseHandler OnResponse;
 
         readonly SnmpSession session;
+        SNMPObjectList objects = new SNMPObjectList(), received;
+        System.Threading.Thread receiving;
 
         public Snmpmgr()
         {
             session = new SnmpSession(Received);
-            Objects = new SNMPObjectList();
         }
 
         public SnmpmgrSNMPVersions SNMPVersion { get; set; } = SnmpmgrSNMPVersions.snmpverV1;
@@ -98,8 +99,9 @@ namespace nsoftware.IPWorksSSNMP
         public int ErrorIndex { get; private set; }
         public string ErrorDescription { get; private set; }
 
-        /// <summary>The request's objects before a Send, the response's after it.</summary>
-        public SNMPObjectList Objects { get; private set; }
+        /// <summary>The request's objects before a Send, the response's after a Send that waits; OnResponse
+        /// (on the receiving thread) sees its response's own, apart from the caller's next request.</summary>
+        public SNMPObjectList Objects { get { return System.Threading.Thread.CurrentThread == receiving ? received : objects; } }
 
         public string Config(string setting)
         {
@@ -122,6 +124,7 @@ namespace nsoftware.IPWorksSSNMP
             lock (session.Sync)
                 foreach (SNMPObject o in Objects) request.Add(o.v);
             RequestId = session.Send((int)SNMPVersion, Community, RemoteHost, RemotePort, pduType, request, Timeout);
+            if (Timeout > 0) objects = received;
         }
 
         /// <summary>
@@ -133,11 +136,12 @@ namespace nsoftware.IPWorksSSNMP
             System.Threading.Thread.Sleep(0);
         }
 
-        /// <summary>Stores a response in Objects, then raises OnResponse.</summary>
+        /// <summary>Stores a response in a list of its own, then raises OnResponse.</summary>
         void Received(SnmpPdu pdu, IPEndPoint from)
         {
-            Objects.Clear();
-            foreach (SnmpVar v in pdu.Vars) Objects.Add(new SNMPObject(v));
+            received = new SNMPObjectList();
+            foreach (SnmpVar v in pdu.Vars) received.Add(new SNMPObject(v));
+            receiving = System.Threading.Thread.CurrentThread;
             RequestId = pdu.RequestId;
             ErrorStatus = pdu.ErrorStatus;
             ErrorIndex = pdu.ErrorIndex;

@@ -66,7 +66,10 @@ namespace nsoftware.IPWorks
         public event OnResponseHandler OnResponse;
 
         readonly SnmpSession session;
-        List<SnmpVar> objs = new List<SnmpVar>();
+        List<SnmpVar> own = new List<SnmpVar>(), received;
+        System.Threading.Thread receiving;
+        // the response's own objects for OnResponse (on the receiving thread), the caller's elsewhere
+        List<SnmpVar> objs { get { return System.Threading.Thread.CurrentThread == receiving ? received : own; } }
 
         public Snmpmgr()
         {
@@ -144,6 +147,7 @@ namespace nsoftware.IPWorks
             List<SnmpVar> request;
             lock (session.Sync) request = new List<SnmpVar>(objs);
             RequestId = session.Send((int)SNMPVersion, Community, RemoteHost, RemotePort, pduType, request, Timeout);
+            if (Timeout > 0) own = received;
         }
 
         /// <summary>
@@ -158,7 +162,8 @@ namespace nsoftware.IPWorks
         /// <summary>Stores a response in the object properties, then raises OnResponse.</summary>
         void Received(SnmpPdu pdu, IPEndPoint from)
         {
-            objs = pdu.Vars;
+            received = pdu.Vars;
+            receiving = System.Threading.Thread.CurrentThread;
             RequestId = pdu.RequestId;
             ErrorStatus = pdu.ErrorStatus;
             ErrorIndex = pdu.ErrorIndex;

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -69,6 +70,21 @@ namespace Tests.Service
                 cfg.EnableWindowsLogs = windowsLogs;
                 cfg.EnableDeviceLogs = deviceLogs;
                 cfg.EnableSecurePrint = securePrint;
+            }
+        }
+
+        // The agent's poll (PollPrintDevices) sends its Get to each printer while the answers to
+        // the earlier ones come in: asked ten thousand times in one cycle, every send goes out and
+        // the printer is taken with its model and MAC address.
+        [Fact]
+        public void PollTakesThePrinterWhileItsAnswersComeInDuringTheNextSends()
+        {
+            using (new SnmpAgent(161).Str(OID.okiModelName, "Test Laser T1").Str(OID.lexmarkModelName, "").Str(OID.printerManufacturer, "Test")
+                .Str(OID.printerDeviceDesc, "Test Laser T1").Bytes(OID.sysMacAddress, 2, 0x50, 0x4E, 0, 0x0A, 7).Bytes(OID.sysMacAddress2, 2, 0x50, 0x4E, 0, 0x0A, 8))
+            {
+                var printer = SnmpMgrUtil.PollPrintDevices(Enumerable.Repeat("127.0.0.1", 10000).ToList(), 0)["127.0.0.1"];
+                Assert.Equal("Test Laser T1", printer.model);
+                Assert.Equal("02-50-4E-00-0A-07", printer.macAddress);
             }
         }
     }

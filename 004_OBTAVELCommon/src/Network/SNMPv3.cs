@@ -70,8 +70,7 @@ namespace OBTAVEL.Common.Network {
             SnmpV3Response r = new SnmpV3Response();
             r.address = e.SourceAddress;
             r.errorStatus = e.ErrorStatus;
-            // Stores the live Objects collection, so a later Get or Set that clears it changes
-            // queued responses too.
+            // Stores the response's own Objects collection.
             r.objects = sm.Objects;
             qResponses.Enqueue(r);
         }
