@@ -88,6 +88,7 @@ namespace nsoftware.IPWorks
                     return;                        // closed by Dispose
                 }
                 catch (ObjectDisposedException) { return; }
+                catch (NullReferenceException) { return; }   // Mono's UdpClient closed by Dispose while it receives
                 SnmpPdu pdu;
                 try { pdu = Ber.DecodeMessage(packet); }
                 catch (Exception) { continue; }   // not an SNMP message we can read
