@@ -28,6 +28,24 @@ namespace Tests.Service
             return port;
         }
 
+        static readonly int[] MailKeys = { 670, 671, 2517 };
+
+        // Points the e-mail settings at the test's SMTP listener; gives the settings that it replaced.
+        static string[] MailTo(TcpListener listener)
+        {
+            string[] old = Array.ConvertAll(MailKeys, k => PsvConfig.Read(k));
+            PsvConfig.Save(670, "127.0.0.1");
+            PsvConfig.Save(671, "psv@example.test");
+            PsvConfig.Save(2517, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            return old;
+        }
+
+        static void PutBack(string[] old)
+        {
+            for (int i = 0; i < MailKeys.Length; i++)
+                PsvConfig.Save(MailKeys[i], old[i]);
+        }
+
         // A due one-time schedule collecting a remote site's data: the site does not answer, and
         // the run (no web response to write to) logs that error under the schedule and its site, as
         // ScheduleLogs.aspx reads it, and the schedule is marked as run.
@@ -71,8 +89,7 @@ namespace Tests.Service
             EditionOption.Current = new PSVEditionOption();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            string[] keys = { "670", "671", "2517" };
-            string[] old = Array.ConvertAll(keys, k => PsvConfig.Read(int.Parse(k)));
+            string[] old = MailTo(listener);
             using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
             using (var web = new Web.WebSession())
             {
@@ -82,9 +99,6 @@ namespace Tests.Service
                     "QueryString", "Schedule=true&rs_id=&PG_ID=0&bShowEngineCounts=on").Exec();
                 try
                 {
-                    PsvConfig.Save(670, "127.0.0.1");
-                    PsvConfig.Save(671, "psv@example.test");
-                    PsvConfig.Save(2517, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
                     web.Get("Reports.aspx?action=ClearCache");
                     Task<string> mail = Common.EmailTests.SmtpServer(listener);
 
@@ -102,8 +116,7 @@ namespace Tests.Service
                 finally
                 {
                     listener.Stop();
-                    for (int i = 0; i < keys.Length; i++)
-                        PsvConfig.Save(int.Parse(keys[i]), old[i]);
+                    PutBack(old);
                     db.ExecSql("DELETE FROM [ActionLog] WHERE [SC_ID] = " + sc);
                     db.ExecSql("DELETE FROM [Schedule] WHERE [SC_ID] = " + sc);
                     db.ExecSql("DELETE FROM [User] WHERE [U_ID] = " + u);
@@ -121,8 +134,7 @@ namespace Tests.Service
             EditionOption.Current = new PSVEditionOption();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            string[] keys = { "670", "671", "2517" };
-            string[] old = Array.ConvertAll(keys, k => PsvConfig.Read(int.Parse(k)));
+            string[] old = MailTo(listener);
             using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
             {
                 int p = db.GetNextID("Printer", "P_ID"), u = db.GetNextID("User", "U_ID"), e = db.GetNextID("Event", "E_ID"), a = db.GetNextID("Alert", "A_ID");
@@ -132,9 +144,6 @@ namespace Tests.Service
                 db.Insert("Alert", "A_ID", a, "U_ID", u, "E_ID", e, "P_ID", p, "RS_ID", 0, "Interval", 0, "Format", 0, "AlertType", 0, "BasedOn", 0).Exec();
                 try
                 {
-                    PsvConfig.Save(670, "127.0.0.1");
-                    PsvConfig.Save(671, "psv@example.test");
-                    PsvConfig.Save(2517, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
                     PSVDataCache.Clear();
                     var d = PSVDataCache.Get();
                     d.GetPrinter(p).dVarValNew = new Dictionary<int, string> { { 1321, "40021" }, { 1322, "Front door open" } };
@@ -154,8 +163,7 @@ namespace Tests.Service
                 finally
                 {
                     listener.Stop();
-                    for (int i = 0; i < keys.Length; i++)
-                        PsvConfig.Save(int.Parse(keys[i]), old[i]);
+                    PutBack(old);
                     db.ExecSql("DELETE FROM [AlertEventLog] WHERE [A_ID] = " + a);
                     db.ExecSql("DELETE FROM [Alert] WHERE [A_ID] = " + a);
                     db.ExecSql("DELETE FROM [Event] WHERE [E_ID] = " + e);
