@@ -30,20 +30,32 @@ namespace Tests.Service
 
         static readonly int[] MailKeys = { 670, 671, 2517 };
 
-        // Points the e-mail settings at the test's SMTP listener; gives the settings that it replaced.
-        static string[] MailTo(TcpListener listener)
+        // A listener for the test's SMTP server, where the e-mail settings now point; old: the settings that it replaced.
+        static TcpListener MailListener(out string[] old)
         {
-            string[] old = Array.ConvertAll(MailKeys, k => PsvConfig.Read(k));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            old = Array.ConvertAll(MailKeys, k => PsvConfig.Read(k));
             PsvConfig.Save(670, "127.0.0.1");
             PsvConfig.Save(671, "psv@example.test");
             PsvConfig.Save(2517, ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
-            return old;
+            return listener;
         }
 
         static void PutBack(string[] old)
         {
             for (int i = 0; i < MailKeys.Length; i++)
                 PsvConfig.Save(MailKeys[i], old[i]);
+        }
+
+        // The mail, each of its parts followed by its text where it is sent in base64
+        static string Readable(string mail)
+        {
+            return string.Concat(Regex.Split(mail, "\r?\n\r?\n").Select(part =>
+            {
+                try { return part + Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Replace(part, "\\s", ""))); }
+                catch (FormatException) { return part; }   // a header, a part in plain text
+            }));
         }
 
         // A due one-time schedule collecting a remote site's data: the site does not answer, and
@@ -87,9 +99,8 @@ namespace Tests.Service
         public void DueUsageReportScheduleMailsThePrintersCount()
         {
             EditionOption.Current = new PSVEditionOption();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            string[] old = MailTo(listener);
+            string[] old;
+            TcpListener listener = MailListener(out old);
             using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
             using (var web = new Web.WebSession())
             {
@@ -105,11 +116,7 @@ namespace Tests.Service
                     SchedEngine.ProcessSchedules();
 
                     Assert.True(mail.Wait(TimeSpan.FromSeconds(30)));
-                    string report = string.Concat(Regex.Split(mail.Result, "\r?\n\r?\n").Select(part =>
-                    {
-                        try { return Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Replace(part, "\\s", ""))); }
-                        catch (FormatException) { return part; }   // a header, a part in plain text
-                    }));
+                    string report = Readable(mail.Result);
                     Assert.Contains("report-test-" + p, report);
                     Assert.Contains("424242", report);
                 }
@@ -132,9 +139,8 @@ namespace Tests.Service
         public void StatusAlertOfTheDefaultFormatMailsThePrinter()
         {
             EditionOption.Current = new PSVEditionOption();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            string[] old = MailTo(listener);
+            string[] old;
+            TcpListener listener = MailListener(out old);
             using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
             {
                 int p = db.GetNextID("Printer", "P_ID"), u = db.GetNextID("User", "U_ID"), e = db.GetNextID("Event", "E_ID"), a = db.GetNextID("Alert", "A_ID");
@@ -156,8 +162,7 @@ namespace Tests.Service
                     for (int i = 0; i < 50 && mail == null; i++, Thread.Sleep(100))
                         mail = mails.FirstOrDefault(m => Regex.IsMatch(m, "^Subject:.*: Door " + e + "\r?$", RegexOptions.Multiline));
                     Assert.NotNull(mail);
-                    string body = Regex.Replace(Regex.Split(mail, "\r?\n\r?\n")[1], "\\s", "");
-                    try { mail += Encoding.UTF8.GetString(Convert.FromBase64String(body)); } catch (FormatException) { }   // a body sent in base64
+                    mail = Readable(mail);
                     Assert.Contains("Address: alert-test-" + p, mail);
                 }
                 finally

@@ -39,8 +39,7 @@ namespace Tests.Web
                 try
                 {
                     Assert.Contains("cmdAdd", web.Get("features.aspx"));
-                    Assert.Contains("Operator " + id, web.Post("LoginForm.aspx", new Dictionary<string, string>
-                        { { "username", "op" + id }, { "password", "secret1" }, { "submit", "Login" }, { "redir", "" }, { "mode", "" } }));
+                    Assert.Contains("Operator " + id, web.Login("op" + id, "secret1"));
                     web.Get("features.aspx");
                     Assert.Contains("LoginForm.aspx", web.Last.ToString());
                 }

@@ -27,12 +27,15 @@ namespace Tests.Web
             var handler = new HttpClientHandler { UseCookies = false, AllowAutoRedirect = false };
             client = new HttpClient(handler) { BaseAddress = Site, Timeout = TimeSpan.FromMinutes(3) };
             Get("LoginForm.aspx");
-            Post("LoginForm.aspx", new Dictionary<string, string>
-            {
-                { "username", "admin" }, { "password", "password" }, { "submit", "Login" }, { "redir", "" }, { "mode", "" },
-            });
+            Login("admin", "password");
             Get("default.aspx");
         }
+
+        /// <summary>Logs in on the login form; the page that it leads to.</summary>
+        public string Login(string username, string password) => Post("LoginForm.aspx", new Dictionary<string, string>
+        {
+            { "username", username }, { "password", password }, { "submit", "Login" }, { "redir", "" }, { "mode", "" },
+        });
 
         /// <summary>The address the last answer came from (after redirects).</summary>
         public Uri Last { get; private set; }
