@@ -130,7 +130,14 @@ namespace OBTAVEL.DataDict
                                 AddStringElement(reader);
                                 break;
                             case "Condition":
-                                AddConditionElement(reader);
+                                try
+                                {
+                                    AddConditionElement(reader);
+                                }
+                                catch (Exception e)
+                                {
+                                    TraceUtil.InstanceLogTrace(e.Message + " : " + e.StackTrace);
+                                }
                                 break;
                             default:
                                 continue;
@@ -335,8 +342,8 @@ namespace OBTAVEL.DataDict
 
 
 		/// <summary>
-		/// Grows the table when key or language is out of range; bad Key or Language attributes
-		/// drop the element without logging.
+		/// Grows the table when key is out of range; a language outside the columns or bad Key or
+		/// Language attributes drop the element without logging.
 		/// </summary>
 		private void AddStringElement(XmlTextReader reader)
 		{
@@ -370,11 +377,11 @@ namespace OBTAVEL.DataDict
                 {
                     seArray[int.Parse(sKey), int.Parse(sLang)] = se;
                 }
-                else
+                else if (int.Parse(sLang) >= 0 && int.Parse(sLang) < seArray.GetLength(1))
                 {
                     // Grows rows by 10% steps until the key fits, e.g. key 12000 tries 13200 rows
-                    // first. The column count is kept, so a language id beyond it fails every
-                    // attempt and the loop never ends.
+                    // first. The column count is kept, so a language id beyond it is not grown
+                    // and the element is dropped.
                     double dTemp = int.Parse(sKey) * 1.1;
                     
                     while (true)
@@ -409,8 +416,8 @@ namespace OBTAVEL.DataDict
         }
 
 		/// <summary>
-		/// Unlike the other Add methods this has no try, so a bad attribute throws out to InitXml
-		/// and aborts the whole load.
+		/// Unlike the other Add methods this has no try, so a bad attribute throws out to InitXml,
+		/// which logs it and skips the element.
 		/// </summary>
 		private void AddConditionElement(XmlTextReader reader)
 		{
