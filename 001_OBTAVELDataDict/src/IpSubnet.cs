@@ -55,7 +55,7 @@ namespace OBTAVEL.DataDict
                     continue;
                 // Also skips addresses whose third octet is 0 or 255, which matters only when the
                 // range spans more than one /24 block.
-                if ((uiTemp2 == 0) || ( uiTemp2 == 255))
+                if ((uiTemp > 255) && ((uiTemp2 == 0) || ( uiTemp2 == 255)))
                     continue;
 
                 // Convert the 32-bit address to the 4byte-dotted-decimal format.
