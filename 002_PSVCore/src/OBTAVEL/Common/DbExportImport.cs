@@ -212,6 +212,7 @@ namespace OBTAVEL.Common
                             try
                             {
                                 parms = new PsvDatabase.SqlParams(table); 
+                                List<string> setFields = new List<string>();
                                 for( int j=0; j < xm.AttributeCount; ++j ) 
                                 {
                                      xm.MoveToAttribute(j);
@@ -258,6 +259,15 @@ namespace OBTAVEL.Common
                                      }
 
                                      parms.SetEq(fieldName, val, dt); 
+                                     setFields.Add(fieldName);
+                                 }
+
+                                 foreach (KeyValuePair<string, string> kv in names)
+                                 {
+                                     if (setFields.Contains(kv.Value))
+                                         continue;
+                                     if ((table == "Printer" && (kv.Value == "MapFile" || kv.Value == "WinName")) || (table == "Maint" && kv.Value == "Comment"))
+                                         parms.SetEq(kv.Value, " ", parms.GetDType(types[kv.Key]));
                                  }
                                    
                                  i++; 
