@@ -84,8 +84,9 @@ namespace PSVAgent4s
                     community = this.snmpmgr1.Community
                 };
                 wd(" oid: " + res.oid + " value: " + res.value);
-                if (qResponses != null)
-                    qResponses.Enqueue(res);
+                Queue<Response> q = qResponses;
+                if (q != null)
+                    lock (q) q.Enqueue(res);
             }
         }
         public Queue<Response> qResponses = null;
@@ -139,7 +140,9 @@ namespace PSVAgent4s
                 wd(" wait... " + iSecond);
                 if (stopWaiting.WaitOne(1000, false))
                     break;
-                foreach (Response res in this.qResponses)
+                Response[] pending;
+                lock (this.qResponses) pending = this.qResponses.ToArray();
+                foreach (Response res in pending)
                 {
                     if (!dAllResps.ContainsKey(res.address))
                         dAllResps[res.address] = new Dictionary<string, string>();
@@ -180,7 +183,9 @@ namespace PSVAgent4s
                 w(" wait... " + iSecond);
                 if (stopWaiting.WaitOne(1000, false))
                     break;
-                foreach (Response res in this.qResponses)
+                Response[] pending;
+                lock (this.qResponses) pending = this.qResponses.ToArray();
+                foreach (Response res in pending)
                 {
                     if (!dAllResps.ContainsKey(res.address))
                         dAllResps[res.address] = new Dictionary<string, string>();
