@@ -40,10 +40,12 @@ namespace PSVCore.ActiveDirectory
             // Throws if the entry has no userAccountControl value, so construction fails for such
             // entries.
             int userFlags = Convert.ToInt32(entry.Properties["userAccountControl"][0]);
-            // Bit 0x0002 is the account-disabled flag and bit 0x0010 is the lockout flag, e.g. a
-            // value of 514 (512 + 2) reads as disabled and not locked.
+            // Bit 0x0002 is the account-disabled flag, e.g. a value of 514 (512 + 2) reads as
+            // disabled. Bit 0x0010 of the computed flags is the lockout flag.
             isDisabled = (userFlags & 0x0002) == 2;
-            isLocked = (userFlags & 0x0010) == 16;
+            entry.RefreshCache(new[] {"msDS-User-Account-Control-Computed"});
+            int computedFlags = Convert.ToInt32(entry.Properties["msDS-User-Account-Control-Computed"].Value);
+            isLocked = (computedFlags & 0x0010) == 16;
 
         }
 
