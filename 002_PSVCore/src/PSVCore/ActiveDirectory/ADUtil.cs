@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
+using System.Runtime.InteropServices;
 
 namespace PSVCore.ActiveDirectory
 {
@@ -33,18 +34,28 @@ namespace PSVCore.ActiveDirectory
 
         public static IEnumerable<ADUser> GetUsers(Domain domain, string filter)
         {
-            SearchResultCollection list = null;
+            List<SearchResult> list = new List<SearchResult>();
             try
             {
-                list =
-                    new DirectorySearcher(domain.GetDirectoryEntry(),
-                                          "(&(ObjectCategory=user)(sAMAccountType=805306368)" + (filter ?? "") + ")").
-                        FindAll();
+                using (DirectoryEntry root = domain.GetDirectoryEntry())
+                using (DirectorySearcher searcher = new DirectorySearcher(root,
+                                          "(&(ObjectCategory=user)(sAMAccountType=805306368)" + (filter ?? "") + ")"))
+                using (SearchResultCollection results = searcher.FindAll())
+                {
+                    foreach (SearchResult result in results)
+                    {
+                        list.Add(result);
+                    }
+                }
             }
             catch (ActiveDirectoryOperationException)
             {
                 // If the domain cannot be reached, the search yields no users and no exception is
                 // raised.
+                yield break;
+            }
+            catch (COMException)
+            {
                 yield break;
             }
 
@@ -57,14 +68,25 @@ namespace PSVCore.ActiveDirectory
 
         public static IEnumerable<ADComputer> GetComputers(ADDomain domain, string filter)
         {
-            SearchResultCollection list = null;
+            List<SearchResult> list = new List<SearchResult>();
             try
             {
-                list =
-                    new DirectorySearcher(domain.Domain.GetDirectoryEntry(),
-                                          "(&(ObjectCategory=computer)" + (filter ?? "") + ")").FindAll();
+                using (DirectoryEntry root = domain.Domain.GetDirectoryEntry())
+                using (DirectorySearcher searcher = new DirectorySearcher(root,
+                                          "(&(ObjectCategory=computer)" + (filter ?? "") + ")"))
+                using (SearchResultCollection results = searcher.FindAll())
+                {
+                    foreach (SearchResult result in results)
+                    {
+                        list.Add(result);
+                    }
+                }
             }
             catch (ActiveDirectoryOperationException)
+            {
+                yield break;
+            }
+            catch (COMException)
             {
                 yield break;
             }
