@@ -1884,7 +1884,7 @@ namespace PSVCore
         /// its interface label stay on one number; renumbering that DDK member moves this setting
         /// as well.
         /// </summary>
-        MailServer = DDK.Email_Server_Address,
+        MailServer = (int)DDK.Email_Server_Address,
         FromEmail = 671,
         ServerURL = 6001,
         EmailValidationRegex = 6002,
