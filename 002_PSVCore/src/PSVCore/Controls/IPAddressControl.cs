@@ -221,7 +221,7 @@ namespace PSVCore.Controls
 
 			// Backspace only counts as a jump back when the caret is at the start of the box.
 			// Anywhere else it is treated as a control key and deletes inside the box as usual.
-			_BackspaceKeyPressed = (textBox.SelectionStart == 0 && e.KeyCode == Keys.Back);
+			_BackspaceKeyPressed = (textBox.SelectionStart == 0 && textBox.SelectionLength == 0 && e.KeyCode == Keys.Back);
 			_ControlKeyPressed = (e.KeyCode == Keys.Tab || (!_BackspaceKeyPressed && 
 				e.KeyCode == Keys.Back));
 
