@@ -60,7 +60,7 @@ namespace PSVCore
         public ListHelper AddSelected(string name, string value)
         {
             ListHelper.AddItem(_cb, name, value);
-            ListHelper.SetSelectedItem(_cb, value);
+            ListHelper.SetSelectedItem(_cb, name);
             return this;
         }
         public ListHelper AddSelected(string name)
@@ -222,7 +222,7 @@ namespace PSVCore
                 return true;
             }
         }
-        public static string sEmailRegexDefault = @"^([0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*@([0-9a-zA-Z][-\w]*[0-9a-zA-Z]\.)+[a-zA-Z]{2,9})$";
+        public static string sEmailRegexDefault = @"^([0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])?@([0-9a-zA-Z][-\w]*[0-9a-zA-Z]\.)+[a-zA-Z]{2,9})$";
         public static bool ValidateEmail(string sEmail)
         {
             if (string.IsNullOrEmpty(sEmail)) return false;
