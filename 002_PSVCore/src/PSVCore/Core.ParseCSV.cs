@@ -393,7 +393,7 @@ namespace PSVCore
                 if (String.IsNullOrEmpty(strKeyValue))
                 {
                     strKey = String.Empty;
-                    dKeyValue[strCommand] = String.Empty;
+                    if (!dKeyValue.ContainsKey(strCommand)) dKeyValue[strCommand] = String.Empty;
                     return;
                 }
                 else arrstrTokens = strKeyValue.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
