@@ -45,22 +45,24 @@ namespace PSVCore
         {
             if (!File.Exists(sImgFilePath)) return;
             // Anything not ending in .jpg or .png is re-encoded as GIF.
-            Bitmap img = new Bitmap(sImgFilePath);
-            HttpResponse Response = HttpContext.Current.Response;
-            if (sImgFilePath.EndsWith(".jpg", StringComparison.InvariantCultureIgnoreCase))
+            using (Bitmap img = new Bitmap(sImgFilePath))
             {
-                Response.ContentType = "image/jpeg";
-                img.Save(Response.OutputStream, ImageFormat.Jpeg);
-            }
-            else if (sImgFilePath.EndsWith(".png", StringComparison.InvariantCultureIgnoreCase))
-            {
-                Response.ContentType = "image/png";
-                img.Save(Response.OutputStream, ImageFormat.Png);
-            }
-            else
-            {
-                Response.ContentType = "image/gif";
-                img.Save(Response.OutputStream, ImageFormat.Gif);
+                HttpResponse Response = HttpContext.Current.Response;
+                if (sImgFilePath.EndsWith(".jpg", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    Response.ContentType = "image/jpeg";
+                    img.Save(Response.OutputStream, ImageFormat.Jpeg);
+                }
+                else if (sImgFilePath.EndsWith(".png", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    Response.ContentType = "image/png";
+                    img.Save(Response.OutputStream, ImageFormat.Png);
+                }
+                else
+                {
+                    Response.ContentType = "image/gif";
+                    img.Save(Response.OutputStream, ImageFormat.Gif);
+                }
             }
         }
         public static Bitmap GetImg(string sImgFilePath, out string format)
