@@ -174,10 +174,21 @@ namespace PSVCore {
 		/// </summary>
 		/// <returns>True if next row was available otherwise false</returns>
 		public bool Read() {
-			// Each call obtains a new reader from GetReader and reads its first row, so repeated
-			// calls do not advance through one result set.
-			return GetReader().Read();
+			// The first call opens a reader from GetReader; later calls advance the same reader,
+			// which is closed once no rows remain.
+			if (_DbDataReader == null) {
+				_DbDataReader = GetReader();
+			}
+			bool hasRow = _DbDataReader.Read();
+			if (!hasRow) {
+				_DbDataReader.Close();
+				_DbDataReader = null;
+			}
+			return hasRow;
 		}
+
+		/// <summary>The reader currently being advanced by Read</summary>
+		private DbDataReader _DbDataReader;
 
 
 		#endregion DataReader Methods
