@@ -29,9 +29,9 @@ namespace OBTAVEL.Common
 			{
 				string strAttachmentFileName;
 				string strAttachmentFullFilePath;
-				// Name is timestamp plus milliseconds, e.g. 20240101093015 followed by 123; the
-				// hour is 12-hour, so morning and afternoon sends can produce the same name.
-				strAttachmentFileName = DateTime.Now.ToString("yyyyMMddhhmmss") + DateTime.Now.Millisecond.ToString();
+				// Name is timestamp plus milliseconds, e.g. 20240101093015 followed by 123, and a
+				// unique suffix, so attachments made in the same millisecond get their own names.
+				strAttachmentFileName = DateTime.Now.ToString("yyyyMMddhhmmss") + DateTime.Now.Millisecond.ToString() + Guid.NewGuid().ToString("N");
 				strAttachmentFullFilePath = ObtavelConfig.GetDirectoryForAttachments() + @"\" + strAttachmentFileName;
 				// The extension is taken from the last dot-separated part of the content type
 				// name; a name without a dot yields the whole name as the extension.
@@ -40,8 +40,7 @@ namespace OBTAVEL.Common
 				strAttachmentFullFilePath += "." + strFileExtension;
 				try
 				{
-					// An existing file is never overwritten; two attachments created in the same
-					// millisecond with the same extension make the second one fail here.
+					// An existing file is never overwritten.
 					if (!System.IO.File.Exists(strAttachmentFullFilePath))
 					{
 						System.IO.FileStream objFileStreamAttachment = new System.IO.FileStream(strAttachmentFullFilePath, System.IO.FileMode.Create);
@@ -106,8 +105,8 @@ namespace OBTAVEL.Common
 				return CreateAttachmentFromFile(strFilePath, "application/octet-stream");
 			}
 			/// <summary>
-			/// The file is read as text, so binary files may not round-trip; the original file name
-			/// becomes the attachment name.
+			/// The file is read as text for report and its bytes are kept in content, so binary files
+			/// round-trip; the original file name becomes the attachment name.
 			/// </summary>
 			public static EmailAttachments CreateAttachmentFromFile(string strFilePath, string strContentType)
 			{
@@ -118,7 +117,9 @@ namespace OBTAVEL.Common
 				objStreamReaderAttachment.Close();
 				string strExtension;
 				strExtension = System.IO.Path.GetExtension(objFileStreamAttachment.Name);
-				return CreateAttachment(System.IO.Path.GetFileName(objFileStreamAttachment.Name), strContent, strContentType);
+				EmailAttachments objEmailAttachment = CreateAttachment(System.IO.Path.GetFileName(objFileStreamAttachment.Name), strContent, strContentType);
+				objEmailAttachment.content = System.IO.File.ReadAllBytes(strFilePath);
+				return objEmailAttachment;
 			}
 
 		}

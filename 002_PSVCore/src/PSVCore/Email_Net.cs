@@ -85,7 +85,7 @@ namespace PSVCore
 						{
 							// Encoding.Default is the system ANSI code page, so characters outside
 							// it are lost in streamed attachments.
-							byte[] data = System.Text.Encoding.Default.GetBytes(emailAttachments.report);
+							byte[] data = emailAttachments.m_fileBytes ?? System.Text.Encoding.Default.GetBytes(emailAttachments.report);
 							message.Attachments.Add(new Attachment(new System.IO.MemoryStream(data), emailAttachments.contentType));
 						}
 					}
@@ -136,15 +136,16 @@ namespace PSVCore
         public string report;
         public ContentType contentType;
         public string m_strAttachmentFilePath;
+        internal byte[] m_fileBytes;
         public string CreateFileFromEmailAttachments()
         {
             String strFileName;
             String strFilePath;
             System.DateTime date = System.DateTime.Now;
 
-            // Names are second-resolution time plus milliseconds; "hh" is a 12 hour clock, so
-            // morning and evening times can collide and trigger the exists error.
-            strFileName = date.ToString("yyyyMMddhhmmss") + System.DateTime.Now.Millisecond.ToString();
+            // Names are second-resolution time plus milliseconds and a unique suffix; "hh" is a
+            // 12 hour clock, so the time part alone does not distinguish morning and evening.
+            strFileName = date.ToString("yyyyMMddhhmmss") + System.DateTime.Now.Millisecond.ToString() + Guid.NewGuid().ToString("N");
             strFilePath = GetDirectoryForAttachments() + @"\" + strFileName;
             // extension for file name
             string[] strBreakupFileName = contentType.Name.Split('.');
@@ -159,7 +160,8 @@ namespace PSVCore
                     // file handle open.
                     System.IO.FileStream fileStream = new System.IO.FileStream(strFilePath, System.IO.FileMode.Create);
                     System.IO.StreamWriter stringWriter = new System.IO.StreamWriter(fileStream);
-                    stringWriter.Write(report);
+                    if (m_fileBytes != null) fileStream.Write(m_fileBytes, 0, m_fileBytes.Length);
+                    else stringWriter.Write(report);
                     stringWriter.Close();
                 }
                 else
@@ -219,13 +221,15 @@ namespace PSVCore
         {
             System.IO.FileStream fileStream = new System.IO.FileStream(strFilePath, System.IO.FileMode.Open);
             System.IO.StreamReader stringReader = new System.IO.StreamReader(fileStream);
-            // Content is read as text, so binary files do not survive the round trip.
+            // Content is also read as text for the report field; the raw bytes are kept for sending.
             string strFileContent = stringReader.ReadToEnd();
             stringReader.Close();
             string strExt = System.IO.Path.GetExtension(fileStream.Name);
             string contentType = "application/octet-stream";
 
-            return CreateAttachment(System.IO.Path.GetFileName(fileStream.Name), strFileContent, contentType);
+            EmailAttachments emailAttachments = CreateAttachment(System.IO.Path.GetFileName(fileStream.Name), strFileContent, contentType);
+            emailAttachments.m_fileBytes = System.IO.File.ReadAllBytes(strFilePath);
+            return emailAttachments;
         }
     }
 }
