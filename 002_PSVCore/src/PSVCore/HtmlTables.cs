@@ -26,15 +26,15 @@ namespace PSVCore
 		{
 			// Existing and replacement arrays pair by index and are replaced in order, so longer
 			// tokens that contain shorter ones must come before them.
-			string[] arrstrExisting = new string[] { "NUMSHEET", "KEY", "A4 Sheets", "LETTER Sheets", "CUSTOM210 Sheets", "TOTAL Sheets", "A4LETTER Sheets", "A4LETTERPAGES", "1-SIDE COLOR", "2-SIDE COLOR", "1-SIDE MONO", "2-SIDE MONO" };
+			string[] arrstrExisting = new string[] { "NUMSHEET", "KEY", "A4 Sheets", "A4LETTER Sheets", "CUSTOM210 Sheets", "TOTAL Sheets", "LETTER Sheets", "A4LETTERPAGES", "1-SIDE COLOR", "2-SIDE COLOR", "1-SIDE MONO", "2-SIDE MONO" };
 			string[] arrstrReplacements = new string[arrstrExisting.Length];
 			arrstrReplacements[0] = PsvDataDict.SN(DDK.Total);
 			arrstrReplacements[1] = PsvDataDict.SN(DDK.Paper_Size);
 			arrstrReplacements[2] = PsvDataDict.s("PSV", "A4_Sheets");
-			arrstrReplacements[3] = PsvDataDict.s("PSV", "Letter_Sheets");
+			arrstrReplacements[3] = PsvDataDict.s("PSV", "A4Letter_Sheets");
 			arrstrReplacements[4] = PsvDataDict.s("PSV", "Custom210_Sheets");
 			arrstrReplacements[5] = PsvDataDict.s("PSV", "Total_Sheets");
-			arrstrReplacements[6] = PsvDataDict.s("PSV", "A4Letter_Sheets");
+			arrstrReplacements[6] = PsvDataDict.s("PSV", "Letter_Sheets");
 			arrstrReplacements[7] = PsvDataDict.s("PSV", "A4Letter_Pages");
 			arrstrReplacements[8] = PsvDataDict.s("PSV", "1_Side_Color");
 			arrstrReplacements[9] = PsvDataDict.s("PSV", "2_Side_Color");
