@@ -91,7 +91,7 @@ namespace PSVCore
                 // again.
                 if (len > prevLen)
                 {
-                    using (FileStream fs = File.OpenRead(fullpath))
+                    using (FileStream fs = new FileStream(fullpath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                     {
                         fs.Seek(prevLen, SeekOrigin.Begin);
                         string s;
