@@ -80,7 +80,10 @@ namespace PSVCore
 				rtbMsg.ScrollToCaret();
 
 				if (!this.Visible)
+				{
 					this.ShowDialog();
+					this.DestroyHandle();
+				}
 			}
 		}
 		#endregion
