@@ -54,7 +54,7 @@ namespace PSVCore.PJLJobLog
 
                 // Logs are deleted only after a successful read, so a failed read never throws
                 // them away.
-                if (bClearDeviceLogs)
+                if (bClearDeviceLogs && !string.IsNullOrEmpty(response))
                     ClearDeviceLogs(WriteReadPJL);
             }
             catch (Exception ex)
