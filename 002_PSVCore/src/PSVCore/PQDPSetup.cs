@@ -447,12 +447,17 @@ namespace PSVCore
             if (RemoteWinService.ServiceStop(computer, "Spooler"))
                 Thread.Sleep(500);
 
-            //Delete port specified by PortName
-            RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, computer).DeleteSubKeyTree(sRegPathStandardTCPPorts + PortName);
-
-            //Start spool service
-            if (RemoteWinService.ServiceStart(computer, "Spooler"))
-                Thread.Sleep(500);
+            try
+            {
+                //Delete port specified by PortName
+                RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, computer).DeleteSubKeyTree(sRegPathStandardTCPPorts + PortName);
+            }
+            finally
+            {
+                //Start spool service
+                if (RemoteWinService.ServiceStart(computer, "Spooler"))
+                    Thread.Sleep(500);
+            }
         }
 
         /// <summary>
@@ -710,9 +715,11 @@ namespace PSVCore
             string sIpAddress = null;
 
             rkPort = Registry.LocalMachine.OpenSubKey(sRegPathLPR + PrinterName);
-            sIpAddress = rkPort.GetValue("IPAddress").ToString();
+            if (rkPort == null)
+                return null;
+            sIpAddress = Convert.ToString(rkPort.GetValue("IPAddress"));
             if (sIpAddress == null || sIpAddress == "")
-                sIpAddress = rkPort.GetValue("HostName").ToString();
+                sIpAddress = Convert.ToString(rkPort.GetValue("HostName"));
 
             rkPort.Close();
             return sIpAddress;
@@ -755,8 +762,8 @@ namespace PSVCore
 
             searcher.Filter = "(objectclass = *)";
 
-            foreach (SearchResult entity in searcher.FindAll())
-                de[entity.GetDirectoryEntry().Name.ToString()] = entity.GetDirectoryEntry().Path;
+            foreach (DirectoryEntry entity in rootEntry.Children)
+                de[entity.Name.ToString()] = entity.Path;
             return de;
         }
 
