@@ -130,9 +130,10 @@ namespace PSVCore.PSVAgent
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
+                System.Threading.Tasks.Task<string> listOutput = process.StandardOutput.ReadToEndAsync();
                 if (process.WaitForExit(120000))
                 {
-                    string output = process.StandardOutput.ReadToEnd();
+                    string output = listOutput.Result;
                     if (output.IndexOf("SetACL finished successfully.") == -1)
                     {
                         Testing.Trace("Error in SetACL for queue " + queueName + " output :" + output);
@@ -175,6 +176,7 @@ namespace PSVCore.PSVAgent
             catch (Exception ex)
             {
                 Testing.Trace("Error in EnablePrinterManagement : " + ex.Message + ex.StackTrace);
+                userRemoveGrant = false;
             }
             return userRemoveGrant;
         }
@@ -215,6 +217,7 @@ namespace PSVCore.PSVAgent
             catch (Exception ex)
             {
                 Testing.Trace("Error occured in DisablePrinterManagement " + ex.Message + ex.StackTrace);
+                throw;
             }
         }
 
@@ -298,7 +301,7 @@ namespace PSVCore.PSVAgent
             Dictionary<string, SupportedDriver> supportedDrivers = new Dictionary<string, SupportedDriver>(StringComparer.InvariantCultureIgnoreCase);
             supportedModels = new UniqueValueList<string>();
 
-            if (accountID != null)
+            if (accountID != null || printID != null || !mustSupportAutoConfig)
             {
                 UniqueValueList<string> driverNames = GetDriverNames(new List<Dictionary<string, string>>(pqs));
                 using (StreamReader reader = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + "\\DriverMan.csv"))
