@@ -23,17 +23,25 @@ namespace PSVCore.Printing
                 while (true)
                 {
                     HttpListenerContext context = listener.GetContext();
-                    if (context.Request.RawUrl == "/")
-                        SendIndex(context);
-                    else if (context.Request.RawUrl == "/scan")
+                    try
                     {
-                        w1("Scan request...");
-                        string path = AcquireImage();
-                        w1("Send image back: " + path);
-                        SendImageFile(context, path);
-                    }
+                        if (context.Request.RawUrl == "/")
+                            SendIndex(context);
+                        else if (context.Request.RawUrl == "/scan")
+                        {
+                            w1("Scan request...");
+                            string path = AcquireImage();
+                            w1("Send image back: " + path);
+                            SendImageFile(context, path);
+                        }
 
-                    context.Response.Close();
+                        context.Response.Close();
+                    }
+                    catch (Exception e)
+                    {
+                        TraceUtil.LogError(e);
+                        context.Response.Abort();
+                    }
                 }
             }
             catch (Exception ex)
