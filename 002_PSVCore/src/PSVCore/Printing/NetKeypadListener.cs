@@ -70,7 +70,12 @@ namespace PSVCore.Printing
             NetworkStream networkStream = null;
             try
             {
-                Socket s = sockets[sockets.Count - 1];
+                Socket s;
+                lock (this)
+                {
+                    s = sockets[sockets.Count - 1];
+                    sockets.RemoveAt(sockets.Count - 1);
+                }
                 networkStream = new NetworkStream(s);
                 SocketWrite(networkStream, "Type PIN       and press [Enter]");
                 int thisRead = 0;
@@ -84,7 +89,13 @@ namespace PSVCore.Printing
                     input = SocketRead(ref fileStream, networkStream, ref thisRead, blockSize, dataByte, file);
                     w("received: " + (input == null ? 0 : input.Length) + " characters");
                 }
-                while ( input.Length <= 0 );
+                while ( input != null && input.Length <= 0 && !(s.Poll(0, SelectMode.SelectRead) && s.Available == 0) );
+
+                if (string.IsNullOrEmpty(input))
+                {
+                    s.Close();
+                    return;
+                }
 
                 if (ProcessEvent != null)
                     ProcessEvent(null, input, s.RemoteEndPoint.ToString(), null);
