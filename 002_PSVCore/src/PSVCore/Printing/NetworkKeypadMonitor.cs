@@ -62,7 +62,7 @@ namespace PSVCore.Printing
         {
             set
             {
-                _promptBytes = (value.Length > 0 ? Encoding.ASCII.GetBytes(value) : null);
+                _promptBytes = (value.Length > 0 ? Encoding.ASCII.GetBytes(value) : new byte[0]);
             }
         }
 
@@ -193,7 +193,7 @@ namespace PSVCore.Printing
                         w("Sent initialization data to device");
                     }
                     // _promptBytes must not be null here or Send throws and the connection is
-                    // retried; PromptMsg set to "" would cause that.
+                    // retried; PromptMsg set to "" stores an empty array so nothing is sent.
                     _socket.Send(_promptBytes, _promptBytes.Length, SocketFlags.None);
                     timeout = HeartbeatInterval;
                     buffer2 = _heartbeatBytes;
@@ -311,7 +311,7 @@ namespace PSVCore.Printing
             }
             else
             {
-                b = (str.Length > 0 ? Encoding.ASCII.GetBytes(str) : null);
+                b = (str.Length > 0 ? Encoding.ASCII.GetBytes(str) : new byte[0]);
             }
             return b;
         }
