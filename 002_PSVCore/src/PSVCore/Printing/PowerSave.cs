@@ -47,11 +47,14 @@ namespace PSVCore.Printing
         }
 
         /// <summary>
-        /// Always queries the non-Xip variable names, whatever the model.
+        /// Queries the variable names that match the model.
         /// </summary>
         public static String GetPowerSave(String address, String deviceModel)
         {
-            var cmd = "@PJL INFO ID\r\n@PJL DINQUIRE POWERSAVE\r\n@PJL DINQUIRE POWERSAVETIME";
+            bool bIsXip = Printing.PrintFileParser.IsXipModel(deviceModel);
+            var pj_settingname = bIsXip ? "POWERSAVER0" : "POWERSAVE";
+            var pj_timename = bIsXip ? "POWERSAVER" : "POWERSAVETIME";
+            var cmd = "@PJL INFO ID\r\n@PJL DINQUIRE " + pj_settingname + "\r\n@PJL DINQUIRE " + pj_timename;
             var resp = PSVCore.Network.TCP9100.PJLWriteRead(address, cmd);
             return resp;
         }
