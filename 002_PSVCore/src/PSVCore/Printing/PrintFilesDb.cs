@@ -5,6 +5,7 @@ using System.Text;
 using PSVCore.PSVAgent;
 using System.Xml;
 using System.Data.Common;
+using System.Runtime.CompilerServices;
 
 namespace PSVCore.Printing
 {
@@ -251,10 +252,11 @@ namespace PSVCore.Printing
             ChangeJobStatusAndUpdateP_ID(pj.id, status, string.Empty);
         }
         /// <summary>
-        /// Cached after the first database query and then incremented in memory; the increment is
-        /// not atomic, so concurrent callers can get the same id.
+        /// Cached after the first database query and then incremented in memory; calls are
+        /// serialised, so concurrent callers get distinct ids.
         /// </summary>
         static volatile int _nextId;
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static int GetNextId()
         {
             if (_nextId == 0)
