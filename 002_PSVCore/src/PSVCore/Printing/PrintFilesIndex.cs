@@ -187,18 +187,21 @@ namespace PSVCore.Printing
         /// are handed out from memory.
         /// </summary>
         private static int _nextId = 0;
+        private static readonly object _nextIdLock = new object();
         public static int GetNextId()
         {
-            // Later calls increment without checking the table, so rows inserted by another
-            // process are not seen.
-            if (_nextId == 0) {
-                using (PsvDatabase pdb = EditionOption.NewPsvDatabase()) {
-                    _nextId = pdb.GetNextID(PrintFilesTable.name, "Id");
+            lock (_nextIdLock) {
+                // Later calls increment without checking the table, so rows inserted by another
+                // process are not seen.
+                if (_nextId == 0) {
+                    using (PsvDatabase pdb = EditionOption.NewPsvDatabase()) {
+                        _nextId = pdb.GetNextID(PrintFilesTable.name, "Id");
+                    }
+                } else {
+                    _nextId += 1;
                 }
-            } else {
-                _nextId += 1;
+                return _nextId;
             }
-            return _nextId;
         }
     }
 }
