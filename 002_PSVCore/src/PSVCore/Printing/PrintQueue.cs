@@ -64,7 +64,7 @@ namespace PSVCore.Printing
                     //modify it here
                     int iEnterLanguagePos = (int)Math.Min(1000, streamLength);
                     // Assume the header is at the start of the file
-                    string line = Encoding.ASCII.GetString(buffer, 0, iEnterLanguagePos);
+                    string line = Encoding.GetEncoding(28591).GetString(buffer, 0, iEnterLanguagePos);
 
                     // Find end of PJL header
                     int posEnterLanguage = line.IndexOf("@PJL ENTER LANGUAGE=PCL");
@@ -77,7 +77,7 @@ namespace PSVCore.Printing
                     }
                     // Skips insertion when a password is already present, so resending a modified
                     // file does not add a second one.
-                    if (line.IndexOf("@PJL OKISECURE PASSWORD=") < 0)  // not already there...
+                    if (string.IsNullOrEmpty(printId) == false && line.IndexOf("@PJL OKISECURE PASSWORD=") < 0)  // not already there...
                     {
                         //isert the printid
                         //for some reason only inserts a single line if there's an extra \r 
@@ -85,15 +85,16 @@ namespace PSVCore.Printing
                     }
                     // Only replaces an account id of exactly 0 followed by a space; any other
                     // existing id is left as is.
-                    line = line.Replace("JOBACCOUNTID=0 ", "JOBACCOUNTID=" + accountId + " ");
+                    if (string.IsNullOrEmpty(accountId) == false)
+                        line = line.Replace("JOBACCOUNTID=0 ", "JOBACCOUNTID=" + accountId + " ");
 
-                    // The ASCII round trip of the header turns any non-ASCII bytes in the window
-                    // into '?'; only the body after the window is sent byte for byte.
+                    // The header is decoded and encoded as Latin-1, so every byte in the window
+                    // maps back to itself; the body after the window is sent byte for byte.
                     TcpClient client = new TcpClient(address, port);
                     client.SendTimeout = 600000; // 10minutes
                     using (NetworkStream networkStream = client.GetStream())
                     {
-                        Byte[] bytes = Encoding.ASCII.GetBytes(line);
+                        Byte[] bytes = Encoding.GetEncoding(28591).GetBytes(line);
                         networkStream.Write(bytes, 0, bytes.GetLength(0));
                         // the rest of the output
                         networkStream.Write(buffer, iEnterLanguagePos, (int)streamLength - iEnterLanguagePos);
@@ -124,7 +125,7 @@ namespace PSVCore.Printing
 
                 int iEnterLanguagePos = (int)Math.Min(1000, streamLength);
                 // Assume the header is at the start of the file
-                string line = Encoding.ASCII.GetString(buffer, 0, iEnterLanguagePos);
+                string line = Encoding.GetEncoding(28591).GetString(buffer, 0, iEnterLanguagePos);
 
                 // Find end of PJL header
                 int posEnterLanguage = line.IndexOf("@PJL ENTER LANGUAGE=PCL");
@@ -154,7 +155,7 @@ namespace PSVCore.Printing
                 // trailing bytes.
                 using (Stream os = File.OpenWrite(PSVAgentConfig.Local.PrintFilesLocation + "\\" + newFileName))
                 {
-                    Byte[] bytes = Encoding.ASCII.GetBytes(line);
+                    Byte[] bytes = Encoding.GetEncoding(28591).GetBytes(line);
                     os.Write(bytes, 0, bytes.GetLength(0));
                     // the rest of the output
                     os.Write(buffer, iEnterLanguagePos, (int)streamLength - iEnterLanguagePos);
@@ -190,7 +191,13 @@ namespace PSVCore.Printing
                 string deviceModel = null;
                 while (active)
                 {
-                    PrintJob pj = GetPrintJob();
+                    PrintJob pj;
+                    lock (lockQueue)
+                    {
+                        pj = GetPrintJob();
+                        if (pj == null)
+                            this.active = false;
+                    }
                     if (pj == null)  // no print jobs - exit the thread
                         break;
 
@@ -239,23 +246,30 @@ namespace PSVCore.Printing
             );
             // Cleared after the thread body so RunPrinting can start a new thread for jobs queued
             // later.
-            this.active = false;
+            lock (lockQueue)
+            {
+                if (this.thread == Thread.CurrentThread)
+                    this.active = false;
+            }
         }
         /// <summary>
-        /// Starts a thread only if none is marked active; the check and set are not locked, so
-        /// concurrent callers rely on being called from one thread.
+        /// Starts a thread only if none is marked active; the check and set are made under the
+        /// queue lock.
         /// </summary>
         public void RunPrinting()
         {
             try
             {
-                if (this.active == false)
+                lock (lockQueue)
                 {
-                    this.active = true;
-                    // fire up printing thread
-                    this.thread = new Thread(this.PrintFromQueueThread);
-                    this.thread.IsBackground = true;
-                    this.thread.Start();
+                    if (this.active == false)
+                    {
+                        this.active = true;
+                        // fire up printing thread
+                        this.thread = new Thread(this.PrintFromQueueThread);
+                        this.thread.IsBackground = true;
+                        this.thread.Start();
+                    }
                 }
             }
             catch (Exception exc)
