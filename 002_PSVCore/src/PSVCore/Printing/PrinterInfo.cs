@@ -77,7 +77,15 @@ namespace PSVCore.Printing
                 {
                     foreach (var printerInfo in PrinterInfo.EnumPrinters(pdb, "loggingMFP"))
                     {
-                        EnsurePrinterConfigurationForSP(bCheckForUnlcokedCP, printerInfo.Address);
+                        try
+                        {
+                            EnsurePrinterConfigurationForSP(bCheckForUnlcokedCP, printerInfo.Address);
+                        }
+                        catch (Exception ex2)
+                        {
+                            TraceUtil.LogError(ex2);
+                            //Log error and continue with the next printer;
+                        }
                     }
                 }
             }
