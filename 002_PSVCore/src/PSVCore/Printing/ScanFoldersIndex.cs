@@ -54,9 +54,11 @@ namespace PSVCore.Printing
             if (posSlash < 1)
                 return false;
             string folder = xPath.Substring(0, posSlash);
-            // The folder name goes into the XPath unescaped, so a name with an apostrophe breaks
-            // the query.
-            XmlElement xe = (XmlElement)xd.DocumentElement.SelectSingleNode("scan[@folder='" + folder + "']");
+            // The folder name is compared directly with each entry's attribute rather than placed
+            // in the XPath, so any character in the name is matched literally.
+            XmlElement xe = null;
+            foreach (XmlElement e in xd.DocumentElement.SelectNodes("scan"))
+                if (e.GetAttribute("folder") == folder) { xe = e; break; }
             if (xe == null)
                 return false;
             address = xe.GetAttribute("address");
