@@ -73,17 +73,18 @@ namespace PSVCore.Printing
 
 			int n = 0;
 			int nChanged = 0;
+			XmlDocument xdBefore = (XmlDocument)xd.Clone();
 			foreach (XmlElement xe in xdPrintDevices.SelectNodes("//printer"))
 			{
 				n++;
 				if (UpdatePrintDevice(new PrintDevice(xe)))
 					nChanged++;
 			}
-			// The backup is written from the already updated document just before saving, so
-			// backup and main file end up with the same content.
+			// The backup is written from a copy taken before the updates, so it keeps the prior
+			// configuration.
 			if( nChanged > 0)
 			{
-				Backup();
+				xdBefore.Save(BackupFilePath);
 				Save();
 			}
 			return "Received: " + n + " Changed: " + nChanged;
@@ -261,21 +262,29 @@ namespace PSVCore.Printing
 		private static FileSystemWatcher fsw;
 
 		private static bool busy = false;
+		private static readonly object reloadLock = new object();
 		/// <summary>
-		/// Reloads the shared document when the file changes on disk. The busy flag drops events
+		/// Reloads the file into a new document and swaps it in when the file changes on disk, so
+		/// readers of the old document are not disturbed. The busy flag drops events
 		/// that arrive while a reload is running, and our own Save() also raises this event. The
 		/// 100 ms pause gives the writer time to finish before Load reads the file.
 		/// </summary>
 		static void fsw_Changed(object sender, FileSystemEventArgs e)
 		{
-			if (busy)
-				return;
+			lock (reloadLock)
+			{
+				if (busy)
+					return;
+				busy = true;
+			}
 			try
 			{
 				TraceUtil.LogMessage("SpConfig.XML changed; Re-loaded.");
-				busy = true;
 				System.Threading.Thread.Sleep(100);
-				Load();
+				XmlDocument fresh = new XmlDocument();
+				fresh.PreserveWhitespace = xd.PreserveWhitespace;
+				fresh.Load(XmlFilePath);
+				_xd = fresh;
 			}
 			catch (Exception ex)
 			{
