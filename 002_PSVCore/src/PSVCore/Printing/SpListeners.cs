@@ -12,6 +12,7 @@ namespace PSVCore.Printing
         public const int serverPortMin = 9100;
         public const int serverPortMax = 65000;
         private object lockSockets = new object();
+        private int nextSocketIndex = 0;
         // key should be terminal serial number
         private List<Socket> _sockets;
         private List<Socket> sockets
@@ -123,7 +124,10 @@ namespace PSVCore.Printing
                     if (s.Connected)
                     {
                         w("Print Service request from: " + s.RemoteEndPoint.ToString() + " connected.");
-                        sockets.Add(s);
+                        lock (lockSockets)
+                        {
+                            sockets.Add(s);
+                        }
 
                         Thread t = new Thread(ReceivePrintFile);
                         t.Start();
@@ -178,7 +182,7 @@ namespace PSVCore.Printing
                     return "Done. " + numPrinted + " print jobs sent";
                 }
                 // cancel
-                int nCanceled = PrintFilesDb.CancelPrintJobs(username, modelName);
+                int nCanceled = PrintFilesDb.CancelPrintJobs(userNamelocked, modelName);
                 return "Canceled " + nCanceled + " Print Jobs.";
             }
             catch (Exception ex)
@@ -347,7 +351,11 @@ namespace PSVCore.Printing
         {
             TryCatch(() =>
             {
-                Socket handlerSocket = sockets[sockets.Count - 1];
+                Socket handlerSocket;
+                lock (lockSockets)
+                {
+                    handlerSocket = sockets[nextSocketIndex++];
+                }
                 if (handlerSocket.RemoteEndPoint.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                     throw new ApplicationException("protcol " + handlerSocket.RemoteEndPoint.AddressFamily + " not supported yet.");
 
