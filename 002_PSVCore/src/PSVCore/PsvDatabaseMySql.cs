@@ -212,11 +212,11 @@ namespace PSVCore
 			if(commandString.ToLower(System.Globalization.CultureInfo.InvariantCulture).ToString() == "select"){
 				this.dataAdap.SelectCommand = cmd;
 			}else if(commandString.ToLower(System.Globalization.CultureInfo.InvariantCulture).ToString() == "insert"){
-				this.dataAdap.SelectCommand= cmd;
+				this.dataAdap.InsertCommand= cmd;
 			}else if(commandString.ToLower(System.Globalization.CultureInfo.InvariantCulture).ToString() == "update"){
-				this.dataAdap.SelectCommand = cmd;
+				this.dataAdap.UpdateCommand = cmd;
 			}else if(commandString.ToLower(System.Globalization.CultureInfo.InvariantCulture).ToString() == "delete"){
-				this.dataAdap.SelectCommand = cmd;
+				this.dataAdap.DeleteCommand = cmd;
 			}
 			return this.dataAdap;
 		}
