@@ -86,8 +86,12 @@ namespace PSVCore
             }
             else
             {
-                connection += "User Id=" + dbUserName + ";"
-                        + "Password=" + dbPassword + ";";
+                StringBuilder login = new StringBuilder();
+                DbConnectionStringBuilder.AppendKeyValuePair(login, "User Id", dbUserName);
+                login.Append(";");
+                DbConnectionStringBuilder.AppendKeyValuePair(login, "Password", dbPassword);
+                login.Append(";");
+                connection += login.ToString();
             }
 
             // Without a catalog the login's default database is used.
@@ -345,16 +349,15 @@ namespace PSVCore
             foreach (SqlParams.Param pCur in sp.lParams)
             {
                 mySqlCommand.Parameters.Add(new SqlParameter("@" + pCur.name, DType2SqlDbType(pCur.dtype)));
-                // Unlike AddDtypeParameter, a null value is passed through as-is and not turned
-                // into DBNull.
-                mySqlCommand.Parameters["@" + pCur.name].Value = pCur.value;
+                // As in AddDtypeParameter, a null value is turned into DBNull.
+                mySqlCommand.Parameters["@" + pCur.name].Value = pCur.value != null ? pCur.value : DBNull.Value;
             }
             // Where parameters go on the same command, so their names must not repeat names in
             // lParams.
             foreach (SqlParams.Param pCur in sp.lWhereParams)
             {
                 mySqlCommand.Parameters.Add(new SqlParameter("@" + pCur.name, DType2SqlDbType(pCur.dtype)));
-                mySqlCommand.Parameters["@" + pCur.name].Value = pCur.value;
+                mySqlCommand.Parameters["@" + pCur.name].Value = pCur.value != null ? pCur.value : DBNull.Value;
             }
 
             mySqlCommand.CommandType = CommandType.StoredProcedure;
@@ -453,15 +456,15 @@ namespace PSVCore
             }
             else if (commandString.ToLower(CultureInfo.InvariantCulture).ToString() == "insert")
             {
-                dataAdap.SelectCommand = mySqlCommand;
+                dataAdap.InsertCommand = mySqlCommand;
             }
             else if (commandString.ToLower(CultureInfo.InvariantCulture).ToString() == "update")
             {
-                dataAdap.SelectCommand = mySqlCommand;
+                dataAdap.UpdateCommand = mySqlCommand;
             }
             else if (commandString.ToLower(CultureInfo.InvariantCulture).ToString() == "delete")
             {
-                dataAdap.SelectCommand = mySqlCommand;
+                dataAdap.DeleteCommand = mySqlCommand;
             }
             else
             {
