@@ -320,15 +320,15 @@ namespace PSVCore
             }
             else if (commandString.ToLower(CultureInfo.InvariantCulture).ToString() == "insert")
             {
-                dataAdap.SelectCommand = mySqlCommand;
+                dataAdap.InsertCommand = mySqlCommand;
             }
             else if (commandString.ToLower(CultureInfo.InvariantCulture).ToString() == "update")
             {
-                dataAdap.SelectCommand = mySqlCommand;
+                dataAdap.UpdateCommand = mySqlCommand;
             }
             else if (commandString.ToLower(CultureInfo.InvariantCulture).ToString() == "delete")
             {
-                dataAdap.SelectCommand = mySqlCommand;
+                dataAdap.DeleteCommand = mySqlCommand;
             }
             else
             {
