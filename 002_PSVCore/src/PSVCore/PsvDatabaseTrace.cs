@@ -179,6 +179,12 @@ namespace PSVCore
 					DatabaseTraces.Add(db.Id, new PsvDatabaseTrace(db) { _Opened = DateTime.Now, _OpenedStackTrace = new StackTrace
 						(2, true).GetFrames(StackTraceFilterTypes, true) });
 				}
+				else
+				{
+					PsvDatabaseTrace trace = DatabaseTraces[db.Id];
+					trace._Opened = DateTime.Now;
+					trace._OpenedStackTrace = new StackTrace(2, true).GetFrames(StackTraceFilterTypes, true);
+				}
 				_OpenDatabaseTraces = null;
 			}
 		}
