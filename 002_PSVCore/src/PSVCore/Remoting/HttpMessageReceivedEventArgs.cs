@@ -15,6 +15,7 @@ namespace PSVCore.Remoting
             _Action = action;
             _Message = message;
             _SenderUrl = senderUrl;
+            SenderUrl = senderUrl;
         }
 
         public string[] Message
