@@ -88,7 +88,8 @@ namespace PSVCore.Remoting
         public static HttpMessageResponse SendMessage(string serverUrl, ICredentials credentials, string action, string[] message, string senderAddress, string senderListeningPort)
         {
             HttpMessage httpMessage = OpenPort(serverUrl, credentials);
-            HttpMessageResponse response = httpMessage.Send(action, message, senderListeningPort);
+            string senderUrl = string.IsNullOrEmpty(senderAddress) ? senderListeningPort : senderAddress.RemoveTrailing('/') + (string.IsNullOrEmpty(senderListeningPort) ? "" : ":" + senderListeningPort);
+            HttpMessageResponse response = httpMessage.Send(action, message, senderUrl);
             ClosePort();
             return response;
         }
