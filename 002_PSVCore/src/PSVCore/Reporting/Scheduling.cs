@@ -271,10 +271,10 @@ namespace PSVCore.Reporting
 
                 if (stateFilter != null && stateFilter.Length > 0)
                 {
-                    b = b.Util.AndWhere().Fld("State").In.LP;
+                    b = b.Util.AndWhere().LP.Fld("State").In.LP;
                     for (int i = 0; i < stateFilter.Length; i++)
                         b.AddSql(((int)stateFilter[i]) + (i < stateFilter.Length - 1 ? "," : ""));
-                    b = b.RP.Or.Fld("State").Is.Null;
+                    b = b.RP.Or.Fld("State").Is.Null.RP;
                 }
   
                 b.GetReader();    
