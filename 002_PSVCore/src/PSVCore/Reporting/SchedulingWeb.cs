@@ -28,7 +28,7 @@ namespace PSVCore.Reporting
                         {
                             w(" selected");
                         }
-                        w(">" + s2 + "</option>");
+                        w(">" + System.Net.WebUtility.HtmlEncode(s2) + "</option>");
                     }
                 }
             }
