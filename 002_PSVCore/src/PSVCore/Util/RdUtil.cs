@@ -69,7 +69,10 @@ namespace PSVCore.Util
                     decryptor, CryptoStreamMode.Read))
                 {
                     byte[] data = new byte[edata.Length];
-                    csDecrypt.Read(data, 0, data.Length);
+                    int total = 0, n;
+                    while ((n = csDecrypt.Read(data, total, data.Length - total)) > 0)
+                        total += n;
+                    Array.Resize(ref data, total);
                     return data;
                 }
             }
