@@ -34,10 +34,12 @@ namespace PSVCore
             System.IO.StreamReader srReadOut = WinProc.StandardOutput;
             System.IO.StreamReader srReadErr = WinProc.StandardError;
 
-            // Stdout is read to its end before stderr, so a child that fills the stderr pipe first
-            // can block both sides.
+            // Stderr is read on a separate thread while stdout is read here, so neither pipe
+            // can fill and block the child.
+            Thread errReader = new Thread(() => { strReadErr = srReadErr.ReadToEnd(); });
+            errReader.Start();
             strReadOut = srReadOut.ReadToEnd();
-            strReadErr = srReadErr.ReadToEnd();
+            errReader.Join();
             // Both streams reached end, yet the process may still be running; it is killed rather
             // than waited for.
             if (!(WinProc.HasExited == true))
@@ -61,7 +63,7 @@ namespace PSVCore
         }
 
         /// <summary>
-        /// Returns stdout and passes stderr out, waiting for exit; it reads both streams in turn
+        /// Returns stdout and passes stderr out, waiting for exit; it reads both streams at once
         /// like RunExternalProcess.
         /// </summary>
         public static string Run(string sCommand, string sArgs, out string sError)
@@ -78,8 +80,12 @@ namespace PSVCore
                 if (!p.Start())
                     throw new Exception("Error: could not start batch");
 
+                string sErr = null;
+                Thread errReader = new Thread(() => { sErr = p.StandardError.ReadToEnd(); });
+                errReader.Start();
                 sStdOut = p.StandardOutput.ReadToEnd();
-                sError = p.StandardError.ReadToEnd();
+                errReader.Join();
+                sError = sErr;
 
                 p.WaitForExit();
                 return sStdOut;
