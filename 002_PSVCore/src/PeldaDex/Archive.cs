@@ -93,11 +93,10 @@ namespace Archive {
                     var k = kv.Key;
                     var v = kv.Value;
                     // A blank time field means the same time as the line before; sp holds the
-                    // previous time, and the key is also left blank when it happens to equal that
-                    // time.
+                    // previous time, and the key is always written.
                     sb.Append(
                         (t == sp ? null : t.ToString()) + tab +
-                        (k == sp ? null : k.ToString()) +
+                        k.ToString() +
                         (v == null ? null : tab + TsvxArchive.EncodeSpecChars(v)) + "\n");
                     countAdd++;
                 }
