@@ -39,9 +39,13 @@ namespace PSVCore.Controls
 		TypeConverter(typeof(HttpProxyConfigTypeConverter)), Browsable(true)]
 		public HttpProxyConfig ProxyConfig {
 			get {
+				UInt16 portNumber;
+				if( !UInt16.TryParse( PortTextBox.Text, out portNumber ) ) {
+					portNumber = 80;
+				}
 				return new HttpProxyConfig( 
 					AutoDetectCheckbox.Checked, EnabledCheckbox.Checked,
-					AddressTextBox.Text.Trim(), (PortTextBox.Text.Length > 0 ) ? UInt16.Parse(PortTextBox.Text) : (UInt16)80 );
+					AddressTextBox.Text.Trim(), portNumber );
 			}
 
 			set {
