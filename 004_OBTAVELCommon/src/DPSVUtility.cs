@@ -1192,7 +1192,9 @@ namespace OBTAVEL.Common
 				rsaProvider.FromXmlString(Key) ;
 				{
 					byte[] outBytes = rsaProvider.Encrypt(Encoding.Unicode.GetBytes(strMessage),false) ;
-					strEncMessage = Encoding.Unicode.GetString(outBytes) ;	
+					char[] outChars = new char[outBytes.Length / 2] ;
+					Buffer.BlockCopy(outBytes, 0, outChars, 0, outChars.Length * 2) ;
+					strEncMessage = new string(outChars) ;	
 					return true;
 				}	
 			} 
@@ -1269,7 +1271,9 @@ namespace OBTAVEL.Common
 				rsaProvider.PersistKeyInCsp = false ;
 				rsaProvider.FromXmlString(Key) ;
 				{
-					byte[] outBytes = rsaProvider.Decrypt(Encoding.Unicode.GetBytes(strMessage),false) ;
+					byte[] inBytes = new byte[strMessage.Length * 2] ;
+					Buffer.BlockCopy(strMessage.ToCharArray(), 0, inBytes, 0, inBytes.Length) ;
+					byte[] outBytes = rsaProvider.Decrypt(inBytes,false) ;
 					strDecMessage = Encoding.Unicode.GetString(outBytes) ;	
 					return true ;
 				}	

@@ -59,7 +59,12 @@ namespace PSVCore
 				RSA.PersistKeyInCsp = false; 
 				RSA.FromXmlString(Key);
 				byte[] crypt = RSA.Encrypt(new UnicodeEncoding().GetBytes(strMessage), false);
-				strEncMessage = new UnicodeEncoding().GetString(crypt);
+				char[] cryptChars = new char[crypt.Length / 2];
+				for (int i = 0; i < cryptChars.Length; i++)
+				{
+					cryptChars[i] = (char)(crypt[2 * i] | (crypt[2 * i + 1] << 8));
+				}
+				strEncMessage = new string(cryptChars);
 				return true;
 			}
 			catch (Exception)
@@ -140,7 +145,13 @@ namespace PSVCore
 				RSA = new RSACryptoServiceProvider(cspParams); 
 				RSA.PersistKeyInCsp = false; 
 				RSA.FromXmlString(Key);
-				byte[] plaintext = RSA.Decrypt(new UnicodeEncoding().GetBytes(strMessage), false);
+				byte[] cipherBytes = new byte[strMessage.Length * 2];
+				for (int i = 0; i < strMessage.Length; i++)
+				{
+					cipherBytes[2 * i] = (byte)(strMessage[i] & 0xFF);
+					cipherBytes[2 * i + 1] = (byte)(strMessage[i] >> 8);
+				}
+				byte[] plaintext = RSA.Decrypt(cipherBytes, false);
 				strDecMessage = new UnicodeEncoding().GetString(plaintext);
 				return true;
 			}
