@@ -26,7 +26,7 @@ namespace PSVCore
 		public static IEnumerable<string[]> ParseCsvTextToEnumArrays(this string text ){
 			if( string.IsNullOrEmpty(text) ) { yield break; }
 
-			foreach( string line in Regex.Split(text, "\r\n") ) {
+			foreach( string line in Regex.Split(text, "\r?\n") ) {
 				string trimmedLine = line.Trim();
 				if( string.IsNullOrEmpty(trimmedLine) || trimmedLine.StartsWith(";") ) { continue; }
 
