@@ -400,12 +400,12 @@ namespace PSVCore
             using (ObtavelDatabase Pdb = ObtavelDatabase.Load(sConnection, PSVDBType.MySql))
             {
                 // Takes the text after "database=". The 9 skips the keyword and the '='. For
-                // example, "server=h;database=shop;uid=u" gives "shop". The search is
-                // case-sensitive. A ';' must follow the name, or the Substring below throws.
-                pos2 = sConnection.IndexOf("database");
+                // example, "server=h;database=shop;uid=u" gives "shop". The search ignores
+                // case. The name runs to the next ';' or to the end of the string.
+                pos2 = sConnection.IndexOf("database", StringComparison.OrdinalIgnoreCase);
                 database = sConnection.Substring(pos2 + 9);
                 pos2 = database.IndexOf(';');
-                database = database.Substring(0, pos2);
+                if (pos2 > -1) database = database.Substring(0, pos2);
                 Pdb.GetReader("SHOW TABLES;");
                 int contador = 0;
                 while (Pdb.Read())
@@ -458,8 +458,8 @@ namespace PSVCore
 
                             // Takes the length from COLUMN_TYPE, for example "varchar(50)" gives
                             // 50. Types without parentheses keep maxLen at 0. Only a single
-                            // integer inside the parentheses converts. A list such as "10,2" makes
-                            // Convert.ToInt32 throw.
+                            // integer inside the parentheses converts. A list such as "10,2" keeps
+                            // maxLen at 0.
                             schemaDefinition = Pdb.ReadStrE("COLUMN_TYPE");
 
                             pos3 = schemaDefinition.IndexOf(')');
@@ -470,8 +470,8 @@ namespace PSVCore
 
                                 schemaDefinition = schemaDefinition.Substring(pos2 + 1, schemaDefinition.Length - (pos2 + 1));
 
-                                size = Convert.ToInt32(schemaDefinition);
-                                field.maxLen = size;
+                                if (int.TryParse(schemaDefinition, out size))
+                                    field.maxLen = size;
                             }
 
 
@@ -596,8 +596,8 @@ namespace PSVCore
                                                     fld.type = GetDType(sval, fld.maxLen, PSVDBType.SqlServer);
                                                 else if (sname == "AllowDBNull")
                                                     fld.nullable = Convert.ToBoolean(sval);
-                                                dbt.Add(fld);
                                             }
+                                            dbt.Add(fld);
                                         }
                                     }
 
@@ -726,8 +726,8 @@ namespace PSVCore
                                                     fld.type = GetDType(sval, fld.maxLen, PSVDBType.SqlCompact);
                                                 else if (sname == "AllowDBNull")
                                                     fld.nullable = Convert.ToBoolean(sval);
-                                                dbt.Add(fld);
                                             }
+                                            dbt.Add(fld);
                                         }
                                     }
                                     
