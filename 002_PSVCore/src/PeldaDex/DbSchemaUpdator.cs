@@ -746,7 +746,7 @@ namespace PSVCore
                                         if (dbi1.bUnique) strSqlQuery += " UNIQUE";
                                         // The index is named table_index so that names stay unique
                                         // across tables.
-                                        strSqlQuery += " INDEX [" + dbtSrc.name + "_" + dbi1.sName + "] ON " + FieldName(dbType, dbtSrc.name) + " (" +
+                                        strSqlQuery += " INDEX " + ObjectName(dbType, dbtSrc.name + "_" + dbi1.sName) + " ON " + FieldName(dbType, dbtSrc.name) + " (" +
                                             FieldList2CSV(dbType, dbi1.lFieldNames) + ")";
                                     }
 
