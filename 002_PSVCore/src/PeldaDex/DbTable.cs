@@ -74,13 +74,13 @@ namespace PSVCore
 
         /// <summary>
         /// A second index over the same columns does not replace the first. It only marks the
-        /// stored one as a primary key, so the first entry keeps its name and unique flag.
+        /// stored one as a primary key when the new one is one, so the first entry keeps its name and unique flag.
         /// </summary>
         public DbTable AddIndex(DbIndex dbi)
         {
             if (dIndexes.ContainsKey(dbi.IndexKey))
             {
-                dIndexes[dbi.IndexKey].bPrimaryKey = true;
+                dIndexes[dbi.IndexKey].bPrimaryKey |= dbi.bPrimaryKey;
             }
             else
             {
