@@ -3,6 +3,7 @@ using System;
 using System.Xml;
 using System.Collections.Generic;
 using System.Web;
+using System.Runtime.CompilerServices;
 
 namespace PSVCore
 {
@@ -44,6 +45,7 @@ namespace PSVCore
             return EditionOption.Current.ApplicationPath + @"\Data\";
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void LoadDataDict()
         {
             xdEnglish = new XmlDocument();
@@ -55,6 +57,7 @@ namespace PSVCore
         }
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static string StringName(int iKey, int iLang)
         {
             if (dStringName == null) { LoadDataDict(); }
@@ -121,6 +124,7 @@ namespace PSVCore
             return s;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static string StringDesc(int iKey, int iLang)
         {
             if (dStringDesc == null) { LoadDataDict(); }
@@ -193,6 +197,7 @@ namespace PSVCore
             return v;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static XmlElement GetKey(int iKey)
         {
             // A null result is stored too, so a missing ID is searched once and then returns null
