@@ -394,6 +394,8 @@ namespace PSVCore
         protected DbTransaction transaction;
         protected DbConnectionStringBuilder connStrBuilder;
         protected DbDataReader reader;
+        private DbCommand spReaderCmd;
+        private SPParams spReaderParams;
         protected DbDataAdapter dataAdap;
         protected DbCommandBuilder custDB;
         protected abstract DbConnection CreateConnection();
@@ -1195,9 +1197,12 @@ namespace PSVCore
                 cmd.Transaction = this.transaction;
             }
             reader = cmd.ExecuteReader();
-            // Output, InputOutput and ReturnValue values are copied back into spParams. The
-            // command parameter is looked up as "@" plus the name, so GetCommand(SPParams) must
-            // register parameters under that prefixed name.
+            this.spReaderCmd = cmd;
+            this.spReaderParams = spParams;
+            // Output, InputOutput and ReturnValue values are copied back into spParams, and
+            // copied again when CloseReader runs, since providers fill them once the reader is
+            // closed. The command parameter is looked up as "@" plus the name, so
+            // GetCommand(SPParams) must register parameters under that prefixed name.
             foreach (SPParams.Param p in spParams.lParams)
             {
                 if (p.direction == ParameterDirection.InputOutput || p.direction == ParameterDirection.Output || p.direction == ParameterDirection.ReturnValue)
@@ -1228,6 +1233,8 @@ namespace PSVCore
                 // eat error - odbc doesnt support timeouts
             }
             reader = cmd.ExecuteReader();
+            this.spReaderCmd = cmd;
+            this.spReaderParams = spParams;
             foreach (SPParams.Param p in spParams.lParams)
             {
                 if (p.direction == ParameterDirection.InputOutput || p.direction == ParameterDirection.Output || p.direction == ParameterDirection.ReturnValue)
@@ -1254,8 +1261,23 @@ namespace PSVCore
 
                 }
             }
+            this.CopySpReaderOutputs();
             this.reader = null;
             return;
+        }
+
+        private void CopySpReaderOutputs()
+        {
+            if (this.spReaderCmd != null && this.spReaderParams != null)
+            {
+                foreach (SPParams.Param p in this.spReaderParams.lParams)
+                {
+                    if (p.direction == ParameterDirection.InputOutput || p.direction == ParameterDirection.Output || p.direction == ParameterDirection.ReturnValue)
+                        p.value = this.spReaderCmd.Parameters["@" + p.name].Value;
+                }
+            }
+            this.spReaderCmd = null;
+            this.spReaderParams = null;
         }
 
         public int Fill(ref DataTable dt)
