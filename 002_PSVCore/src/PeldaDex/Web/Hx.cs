@@ -14,7 +14,7 @@ namespace PSVCore.Web
 
         public static void w(string s) 
         { 
-            if (isWeb) 
+            if (isWeb && HttpContext.Current != null) 
                 HttpContext.Current.Response.Write(s); 
         }
 
