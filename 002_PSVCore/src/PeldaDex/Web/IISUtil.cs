@@ -1000,7 +1000,7 @@ namespace PSVCore.Web
 				// Find throws rather than returning null when the group is missing, so the null
 				// check never applies.
 				grp = entry.Children.Find("Users", "group");
-				if (grp != null)
+				if (grp != null && !(bool)grp.Invoke("IsMember", new object[] { user.Path.ToString() }))
 					grp.Invoke("Add", new object[] { user.Path.ToString() });
 			}
 			finally
@@ -1194,10 +1194,10 @@ namespace PSVCore.Web
 					dismProc.StartInfo.UseShellExecute = false;
 					dismProc.StartInfo.RedirectStandardOutput = true;
 					dismProc.Start();
-					dismProc.WaitForExit();
-					// Reading after WaitForExit risks a stall on large output. All errors are
+					// Output is read before WaitForExit so a large output cannot stall. All errors are
 					// swallowed, so an empty string also means DISM could not be run.
 					buffer.Append(dismProc.StandardOutput.ReadToEnd());
+					dismProc.WaitForExit();
 				}
 			}
 			catch { } // swallow
