@@ -243,10 +243,11 @@ namespace OBTAVEL.Web
 			}
 
 			CustomPropertyFieldTextBox.Text = PsvConfig.Read(DDK.Includes_In_User_CustomProperty_Field).Trim();
-			// Boolean.Parse throws on an empty or missing value here, unlike the
+			// An empty or missing value here reads as unchecked, like the
 			// Sync_AD_Automatically read below, which falls back to "false".
-			ValidateCustomPropertyFieldCheckBox.Checked = Boolean.Parse(PsvConfig.Read(DDK.Is_Empty_Include_All));
-			OverrideManuallyEditedUsersCheckBox.Checked = Boolean.Parse(PsvConfig.Read(DDK.Override_Manually_Edited_Custom_Properties));
+			bool flag;
+			ValidateCustomPropertyFieldCheckBox.Checked = Boolean.TryParse(PsvConfig.Read(DDK.Is_Empty_Include_All), out flag) && flag;
+			OverrideManuallyEditedUsersCheckBox.Checked = Boolean.TryParse(PsvConfig.Read(DDK.Override_Manually_Edited_Custom_Properties), out flag) && flag;
 
 			string value = PsvConfig.Read(DDK.Sync_AD_Automatically);
 			value = String.IsNullOrEmpty(value) ? "false" : value;
@@ -681,18 +682,31 @@ namespace OBTAVEL.Web
 		}
 
 		/// <summary>
-		/// The sync time is saved before anything else, so a bad time or interval throws and leaves
-		/// the remaining options unsaved.
+		/// The sync time is saved before anything else; a bad time or interval is shown as an
+		/// error once the remaining options are saved.
 		/// </summary>
 		protected void btnSave_Click(object sender, System.EventArgs e)
 		{
-			SaveSyncTime();
+			string syncTimeError = null;
+			try
+			{
+				SaveSyncTime();
+			}
+			catch (Exception ex)
+			{
+				syncTimeError = ex.Message;
+			}
 			if (PsvConfig.PsvVersion >= "3.8")
 			{
 				SaveChanges();
 				SaveDeviceSyncOptions();
 			}
 			SaveSiteSyncOptions();
+			if (syncTimeError != null)
+			{
+				StatusLabel.Text = "Error: " + syncTimeError;
+				StatusLabel.Visible = true;
+			}
 
 			// Clears the public site cache after all saves so pages read the new configuration.
 			OBTAVEL.Common.Web.WebConfig.Current.ClearPublicSiteCache();
