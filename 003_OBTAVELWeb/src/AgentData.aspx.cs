@@ -423,14 +423,15 @@ namespace OBTAVEL.Web
             int iMonoLimit = 0;
             int iColorLimit = 0;
             int iScanLimit = 0;
+            bool bMonoLimit = false, bColorLimit = false, bScanLimit = false;
 
             int iUserID = 0;
             if (!string.IsNullOrEmpty(strMonthlyMono))
-                int.TryParse(strMonthlyMono, out iMonoLimit);
+                bMonoLimit = int.TryParse(strMonthlyMono, out iMonoLimit);
             if (!string.IsNullOrEmpty(strMonthlyColor))
-                int.TryParse(strMonthlyColor, out iColorLimit);
+                bColorLimit = int.TryParse(strMonthlyColor, out iColorLimit);
             if (!string.IsNullOrEmpty(strMonthlyScan))
-                int.TryParse(strMonthlyScan, out iScanLimit);
+                bScanLimit = int.TryParse(strMonthlyScan, out iScanLimit);
 
             string sMessage = null;
 
@@ -471,6 +472,9 @@ namespace OBTAVEL.Web
                             iMonoLimit = iWmo.Value;
                         if (iWsc.HasValue)
                             iScanLimit = iWsc.Value;
+                        bColorLimit |= iWin.HasValue;
+                        bMonoLimit |= iWmo.HasValue;
+                        bScanLimit |= iWsc.HasValue;
 
                         xd.DocumentElement.SetAttribute("QuotaColor", iColorLimit.ToString());
                         xd.DocumentElement.SetAttribute("QuotaMono", iMonoLimit.ToString());
@@ -514,9 +518,9 @@ namespace OBTAVEL.Web
                         xd.DocumentElement.SetAttribute("UsageColor", iMonthlyColor.ToString());
                         xd.DocumentElement.SetAttribute("UsageScan", iMonthlyScan.ToString());
 
-                        if (iMonthlyColor >= iColorLimit) sMessage += "Color " + sMessageSuffix + "\r\n";
-                        if (iMonthlyMono >= iMonoLimit) sMessage += "Mono " + sMessageSuffix + "\r\n";
-                        if (iMonthlyScan >= iScanLimit) sMessage += "Scan " + sMessageSuffix + "\r\n";
+                        if (bColorLimit && iMonthlyColor >= iColorLimit) sMessage += "Color " + sMessageSuffix + "\r\n";
+                        if (bMonoLimit && iMonthlyMono >= iMonoLimit) sMessage += "Mono " + sMessageSuffix + "\r\n";
+                        if (bScanLimit && iMonthlyScan >= iScanLimit) sMessage += "Scan " + sMessageSuffix + "\r\n";
                     }
                 }
             }
