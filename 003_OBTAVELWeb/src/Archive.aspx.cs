@@ -146,11 +146,11 @@ namespace OBTAVEL.Web {
 			}
 			int p_id2View = qi0("p_id");
 			var pr2View = d.GetPrinter(p_id2View);
-			if (pr2View==null) {
+			if (p_id2View!=0 && pr2View==null) {
 				w("Unknown print device.");
 				return;
 			}
-			wTag("h3", fn + " | " + pr2View.Title);
+			wTag("h3", fn + " | " + (pr2View==null ? "All" : pr2View.Title));
 			var a = new TsvxArchive(PsvConfig.ArchiveFolder);
 			a.ReadFile(fpath, delegate(int p, int k, int t, String v) {
 				if (p_id2View==0 || pr2View.P_ID==p) {
