@@ -306,7 +306,7 @@ namespace OBTAVEL.Web
 
             foreach (DataColumn col in dt.Columns)
             {
-                w(col.ColumnName);
+                w(CsvEscape(col.ColumnName));
                 w(",");
             }
             w("\r\n");
@@ -314,11 +314,18 @@ namespace OBTAVEL.Web
             foreach (DataRow dr in dt.Rows)
             {
                 foreach (object ob in dr.ItemArray)
-                    w(ob.ToString() + ",");
+                    w(CsvEscape(ob.ToString()) + ",");
                 w("\r\n");
             }
 
             Response.End();
+        }
+
+        private static string CsvEscape(string value)
+        {
+            if (value != null && value.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
+                return "\"" + value.Replace("\"", "\"\"") + "\"";
+            return value;
         }
 
         private void FillUsersList(int iSelectedValue)

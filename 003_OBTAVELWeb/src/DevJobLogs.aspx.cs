@@ -434,7 +434,7 @@ namespace OBTAVEL.Web
             {
                 foreach (object item in dr.ItemArray)
                 {
-                    w("\"" + item.ToString() + "\",");
+                    w("\"" + item.ToString().Replace("\"", "\"\"") + "\",");
                 }
                 w("\r\n");
             }
