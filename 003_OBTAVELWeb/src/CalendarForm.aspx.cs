@@ -80,7 +80,7 @@ namespace OBTAVEL.Web
 
 				if (ext == ".jpg" || ext == ".bmp" || ext == ".gif" || ext == ".png")
 				{
-					strFileNamePath = strFileNamePath.Substring(strFileNamePath.LastIndexOf(@"\") + 1);
+					strFileNamePath = strFileNamePath.Substring(strFileNamePath.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
 					File1.PostedFile.SaveAs(fFolder + @"\" + strFileNamePath);
 				}

@@ -130,7 +130,7 @@ public class DPrintUpload : OBTAVEL.Web.PageBase
         {
             string sFilenameO = file.PostedFile.FileName;
             if (String.IsNullOrEmpty(sFilenameO)) return true;
-            string sFilename = sFilenameO.Substring(sFilenameO.LastIndexOf("\\") + 1); // remove path
+            string sFilename = sFilenameO.Substring(sFilenameO.LastIndexOfAny(new char[] { '\\', '/' }) + 1); // remove path
 
             wf("<li><b>" + HttpUtility.HtmlEncode(sFilename) + "</b> ... ");
 

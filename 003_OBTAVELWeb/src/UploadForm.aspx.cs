@@ -76,7 +76,7 @@ namespace OBTAVEL.Web
 
 			if (ext == ".jpg" || ext == ".bmp" || ext == ".gif" || ext == ".png") {
 
-				strFilename = strFilename.Substring(strFilename.LastIndexOf("\\") + 1);
+				strFilename = strFilename.Substring(strFilename.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
 				MyFile.PostedFile.SaveAs(Server.MapPath("maps") + "\\" + strFilename);
 					

@@ -63,7 +63,7 @@ namespace OBTAVEL.Web
 			}
 			if (filename.Length > 0)
 			{
-				filename = filename.Substring(filename.LastIndexOf("\\") + 1);
+				filename = filename.Substring(filename.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 				MyFile.PostedFile.SaveAs(Server.MapPath("docs") + "\\" + filename);
 				UserImportSave(filename);
 			}
