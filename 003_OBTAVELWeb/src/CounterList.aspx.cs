@@ -266,15 +266,16 @@ namespace OBTAVEL.Web {
                 {
                     sb.Append("<label onClick='javascript: document.forms[1].radFormat[3].checked=true; setDisabled(false, true, false, false); setChecked(true,false,false);'><input onClick='JavaScript: setDisabled(false,  true, false, false); setChecked(true,false, true);' type=radio name=radFormat value='fExcelXML'" + sS + "> " + StringName(3493) + "</label> " + Environment.NewLine);
                 }
+                int iFmtOff = (ExcelXML.bShowExcelXML == true) ? 1 : 0;
                 if (sFormat=="fTEXT") sS = " CHECKED ";
                 else sS = "";
-                sb.Append("<label onClick='javascript: document.forms[1].radFormat[3].checked=true; setDisabled(false,  true, false, true); setChecked(true,false,false);'><input onClick='JavaScript: setDisabled(false, true, false, true); setChecked(true,false, true);' type=radio name=radFormat value='fTEXT'" + sS + "> " + StringName(1193) + "</label> " + Environment.NewLine);
+                sb.Append("<label onClick='javascript: document.forms[1].radFormat[" + (3 + iFmtOff) + "].checked=true; setDisabled(false,  true, false, true); setChecked(true,false,false);'><input onClick='JavaScript: setDisabled(false, true, false, true); setChecked(true,false, true);' type=radio name=radFormat value='fTEXT'" + sS + "> " + StringName(1193) + "</label> " + Environment.NewLine);
                 if (sFormat=="fXML") sS=" CHECKED ";
                 else sS="";
-                sb.Append("<label onClick='javascript: document.forms[1].radFormat[4].checked=true; setDisabled(false,  true, false, true); setChecked(true,false,false);'><input onClick='JavaScript: setDisabled(false,  true, false, true); setChecked(true,false, true);' type=radio name=radFormat value='fXML'" + sS + "> " + StringName(1194) + "</label> " + Environment.NewLine);
+                sb.Append("<label onClick='javascript: document.forms[1].radFormat[" + (4 + iFmtOff) + "].checked=true; setDisabled(false,  true, false, true); setChecked(true,false,false);'><input onClick='JavaScript: setDisabled(false,  true, false, true); setChecked(true,false, true);' type=radio name=radFormat value='fXML'" + sS + "> " + StringName(1194) + "</label> " + Environment.NewLine);
                 if (sFormat=="fXML2") sS=" CHECKED ";
                 else sS="";
-                sb.Append("<label onClick='javascript: document.forms[1].radFormat[5].checked=true; setDisabled(false,  true, false, true); setChecked(true,false,false);'><input onClick='JavaScript: setDisabled(false,  true, false, true); setChecked(true,false, true);' type=radio name=radFormat value='fXML2'" + sS + "> " + StringName(3498) + "</label> " + Environment.NewLine);
+                sb.Append("<label onClick='javascript: document.forms[1].radFormat[" + (5 + iFmtOff) + "].checked=true; setDisabled(false,  true, false, true); setChecked(true,false,false);'><input onClick='JavaScript: setDisabled(false,  true, false, true); setChecked(true,false, true);' type=radio name=radFormat value='fXML2'" + sS + "> " + StringName(3498) + "</label> " + Environment.NewLine);
                 sb.Append("</td></tr>");
 
                 if (sFormat=="" || sAverage!="") sS=" CHECKED ";
@@ -479,7 +480,7 @@ namespace OBTAVEL.Web {
                                         else sSel = "false";
                                         break;
                                     case XmlNodeType.Text:
-                                        sb.Append("arrSite[" + intRS_ID + "][" + i + "] = new Option(\"" + xmlR.Value + "\", \"" + sValue + "\", false, " + sSel + ");" + Environment.NewLine);
+                                        sb.Append("arrSite[" + intRS_ID + "][" + i + "] = new Option(\"" + JsEscape(xmlR.Value) + "\", \"" + sValue + "\", false, " + sSel + ");" + Environment.NewLine);
                                         i++;
                                         break;
                                 }
@@ -513,12 +514,23 @@ namespace OBTAVEL.Web {
                         sSel = "true";
 			        else sSel = "false";
 			        sText = OBTAVEL.Common.Engine.GetPrinterString(sAddress, sName, sModel, sLocation, 60);
-			        sb.Append("arrSite[" + intRS_ID + "][" + i + "] = new Option(\"" + sText + "\", \"" + sValue + "\", false, " + sSel + ");" + Environment.NewLine);
+			        sb.Append("arrSite[" + intRS_ID + "][" + i + "] = new Option(\"" + JsEscape(sText) + "\", \"" + sValue + "\", false, " + sSel + ");" + Environment.NewLine);
 			        i++;
 		        }
 		    } // pdb using end
 
             return sb.ToString();
+        }
+
+        private static string JsEscape(string s) {
+            if (s == null) return "";
+            StringBuilder r = new StringBuilder(s.Length);
+            foreach (char c in s) {
+                if (c == '\\' || c == '"' || c == '\'' || c == '<' || c == '>' || c == '&' || c < ' ')
+                    r.Append("\\u" + ((int)c).ToString("x4"));
+                else r.Append(c);
+            }
+            return r.ToString();
         }
 		#endregion
 	}
