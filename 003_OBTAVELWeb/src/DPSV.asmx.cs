@@ -373,7 +373,7 @@ namespace OBTAVEL.Web
                         try
                         {
                             CommandType = (OBTAVEL.Common.OBTAVELWebServiceType)(Data.Tables["Commands"].Rows[i]["Type"]);
-                            drs = Data.Tables["Parameters"].Select("Type=" + CommandType);
+                            drs = Data.Tables["Parameters"].Select("Type=" + Convert.ToInt32(CommandType));
                             ParaCount = drs.Length;
                             for (int j = 0; j < ParaCount; j++)
                             {
@@ -466,7 +466,7 @@ namespace OBTAVEL.Web
                                 default:
                                     break;
                             }
-                            if (StrMessage != "")
+                            if (!String.IsNullOrEmpty(StrMessage))
                             {
                                 ErrorMsg = ErrorMsg + "<BR>" + StrMessage;
                                 StrMessage = "";
@@ -788,7 +788,7 @@ namespace OBTAVEL.Web
                 return SiteError(this.StringName(2589)); // Session String has not been passed in data for verification;
             }
 
-            if (SessionID != Application[FromSiteName + "Session"].ToString())
+            if (SessionID == "" || SessionID != Application[FromSiteName + "Session"].ToString())
             {
                 return SiteError(this.StringName(2590)); // Session string mismatch
             }
@@ -806,7 +806,7 @@ namespace OBTAVEL.Web
             catch (Exception e)
             {
                 OBTAVEL.Common.Engine.LogError(e);
-                return "";
+                return Key.ToString();
             }
         }
 
