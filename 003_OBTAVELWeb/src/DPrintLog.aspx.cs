@@ -114,8 +114,8 @@ namespace OBTAVEL.Web
                         // A missing size is read from the stored path on disk. A file that no
                         // longer exists is recorded with size 0, so it is not looked up again on
                         // later loads.
-                        FileInfo fi = new FileInfo(text);
-                        double dFileSize = fi.Exists ? fi.Length : 0;
+                        FileInfo fi = String.IsNullOrEmpty(text) ? null : new FileInfo(text);
+                        double dFileSize = (fi != null && fi.Exists) ? fi.Length : 0;
                         dictFileSizes[iFileID] = dFileSize;
                     }
                     if (!String.IsNullOrEmpty(text))
