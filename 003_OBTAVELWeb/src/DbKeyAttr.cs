@@ -10,7 +10,7 @@ namespace OBTAVEL.Web
 /// </summary>
 public class DbKeyAttr : IDisposable
 {
-    public static void ClearCache() { dAttrName2Key = null; }
+    public static void ClearCache() { lock (cacheLock) { dAttrName2Key = null; } }
 
     // --------------------------------------- attribute loading
 
@@ -22,12 +22,15 @@ public class DbKeyAttr : IDisposable
     // return null if no such attribute name (or value is unassigned, because Key rows are created on assignment)
     public int? AttrName2Key(string attrName)
     {
+        lock (cacheLock)
+        {
         if (dAttrName2Key == null) dAttrName2Key = new SortedDictionary<string, int?>();
         // Only found keys are cached, so a name missing now is looked up in the database again on
         // the next call.
         if (!dAttrName2Key.ContainsKey(attrName)) { int? k = AttrName2KeyDb(attrName); if (k != null) dAttrName2Key[attrName] = k; }
         if (!dAttrName2Key.ContainsKey(attrName)) return null;
         else return dAttrName2Key[attrName];
+        }
     }
 
     public int AttrName2KeyAddDb(string attrName)
@@ -117,6 +120,7 @@ public class DbKeyAttr : IDisposable
     }
 
     static SortedDictionary<string, int?> dAttrName2Key = null;
+    static readonly object cacheLock = new object();
 
     // default list of memo keys to be converted to MEMO data type, even for new key attributes
     public static string[] memoKeyNames = new string[] { "Scan_to_Email_Addresses", "Scan_to_Email_Groups" };
