@@ -124,7 +124,12 @@ namespace OBTAVEL.Web
         if ( userId > 0 )
           LoadUserDetails( userId );
         else
+        {
           txtSiteID.Text = StringName(DDK.deviceinfo_siteid_not_applicable);
+          // A user without stored rights has them all, so a new user's boxes start ticked.
+          chkPrintAccess.Checked = chkColorAccess.Checked = chkScanToEmailAccess.Checked = true;
+          chkScanToServerAccess.Checked = chkScanToUSBMemoryAccess.Checked = chkFaxAccess.Checked = true;
+        }
 
         // When the account number doubles as the PIN, the PIN box is read-only and LoadUserDetails
         // fills it with a text label instead of the stored PIN.
@@ -381,6 +386,21 @@ namespace OBTAVEL.Web
       newUser.AccountNum = ParseIntStr(AccountNumTextBox.Text);
       newUser.PIN = ParseIntStr(PINTextBox.Text);
       newUser.CardID = ParseIntStr(CardIDTextBox.Text);
+
+      List<string> rights = new List<string>();
+      if ( chkPrintAccess.Checked )
+        rights.Add("PRINT");
+      if ( chkColorAccess.Checked )
+        rights.Add("COLOR");
+      if ( chkScanToEmailAccess.Checked )
+        rights.Add("SCANTOEMAIL");
+      if ( chkScanToServerAccess.Checked )
+        rights.Add("SCANTOSERVER");
+      if ( chkScanToUSBMemoryAccess.Checked )
+        rights.Add("SCANTOUSBMEMORY");
+      if ( chkFaxAccess.Checked )
+        rights.Add("FAX");
+      newUser.UpdateUserRights(rights);
       newUser.LastEdit = DateTime.Now;
 
       DirUser newUserCheck = newUser;
