@@ -111,6 +111,15 @@ namespace OBTAVEL.Web
 			}
 		}
 
+		protected override void OnUnload(EventArgs e)
+		{
+			if (m_objPdb != null)
+			{
+				m_objPdb.Dispose();
+				m_objPdb = null;
+			}
+			base.OnUnload(e);
+		}
 		private void SetPageSizeForGrid()
 		{
 			int size = 0;

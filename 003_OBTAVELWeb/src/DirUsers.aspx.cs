@@ -57,6 +57,16 @@ namespace OBTAVEL.Web
             SetPageSizeForGrid();
         }
 
+        protected override void OnUnload(EventArgs e)
+        {
+            base.OnUnload(e);
+            if (m_objPdb != null)
+            {
+                m_objPdb.Dispose();
+                m_objPdb = null;
+            }
+        }
+
         /// <summary>
         /// Columns are matched by SortExpression, not by position, so reordering columns in the
         /// markup does not break this. A column whose SortExpression is not listed keeps the
