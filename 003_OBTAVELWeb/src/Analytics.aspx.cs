@@ -80,7 +80,7 @@ namespace OBTAVEL.Web
 
                 if (string.Compare(action, "clearCache", true) == 0)
                 {
-                    DrumUsage.vlData = null;
+                    lock (DrumUsage.vlLock) DrumUsage.vlData = null;
                     w("<p>Cache Cleared");
                 }
                 if (action == "listdata")
@@ -283,30 +283,33 @@ namespace OBTAVEL.Web
             var drums = new DrumUsage();
             var si = drums.GetSupplyItems(d, sks);
             var uk = drums.GetAllUsedKeys(si);
-            drums.ReadVarLogCache(uk.Keys);
-            var vld = DrumUsage.vlData;
-            var p2k = vld.sdP[p_id];
-            var ks = p2k.Keys;
-
-            w((GetTableStyle()));
-            w("<table class='table1'><tr>");
-            w("<th>Date Time</th>");
-            foreach (var k in ks)
-                wth(SN(uk[k]));
-            w("");
-
-            foreach (var t in vld.EnumByT(p_id, ks))
+            lock (DrumUsage.vlLock)
             {
-                w("<tr align=center>");
-                wtd(DateTimeUtil.DateTimeStr(DateTimeUtil.Secs2DT(t.t)));
-                foreach (int k in ks)
-                {
-                    var v = t.k2tv.ContainsKey(k) ? t.k2tv[k] : null;
-                    wtd(v == null ? null : v.v.ToString());
-                }
+                drums.ReadVarLogCache(uk.Keys);
+                var vld = DrumUsage.vlData;
+                var p2k = vld.sdP[p_id];
+                var ks = p2k.Keys;
+
+                w((GetTableStyle()));
+                w("<table class='table1'><tr>");
+                w("<th>Date Time</th>");
+                foreach (var k in ks)
+                    wth(SN(uk[k]));
                 w("");
+
+                foreach (var t in vld.EnumByT(p_id, ks))
+                {
+                    w("<tr align=center>");
+                    wtd(DateTimeUtil.DateTimeStr(DateTimeUtil.Secs2DT(t.t)));
+                    foreach (int k in ks)
+                    {
+                        var v = t.k2tv.ContainsKey(k) ? t.k2tv[k] : null;
+                        wtd(v == null ? null : v.v.ToString());
+                    }
+                    w("");
+                }
+                w("</table>");
             }
-            w("</table>");
         }
     }
 }

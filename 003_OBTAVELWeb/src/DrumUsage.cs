@@ -39,6 +39,7 @@ namespace OBTAVEL.Web {
 		/// singleton object (for performance) to cache the varlog data, it will be accessed many times so it must be readily fetchable
 		/// </summary>
 		public static VarLogData vlData;
+		internal static readonly object vlLock = new object();
 
 		/// <summary>
 		/// optimization of the varlog data into a in-memory database for speed
@@ -493,11 +494,11 @@ namespace OBTAVEL.Web {
 					                       sic.si.keys.keyCount, sic.si.keys.keySize, 125);
 					w("<tr align=center>");
 					wtd(string.Format("<a target='_blank' href='{0}'>{1}</a>", varLogsUri, sic.si.p.P_ID) );
-					wtd(sic.si.p.Address);
+					wtd(System.Web.HttpUtility.HtmlEncode(sic.si.p.Address));
 					// Columns 0 and 1 are written above as a link and the address, so the loop
 					// starts at 2.
 					for (int i = 2 ; i < li.Count ; i++) {
-						w("<td>" + li[i] + "</td>");
+						w("<td>" + System.Web.HttpUtility.HtmlEncode(li[i]) + "</td>");
 					}
 					w("</tr>");
 				}
@@ -608,12 +609,14 @@ namespace OBTAVEL.Web {
 		/// this causes the varlog cache to be loaded with the supplied keys
 		/// </summary>
 		public int ReadVarLogCache(IEnumerable<int> keys) {
-			if (vlData == null) vlData = new VarLogData();
-			var lnew = vlData.GetMissingKeys(keys);
-			// Nothing new to load: returns 0 without opening the database.
-			if (lnew == null) return 0;
-			using(var pdb = EditionOption.NewPsvDatabase()) {
-				return LoadToVarLogCache(lnew, pdb);
+			lock (vlLock) {
+				if (vlData == null) vlData = new VarLogData();
+				var lnew = vlData.GetMissingKeys(keys);
+				// Nothing new to load: returns 0 without opening the database.
+				if (lnew == null) return 0;
+				using(var pdb = EditionOption.NewPsvDatabase()) {
+					return LoadToVarLogCache(lnew, pdb);
+				}
 			}
 		}
 
@@ -641,7 +644,9 @@ namespace OBTAVEL.Web {
 			foreach(var si in allItems) {
 				if (debug) w("<hr>Printer: " + si.p.Title);
 				if (debug) wValues("Latest Values", si.latest);
-				ReadVarLogFromCache(si, false);
+				lock (vlLock) {
+					ReadVarLogFromCache(si, false);
+				}
 				if (debug) wValues("First Values", si.first);
 
 				int n = 0;
@@ -657,7 +662,7 @@ namespace OBTAVEL.Web {
 					// installed now.
 					yield return new SupplyItemChange {si = si, sd = sd, 
 						changeCount = sd.last.count.val - sd.first.count.val, 
-						changePages = sd.last.pages.val - sd.first.pages.val,
+						changePages = (sd.last.pages == null || sd.first.pages == null) ? 0 : sd.last.pages.val - sd.first.pages.val,
 						isReplaced = n < si.data.Count};
 				}
 			}
