@@ -611,6 +611,13 @@ namespace OBTAVEL.Web
 				}
 
 				if (mode == modeImportEmailAddressBooks || mode == modeImportFaxPhoneBooks) {
+					if (Ab.dP_ID2Key2Entry2Line.ContainsKey(0)) {
+						foreach (PSVPrinter pc in ModelxFiles.SelectSortPrinters(d.GetPrinter(0), x => CompatibleModels.Contains(x.Model)).Values) {
+							if (!Ab.dP_ID2Key2Entry2Line.ContainsKey(pc.P_ID)) {
+								Ab.dP_ID2Key2Entry2Line[pc.P_ID] = new SortedDictionary<int, SortedDictionary<string, string>>();
+							}
+						}
+					}
 					foreach (var vvl in Ab.EnumVarVals()) {
 						PSVPrinter p = d.GetPrinter(vvl.iP_ID);
 						string attr = Ab.Key2AttrName(vvl.iKey);
