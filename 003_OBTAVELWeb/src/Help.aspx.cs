@@ -174,7 +174,7 @@ namespace OBTAVEL.Web
 
                 if (strSearchKey != "none")
                 {
-                    w(StringName(1288) + " <b>" + strSearchKey + "</b>:<br><br>");
+                    w(StringName(1288) + " <b>" + Server.HtmlEncode(strSearchKey) + "</b>:<br><br>");
                     ShowSearchResults(strSearchKey.ToLower(), "help", Request["rSearchTag"]);
                     w("<hr size=1>");
                 }
@@ -624,7 +624,7 @@ namespace OBTAVEL.Web
             //	on menu help : not inside menu
             if (sRegion != "15" & !blnPopUp)
             {
-                strReq = Request.QueryString["hid"]??"";
+                strReq = CleanKey(Request.QueryString["hid"]);
                 strSubtopics = (Request.QueryString["subtopics"]??"");
 
                 if ((strReq != "") & (strReq != "Root"))
@@ -1010,7 +1010,7 @@ namespace OBTAVEL.Web
                 strshowall = "   <![CDATA[Help.aspx?file=help&popUp=" + strPopUp + "&hid=]]>" + "<xsl:value-of select=\"@hid\"/>";
             }
 
-            if ((strShowAll != "") | sRegion == "15")
+            if (sRegion == "15")
             {
                 // the password helper wants to see everything
                 strAccessFilter = "";
