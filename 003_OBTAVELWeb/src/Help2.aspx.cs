@@ -18,7 +18,7 @@ namespace OBTAVEL.Web
 
     /// <summary>
     /// Serves the help pages. The query string picks the mode: showall, searchkey, hid, or
-    /// subtopics for the tree. Topics are read from a per-language table kept in Application state.
+    /// subtopics for the tree. Topics are read from a per-language table kept in Session state.
     /// </summary>
     public class Help2 : PageBase4
     {
@@ -45,6 +45,7 @@ namespace OBTAVEL.Web
         /// One cached help entry. Children and Siblings hold comma-separated data-dictionary keys,
         /// not hids. Parent is the parent's key, and 0 for the top entry.
         /// </summary>
+        [Serializable]
         struct HelpTopic
         {
             public string Title;
@@ -158,8 +159,8 @@ namespace OBTAVEL.Web
         }
 
         /// <summary>
-        /// Fills htHelp from Application state. It builds the table only on the first request for a
-        /// language. Returns false after writing an error page.
+        /// Fills htHelp from Session state. It builds the table only on the first request for a
+        /// language and user in the session. Returns false after writing an error page.
         /// </summary>
         bool SetHelpHashTable()
         {
@@ -168,13 +169,13 @@ namespace OBTAVEL.Web
             string strErrMsg = null;
             string sTitle = null;
 
-            // One table per language. Filtering done while loading, by access condition and by
-            // bShowMenuItem, is therefore done once and then shared by every later request in that
-            // language.
-            sKey = "HelpHashTable" + iLanguageId;
+            // One table per language and user, kept in the session. Filtering done while loading,
+            // by access condition and by bShowMenuItem, is therefore done once and then shared by
+            // later requests of that user in that session.
+            sKey = "HelpHashTable" + iLanguageId + "_" + iU_ID;
             try
             {
-                if (Application[sKey] == null)
+                if (Session[sKey] == null)
                 {
                     if (!LoadXMLGetErrors(ref xmlHelpDoc, ref strErrMsg))
                     {
@@ -194,11 +195,11 @@ namespace OBTAVEL.Web
 
                     // Stored only after a full load. A failed load leaves the cache empty, so the
                     // next request tries again.
-                    Application[sKey] = htHelp;
+                    Session[sKey] = htHelp;
                 }
                 else
                 {
-                    htHelp = (Hashtable)Application[sKey];
+                    htHelp = (Hashtable)Session[sKey];
                 }
             }
             catch (Exception exc)
@@ -1128,22 +1129,22 @@ namespace OBTAVEL.Web
             {
                 intStartPos = strHelpTopicHTML.ToUpper().IndexOf("hid=".ToUpper(), intPos - 1) + 1;
                 // Skips the four characters of "hid=". If "hid=" is absent, intStartPos becomes 4
-                // and the check below decides whether to cut.
+                // and the check below does not cut, nor when "hid=" lies past this link's quote.
                 intStartPos = intStartPos + 4;
                 intEndPos = strHelpTopicHTML.ToUpper().IndexOf("\"".ToUpper(), intStartPos - 1) + 1;
                 if (intEndPos <= 0)
                     intEndPos = strHelpTopicHTML.ToUpper().IndexOf("'".ToUpper(), intStartPos - 1) + 1;
-                if (intEndPos > intStartPos)
+                if (intStartPos > 4 && intEndPos > intStartPos && strHelpTopicHTML.IndexOfAny(new char[] { '"', '\'' }, intPos - 1, intStartPos - intPos) < 0)
                 {
                     s = strHelpTopicHTML.Substring(intStartPos - 1, intEndPos - intStartPos);
                     strHelpTopicHTML = strHelpTopicHTML.Substring(0, intPos - 1) + "#" + s + strHelpTopicHTML.Substring(intEndPos - 1);
-                    // The search resumes at the old end position in the now shorter string, so it
-                    // cannot miss a later link.
-                    intPos = strHelpTopicHTML.ToUpper().IndexOf("Help2.aspx".ToUpper(), intEndPos - 1) + 1;
+                    // The search resumes right after the inserted "#" and hid in the now shorter
+                    // string, so it cannot miss a later link.
+                    intPos = strHelpTopicHTML.ToUpper().IndexOf("Help2.aspx".ToUpper(), intPos + s.Length) + 1;
                 }
                 else
                 {
-                    intPos = strHelpTopicHTML.ToUpper().IndexOf("Help2.aspx".ToUpper(), intStartPos - 1) + 1;
+                    intPos = strHelpTopicHTML.ToUpper().IndexOf("Help2.aspx".ToUpper(), intPos) + 1;
                 }
             }
         }
