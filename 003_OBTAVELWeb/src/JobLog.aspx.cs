@@ -225,8 +225,11 @@ namespace OBTAVEL.Web
 				}
 			}
 			// SelectedValue must match an existing item. An agent ID that is not in the rebuilt
-			// list would fail here.
-			this.cboAgentSite.SelectedValue = iAgentSite.ToString();
+			// list leaves the default selection.
+			if (this.cboAgentSite.Items.FindByValue(iAgentSite.ToString()) != null)
+			{
+				this.cboAgentSite.SelectedValue = iAgentSite.ToString();
+			}
 		}
 		/// <summary>
 		/// When remote-site data is not accepted, the site picker is hidden, and the site ID passed
@@ -268,7 +271,10 @@ namespace OBTAVEL.Web
 					this.cboSites.Items.Add(new ListItem(sRemoteSiteName, iID.ToString()));
 				}
 
-				this.cboSites.SelectedValue = iRS_ID.ToString();
+				if (this.cboSites.Items.FindByValue(iRS_ID.ToString()) != null)
+				{
+					this.cboSites.SelectedValue = iRS_ID.ToString();
+				}
 			}
 		}
 		private void SetPageSizeForGrid()
@@ -284,6 +290,15 @@ namespace OBTAVEL.Web
 				this.dgJobLog.AllowPaging = true;
 				this.dgJobLog.PageSize = iPageSize;
 			}
+		}
+		protected override void OnUnload(EventArgs e)
+		{
+			if (m_objPDB != null)
+			{
+				m_objPDB.Dispose();
+				m_objPDB = null;
+			}
+			base.OnUnload(e);
 		}
 		private void dsJobLog_ObjectCreating(object sender, ObjectDataSourceEventArgs e)
 		{	

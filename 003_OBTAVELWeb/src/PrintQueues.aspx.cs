@@ -153,8 +153,20 @@ namespace OBTAVEL.Web
 					this.cboSites.Items.Add(new ListItem(sRemoteSiteName, iID.ToString()));
 				}
 
-				this.cboSites.SelectedValue = iRS_ID.ToString();
+				if (this.cboSites.Items.FindByValue(iRS_ID.ToString()) != null)
+				{
+					this.cboSites.SelectedValue = iRS_ID.ToString();
+				}
 			}
+		}
+		protected override void OnUnload(EventArgs e)
+		{
+			if (m_objPDB != null)
+			{
+				m_objPDB.Dispose();
+				m_objPDB = null;
+			}
+			base.OnUnload(e);
 		}
 		private void SetPageSizeForGrid()
 		{
