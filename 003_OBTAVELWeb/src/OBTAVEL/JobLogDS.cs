@@ -160,8 +160,8 @@ namespace OBTAVEL{
 						if (!(objRow["Printer_Driver"] is System.DBNull))
 						{
 							string driverName = (string)objRow["Printer_Driver"];
-							string port = (string)objRow["Port"];
-							string hostaddress = (string)objRow[PQDPSetup.sQueueIpAddressDb];
+							string port = Convert.ToString(objRow["Port"]);
+							string hostaddress = Convert.ToString(objRow[PQDPSetup.sQueueIpAddressDb]);
 
 							ColorMonoModels.ColorType ctColorType = objColorMonoModels.GetType(hostaddress, port, driverName);
 							string sTemp = string.Empty;
