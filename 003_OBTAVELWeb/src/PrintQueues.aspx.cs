@@ -114,8 +114,11 @@ namespace OBTAVEL.Web
 				}
 			}
 			// SelectedValue must name an existing item. An agent absent from the rebuilt list
-			// would fail here.
-			this.cboAgentSite.SelectedValue = iAgentSite.ToString();
+			// leaves the blank first entry selected.
+			if (this.cboAgentSite.Items.FindByValue(iAgentSite.ToString()) != null)
+			{
+				this.cboAgentSite.SelectedValue = iAgentSite.ToString();
+			}
 		}
 		/// <summary>
 		/// The picker is hidden unless data is accepted from remote sites. The local site is always
