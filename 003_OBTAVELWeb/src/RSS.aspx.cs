@@ -70,8 +70,8 @@ namespace OBTAVEL.Web
             addxeval(xchannel, "language", "en-us");
             addxeval(xchannel, "lastBuildDate", "Wed, 21 Sep 2005 19:48:35 GMT");
 
-            // Image and items are children of the root rss element, not of channel.
-            XmlElement ximage = addxe(xd.DocumentElement, "image");
+            // Image and items are children of the channel element.
+            XmlElement ximage = addxe(xchannel, "image");
 
             addxeval(ximage, "url", "http://www.technetevents.com/images/banner.gif");
             addxeval(ximage, "title", "TechNet Events");
@@ -80,7 +80,7 @@ namespace OBTAVEL.Web
             // Writes two identical sample items.
             for (int iitem = 0; iitem < 2; iitem++)
             {
-                XmlElement xitem = addxe(xd.DocumentElement, "item");
+                XmlElement xitem = addxe(xchannel, "item");
 
                 addxeval(xitem, "title", "Portland, OR 09/22/2005");
                 addxeval(xitem, "link", "http://msevents.microsoft.com/cui/EventDetail.aspx?culture=en-US&EventID=1032277441");
