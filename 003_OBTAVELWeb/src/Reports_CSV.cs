@@ -183,7 +183,8 @@ namespace OBTAVEL.Web
 				sb.Append(val == null ? xeSupp.GetAttribute("startDate"):val.dtStart.ToString("yyyy-MM-dd")).Append(",");
 				sb.Append(val == null ? xeSupp.GetAttribute("startValue"):val.vStart.ToString()).Append(",");
 
-				sb.Append(val == null ? DateTime.Parse( xeSupp.GetAttribute("endDate")).Date.ToString("yyyy-MM-dd"):val.dtEnd.ToString("yyyy-MM-dd")).Append(",");
+				DateTime dtEndParsed;
+				sb.Append(val == null ? (DateTime.TryParse( xeSupp.GetAttribute("endDate"), out dtEndParsed) ? dtEndParsed.Date.ToString("yyyy-MM-dd") : ""):val.dtEnd.ToString("yyyy-MM-dd")).Append(",");
 				sb.Append(val==null?xeSupp.GetAttribute("currentValue"):val.vEnd.ToString()).Append(",");
 				sb.Append(val==null?xeSupp.GetAttribute("maximumValue"):val.vMax.ToString()).Append(",");
 
