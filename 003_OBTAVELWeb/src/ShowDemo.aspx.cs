@@ -34,9 +34,10 @@ namespace OBTAVEL.Web
             // link.
             GetString(1462, ref smsg1, ref smsg2);
             downlink = "http://www.macromedia.com/shockwave/download/index.cgi?P1_Prod_Version=ShockwaveFlash";
-            // This HTML is placed inside a single-quoted JavaScript string, so a single quote in
-            // either message part ends the string early and breaks the script.
+            // This HTML is placed inside a single-quoted JavaScript string, so backslashes and
+            // single quotes are escaped before it is written.
             smsg = "<P><Font color=\"red\"> " + smsg1 + "</Font></P><table align=center><tr><td>" + smsg2 + " <A target=\"_blank\" href=\"" + downlink + "\">" + StringName(1160) + "</A></td></tr></table>";
+            smsg = smsg.Replace("\\", "\\\\").Replace("'", "\\'");
             w("<HTML><HEAD><link rel='stylesheet' type='text/css' href='css/textstyle.css'>");
             // detectFlashPlayer.js must load first because it sets FlashMode, which the inline
             // script tests.
