@@ -53,12 +53,12 @@ namespace OBTAVEL.Web
                 }
                 else if (mapType == MapTypes.state)
                 {
-                    // GetState can return null for a state without averaged data, which would
-                    // throw here.
+                    // GetState can return null for a state without averaged data; the zip's own
+                    // location is used then.
                     ZipCodes.StateInfo si = ZipCodes.GetState(zc.state);
-                    mi.latitute = si.latitude;
-                    mi.longitude = si.longitude;
-                    mi.title = si.state;
+                    mi.latitute = si != null ? si.latitude : zc.latitude;
+                    mi.longitude = si != null ? si.longitude : zc.longitude;
+                    mi.title = si != null ? si.state : zc.state;
 
                 }
             }
