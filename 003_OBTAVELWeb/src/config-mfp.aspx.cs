@@ -36,7 +36,10 @@ namespace OBTAVEL.Web
 
                 PSVPrinter p = P_ID0 == null ? null : d.GetPrinter((int)P_ID0);
 
-                if (bq("cmdSet") && xdModelX != null && p != null)
+                string[] aIp = Request.UserHostAddress.Split('.');
+
+                if (bq("cmdSet") && xdModelX != null && p != null
+                    && IsPrinterSupported(p, aIp[0] + "." + aIp[1] + "." + aIp[2] + "."))
                 {
                     SetDevice(xdModelX, p);
                 }
@@ -209,7 +212,7 @@ namespace OBTAVEL.Web
 
         private bool IsPrinterSupported(PSVPrinter p, string addrStart)
         {
-            if (!bDebug && !p.IPaddress.StartsWith(addrStart)) return false;
+            if (!p.IPaddress.StartsWith(addrStart)) return false;
 
             return p.Model == "MB460" || p.Model == "MB470" || p.Model == "MB480" || p.Model == "MC360" || p.Model == "MPS480mb";
         }
