@@ -21,6 +21,7 @@ namespace OBTAVEL.Web
         string sAddress;
         bool bDebug;
         Dictionary<int, string> dNewData;
+        bool bUpdateFailed;
 
         //parameters conveyed in page
         //['id','admin','staffid','address','ModeCode','TrayPath','Model','SerialNumber','JobLogCode','UsageReportText','InfoStatus','PortType','Version','Type','SiteGUID']
@@ -225,7 +226,7 @@ namespace OBTAVEL.Web
                 w("<hr>");
                 foreach (KeyValuePair<int, string> kvp in dNewData)
                 {
-                    w("<li>" + kvp.Key + " = " + kvp.Value);
+                    w("<li>" + kvp.Key + " = " + HttpUtility.HtmlEncode(kvp.Value));
                 }
             }
             return true;
@@ -297,6 +298,7 @@ namespace OBTAVEL.Web
             }
             catch (Exception ex)
             {
+                bUpdateFailed = true;
                 TraceUtil.InstanceLogTrace("<p>Error Updating DB: " + ex.Message + "<br>" + ex.StackTrace);
 
                 w("<p>Error Updating DB: " + ex.Message + "<br>" + ex.StackTrace);
@@ -461,6 +463,7 @@ namespace OBTAVEL.Web
 
                 TraceUtil.InstanceLogTrace("\r\n ---- UPDATE DB ---- ");
                 UpdateDB();
+                if (bUpdateFailed) return;
 
                 TraceUtil.InstanceLogTrace("\r\n --- Done. ---- ");
 
