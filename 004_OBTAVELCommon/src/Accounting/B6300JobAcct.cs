@@ -288,7 +288,7 @@ namespace OBTAVEL.Common.Accounting
 			{
 				// if job log exists, nothing should be done.
 				// as the job was already written to DB
-				if (x.ErrorCode != (-2146232060))
+				if (x.Number != 2627 && x.Number != 2601)
 				{
 					TraceUtil.InstanceLogTrace("B6300JobLog SQL Error DB Insert: " + x.Message + " " + x.ErrorCode);
 					jobLogState = DevJobLog.JobLogInsertStatus.Error;
