@@ -194,7 +194,7 @@ namespace OBTAVEL.Common.Accounting
 			{
 				// OVE-2349 if job log exists, nothing should be done.
 				// as the job was already written to DB
-				if (x.ErrorCode != (-2146232060))
+				if (x.Number != 2627 && x.Number != 2601)
 				{
 					TraceUtil.InstanceLogTrace("Device Job Log SQL Error DB Insert: " + x.Message + " " + x.ErrorCode);
 					jobLogStatus = JobLogInsertStatus.Error;
