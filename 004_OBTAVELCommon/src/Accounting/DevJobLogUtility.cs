@@ -284,7 +284,7 @@ namespace OBTAVEL.Common.Accounting
         #region Check for Duplicate Job Logs
         /// <summary>
         /// Per-printer cache of log hashes already seen or stored. It is static and shared by all
-        /// collector threads with no lock.
+        /// collector threads, which lock it while reading or writing.
         /// </summary>
         private static Dictionary<int, Dictionary<string, bool>> dPID2HashCode = new Dictionary<int, Dictionary<string, bool>>();
 
@@ -295,6 +295,8 @@ namespace OBTAVEL.Common.Accounting
         /// </summary>
         public static bool IsLogDuplicate(ObtavelDatabase pdb, int iP_ID, string strHashCode, bool addToCacheIfNotPresent)
         {
+            lock (dPID2HashCode)
+            {
             if (dPID2HashCode.ContainsKey(iP_ID))
             {
                 if (dPID2HashCode[iP_ID].ContainsKey(strHashCode)) return true;
@@ -307,13 +309,17 @@ namespace OBTAVEL.Common.Accounting
             {
                 dPID2HashCode[iP_ID] = new Dictionary<string, bool>();
             }
+            }
 
             pdb.DotSql.Select.Fld(DevJobLog.dfHash).From.Tbl(DevJobLog.TableName).Where.Fld(DevJobLog.dfHash).EQ.Val(strHashCode).And.Fld(DevJobLog.dfP_ID).EQ.Val(iP_ID).GetReader();
 
             bool containInDb = pdb.Read();
-            // Add, not indexer: reaching this line means the hash is absent, because a cache hit
-            // returned above.
-            if (addToCacheIfNotPresent || containInDb) dPID2HashCode[iP_ID].Add(strHashCode, true);
+            // Indexer, not Add: another thread may have cached the same hash while the database
+            // was queried.
+            lock (dPID2HashCode)
+            {
+                if (addToCacheIfNotPresent || containInDb) dPID2HashCode[iP_ID][strHashCode] = true;
+            }
 
             return containInDb;
         }
