@@ -412,14 +412,18 @@ namespace OBTAVEL.Common.Accounting
 		/// is never reloaded here.
 		/// </summary>
 		static Dictionary<int, PrinterDevice> _P_ID2Device = null;
+		static readonly object _P_ID2DeviceLock = new object();
 		public static PrinterDevice GetPrinterDevice(ObtavelDatabase pdb, int p_id)
 		{
-			if (_P_ID2Device == null)
-				_P_ID2Device = new Dictionary<int,PrinterDevice>();
-			if (!_P_ID2Device.ContainsKey(p_id))
-				_P_ID2Device[p_id] = PrinterDevice.Load(p_id);
+			lock (_P_ID2DeviceLock)
+			{
+				if (_P_ID2Device == null)
+					_P_ID2Device = new Dictionary<int,PrinterDevice>();
+				if (!_P_ID2Device.ContainsKey(p_id))
+					_P_ID2Device[p_id] = PrinterDevice.Load(p_id);
 
-			return _P_ID2Device[p_id];
+				return _P_ID2Device[p_id];
+			}
 		}
 
 		public static PrinterDirUser Load(ObtavelDatabase pdb,
