@@ -45,9 +45,8 @@ namespace OBTAVEL.Common.Accounting.TopAccess
             sb.Append("DEPTNO=");
             sb.Append(this.ID);
             sb.Append("&DEPTNAME=");
-            // The name is appended without form encoding, so a name containing "&" or "=" changes
-            // the posted fields.
-            sb.Append(this.Name);
+            // The name is form encoded so that characters such as "&" or "=" stay within the field.
+            sb.Append(Uri.EscapeDataString(this.Name ?? ""));
             sb.Append("&DEPTCODE=");
             sb.Append(this.Code);
             sb.Append("&DEPTFULLCOLORLIMIT=0&DEPTLIMIT=0");
@@ -146,7 +145,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess
             StringBuilder sb = new StringBuilder("DEPTNO=0");
 
             sb.Append("&DEPTNAME=");
-            sb.Append(name);
+            sb.Append(Uri.EscapeDataString(name ?? ""));
             sb.Append("&DEPTCODE=");
             sb.Append(code);
             sb.Append("&DEPTFULLCOLORLIMIT=0&DEPTLIMIT=0");
