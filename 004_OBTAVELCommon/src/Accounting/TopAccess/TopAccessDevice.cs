@@ -126,7 +126,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess {
 				var html = new StringBuilder("MODE=General&EDTCHK=");
 
 				html.Append("&STRADMINPASS=");
-				html.Append(Password);
+				html.Append(Uri.EscapeDataString(Password ?? ""));
 				html.Append("&CURHOUR=");
 				html.Append(DateTime.Hour);
 				html.Append("&CURMINUTE=");
@@ -143,13 +143,13 @@ namespace OBTAVEL.Common.Accounting.TopAccess {
 				html.Append(DataCloningEnabled ? 0 : 1);
 
 				html.Append("&STRLOCATION=");
-				html.Append(Location);
+				html.Append(Uri.EscapeDataString(Location ?? ""));
 				html.Append("&STRCONTINFO=");
-				html.Append(ContactInformation);
+				html.Append(Uri.EscapeDataString(ContactInformation ?? ""));
 				html.Append("&STRSERVICEPHONE=");
-				html.Append(ServicePhoneNumber);
+				html.Append(Uri.EscapeDataString(ServicePhoneNumber ?? ""));
 				html.Append("&STRADMINMESS=");
-				html.Append(AdministrativeMessage);
+				html.Append(Uri.EscapeDataString(AdministrativeMessage ?? ""));
 
 				html.Append("&SELENERGYCLEAR=");
 				html.Append((int)AutoClear);
@@ -279,11 +279,11 @@ namespace OBTAVEL.Common.Accounting.TopAccess {
 				int boxEnd = html.IndexOf(">", boxStart, StringComparison.InvariantCultureIgnoreCase);
 				if (boxEnd == -1) return null;
 				startIndex = boxEnd + 1;
-				// \w* captures only word characters, so a value holding spaces or punctuation
-				// comes back cut short or empty.
-				var match = Regex.Match(html.Substring(boxStart, boxEnd - boxStart + 1), @"\s+VALUE\s*=[\""']?(?<value>\w*)[\""']?(\s+|\>)", RegexOptions.IgnoreCase);
+				// A quoted value is read up to its closing quote; an unquoted value is read up to
+				// the next space or the end of the tag; HTML entities in it are decoded.
+				var match = Regex.Match(html.Substring(boxStart, boxEnd - boxStart + 1), @"\s+VALUE\s*=\s*(?:\""(?<value>[^\""]*)\""|'(?<value>[^']*)'|(?<value>[^\s>]*))(\s+|\>)", RegexOptions.IgnoreCase);
 				if (match.Success)
-					return match.Groups["value"].Value;
+					return System.Net.WebUtility.HtmlDecode(match.Groups["value"].Value);
 				return null;
 			}
 			private static bool IsCheckBoxChecked(string checkBoxName, string html, ref int startIndex) {
