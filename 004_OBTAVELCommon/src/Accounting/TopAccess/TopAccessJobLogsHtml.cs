@@ -182,7 +182,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess
                         // shares. For example, with 3 simplex and 1 duplex share, 8 pages give 8 ×
                         // 1 / 4 = 2 duplex pages.
                         objPrintLog.iDuplex = ((iDiffPrintsPerLog+iDiffCopiesPerLog) > 0)?(iDiffCopiesPerLog * iPages) / (iDiffPrintsPerLog + iDiffCopiesPerLog):0;
-                        iUsedDuplex += iDiffCopiesPerLog;
+                        iUsedDuplex += objPrintLog.iDuplex;
                         objPrintLog.iSimplex = iPages - objPrintLog.iDuplex;
                         iUsedSimplex += objPrintLog.iSimplex;
                         // Two duplex pages fill one sheet, rounded up, so 3 duplex pages use 2
