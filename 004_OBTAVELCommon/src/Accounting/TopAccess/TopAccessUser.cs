@@ -139,6 +139,8 @@ namespace OBTAVEL.Common.Accounting.TopAccess
                 else
                     Post.Append("&USERFULLCOLORLIMIT=0");
             }
+            else
+                Post.Append("&USERFULLCOLORLIMIT=0");
 
             if (QuotaMonoEnforced != null)
             {
@@ -151,8 +153,10 @@ namespace OBTAVEL.Common.Accounting.TopAccess
                 else
                     Post.Append("&USERLIMIT=0");
             }
+            else
+                Post.Append("&USERLIMIT=0");
 
-            Post.Append("&ACCMGR=0&USERFULLCOLORLIMIT=0&USERLIMIT=0&SEARCHSTARTCNT=1&SEARCHENDCNT=6&SEARCHSTARTUID=0&SEARCHENDUID=0&SEARCHCOSTBEARDEPT=0&SEARCHUSRNAME=&SEARCHDMNNAME=&SEARCHMODE=0&PAGE=EDIT&MGMTNO=");
+            Post.Append("&ACCMGR=0&SEARCHSTARTCNT=1&SEARCHENDCNT=6&SEARCHSTARTUID=0&SEARCHENDUID=0&SEARCHCOSTBEARDEPT=0&SEARCHUSRNAME=&SEARCHDMNNAME=&SEARCHMODE=0&PAGE=EDIT&MGMTNO=");
 
             TopAccessWeb.Post(Device.Address, TopAccessWeb.Page.UserUpdate, Post.ToString(), cookies);
         }
@@ -277,7 +281,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess
                     {
                         users.Add(
                              new TopAccessUser(
-                                int.Parse(emuDetail[0]),
+                                int.Parse(emuDetail[0].Substring(emuDetail[0].LastIndexOf(' ') + 1)),
                                 emuDetail[1],
                                 emuDetail[2],
                                 device));
