@@ -148,6 +148,7 @@ namespace OBTAVEL.Common.Accounting
             if (pdb.Read())
             {
                 object oCurVal = pdb.ReadObjN("Val");
+                pdb.CloseReader();
                 // object.Equals compares by value for boxed numbers and strings, but an int passed
                 // against a value read back as another numeric type counts as changed.
                 if (object.Equals(oVal, oCurVal))
@@ -160,7 +161,10 @@ namespace OBTAVEL.Common.Accounting
                     Update(sTable, iIID, iVK, dt, oVal);
             }
             else
+            {
+                pdb.CloseReader();
                 Insert(sTable, iIID, iVK, dt, oVal);
+            }
             // History is written for a first value and for every change, so the log holds one row
             // per distinct transition.
             if(bValChanged)
