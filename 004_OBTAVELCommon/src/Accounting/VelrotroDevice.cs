@@ -98,16 +98,18 @@ namespace OBTAVEL.Common.Accounting
         /// </param>
         public static void AppendDeviceLogs(XmlDocument xd, PrinterPjlResponse objPjlResponse, PrinterPJLComm objPjlPrinter, bool bCreateXmlForLocalStorage)
         {
-            // Network devices, when not building local-storage XML, get only the port, protocol
-            // and the device's raw properties, and the job log and attribute steps below are
-            // skipped.
+            // Network devices, when not building local-storage XML, also get the device's raw
+            // properties, followed by the job log and attribute steps below.
+            XmlElement xePrinterPjlData;
             if (!bCreateXmlForLocalStorage && objPjlPrinter is NetworkPJLComm)
             {
                 AppendNetworkDeviceInfo(xd, objPjlResponse, objPjlPrinter);
-                return;
+                xePrinterPjlData = (XmlElement)xd.DocumentElement.LastChild;
             }
-
-            var xePrinterPjlData = AppendPrinterInfo(xd, objPjlResponse, objPjlPrinter);
+            else
+            {
+                xePrinterPjlData = AppendPrinterInfo(xd, objPjlResponse, objPjlPrinter);
+            }
 
             // There job logs in the response
             if (!string.IsNullOrEmpty(objPjlResponse.m_strJobLogs))
