@@ -335,7 +335,11 @@ namespace OBTAVEL.Common.Accounting
 							string s1 = string.Empty;
 							VarValLog val = VarValLog.GetVarVal(pdb, pq.iP_ID, (int)PSVCore.ObtavelVar.UseHardwareJobLog);
 							if(val != null) s1 = val.sValue;
-							if(!string.IsNullOrEmpty(s1) && s1 != "false") continue;
+							if(!string.IsNullOrEmpty(s1) && s1 != "false")
+							{
+								pdb.CommitTransaction();
+								continue;
+							}
 						}
 						DirUserUsage.Add(pdb, iUser, DateTime.Now, iWinColor, iWinMono, 0);
 						pdb.CommitTransaction();
