@@ -337,7 +337,7 @@ namespace OBTAVEL.Common.Accounting.Xerox
         public void ChangePassword(string password)
         {
             // The trimmed password is sent to the device and then stored, so both stay the same.
-            XeroxWeb.Post(Address, XeroxWeb.Page.SaveChanges, "GSI_NEW_USER_PASSWORD=" + password.Trim(), Password);
+            XeroxWeb.Post(Address, XeroxWeb.Page.SaveChanges, "GSI_NEW_USER_PASSWORD=" + Uri.EscapeDataString(password.Trim()), Password);
             SavePassword(password.Trim());
         }
 
