@@ -69,8 +69,9 @@ namespace OBTAVEL.Common
             
             if (!string.IsNullOrEmpty(response.Headers[HttpResponseHeader.Location]))
             {
+            	string location = response.Headers[HttpResponseHeader.Location];
             	response.Close();
-            	return GetBinary(address, response.Headers[HttpResponseHeader.Location], adminPassword, credentialCache, useHTTPS);
+            	return GetBinary(address, location, adminPassword, credentialCache, useHTTPS);
             }
             
             using (Stream stream = response.GetResponseStream())
@@ -115,8 +116,9 @@ namespace OBTAVEL.Common
             
             if (!string.IsNullOrEmpty(response.Headers[HttpResponseHeader.Location]))
             {
+            	string location = response.Headers[HttpResponseHeader.Location];
             	response.Close();
-            	return GetBinary(address, response.Headers[HttpResponseHeader.Location], adminPassword, credentialCache, useHTTPS);
+            	return GetBinary(address, location, adminPassword, credentialCache, useHTTPS);
             }
             
             using (Stream stream = response.GetResponseStream())
@@ -218,8 +220,9 @@ namespace OBTAVEL.Common
 			HttpWebResponse response = (HttpWebResponse)request.GetResponse(); //Get response from web
 			if (!string.IsNullOrEmpty(response.Headers[HttpResponseHeader.Location]))
 			{
+				string location = response.Headers[HttpResponseHeader.Location];
 				response.Close();
-				return Get(address, response.Headers[HttpResponseHeader.Location], adminPassword, credentialCache, useHTTPS);
+				return Get(address, location, adminPassword, credentialCache, useHTTPS);
 			}
 			
 			string answer;

@@ -112,8 +112,9 @@ namespace OBTAVEL.Common.Accounting.TopAccess
 
             if (!String.IsNullOrEmpty(response.Headers[HttpResponseHeader.Location]))
             {
+                string location = response.Headers[HttpResponseHeader.Location];
                 response.Close();
-                return GetBinary(address, response.Headers[HttpResponseHeader.Location], cookies);
+                return GetBinary(address, location, cookies);
             }
             else
             {
@@ -157,8 +158,9 @@ namespace OBTAVEL.Common.Accounting.TopAccess
 
             if (!String.IsNullOrEmpty(response.Headers[HttpResponseHeader.Location]))
             {
+                string location = response.Headers[HttpResponseHeader.Location];
                 response.Close();
-                return Get(address, response.Headers[HttpResponseHeader.Location], cookies);
+                return Get(address, location, cookies);
             }
             else
             {

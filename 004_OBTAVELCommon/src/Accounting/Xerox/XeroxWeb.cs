@@ -49,9 +49,10 @@ namespace OBTAVEL.Common.Accounting.Xerox
             // Redirect
             if (!string.IsNullOrEmpty(response.Headers[HttpResponseHeader.Location]))
             {
+                string location = response.Headers[HttpResponseHeader.Location];
                 response.Close();
                 // Recursion has no hop limit, so a redirect loop never ends.
-                return GetBinary(address, response.Headers[HttpResponseHeader.Location], adminPassword, cookies);
+                return GetBinary(address, location, adminPassword, cookies);
             }
 
             // Read and close connection
@@ -102,9 +103,10 @@ namespace OBTAVEL.Common.Accounting.Xerox
             // Redirect
             if (!string.IsNullOrEmpty(response.Headers[HttpResponseHeader.Location]))
             {
+                string location = response.Headers[HttpResponseHeader.Location];
                 response.Close();
                 // After a POST the redirect target is fetched with GET, without the cookie list.
-                return Get(address, response.Headers[HttpResponseHeader.Location], adminPassword);
+                return Get(address, location, adminPassword);
             }
 
             // Read and close connection
