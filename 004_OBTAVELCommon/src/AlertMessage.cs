@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System;
 using System.Text;
+using System.Net;
 
 namespace OBTAVEL.Common
 {
@@ -41,15 +42,14 @@ namespace OBTAVEL.Common
 
         public string GetHTML()
         {
-            // Names and values are inserted without HTML encoding, so markup in them reaches the
-            // output as is.
+            // Names and values are HTML encoded before they are inserted into the output.
             StringBuilder sb = new StringBuilder("<table border='1' cellspacing='0' >");
 
             foreach (AlertItem i in lItems)
             {
                 // A zero code renders a non-breaking space so the empty cell still keeps its
                 // border.
-                sb.Append("<tr><td>" + i.sName + ":</td><td>" + (i.iCode != 0 ? i.iCode.ToString() : "&nbsp;") + "</td><td>" + i.sValue + "</td></tr>");
+                sb.Append("<tr><td>" + WebUtility.HtmlEncode(i.sName) + ":</td><td>" + (i.iCode != 0 ? i.iCode.ToString() : "&nbsp;") + "</td><td>" + WebUtility.HtmlEncode(i.sValue) + "</td></tr>");
             }
 
             sb.Append("</table>");
