@@ -159,14 +159,15 @@ namespace OBTAVEL.Common.Alerts
         }
 
         /// <summary>
-        /// There is no ordering here, so with several attempts the row returned is not fixed.
+        /// When there are several attempts, the status of the newest one is returned.
         /// </summary>
         public static int? SelectStatus(ObtavelDatabase pdb, int AlertEventLogID, int U_ID)
         {
-            pdb.DotSql.Select.Fld(Fields.State)
+            pdb.DotSql.Select.Top(1).Fld(Fields.State)
                 .From.Tbl(_TableName)
                 .Where.Fld(Fields.AlertEventLogID).EQ.Int(AlertEventLogID)
                 .And.Fld(Fields.U_ID).EQ.Int(U_ID)
+                .OrderBy.Fld(Fields.Attempted).Desc
                 .GetReader();
             if (pdb.Read()) return pdb.ReadIntN(Fields.State.name);
             return null;
@@ -179,11 +180,11 @@ namespace OBTAVEL.Common.Alerts
 
             sql = sql.LeftJoin.Tbl("User").On.Fld("User", "U_ID").EQ.Fld(_TableName, "U_ID");
 
-            // A P_ID of 0 means every printer; the join with AlertEventLog is only added when
+            // A P_ID of 0 means every printer; the printer filter is only added when
             // filtering by printer.
+            sql = sql.LeftJoin.Tbl("AlertEventLog").On.Fld(_TableName, Fields.AlertEventLogID.name).EQ.Fld("AlertEventLog", "ID");
             if (iP_ID != 0)
             {
-                sql = sql.InnerJoin.Tbl("AlertEventLog").On.Fld(_TableName, Fields.AlertEventLogID.name).EQ.Fld("AlertEventLog", "ID");
                 sql = sql.Util.AndWhere().Fld("AlertEventLog", "P_ID").EQ.Int(iP_ID);
             }
             // Both dates are inclusive, and a null date leaves that end of the range open.
