@@ -91,6 +91,7 @@ namespace OBTAVEL.Common
             // a partial address so far (because the printer is coming
             // up still processing packets at a slow or variable rate).
             string MAC;
+            if (string.IsNullOrEmpty(p.MACaddress)) return false;
             // A missing or empty address counts as not ready yet; the printer is left unchanged
             // and the status update is skipped.
             if (!KeyVal(p.dVarValNew, 389, out MAC)) return true;
