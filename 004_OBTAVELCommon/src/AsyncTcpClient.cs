@@ -210,8 +210,16 @@ namespace OBTAVEL.Common
 
         public void CloseConnection()
         {
-            ClientSocket.Shutdown(SocketShutdown.Both);
-            ClientSocket.Close();
+            if (ClientSocket != null)
+            {
+                try
+                {
+                    ClientSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException) { }
+                catch (ObjectDisposedException) { }
+                ClientSocket.Close();
+            }
             if (dOpenConnections != null && dOpenConnections.ContainsKey(IPAddress.ToString()))
                 lock (objLock)
                     dOpenConnections.Remove(IPAddress.ToString());
@@ -227,6 +235,8 @@ namespace OBTAVEL.Common
             catch (Exception ex)
             {
                 wError(ex);
+                IsJobComplete.Set();
+                CloseConnection();
             }
         }
 
@@ -275,6 +285,8 @@ namespace OBTAVEL.Common
             catch (Exception ex)
             {
                 wError(ex);
+                IsJobComplete.Set();
+                CloseConnection();
             }
         }
 
