@@ -252,7 +252,11 @@ namespace OBTAVEL.Common
             {
                 // Fills the mask and gateway fields, which are copied right away and reposted
                 // unchanged with the new address.
-                GetMaskAndGatewayViaHTTP(printer.ipaddress);
+                OBTAVELReturn maskReturn = GetMaskAndGatewayViaHTTP(printer.ipaddress);
+                if(maskReturn.ErrorCode.Equals("1"))
+                {
+                    return maskReturn;
+                }
                 string sMask = mask;
                 string sGateway = gateway;
 
