@@ -732,8 +732,8 @@ namespace OBTAVEL.Common
         }
 
         /// <summary>
-        /// Applies the memory layout to each printer in turn and reboots it. The first printer
-        /// without enough free memory ends the whole batch and still returns true.
+        /// Applies the memory layout to each printer in turn and reboots it. A printer without
+        /// enough free memory is skipped, the rest of the batch continues, and false is returned.
         /// </summary>
         public static bool PostMemorySettings(Dictionary<int, PSVPrinter> dPrinter)
         {
@@ -743,6 +743,7 @@ namespace OBTAVEL.Common
                 string strUrl;
                 string strData;
                 string sPwd;
+                bool bAllApplied = true;
 
                 foreach (PSVPrinter p in dPrinter.Values)
                 {
@@ -774,7 +775,8 @@ namespace OBTAVEL.Common
                     strData = GetXml4MemorySettings(p, sRes);
                     if (strData.Length == 0)
                     {
-                        return true;
+                        bAllApplied = false;
+                        continue;
                     }
                     if (strData.Length > 0)
                     {
@@ -789,7 +791,7 @@ namespace OBTAVEL.Common
                     // effect.
                     Reboot(p.Address, sPwd);
                 }
-                return true;
+                return bAllApplied;
             }
             catch
             {
