@@ -150,7 +150,7 @@ namespace OBTAVEL.Common
                     _dAddress2Printer = new SortedDictionary<string, OBTAVELPrinter>();
                     foreach (var p in dPrinters.Values)
                     {
-                        if (!string.IsNullOrEmpty(p.Address))
+                        if (p != null && !string.IsNullOrEmpty(p.Address))
                             _dAddress2Printer[p.Address] = p;
                     }
                 }
@@ -514,7 +514,7 @@ namespace OBTAVEL.Common
         {
             foreach (var p in dPrinters.Values)
             {
-                if (p.Type == OBTAVELPrinter.iTypeGroup)
+                if (p != null && p.Type == OBTAVELPrinter.iTypeGroup)
                 {
                     var t = new SortedDictionary<string, OBTAVELPrinter>(StringComparer.InvariantCultureIgnoreCase);
                     foreach (var pm in p.SubGroups.Values)
@@ -608,6 +608,8 @@ namespace OBTAVEL.Common
         /// </summary>
         public static bool NotRecursiveGroup(OBTAVELPrinter pParent, OBTAVELPrinter pSub)
         {
+            if (pParent == pSub)
+                return false;
             foreach (var p in pSub.SubGroups.Values)
             {
                 if (pParent == p)
