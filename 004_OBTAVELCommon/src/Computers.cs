@@ -131,6 +131,8 @@ namespace OBTAVEL.Common
         }
 
         iEntriesCount = 0;
+        try
+        {
         foreach (DirectoryEntry sEntry in entry.Children)
         {
             sName = sEntry.Name;
@@ -145,6 +147,11 @@ namespace OBTAVEL.Common
             aNames[iEntriesCount] = sName;
 
             iEntriesCount++;
+        }
+        }
+        catch (Exception)
+        {
+            return null;
         }
 
         return aNames;
