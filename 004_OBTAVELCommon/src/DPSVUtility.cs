@@ -39,7 +39,10 @@ namespace OBTAVEL.Common
 		/// </summary>	
 		public string InvokeWebService(int SiteID,OBTAVELWebServiceType Type)
 		{			
-			return this.InvokeWebService(SiteID,Type,null,0) ;
+			using (PSVDB pdb = NewPSVDB())
+			{
+				return this.InvokeWebService(SiteID,Type,pdb,0) ;
+			}
 		}
 		void w(string s)
 		{
@@ -47,7 +50,7 @@ namespace OBTAVEL.Common
 		}
 		void wError(Exception ex)
 		{
-			w("<hr>Error: " + ex.Message + "<p>" + ex.StackTrace);
+			w("<hr>Error: " + HttpUtility.HtmlEncode(ex.Message) + "<p>" + HttpUtility.HtmlEncode(ex.StackTrace));
 		}
 
 		/// <summary>
@@ -341,7 +344,10 @@ namespace OBTAVEL.Common
 		/// </summary>	
 		public string SaveDataFromRemote(int SiteID, DataSet ds)
 		{
-			return this.SaveDataFromRemote(SiteID,ds,null) ;
+			using (PSVDB pdb = NewPSVDB())
+			{
+				return this.SaveDataFromRemote(SiteID,ds,pdb) ;
+			}
 		}
 		public string SaveDataFromRemote(int SiteID, DataSet ds, PSVDB pdb)
 		{			
@@ -473,11 +479,7 @@ namespace OBTAVEL.Common
 					    MapFile = Convert.ToString(drValues["MapFile"]);
 					    if(MapFile == "")
 					    {
-						    MapFile = "Null";
-					    }
-					    else
-					    {
-						    MapFile = "'"+ MapFile +"'";
+						    MapFile = null;
 					    }
 					    SQL = "SELECT P_ID FROM [Printer] WHERE RS_ID = " + SiteID + 
 						    "  AND RP_ID = " + RemoteP_ID;
@@ -1348,7 +1350,7 @@ namespace OBTAVEL.Common
 		public static void StringToFile(string fileName, string Str)
 		{
 			Stream s = null ;
-			s = File.OpenWrite(fileName);			
+			s = File.Create(fileName);			
 			StreamWriter sw =  new StreamWriter(s);
 			sw.Write(Str) ;
 			sw.Close() ;
@@ -1820,11 +1822,7 @@ namespace OBTAVEL.Common
 					    Status = Convert.ToInt32(Conversion.Val(xmlEl.GetAttribute("Status")));
 					    if (MapFile == "")
 					    {
-						    MapFile = "Null";
-					    }
-					    else
-					    {
-						    MapFile = "'" + MapFile + "'";
+						    MapFile = null;
 					    }
 
 					    if (htRemoteToLocalPID.Contains(RemoteP_ID))
@@ -2405,7 +2403,7 @@ namespace OBTAVEL.Common
 					xmlAtt = Data.CreateAttribute(pdb.db.GetName(fx));
 					try
 					{
-						xmlAtt.Value = pdb.db.ReadStrE("intCount");
+						xmlAtt.Value = pdb.db.ReadStrE(pdb.db.GetName(fx));
 					}
 					catch
 					{
@@ -2459,7 +2457,7 @@ namespace OBTAVEL.Common
 					xmlAtt = Data.CreateAttribute(pdb.db.GetName(fx));
 					try
 					{
-						xmlAtt.Value = pdb.db.ReadStrE("intCount");
+						xmlAtt.Value = pdb.db.ReadStrE(pdb.db.GetName(fx));
 					}
 					catch
 					{

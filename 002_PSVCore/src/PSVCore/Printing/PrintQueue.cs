@@ -151,9 +151,7 @@ namespace PSVCore.Printing
                         line = line.Replace("JOBACCOUNTID=" + prevAccountId + " ", "JOBACCOUNTID=" + accountId + " ");
                 }
 
-                // OpenWrite does not truncate, so an existing longer file at newFileName keeps its
-                // trailing bytes.
-                using (Stream os = File.OpenWrite(PSVAgentConfig.Local.PrintFilesLocation + "\\" + newFileName))
+                using (Stream os = File.Create(PSVAgentConfig.Local.PrintFilesLocation + "\\" + newFileName))
                 {
                     Byte[] bytes = Encoding.GetEncoding(28591).GetBytes(line);
                     os.Write(bytes, 0, bytes.GetLength(0));
