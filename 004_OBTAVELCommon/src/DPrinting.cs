@@ -186,19 +186,19 @@ namespace OBTAVEL.Common
                         {
                             MACaddress = "";
                         }
-                        Password = MACaddress.Substring(9).Replace("-", "").ToUpper();
+                        Password = MACaddress.Length > 9 ? MACaddress.Substring(9).Replace("-", "").ToUpper() : "";
                     }
                     else
                     {
                         Password = "";
                     }
 
-                    log = log + "<li>" + DataDict.StringName(717, sL_ID) + ": " + identifier;
+                    log = log + "<li>" + DataDict.StringName(717, sL_ID) + ": " + HttpUtility.HtmlEncode(identifier);
 
                     foreach (string f in files)
                     {
                         filename = f;
-                        log = log + "<br> " + DataDict.StringName(1702, sL_ID) + ": " + filename + " ... ";
+                        log = log + "<br> " + DataDict.StringName(1702, sL_ID) + ": " + HttpUtility.HtmlEncode(filename) + " ... ";
                         if (blnForSchedule == false)
                         {
                             if (ObtavelConfig.DPrintLogEnabled)
@@ -223,7 +223,7 @@ namespace OBTAVEL.Common
                             {
                                 filepath = ResolveUploadPath(psvappspath, filename);
                             }
-                            HttpContext.Current.Response.Write(filepath);
+                            HttpContext.Current.Response.Write(HttpUtility.HtmlEncode(filepath));
                         }
                         bool ok = false;
                         if (filepath == null)
@@ -240,7 +240,7 @@ namespace OBTAVEL.Common
                                 }
                                 else
                                 {
-                                    log += " LPR " + logmsg + " ";
+                                    log += " LPR " + HttpUtility.HtmlEncode(logmsg) + " ";
                                 }
                                 break;
                             case PROTOCOL_P9100:
@@ -269,7 +269,7 @@ namespace OBTAVEL.Common
                         }
                         else
                         {
-                            log = log + "<img src='icons/fail.gif'> <font color='red'>" + DataDict.StringName(1716, sL_ID) + " " + errDesc + " ()</font>";
+                            log = log + "<img src='icons/fail.gif'> <font color='red'>" + DataDict.StringName(1716, sL_ID) + " " + HttpUtility.HtmlEncode(errDesc) + " ()</font>";
                             fail++;
                             if (blnForSchedule)
                                 using (objTemp1 = CommonBase.NewPSVDB())
@@ -319,7 +319,7 @@ namespace OBTAVEL.Common
                 {
                     MACaddress = "";
                 }
-                password = MACaddress.Substring(9).Replace("-", "").ToUpper();
+                password = MACaddress.Length > 9 ? MACaddress.Substring(9).Replace("-", "").ToUpper() : "";
             }
             else
             {
