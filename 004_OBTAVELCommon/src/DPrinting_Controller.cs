@@ -85,7 +85,7 @@ namespace OBTAVEL.Common
             if (bFirmwareUpgrade)
             {
                 // Printers are marked with status 2 for the length of a firmware run and reset to
-                // 0 at the end. An exception thrown before the end leaves them at 2.
+                // 0 at the end, or when the MC560 info-page step throws.
                 ChangePrinterStatus(2, lstPrinterFiles, P_IDs);
             }
             TraceUtil.InstanceLogTrace("Count of Printers for sending files " + lstPrinterFiles.Count);
@@ -100,8 +100,20 @@ namespace OBTAVEL.Common
             if (bFirmwareUpgrade) 
             {
                 // Can throw if the browser disconnects, which ends the whole loop before any files
-                // are sent.
-                MC560PrintInfoPages(lstPrinterFiles, idp, out bMC560Upgrade); 
+                // are sent; IP filtering and the printer status are reset before it is passed on.
+                try
+                {
+                    MC560PrintInfoPages(lstPrinterFiles, idp, out bMC560Upgrade); 
+                }
+                catch
+                {
+                    if (bEnableIPFiltering)
+                    {
+                        DisableIpFiltering(idp, lstPrinterFiles);
+                    }
+                    ChangePrinterStatus(0, lstPrinterFiles, P_IDs);
+                    throw;
+                }
             }
                                               
             int iTotalPrinted = 0;
@@ -141,9 +153,10 @@ namespace OBTAVEL.Common
                                 int iLogID = DPrinting.LogPrintingStarted(pf.p.P_ID, fileInfo.iFileID, protocol, iBufferSize);
                                 pf.objSending = PrintFile(iTotalPrinted, protocol, pf.strPrinterIPAddress, pf.p.Address, sFilename,
                                                           iBufferSize, iLogID, iTimeout, strLPRQueue, sFromAddress, sFromAddress, pf.p, idp);
-                                // idp is used here without a null check, although other calls
-                                // guard it.
-                                pf.objSending.wEvent += new PsvCoreBase.wDelegate(idp.w);
+                                if (idp != null)
+                                {
+                                    pf.objSending.wEvent += new PsvCoreBase.wDelegate(idp.w);
+                                }
                                 if (bFirmwareUpgrade && (sFilename.IndexOf("RESTART", StringComparison.InvariantCultureIgnoreCase) >= 0))
                                 {
                                     pf.objSending.bRestartAfterFwPassed = true;
@@ -247,10 +260,10 @@ namespace OBTAVEL.Common
             if (bFirmwareUpgrade && !bMC560Upgrade)
             {
                 VerifyFirmwareAfterUpgrade(d, idp, P_IDs);      // Verify Firmware After Upgrade
-                if (bEnableIPFiltering)
-                {
-                    DisableIpFiltering(idp, lstPrinterFiles);
-                }
+            }
+            if (bEnableIPFiltering)
+            {
+                DisableIpFiltering(idp, lstPrinterFiles);
             }
             if (bFirmwareUpgrade)
             {
