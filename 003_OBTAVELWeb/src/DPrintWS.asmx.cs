@@ -42,6 +42,10 @@ public class DPrintWS : System.Web.Services.WebService
         }
         string sOutput = proc.StandardOutput.ReadToEnd();
         proc.WaitForExit();
+        if (proc.ExitCode != 0)
+        {
+            throw new Exception("lpr.exe exited with code " + proc.ExitCode);
+        }
         return sOutput;
     }
 

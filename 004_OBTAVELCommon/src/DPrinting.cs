@@ -458,6 +458,10 @@ namespace OBTAVEL.Common
                 {
                     string output = lprProcess.StandardOutput.ReadToEnd();
                     lprProcess.WaitForExit();
+                    if (lprProcess.ExitCode != 0 && string.IsNullOrEmpty(output))
+                    {
+                        return "Error: lpr.exe exited with code " + lprProcess.ExitCode;
+                    }
                     return output;
                 }
             }

@@ -39,9 +39,10 @@ namespace OBTAVEL.Common
                 proc.StartInfo.Arguments = sArgs;
                 if (!proc.Start()) { throw new ApplicationException("Error: could not start lpr.exe"); }
                 // Stdout is read to the end before waiting, so a full output pipe cannot block the
-                // exit. The exit code is never checked, so a failed lpr still counts as Done.
+                // exit. A non-zero exit code from lpr is reported as an error.
                 proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
+                if (proc.ExitCode != 0) { throw new ApplicationException("Error: lpr.exe exited with code " + proc.ExitCode); }
                 lBytesSent = lTotalBytes;
                 state = States.Done;
             }
