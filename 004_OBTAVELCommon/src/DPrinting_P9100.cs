@@ -281,7 +281,7 @@ namespace OBTAVEL.Common
 
             FileInfo fi = new FileInfo(filename);
             w("<script>");
-            w("addtr('white',['" + Address +"','" + fi.Name + "','" + fi.Length + "',\"<div id='sent" + iCountSending + "'></div>\",\"<div id='i" + iCountSending + "'></div>\"," +
+            w("addtr('white',['" + JsEscape(System.Web.HttpUtility.HtmlEncode(Address)) +"','" + JsEscape(System.Web.HttpUtility.HtmlEncode(fi.Name)) + "','" + fi.Length + "',\"<div id='sent" + iCountSending + "'></div>\",\"<div id='i" + iCountSending + "'></div>\"," +
                 "\"<div id='d" + iCountSending + "'></div>\",\"<div id='sec" + iCountSending + "'></div>\",\"<div id='rem" + iCountSending + "'></div>\"" +
                 ",\"<div id='result" + iCountSending + "'></div>\"]);");
 
@@ -302,8 +302,15 @@ namespace OBTAVEL.Common
             string strAddress, string s)
         {
             w("<script>");
-            w("DisplayResult(" + iCountSending + ",'" + s + "');");
+            w("DisplayResult(" + iCountSending + ",'" + JsEscape(System.Web.HttpUtility.HtmlEncode(s)) + "');");
             w("</script>");
+        }
+
+        private static string JsEscape(string s)
+        {
+            if (s == null) return "";
+            return s.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"")
+                .Replace("\r", "\\r").Replace("\n", "\\n").Replace("<", "\\x3c").Replace(">", "\\x3e");
         }
 
         public void InsertProgressScript()
