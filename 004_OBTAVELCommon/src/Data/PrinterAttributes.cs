@@ -22,7 +22,14 @@ public sealed class PrinterAttributes
 
 	PrinterAttributes()
 	{
-		LoadData();
+		try
+		{
+			LoadData();
+		}
+		catch (Exception ex)
+		{
+			TraceUtil.LogMessage("Loading Printer Attributes failed: " + ex.Message);
+		}
 	}
 
 	private class Nested
