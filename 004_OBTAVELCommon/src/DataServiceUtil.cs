@@ -621,11 +621,12 @@ namespace OBTAVEL.Common
                     OBTAVEL.Common.Email email = new Email(sToAddress, sSubject, emailText, Email.MailType.Text);
                     email.AddAttachment("Data_" + DateTimeUtil.NowDateTimeName(), sCompData,"text/custom");
                     // A null status means the mail was sent.
-                    return email.SendEmailStatus() ?? "OK";
+                    string sStatus = email.SendEmailStatus();
+                    return sStatus == null ? "OK" : "ERROR: " + sStatus;
                 }
                 catch (Exception ex)
                 {
-                    return "Error: " + ex.Message;
+                    return "ERROR: " + ex.Message;
                 }
             }
             public static string SendTestEmail(string sURL)
@@ -701,7 +702,7 @@ namespace OBTAVEL.Common
                 xw.WriteAttributeString("SiteGUID", PsvConfig.SiteGuidForAgent);
                 // This is the last value saved after a delivered batch. If it is empty or
                 // unreadable, MaxVals holds no dates and every table is exported in full.
-                sMaxValsXml = PsvConfig.Read(PSVCore.DDK.DataLastTimeMsgIdSent);
+                sMaxValsXml = (bResendingAllData && iMessageCount == 1) ? string.Empty : PsvConfig.Read(PSVCore.DDK.DataLastTimeMsgIdSent);
                 MaxVals mv = new MaxVals(sMaxValsXml, dTable2Index);
                 PSVCore.Testing.Trace("Creating Message " + iMessageCount + " MsxVals Value " + sMaxValsXml);
                 // aTables puts master tables before their details, such as Printer before VarVal.
@@ -774,7 +775,7 @@ namespace OBTAVEL.Common
                                     // The size check sits inside the column loop. A full batch
                                     // stops before the current row is written, so dtmMaxVal still
                                     // belongs to the last row actually sent.
-                                    if (ms != null && ms.Length > iMaxMessageLength)
+                                    if (ms != null && ms.Length > iMaxMessageLength && sColumn == lstIndexColumns[0])
                                     {
                                         bTooLarge = true;
                                         break;
