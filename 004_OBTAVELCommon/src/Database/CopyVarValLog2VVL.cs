@@ -97,7 +97,7 @@ namespace OBTAVEL.Common.Database {
       yProgress["Table"] = "VarVal";
       // The sort order drives the logic: grouping by P_ID makes the yD reset correct, and DT
       // descending makes the first hit the latest value.
-      pdb.DotSql.Select.All.From.Tbl("VarVal").OrderBy.Fld("P_ID").CM.Fld("Key").CM.Fld("DT").Desc.GetReader();
+      pdb.DotSql.Select.All.From.Tbl("VarVal").OrderBy.Fld("P_ID").CM.Fld("DT").Desc.GetReader();
       var yD = new Dictionary<int, string>();
       int? prevPID = null;
       using (var swVVI = new StreamWriter(FileVVI))
@@ -211,7 +211,7 @@ namespace OBTAVEL.Common.Database {
       SaveDataToFile(swVLI2S, ref sbVLI2S);
     }
     /// <summary>
-    /// Reads VarLog with no ORDER BY, keeping per printer/key the last value seen; on SQL Server,
+    /// Reads VarLog in DateTime order, keeping per printer/key the last value seen; on SQL Server,
     /// buffered rows are flushed about once a second, when progress is shown.
     /// </summary>
     public IEnumerable<ProgressDict> CopyVarLog2VL(ObtavelDatabase pdb, ObtavelDatabase pdb2)
@@ -224,7 +224,7 @@ namespace OBTAVEL.Common.Database {
       yield return yProgress;
       yProgress.countTotal = TableRowCount(pdb, "VarLog");
       yProgress["Table"] = "VarLog";
-      pdb.DotSql.Select.All.From.Tbl("VarLog").GetReader();
+      pdb.DotSql.Select.All.From.Tbl("VarLog").OrderBy.Fld("DateTime").GetReader();
       // Example: id 2, key 10 gives 2*65025+10 = 130060.
       var dKey2ValueTS = new SortedDictionary<int, ValueAndTs>();//key is id*255*255+key
       DateTime dt = DateTime.MinValue;
