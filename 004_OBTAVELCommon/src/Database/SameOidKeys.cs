@@ -20,37 +20,42 @@ namespace OBTAVEL.Common.Database
 		private SameOidKeys() { } 
 
 		/// <summary>
-		/// Rebuilds every map from the data dictionary; keys without an OID are left out, so
+		/// Builds every map from the data dictionary unless already built; keys without an OID are left out, so
 		/// lookups for them fall back to defaults.
 		/// </summary>
 		private static void LoadKeys()
 		{
 			lock (typeof(SameOidKeys))
 			{
-				dOid2FirstKey = new SortedDictionary<string, int>();
-				dKey2Oid = new SortedDictionary<int, string>();
-				dKey2SameOidKey = new SortedDictionary<int, int>(); 
-				dKey2SimilarOidKey = new SortedDictionary<int, int>(); 
-				dOid2KeysCSV = new SortedDictionary<string, string>(); 
+				if(dKey2Oid != null)
+					return;
+				SortedDictionary<string, int> oid2FirstKey = new SortedDictionary<string, int>();
+				SortedDictionary<int, string> key2Oid = new SortedDictionary<int, string>();
+				SortedDictionary<string, string> oid2KeysCSV = new SortedDictionary<string, string>(); 
 
 				foreach(KeyElement key in ObtavelConfig.datadict.listVarKeys)
 				{
 					string oid = key.sOID;
 					if(!string.IsNullOrEmpty(oid)) 
 					{
-						dKey2Oid[key.iKey] = oid; 
+						key2Oid[key.iKey] = oid; 
 						// The first key seen for an OID in list order becomes the representative
 						// key for every key sharing it.
-						if(!dOid2FirstKey.ContainsKey(oid))
-								dOid2FirstKey[oid] = key.iKey;
+						if(!oid2FirstKey.ContainsKey(oid))
+								oid2FirstKey[oid] = key.iKey;
 						
 						// Keys accumulate in list order, e.g. keys 12 and 40 on one OID give
 						// "12,40".
-						dOid2KeysCSV[oid] = dOid2KeysCSV.ContainsKey(oid) 
-							? dOid2KeysCSV[oid] + "," + key.iKey.ToString()  
+						oid2KeysCSV[oid] = oid2KeysCSV.ContainsKey(oid) 
+							? oid2KeysCSV[oid] + "," + key.iKey.ToString()  
 							: key.iKey.ToString(); 
 					}
 				}
+				dOid2FirstKey = oid2FirstKey;
+				dKey2SameOidKey = new SortedDictionary<int, int>(); 
+				dKey2SimilarOidKey = new SortedDictionary<int, int>(); 
+				dOid2KeysCSV = oid2KeysCSV;
+				dKey2Oid = key2Oid;
 			}
 		}
 	
@@ -94,8 +99,11 @@ namespace OBTAVEL.Common.Database
 			if(dKey2Oid == null)
 				LoadKeys();
 			
-			if(dKey2SameOidKey.ContainsKey(key)) 
-				return dKey2SameOidKey[key];
+			lock (typeof(SameOidKeys))
+			{
+				if(dKey2SameOidKey.ContainsKey(key)) 
+					return dKey2SameOidKey[key];
+			}
 
 			// default value if the key is not found - itself
 			int first_key = key; 
@@ -105,7 +113,8 @@ namespace OBTAVEL.Common.Database
 				first_key = dOid2FirstKey[oid]; 
 			}
 
-			dKey2SameOidKey[key] = first_key;
+			lock (typeof(SameOidKeys))
+				dKey2SameOidKey[key] = first_key;
 			return first_key; 
 		}
 		  
@@ -115,8 +124,11 @@ namespace OBTAVEL.Common.Database
 			if(dKey2Oid == null)
 				LoadKeys();
 			
-			if(dKey2SimilarOidKey.ContainsKey(key)) 
-				return dKey2SimilarOidKey[key];
+			lock (typeof(SameOidKeys))
+			{
+				if(dKey2SimilarOidKey.ContainsKey(key)) 
+					return dKey2SimilarOidKey[key];
+			}
  
 			// default value is 0, indecating that is not found 
 			int first_key = 0;  
@@ -129,7 +141,8 @@ namespace OBTAVEL.Common.Database
 					first_key = dOid2FirstKey[similar_oid];
 				}
 			}
-			dKey2SimilarOidKey[key] = first_key;  
+			lock (typeof(SameOidKeys))
+				dKey2SimilarOidKey[key] = first_key;  
 			 
 			return first_key; 
 		}
