@@ -36,8 +36,8 @@ namespace OBTAVEL.Common.Database
 						case "hourly"	: return Hourly; 
 						case "daily"	: return Daily; 
 						case "weekly"	: return Weekly; 
-						// Only the spelling "montly" maps to Monthly; "monthly" returns
-						// int.MinValue.
+						// Both "monthly" and the spelling "montly" map to Monthly.
+						case "monthly"	: 
 						case "montly"	: return Monthly; 
 						case "yearly"	: return Yearly;
 				}
@@ -103,7 +103,11 @@ namespace OBTAVEL.Common.Database
 			if(data.interval == Intervals.Daily || data.interval == Intervals.Weekly)
 				return dtEnd.Subtract(new TimeSpan(7, 0, 0, 0)); 
 			if(data.interval == Intervals.Monthly)
-				return new DateTime(dtEnd.Month > 1 ? dtEnd.Year : dtEnd.Year - 1, dtEnd.Month > 1 ? dtEnd.Month - 1 : 12, now.Day, now.Hour, now.Minute, 0);  
+			{
+				int year = dtEnd.Month > 1 ? dtEnd.Year : dtEnd.Year - 1;
+				int month = dtEnd.Month > 1 ? dtEnd.Month - 1 : 12;
+				return new DateTime(year, month, Math.Min(now.Day, DateTime.DaysInMonth(year, month)), now.Hour, now.Minute, 0);  
+			}
 			return null;  
 		}
 
@@ -203,9 +207,9 @@ namespace OBTAVEL.Common.Database
 
 		public static Data Get(ObtavelDatabase pdb, int type)
 		{
-			// The lookup uses the fixed type 4731 and ignores the type argument, which is used
-			// only for the default returned when no row exists.
-			foreach(Data data in Select(pdb, 4731))
+			// The lookup returns the first row of the given type, or a default with that type
+			// when no row exists.
+			foreach(Data data in Select(pdb, type))
 			{
 				return data; 
 			}
