@@ -12,7 +12,7 @@ namespace OBTAVEL.Common.Database
       object val1;
       bool flag = Vdb.Read1(pdb, "VVI", id, key, out val1, out dt);
       // A row with a null Val still returns true but gives val = 0.
-      val = flag ? (int) val1 : 0;
+      val = flag && val1 != null ? (int) val1 : 0;
       return flag;
     }
     public static void SaveVVI(ObtavelDatabase pdb, int id, int key, int val, DateTime dt)
@@ -28,8 +28,8 @@ namespace OBTAVEL.Common.Database
     {
       object val1;
       bool flag = Vdb.Read1(pdb, "VVI", id, key, out val1);
-      int num = flag ? (int) val1 : 0;
-      if (flag && num == val)
+      int num = flag && val1 != null ? (int) val1 : 0;
+      if (flag && val1 != null && num == val)
       {
         Vdb.UpdateTS(pdb, "VVI", id, key, ts);
       }
