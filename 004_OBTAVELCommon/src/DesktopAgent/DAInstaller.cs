@@ -32,6 +32,9 @@ namespace OBTAVEL.Common.DesktopAgent
 
                 proc.Start();
 
+                var outTask = proc.StandardOutput.ReadToEndAsync();
+                var errTask = proc.StandardError.ReadToEndAsync();
+
                 int timeout = (int)TimeSpan.FromSeconds(iWaitSeconds).TotalMilliseconds;
 
                 // WaitForExit with the timeout from iWaitSeconds; on expiry the process is killed
@@ -51,7 +54,7 @@ namespace OBTAVEL.Common.DesktopAgent
 
                 // Any text on standard error counts as failure: line breaks are flattened to one
                 // line and the result becomes the exception message.
-                string strError = proc.StandardError.ReadToEnd().Replace("\r", " ").Replace("\n", "").Trim();
+                string strError = errTask.Result.Replace("\r", " ").Replace("\n", "").Trim();
 
                 if (strError != string.Empty)
                     throw new ApplicationException(strError);
