@@ -360,7 +360,7 @@ namespace OBTAVEL.Web
             string subnetname = "";
             PSVSubnet subnet = d != null && d.dSubnets != null && d.dSubnets.ContainsKey(iSubentID) ? d.dSubnets[iSubentID] : null;
             if (subnet != null) subnetname = subnet.sName != null && subnet.sName.Trim() != "" ? subnet.sName : subnetname;
-            wf("<script>Subnets('" + iCountSubnets + " of " + iTotalSubnets + " completed: " + subnetname + "');</script>");
+            wf("<script>Subnets('" + iCountSubnets + " of " + iTotalSubnets + " completed: " + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(subnetname)) + "');</script>");
         }
 
         protected void btnPreview_Click(object sender, EventArgs e)

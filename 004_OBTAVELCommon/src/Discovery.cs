@@ -180,8 +180,23 @@ namespace OBTAVEL.Common
                 sSubnetName = (sbn.sName != null && sbn.sName.Trim() != "") ? sbn.sName : sSubnetName;
 
 
-            w("\r\n<script>Subnets('" + iCountSubnets + " " + PsvConfig.StringName(DDK.SET_Subnets_done) + " " + iTotalSubnets + " " + PsvConfig.StringName(DDK.SET_in) + ": " + sSubnetName + "');</script>");
+            w("\r\n<script>Subnets('" + iCountSubnets + " " + PsvConfig.StringName(DDK.SET_Subnets_done) + " " + iTotalSubnets + " " + PsvConfig.StringName(DDK.SET_in) + ": " + JsHtmlText(sSubnetName) + "');</script>");
             f();
+        }
+
+        // Encodes text for display through innerHTML and then for a single-quoted script string.
+        private static string JsHtmlText(string s)
+        {
+            string h = System.Net.WebUtility.HtmlEncode(s ?? "");
+            StringBuilder sb = new StringBuilder();
+            foreach (char c in h)
+            {
+                if (char.IsLetterOrDigit(c) || c == ' ')
+                    sb.Append(c);
+                else
+                    sb.Append("\\u" + ((int)c).ToString("x4"));
+            }
+            return sb.ToString();
         }
 
 

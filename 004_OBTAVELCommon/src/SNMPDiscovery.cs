@@ -511,7 +511,7 @@ namespace OBTAVEL.Common
 				PSVSubnet sn = d.dSubnets[SnID];
 
 				string sCommunity = d.GetPrinter(sn.iGroupID).GetCommunity();
-				w("<li>Subnet: " + sn.sName + " : ");
+				w("<li>Subnet: " + WebUtility.HtmlEncode(sn.sName) + " : ");
 				if (sn.sProtocol == "IP")
 				{
 					string sBroadcast = "255.255.255.255";
