@@ -128,11 +128,14 @@ namespace OBTAVEL.Common
                     default:
                         if (attachments != null)
                         {
-                            // HTML branch: the first element becomes the message body, so it must
-                            // be a string. An attachment object there makes the cast throw.
-                            string eMessage = (string)attachments[0];
+                            // HTML branch: a string first element becomes the message body. An
+                            // attachment object there is attached under the fixed body text.
+                            string eMessage = attachments[0] as string;
 
-                            e = new Email(sEmailTo, strSubject, eMessage, Email.MailType.Html);
+                            e = new Email(sEmailTo, strSubject, eMessage ?? StringName(1842), Email.MailType.Html);
+                            foreach (Object O in attachments)
+                                if (O is Email.EmailAttachments)
+                                    e.Attachments.Add((Email.EmailAttachments)O);
 
                             e.SendEmail();
                         }
