@@ -253,7 +253,7 @@ namespace OBTAVEL.Common
         
         /// <summary>
         /// Joins the fields as key=value pairs separated by "&amp;". For example, {A:"x y", B:"1"}
-        /// gives "A=x+y&amp;B=1". The password value is posted without URL encoding. An empty
+        /// gives "A=x+y&amp;B=1". The password value is URL encoded like every other value. An empty
         /// dictionary leaves objData null, so ToString throws.
         /// </summary>
         private static string GetDataToPost(Dictionary<string, string> dAttributes)
@@ -261,11 +261,7 @@ namespace OBTAVEL.Common
             StringBuilder objData = null;
             foreach (var item in dAttributes)
             {
-                string strValue = item.Value;
-                if (item.Key != "WLSPROFILEPASSWD")
-                {
-                    strValue = HttpUtility.UrlEncode(item.Value);
-                }
+                string strValue = HttpUtility.UrlEncode(item.Value);
                  
                 string strAttribute = item.Key + "=" + strValue;
                 if (objData == null) 
