@@ -52,7 +52,11 @@ namespace OBTAVEL.Common
             if (adminPassword != null)
             {
             	string username = "root";
-            	if (credentialCache == null)     
+            	if (credentialCache == null && !useDigest)
+            	{
+					request.Headers.Add(HttpRequestHeader.Authorization, "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(username + ":" + adminPassword)));
+            	}
+            	else if (credentialCache == null)
             	{
 	        		credentialCache = new CredentialCache();
 					credentialCache.Add(new Uri(uri), "Digest", new NetworkCredential(username, adminPassword));
