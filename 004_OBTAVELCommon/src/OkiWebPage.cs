@@ -157,6 +157,7 @@ namespace OBTAVEL.Common
 			    // Reading first means fields not named in dTitle2Value are posted back with their
 			    // current printer values. Keys must be upper-case titles.
 			    this.Get();
+			    if(this.dName2Value == null) return null;
 			    for(int i = 0; i < this.FieldNames.Length; i++)
 			    {
 				    string sTitle = this.FieldTitles[i].ToUpper();
@@ -305,11 +306,11 @@ namespace OBTAVEL.Common
 				    {
 					    this.dName2Value = new Dictionary<string, string>();
 					    string sVarVal = page.Substring(idx1, idx2-idx1);
-					    // Items are split on commas with single quotes stripped. More than eight
-					    // items throws, and fewer leave later fields absent.
-					    string[] aLineVals = sVarVal.Split(',');
+					    // Items are split on commas outside single quotes, with the quotes stripped. Items
+					    // beyond the eighth are ignored, and fewer leave later fields absent.
+					    string[] aLineVals = Regex.Split(sVarVal, ",(?=(?:[^']*'[^']*')*[^']*$)");
 					    this.dName2Value = new Dictionary<string, string>();
-					    for(int i = 0; i < aLineVals.Length; i++)
+					    for(int i = 0; i < Math.Min(aLineVals.Length, FieldNames.Length); i++)
 					    {
 						    this.dName2Value[FieldNames[i]] = aLineVals[i].Replace("'", "");
 					    }
