@@ -46,7 +46,7 @@ namespace OBTAVEL.Common
             bool optimize = !string.IsNullOrEmpty(sTray);
             if (!bDuplex && !optimize)
             {
-                File.Copy(sPDFfile, sPRNfile);
+                File.Copy(sPDFfile, sPRNfile, true);
                 return;
             }
 
