@@ -668,7 +668,7 @@ namespace OBTAVEL.Common
                     alDiscoverdPrinters.Add(p);
                 }
             }
-            else if ("1.3.6.1.2.1.1.2.0" == snmp1.ObjId[1])
+            else if ("1.3.6.1.2.1.1.2.0" == snmp1.ObjId[1] && snmp1.ObjCount == 1)
             {
                 bDiscoveryDone = true;
 
@@ -807,7 +807,8 @@ namespace OBTAVEL.Common
 
         public void Dispose()
         {
-            snmp1.Dispose();
+            if (null != snmp1)
+                snmp1.Dispose();
         }
     }
 
