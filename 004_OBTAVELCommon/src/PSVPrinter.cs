@@ -724,7 +724,8 @@ namespace OBTAVEL.Common
                     // The key's own stored value is used only if the key has a type-2 name string,
                     // an OID, or the printer talks PJL. Otherwise resolution falls through to the
                     // sub-keys even when a value is stored.
-                    if (!String.IsNullOrEmpty(PsvConfig.datadict.GetString1(ke.iKey, 2).Name)
+                    StringElement seName = PsvConfig.datadict.GetString1(ke.iKey, 2);
+                    if ((seName != null && !String.IsNullOrEmpty(seName.Name))
                                 || !string.IsNullOrEmpty(ke.sOID) || Protocol == "PJL")
                     {
                         s = bUseNewVarVal ? dVarValNew[ke.iKey] : GetVarValValue(ke.iKey, out iAge);
@@ -2077,7 +2078,7 @@ namespace OBTAVEL.Common
             int age = 0;
             foreach (var kv in dVarV)
             {
-                if (kv.Key != 1321 && kv.Key != 1322 && kv.Value.Age > age)
+                if (kv.Key != 1321 && kv.Key != 1322 && kv.Value != null && kv.Value.Age > age)
                     age = kv.Value.Age;
             }
             return age == 0 ? default(DateTime?) : DateTimeUtil.Mins2DT(age);
