@@ -115,9 +115,9 @@ namespace OBTAVEL.Common
         {
             lock (typeof(PSVVarKey))
             {
-                dKey2VarKey = new SortedDictionary<int, VarKey>();
-                dAttrName2VarKey = new SortedDictionary<string, VarKey>(StringComparer.InvariantCultureIgnoreCase);
-                dOid2VarKey = new SortedDictionary<string, VarKey>();
+                SortedDictionary<int, VarKey> k2v = new SortedDictionary<int, VarKey>();
+                SortedDictionary<string, VarKey> n2v = new SortedDictionary<string, VarKey>(StringComparer.InvariantCultureIgnoreCase);
+                SortedDictionary<string, VarKey> o2v = new SortedDictionary<string, VarKey>();
                 using (PsvDatabase db = EditionOption.NewPsvDatabase())
                 {
                     string sql = "Select * from [VarKey] where [Key] < 0 order by [Key] desc";
@@ -133,7 +133,7 @@ namespace OBTAVEL.Common
                             eqToKey = db.ReadIntN("EqToKey"),
                             type = db.ReadStrN("Type")
                         };
-                        dKey2VarKey[vk.key] = vk;
+                        k2v[vk.key] = vk;
                         // A row goes into exactly one name map: the OID map when it has an OID,
                         // otherwise the name map under "type:name", or the bare name when type is
                         // empty.
@@ -142,15 +142,18 @@ namespace OBTAVEL.Common
                             string dictKey = MakeDictKey(vk.type, vk.name);
                             if (!string.IsNullOrEmpty(dictKey))
                             {
-                                dAttrName2VarKey[dictKey] = vk;
+                                n2v[dictKey] = vk;
                             }
                         }
                         else
                         {
-                            dOid2VarKey[vk.oid] = vk;
+                            o2v[vk.oid] = vk;
                         }
                     }
                 }
+                dKey2VarKey = k2v;
+                dAttrName2VarKey = n2v;
+                dOid2VarKey = o2v;
             }
         }
 
