@@ -52,13 +52,14 @@ namespace OBTAVEL.Common
                     {
                         PView pv = new PView();
 
-                        // Updated and U_ID are not read here, so cached views keep their default
-                        // values for those fields.
+                        // Updated is not read here, so cached views keep its default value;
+                        // Update leaves a default Updated unwritten.
                         pv.ID = pdb.ReadInt0(dfID);
                         pv.Name = pdb.ReadStrN(dfName);
                         pv.PKeys = pdb.ReadStrN(dfPKeys);
                         pv.GKey = pdb.ReadIntN(dfGKey.name);
                         pv.Status = pdb.ReadInt0(dfStatus);
+                        pv.U_ID = pdb.ReadInt0(dfU_ID);
                         lPViews.Add(pv);
                     }
                 }
@@ -85,9 +86,12 @@ namespace OBTAVEL.Common
         }
         public void Update(ObtavelDatabase pdb)
         {
-            // Updated is written exactly as held. Update does not refresh it, and it does not
-            // touch the cache.
-            pdb.Update(TableName, new object[] { dfName, Name, dfPKeys, PKeys, dfGKey, GKey, dfStatus, Status, dfUpdated, Updated, dfU_ID, U_ID }).
+            // Updated is written as held unless it is still the default, in which case the stored
+            // value is kept. Update does not refresh it, and it does not touch the cache.
+            object[] flds = Updated == default(DateTime)
+                ? new object[] { dfName, Name, dfPKeys, PKeys, dfGKey, GKey, dfStatus, Status, dfU_ID, U_ID }
+                : new object[] { dfName, Name, dfPKeys, PKeys, dfGKey, GKey, dfStatus, Status, dfUpdated, Updated, dfU_ID, U_ID };
+            pdb.Update(TableName, flds).
                 Where.Fld(dfID.name).EQ.Int(ID).Exec();
         }
     }
