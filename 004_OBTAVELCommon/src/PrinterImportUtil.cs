@@ -482,7 +482,7 @@ namespace OBTAVEL.Common {
             w("<tr bgcolor=white><td>" + sn.iSubnetID + "</td><td>" + WebUtility.HtmlEncode(sn.sAddress) + "</td><td>" + WebUtility.HtmlEncode(sn.sAddress2)
                 + "</td><td>" + WebUtility.HtmlEncode(strGroupName) + "</td>");
             foreach (int iColumn in lSubnetAttributesToShow) {
-                w("<td>" + WebUtility.HtmlEncode(lAttributes[iColumn]) + "</td>");
+                w("<td>" + WebUtility.HtmlEncode(iColumn < lAttributes.Count ? lAttributes[iColumn] : string.Empty) + "</td>");
             }
             w("</tr>");
         }
