@@ -235,15 +235,15 @@ public class PrinterMib
 		}
 
 		string type = null;
-		if (supplyType.IndexOf("toner") >= 0 ||
+		if (supplyType.IndexOf("drum") >= 0)
+		{
+			type = "drum";
+		}
+		else if (supplyType.IndexOf("toner") >= 0 ||
 			supplyType.IndexOf("cartridge") >= 0 ||
 			supplyType.IndexOf("ink") >= 0)
 		{
 			type = "toner";
-		}
-		else if (supplyType.IndexOf("drum") >= 0)
-		{
-			type = "drum";
 		}
 		else if (supplyType.IndexOf("belt") >= 0 ||
 			supplyType.IndexOf("roller") >= 0)
