@@ -724,13 +724,14 @@ namespace OBTAVEL.Common
             // load data disctionary
             if (_DataDict == null)
             {
-                _DataDict = DataDictReader.GetDataDict();
-                _DataDict.InitXml(TargetDirectory + @"\data\DataDict.xml", iMaxRegion, new Hashtable());
-                _DataDict.LoadLanguages(TargetDirectory + @"\data\Languages.xml");
+                DataDictReader dataDict = DataDictReader.GetDataDict();
+                dataDict.InitXml(TargetDirectory + @"\data\DataDict.xml", iMaxRegion, new Hashtable());
+                dataDict.LoadLanguages(TargetDirectory + @"\data\Languages.xml");
                 // The strings file for the default language is loaded only when it differs from
                 // Language.DEFAULT_ID, because the base dictionary already covers that one.
                 if (_DefaultLanguageId.Value != (int)Language.DEFAULT_ID)
-                    _DataDict.LoadStrings(TargetDirectory + @"\Data\Strings" + _DefaultLanguageId.Value + ".xml", _DefaultLanguageId.Value);
+                    dataDict.LoadStrings(TargetDirectory + @"\Data\Strings" + _DefaultLanguageId.Value + ".xml", _DefaultLanguageId.Value);
+                _DataDict = dataDict;
             }
         }
 		
@@ -1311,7 +1312,7 @@ namespace OBTAVEL.Common
                     int.TryParse(HttpContext.Current.Session["U_ID"].ToString(), out userId) &&
                     userId > 0)
                 {
-                    languageId = LoadUserLanguageId(userId);
+                    languageId = LoadUserLanguageIdDB(userId);
                     HttpContext.Current.Session["Language"] = languageId.ToString();
                     return languageId;
                 }
@@ -1643,7 +1644,7 @@ namespace OBTAVEL.Common
 					_InstalledEdition = GetRegistryValueU(sRegKeyInstalledEdition);
 				return _InstalledEdition;
 			}
-			set { _InstalledEdition = value; SetRegistryValue(sRegKeyInstalledEdition, value, PSVCore.RegistryDataType.String); }
+			set { _InstalledEdition = value; SetRegistryValueU(sRegKeyInstalledEdition, value, PSVCore.RegistryDataType.String); }
 		}
 		public static string ProdKey
 		{
@@ -2290,13 +2291,13 @@ namespace OBTAVEL.Common
             // get from registry
             string sReg = GetRegistryValue("SiteGUID");
             // The database value takes precedence over the registry one. Read returns "" rather
-            // than null, and an empty result falls through to a new GUID.
-            sGUID = sDB ?? sReg;
+            // than null, so an empty result is treated as missing.
+            sGUID = string.IsNullOrEmpty(sDB) ? sReg : sDB;
             // null means not configured
             if (string.IsNullOrEmpty(sGUID))
                 sGUID = Guid.NewGuid().ToString();
             // update db
-                if (IsDatabaseUsed && sDB == null)
+                if (IsDatabaseUsed && string.IsNullOrEmpty(sDB))
                 Save(iKeySiteGuid, sGUID);
             return sGUID;
         }
@@ -2413,13 +2414,18 @@ namespace OBTAVEL.Common
         }
     }
 
-    private static System.Nullable<bool> m_bUsingVLI = false;
+    private static System.Nullable<bool> m_bUsingVLI = null;
     public static bool UsingVLI
     {
         get
         {
             if (!m_bUsingVLI.HasValue)
-                m_bUsingVLI = ReadBool(DDK.iKeyUsingVLI);
+            {
+                // A new database has no config table while its schema is first built; the
+                // setting then counts as false and is read again on the next call.
+                try { m_bUsingVLI = ReadBool(DDK.iKeyUsingVLI); }
+                catch (ApplicationException) { return false; }
+            }
             return m_bUsingVLI.Value;
         }
         set
