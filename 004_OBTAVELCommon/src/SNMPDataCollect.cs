@@ -61,6 +61,8 @@ namespace OBTAVEL.Common
                 using (AsyncSNMP aSNMP = InitSnmp(bDebug, bScheduled, wf, f, out objOutput)) {
                     CollectDataAndStatus(bData, aSNMP, bDebug, d, bShowDetails, objOutput);
                 }
+            if (objOutput == null)
+                objOutput = new SNMPOutput(wf, f);
 
             // Runs after the SNMP session is disposed, so collection has finished before test data
             // is saved.
@@ -75,8 +77,8 @@ namespace OBTAVEL.Common
                 ProcessStatusAlerts(bData, d, objOutput, bShowDetails, bScheduled);
             }
             TimeSpan tsElapsed = DateTime.Now.Subtract(dtStart);
-            // objOutput is set only inside the collection branch. When bStatus and bData are both
-            // false it is null here and also when passed to ProcessStatusAlerts.
+            // objOutput is set by InitSnmp in the collection branch, or created directly when
+            // bStatus and bData are both false.
             objOutput.w("<hr>"
                 + objOutput.StringName(787) + ". "
                 + objOutput.StringName(3627)  // Elapsed Time
