@@ -173,7 +173,7 @@ namespace OBTAVEL.Common
 
     /// <summary>
     /// Builds the full create/configure/grant script as a list and runs it on one connection.
-    /// dbName is placed into brackets and quotes as given, so it must not contain ] or '.
+    /// dbName is escaped for the brackets and quotes it is placed into.
     /// </summary>
     public static string CreateDatabase(string ConnString, string TargetDirectory, string dbName)
     {
@@ -191,7 +191,7 @@ namespace OBTAVEL.Common
       lSQL.Add("#");
       // A USE in one ExecSql call keeps its effect for the later calls only while they all share
       // the same pdb connection. This and the grants after it assume that.
-      lSQL.Add("USE [" + dbName + "] ");
+      lSQL.Add("USE [" + SqlBracket(dbName) + "] ");
 
       AddSqlDomainUserPermissions(lSQL, dbName, computerName, "ASPNET");
 
@@ -223,7 +223,7 @@ namespace OBTAVEL.Common
 
     private static void AddSqlCreateDatabase(string TargetDirectory, string dbName, List<string> lSQL)
     {
-      string sSQL = "CREATE DATABASE [" + dbName + "]";
+      string sSQL = "CREATE DATABASE [" + SqlBracket(dbName) + "]";
 
       // With no target directory, the server's default file locations and sizes are used.
       // Otherwise the data and log files both start at 10MB and grow in 10MB steps. For example,
@@ -243,7 +243,7 @@ namespace OBTAVEL.Common
 
         TraceUtil.InstanceLogTrace("== SQL Create Database: Target Directory = " + TargetDirectory);
 
-        sSQL += "\r\n ON \r\n( NAME = " + dbName + ",\r\n   FILENAME = '" + dataFile + "',\r\n   SIZE = 10MB,\r\n   FILEGROWTH = 10MB )\r\nLOG ON\r\n( NAME = " + dbName + "_log,\r\n   FILENAME = '" + logFile + "',\r\n   SIZE = 10MB,\r\n   FILEGROWTH = 10MB )";
+        sSQL += "\r\n ON \r\n( NAME = [" + SqlBracket(dbName) + "],\r\n   FILENAME = '" + SqlQuote(dataFile) + "',\r\n   SIZE = 10MB,\r\n   FILEGROWTH = 10MB )\r\nLOG ON\r\n( NAME = [" + SqlBracket(dbName + "_log") + "],\r\n   FILENAME = '" + SqlQuote(logFile) + "',\r\n   SIZE = 10MB,\r\n   FILEGROWTH = 10MB )";
       }
 
       lSQL.Add(sSQL);
@@ -258,6 +258,7 @@ namespace OBTAVEL.Common
     /// <param name="lSQL">the sql statements</param>
     private static void AddSqlSetDbProperties(string dbName, List<string> lSQL)
     {
+      dbName = SqlBracket(dbName);
       lSQL.Add("ALTER DATABASE [" + dbName + "] SET AUTO_CLOSE OFF");
       lSQL.Add("ALTER DATABASE [" + dbName + "] SET RECOVERY SIMPLE");
       lSQL.Add("ALTER DATABASE [" + dbName + "] SET TORN_PAGE_DETECTION ON");
@@ -294,7 +295,7 @@ namespace OBTAVEL.Common
                 "    EXEC sp_grantdbaccess @domainuser, N'" + userName + "' " +
 
                 " EXEC sp_grantlogin @domainuser " +
-                " EXEC sp_defaultdb @domainuser, N'" + dbName + "'" +
+                " EXEC sp_defaultdb @domainuser, N'" + SqlQuote(dbName) + "'" +
                 " EXEC sp_defaultlanguage @domainuser, N'us_english'");
 
       lSQL.Add(
@@ -316,7 +317,7 @@ namespace OBTAVEL.Common
 
       lSQL.Add("IF NOT EXISTS (select * from master.dbo.syslogins where loginname = N'" + networkUser + "') " +
                 " EXEC sp_grantlogin N'" + networkUser + "' " +
-                " EXEC sp_defaultdb N'" + networkUser + "', N'" + dbName + "' " +
+                " EXEC sp_defaultdb N'" + networkUser + "', N'" + SqlQuote(dbName) + "' " +
                 " EXEC sp_defaultlanguage N'" + networkUser + "', N'us_english' ");
       // uid < 16382 limits the check to users and skips role entries of the same name.
       lSQL.Add(" IF NOT EXISTS (select * from dbo.sysusers where name = N'" + networkUser + "' and uid < 16382)" +
