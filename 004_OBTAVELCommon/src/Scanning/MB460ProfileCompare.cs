@@ -60,7 +60,7 @@ namespace OBTAVEL.Common.Scanning
             //TargetURL
             string strOldTargetURL = dicDataInDevice != null && dicDataInDevice.ContainsKey("WLSPROFILETARGETURL") ? dicDataInDevice["WLSPROFILETARGETURL"] : null;
             string strNewTargetURL = "//" + spFromDB.Address + "/" + spFromDB.Folder;
-            // Case-insensitive, as for the other string fields.
+            // Case-insensitive, as for the other string fields but the password.
             if (string.Compare(strOldTargetURL, strNewTargetURL, StringComparison.InvariantCultureIgnoreCase) != 0)
             {
                 dicDifferences["WLSPROFILETARGETURL"] = strNewTargetURL;
@@ -91,7 +91,7 @@ namespace OBTAVEL.Common.Scanning
 
             string strOldPasswd = dicDataInDevice != null && dicDataInDevice.ContainsKey("WLSPROFILEPASSWD") ? dicDataInDevice["WLSPROFILEPASSWD"] : null;
             string strNewPasswd = spFromDB.Password;
-            if (string.Compare(strOldPasswd, strNewPasswd, StringComparison.InvariantCultureIgnoreCase) != 0)
+            if (string.Compare(strOldPasswd, strNewPasswd, StringComparison.Ordinal) != 0)
             {
                 dicDifferences["WLSPROFILEPASSWD"] = strNewPasswd;
             }
