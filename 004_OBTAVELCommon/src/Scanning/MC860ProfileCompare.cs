@@ -117,8 +117,8 @@ namespace OBTAVEL.Common.Scanning
 
             string strOldPasswd = dicDataInDevice != null && dicDataInDevice.ContainsKey("WLSPROFILEPASSWD") ? dicDataInDevice["WLSPROFILEPASSWD"] : null;
             string strNewPasswd = spFromDB.Password;
-            // Passwords are also compared without regard to case.
-            if (string.Compare(strOldPasswd, strNewPasswd, StringComparison.InvariantCultureIgnoreCase) != 0)
+            // Passwords are compared exactly, including case.
+            if (string.Compare(strOldPasswd, strNewPasswd, StringComparison.Ordinal) != 0)
             {
                 dicDifferences["WLSPROFILEPASSWD"] = strNewPasswd;
             }
