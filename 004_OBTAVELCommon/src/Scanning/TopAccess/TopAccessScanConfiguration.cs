@@ -218,6 +218,11 @@ namespace OBTAVEL.Common.Scanning.TopAccess
             throw new ArgumentException( "Unable to locate default scan destination in html.", "html" );
         }
 
+        private static string FormEncode( object value )
+        {
+            return value == null ? null : Uri.EscapeDataString( value.ToString() );
+        }
+
         /// <summary>
         /// Saves the configuration to the specified device.
         /// </summary>
@@ -253,14 +258,14 @@ namespace OBTAVEL.Common.Scanning.TopAccess
                     // The server name is left out for Windows shares, and the port is sent only
                     // for FTP.
                     if( RemoteScanLocation1.Protocol != TopAccessRemoteLocation.TransferProtocol.Windows )
-                        s.Append( "&STRFIRSTSERVNAME=" ).Append( RemoteScanLocation1.ServerName );
+                        s.Append( "&STRFIRSTSERVNAME=" ).Append( FormEncode( RemoteScanLocation1.ServerName ) );
                     if( RemoteScanLocation1.Protocol == TopAccessRemoteLocation.TransferProtocol.FTP )
                         s.Append( "&STRFIRSTPORTNUMBERCOMMAND=" ).Append( RemoteScanLocation1.Port );
-                    s.Append( "&STRFIRSTNETPATH=" ).Append( RemoteScanLocation1.NetworkPath );
-                    s.Append( "&STRFIRSTUSERNAME=" ).Append( RemoteScanLocation1.UserName );
+                    s.Append( "&STRFIRSTNETPATH=" ).Append( FormEncode( RemoteScanLocation1.NetworkPath ) );
+                    s.Append( "&STRFIRSTUSERNAME=" ).Append( FormEncode( RemoteScanLocation1.UserName ) );
                     // The same password goes into both the password field and its confirm field.
-                    s.Append( "&STRFIRSTPASS=" ).Append( RemoteScanLocation1.Password );
-                    s.Append( "&STRFIRSTCONFIRM=" ).Append( RemoteScanLocation1.Password );
+                    s.Append( "&STRFIRSTPASS=" ).Append( FormEncode( RemoteScanLocation1.Password ) );
+                    s.Append( "&STRFIRSTCONFIRM=" ).Append( FormEncode( RemoteScanLocation1.Password ) );
                 }
 
                 s.Append( "&RDOSECONDSET=" ).Append( AllowCustomRemoteScanLocation2 ? 1 : 0 );
@@ -269,13 +274,13 @@ namespace OBTAVEL.Common.Scanning.TopAccess
                 {
                     s.Append( "&RDOSECONDPROT=" ).Append( (int)RemoteScanLocation2.Protocol );
                     if( RemoteScanLocation2.Protocol != TopAccessRemoteLocation.TransferProtocol.Windows )
-                        s.Append( "&STRSECONDSERVNAME=" ).Append( RemoteScanLocation2.ServerName );
+                        s.Append( "&STRSECONDSERVNAME=" ).Append( FormEncode( RemoteScanLocation2.ServerName ) );
                     if( RemoteScanLocation2.Protocol == TopAccessRemoteLocation.TransferProtocol.FTP )
                         s.Append( "&STRSECONDPORTNUMBERCOMMAND=" ).Append( RemoteScanLocation2.Port );
-                    s.Append( "&STRSECONDNETPATH=" ).Append( RemoteScanLocation2.NetworkPath );
-                    s.Append( "&STRSECONDUSERNAME=" ).Append( RemoteScanLocation2.UserName );
-                    s.Append( "&STRSECONDPASS=" ).Append( RemoteScanLocation2.Password );
-                    s.Append( "&STRSECONDCONFIRM=" ).Append( RemoteScanLocation2.Password );
+                    s.Append( "&STRSECONDNETPATH=" ).Append( FormEncode( RemoteScanLocation2.NetworkPath ) );
+                    s.Append( "&STRSECONDUSERNAME=" ).Append( FormEncode( RemoteScanLocation2.UserName ) );
+                    s.Append( "&STRSECONDPASS=" ).Append( FormEncode( RemoteScanLocation2.Password ) );
+                    s.Append( "&STRSECONDCONFIRM=" ).Append( FormEncode( RemoteScanLocation2.Password ) );
                 }
             }
 
@@ -285,13 +290,13 @@ namespace OBTAVEL.Common.Scanning.TopAccess
             {
                 s.Append("&RDOPCFAXPROT=").Append((int)RemoteFaxLocation.Protocol);
                 if (RemoteFaxLocation.Protocol != TopAccessRemoteLocation.TransferProtocol.Windows)
-                    s.Append("&STRPCFAXSERVNAME=").Append(RemoteFaxLocation.ServerName);
+                    s.Append("&STRPCFAXSERVNAME=").Append(FormEncode(RemoteFaxLocation.ServerName));
                 if (RemoteFaxLocation.Protocol == TopAccessRemoteLocation.TransferProtocol.FTP)
                     s.Append("&STRPCFAXPORTNUMBERCOMMAND=").Append(RemoteFaxLocation.Port);
-                s.Append("&STRPCFAXNETPATH=").Append(RemoteFaxLocation.NetworkPath);
-                s.Append("&STRPCFAXUSERNAME=").Append(RemoteFaxLocation.UserName);
-                s.Append("&STRPCFAXPASS=").Append(RemoteFaxLocation.Password);
-                s.Append("&STRPCFAXCONFIRM=").Append(RemoteFaxLocation.Password);
+                s.Append("&STRPCFAXNETPATH=").Append(FormEncode(RemoteFaxLocation.NetworkPath));
+                s.Append("&STRPCFAXUSERNAME=").Append(FormEncode(RemoteFaxLocation.UserName));
+                s.Append("&STRPCFAXPASS=").Append(FormEncode(RemoteFaxLocation.Password));
+                s.Append("&STRPCFAXCONFIRM=").Append(FormEncode(RemoteFaxLocation.Password));
             }
 
             // Log in only after the body is built, so an exception raised while building it never
