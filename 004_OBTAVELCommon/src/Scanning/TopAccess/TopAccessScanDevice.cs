@@ -83,16 +83,16 @@ namespace OBTAVEL.Common.Scanning.TopAccess
         /// </summary>
         private static string RemoveLowestSubFolder(string folder)
         {
-            string[] parts = folder.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            return StringArrayExtension.Join(parts, "/", 0, parts.Length - 1);
+            string[] parts = (folder ?? "").Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            return parts.Length == 0 ? "" : StringArrayExtension.Join(parts, "/", 0, parts.Length - 1);
         }
         /// <summary>
-        /// Throws when the folder has no segments.
+        /// Returns null when the folder has no segments.
         /// </summary>
         private static string GetLowestSubFolder(string folder)
         {
-            string[] parts = folder.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            return parts[parts.Length - 1];
+            string[] parts = (folder ?? "").Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            return parts.Length == 0 ? null : parts[parts.Length - 1];
         }
 
         private TopAccessRemoteLocation.TransferProtocol GetDeviceProtocol(string profileProtocol)
