@@ -273,14 +273,12 @@ namespace OBTAVEL.Common.Scanning.TopAccess
 			panelSetPostData.Append("&CAP2=");
 			panelSetPostData.Append(HttpUtility.UrlEncode(Caption2));
 			panelSetPostData.Append("&OWNER=");
-			// The owner, notify email and document name are appended without URL encoding, unlike
-			// the captions.
-			panelSetPostData.Append(UserName);
+			panelSetPostData.Append(HttpUtility.UrlEncode(UserName));
 			panelSetPostData.Append("&TEMPAUTOSTART="); panelSetPostData.Append(AutomaticStart ? '1' : '0');
 			panelSetPostData.Append("&ERRNOTIFI="); panelSetPostData.Append(NotifyOnError ? '1' : '0');
 			panelSetPostData.Append("&COMPNOTIFI="); panelSetPostData.Append(NotifyOnJobCompleted ? '1' : '0');
 			panelSetPostData.Append("&NotifyDefault="); panelSetPostData.Append(!string.IsNullOrEmpty(NotifyEmail) ? '1' : '0');
-			panelSetPostData.Append("&NOTIFI="); panelSetPostData.Append(NotifyEmail);
+			panelSetPostData.Append("&NOTIFI="); panelSetPostData.Append(HttpUtility.UrlEncode(NotifyEmail));
 
 			var fileSetPostData = new StringBuilder();
 			fileSetPostData.Append("FORMAT=");
@@ -298,7 +296,7 @@ namespace OBTAVEL.Common.Scanning.TopAccess
 			fileSetPostData.Append("&DEST1STTYPE=1&DEST2NDTYPE=1");
 			fileSetPostData.Append("&DOCUMDEFAULT=");
 			fileSetPostData.Append(!string.IsNullOrEmpty(FileDocName) ? '1' : '0');
-			fileSetPostData.Append("&DOCNAME="); fileSetPostData.Append(FileDocName);
+			fileSetPostData.Append("&DOCNAME="); fileSetPostData.Append(HttpUtility.UrlEncode(FileDocName));
 			fileSetPostData.Append("&NAMETIME="); fileSetPostData.Append(FileDocAddDateTime ? '1' : '0');
 
 			var scanSetPostData = new StringBuilder();
