@@ -66,8 +66,8 @@ namespace OBTAVEL.Common.Scanning.TopAccess
 			try
 			{
 				TopAccessWeb.Get(device.Address, "{0}?GROUP={1:000}".Fill("REGIST/TEMP/TempGrp", Id), cookies);
-				// Name and UserName are inserted into the form body without URL encoding.
-				TopAccessWeb.Post(device.Address, "REGIST/TEMP/TempGrpSave", "GRPNAME={0}&OWNER={1}&NOTIFI=".Fill(Name, UserName), cookies);
+				// Name and UserName are URL encoded into the form body.
+				TopAccessWeb.Post(device.Address, "REGIST/TEMP/TempGrpSave", "GRPNAME={0}&OWNER={1}&NOTIFI=".Fill(Uri.EscapeDataString(Name ?? string.Empty), Uri.EscapeDataString(UserName ?? string.Empty)), cookies);
 			}
 			finally
 			{
