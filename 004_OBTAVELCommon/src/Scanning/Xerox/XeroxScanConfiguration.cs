@@ -149,7 +149,7 @@ namespace OBTAVEL.Common.Scanning.Xerox
                     sb.Append(i);
 
                     sb.Append("&friendlyName=");
-                    sb.Append(RemoteLocations[i].Name);
+                    sb.Append(EncodeFormValue(RemoteLocations[i].Name));
 
                     sb.Append("&protocol=");
                     sb.Append((int) RemoteLocations[i].Protocol);
@@ -169,27 +169,27 @@ namespace OBTAVEL.Common.Scanning.Xerox
                     if (RemoteLocations[i].Protocol == XeroxRemoteLocation.TransferProtocol.SMB)
                     {
                         sb.Append("&shareName=");
-                        sb.Append(RemoteLocations[i].NetworkPath);
+                        sb.Append(EncodeFormValue(RemoteLocations[i].NetworkPath));
                     }
 
                     if (RemoteLocations[i].Protocol == XeroxRemoteLocation.TransferProtocol.HTTP ||
                         RemoteLocations[i].Protocol == XeroxRemoteLocation.TransferProtocol.HTTPS)
                     {
                         sb.Append("&httpPath=");
-                        sb.Append(RemoteLocations[i].NetworkPath);
+                        sb.Append(EncodeFormValue(RemoteLocations[i].NetworkPath));
                     }
 
                     sb.Append("&docPath=");
-                    sb.Append(RemoteLocations[i].DocumentPath);
+                    sb.Append(EncodeFormValue(RemoteLocations[i].DocumentPath));
 
                     sb.Append("&loginName=");
-                    sb.Append(RemoteLocations[i].UserName);
+                    sb.Append(EncodeFormValue(RemoteLocations[i].UserName));
 
                     sb.Append("&password=");
-                    sb.Append(RemoteLocations[i].Password);
+                    sb.Append(EncodeFormValue(RemoteLocations[i].Password));
 
                     sb.Append("&confirmPassword=");
-                    sb.Append(RemoteLocations[i].Password);
+                    sb.Append(EncodeFormValue(RemoteLocations[i].Password));
 
                     sb.Append("&saveNewPassword=");
                     // The password is always sent twice, once for the field and once for its
@@ -204,6 +204,11 @@ namespace OBTAVEL.Common.Scanning.Xerox
                         device.Password);
                 }
             }
+        }
+
+        private static string EncodeFormValue(string value)
+        {
+            return value == null ? null : Uri.EscapeDataString(value);
         }
     }
 }
