@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 using PSVCore.Web;
@@ -126,10 +127,10 @@ namespace OBTAVEL.Common.Scanning.Xerox
             mtch = hp.Find("new\\sAddOriginalInput\\((?<arg0>[0-9]+),(?<arg1>[0-9]+),\\\"(?<arg2>[0-9.]+)\\\",\\\"(?<arg3>[0-9.]+)\\\"\\)");
             ScanPageSizeMode = (XeroxScanPageSizeMode)int.Parse(mtch.Groups["arg0"].Value);
             ScanPageSize = (XeroxScanPageSize)int.Parse(mtch.Groups["arg1"].Value);
-            // Parsed with the current culture, so a "." decimal separator depends on the culture
-            // in use.
-            ScanPageSizeWidth = double.Parse(mtch.Groups["arg2"].Value);
-            ScanPageSizeHeight = double.Parse(mtch.Groups["arg3"].Value);
+            // Parsed with the invariant culture, so a "." decimal separator does not depend on the
+            // culture in use.
+            ScanPageSizeWidth = double.Parse(mtch.Groups["arg2"].Value, CultureInfo.InvariantCulture);
+            ScanPageSizeHeight = double.Parse(mtch.Groups["arg3"].Value, CultureInfo.InvariantCulture);
 
             mtch = hp.Find("new\\sAddEraseEdge\\((?<arg0>[0-9]+)\\)");
             ScanEraseEdge = mtch.Groups["arg0"].Value == "1";
