@@ -245,7 +245,7 @@ namespace OBTAVEL.Common
                 // An explicit Size attribute takes priority. Otherwise the size comes from a
                 // "<number>K" token in the name, for example "Toner 2.5K Yield" gives 2.5. With
                 // neither, the size is null.
-                this.SizeK = (string.IsNullOrEmpty(Size) || !float.TryParse(Size, out f)) ? Supplies.Item.Name2SizeK_Float(Name) : f;
+                this.SizeK = (string.IsNullOrEmpty(Size) || !float.TryParse(Size, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f)) ? Supplies.Item.Name2SizeK_Float(Name) : f;
             }
             private string _MatchTitle;
             public string MatchTitle
@@ -280,7 +280,7 @@ namespace OBTAVEL.Common
                     float f;
                     // The first token that parses wins. Something like "1.2.3K" fails to parse and
                     // the search moves on to the next match.
-                    if (float.TryParse(str, out f))
+                    if (float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f))
                     {
                         return f;
                     }
