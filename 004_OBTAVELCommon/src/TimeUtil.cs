@@ -67,14 +67,16 @@ namespace OBTAVEL.Common
             else
                 if (p2.Hour < WT.iWorkFromHour)
                 {
-                    p2 = new DateTime(p2.Year, p2.Month, p2.Day, WT.iWorkToHour, 0, 0) - new TimeSpan(1, 0, 0, 0);
+                    p2 = p2.Date + new TimeSpan(WT.iWorkToHour, 0, 0) - new TimeSpan(1, 0, 0, 0);
                 }
 
-            // 1 Jan 2007 was a Monday. Whole days counted from it, divided by 7, give week numbers
-            // that change on Mondays.
+            // 1 Jan 2007 was a Monday. Whole days counted from it, shifted by FromDay and divided
+            // by 7, give week numbers that change on the schedule's FromDay.
             DateTime Baseline = new DateTime(2007, 1, 1, 0, 0, 0);
             int iWeekDay1 = (int)p1.DayOfWeek;
-            int iWeekDay2 = (int)p2.DayOfWeek;
+            // A closing hour of 24 puts the end at midnight, which closes the day before.
+            DateTime p2Day = WT.iWorkToHour == 24 && p2.TimeOfDay == TimeSpan.Zero ? p2.AddDays(-1) : p2;
+            int iWeekDay2 = (int)p2Day.DayOfWeek;
             // This reads the weekday after the hour clamping may have moved p1 to the next day.
             // The day-of-week clamping then rolls p1 forward to FromDay and p2 back to ThroughDay.
             if (iWeekDay1 > WT.iWorkThroughDay)
@@ -88,12 +90,12 @@ namespace OBTAVEL.Common
                 }
             if (iWeekDay2 > WT.iWorkThroughDay)
             {
-                p2 = new DateTime(p2.Year, p2.Month, p2.Day, WT.iWorkToHour, 0, 0) - new TimeSpan(iWeekDay2 - WT.iWorkThroughDay, 0, 0, 0);
+                p2 = p2Day.Date + new TimeSpan(WT.iWorkToHour, 0, 0) - new TimeSpan(iWeekDay2 - WT.iWorkThroughDay, 0, 0, 0);
             }
             else
                 if (iWeekDay2 < WT.iWorkFromDay)
                 {
-                    p2 = new DateTime(p2.Year, p2.Month, p2.Day, WT.iWorkToHour, 0, 0) - new TimeSpan(7 + iWeekDay2 - WT.iWorkThroughDay, 0, 0, 0);
+                    p2 = p2Day.Date + new TimeSpan(WT.iWorkToHour, 0, 0) - new TimeSpan(7 + iWeekDay2 - WT.iWorkThroughDay, 0, 0, 0);
                 }
             // Covers intervals that fall entirely outside working time after clamping.
             if (p1 >= p2)
@@ -105,6 +107,8 @@ namespace OBTAVEL.Common
             TimeSpan ts2 = p2.Subtract(Baseline);
             int iStartDay = (int)ts1.TotalDays;
             int iEndDay = (int)ts2.TotalDays;
+            if (WT.iWorkToHour == 24 && p2.TimeOfDay == TimeSpan.Zero)
+                iEndDay--;
             if (iStartDay == iEndDay)
             {
                 return p2.Subtract(p1);
@@ -113,8 +117,8 @@ namespace OBTAVEL.Common
             // Non-working hours per night. For example 9 to 17 gives 24 + 9 - 17 = 16.
             int iBreak = 24 + WT.iWorkFromHour - WT.iWorkToHour;
 
-            int iSatSun = (int)ts1.TotalDays / 7;
-            int iSatSunEnd = (int)ts2.TotalDays / 7;
+            int iSatSun = ((int)ts1.TotalDays + 8 - WT.iWorkFromDay) / 7;
+            int iSatSunEnd = (iEndDay + 8 - WT.iWorkFromDay) / 7;
             int iDiffWeek = iSatSunEnd - iSatSun;
             // With 9 to 17 Monday through Friday (1 to 5), each week boundary removes 2 days × 8
             // hours, and each day boundary removes 16 hours.
@@ -247,7 +251,7 @@ namespace OBTAVEL.Common
                 TimeSpan ts = new TimeSpan(0);
                 if (iWeekDay1 == iWorkDay)
                 {
-                    ts += new DateTime(p1.Year, p1.Month, p1.Day, iWorkToHour, 0, 0) - p1;
+                    ts += p1.Date + new TimeSpan(iWorkToHour, 0, 0) - p1;
                 }
 
                 if (iDiffWeek > 0)
