@@ -188,7 +188,7 @@ namespace OBTAVEL.Common
 					// counts as a change. When the value is unchanged, only DT moves forward and
 					// the method returns false unless logDuplicates is set, which means no log row
 					// and no cache refresh.
-					if(prev_vv.sValue!=vv.sValue)
+					if(prev_vv.sValue!=vv.sValue || ReferenceEquals(prev_vv,vv))
 						UpdateVarVal(pdb,vv,datatype);
 					else
 					{
