@@ -28,7 +28,7 @@ namespace OBTAVEL.Common.WebUI
 	        	int totalDays = (int) dt.Subtract(prevDt).TotalDays;
         		for (int i = 1; i < totalDays; i++)
         		{
-	        		AddBar(prevDt.AddDays(i), prevValue);
+	        		this.prevDt = AddBar(prevDt.AddDays(1), prevValue);
         		}
         	}
         	
