@@ -156,7 +156,7 @@ namespace Infragistics.UltraChart.Core.Layers
                             NumericDataPoint ndp = ns.Points[i];
 
                             if (ndp != null)
-                                totalV += ndp.Value;
+                                totalV += System.Math.Abs(ndp.Value);
                         }
 
                         break;
@@ -476,7 +476,7 @@ namespace Infragistics.UltraChart.Core.Layers
                 wedge.Path = this.Path;
                 if (isUseMinMax)
                 {
-                    if ((minValue <= value) && (maxValue >= value)) scene.Add(wedge);
+                    if ((minValue <= othersCumulativeTotal) && (maxValue >= othersCumulativeTotal)) scene.Add(wedge);
                 }
                 else
                 {
@@ -500,7 +500,7 @@ namespace Infragistics.UltraChart.Core.Layers
 
                     if (isUseMinMax)
                     {
-                        if ((minValue <= value) && (maxValue >= value))
+                        if ((minValue <= othersCumulativeTotal) && (maxValue >= othersCumulativeTotal))
                             AddTextLabelsToScene(scene, strOthers, pieApp, centerPoint, radius, alpha + degree);
                     }
                     else
