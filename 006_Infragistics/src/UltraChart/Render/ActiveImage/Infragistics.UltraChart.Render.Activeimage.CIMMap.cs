@@ -540,7 +540,7 @@ namespace Infragistics.UltraChart.Render.ActiveImage
 						string buf		  = argumentsF;
 						// The PVCMOUSE_EVENT placeholder is replaced with the quoted event name,
 						// and the layer id is appended as the last argument. Each branch starts
-						// from argumentsF, which the previous branch has already rewritten.
+						// from argumentsF, which still holds the placeholder.
 						if( (p = buf.IndexOf("PVCMOUSE_EVENT")) > -1)
 						{
 							int q		  = buf.IndexOf(',', p);
@@ -548,8 +548,8 @@ namespace Infragistics.UltraChart.Render.ActiveImage
 							string tmp2	  = q > 0 ? buf.Substring(q) : "";
 							buf			  = tmp + "'MOUSE_CLICKED'" + tmp2;
 						}
-						argumentsF					= buf.TrimEnd(new char[] { ',' });
-						shape.setAttribute("onclick", sq.getFuncCall(defF.Name, argumentsF + ",'" + LayerID + "'"));
+						buf							= buf.TrimEnd(new char[] { ',' });
+						shape.setAttribute("onclick", sq.getFuncCall(defF.Name, buf + ",'" + LayerID + "'"));
 					}
 					if((m_eventMask & CIMEventDelegate.MOUSE_DOUBLECLICKED) > 0)
 					{
@@ -562,8 +562,8 @@ namespace Infragistics.UltraChart.Render.ActiveImage
 							string tmp2	  = q > 0 ? buf.Substring(q) : "";
 							buf			  = tmp + "'MOUSE_DOUBLECLICKED'" + tmp2;
 						}
-						argumentsF					= buf.TrimEnd(new char[] { ',' });
-						shape.setAttribute("ondblclick", sq.getFuncCall(defF.Name, argumentsF + ",'" + LayerID + "'"));
+						buf							= buf.TrimEnd(new char[] { ',' });
+						shape.setAttribute("ondblclick", sq.getFuncCall(defF.Name, buf + ",'" + LayerID + "'"));
 					}
 					if((m_eventMask & CIMEventDelegate.MOUSE_OVER) > 0)
 					{
@@ -576,8 +576,8 @@ namespace Infragistics.UltraChart.Render.ActiveImage
 							string tmp2	  = q > 0 ? buf.Substring(q) : "";
 							buf			  = tmp + "'MOUSE_OVER'" + tmp2;
 						}
-						argumentsF					= buf.TrimEnd(new char[] { ',' });
-						shape.setAttribute("onmouseover", sq.getFuncCall(defF.Name, argumentsF + ",'" + LayerID + "'"));
+						buf							= buf.TrimEnd(new char[] { ',' });
+						shape.setAttribute("onmouseover", sq.getFuncCall(defF.Name, buf + ",'" + LayerID + "'"));
 					}
 					if((m_eventMask & CIMEventDelegate.MOUSE_OUT) > 0)
 					{
