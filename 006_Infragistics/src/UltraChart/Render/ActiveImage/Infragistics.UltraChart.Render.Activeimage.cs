@@ -170,12 +170,12 @@ namespace Infragistics.UltraChart.Render.ActiveImage
 			else
 			{
 				spaces  = (device.segments.Length - 1);
-				length	= 0;
+				length	= -1;
 				incr	= -1;
 			}
 
-			// The loop stops when i equals length. In the 2D case length is 0, so index 0 is never
-			// visited. For example, with 3 segments, i takes the values 2 and 1.
+			// The loop stops when i equals length. In the 2D case length is -1, so index 0 is the
+			// last visited. For example, with 3 segments, i takes the values 2, 1 and 0.
 			for(int i = spaces; i != length; i += incr)
 			{
 				int index = this.findex[i];			// since we're in z-order, use index to find correct shape.
