@@ -232,17 +232,17 @@ namespace Infragistics.UltraChart.Render
 								// Do the BB algorithms
 								if ( X < xmin )
 									xmin = X;
-								else if ( X > xmax )
+								if ( X > xmax )
 									xmax = X;
 
 								if ( Y < ymin )
 									ymin = Y;
-								else if ( Y > ymax )
+								if ( Y > ymax )
 									ymax = Y;
 
 								if ( Z < zmin )
 									zmin = Z;
-								else if ( Z > zmax )
+								if ( Z > zmax )
 									zmax = Z;
 
 								break;
@@ -437,9 +437,7 @@ namespace Infragistics.UltraChart.Render
 							PC += 2;
 							maxZ = (float)program[PC];
 							PC++;
-							// The radius slot is transformed again on every sort, so a device
-							// sphere's size grows with each Paint call.
-							program[PC] = internalTransformation.transform( (float)program[PC] );
+							// The radius slot was already scaled by Transform, so it is left as is.
 							break;
 
 						case InstructionSet.DeviceLabel:
@@ -872,7 +870,8 @@ namespace Infragistics.UltraChart.Render
 						c = Color.FromArgb ( (int) pl.PE.StrokeOpacity, pl.PE.Stroke );
 						P = FENNEBEXGraphics2D.GetLinePen ( c, pl.PE.StrokeWidth, pl.lineStyle );
 
-						g.DrawPolygon(  P , pts2 );
+						for ( j = 0; j < pts2.Length - 1; j++ )
+							g.DrawLine( P, pts2[j].X, pts2[j].Y, pts2[j+1].X, pts2[j+1].Y );
 						break;
 					
 					
@@ -1178,10 +1177,13 @@ namespace Infragistics.UltraChart.Render
 								// getHull may return null for a segment with fewer than two
 								// points.
 								PointF[] hull = getHull(seg);
-								ptsArray = new Point[hull.Length];
-								for (int j = 0; j < hull.Length; j++)
+								if (hull != null)
 								{
-									ptsArray[j] = new Point((int)hull[j].X, (int)hull[j].Y);
+									ptsArray = new Point[hull.Length];
+									for (int j = 0; j < hull.Length; j++)
+									{
+										ptsArray[j] = new Point((int)hull[j].X, (int)hull[j].Y);
+									}
 								}
 								break;
 							}
