@@ -99,10 +99,11 @@ namespace Infragistics.UltraChart.Resources.Appearance
 		public new bool ShouldSerialize()
 		{
 			// ShouldSerializeLongDescUrl is already covered by base.ShouldSerialize.
-			// AltFormatString is not tested here, so changing only that property does not make
+			// AltFormatString is tested here as well, so changing only that property makes
 			// this object serializable.
 			return base.ShouldSerialize() || 
 				ShouldSerializeLongDescUrl() || 
+				ShouldSerializeAltFormatString() || 
 				ShouldSerializeDescriptionLinkUrl() || 
 				ShouldSerializeScrollImageAltFormatString();
 		}
