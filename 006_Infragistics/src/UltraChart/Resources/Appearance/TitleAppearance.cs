@@ -814,10 +814,10 @@ namespace Infragistics.UltraChart.Resources.Appearance
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public bool ShouldSerialize()
 		{
-			// Short-circuits on the first true result; FontColor is not part of this check, so a
-			// changed font color alone does not count.
+			// Short-circuits on the first true result.
 			return	ShouldSerializeExtent() ||
 					ShouldSerializeFont() ||
+					ShouldSerializeFontColor() ||
 					ShouldSerializeFontSizeBestFit() ||
 					ShouldSerializeHorizontalAlign() ||
 					ShouldSerializeLocation() ||
