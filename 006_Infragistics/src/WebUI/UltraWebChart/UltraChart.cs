@@ -1042,6 +1042,8 @@ namespace Infragistics.WebUI.UltraWebChart
 				// Only the first <DATA_VALUE…> keyword is expanded. Each grouped value is
 				// formatted with it and the results are joined with ", ", e.g. 3, 5 gives "3, 5".
 				int beginIndex = toolTipFormatString.IndexOf("<DATA_VALUE");
+				if ( beginIndex < 0 )
+					return toolTipFormatString;
 				int endIndex = toolTipFormatString.IndexOf(">",beginIndex );
                 string dataValueStr = toolTipFormatString.Substring(beginIndex, endIndex - beginIndex + 1);
 				while ( numEnum.MoveNext() )
@@ -4024,7 +4026,7 @@ namespace Infragistics.WebUI.UltraWebChart
 			string s = eventArgument;
 
 			// The argument matches the ED format
-			// "row&column&value&rowLabel&columnLabel&type[&click|dblclick]". At least six fields
+			// "row&column&value&rowLabel&columnLabel&layerID[&click|dblclick]". At least six fields
 			// are required, and fewer throw IndexOutOfRange.
 			string [] raw = s.Split('&');
 			int row = int.Parse(raw[0]);
@@ -4034,11 +4036,11 @@ namespace Infragistics.WebUI.UltraWebChart
 			string rowLabel = this.Page.Server.UrlDecode(raw[3]);
 			string colLabel = this.Page.Server.UrlDecode(raw[4]);
 
-			// Read the "type" (0,1,2,21,22,3), if available
+			// Read the "type" (0,1,2,21,22,3), if available; a layer id gives the chart's own type
 			string dType = this.Page.Server.UrlDecode( raw[5] );
 			int typeVal = -1;
 			try { typeVal = System.Int32.Parse( dType ); }
-			catch { /* ignore */ }
+			catch { typeVal = (int)this.ChartType; }
 
 			// if value is value split by '|' take appropriate value
 			double cellValue = 0;
