@@ -231,6 +231,7 @@ namespace Infragistics.WebUI.UltraWebChart
 				|| ShouldSerializeClientOnDrilledDown()
 				|| ShouldSerializeClientOnHideTooltip()
 				|| ShouldSerializeClientOnShowCrosshair()
+				|| ShouldSerializeClientOnHideCrosshair()
 				|| ShouldSerializeClientOnShowTooltip();
 		}
 
