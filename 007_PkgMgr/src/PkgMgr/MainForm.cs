@@ -319,6 +319,12 @@ namespace PkgMgr
             // process.
             if (_batchFiles == null || _batchFiles.Count == 0)
             {
+                if (InvokeRequired)
+                {
+                    Invoke(new MethodInvoker(CallNextBatchFile));
+                    return;
+                }
+
                 label1.Text =
                     "Configuration Complete. The IIS7 configuration has completed successfully.";
                 InstallationCompleted(this, new EventArgs());
