@@ -32,5 +32,14 @@ namespace Tests.Core
             Assert.Equal("40xyz", rows[1]["Code"]);
             Assert.Equal("Paper, jam", rows[1]["Windows_Status"]);
         }
+
+        [Fact]
+        public void LineFeedEndingsSplitTheRecords()
+        {
+            var rows = CsvParser.ParseCsvTextToEnumDicts("Code,Windows_Status\n10001,Ready\n10002,Busy\n").ToList();
+
+            Assert.Equal(2, rows.Count);
+            Assert.Equal("Busy", rows[1]["Windows_Status"]);
+        }
     }
 }
