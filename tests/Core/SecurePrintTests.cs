@@ -110,6 +110,32 @@ namespace Tests.Core
             }
         }
 
+        // The listener's addPrintId action rewrites the header into a new file: the other header
+        // bytes stay as sent, such as a job name in Latin-1.
+        [Fact]
+        public void AddedPrintIdKeepsTheHeaderBytes()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "sp" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            PSVAgentConfig cfg = PSVAgentConfig.Local;
+            string printFiles = cfg.PrintFilesLocation;
+            Encoding latin1 = Encoding.GetEncoding(28591);
+            string head = "\x1B%-12345X@PJL JOB NAME=\"Bericht M\xFCller\"\r\n", body = "@PJL ENTER LANGUAGE=PCL\r\n\x1B" + "Epage\f";
+            try
+            {
+                cfg.PrintFilesLocation = dir;
+                File.WriteAllBytes(Path.Combine(dir, "a.prn"), latin1.GetBytes(head + body));
+                PrintQueue.UpdatePrintFile("a.prn", "b.prn", "1234", null, new Dictionary<string, object>());
+                Assert.Equal(head.Replace("X@PJL", "X@PJL OKISECURE PASSWORD=1234 PERMANENT=ONCE\r\n@PJL") + body,
+                    latin1.GetString(File.ReadAllBytes(Path.Combine(dir, "b.prn"))));
+            }
+            finally
+            {
+                cfg.PrintFilesLocation = printFiles;
+                Directory.Delete(dir, true);
+            }
+        }
+
         static string Row(string user)
         {
             using (ObtavelDatabase pdb = EditionOption.NewPsvDatabase())
