@@ -73,6 +73,32 @@ namespace Tests.Service
             }
         }
 
+        // AgentData.aspx answers the agent of a directory user for whom no quota is set (none by
+        // default either) with no quota-exceeded message.
+        [Fact]
+        public void PostForAUserWithoutQuotaGetsNoQuotaMessage()
+        {
+            using (ObtavelDatabase db = Tests.Web.WebSession.Db())
+            using (var client = new System.Net.Http.HttpClient())
+            {
+                int id = db.GetNextID("DirUser", "ID");
+                db.Insert("DirUser", "ID", id, "UserName", "quota-test", "NTDomainName", "QUOTATEST").Exec();
+                try
+                {
+                    string post = ZipUtil.GzCompressUtf8Base64("<InventoryAgent MachineName='QUOTATEST' MACAddress='02-00-00-00-33-51' Version='4.0' UserName='quota-test' DomainName='QUOTATEST'/>");
+                    var xd = new XmlDocument();
+                    xd.LoadXml(client.PostAsync(new System.Uri(Tests.Web.WebSession.Site, "AgentData.aspx"), new System.Net.Http.StringContent(post)).Result.Content.ReadAsStringAsync().Result);
+                    Assert.Equal("0", xd.DocumentElement.GetAttribute("UsageMono"));
+                    Assert.DoesNotContain("Mono ", xd.DocumentElement.GetAttribute("Message"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [DirUser] WHERE ID = " + id);
+                    db.ExecSql("DELETE FROM [AgentSite] WHERE MacAddress = '02-00-00-00-33-51'");
+                }
+            }
+        }
+
         // The agent's poll (PollPrintDevices) sends its Get to each printer while the answers to
         // the earlier ones come in: asked ten thousand times in one cycle, every send goes out and
         // the printer is taken with its model and MAC address.
