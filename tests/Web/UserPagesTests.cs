@@ -63,5 +63,26 @@ namespace Tests.Web
                         }
             }
         }
+
+        // DirUserEdit without an ID creates a local directory user with the rights ticked.
+        [Fact]
+        public void DirectoryUserIsCreatedWithTheRightsTicked()
+        {
+            string name = "du" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            try
+            {
+                web.PostBack("DirUserEdit.aspx", web.Get("DirUserEdit.aspx"), new Dictionary<string, string>
+                {
+                    { "UserNameTextBox", name }, { "NTDomainNameTextBox", "TEST" }, { "chkPrintAccess", "on" }, { "SaveButton", "" },
+                });
+                Assert.Equal("PRINT", Convert.ToString(db.ExecSqlScalar("SELECT [AccessRights] FROM [DirUser] WHERE [UserName] = '" + name + "'")));
+            }
+            finally
+            {
+                db.ExecSql("DELETE FROM [DirUser] WHERE [UserName] = '" + name + "'");
+            }
+        }
     }
 }
