@@ -93,6 +93,31 @@ namespace Tests.Service
             }
         }
 
+        // The data that a site sends to another (PopulateXMLFromDB): each column of a printer's
+        // row goes out as an attribute holding its value.
+        [Fact]
+        public void RemoteSiteDataCarriesEachColumnsValue()
+        {
+            EditionOption.Current = new PSVEditionOption();
+            using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
+            using (PSVDB pdb = CommonBase.NewPSVDB())
+            {
+                int p = db.GetNextID("Printer", "P_ID");
+                db.Insert("Printer", "P_ID", p, "Type", 0, "Status", 0, "RS_ID", 0, "Address", "site-test-" + p, "Model", "Test Model", "Name", "test").Exec();
+                try
+                {
+                    var xd = new System.Xml.XmlDocument();
+                    xd.LoadXml("<Data/>");
+                    new DPSVUtility().PopulateXMLFromDB("SELECT [P_ID], [Type], [Model] FROM [Printer] WHERE [P_ID] = " + p, "Printer", ref xd, pdb);
+                    Assert.Equal("Test Model", ((System.Xml.XmlElement)xd.DocumentElement.FirstChild).GetAttribute("Model"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [Printer] WHERE [P_ID] = " + p);
+                }
+            }
+        }
+
         // A due usage report schedule as Schedule.aspx stores it (type 3374, engine counts asked):
         // the engine, signed in to no page, mails the schedule's user the report with the printer's count.
         [Fact]
