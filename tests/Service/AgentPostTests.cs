@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +9,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.Win32;
+using OBTAVEL.Common;
+using OBTAVEL.Common.Accounting;
 using PSVAgent4s;
 using PSVCore;
 using PSVCore.PSVAgent;
@@ -111,6 +115,39 @@ namespace Tests.Service
                 var printer = SnmpMgrUtil.PollPrintDevices(Enumerable.Repeat("127.0.0.1", 10000).ToList(), 0)["127.0.0.1"];
                 Assert.Equal("Test Laser T1", printer.model);
                 Assert.Equal("02-50-4E-00-0A-07", printer.macAddress);
+            }
+        }
+
+        // The post's Windows job logs as AgentData.aspx saves them (WinJobLog.SaveWinJobLog), for a
+        // print queue whose printer keeps its own job log: each job is stored.
+        [Fact]
+        public void WinJobsOfAQueueWhosePrinterKeepsItsOwnLogAreStored()
+        {
+            EditionOption.Current = new PSVEditionOption();
+            int site, p;
+            using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
+            {
+                site = db.GetNextID("AgentSite", "ID");
+                p = db.GetNextID("Printer", "P_ID");
+                db.Insert("Printer", "P_ID", p, "Type", 0, "Status", 0, "RS_ID", 0, "Address", "hw-log-" + p, "Model", "Test Model", "Name", "test").Exec();
+                db.Insert("PrintQueue", "ID", db.GetNextID("PrintQueue", "ID"), "AgentSite", site, "Name", "hw-log", "QueueStatus", 0, "P_ID", p).Exec();
+                db.Insert("VarVal", "P_ID", p, "Key", (int)ObtavelVar.UseHardwareJobLog, "Value", "true").Exec();
+                var xd = new XmlDocument();
+                xd.LoadXml("<InventoryAgent><WinJobLog Num='1' DateTime='2026-03-01T10:00:00.0000000' PrinterQueue='hw-log' Pages='2'/>"
+                    + "<WinJobLog Num='2' DateTime='2026-03-01T10:05:00.0000000' PrinterQueue='hw-log' Pages='3'/></InventoryAgent>");
+                WinJobLog.SaveWinJobLog(db, site, xd, new Dictionary<string, DateTime>());
+            }
+            using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
+            try
+            {
+                Assert.Equal(2, Convert.ToInt32(db.ExecSqlScalar("SELECT COUNT(*) FROM [WinJobLog] WHERE [AgentSite] = " + site)));
+            }
+            finally
+            {
+                db.ExecSql("DELETE FROM [WinJobLog] WHERE [AgentSite] = " + site);
+                db.ExecSql("DELETE FROM [PrintQueue] WHERE [AgentSite] = " + site);
+                db.ExecSql("DELETE FROM [VarVal] WHERE [P_ID] = " + p);
+                db.ExecSql("DELETE FROM [Printer] WHERE [P_ID] = " + p);
             }
         }
     }
