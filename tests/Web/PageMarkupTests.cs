@@ -130,6 +130,40 @@ namespace Tests.Web
             }
         }
 
+        // PrinterImport: a subnet row (IP range) whose trailing empty cells are left out is imported
+        // and shown with its other cells empty.
+        [Fact]
+        public void ShortSubnetRowIsImported()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                Dictionary<int, string> config = WebSession.Values(db, "Config");
+                try
+                {
+                    string page = web.Get("PrinterImport.aspx");
+                    var fields = new Dictionary<string, string>
+                    {
+                        { "ImportMode", "RadInteractive" }, { "group", "0" }, { "format", "utf-8" },
+                        { "cboDelimiter", Regex.Match(page, "name=\"cboDelimiter\"[^>]*>\\s*<option value=\"([^\"]*)\"").Groups[1].Value },
+                        { "btnPreview", Value(page, "btnPreview") },
+                    };
+                    byte[] csv = Encoding.UTF8.GetBytes("IP range,Cost Center\r\n127.0.9.1-9\r\n");
+                    string preview = web.PostBack("PrinterImport.aspx", page, fields, Tuple.Create("MyFile", "subnets.csv", csv));
+                    fields.Remove("btnPreview");
+                    fields["btnUpload"] = Value(preview, "btnUpload");
+                    string import = web.PostBack("PrinterImport.aspx", preview, fields, Tuple.Create("MyFile", "", new byte[0]));
+                    Assert.Contains("<td>127.0.9.1</td><td>127.0.9.9</td><td>127.0.9.1-9</td><td></td></tr>", import);
+                }
+                finally
+                {
+                    db.DotSql.Delete.Tbl("Subnet").Where.Fld("Address").EQ.Val("127.0.9.1").Exec();
+                    db.DotSql.Delete.Tbl("Printer").Where.Fld("Type").EQ.Int(1).And.Fld("Name").EQ.Val("127.0.9.1-9").Exec();
+                    WebSession.PutBack(db, "Config", config);
+                }
+            }
+        }
+
         // PrinterImport: Scheduled is chosen in the same choice as Interactive (its click posts the
         // page back), which then takes the file's path on the server and saves it for the scheduled
         // discovery; a path to no file is refused.
