@@ -158,6 +158,43 @@ namespace Tests.Service
             }
         }
 
+        // Data forwarding to a mailto: site whose mail server does not answer: the run reports the
+        // error and keeps the saved marks, so the same data goes again on the next run.
+        [Fact]
+        public void DataForwardedByMailThatFailsIsSentAgain()
+        {
+            EditionOption.Current = new PSVEditionOption();
+            string[] old;
+            TcpListener listener = MailListener(out old);
+            listener.Stop();   // the mail server does not answer
+            string url = PsvConfig.SiteDataForwardingURL, site = PsvConfig.LocalSiteName, marks = PsvConfig.Read(DDK.DataLastTimeMsgIdSent);
+            using (ObtavelDatabase db = EditionOption.NewPsvDatabase())
+            {
+                int p = Web.ReportPagesTests.AddPrinter(db, 1694, DateTime.Now, "424242"), last = db.GetNextID("ActionLog", "ID") - 1;
+                Dictionary<int, string> config = Web.WebSession.Values(db, "Config");
+                try
+                {
+                    PsvConfig.SiteDataForwardingURL = "mailto:central@example.test";
+                    PsvConfig.LocalSiteName = "forward-test";
+                    string error;
+                    new DataServiceUtil.SendToDataService(null).SendData(out error);
+
+                    Assert.NotEmpty(error);
+                    Assert.Equal(marks, PsvConfig.Read(DDK.DataLastTimeMsgIdSent));
+                }
+                finally
+                {
+                    PutBack(old);
+                    PsvConfig.SiteDataForwardingURL = url;
+                    PsvConfig.LocalSiteName = site;
+                    PsvConfig.Save(DDK.DataLastTimeMsgIdSent, marks);
+                    Web.WebSession.PutBack(db, "Config", config);
+                    db.DotSql.Delete.Tbl("ActionLog").Where.Fld("ID").GT.Int(last).Exec();
+                    Web.ReportPagesTests.RemovePrinter(db, p);
+                }
+            }
+        }
+
         // A status alert of AlertForm's default format (0) on an event's status message: the
         // printer showing it goes out in the one e-mail of all printers, to the alert's user.
         [Fact]
