@@ -16,5 +16,12 @@ namespace Tests.DataDict
             Assert.Equal("127.0.5.1", list[0]);
             Assert.Equal("127.0.5.254", list[253]);
         }
+
+        // a /24 whose third octet is 0, as in most private networks
+        [Fact]
+        public void Subnet24WithThirdOctetZeroListsItsHosts()
+        {
+            Assert.Equal(254, IpSubnet.getIPAddressFromSubnet("255.255.255.0", "127.0.0.77").Count);
+        }
     }
 }
