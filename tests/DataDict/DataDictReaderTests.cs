@@ -55,6 +55,27 @@ namespace Tests.DataDict
             Assert.Equal("Menu", dd.GetString(843, 12).Name);
         }
 
+        // a condition written without its ID is skipped; the rest of the dictionary still loads
+        [Fact]
+        public void ConditionWithoutIdIsSkipped()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(file, File.ReadAllText(Path.Combine(Data, "DataDict.xml"))
+                    .Replace("<DataDict>", "<DataDict><Condition Name=\"Draft\" Relation=\"0\" Value=\"\" />"));
+                DataDictReader dd = DataDictReader.GetDataDict();
+
+                Assert.True(dd.InitXml(file, 13, new Hashtable()));
+                Assert.Contains(dd.GetKey(843).alSubkeys, k => k.iKey == 100);
+            }
+            finally
+            {
+                File.Delete(file);
+                Load();
+            }
+        }
+
         // Spanish, the highest region id of Regions.txt, has its language and takes a text (Translate's save)
         [Fact]
         public void HighestRegionIdIsALanguage()
