@@ -31,6 +31,22 @@ namespace Tests.Web
             return new FormUrlEncodedContent(fields);
         }
 
+        // an address typed without its domain is refused, at once
+        [Fact]
+        public void AddressWithoutItsDomainIsRefused()
+        {
+            using (var web = new WebSession())
+            {
+                string page = web.Get("EmailConfig.aspx");
+                Task<string> saved = Task.Run(() => web.PostBack("EmailConfig.aspx", page, new Dictionary<string, string>
+                {
+                    { "txtMailServer", "127.0.0.1" }, { "txtEmail", "printer.alerts.main.office.floor2@" }, { "btnSave", "Save" },
+                }));
+                Assert.True(saved.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Contains("Invalid email address", saved.Result);
+            }
+        }
+
         [Fact]
         public void SavesTwiceThenItsTestMailReachesTheServer()
         {
