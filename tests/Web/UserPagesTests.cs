@@ -64,6 +64,14 @@ namespace Tests.Web
             }
         }
 
+        // DirUserEdit without an ID starts with every right ticked, as a user without stored rights has them all.
+        [Fact]
+        public void NewDirectoryUserStartsWithEveryRightTicked()
+        {
+            using (var web = new WebSession())
+                Assert.Equal(6, Regex.Matches(web.Get("DirUserEdit.aspx"), "type=\"checkbox\" name=\"chk\\w+Access\" checked=\"checked\"").Count);
+        }
+
         // DirUserEdit without an ID creates a local directory user with the rights ticked.
         [Fact]
         public void DirectoryUserIsCreatedWithTheRightsTicked()
