@@ -29,7 +29,7 @@ namespace PSVCore.Printing
             if (!subnet.EndsWith("."))
                 subnet += ".";
             
-            w(string.Concat(new object[] { "Find ", AuthDevice.Name(type), " from: ", subnet, fromAddr, " to: ", subnet, toAddr, " delay msec: ", (object)this.delayMiliSec }));
+            w(string.Concat(new object[] { "Find ", AuthDevice.Name(type), " from: ", subnet, fromAddr, " to: ", subnet, toAddr, " delay msec: ", this.delayMiliSec }));
             this.AddressFoundEvent += addrFoundDelegate;
 
             // Card readers do not listen on TCP and are found by UDP broadcast-style probes
@@ -41,16 +41,16 @@ namespace PSVCore.Printing
             }
             else
             {
-                w(" on TCP port: " + (object)this.port);
+                w(" on TCP port: " + this.port);
                 for (int num = fromAddr; num <= toAddr; ++num)
                 {
-                    string hostname = subnet + (object)num;
+                    string hostname = subnet + num;
                     try
                     {
                         TcpClient tcpClient = new TcpClient();
                         // Connects are started without waiting; results arrive in CallBackMethod,
                         // possibly after this method has already returned.
-                        tcpClient.BeginConnect(hostname, this.port, new AsyncCallback(this.CallBackMethod), (object)tcpClient);
+                        tcpClient.BeginConnect(hostname, this.port, new AsyncCallback(this.CallBackMethod), tcpClient);
 
                         // The optional delay throttles how many connection attempts are in flight
                         // at once.
@@ -62,7 +62,7 @@ namespace PSVCore.Printing
                     catch (Exception ex)
                     {
                         TraceUtil.LogError(ex);
-                        w("Error: " + (object)ex);
+                        w("Error: " + ex);
                     }
                 }
             }
@@ -109,11 +109,11 @@ namespace PSVCore.Printing
                 int port1 = isEthernet241 ? 50000 : 28672;
                 int port2 = isEthernet241 ? 11000 : 30718;
                 udpClient = new UdpClient(port1);
-                byte[] numArray = !isEthernet241 ? new byte[4] { 0, 0, 0, (byte)244 } : new byte[10] { 82, 70, 73, 68, 68, 73, 83, 67, 1, 0 };
+                byte[] numArray = !isEthernet241 ? new byte[4] { 0, 0, 0, 244 } : new byte[10] { 82, 70, 73, 68, 68, 73, 83, 67, 1, 0 };
 
                 for (int index = fromAddr; index <= toAddr; ++index)
                 {
-                    string address = baseAddress + (object)index;
+                    string address = baseAddress + index;
                     IPEndPoint ep = new IPEndPoint(IPAddress.Parse(address), port2);
                     udpClient.Send(numArray, numArray.Length, ep);
                     if (this.delayMiliSec > 0)
@@ -122,7 +122,7 @@ namespace PSVCore.Printing
                     }
                 }
 
-                byte[] rawBytes = (byte[])null;
+                byte[] rawBytes = null;
                 // A receive timeout turns the end of replies into a TimedOut exception, which is
                 // the only way out of the loop below.
                 udpClient.Client.ReceiveTimeout = waitSeconds * 1000;
