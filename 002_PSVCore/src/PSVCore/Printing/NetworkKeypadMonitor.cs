@@ -166,10 +166,10 @@ namespace PSVCore.Printing
 
         protected override void RunMonitor(IPAddress ipAddr, string name)
         {
-            byte[] buffer1 = null;
-            byte[] buffer2 = null;
+            byte[] reply = null;
+            byte[] onTimeout = null;
             TraceUtil.LogMessage("Net Keypad Thread starting:  address: " + address + " port: " + port.ToString());
-            byte[] numArray = new byte[100];
+            byte[] received = new byte[100];
             int timeout;
 
             var ipep= new IPEndPoint(ipAddr, port);
@@ -196,7 +196,7 @@ namespace PSVCore.Printing
                     // retried; PromptMsg set to "" stores an empty array so nothing is sent.
                     _socket.Send(_promptBytes, _promptBytes.Length, SocketFlags.None);
                     timeout = HeartbeatInterval;
-                    buffer2 = _heartbeatBytes;
+                    onTimeout = _heartbeatBytes;
                     while (active)
                     {
                         arrayList.Clear();
@@ -212,35 +212,35 @@ namespace PSVCore.Printing
                         {
                             // Input over 100 bytes arrives across several reads and is processed
                             // in pieces.
-                            int num = _socket.Receive(numArray);
-                            if (num <= 0)
+                            int count = _socket.Receive(received);
+                            if (count <= 0)
                             {
                                 throw new ApplicationException("Remote host closed connection");
                             }
-                            string str = Encoding.ASCII.GetString(numArray, 0, num);
+                            string input = Encoding.ASCII.GetString(received, 0, count);
                             DevStatus = AuthDeviceStatus.Responding;
-                            AuthResult authResult = ProcessEvent(Type, str, address);
+                            AuthResult authResult = ProcessEvent(Type, input, address);
                             string message = authResult.message;
                             if (!string.IsNullOrEmpty(message))
                             {
                                 // A result message is shown now and the prompt is queued to
                                 // replace it after MessageInterval.
-                                buffer1 = GetMessageBytes(message, true, true);
+                                reply = GetMessageBytes(message, true, true);
                                 timeout = MessageInterval;
-                                buffer2 = _promptBytes;
+                                onTimeout = _promptBytes;
                             }
                             else
                             {
-                                buffer1 = _promptBytes;
+                                reply = _promptBytes;
                                 timeout = HeartbeatInterval;
-                                buffer2 = _heartbeatBytes;
+                                onTimeout = _heartbeatBytes;
                             }
-                            _socket.Send(buffer1, buffer1.Length, SocketFlags.None);
+                            _socket.Send(reply, reply.Length, SocketFlags.None);
                         }
-                        else if (buffer2 != null)
+                        else if (onTimeout != null)
                         {
-                            _socket.Send(buffer2, buffer2.Length, SocketFlags.None);
-                            buffer2 = _heartbeatBytes;
+                            _socket.Send(onTimeout, onTimeout.Length, SocketFlags.None);
+                            onTimeout = _heartbeatBytes;
                             timeout = HeartbeatInterval;
                         }
                     }
@@ -324,58 +324,58 @@ namespace PSVCore.Printing
         /// </summary>
         public static string FormatForDisplay(string sMsg, int numRows, int charsPerRow, bool bPadLastRow)
         {
-            int num = 0;
-            int index = 0;
-            char[] chArray = new char[1] { ' ' };
-            StringBuilder stringBuilder1 = new StringBuilder();
-            StringBuilder stringBuilder2 = new StringBuilder();
-            string[] strArray = sMsg != null ? sMsg.Split(chArray, StringSplitOptions.None) : new string[0];
-            for (; num < numRows; ++num)
+            int row = 0;
+            int word = 0;
+            char[] separators = new char[1] { ' ' };
+            StringBuilder display = new StringBuilder();
+            StringBuilder line = new StringBuilder();
+            string[] words = sMsg != null ? sMsg.Split(separators, StringSplitOptions.None) : new string[0];
+            for (; row < numRows; ++row)
             {
-                bool flag = false;
-                stringBuilder2.Remove(0, stringBuilder2.Length);
-                while (stringBuilder2.Length < charsPerRow && !flag)
+                bool rowDone = false;
+                line.Remove(0, line.Length);
+                while (line.Length < charsPerRow && !rowDone)
                 {
-                    if (index < strArray.Length)
+                    if (word < words.Length)
                     {
-                        if (strArray[index].Length + stringBuilder2.Length <= charsPerRow)
+                        if (words[word].Length + line.Length <= charsPerRow)
                         {
-                            stringBuilder2.Append(strArray[index]);
+                            line.Append(words[word]);
                             // No trailing space once a row is exactly full, so the next word
                             // starts the next row.
-                            if (stringBuilder2.Length < charsPerRow)
-                                stringBuilder2.Append(' ');
-                            ++index;
+                            if (line.Length < charsPerRow)
+                                line.Append(' ');
+                            ++word;
                         }
-                        else if (strArray[index].Length > charsPerRow)
+                        else if (words[word].Length > charsPerRow)
                         {
-                            int num1 = charsPerRow - stringBuilder2.Length;
-                            stringBuilder2.Append(strArray[index].Substring(0, charsPerRow - stringBuilder2.Length));
-                            strArray[index] = strArray[index].Substring(num1);
+                            int taken = charsPerRow - line.Length;
+                            line.Append(words[word].Substring(0, charsPerRow - line.Length));
+                            words[word] = words[word].Substring(taken);
                         }
-                        else if (num < numRows - 1)
+                        else if (row < numRows - 1)
                         {
                             // A word that fits a row but not the rest of this one moves to the
                             // next row; the remainder is filled with spaces.
-                            stringBuilder2.Append(' ', charsPerRow - stringBuilder2.Length);
+                            line.Append(' ', charsPerRow - line.Length);
                         }
                         else
                         {
-                            stringBuilder2.Append(strArray[index].Substring(0, charsPerRow - stringBuilder2.Length));
+                            line.Append(words[word].Substring(0, charsPerRow - line.Length));
                         }
                     }
                     else
                     {
-                        if (num < numRows - 1 || bPadLastRow)
+                        if (row < numRows - 1 || bPadLastRow)
                         {
-                            stringBuilder2.Append(' ', charsPerRow - stringBuilder2.Length);
+                            line.Append(' ', charsPerRow - line.Length);
                         }
-                        flag = true;
+                        rowDone = true;
                     }
                 }
-                stringBuilder1.Append(stringBuilder2.ToString());
+                display.Append(line.ToString());
             }
-            return stringBuilder1.ToString();
+            return display.ToString();
         }
     }
 }
