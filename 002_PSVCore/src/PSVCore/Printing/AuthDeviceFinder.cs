@@ -109,13 +109,13 @@ namespace PSVCore.Printing
                 int port1 = isEthernet241 ? 50000 : 28672;
                 int port2 = isEthernet241 ? 11000 : 30718;
                 udpClient = new UdpClient(port1);
-                byte[] numArray = !isEthernet241 ? new byte[4] { 0, 0, 0, 244 } : new byte[10] { 82, 70, 73, 68, 68, 73, 83, 67, 1, 0 };
+                byte[] probe = !isEthernet241 ? new byte[4] { 0, 0, 0, 244 } : new byte[10] { 82, 70, 73, 68, 68, 73, 83, 67, 1, 0 };
 
                 for (int index = fromAddr; index <= toAddr; ++index)
                 {
                     string address = baseAddress + index;
                     IPEndPoint ep = new IPEndPoint(IPAddress.Parse(address), port2);
-                    udpClient.Send(numArray, numArray.Length, ep);
+                    udpClient.Send(probe, probe.Length, ep);
                     if (this.delayMiliSec > 0)
                     {
                         Thread.Sleep(this.delayMiliSec);
