@@ -185,7 +185,7 @@ namespace PSVCore
 
         protected string ReadS(string propertyName)
         {
-            return (string)Read(propertyName, (object)"");
+            return (string)Read(propertyName, "");
         }
 
         protected void SaveS(string propertyName, string value)

@@ -571,7 +571,7 @@ namespace PSVCore
                 RegistryUtility.HKEY_LOCAL_MACHINE, 
                 PrintLogRegPath, 
                 RegistryBitVersion.Default,
-                "EventLog", RegistryDataType.REG_DWORD, (uint)BitMask);
+                "EventLog", RegistryDataType.REG_DWORD, BitMask);
             // The spooler is restarted so it picks up the new EventLog mask; the result of the
             // restart is not checked.
             RemoteWinService.ServiceRestart(computer, "Spooler");

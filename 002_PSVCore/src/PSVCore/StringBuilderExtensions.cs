@@ -48,7 +48,7 @@ namespace PSVCore
 			{
 				if (first) first = false;
 				else sb.Append(",");
-				sb.Append(((int)value).ToString());
+				sb.Append(value.ToString());
 			}
 			return sb;
 		}

@@ -98,7 +98,7 @@ namespace PSVCore
             {
                 get
                 {
-                    return (Param)lParams[index];
+                    return lParams[index];
                 }
             }
 
@@ -1446,7 +1446,7 @@ namespace PSVCore
         public object ReadObjN(string name)
         {
             if (reader[name] != System.DBNull.Value)
-                return (object)reader[name];
+                return reader[name];
             else
                 return null;
         }

@@ -146,7 +146,7 @@ namespace PSVCore.Printing
                 case "Numeric Keypad":
                     return "NetKeyPad";
                 default:
-                    return (string)null;
+                    return null;
             }
         }
     }

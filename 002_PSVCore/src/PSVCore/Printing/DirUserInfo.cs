@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 
 using PSVCore.PSVAgent;
 
@@ -158,7 +157,7 @@ namespace PSVCore.Printing
 
             private static XmlDocument HttpRequestXml(string url)
             {
-                var sXml = HTTPUtil.PostData(url, "text/custom", "", (int?)null, (NameValueCollection)null);
+                var sXml = HTTPUtil.PostData(url, "text/custom", "", null, null);
 
                 // An empty response is treated as failure; malformed XML makes LoadXml throw.
                 if(string.IsNullOrEmpty(sXml))

@@ -491,7 +491,7 @@ namespace PSVCore.Reporting
 							ps.sModel = sModel;
 							int iUserID = pdb.ReadInt0("UserID");
 							ps.user = this.UserId2UserData(pdb2, iUserID);
-							ps.dtReceived = (DateTime?)pdb.ReadDtn("Received");
+							ps.dtReceived = pdb.ReadDtn("Received");
 							dSN2PS[sSerialNumber] = ps;
 							yield return ps;
 						}

@@ -323,10 +323,10 @@ namespace PSVCore.Reporting
             schedule.SetOption("MaxDaysTo0", qin("MaxDaysTo0"));
             schedule.SetOption("MaxValNow", qin("MaxValNow"));
             schedule.SetOption("LastData", qin("LastData"));
-            schedule.SetOption("AlertsResellers", (bool?)qb("AlertsResellers"));
-            schedule.SetOption("AlertsCustomers", (bool?)qb("AlertsCustomers"));
-            schedule.SetOption("AlertsAdmins", (bool?)qb("AlertsAdmins"));
-            schedule.SetOption("AlertsNoDuplicates", (bool?)qb("AlertsNoDuplicates"));
+            schedule.SetOption("AlertsResellers", qb("AlertsResellers"));
+            schedule.SetOption("AlertsCustomers", qb("AlertsCustomers"));
+            schedule.SetOption("AlertsAdmins", qb("AlertsAdmins"));
+            schedule.SetOption("AlertsNoDuplicates", qb("AlertsNoDuplicates"));
             schedule.SetOption("Language", q("Language"));
             string s = q("schedule_EmailTo");
             int i;
