@@ -794,7 +794,7 @@ namespace Infragistics.UltraChart.Render
 							text3D.bounds.X = (int)x; 
 							text3D.bounds.Y = (int)y; 
 
-							Graphics2D.Draw ( (Core.Primitives.Text)text3D );
+							Graphics2D.Draw ( text3D );
 						}
 						else
 						{

@@ -1747,8 +1747,8 @@ namespace Infragistics.WebUI.UltraWebChart
 				transHash["{$id}"] = this.ID;
 				// Width and Height are written back into Style here. The style string built just
 				// above was captured before this write, so it holds the earlier values.
-				transHash["{$width}"] = this.Style["width"] = ((System.Web.UI.WebControls.Unit)Width).ToString();
-				transHash["{$height}"] = this.Style["height"] = ((System.Web.UI.WebControls.Unit)Height).ToString();
+				transHash["{$width}"] = this.Style["width"] = Width.ToString();
+				transHash["{$height}"] = this.Style["height"] = Height.ToString();
 				transHash["{$style}"] = html;
 
 				if ( this.RenderActiveImage )

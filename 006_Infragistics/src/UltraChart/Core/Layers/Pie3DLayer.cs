@@ -197,7 +197,7 @@ namespace Infragistics.UltraChart.Core.Layers
 				if (ns != null && ns.Points.Count > i)
 				{
 					this.ChartCore.Environment[ DefaultConstants.ENV_ITEM_LABEL ] = ns.Points[i].Label;
-					doubleDataValue = ((NumericSeries)ns).Points[i].Value;
+					doubleDataValue = ns.Points[i].Value;
 				}
 				else
 				{	
@@ -243,7 +243,7 @@ namespace Infragistics.UltraChart.Core.Layers
 			{
 				// Use the NumericSeries defined above if its available
                 if (ns != null && ns.Points.Count > row)
-                    value = ((NumericSeries)ns).Points[row].Value;
+                    value = ns.Points[row].Value;
                 else
                     value = this.data.GetValue(row, dataColumn);
 

@@ -447,17 +447,16 @@ namespace Infragistics.UltraChart.Render.ActiveImage
 					CIMEventDelegate listener   = (CIMEventDelegate)this.Listener[i];
 					if(listener != null)
 					{
-						CIMEventDelegate altMapDel	= (CIMEventDelegate)listener;
 			// sort code by language
-						if(sortByLang[altMapDel.Language] != null)
+						if(sortByLang[listener.Language] != null)
 						{
-							((ArrayList)sortByLang[altMapDel.Language]).Add(altMapDel);
+							((ArrayList)sortByLang[listener.Language]).Add(listener);
 						}
 						else
 						{
 							ArrayList lanG = new ArrayList();
-							lanG.Add(altMapDel);
-							sortByLang[altMapDel.Language] = lanG;
+							lanG.Add(listener);
+							sortByLang[listener.Language] = lanG;
 						}
 
 						if(this.m_generateListenerCode)

@@ -266,7 +266,7 @@ namespace Infragistics.UltraChart.Render.ActiveImage
 				if(((o.Caps & Primitive.MouseCaps.IMAPMouse) > 0))
 				{
 					#region Extract Caption/LongDesc
-					Primitive primitive	 = (Primitive)o;
+					Primitive primitive	 = o;
 
 					string titleFormant  = sapp.ChartItems.TitleFormatString;
 					string longDescFormat= sapp.ChartItems.LongDescUrl;

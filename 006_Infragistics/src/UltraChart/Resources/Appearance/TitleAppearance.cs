@@ -28,7 +28,7 @@ namespace Infragistics.UltraChart.Resources.Appearance
 		/// instance made with the default constructor or an unlisted location keeps -1 as its
 		/// extent.
 		/// </summary>
-		private int						widthOrHeight = (int)-1;		// Width or Height of the line
+		private int						widthOrHeight = -1;		// Width or Height of the line
 		/// <summary>
 		/// Built from the shared default margins and handed to MarginsAppearance in both
 		/// constructors before SetupDefaults runs.
