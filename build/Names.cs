@@ -1,4 +1,4 @@
-// Other names by which the web application (003) calls classes declared in the libraries (issue 3).
+// Other names by which the web application (003) calls classes declared in the libraries.
 // Each target class is built in OBTAVELCommon.
 global using PsvDatabase = PSVCore.ObtavelDatabase;
 global using OBTAVELPrinter = OBTAVEL.Common.PSVPrinter;
