@@ -55,7 +55,7 @@ namespace PSVCore.Printing
             // VarVal row it has.
             if (!string.IsNullOrEmpty(sManagementLevel))
             {
-                x = x.And.LP.Fld("VarVal", "Key").EQ.Val(4270).And.Fld("VarVal", "Value").EQ.Val(sManagementLevel).RP;
+                x = x.And.LP.Fld("VarVal", "Key").EQ.Val((int)DDK.Managed_Device).And.Fld("VarVal", "Value").EQ.Val(sManagementLevel).RP;
             }
             x.GetReader();
             while (pdb.Read())
