@@ -297,8 +297,7 @@ namespace PSVCore
                 if (strCommand.ContainsInv(strPJLCmdTofind))
                 {
                     // The marker is put back because Split removed it.
-                    string response = CMDDELEMITER + strCommand;
-                    return response;
+                    return CMDDELEMITER + strCommand;
                 }
             }
             return String.Empty;
@@ -314,8 +313,7 @@ namespace PSVCore
             string[] arrstrLines = strInput.Split(new string[] { "\r\n", "\f" }, StringSplitOptions.RemoveEmptyEntries);
             bool bComingFromPJL = false;
             if (strInput.Contains(CMDDELEMITER)) bComingFromPJL = true;
-            Dictionary<string, string> dCommands = ParseCommandOutput(arrstrLines, bComingFromPJL, bIgnoreLastElement);
-            return dCommands;
+            return ParseCommandOutput(arrstrLines, bComingFromPJL, bIgnoreLastElement);
         }
         public static Dictionary<string, string> ParseCommandOutput(string[] arrstrOutput, bool bPJLCommandInResponse, bool bIgnoreLastElement)
         {

@@ -340,8 +340,7 @@ namespace PSVCore
                     return null;
                 if (rkPrinters.ValueCount == 0)
                     return null;
-                object o = rkPrinters.GetValue(name);
-                return o;
+                return rkPrinters.GetValue(name);
             }
             finally
             {

@@ -43,8 +43,7 @@ namespace PSVCore
               
 		protected override DbConnection CreateConnection()
 		{
-			var dbConn=new OleDbConnection(sConnection);
-			return dbConn;
+			return new OleDbConnection(sConnection);
 		}
 		
 		public override DbConnectionStringBuilder ConnectionStringBuilder

@@ -121,8 +121,7 @@ namespace PSVCore.PJLJobLog
                 "@PJL DINQUIRE OKIPAGECOUNT" + "\r\n" +
                sPJL_OKIJA_SERVERID + "\r\n";
 
-            string response = WriteReadPJL(strCommand, sPJL_OKIJA_SERVERID);
-            return response;
+            return WriteReadPJL(strCommand, sPJL_OKIJA_SERVERID);
         }
 
 

@@ -31,8 +31,7 @@ namespace PSVCore.Printing
             if(string.IsNullOrEmpty(response))
                 return false;
             PJLParser.PjlDictionary dResponse = PJLParser.ParseMultiplePJLCommands(response);
-            bool isEnabled = dResponse.PjlValue("DINQUIRE OKISECUREPRINT") == "ON";
-            return isEnabled;
+            return dResponse.PjlValue("DINQUIRE OKISECUREPRINT") == "ON";
         }
         public static string EnableSecurePrinting(string address)
         {
@@ -40,8 +39,7 @@ namespace PSVCore.Printing
                "@PJL INFO ID\r\n" +
                "@PJL DEFAULT OKISECUREPRINT=ON\r\n" +
                "@PJL DINQUIRE OKIJOBACCOUNTSERVERID\r\n";
-            string response = TCP9100.PJLWriteRead(address, pjl, "@PJL DINQUIRE OKIJOBACCOUNTSERVERID");
-            return response;
+            return TCP9100.PJLWriteRead(address, pjl, "@PJL DINQUIRE OKIJOBACCOUNTSERVERID");
         }
         public static void CheckAndConfigureSecurePrint(string address)
         {

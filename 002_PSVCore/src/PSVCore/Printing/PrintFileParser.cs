@@ -113,8 +113,7 @@ namespace PSVCore.Printing
         {
             if (dName2Value.ContainsKey(name) == false)
                 return null;
-            string value = (string)dName2Value[name];
-            return value;
+            return (string)dName2Value[name];
         }
 
         /// <summary>

@@ -348,8 +348,7 @@ namespace PSVCore.Printing
 		{
 			// The value is placed inside single quotes in the XPath, so a value that contains an
 			// apostrophe breaks the query. Only the first match is returned.
-			XmlElement xe = (XmlElement)xd.SelectSingleNode("//" + elementName + "[@" + attrNameEq + "='" + attrValueEq + "']");
-			return xe;
+			return (XmlElement)xd.SelectSingleNode("//" + elementName + "[@" + attrNameEq + "='" + attrValueEq + "']");
 		}
 
 		static public XmlElement GetElementIgnoreCase(string elementName, string attrNameEq, string attrValueEq)

@@ -373,8 +373,7 @@ namespace PSVCore.Web
 				// sites on older versions, are read through the metabase Status value.
 				if ((Environment.OSVersion.Version.Major >= 6) && (serviceName == W3SVC))
 				{
-					string retVal = IIS7Util.GetWebSiteStatus(siteId);
-					return retVal;
+					return IIS7Util.GetWebSiteStatus(siteId);
 				}
 				else
 				{
