@@ -110,7 +110,7 @@ namespace PSVCore
 		private void rtbMsg_LinkClicked(object sender, LinkClickedEventArgs e)
 		{
 			Thread thread = new Thread(new ParameterizedThreadStart(OpenLink));
-			thread.Start((object) e.LinkText);
+			thread.Start(e.LinkText);
 		}
 		
 		/// <summary>
