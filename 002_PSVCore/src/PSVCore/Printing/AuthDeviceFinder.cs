@@ -42,9 +42,9 @@ namespace PSVCore.Printing
             else
             {
                 w(" on TCP port: " + this.port);
-                for (int num = fromAddr; num <= toAddr; ++num)
+                for (int host = fromAddr; host <= toAddr; ++host)
                 {
-                    string hostname = subnet + num;
+                    string hostname = subnet + host;
                     try
                     {
                         TcpClient tcpClient = new TcpClient();
@@ -111,9 +111,9 @@ namespace PSVCore.Printing
                 udpClient = new UdpClient(port1);
                 byte[] probe = !isEthernet241 ? new byte[4] { 0, 0, 0, 244 } : new byte[10] { 82, 70, 73, 68, 68, 73, 83, 67, 1, 0 };
 
-                for (int index = fromAddr; index <= toAddr; ++index)
+                for (int host = fromAddr; host <= toAddr; ++host)
                 {
-                    string address = baseAddress + index;
+                    string address = baseAddress + host;
                     IPEndPoint ep = new IPEndPoint(IPAddress.Parse(address), port2);
                     udpClient.Send(probe, probe.Length, ep);
                     if (this.delayMiliSec > 0)

@@ -15,9 +15,9 @@ namespace PSVCore.Printing
             get { return _intervalSeconds; }
             set 
             {
-                bool flag = _intervalSeconds == 0 && value > 0;
+                bool starting = _intervalSeconds == 0 && value > 0;
                 _intervalSeconds = value;
-                if(flag)
+                if(starting)
                     StartMonitoring(); // if it wasnt running, start now
             }
         }

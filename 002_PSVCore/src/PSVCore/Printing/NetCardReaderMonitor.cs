@@ -44,10 +44,10 @@ namespace PSVCore.Printing
                     StringBuilder sbLine = new StringBuilder();
                     while (active)
                     {
-                        int num = _socket.Receive(buffer);
-                        if (num <= 0)
+                        int count = _socket.Receive(buffer);
+                        if (count <= 0)
                             throw new ApplicationException("Remote host closed connection");
-                        foreach (char c in Encoding.ASCII.GetString(buffer, 0, num))
+                        foreach (char c in Encoding.ASCII.GetString(buffer, 0, count))
                         {
                             if (c == '\r' || c == '\n')
                             {
