@@ -29,7 +29,7 @@ namespace PSVCore.Printing
             if (!subnet.EndsWith("."))
                 subnet += ".";
             
-            w(string.Concat(new object[] { "Find ", AuthDevice.Name(type), " from: ", subnet, fromAddr, " to: ", subnet, toAddr, " delay msec: ", this.delayMiliSec }));
+            w("Find " + AuthDevice.Name(type) + " from: " + subnet + fromAddr + " to: " + subnet + toAddr + " delay msec: " + this.delayMiliSec);
             this.AddressFoundEvent += addrFoundDelegate;
 
             // Card readers do not listen on TCP and are found by UDP broadcast-style probes
