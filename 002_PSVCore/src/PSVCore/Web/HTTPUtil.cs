@@ -32,7 +32,7 @@ namespace PSVCore.Web
         public static string PostDataBytes(string sUrl, string sContentType, byte[] data, int? iTimeoutSeconds, NameValueCollection headers, HttpProxyConfig proxyConfig)
         {
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(sUrl);
-            webRequest.Proxy = proxyConfig.Enabled ? new WebProxy(proxyConfig.Address, (int)proxyConfig.Port) : null;
+            webRequest.Proxy = proxyConfig.Enabled ? new WebProxy(proxyConfig.Address, proxyConfig.Port) : null;
             webRequest.Method = "POST";
             webRequest.ContentLength = data.Length;
             webRequest.ContentType = sContentType;
@@ -66,7 +66,7 @@ namespace PSVCore.Web
 
                 // When the proxy is disabled, Proxy is set to null so the request goes direct and
                 // ignores any system default proxy.
-                webRequest.Proxy = proxyConfig.Enabled ? new WebProxy(proxyConfig.Address, (int)proxyConfig.Port) : null;
+                webRequest.Proxy = proxyConfig.Enabled ? new WebProxy(proxyConfig.Address, proxyConfig.Port) : null;
 
                 webRequest.Method="POST";
                 // ContentLength counts UTF-8 bytes, not characters; StreamWriter defaults to UTF-8

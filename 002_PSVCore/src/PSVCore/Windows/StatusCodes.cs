@@ -119,7 +119,7 @@ namespace PSVCore.Windows
                         // Adding a code only when none of its bits are already set keeps repeats
                         // from carrying into other bits, e.g. 0x10 twice stays 0x10 rather than
                         // 0x20.
-                        winCodes += ((winCodes & iWinCode) == 0) ? iWinCode : (uint)0;
+                        winCodes += ((winCodes & iWinCode) == 0) ? iWinCode : 0;
                     }
                 }
             }
