@@ -528,7 +528,6 @@ namespace Infragistics.UltraChart.Render
 							break;
 						case EpochType.DrawShadow:
                         {
-							// BR05980 
 							// This code draws the shadow into the chart at the appropriete time.
 							// This previously was rendering directly to the bitmap at the end of
 							// the output process, but this ended up covering the chart at certain
@@ -571,7 +570,6 @@ namespace Infragistics.UltraChart.Render
 				}
 
 			}
-            // BR05980 
 			// This entire if block wraps up any 3d content that has been drawn
 			// that has not yet been downloaded to the device context and desplayed
 			// into the resultant draw surface.
