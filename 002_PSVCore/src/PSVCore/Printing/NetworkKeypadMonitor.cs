@@ -85,19 +85,19 @@ namespace PSVCore.Printing
                     }
                     else
                     {
-                        StringBuilder stringBuilder = new StringBuilder();
-                        for (int index = 0; index < KeyPadDisplayRows; index++)
+                        StringBuilder display = new StringBuilder();
+                        for (int row = 0; row < KeyPadDisplayRows; row++)
                         {
-                            if (index < sArray.Length && sArray[index] != null)
+                            if (row < sArray.Length && sArray[row] != null)
                             {
-                                stringBuilder.Append(sArray[index].Substring(0, Math.Min(sArray[index].Length, KeyPadDisplayCharsPerRow)));
+                                display.Append(sArray[row].Substring(0, Math.Min(sArray[row].Length, KeyPadDisplayCharsPerRow)));
                             }
-                            if (stringBuilder.Length < (index + 1) * KeyPadDisplayCharsPerRow && index < KeyPadDisplayRows - 1)
+                            if (display.Length < (row + 1) * KeyPadDisplayCharsPerRow && row < KeyPadDisplayRows - 1)
                             {
-                                stringBuilder.Append(' ', (index + 1) * KeyPadDisplayCharsPerRow - stringBuilder.Length);
+                                display.Append(' ', (row + 1) * KeyPadDisplayCharsPerRow - display.Length);
                             }
                         }
-                        _promptBytes = GetMessageBytes(stringBuilder.ToString(), false, false);
+                        _promptBytes = GetMessageBytes(display.ToString(), false, false);
                     }
                 }
                 else
