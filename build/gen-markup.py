@@ -203,7 +203,6 @@ def main():
             continue   # not a page, or a base class of pages (PageBase, PageBase4, ConfigIPBase)
         stem = re.sub(r'(\.2)?(\.aspx|\.asmx)?\.cs$', '', os.path.basename(c['files'][0]))
         sub = os.path.dirname(c['files'][0])
-        sub = '' if sub == 'OBTAVEL' else sub
         ext = '.aspx' if k == 'page' else '.asmx'
         if name in ADDRESS:
             addrs = ADDRESS[name]
