@@ -80,7 +80,7 @@ namespace OBTAVEL.Common
                             // Replies from addresses that were never asked for are ignored.
                             if (dIpAddress2PSVPrinter.ContainsKey(sr.address))
                             {
-                                PrinterDetails pd = (PrinterDetails)dIpAddress2PSVPrinter[sr.address];
+                                PrinterDetails pd = dIpAddress2PSVPrinter[sr.address];
                                 pd.bResponded = true;
                                 if (pd.pr == null)
                                     pd.pr = new PrinterResponse(pd.p);

@@ -64,7 +64,7 @@ namespace OBTAVEL.Common
 			try
 			{
 				iCountRequests++;
-				if( bDebug ) wf((string)"<li>GetRequest " + address + " : " + community + " : " + oid + " , "+oid2+" , "+oid3+" , "+oid4);
+				if( bDebug ) wf("<li>GetRequest " + address + " : " + community + " : " + oid + " , "+oid2+" , "+oid3+" , "+oid4);
 				int iObjCount;
 				if( oid4 != null ) iObjCount = 4;
 				else if( oid3 != null ) iObjCount = 3;
@@ -124,7 +124,7 @@ namespace OBTAVEL.Common
 				int iActC = bAllData? 3034 : 3033;
 				iActionLogId = ActionLog.Insert( pdb.db, 0, 0, iActC, 1, "Started.");
 				int iCountRequests=0, iCountValValid=0, iCountNulls=0, iDictSize = 0, iResponses=0, iRetries=0;
-				wf((string)"<h3>" + s("Collecting_Status")+"</h3>");
+				wf("<h3>" + s("Collecting_Status")+"</h3>");
 				dOid2Keys = new Dictionary<string, Dictionary<int, KeyElement>>();
 				StringBuilder sb = new StringBuilder();
 				OBTAVELPrinter p;
@@ -137,7 +137,7 @@ namespace OBTAVEL.Common
 				if( bShowDetails ) wf("<p>"+sb.ToString()+"</p>");
 				PrepareRequests( lKE, bTrySubKeys, dAddress2PrinterData );
 
-				if( bAllData ) wf((string)"<h3>" + s("Collecting_Data")+"</h3>");
+				if( bAllData ) wf("<h3>" + s("Collecting_Data")+"</h3>");
 
 				SNMPOutput output = new SNMPOutput( new ResponseWriteDelegate( this.wf ), new ResponseFlushDelegate( this.flush ) );
 
@@ -300,7 +300,7 @@ namespace OBTAVEL.Common
 				KeyElement ke = pd.lKeys[ pd.iIndex ];
 				pd.iIndex++;
 				if( bDebug )
-					w( (string)"<br/> Address: "+pd.p.Address
+					w( "<br/> Address: "+pd.p.Address
 						+" iIndex: "+pd.iIndex
 						+" Total Keys: "+pd.lKeys.Count
 						+" iRetry: "+pd.iRetry
@@ -505,7 +505,7 @@ namespace OBTAVEL.Common
 		private IEnumerable<OBTAVELPrinter> RespondedPrintersForUsageReport(Dictionary<string, PrinterData> dAddress2PrinterData)
 		{
 			int iCountResponded = 0, iCountVal = 0;
-			wf((string)"<br>" + s("Collecting_Usage_Report_") + "<br>");
+			wf("<br>" + s("Collecting_Usage_Report_") + "<br>");
 			foreach( PrinterData pd in dAddress2PrinterData.Values )
 			{
 				if( pd.responded )

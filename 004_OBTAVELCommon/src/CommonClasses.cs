@@ -707,7 +707,7 @@ namespace OBTAVEL.Common
             {
                 // Subnets pointing to deleted groups are moved back to group 0 in the database
                 // before they are read.
-                pdb.DotSql.Update.Tbl("subnet").Set.Fld("P_ID").EQ.Val((object)0).Where.Fld("P_ID").In.LP.Select.Fld("P_ID").From.Fld("Printer").Where.Fld("Type").EQ.Val((object)OBTAVELPrinter.iTypeGroup).And.Fld("Status").EQ.Val((object)OBTAVELPrinter.iStatusDeleted).RP.Exec();
+                pdb.DotSql.Update.Tbl("subnet").Set.Fld("P_ID").EQ.Val(0).Where.Fld("P_ID").In.LP.Select.Fld("P_ID").From.Fld("Printer").Where.Fld("Type").EQ.Val(OBTAVELPrinter.iTypeGroup).And.Fld("Status").EQ.Val(OBTAVELPrinter.iStatusDeleted).RP.Exec();
 
                 dSubnets = new Dictionary<int, OBTAVELSubnet>();
                 ObtavelDatabase pdb1 = pdb;
@@ -716,14 +716,14 @@ namespace OBTAVEL.Common
                 while (pdb.Read())
                 {
                     OBTAVELSubnet s = new OBTAVELSubnet();
-                    s.iSubnetID = (int)pdb.ReadInt0("ID");
+                    s.iSubnetID = pdb.ReadInt0("ID");
                     s.sName = pdb.ReadStrE("name");
                     s.sProtocol = pdb.ReadStrE("protocol");
                     s.sAddress = pdb.ReadStrE("address");
                     s.sMask = pdb.ReadStrE("mask");
                     s.sAddress2 = pdb.ReadStrE("address2");
                     s.sSegment = pdb.ReadStrE("segment");
-                    s.iGroupID = (int)pdb.ReadInt0("P_ID");
+                    s.iGroupID = pdb.ReadInt0("P_ID");
                     s.dtLastDiscovery = pdb.ReadDt("LastDiscovery");
 
                     dSubnets[s.iSubnetID] = s;

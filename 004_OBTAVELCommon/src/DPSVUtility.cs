@@ -226,7 +226,7 @@ namespace OBTAVEL.Common
 			{
 				Data = null;
 				WSProxy = null ;
-				pdb.PopulateActionLog((int) SiteID, SC_ID, Convert.ToInt32(Type), LogSuccess, Msg) ;								
+				pdb.PopulateActionLog(SiteID, SC_ID, Convert.ToInt32(Type), LogSuccess, Msg) ;								
 			} 
 			return Msg ;
 		}

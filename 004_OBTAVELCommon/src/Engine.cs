@@ -742,7 +742,7 @@ namespace OBTAVEL.Common
         {
             IFormatProvider provider = new CultureInfo(CultureInfo.CurrentCulture.Name, true);
             DateTime now = DateTime.Now;
-            return now.AddDays((double)iDays).ToString("d", provider);
+            return now.AddDays(iDays).ToString("d", provider);
         }
 
         public static string GetDateS()

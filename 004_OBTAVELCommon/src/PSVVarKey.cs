@@ -255,10 +255,10 @@ namespace OBTAVEL.Common
                 {
                     if (ke.iType == 7)
                     {
-                        if (string.Compare(name, PsvConfig.datadict.GetStringName((int)ke.iKey, 11),
+                        if (string.Compare(name, PsvConfig.datadict.GetStringName(ke.iKey, 11),
                                             true) == 0)
                         {
-                            return (int)ke.iKey;
+                            return ke.iKey;
                         }
                     }
                 }

@@ -565,7 +565,7 @@ namespace OBTAVEL.Common {
             const int ITEM_ID = 3251;
             KeyElement ke = PsvConfig.datadict.GetKey(ITEM_ID);
 
-            int iLanguageID = (int)PsvConfig.GetLanguageId();
+            int iLanguageID = PsvConfig.GetLanguageId();
             foreach (KeyElement subKey in ke.alSubkeys) {
                 // Only subkeys of type 7 are predefined user attributes.
                 if (subKey.iType == 7) {

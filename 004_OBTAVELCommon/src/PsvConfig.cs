@@ -719,7 +719,7 @@ namespace OBTAVEL.Common
             if (int.TryParse(langID, out id))
                 _DefaultLanguageId = id;
             else
-                _DefaultLanguageId = (int)Language.DEFAULT_ID;
+                _DefaultLanguageId = Language.DEFAULT_ID;
 
             // load data disctionary
             if (_DataDict == null)
@@ -729,7 +729,7 @@ namespace OBTAVEL.Common
                 dataDict.LoadLanguages(TargetDirectory + @"\data\Languages.xml");
                 // The strings file for the default language is loaded only when it differs from
                 // Language.DEFAULT_ID, because the base dictionary already covers that one.
-                if (_DefaultLanguageId.Value != (int)Language.DEFAULT_ID)
+                if (_DefaultLanguageId.Value != Language.DEFAULT_ID)
                     dataDict.LoadStrings(TargetDirectory + @"\Data\Strings" + _DefaultLanguageId.Value + ".xml", _DefaultLanguageId.Value);
                 _DataDict = dataDict;
             }

@@ -209,7 +209,7 @@ namespace OBTAVEL.Common.Accounting
 
             foreach (int iKey in lstKeysForDataCollection)
             {
-                strOID = ObtavelConfig.datadict.GetSnmpString((int)iKey);
+                strOID = ObtavelConfig.datadict.GetSnmpString(iKey);
 
                 if (!string.IsNullOrEmpty(strOID))
                 {

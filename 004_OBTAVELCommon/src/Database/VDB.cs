@@ -36,12 +36,12 @@ namespace OBTAVEL.Common.Database
       else
       {
         if (flag)
-          Vdb.Update(pdb, "VVI", id, key, (object) val, ts);
+          Vdb.Update(pdb, "VVI", id, key, val, ts);
         else
-          Vdb.Insert(pdb, "VVI", id, key, (object) val, ts);
+          Vdb.Insert(pdb, "VVI", id, key, val, ts);
         // Log rows are keyed on ID, Key and TS, so two changes to one key with the same second
         // would clash.
-        Vdb.Insert(pdb, "VLI", id, key, (object) val, ts);
+        Vdb.Insert(pdb, "VLI", id, key, val, ts);
       }
     }
 

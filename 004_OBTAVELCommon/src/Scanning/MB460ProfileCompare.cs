@@ -76,7 +76,7 @@ namespace OBTAVEL.Common.Scanning
             int intOldPort = -1;
             // 445 is taken as the device port when none can be read.
             if (!Int32.TryParse(strOldPort, out intOldPort))
-                intOldPort = (int)445;
+                intOldPort = 445;
             if (intNewPort != intOldPort)
             {
                 dicDifferences["WLSPROFILEPORT"] = intNewPort.ToString();

@@ -100,7 +100,7 @@ namespace OBTAVEL.Common.Scanning
             // A missing or non-numeric device port is treated as 445, so a profile port of 445 is
             // then not written.
             if (!Int32.TryParse(strOldPort, out intOldPort))
-                intOldPort = (int)445;
+                intOldPort = 445;
             if (intNewPort != intOldPort)
             {
                 dicDifferences["WLSPROFILEPORT"] = intNewPort.ToString();

@@ -21,7 +21,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess
             if (TSStart == -1)
                 return null;
 
-            TSStart += ((string)"&nbsp;").Length;
+            TSStart += "&nbsp;".Length;
 
             int TSEnd = html.IndexOf('<', TSStart);
 
@@ -41,7 +41,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess
             if (FPStart == -1)
                 return null;
 
-            FPStart += ((string)"<A href= '").Length;
+            FPStart += "<A href= '".Length;
 
             int FPEnd = html.IndexOf("'", FPStart);
 

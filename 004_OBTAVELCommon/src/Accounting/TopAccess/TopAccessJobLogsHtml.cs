@@ -493,7 +493,7 @@ namespace OBTAVEL.Common.Accounting.TopAccess
                 {
                     if (m_dtPrint != null)
                     {
-                       return PrintLog.dtStart.AddSeconds((double)(int)this.m_dtPrint);
+                       return PrintLog.dtStart.AddSeconds((int)this.m_dtPrint);
                     }
                     return null;
                 }

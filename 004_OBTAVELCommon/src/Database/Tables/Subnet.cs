@@ -32,24 +32,24 @@ namespace OBTAVEL.Common.Database.Tables
         if (!string.IsNullOrEmpty(address2))
           objArray = new object[8]
           {
-            (object) "ID",
-            (object) nextID,
-            (object) "protocol",
-            (object) protocol,
-            (object) "Address",
-            (object) address,
-            (object) "Address2",
-            (object) address2
+            "ID",
+            nextID,
+            "protocol",
+            protocol,
+            "Address",
+            address,
+            "Address2",
+            address2
           };
         else
           objArray = new object[6]
           {
-            (object) "ID",
-            (object) nextID,
-            (object) "protocol",
-            (object) protocol,
-            (object) "Address",
-            (object) address
+            "ID",
+            nextID,
+            "protocol",
+            protocol,
+            "Address",
+            address
           };
         pdb.Insert("Subnet", objArray).Exec();
         return nextID;
