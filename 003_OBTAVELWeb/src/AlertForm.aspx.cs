@@ -370,11 +370,11 @@ namespace OBTAVEL.Web
                         sE_ID = pdb.db.ReadStrE("Key");
 
                         iReadType = Convert.ToInt16(pdb.db.ReadInt0("Type"));
-                        if (iReadType == (short)0 & sE_ID != "287")
+                        if (iReadType == 0 & sE_ID != "287")
                             s5 = this.StringName(Convert.ToInt32(sE_ID));
                         else
                             s5 = pdb.db.ReadStrE("Name");
-                        if (iReadType == (short)1)
+                        if (iReadType == 1)
                         {
                             s5 = s3 + ": " + s5;
                         }
@@ -443,7 +443,7 @@ namespace OBTAVEL.Web
                         s5 = pdb.db.ReadStrE("Name");
                         iCurrUserType = Convert.ToInt16(pdb.db.ReadInt0("Type"));
                         sEmail = pdb.db.ReadStrE("Email");
-                        if (iCurrUserType == (short)1)
+                        if (iCurrUserType == 1)
                         {
                             s5 = s3 + ": " + s5;
                         }

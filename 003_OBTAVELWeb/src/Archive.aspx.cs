@@ -94,7 +94,7 @@ namespace OBTAVEL.Web {
 			String fn = q("fn") ;
 			w("<p>View Archive<br>(Year-Month): ");
 			w("<select name='fn'>");
-			foreach (String a in ((SortedDictionary<String, FileInfo>)afs).Keys) {
+			foreach (String a in afs.Keys) {
 				w("<option value='"+a+"'"+(a==fn?" selected":null)+">"+a.Replace("PSV_VL_","")+"</option>");
 			}
 			w("</select>");
@@ -125,7 +125,7 @@ namespace OBTAVEL.Web {
 		void ListArchiveFiles() {
 			w("<hr>Archive files:<ul>");
 			var afs = new ArchiveFiles(PsvConfig.ArchiveFolder);
-			foreach (var fi in ((SortedDictionary<String, FileInfo>)afs).Values) {
+			foreach (var fi in afs.Values) {
 				String n = afs.CleanName(fi.Name);
 				w("<li>"+n+" : "+fi.Length+" bytes");
 			}

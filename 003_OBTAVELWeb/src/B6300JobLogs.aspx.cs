@@ -378,11 +378,11 @@ namespace OBTAVEL.Web
         {
             try
             {
-                bool oldEnable = (bool)PsvConfig.ReadBool(DDK._4641);
+                bool oldEnable = PsvConfig.ReadBool(DDK._4641);
                 bool newEnable = chkEnableJobLogs.Checked;
                 PsvConfig.SaveBool(DDK._4641, newEnable ? newEnable.ToString() : string.Empty);
 
-                bool old1145LogEnable = (bool)PsvConfig.ReadBool(DDK._4710);
+                bool old1145LogEnable = PsvConfig.ReadBool(DDK._4710);
                 bool new1145LogEnable = Chk1145LogEnable.Checked;
                 PsvConfig.SaveBool(DDK._4710, new1145LogEnable ? new1145LogEnable.ToString() : string.Empty);
 

@@ -221,14 +221,14 @@ public class DataCollect : PageBase4
             IpcMessageResponse response = IpcMessageResponse.Default;
             if (start)
             {
-                response = IpcSender.SendMessage("PSVEngine", "StartDataCollect", null, null, TimeSpan.FromSeconds((double)10));
+                response = IpcSender.SendMessage("PSVEngine", "StartDataCollect", null, null, TimeSpan.FromSeconds(10));
             }
 
             if (response.Status == "OK")
             {
                 // Engine test was good.
                 wf("<p>" + s("Querying_Data_Collection_Status") + "...<br>");
-                response = IpcSender.SendMessage("PSVEngine", "CheckDataCollectStatus", null, null, TimeSpan.FromSeconds((double)10));
+                response = IpcSender.SendMessage("PSVEngine", "CheckDataCollectStatus", null, null, TimeSpan.FromSeconds(10));
                 if (response.Status == "OK")
                 {
                     DateTime lastTaskCompletion = DateTime.Parse(response.Message[0]);
@@ -298,7 +298,7 @@ public class DataCollect : PageBase4
     private void ShowPingingStatus()
     {
         w("<h3><a href='PStatus.aspx'>" + StringName(DDK.PingingStatusInformation) + "</a></h3>");
-        IpcMessageResponse response = IpcSender.SendMessage("PSVEngine", "PingingStatus", null, null, TimeSpan.FromSeconds((double)30)); ;
+        IpcMessageResponse response = IpcSender.SendMessage("PSVEngine", "PingingStatus", null, null, TimeSpan.FromSeconds(30)); ;
         if (response.Status == "OK")
         {
             w(response.Message[0]);

@@ -114,7 +114,7 @@ namespace OBTAVEL.Web
                 return; //no point to populate all the sites
             }
             cboSites.Items.Add(new ListItem(StringName((DDK)1881), "0"));
-            using (PsvDatabase db = (PsvDatabase)EditionOption.Current.GetPsvDatabase())
+            using (PsvDatabase db = EditionOption.Current.GetPsvDatabase())
             {
 
                 db.DotSql.Select.All.From.Tbl(DAMK.RemoteSite.en).GetReader();
@@ -262,7 +262,7 @@ namespace OBTAVEL.Web
             }
             else
             {
-                dotSql.And.LP.Fld(DAMK.DirUser.RS_ID).Is.Null.Or.Fld(DAMK.DirUser.RS_ID).EQ.Val((int)0).RP.AddSql("");
+                dotSql.And.LP.Fld(DAMK.DirUser.RS_ID).Is.Null.Or.Fld(DAMK.DirUser.RS_ID).EQ.Val(0).RP.AddSql("");
             }
 
             dotSql.Fill(ds);

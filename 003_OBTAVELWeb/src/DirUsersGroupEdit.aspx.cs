@@ -47,7 +47,7 @@ namespace OBTAVEL.Web
             int largestAccountNum = 0; // will track the largest value
             List<int> listMissingAccountNums = new List<int>();
 
-            using (PsvDatabase db = (PsvDatabase)EditionOption.NewPsvDatabase())
+            using (PsvDatabase db = EditionOption.NewPsvDatabase())
             {
                 // print the table
 

@@ -456,7 +456,7 @@ namespace OBTAVEL.Web
 
                     if (oPrinterCond.MoveNext())
                     {
-                        var kPrinterDetails = (OBTAVEL.DataDict.KeyElement)oPrinterCond.Current;
+                        var kPrinterDetails = oPrinterCond.Current;
                         if (kPrinterDetails.iType == 7)
                         {
                             w("&nbsp;&nbsp;&nbsp;&nbsp;<input type='checkbox' name='key' value='" + kPrinterDetails.iKey + "'");
@@ -477,7 +477,7 @@ namespace OBTAVEL.Web
                         }
                         else
                         {
-                            var VarKeyName = (KeyValuePair<int, string>)oVarKeys.Current;
+                            var VarKeyName = oVarKeys.Current;
                             w("&nbsp;&nbsp;&nbsp;&nbsp;<input type='checkbox' onClick='javascript: document.all.chkAll.checked=false'  name='key' value='" + VarKeyName.Key + "'");
                             if (lstProperties.Contains(VarKeyName.Key))
                                 w(" checked");

@@ -28,7 +28,7 @@ private Dictionary<string, string[]> dMatchModels;
 
 protected void Page_Load(object sender, EventArgs e)
 {
-	if (!bShowMenuItem((int)MenuItems.Supply_Order_1884)) return;
+	if (!bShowMenuItem(MenuItems.Supply_Order_1884)) return;
 
 	string sValue=null, sSKU=null;
 	int iQTY=0, cnt=0;
@@ -421,11 +421,11 @@ private void ShowMenu(bool bIsAdmin, string sXmlUrl)
 private void ShowPageHeader()
 {
 	string sIcon="", sTitle="" , sTopic="";
-	GetString1((int)MenuItems.Supply_Order_1884,9,ref sIcon, ref sTopic);
+	GetString1(MenuItems.Supply_Order_1884,9,ref sIcon, ref sTopic);
 	
 	sIcon = string.Format("icons/{0}", "supplies.gif");
 	
-	GetString((int)MenuItems.Supply_Order_1884,ref sTitle, ref sTopic);
+	GetString(MenuItems.Supply_Order_1884,ref sTitle, ref sTopic);
 	
 	if(mode=="customizeForm") sTitle = sTitle + " > " + StringName(MenuItems.Supply_Message_2548);
 	if(mode=="configForm") sTitle = sTitle + " > " + StringName(MenuItems.Supply_Source_2551);

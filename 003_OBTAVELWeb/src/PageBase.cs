@@ -761,7 +761,7 @@ namespace OBTAVEL.Web
             int lreturn = 0;
             ret = "Windows-1252";
 
-            lreturn = GetLanguage((int)iLanguageId, ref lName, ref lType, ref lShortName, ref lcharset);
+            lreturn = GetLanguage(iLanguageId, ref lName, ref lType, ref lShortName, ref lcharset);
             if (lreturn == 1)
             {
                 return lcharset;

@@ -69,7 +69,7 @@ namespace OBTAVEL.Web
                     sPWfound = DB.db.ReadStrE("Name");
                     DB.db.CloseReader();
                 }
-                ShowPageHeader((int)MenuItems.Web_Change_Pass_1079);
+                ShowPageHeader(MenuItems.Web_Change_Pass_1079);
 
 	            w("<form action='PasswordForm.aspx'>");
                 w("<table cellspacing='10'>");
@@ -119,16 +119,16 @@ namespace OBTAVEL.Web
                 sOldPass= Common.Engine.GetEncodedString(sOldPass);
 
                 if((sNewPass == "")){
-                    ShowErrorPage((int)MenuItems.Web_User_Blank_Error_126_1248);
+                    ShowErrorPage(MenuItems.Web_User_Blank_Error_126_1248);
                     return;
                 }
 
                 if ((sNewPass??"").Length < 6){
-                    ShowErrorPage((int)MenuItems.ErrorIssues_Error_MsgBox_Text7_1249);
+                    ShowErrorPage(MenuItems.ErrorIssues_Error_MsgBox_Text7_1249);
                     return;
                 }
                 if(sNewPass != sConPass){
-                    ShowErrorPage((int)MenuItems.ErrorIssues_Error_MsgBox_Text8_1250);
+                    ShowErrorPage(MenuItems.ErrorIssues_Error_MsgBox_Text8_1250);
                     return;
                 }
                 sNewPass= Common.Engine.GetEncodedString(sNewPass);
@@ -138,7 +138,7 @@ namespace OBTAVEL.Web
                     sql = "SELECT * FROM [User] WHERE U_ID = " + Convert.ToInt64(iU_ID);
                     DB.db.GetReader(sql);
                     if ((!DB.db.Read())) {
-                        ShowErrorPage((int)MenuItems.UserID_201_1230);
+                        ShowErrorPage(MenuItems.UserID_201_1230);
                         DB.db.CloseReader();
                         return;
                     }
@@ -146,12 +146,12 @@ namespace OBTAVEL.Web
                     sPWfound = DB.db.ReadStrE("Password");
                     iStatus = DB.db.ReadInt0("Status");
                     if (iStatus != 0){
-                        ShowErrorPage((int)MenuItems.Web_Account_Error_222_1251);
+                        ShowErrorPage(MenuItems.Web_Account_Error_222_1251);
                         DB.db.CloseReader();
                         return;
                     }
                     if(sOldPass != sPWfound){
-                        ShowErrorPage((int)MenuItems.Error_IP_Config_Error_287_1252);
+                        ShowErrorPage(MenuItems.Error_IP_Config_Error_287_1252);
                         DB.db.CloseReader();
                         return;
                     }

@@ -141,7 +141,7 @@ namespace OBTAVEL.Web
                 Value = cookievalue
             };
             HttpContext.Current.Response.Cookies.Add(cookie);
-            HttpContext.Current.Response.Cookies[cookiename].Expires = DateTime.Now.AddDays((double) iDaysToExpire);
+            HttpContext.Current.Response.Cookies[cookiename].Expires = DateTime.Now.AddDays(iDaysToExpire);
         }
 
         private void TestPicture()
@@ -321,7 +321,7 @@ namespace OBTAVEL.Web
                                     }
                                     this.RefreshKey(key);
                                     this.GetSnmpData();
-                                    TimeSpan span = (TimeSpan) (DateTime.Now - now);
+                                    TimeSpan span = DateTime.Now - now;
                                     this.wf(" " + this.StringName(DDK.VA_Requested) + ": " + this.snmpu.lOidsQueue.Count + " " + this.StringName(DDK.VA_ValuesIn) + " " + span.TotalSeconds + " " + this.StringName(DDK.VA_Seconds) + ".");
                                     if (this.sMode == "printer")
                                     {
@@ -352,7 +352,7 @@ namespace OBTAVEL.Web
                                         this.RefreshStatus();
                                         this.RefreshCapabilities();
                                         this.GetSnmpData();
-                                        TimeSpan span2 = (TimeSpan) (DateTime.Now - start);
+                                        TimeSpan span2 = DateTime.Now - start;
                                         this.wf(" " + this.StringName(DDK.VA_Requested) + ": " + this.snmpu.lOidsQueue.Count + " " + this.StringName(DDK.VA_ValuesIn) + " " + span2.TotalSeconds + " " + this.StringName(DDK.VA_Seconds) + ".");
                                         this.p.attr.dtRefreshedProperties = start;
                                     }

@@ -44,7 +44,7 @@ namespace OBTAVEL.Web
         XmlElement addxe(XmlElement xe, string sName)
         {
             XmlElement xearg1 = xd.CreateElement(sName);
-            xe.AppendChild((XmlNode)xearg1);
+            xe.AppendChild(xearg1);
             return xearg1;
         }
         /// <summary>
@@ -54,7 +54,7 @@ namespace OBTAVEL.Web
         {
             XmlElement xearg1 = xd.CreateElement(sName);
             xearg1.InnerText = sValue;
-            xe.AppendChild((XmlNode)xearg1);
+            xe.AppendChild(xearg1);
         }
         protected void Page_Load(object sender, System.EventArgs e)
         {

@@ -352,7 +352,7 @@ namespace OBTAVEL.Web
 				if (value.HasValue)
 				{
 					countData++;
-					double val = (double)value.Value;
+					double val = value.Value;
 					sum += val;
 					sumSquares += val * val;
 				}

@@ -511,7 +511,7 @@ namespace OBTAVEL.Web
         }
         void wScheduleButton()
         {
-            wButtonLink2("Schedule.aspx?type=" + 4731, SN((DDK)DD.Scheduling_CMD_AddItem));
+            wButtonLink2("Schedule.aspx?type=" + 4731, SN(DD.Scheduling_CMD_AddItem));
         }
         void wLogsButton()
         {

@@ -125,17 +125,17 @@ namespace OBTAVEL.Web
 					{
 						if (password == "")
 						{
-							ShowErrorPage((int)MenuItems.Web_User_Blank_Error_126_1248);
+							ShowErrorPage(MenuItems.Web_User_Blank_Error_126_1248);
 							return;
 						}
 						if (password.Length < 6)
 						{
-							ShowErrorPage((int)MenuItems.ErrorIssues_Error_MsgBox_Text7_1249);
+							ShowErrorPage(MenuItems.ErrorIssues_Error_MsgBox_Text7_1249);
 							return;
 						}
 						if (password != RequestStr("ConPass"))
 						{
-							ShowErrorPage((int)MenuItems.ErrorIssues_Error_MsgBox_Text8_1250);
+							ShowErrorPage(MenuItems.ErrorIssues_Error_MsgBox_Text8_1250);
 							return;
 						}
 					}

@@ -62,13 +62,13 @@ namespace OBTAVEL.Web
                 {
                     DateTime dt2 = DateTime.Now;
 
-                    while (((ASNMP)aSNMP).qSnmpResponses.Count > 0)
+                    while (aSNMP.qSnmpResponses.Count > 0)
                     {
                         if (!Response.IsClientConnected)
                             return;
 
                         iTimoutCount = 0;
-                        SnmpResponse sr = (SnmpResponse)((ASNMP)aSNMP).qSnmpResponses.Dequeue();
+                        SnmpResponse sr = (SnmpResponse)aSNMP.qSnmpResponses.Dequeue();
 
                         if (dAddress2PrinterData.ContainsKey(sr.address))
                         {
@@ -138,7 +138,7 @@ namespace OBTAVEL.Web
                 {
                     if (!pd.responded)
                     {
-                        ((ASNMP)aSNMP).Snmp1GetRequest(pd.p.Address, pd.p.GetCommunity(), "1.3.6.1.4.1.2001.1.1.1.1.2.20.0");
+                        aSNMP.Snmp1GetRequest(pd.p.Address, pd.p.GetCommunity(), "1.3.6.1.4.1.2001.1.1.1.1.2.20.0");
                         //send VELROTRO generic request to see if the printer responds
                     }
                     else
@@ -347,7 +347,7 @@ namespace OBTAVEL.Web
             if (dOid2Keys.ContainsKey(soid))
             {
                 string sName;
-                foreach (int iKey in ((Dictionary<int, KeyElement>)dOid2Keys[soid]).Keys)
+                foreach (int iKey in dOid2Keys[soid].Keys)
                 {
                     sName = PsvConfig.StringName(iKey, 11);
                     if (String.IsNullOrEmpty(sName))
@@ -373,11 +373,11 @@ namespace OBTAVEL.Web
 
                     if (oid.StartsWith("1.3.6.1.2.1.43.16.5.1.2.1."))
                     {
-                        ((ASNMP)aSNMP).Snmp1GetNextRequest(pd.p.Address, pd.p.GetCommunity(), "1.3.6.1.2.1.43.16.5.1.2.1.");
+                        aSNMP.Snmp1GetNextRequest(pd.p.Address, pd.p.GetCommunity(), "1.3.6.1.2.1.43.16.5.1.2.1.");
                     }
                     else
                     {
-                        ((ASNMP)aSNMP).Snmp1GetRequest(pd.p.Address, pd.p.GetCommunity(), oid);
+                        aSNMP.Snmp1GetRequest(pd.p.Address, pd.p.GetCommunity(), oid);
                     }
 
                     bNewOid = true;
@@ -420,7 +420,7 @@ namespace OBTAVEL.Web
                     else if ((dNow - dLatestTime).TotalSeconds > PsvConfig.RetryInterval)
                     {
                         pd.dOid2Retry[oidRetry] = dNow;
-                        ((ASNMP)aSNMP).Snmp1GetRequest(pd.p.Address, pd.p.GetCommunity(), oidRetry);
+                        aSNMP.Snmp1GetRequest(pd.p.Address, pd.p.GetCommunity(), oidRetry);
                     }
                 }
 
@@ -437,7 +437,7 @@ namespace OBTAVEL.Web
             if (!dOid2Keys.ContainsKey(oid))
                 return true;
 
-            foreach (int iKey in ((Dictionary<int, KeyElement>)dOid2Keys[oid]).Keys)
+            foreach (int iKey in dOid2Keys[oid].Keys)
             {
                 if (PsvConfig.datadict.Key2ParentKey.ContainsKey(iKey))
                 {
@@ -476,7 +476,7 @@ namespace OBTAVEL.Web
 
             pd.sOidStarted = "1.3.6.1.2.1.43.16.5.1.2.1.";
 
-            ((ASNMP)aSNMP).Snmp1GetNextRequest(pd.p.Address, pd.p.GetCommunity(), sd.oid);
+            aSNMP.Snmp1GetNextRequest(pd.p.Address, pd.p.GetCommunity(), sd.oid);
         }
 
         private void SaveGetNext(PsvDatabase pdb2, DateTime dt2, PrinterData pd, bool bShowOIDValue)
@@ -534,7 +534,7 @@ namespace OBTAVEL.Web
                 int iCapKey0;
                 bool bChanged;
 
-                foreach (int iKey0 in ((Dictionary<int, KeyElement>)dOid2Keys[oid]).Keys)
+                foreach (int iKey0 in dOid2Keys[oid].Keys)
                 {
                     bIsMaxCapKey = PSVPrinter.MaxKey2CapabilityKey.ContainsKey(iKey0);
                     iCapKey0 = (bIsMaxCapKey || !PsvConfig.datadict.Key2ParentKey.ContainsKey(iKey0))
@@ -683,7 +683,7 @@ namespace OBTAVEL.Web
             Dictionary<int, KeyElement> keys;
             if (dOid2Keys.ContainsKey(ke.sOID))
             {
-                keys = (Dictionary<int, KeyElement>)dOid2Keys[ke.sOID];
+                keys = dOid2Keys[ke.sOID];
             }
             else
             {
@@ -702,7 +702,7 @@ namespace OBTAVEL.Web
 
             foreach (PrinterData pd in dAddress2PrinterData.Values)
             {
-                ((ASNMP)aSNMP).Snmp1GetRequest(pd.p.Address, pd.p.GetCommunity(), oidPrtGeneralReset);
+                aSNMP.Snmp1GetRequest(pd.p.Address, pd.p.GetCommunity(), oidPrtGeneralReset);
             }
 
             int iStatusCapability = 124;
@@ -728,7 +728,7 @@ namespace OBTAVEL.Web
                 int maxKey = PSVPrinter.GetCapabilityMaxKey(key.iKey);
                 if (maxKey > 0)
                 {
-                    var key2 = (KeyElement)this.DataDict.GetKey(maxKey);
+                    var key2 = this.DataDict.GetKey(maxKey);
                     if (!string.IsNullOrEmpty(key2.sOID))
                     {
                         Oid2Keys(key2);
@@ -1512,9 +1512,9 @@ namespace OBTAVEL.Web
             }//try
             finally
             {
-                if (aSNMP != null && ((ASNMP)aSNMP).snmp1 != null)
+                if (aSNMP != null && aSNMP.snmp1 != null)
                 {
-                    ((IDisposable)((ASNMP)aSNMP).snmp1).Dispose();
+                    ((IDisposable)aSNMP.snmp1).Dispose();
                 }
                 if (snmp2 != null)
                 {
@@ -1742,7 +1742,7 @@ namespace OBTAVEL.Web
             bool bDiffMonoPage = false;
 
             int iRefreshInterval = PsvConfig.ReadInt(4623, 0);
-            TimeSpan ts = (TimeSpan)(DateTime.Now - PSVPrinter.dt0);
+            TimeSpan ts = DateTime.Now - PSVPrinter.dt0;
             int iMinutes = (int)ts.TotalMinutes - iRefreshInterval;
 
             int iAge;
