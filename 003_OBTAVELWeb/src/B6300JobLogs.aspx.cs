@@ -409,7 +409,7 @@ namespace OBTAVEL.Web
 
                 if (((newEnable != oldEnable && newEnable != false) || (new1145LogEnable != old1145LogEnable && new1145LogEnable != false)))
                 {
-                    Ipc2Engine(G.IPC_CMD_START_JALOG_COLLECT, null);
+                    Ipc2Engine(EngineCommand.IPC_CMD_START_JALOG_COLLECT, null);
                 }
             }
             catch (Exception ex)
@@ -588,13 +588,13 @@ namespace OBTAVEL.Web
                 IpcMessageResponse response = IpcMessageResponse.Default;
                 if (start)
                 {
-                    response = IpcSender.SendMessage(IPCName.PSVEngine, G.IPC_CMD_START_JALOG_COLLECT, null, null, TimeSpan.FromSeconds(30));
+                    response = IpcSender.SendMessage(IPCName.PSVEngine, EngineCommand.IPC_CMD_START_JALOG_COLLECT, null, null, TimeSpan.FromSeconds(30));
                 }
                 if (response != null && response.Status == IPCName.OK)
                 {
                     wfbr("<p>Querying Job Logs collection status from the PrintSuperVision Engine...");
                     wfbr("Current Time: " + DateTime.Now);
-                    response = IpcSender.SendMessage(IPCName.PSVEngine, G.IPC_CMD_CHECK_JALOG_COLLECT_STATUS, null, null, TimeSpan.FromSeconds(30));
+                    response = IpcSender.SendMessage(IPCName.PSVEngine, EngineCommand.IPC_CMD_CHECK_JALOG_COLLECT_STATUS, null, null, TimeSpan.FromSeconds(30));
                     if (response != null && response.Status == IPCName.OK)
                     {
                         DateTime lastCollect = DateTime.Parse(response.Message[0]);

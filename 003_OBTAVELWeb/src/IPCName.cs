@@ -13,7 +13,7 @@ namespace OBTAVEL.Web
     /// <summary>
     /// The engine's commands that the job-log pages send (DevJobLogs sends the same by their text).
     /// </summary>
-    public static class G
+    public static class EngineCommand
     {
         public const string IPC_CMD_START_JALOG_COLLECT = "StartJALogCollection";
         public const string IPC_CMD_CHECK_JALOG_COLLECT_STATUS = "CheckJALogCollectStatus";
