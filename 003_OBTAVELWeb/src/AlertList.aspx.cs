@@ -28,7 +28,7 @@ namespace OBTAVEL.Web
 			bool bAdmin = UserIsAdmin();
 			bool bShowAddress = OBTAVEL.Common.Engine.IsAddressColumnSelected();
 
-			string[] strIntervals = new string[] { StringName((PSVCore.DDK)1999), StringName((PSVCore.DDK)3696), StringName((PSVCore.DDK)1914), StringName((PSVCore.DDK)1829), StringName((PSVCore.DDK)1830), StringName((PSVCore.DDK)1831) };
+			string[] strIntervals = new string[] { StringName((PSVCore.DDK)1999), StringName((PSVCore.DDK)3696), StringName((PSVCore.DDK)1914), StringName((PSVCore.DDK)1829), StringName((PSVCore.DDK)1830), StringName(PSVCore.DDK.Monthly) };
 			int[] iIntervals = new int[] { 0, 5, 1, 2, 3, 4 };
 			
 			sPrinterID = RequestStr("P_ID");
@@ -47,7 +47,7 @@ namespace OBTAVEL.Web
 				}
 
 				w("<form><P>");
-				GetString((PSVCore.DDK)849, ref strTemp1, ref strTemp2);
+				GetString(PSVCore.DDK.Add_Alert, ref strTemp1, ref strTemp2);
 				if (UserIsAdmin())
 				{
 					if (!Email.IsEmailConfigured(pdb))
@@ -60,12 +60,12 @@ namespace OBTAVEL.Web
 
 				if (UserIsAdmin())
 				{
-					showButtonLink((PSVCore.DDK)3290);
-					showButtonLink((PSVCore.DDK)4628);
+					showButtonLink(PSVCore.DDK.Configure_Email_Page);
+					showButtonLink(PSVCore.DDK.Select_Properties_For_Email);
 					showButtonLink((PSVCore.DDK)853);
 					showButtonLink((PSVCore.DDK)3022);
 					showButtonLink((PSVCore.DDK)1080);
-					showButtonLink((PSVCore.DDK)3698);
+					showButtonLink(PSVCore.DDK.Process_Alerts_Now);
 					if (PsvConfig.UsageAlertsEnabled)
 					{
 						showButtonLink((PSVCore.DDK)3721);
@@ -104,24 +104,24 @@ namespace OBTAVEL.Web
 					// Column
 					if (iU_ID != "")
 					{
-						GetString((PSVCore.DDK)713, ref strTemp1, ref strTemp2);
+						GetString(PSVCore.DDK.Edit, ref strTemp1, ref strTemp2);
 						w("<th>" + strTemp1 + "</th>");
 					}
 					string printerStr = null, printerStr2 = null;
-					GetString((PSVCore.DDK)833, ref printerStr, ref printerStr2);
-					GetString((PSVCore.DDK)717, ref strTemp1, ref strTemp2);
+					GetString(PSVCore.DDK.Group, ref printerStr, ref printerStr2);
+					GetString(PSVCore.DDK.Printer, ref strTemp1, ref strTemp2);
 					w("<th>" + strTemp1 + "</th>");
 					GetString((PSVCore.DDK)850, ref strTemp1, ref strTemp2);
 					w("<th>" + strTemp1 + "</th>");
-					GetString((PSVCore.DDK)695, ref strTemp1, ref strTemp2);
+					GetString(PSVCore.DDK.Users, ref strTemp1, ref strTemp2);
 					if (PsvConfig.UsageAlertsEnabled)
 					{
-						strTemp2 = StringName((PSVCore.DDK)1376);
+						strTemp2 = StringName(PSVCore.DDK.Action);
 					}
 					w("<th>" + strTemp2 + "</th>");
-					w("<th>" + StringName((PSVCore.DDK)1204) + "</th>");
+					w("<th>" + StringName(PSVCore.DDK.Interval) + "</th>");
 					w("<th>" + StringName((PSVCore.DDK)1835) + "</th>");
-					w("<th>" + StringName((PSVCore.DDK)716) + "</th>");
+					w("<th>" + StringName(PSVCore.DDK.Status) + "</th>");
 					w("");
 
 					do
@@ -138,7 +138,7 @@ namespace OBTAVEL.Web
 						// printer
 						if (PID == 0)
 						{
-							AlertPrinter = StringName((PSVCore.DDK)473);	// any printer
+							AlertPrinter = StringName(PSVCore.DDK.All_Printers);	// any printer
 						}
 						else
 						{
@@ -322,7 +322,7 @@ namespace OBTAVEL.Web
 							{
 								if (PsvConfig.UsageAlertsEnabled)
 								{
-									w(StringName((PSVCore.DDK)1259) + ": ");
+									w(StringName(PSVCore.DDK.Email) + ": ");
 								}
 
 								if (AlertUserType == 0)
@@ -338,7 +338,7 @@ namespace OBTAVEL.Web
 							else if (alerttype == (int)AlertEventLog.AlertEventAlertType.RemoteSite)
 							{
 								string location = pdb.db.ReadStrN("Location");
-								w(StringName((PSVCore.DDK)2496) + ": " + location);
+								w(StringName(PSVCore.DDK.Run) + ": " + location);
 							}
 
 							w("");

@@ -202,7 +202,7 @@ namespace OBTAVEL.Web
  
             w("<p>" + s("Print_Device") + ": "); // Print Device
             wSelectPrinters(model);
-            wSubmit("cmdEditPrinter", SN((DDK)713) /* Edit */, "Edit properties of print device");
+            wSubmit("cmdEditPrinter", SN(DDK.Edit) /* Edit */, "Edit properties of print device");
             w("<p>" + s("Config_Form") + ": " + Modelx_HtmlSelect(modelx, true, null, model));
             string attrTitle = "Attributes are user edited named values stored in database.";
             w("<span title='" + attrTitle + "'>");

@@ -43,19 +43,19 @@ namespace OBTAVEL.Web
             {
                 FillPrinterList();
                 FillFileList();
-                chkSuccess.Text = StringName((DDK)3953);
-                chkFailure.Text = StringName((DDK)3954);
+                chkSuccess.Text = StringName(DDK.Success);
+                chkFailure.Text = StringName(DDK.Failure);
                 chkDisplayDeletedFileLogs.Text = s("Display_logs_deleted_files");
-                lblDate.Text = StringName((DDK)3948);
-                lblPageSize.Text = StringName((DDK)3949) + ":";
+                lblDate.Text = StringName(DDK.Time_range);
+                lblPageSize.Text = StringName(DDK.No_of_logs_per_page) + ":";
                 cboPageSize.Items.Add(new ListItem("10", "10"));
                 cboPageSize.Items.Add(new ListItem("20", "20"));
-                cboPageSize.Items.Add(new ListItem(StringName((DDK)3950), "0"));
-                lblPrinter.Text = StringName((DDK)717); 
-                lblFileNemes.Text = StringName((DDK)3952); 
-                lblFromDate.Text = StringName((DDK)1382); 
-                lblToDate.Text = StringName((DDK)1383); 
-                lblStatus.Text = StringName((DDK)716); 
+                cboPageSize.Items.Add(new ListItem(StringName(DDK.All_Items), "0"));
+                lblPrinter.Text = StringName(DDK.Printer); 
+                lblFileNemes.Text = StringName(DDK.File_names); 
+                lblFromDate.Text = StringName(DDK.From); 
+                lblToDate.Text = StringName(DDK.To); 
+                lblStatus.Text = StringName(DDK.Status); 
                 InvalidateDataSource();
             }
 
@@ -86,7 +86,7 @@ namespace OBTAVEL.Web
 
         private void FillFileList()
         {
-            cboFileList.Items.Add(new ListItem(StringName((DDK)3951), "0"));
+            cboFileList.Items.Add(new ListItem(StringName(DDK.All_Files), "0"));
 
             // File sizes are collected while the reader is open and written after it is closed,
             // because the same connection cannot run updates while a reader is still open on it.
@@ -174,12 +174,12 @@ namespace OBTAVEL.Web
             // empty-result message.
             if (m_dtFromTime > m_dtToTime)
             {
-                lblStatusMsg.Text = "<b>" + StringName((DDK)3928) + "!</b>";
+                lblStatusMsg.Text = "<b>" + StringName(DDK.Date_range_is_not_correct) + "!</b>";
                 return;
             }
             if (dgDPrintFileLog.Rows.Count == 0)
             {
-                lblStatusMsg.Text = "<b>" + StringName((DDK)3929) + "!</b>";
+                lblStatusMsg.Text = "<b>" + StringName(DDK.No_records_found) + "!</b>";
                 return;
             }
         }

@@ -32,7 +32,7 @@ namespace OBTAVEL.Web {
                     w("<p><input type=checkbox name=status " + (bStatus ? "checked" : "") + ">" + StringName(3033));
                     w("<p><input type=checkbox name=data " + (bData ? "checked" : "") + ">" + StringName(3034));
                     w("<p><input type=checkbox name=alerts " + (bAlerts ? "checked" : "") + ">" + StringName(3035));
-                    w("<p><input type=checkbox name=ShowDetails " + (bShowDetails ? "checked" : "") + ">" + StringName((DDK)3871));
+                    w("<p><input type=checkbox name=ShowDetails " + (bShowDetails ? "checked" : "") + ">" + StringName(DDK.Show_Details));
                     w("<p><input type=submit name=cmd value='" + StringName(1227) + "'></form>");
                 }
             } catch (Exception ex) {

@@ -21,7 +21,7 @@ namespace OBTAVEL.Web {
             w("<p><b><font color=red>" + StringName(1150) + "! " + StringName(3633) + "!</font></b>");
             w("<form action='DataCleanup.aspx' method='post'>");
             w("<input type=checkbox name=chkDelete>" + StringName(3634));
-            w("<p><input type=submit name=cmdStart value='" + StringName((DDK)3846) + "'>");
+            w("<p><input type=submit name=cmdStart value='" + StringName(DDK.Start) + "'>");
             w("</form>");
         }
 

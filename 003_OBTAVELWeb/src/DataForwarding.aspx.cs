@@ -35,7 +35,7 @@ namespace OBTAVEL.Web
 
         protected void Page_Load(object sender, System.EventArgs e)
         {
-            ShowPageHeader((DDK)4155);
+            ShowPageHeader(DDK.Data_Forwarding_Service);
 
             if (!IsPostBack)
             {

@@ -31,8 +31,8 @@ namespace OBTAVEL.Web
         protected void Page_Load(object sender, EventArgs e)
         {
             ShowPageHeader(4104);
-            w("<p><a href=DataSync.aspx>" + SN((DDK)4164) + ": Import Users from Active Directory</a>");
-            w(" | <a href=ExportImport.aspx?mode=ImportDirUsers>" + SN((DDK)4816) + ": Import Users from CSV or XML file</a>");
+            w("<p><a href=DataSync.aspx>" + SN(DDK.Data_Sync) + ": Import Users from Active Directory</a>");
+            w(" | <a href=ExportImport.aspx?mode=ImportDirUsers>" + SN(DDK.ExportImport) + ": Import Users from CSV or XML file</a>");
             // Opened on every request and handed to each DirUsersDS made in
             // dsDirUsers_ObjectCreating, so it has to be set before the grid binds.
             m_objPdb = EditionOption.Current.GetPsvDatabase();
@@ -113,7 +113,7 @@ namespace OBTAVEL.Web
                 lblSite.Visible = false;
                 return; //no point to populate all the sites
             }
-            cboSites.Items.Add(new ListItem(StringName((DDK)1881), "0"));
+            cboSites.Items.Add(new ListItem(StringName(DDK.Local_Site), "0"));
             using (PsvDatabase db = EditionOption.Current.GetPsvDatabase())
             {
 
@@ -198,7 +198,7 @@ namespace OBTAVEL.Web
                     // PageIndex starts at 0. The label starts at 1, so page index 2 of 5 is shown
                     // as "3 of 5".
                     int pageid = dgDirUsers.PageIndex + 1;
-                    string paginginfo = StringName((DDK)1445) + " " + pageid + " " + StringName((DDK)3658) + " " + dgDirUsers.PageCount;
+                    string paginginfo = StringName(DDK.Page) + " " + pageid + " " + StringName(DDK.of) + " " + dgDirUsers.PageCount;
                     topLabel.Text = paginginfo;
                     bottomLabel.Text = paginginfo;
 

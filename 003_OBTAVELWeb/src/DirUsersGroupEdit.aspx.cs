@@ -80,7 +80,7 @@ namespace OBTAVEL.Web
                     w("<li>" + HttpUtility.HtmlEncode(db.ReadStrN(DAMK.DirUser.UserName)) + " : " + HttpUtility.HtmlEncode(db.ReadStrN(DAMK.DirUser.NTDomainName)) + " : " + fieldId + " : " + HttpUtility.HtmlEncode(sAccountNum)); 
                 }
 
-                w("<hr>" + StringName((DDK)4539) + ": " + largestAccountNum);
+                w("<hr>" + StringName(DDK.Max_AccountID) + ": " + largestAccountNum);
 
                 foreach (int fieldId in listMissingAccountNums)
                 {
@@ -101,11 +101,11 @@ namespace OBTAVEL.Web
                         // update ran.
                         if (num != 0)
                         {
-                            w("<li>" + StringName((DDK)4540) + ": " + StringName((DDK)2558) + " = " + fieldId + " " + StringName((DDK)4541) + " = " + largestAccountNum);
+                            w("<li>" + StringName(DDK.DirUser_Updated) + ": " + StringName(DDK.Id) + " = " + fieldId + " " + StringName(DDK.Account_ID) + " = " + largestAccountNum);
                         }
                         else
                         {
-                            w("<li>" + StringName((DDK)4542) + " = " + fieldId);
+                            w("<li>" + StringName(DDK.Error_updating_DirUser_with_ID) + " = " + fieldId);
                         }
                     }
                     catch(Exception ex)

@@ -36,13 +36,13 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 			CreatePageHeader(sImage, sHead, "help", "printerConfig", true, sHelpLink, "", "", "");
 
 			w("");
-			wButtonLink(StringName((DDK)717), "Printer1.aspx?P_ID=" + p.P_ID);
+			wButtonLink(StringName(DDK.Printer), "Printer1.aspx?P_ID=" + p.P_ID);
 
 			// Edit Printer Entry
 			if (UserIsAdmin() || Features.HasAppAccess(3015))
 			{
 				w("");
-				wButtonLink(StringName((DDK)3015), "PrinterEdit.aspx?P_ID=" + p.P_ID);
+				wButtonLink(StringName(DDK.Edit_Printer), "PrinterEdit.aspx?P_ID=" + p.P_ID);
 			}
 
 			if (p.Protocol != null && p.Protocol != "" && p.Protocol != "IP" && p.Protocol != "DNS")
@@ -58,37 +58,37 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 			DDK iCMode = ShowConfigModeSelect(device);
 			switch (iCMode)
 			{
-			case (DDK)4053:
+			case DDK.Web_Password:
 				ShowWebPasswordForm(p, device);
 				break;
-			case (DDK)4321:
+			case DDK.Velrotro_SNMP_Settings:
 				ShowSnmpSettings(device);
 				break;
-			case (DDK)1073:
+			case DDK.Printer_Properties:
 				ShowPrinterProperties(p, device);
 				break;
-			case (DDK)2901:
+			case DDK.Control_Panel_Message:
 				ShowControlPanelMessage(p);
 				break;
-			case (DDK)4315:
+			case DDK.PrinterOnlineStatus:
 				ShowOnlineOffline(p, device);
 				break;
-			case (DDK)4489:
+			case DDK.Return_Status_When_Offline:
 				Return_Status_When_Offline(p);
 				break;
-			case (DDK)4490:
+			case DDK.Restart_Printer:
 				RestartPrinter(p);
 				break;
 
-			case (DDK)4505:
+			case DDK.Enable_Logging:
 				EnableLogging(p);
 				break;
 
-			case (DDK)4644:
+			case DDK.Configure_Name_Location_Contact:
 				ShowNameLocationContact(p);
 				break;
 
-			case (DDK)4666:
+			case DDK.Configure_IP_Filtering:
 				ConfigureIpFiltering(p);
 				break;
 			}
@@ -100,7 +100,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 
 		private void ConfigureIpFiltering(PSVPrinter p)
 		{
-			w(StringName((DDK)4666) + ":");
+			w(StringName(DDK.Configure_IP_Filtering) + ":");
 			w(" <input type=submit value='Enable' name='cmdEnable'> ");
 			w(" <input type=submit value='Disable' name='cmdDisable'> ");
 
@@ -154,7 +154,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 
 					bool bShowTakeOverOption = false;
 					string sServerId = pld.PjlValue("DINQUIRE OKIJOBACCOUNTSERVERID");
-					string sCompatibleServerId = PsvConfig.Read((DDK)4363);
+					string sCompatibleServerId = PsvConfig.Read(DDK.ServerID);
 
 					if (Models.OkiModels.Contains(p.Model.ToUpper()) || Models.OkiPjlModels.Contains(p.Model.ToUpper()) || (!string.IsNullOrEmpty(sDevEntry) && sDevEntry.IndexOf("OKI") >= 0))
 					{
@@ -313,20 +313,20 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 
 			if (bOnline || bOffline)
 			{
-				wf(StringName((DDK)4342) + ": " + StringName((DDK)(bOnline ? 4316 : 4317)) + " ... ");
+				wf(StringName(DDK.Set_to) + ": " + StringName((DDK)(bOnline ? 4316 : 4317)) + " ... ");
 				SnmpUtil.SetPrinterOnline(p, bOnline);
 			}
 
 			string sVal = SnmpUtil.GetPrinterOnline(p);
 			if (sVal != "0" && sVal != "1")
 			{
-				w(StringName((DDK)4352));
+				w(StringName(DDK.Not_supported));
 				return;
 			}
 
 			string sStat = StringName((DDK)(sVal == "0" ? 4316 : 4317));
-			w("<p>" + StringName((DDK)4315) + ": " + sStat);
-			w("<p><input type=submit name=" + (sVal == "0" ? "cmdOffline" : "cmdOnline") + " value='" + StringName((DDK)4342) + " " + StringName((DDK)(sVal == "0" ? 4317 : 4316)) + "'>");
+			w("<p>" + StringName(DDK.PrinterOnlineStatus) + ": " + sStat);
+			w("<p><input type=submit name=" + (sVal == "0" ? "cmdOffline" : "cmdOnline") + " value='" + StringName(DDK.Set_to) + " " + StringName((DDK)(sVal == "0" ? 4317 : 4316)) + "'>");
 		}
 
 		private void ShowWebPasswordForm(PSVPrinter p, PrinterDevice device)
@@ -342,7 +342,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 				"<td><input type='text' name='NewPassword' />" +
 				"</td></tr>");
 			w("<tr class='opscolor'><td></td><td>");
-			wSubmit("cmdApply", StringName((DDK)1079));
+			wSubmit("cmdApply", StringName(DDK.Change_Password));
 			w("</td></tr></table>");
 		}
 
@@ -520,7 +520,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 				}
 
 				w("<tr class='opscolor'><td></td><td>");
-				wSubmit("cmdApply", StringName((DDK)832));
+				wSubmit("cmdApply", StringName(DDK.Apply));
 				w("</td></tr></table>");
 
 				if (sSnmpMode != SnmpMode.SNMPv1.ToString())
@@ -632,7 +632,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 					w("<tr class='opscolor'><td>" + StringName(422) + ":</td>" +
 						"<td><input type='text' name='" + "TopAccessContactInformation" + "' value='" + (device as TopAccessDevice).Configuration.ContactInformation + "'></td></tr>");
 					w("<tr class='opscolor'><td></td><td>");
-					wSubmit("cmdApply", StringName((DDK)832));
+					wSubmit("cmdApply", StringName(DDK.Apply));
 					w("");
 				}
 				else
@@ -655,7 +655,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 					if (bEditable)
 					{
 						w("<tr class='opscolor'><td></td><td><input type=submit class=menubutton name=");
-						w(bIsRefreshNeeded ? "cmdRefresh value='" + StringName((DDK)803) : "cmdApply value='" + StringName((DDK)832));
+						w(bIsRefreshNeeded ? "cmdRefresh value='" + StringName(DDK.Refresh) : "cmdApply value='" + StringName(DDK.Apply));
 						w("");
 					}
 				}
@@ -773,7 +773,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 					}
 				}
 
-				w("<tr><td></td><td><input type=submit class=menubutton name=cmdApply value='" + StringName((DDK)832) + "'></td></tr>");
+				w("<tr><td></td><td><input type=submit class=menubutton name=cmdApply value='" + StringName(DDK.Apply) + "'></td></tr>");
 
 				w("</table>");
 

@@ -313,11 +313,11 @@ namespace OBTAVEL.Web
 				w("<input type='hidden' name='mode' value='save'>");
 				w("<input type='hidden' name='id' value='" + HttpUtility.HtmlEncode(id) + "'>");
 				w("<table>");
-				w("<tr valign='top'><td>" + StringName((PSVCore.DDK)2558) + ":</td><td>" + HttpUtility.HtmlEncode(id) + "</td></tr>");   // ID
-    w("<tr valign='top'><td>" + StringName((PSVCore.DDK)423) + ":</td><td><input size='100' name='title' value='" + HttpUtility.HtmlEncode(title) + "'></td></tr>");   //Name
-				w("<tr valign='top'><td>" + StringName((PSVCore.DDK)4603) + ":</td><td><input size='100' name='sURL' value='" + HttpUtility.HtmlEncode(URL) + "'></td></tr>");   //Product Link
-				w("<tr valign='top'><td>" + StringName((PSVCore.DDK)2557) + ":</td><td><input size='100' name='img' value='" + HttpUtility.HtmlEncode(img) + "'></td></tr>");   //Image URL
-				w("<tr valign='top'><td>" + StringName((PSVCore.DDK)1390) + ":</td><td><input size='20' name='code' value='" + HttpUtility.HtmlEncode(Product_Code) + "'></td></tr>");  //Part No.
+				w("<tr valign='top'><td>" + StringName(PSVCore.DDK.Id) + ":</td><td>" + HttpUtility.HtmlEncode(id) + "</td></tr>");   // ID
+    w("<tr valign='top'><td>" + StringName(PSVCore.DDK.Name) + ":</td><td><input size='100' name='title' value='" + HttpUtility.HtmlEncode(title) + "'></td></tr>");   //Name
+				w("<tr valign='top'><td>" + StringName(PSVCore.DDK.URL) + ":</td><td><input size='100' name='sURL' value='" + HttpUtility.HtmlEncode(URL) + "'></td></tr>");   //Product Link
+				w("<tr valign='top'><td>" + StringName(PSVCore.DDK.Picture) + ":</td><td><input size='100' name='img' value='" + HttpUtility.HtmlEncode(img) + "'></td></tr>");   //Image URL
+				w("<tr valign='top'><td>" + StringName(PSVCore.DDK.Code) + ":</td><td><input size='20' name='code' value='" + HttpUtility.HtmlEncode(Product_Code) + "'></td></tr>");  //Part No.
 				w("</table><p>");
 				w("<input class='menubutton' type='button' value=" + StringName(710) + " onclick='history.back()'>");    // Cancel
 				w("&nbsp;&nbsp;&nbsp;<input type='submit' value=" + StringName(809) + " class='menubutton'>");    // Save
@@ -338,7 +338,7 @@ namespace OBTAVEL.Web
 			string code = RequestStr("code");
 			if (!string.IsNullOrEmpty(sURL) && sURL.StartsWith("http", StringComparison.InvariantCultureIgnoreCase) == false)
 			{
-				w("<br><font color='red'>" + StringName((PSVCore.DDK)4604) + "</font><br>");    //URL InvalId
+				w("<br><font color='red'>" + StringName(PSVCore.DDK.URL_must_start_with_http) + "</font><br>");    //URL InvalId
 				return false;
 			}
 
@@ -347,7 +347,7 @@ namespace OBTAVEL.Web
 				img = img.ToLower().Trim();
 				if (!(img.EndsWith(".jpg") || img.EndsWith(".bmp") || img.EndsWith(".gif") || img.EndsWith(".png")))
 				{
-					w("<br><font color='red'>" + StringName((PSVCore.DDK)3612) + "</font><p><br>");    // Please enter a valid url
+					w("<br><font color='red'>" + StringName(PSVCore.DDK.Incorrect_File_format_Upload_jpg_bmp_gif) + "</font><p><br>");    // Please enter a valid url
 					return false;
 				}
 			}
