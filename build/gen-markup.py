@@ -48,7 +48,7 @@ ADDRESS = {
     'OBTAVEL.Web.SmartConfig': ['SmartConfig.aspx', 'PrinterGroupsConfig.aspx'],
     # the schedule logs of one action type, linked as Distrib.aspx?mode=logs&actiontype=N
     'OBTAVEL.Web.ScheduleLogs': ['ScheduleLogs.aspx', 'Distrib.aspx'],
-    # second version of default.aspx (empty Page_Load): default.2's class holds the address
+    # second version of default.aspx (empty Page_Load): _default.aspx.cs's class holds the address
     'OBTAVEL.Web.Default': [],
 }
 
@@ -201,7 +201,7 @@ def main():
         k = kind(classes, name)
         if not k or (c['short'] in bases and name not in ADDRESS):
             continue   # not a page, or a base class of pages (PageBase, PageBase4, ConfigIPBase)
-        stem = re.sub(r'(\.2)?(\.aspx|\.asmx)?\.cs$', '', os.path.basename(c['files'][0]))
+        stem = re.sub(r'(\.aspx|\.asmx)?\.cs$', '', os.path.basename(c['files'][0]))
         sub = os.path.dirname(c['files'][0])
         ext = '.aspx' if k == 'page' else '.asmx'
         if name in ADDRESS:
