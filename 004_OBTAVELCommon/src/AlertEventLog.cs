@@ -83,8 +83,7 @@ namespace OBTAVEL.Common
 
                 if (dsb.Read())
                 {
-                    AlertEventLog_Data aed = ReadOneRecord(pdb);
-                    return aed;
+                    return ReadOneRecord(pdb);
                 }
             }
             catch (Exception ex)

@@ -550,8 +550,7 @@ namespace OBTAVEL.Common
                     sPath += @"Password_reset.htm";
                 }
                 sReader = new StreamReader(sPath);
-                string sAllLines = sReader.ReadToEnd();
-                return sAllLines;
+                return sReader.ReadToEnd();
             }
             catch
             {
@@ -957,8 +956,7 @@ namespace OBTAVEL.Common
                 // Takes the text between "var mem=[" and the next comma as the free-memory figure.
                 // If there is no comma, the length is negative and the catch returns an empty
                 // string.
-                string s = sRes.Substring(iPos + sStart.Length, sRes.IndexOf(",", iPos + sStart.Length) - iPos - sStart.Length);
-                return s;
+                return sRes.Substring(iPos + sStart.Length, sRes.IndexOf(",", iPos + sStart.Length) - iPos - sStart.Length);
             }
             catch
             {

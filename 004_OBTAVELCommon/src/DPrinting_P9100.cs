@@ -194,8 +194,7 @@ namespace OBTAVEL.Common
         private byte[] GetPjlBytes(string pjl)
         {
             string sPJLCommand = "\x1B%-12345X" + pjl + "\r\n\x1B%-12345X";
-            byte[] b = System.Text.Encoding.ASCII.GetBytes(sPJLCommand);
-            return b;
+            return System.Text.Encoding.ASCII.GetBytes(sPJLCommand);
         }
     }
 

@@ -96,8 +96,7 @@ namespace OBTAVEL.Common
 		    /// </summary>
 		    public static EmailAttachments CreateBinaryAttachment(string fileName, byte[] content, string strContentType)
 			{
-				var email = new EmailAttachments{content = content, contentType=new System.Net.Mime.ContentType(strContentType){Name = fileName}};
-				return email;
+				return new EmailAttachments{content = content, contentType=new System.Net.Mime.ContentType(strContentType){Name = fileName}};
 			}
 			
 			public static EmailAttachments CreateAttachmentFromFile(string strFilePath)

@@ -25,8 +25,7 @@ namespace OBTAVEL.Common
         public override PsvDatabase GetPsvDatabase()
         {
             // A new database object is created on each call.
-            PsvDatabase pdb = PSVDB.New();
-            return pdb;
+            return PSVDB.New();
         }
 
         public override List<int> GetGroupManagerIDs(int? iPrinterID, string strPrinterSerialNo, int? iUserID)

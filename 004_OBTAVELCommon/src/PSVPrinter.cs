@@ -446,8 +446,7 @@ namespace OBTAVEL.Common
             {
                 return 0;
             }
-            int key = CapabilityKey2MaxKey[iCapabilityKey];
-            return key;
+            return CapabilityKey2MaxKey[iCapabilityKey];
         }
         private static void LoadCapabilityKey2MaxKey()
         {

@@ -97,8 +97,7 @@ namespace OBTAVEL.Common.Accounting
 		{
 			// Negative values (unknown) count as 0, for example simplex 3, duplex -1, pages 2
 			// gives 3 > 2, so the log is bad.
-			bool bBadLog = Math.Max(iSimplex, 0) + Math.Max(iDuplex, 0) > Math.Max(m_iPages, 0);
-			return bBadLog;
+			return Math.Max(iSimplex, 0) + Math.Max(iDuplex, 0) > Math.Max(m_iPages, 0);
 		}
 
 
@@ -110,8 +109,7 @@ namespace OBTAVEL.Common.Accounting
 		/// <returns></returns>
 		public bool DoesColorMonoExceedPages()
 		{
-			bool bBadLog = Math.Max(iColor, 0) + Math.Max(iMono, 0) > Math.Max(m_iPages, 0);
-			return bBadLog;
+			return Math.Max(iColor, 0) + Math.Max(iMono, 0) > Math.Max(m_iPages, 0);
 		}
 
 		/// <summary>

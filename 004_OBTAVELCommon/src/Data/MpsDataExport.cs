@@ -618,8 +618,7 @@ public class MpsDataExport : PsvCoreBase
 		byte[] content = RdUtil.RdEnc(rd.content);
 		NameValueCollection headers = CreateHttpHeaders(rd.eh);
 		headers.Add("FileName", rd.filename.Replace(".data", ".edata"));
-		string response = HTTPUtil.PostDataBytes(url, "application/tsvx.gz.rd", content, null, headers, HttpProxyConfig.Default);
-		return response;
+		return HTTPUtil.PostDataBytes(url, "application/tsvx.gz.rd", content, null, headers, HttpProxyConfig.Default);
 	}
 	
 	/// <summary>

@@ -175,8 +175,7 @@ public sealed class PrinterAttributes
 		// For customer DM, the lookup uses only the first 5 characters of the address.
 		if (address.Length <= 5) return address;
 		// DM adjust mac
-		string newAddr = address.Substring(0, 5);
-		return newAddr;
+		return address.Substring(0, 5);
 	}
 }
 }

@@ -36,8 +36,7 @@ public class UsageLog {
 				sb.Append(',');
 			sb.Append(k);
 		}
-		string csvKeys = sb.ToString();
-		return csvKeys;
+		return sb.ToString();
 	}
 
 	/// <summary>
@@ -168,8 +167,7 @@ public class UsageLog {
 			if (!dK2D2.ContainsKey(day)) {
 				return 0; // don't exist yet, current day
 			}
-			int iUsage = dK2D2[day];
-			return iUsage;
+			return dK2D2[day];
 		}
 
 		/// <summary>

@@ -358,8 +358,7 @@ namespace OBTAVEL.Common.Database {
       int bufSize = 1000;
       string q = "BULK INSERT " + tableName + " FROM '" + fromFile + @"' WITH ( FIELDTERMINATOR ='" +
         fieldTerminator + @"' , ROWTERMINATOR ='" + rowTerminator + @"' , MAXERRORS = " + maxErrors + " , ERRORFILE = '" + errorFile + @"' , ROWS_PER_BATCH = " + bufSize + ")";
-      int iRows = pdb.ExecSql(q);
-      return iRows;
+      return pdb.ExecSql(q);
     }
     /// <summary>
     /// Packs id and key as id*65536+key; example: id 3, key 7 gives 196615. A key of 65536 or more

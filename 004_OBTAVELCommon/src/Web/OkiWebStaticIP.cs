@@ -35,8 +35,7 @@ namespace OBTAVEL.Common.Web
             {
                 // B4600 and B4350 post to a different CGI than the NIC-style models, matching
                 // their VARID_ field names.
-                var url = (isB4600 || isB4350) ? "/config.cgi" : "/printer/default.cgi";
-                return url;
+                return (isB4600 || isB4350) ? "/config.cgi" : "/printer/default.cgi";
             }
         }
 
@@ -323,8 +322,7 @@ namespace OBTAVEL.Common.Web
             if (String.IsNullOrEmpty(RetCurrentAddress_HTML))return null; // Could not get the HTML
 
             var Current_HTMLParser = new HtmlParser(RetCurrentAddress_HTML);
-            var TheAttributes = Current_HTMLParser.GetValuesForElements(lstElements);
-            return TheAttributes;
+            return Current_HTMLParser.GetValuesForElements(lstElements);
         }
 
         /// <summary>
