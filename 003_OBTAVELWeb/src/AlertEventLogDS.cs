@@ -313,8 +313,7 @@ namespace OBTAVEL.Web
 		{
 			dtUpdate = dtUpdated - dtDetected;
 
-			string sRtn = string.Format("{0}d {1}:{2}", dtUpdate.Days, dtUpdate.Hours, dtUpdate.Minutes);
-			return sRtn;
+			return string.Format("{0}d {1}:{2}", dtUpdate.Days, dtUpdate.Hours, dtUpdate.Minutes);
 		}
 
 		private void GetAlertCodition(PSVCore.DotSqlBuilder db)

@@ -373,8 +373,7 @@ namespace OBTAVEL.Web
 		{
 			//td>MAC Address</td>&nbsp;&nbsp;<td>24-B6-FD-66-3D-AB</td>
 			int startPos = 0;
-			string mac = HtmlParser2.ExtractTagValueAfterName(htmlStatus, "MAC Address", "td", ref startPos);
-			return mac;
+			return HtmlParser2.ExtractTagValueAfterName(htmlStatus, "MAC Address", "td", ref startPos);
 		}
 
 		string ExtractB4350MacAddress(string html)

@@ -427,8 +427,7 @@ namespace OBTAVEL.Web
                     cntErr++;
                 }
             }
-            string red_s = "<p>Total Print Devices: " + cnt + " Errors: " + cntErr + sb.ToString();
-            return red_s;
+            return "<p>Total Print Devices: " + cnt + " Errors: " + cntErr + sb.ToString();
         }
 
         private Exception GetParseShowDataForms(PSVPrinter p, string xmlfile)

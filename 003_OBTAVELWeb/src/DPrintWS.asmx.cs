@@ -64,9 +64,7 @@ public class DPrintWS : System.Web.Services.WebService
     [WebMethod]
     public List<FilePrintItem> GetItems(string sUsername, string sPassword, DateTime dtFrom, DateTime dtTo)
     {
-        List<FilePrintItem> a = new List<FilePrintItem>();
-
-        return a;
+        return new List<FilePrintItem>();
     }
 
     [WebMethod]

@@ -309,8 +309,7 @@ namespace OBTAVEL.Web
                 JobLogUsage.DbData devices = new JobLogUsage.DbData(db);
                 if (iP_ID != null)
                 {
-                    JobLogUsage.DbData.Printer p = devices.GetPrinter((int)iP_ID);
-                    return p;
+                    return devices.GetPrinter((int)iP_ID);
                 }
             }
             return null;

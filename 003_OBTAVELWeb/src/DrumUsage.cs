@@ -375,8 +375,7 @@ namespace OBTAVEL.Web {
 							// Straight-line projection of when the count reaches the size, e.g.
 							// count 1000 on day 0 and 3000 on day 10 with size 11000 gives day 0 +
 							// 10*(11000-1000)/(3000-1000) = day 50.
-							DateTime d = d1.AddSeconds( ((d2.Subtract(d1)).TotalSeconds) * (s-c1) / (c2-c1) );
-							return d;
+							return d1.AddSeconds( ((d2.Subtract(d1)).TotalSeconds) * (s-c1) / (c2-c1) );
 						}
 					}
 					return null;

@@ -458,8 +458,7 @@ namespace OBTAVEL.Web {
 
 		string GetDefaultPassword() {
 			PSVPrinter monitor = d.GetPrinter(0);
-			string sDefaultPassword = monitor.GetEncVarValValue((int)DDK.Monitor_Printer_Web_Password);
-			return sDefaultPassword;
+			return monitor.GetEncVarValValue((int)DDK.Monitor_Printer_Web_Password);
 		}
 
 		/// <summary>

@@ -171,9 +171,7 @@ namespace OBTAVEL.Web
 
         public static XmlElement GetForm(XmlDocument xdModelx)
         {
-            XmlElement xeWebPage = (XmlElement)xdModelx.SelectSingleNode("//WebPage");
-
-            return xeWebPage;
+            return (XmlElement)xdModelx.SelectSingleNode("//WebPage");
         }
 
 

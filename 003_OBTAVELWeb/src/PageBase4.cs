@@ -1515,8 +1515,7 @@ namespace OBTAVEL.Web
         protected string[] qsa(string name)
         {
             string csv = qs(name);
-            string[] a = Engine.CSV2Array(csv);
-            return a;
+            return Engine.CSV2Array(csv);
         }
 
         private void ShowAllMemeorySettings(PSVPrinter pGroup, Dictionary<string, PrinterData> dAddress2PrinterData, string sTemplate)

@@ -302,8 +302,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 				wOption(sCModeKey, StringName(iCMode), sCModeKeys);
 			}
 			wf("</select><p>");
-			DDK iConfigMode = (DDK)int.Parse(sCModeKeys);
-			return iConfigMode;
+			return (DDK)int.Parse(sCModeKeys);
 		}
 
 		private void ShowOnlineOffline(PSVPrinter p, PrinterDevice device)

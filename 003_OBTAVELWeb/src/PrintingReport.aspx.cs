@@ -775,8 +775,7 @@ namespace OBTAVEL.Web
 			{
 				SortedDictionary<string, int> dUsage = ProcessData(pdbx, dtnFrom, dtnTo, pGroup);
 				//----- format report ------
-				string sReport = FormatReport(pdbx, dUsage, dtnFrom, dtnTo, pGroup);
-				return sReport;
+				return FormatReport(pdbx, dUsage, dtnFrom, dtnTo, pGroup);
 			}
 		}
 

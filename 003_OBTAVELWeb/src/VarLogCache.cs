@@ -64,8 +64,7 @@ namespace OBTAVEL.Web
             {
                 return null;
             }
-            ListTV l = sdK2L[key];
-            return l;
+            return sdK2L[key];
         }
 
         public static DateTime dtFrom = DateTime.MaxValue;

@@ -380,8 +380,7 @@ namespace OBTAVEL.Web
 			try
 			{
 				WebClient client = new WebClient();
-				string s = System.Text.Encoding.ASCII.GetString(client.DownloadData(sURL));
-				return s;
+				return System.Text.Encoding.ASCII.GetString(client.DownloadData(sURL));
 			}
 			catch
 			{

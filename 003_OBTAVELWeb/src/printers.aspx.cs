@@ -1848,9 +1848,7 @@ namespace OBTAVEL.Web
 
         private bool StatusLevelMatch(int iStatusLevel)
         {
-            bool bMatch = dShowStatusLevel == null || dShowStatusLevel.Count == 0 || dShowStatusLevel.ContainsKey(iStatusLevel);
-
-            return bMatch;
+            return dShowStatusLevel == null || dShowStatusLevel.Count == 0 || dShowStatusLevel.ContainsKey(iStatusLevel);
         }
 
         public static string PrinterWebLink(PSVPrinter p, bool bIncludeWebPassword)
