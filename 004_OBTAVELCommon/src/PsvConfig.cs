@@ -2310,11 +2310,11 @@ namespace OBTAVEL.Common
         {
             // The value is read on every call and not cached. A missing value is replaced by a new
             // GUID that is saved at once.
-            sSiteGuidForAgent = Read(3762);
+            sSiteGuidForAgent = Read(iKeySiteGuid);
             if (string.IsNullOrEmpty(sSiteGuidForAgent))
             {
                 sSiteGuidForAgent = Guid.NewGuid().ToString();
-                Save(3762, sSiteGuidForAgent);
+                Save(iKeySiteGuid, sSiteGuidForAgent);
             }
             return sSiteGuidForAgent;
         }
