@@ -282,9 +282,9 @@ namespace OBTAVEL.Web
                             }
                             this.blnShowAddress = true;
                             this.blnShowMAC = true;
-                            this.ModelName = this.VarValQCE(this.p, 0x7e).Trim();
-                            this.pName = this.VarValQCE(this.p, 0x7a).Trim();
-                            this.Location = this.VarValQCE(this.p, 0x7b).Trim();
+                            this.ModelName = this.VarValQCE(this.p, Engine.KEY_MODEL).Trim();
+                            this.pName = this.VarValQCE(this.p, Engine.KEY_NAME).Trim();
+                            this.Location = this.VarValQCE(this.p, Engine.KEY_LOCATION).Trim();
                             this.strCommunity = this.p.GetCommunity();
                             if (!this.bCompact)
                             {
@@ -317,7 +317,7 @@ namespace OBTAVEL.Web
                                     this.RefreshKey(0x146f);
                                     if (this.sMode == "printer")
                                     {
-                                        this.RefreshKey(0x185);
+                                        this.RefreshKey(Engine.KEY_MACADDR);
                                     }
                                     this.RefreshKey(key);
                                     this.GetSnmpData();
@@ -765,7 +765,7 @@ namespace OBTAVEL.Web
             foreach (KeyElement element in element2.alSubkeys)
             {
                 int iKey = element.iKey;
-                if (iKey != 0x7d)
+                if (iKey != Engine.KEY_CONTPNL)
                 {
                     string s = this.VarValQC(this.p, element);
                     if (s != null)
@@ -948,7 +948,7 @@ namespace OBTAVEL.Web
             {
                 builder.Append("<p>");
             }
-            string str4 = this.VarValQCE(this.p, 0x7d);
+            string str4 = this.VarValQCE(this.p, Engine.KEY_CONTPNL);
             if (!string.IsNullOrEmpty(str4))
             {
                 builder.Append("<table width='95%' cellpadding=1 cellspacing=0 border=1>");
@@ -1007,12 +1007,12 @@ namespace OBTAVEL.Web
             {
                 builder.Append("</nobr></font>");
             }
-            this.ModelName = this.VarValQCE(this.p, 0x7e);
-            this.GetString(0x7e, ref str, ref sName);
+            this.ModelName = this.VarValQCE(this.p, Engine.KEY_MODEL);
+            this.GetString(Engine.KEY_MODEL, ref str, ref sName);
             builder.Append("<br><table width='95%' cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse: collapse;'>");
             builder.Append("<tr bgcolor='white'>");
             string ModelName = (this.ModelName == "MF series printer") ? "B4545 MFP" : this.ModelName;
-            builder.Append("<td>" + this.StringName(0x7e) + "</td><td class='navy'><b>" + HttpUtility.HtmlEncode(ModelName) + "</b></td></tr>");
+            builder.Append("<td>" + this.StringName(Engine.KEY_MODEL) + "</td><td class='navy'><b>" + HttpUtility.HtmlEncode(ModelName) + "</b></td></tr>");
             builder.Append("<td>ID</td><td>" + this.p.P_ID + "</td></tr>");
             builder.Append("<tr bgcolor='white'><td>" + this.StringName(0x2cb) + "</td><td>");
             if (this.p.Protocol == "PJL")
@@ -1067,10 +1067,10 @@ namespace OBTAVEL.Web
 
         public void RefreshStatus()
         {
-            this.RefreshKey(0x7d);
+            this.RefreshKey(Engine.KEY_CONTPNL);
             this.RefreshKey(0x529);
             this.RefreshKey(0x52a);
-            this.RefreshKey(0x7e);
+            this.RefreshKey(Engine.KEY_MODEL);
             this.RefreshKey(0x8a2);
             this.RefreshKey(0x146f);
         }
@@ -1185,11 +1185,11 @@ namespace OBTAVEL.Web
 
         public void ShowKey(int key, int level, ref StringBuilder sbRes, int xlevel, string iMode, string IPaddress, bool IEflag, int iP_ID, bool blnShowAddress, bool blnShowMAC, string FromMem, string strCommunity, bool writeResponse)
         {
-            if (!blnShowAddress && ((key == 450) || (key == 0x170)))
+            if (!blnShowAddress && ((key == Engine.KEY_IPADDR) || (key == 0x170)))
             {
                 return;
             }
-            if (!blnShowMAC && (key == 0x185))
+            if (!blnShowMAC && (key == Engine.KEY_MACADDR))
             {
                 return;
             }
@@ -1260,7 +1260,7 @@ namespace OBTAVEL.Web
                         {
                             str = Engine.ConvertRAM(str);
                         }
-                        else if (((key == 0x7a) | (key == 0x7b)) || (key == 0x1a6))
+                        else if (((key == Engine.KEY_NAME) | (key == Engine.KEY_LOCATION)) || (key == Engine.KEY_CONTACTNAME))
                         {
                             flag = true;
                         }
@@ -1569,7 +1569,7 @@ namespace OBTAVEL.Web
 
         private string MacAddressValue() 
         {
-            string r = snmpu.KeyValue(0x185);
+            string r = snmpu.KeyValue(Engine.KEY_MACADDR);
             if (string.IsNullOrEmpty(r))
                 r = snmpu.KeyValue(2768);
             return r;

@@ -2406,9 +2406,9 @@ namespace OBTAVEL.Common
             if (!blnForLeftMenu)
             {
                 builder.Append("<p><table cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse: collapse;'>");
-                builder.Append("<tr><th>" + datadict.StringName(0x7a, sL_ID) + "</th>");
-                builder.Append("<th>" + datadict.StringName(0x7b, sL_ID) + "</th>");
-                builder.Append("<th>" + datadict.StringName(0x1a6, sL_ID) + "</b></th>");
+                builder.Append("<tr><th>" + datadict.StringName(KEY_NAME, sL_ID) + "</th>");
+                builder.Append("<th>" + datadict.StringName(KEY_LOCATION, sL_ID) + "</th>");
+                builder.Append("<th>" + datadict.StringName(KEY_CONTACTNAME, sL_ID) + "</b></th>");
                 if (intRS_ID == 0)
                 {
                     builder.Append("<th>" + datadict.StringName(0x2ca, sL_ID) + "</th>");
