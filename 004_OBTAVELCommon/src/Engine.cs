@@ -128,19 +128,19 @@ namespace OBTAVEL.Common
                 {
                     return;
                 }
-                string str2 = null;
+                string groupCode = null;
                 try
                 {
-                    str2 = strPrinterName.Substring(index, 2);
+                    groupCode = strPrinterName.Substring(index, 2);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
                     return;
                 }
-                if (str2 != "")
+                if (groupCode != "")
                 {
                     int val = 0;
-                    string[] textArray1 = new string[3] { "SELECT [P_ID] FROM [Printer] WHERE [Name] = 'Group ", EscapeSingleQuote(str2), "'" };
+                    string[] textArray1 = new string[3] { "SELECT [P_ID] FROM [Printer] WHERE [Name] = 'Group ", EscapeSingleQuote(groupCode), "'" };
                     string sSelect = string.Concat(textArray1);
                     IDataReader reader = null;
                     reader = pdb.db.GetReader(sSelect);
@@ -154,7 +154,7 @@ namespace OBTAVEL.Common
                         reader.Close();
                         val = GetNextID(pdb, "Printer", "P_ID");
                         pdb.db.Insert("Printer", new object[] { 
-                            "P_ID", val, "Type", 1, "Name", "Group " + str2, "Active", 1, "Address", str2, 
+                            "P_ID", val, "Type", 1, "Name", "Group " + groupCode, "Active", 1, "Address", groupCode, 
                             "LastUpdate", DateTime.Now, "Status", 0, "RS_ID", 0, "RP_ID", 0
                          }).Exec();
                     }
@@ -269,15 +269,15 @@ namespace OBTAVEL.Common
                     }
                     else
                     {
-                        int num = psvdb.db.ReadInt0("U_ID");
+                        int uid = psvdb.db.ReadInt0("U_ID");
                         psvdb.db.ReadStrE("Name");
-                        int num2 = psvdb.db.ReadInt0("Status");
-                        int num3 = psvdb.db.ReadInt0("Language");
-                        string str4 = psvdb.db.ReadStrE("Customize");
+                        int iStatus = psvdb.db.ReadInt0("Status");
+                        int iLanguage = psvdb.db.ReadInt0("Language");
+                        string strCustomize = psvdb.db.ReadStrE("Customize");
                         reader.Close();
-                        if (num2 == 0)
+                        if (iStatus == 0)
                         {
-                            SaveLoginData(num, num3, str4, psvdb);
+                            SaveLoginData(uid, iLanguage, strCustomize, psvdb);
                             HttpContext.Current.Session["WinDomain"] = domainName;
                             HttpContext.Current.Session["WinUserName"] = loginName;
                         }
@@ -326,98 +326,98 @@ namespace OBTAVEL.Common
         public static string ComputerIPAddress()
         {
             string hostName = System.Net.Dns.GetHostName();
-            string str2 = string.Empty;
+            string ipAddress = string.Empty;
             System.Net.IPAddress[] hostAddresses = System.Net.Dns.GetHostAddresses(hostName);
             if ((hostAddresses != null) && (hostAddresses.Length > 0))
             {
-                str2 = hostAddresses[0].ToString();
+                ipAddress = hostAddresses[0].ToString();
             }
-            return str2;
+            return ipAddress;
         }
 
         public static string ConvertRAM(string vValue)
         {
             string str = null;
-            int num = 0;
+            int kiloBytes = 0;
             if ((vValue == null) || (vValue == ""))
             {
                 return vValue;
             }
-            num = Convert.ToInt32(Convert.ToInt64(vValue) / 0x400L);
-            if (num > 0)
+            kiloBytes = Convert.ToInt32(Convert.ToInt64(vValue) / 0x400L);
+            if (kiloBytes > 0)
             {
-                return (num.ToString() + " KB");
+                return (kiloBytes.ToString() + " KB");
             }
             return (vValue + " Bytes");
         }
 
         public static string ConvertTime(string vValue)
         {
-            int num = 0;
-            int num2 = 0;
-            int num3 = 0;
-            int num4 = 0;
-            string str = null;
-            string str2 = null;
-            string str3 = null;
-            string str4 = null;
-            double num5 = 0.0;
+            int days = 0;
+            int hours = 0;
+            int minutes = 0;
+            int seconds = 0;
+            string sDays = null;
+            string sHours = null;
+            string sMinutes = null;
+            string sSeconds = null;
+            double totalSeconds = 0.0;
             if ((vValue == null) || (vValue == ""))
             {
                 return vValue;
             }
-            num5 = Convert.ToInt32(vValue) / 100;
-            num = Convert.ToInt32(Conversion.Fix(num5 / 86400.0));
-            num4 = Convert.ToInt32((double)(num5 % 86400.0));
-            if (num > 0)
+            totalSeconds = Convert.ToInt32(vValue) / 100;
+            days = Convert.ToInt32(Conversion.Fix(totalSeconds / 86400.0));
+            seconds = Convert.ToInt32((double)(totalSeconds % 86400.0));
+            if (days > 0)
             {
-                if (num == 1)
+                if (days == 1)
                 {
-                    str = "1 Day ";
+                    sDays = "1 Day ";
                 }
                 else
                 {
-                    str = num.ToString() + " Days ";
+                    sDays = days.ToString() + " Days ";
                 }
             }
-            num2 = Convert.ToInt32((double)Conversion.Int((double)(num4 / 0xe10)));
-            num4 %= 0xe10;
-            if (num2 > 0)
+            hours = Convert.ToInt32((double)Conversion.Int((double)(seconds / 0xe10)));
+            seconds %= 0xe10;
+            if (hours > 0)
             {
-                if (num2 == 1)
+                if (hours == 1)
                 {
-                    str2 = "1 Hour ";
+                    sHours = "1 Hour ";
                 }
                 else
                 {
-                    str2 = num2.ToString() + " Hours ";
+                    sHours = hours.ToString() + " Hours ";
                 }
             }
-            num3 = Convert.ToInt32(Conversion.Int(num4 / 60));
-            num4 %= 60;
-            if (num3 > 0)
+            minutes = Convert.ToInt32(Conversion.Int(seconds / 60));
+            seconds %= 60;
+            if (minutes > 0)
             {
-                if (num3 == 1)
+                if (minutes == 1)
                 {
-                    str3 = "1 Minute ";
+                    sMinutes = "1 Minute ";
                 }
                 else
                 {
-                    str3 = num3.ToString() + " Minutes ";
+                    sMinutes = minutes.ToString() + " Minutes ";
                 }
             }
-            if (num4 > 0)
+            if (seconds > 0)
             {
-                if (num4 == 1)
+                if (seconds == 1)
                 {
-                    str4 = "1 Second ";
+                    sSeconds = "1 Second ";
                 }
                 else
                 {
-                    str4 = num4.ToString() + " Seconds ";
+                    sSeconds = seconds.ToString() + " Seconds ";
                 }
             }
-            return (((str + str2) + str3) + str4);
+            return (((sDays + sHours) + sMinutes) + sSeconds);
         }
 
         public static DateTime DateTimeParse(string s)
@@ -440,38 +440,38 @@ namespace OBTAVEL.Common
 
         public static string DBFormatDate3(string dt)
         {
-            DateTime minValue = DateTime.MinValue;
+            DateTime date = DateTime.MinValue;
             if (dt == "")
             {
                 return dt;
             }
-            minValue = DateTime.Parse(dt);
-            return minValue.ToString("MM/dd/yyyy hh:mm:ss tt");
+            date = DateTime.Parse(dt);
+            return date.ToString("MM/dd/yyyy hh:mm:ss tt");
         }
 
         public static string DecodeMACAddress(string MACAddress)
         {
-            string str = "";
+            string decoded = "";
             int index = 0;
-            string str2 = null;
+            string hex = null;
             try
             {
                 index = 1;
                 while (index <= 6)
                 {
-                    str2 = Convert.ToString((int)MACAddress[index - 1], 0x10).ToUpper();
-                    if (str2.Length == 1)
+                    hex = Convert.ToString((int)MACAddress[index - 1], 0x10).ToUpper();
+                    if (hex.Length == 1)
                     {
-                        str = str + "0";
+                        decoded = decoded + "0";
                     }
-                    str = str + str2;
+                    decoded = decoded + hex;
                     if (index < 6)
                     {
-                        str = str + "-";
+                        decoded = decoded + "-";
                     }
                     index++;
                 }
-                return str;
+                return decoded;
             }
             catch (Exception)
             {
@@ -510,16 +510,16 @@ namespace OBTAVEL.Common
         {
             try
             {
-                string str = null;
+                string sDemoMode = null;
                 try
                 {
-                    str = Convert.ToString(HttpContext.Current.Session["demomode"]);
+                    sDemoMode = Convert.ToString(HttpContext.Current.Session["demomode"]);
                 }
                 catch (Exception)
                 {
-                    str = "";
+                    sDemoMode = "";
                 }
-                if (Convert.ToBoolean(HttpContext.Current.Application["UseSQLServer"]) && (str != "true"))
+                if (Convert.ToBoolean(HttpContext.Current.Application["UseSQLServer"]) && (sDemoMode != "true"))
                 {
                     SQL = SQL.Replace("CDate(", "CONVERT(datetime,");
                     SQL = Strings.Replace(SQL, "true", "1", 1, -1, CompareMethod.Text);
@@ -563,14 +563,14 @@ namespace OBTAVEL.Common
 
         public static string XslSpace(int numSpaces)
         {
-            string str = null;
-            int num = 0;
-            str = "<xsl:text disable-output-escaping=\"yes\"><![CDATA[";
-            for (num = 1; num <= numSpaces; num++)
+            string xsl = null;
+            int i = 0;
+            xsl = "<xsl:text disable-output-escaping=\"yes\"><![CDATA[";
+            for (i = 1; i <= numSpaces; i++)
             {
-                str = str + "&nbsp;";
+                xsl = xsl + "&nbsp;";
             }
-            return (str + "]]></xsl:text>");
+            return (xsl + "]]></xsl:text>");
         }
 
         public static string FormatIPAddress(string strIPAddress)
@@ -581,38 +581,38 @@ namespace OBTAVEL.Common
             }
             string str = null;
             string[] strArray = null;
-            int num = 0;
-            int num2 = 0;
+            int upperBound = 0;
+            int i = 0;
             strArray = strIPAddress.Split(new char[] { '.' });
-            num = strArray.GetUpperBound(0);
-            int index = num;
-            for (num2 = 0; num2 <= index; num2++)
+            upperBound = strArray.GetUpperBound(0);
+            int index = upperBound;
+            for (i = 0; i <= index; i++)
             {
-                strArray[num2] = Convert.ToInt32(strArray[num2]).ToString("000");
+                strArray[i] = Convert.ToInt32(strArray[i]).ToString("000");
             }
             return Strings.Join(strArray, ".");
         }
 
         public static string GeneratePassword()
         {
-            string str = "";
-            int num = 0;
-            for (num = 1; num <= 20; num++)
+            string password = "";
+            int i = 0;
+            for (i = 1; i <= 20; i++)
             {
-                if ((num % 3) == 0)
+                if ((i % 3) == 0)
                 {
-                    str = str + Convert.ToString((char)NextSecure(0x61, 0x7a));
+                    password = password + Convert.ToString((char)NextSecure(0x61, 0x7a));
                 }
-                else if ((num % 2) == 0)
+                else if ((i % 2) == 0)
                 {
-                    str = str + Convert.ToString((char)NextSecure(0x41, 90));
+                    password = password + Convert.ToString((char)NextSecure(0x41, 90));
                 }
                 else
                 {
-                    str += NextSecure(0, 9).ToString();
+                    password += NextSecure(0, 9).ToString();
                 }
             }
-            return str;
+            return password;
         }
 
         public static bool GetConnectionString(out string sConnection, out PSVDBType dbType)
@@ -667,13 +667,13 @@ namespace OBTAVEL.Common
             string strNodeText = null;
             try
             {
-                string str2;
+                string connectionString;
                 PSVDBType type;
-                if (!GetConnectionString(out str2, out type))
+                if (!GetConnectionString(out connectionString, out type))
                 {
                     return "";
                 }
-                using (PSVDB psvdb = new PSVDB(str2, type))
+                using (PSVDB psvdb = new PSVDB(connectionString, type))
                 {
                     sSelect = "SELECT * FROM [Config] WHERE [Key] = " + Key;
                     psvdb.db.GetReader(sSelect);
