@@ -187,7 +187,7 @@ namespace OBTAVEL.Common
                 {
                     return;
                 }
-                string strCmd = "SELECT [User].* FROM [User] INNER JOIN [UserGroup] ON [User].U_ID = UserGroup.U_ID WHERE [UserGroup].ParentU_ID = " + 1.ToString() + " ORDER BY [User].U_ID";
+                string strCmd = "SELECT [User].* FROM [User] INNER JOIN [UserGroup] ON [User].U_ID = UserGroup.U_ID WHERE [UserGroup].ParentU_ID = " + ADMIN_GROUP.ToString() + " ORDER BY [User].U_ID";
                 string connectionString = null;
                 PSVDBType dbtype = 0;
                 if (!GetConnectionString(out connectionString, out dbtype))
