@@ -163,8 +163,8 @@ namespace OBTAVEL.Web
                 string a = null;
                 this.bCompact = (this.q("view") == "compact") || this.isPPC;
                 this.sMode = this.RequestStr("mode").ToLower().Trim();
-                string str2 = this.RequestStr("P_ID");
-                if ((this.bCompact && (this.sMode == "")) && (str2 == ""))
+                string sP_ID = this.RequestStr("P_ID");
+                if ((this.bCompact && (this.sMode == "")) && (sP_ID == ""))
                 {
                     this.sMode = "near";
                 }
@@ -188,25 +188,25 @@ namespace OBTAVEL.Web
                         this.Session["view"] = "assistant";
                         string strSiteGuid = this.q("SiteGUID");
                         List<PrinterRecord> list = this.GetPrintersForSite(strSiteGuid);
-                        int num = 0;
+                        int iPrinterCount = 0;
                         StringBuilder builder = new StringBuilder("<b>");
                         builder.Append("<br><table bgcolor='silver' border=0 cellspacing=1 cellpadding=2>");
                         builder.Append("<tr bgcolor='white' align='center'><td>" + this.StringName(DDK.VA_EditView_Picture) + "</td><td>" + this.StringName(DDK.LogArrHostAddress) + "</td><td>" + this.StringName(DDK.LogMPrinterModel) + "</td><td>" + this.StringName(DDK.LogMSVSerialNumber) + "</td></tr>");
                         foreach (PrinterRecord record2 in list)
                         {
-                            num++;
+                            iPrinterCount++;
                             this.iP_ID = record2.iP_ID;
                             builder.Append("<tr bgcolor='white'><td><a href='Printer1.aspx?P_ID=" + record2.iP_ID + "'> <IMG class='img1' src='icons/netprinter16.gif'> </a></td>");
                             builder.Append("<td> " + HttpUtility.HtmlEncode(record2.Address) + "</td><td>" + HttpUtility.HtmlEncode(record2.ModelName) + " </td><td> " + HttpUtility.HtmlEncode(record2.SerialNumber) + "</td></tr>");
                         }
                         builder.Append("</table>");
-                        if (num != 1)
+                        if (iPrinterCount != 1)
                         {
                             if (!this.bCompact)
                             {
                                 this.ShowHeaderNomenu("Printers from PC: " + this.sAgentAddress, "icons/printcomp.gif", null);
                             }
-                            if (num > 1)
+                            if (iPrinterCount > 1)
                             {
                                 this.w(builder.ToString());
                             }
@@ -217,7 +217,7 @@ namespace OBTAVEL.Web
                             return;
                         }
                     }
-                    else if (!int.TryParse(str2, out this.iP_ID))
+                    else if (!int.TryParse(sP_ID, out this.iP_ID))
                     {
                         this.Response.Redirect("printers.aspx", true);
                     }
