@@ -832,40 +832,40 @@ namespace OBTAVEL.Common
 
         public static void GetGroupsForDropDown(PSVDB pdb, int RS_ID, string strGroupLabel, int ParentP_ID, int MoveGroupID, List<PrinterDropDown> lstReturn)
         {
-            string str = null;
-            string str2 = null;
+            string sSelect = null;
+            string sSiteCondition = null;
             string strParentGroupID = null;
-            string str4 = null;
+            string subgroupList = null;
             string strName = null;
-            int index = 0;
+            int groupId = 0;
             DataSet ds = new DataSet();
             if (RS_ID > 0)
             {
-                str2 = " AND RS_ID = " + RS_ID.ToString() + " ";
+                sSiteCondition = " AND RS_ID = " + RS_ID.ToString() + " ";
             }
             else
             {
-                str2 = RSIDCONDITION;
+                sSiteCondition = RSIDCONDITION;
             }
-            str = "SELECT * FROM [Printer] Where Type = 1 " + str2 + STATUS_CONDITION;
+            sSelect = "SELECT * FROM [Printer] Where Type = 1 " + sSiteCondition + STATUS_CONDITION;
             if (ParentP_ID != 0)
             {
-                str = str + " AND P_ID IN (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE PrinterGroup.ParentP_ID = " + ParentP_ID.ToString() + " and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ))";
+                sSelect = sSelect + " AND P_ID IN (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE PrinterGroup.ParentP_ID = " + ParentP_ID.ToString() + " and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ))";
             }
-            str = str + " ORDER BY Name";
-            pdb.db.GetAdapter(str, "select");
+            sSelect = sSelect + " ORDER BY Name";
+            pdb.db.GetAdapter(sSelect, "select");
             pdb.db.Fill(ref ds, "Groups");
-            str = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + str2 + STATUS_CONDITION;
-            pdb.db.GetAdapter(str, "select");
+            sSelect = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + sSiteCondition + STATUS_CONDITION;
+            pdb.db.GetAdapter(sSelect, "select");
             pdb.db.Fill(ref ds, "SubGroups");
             foreach (DataRow row in ds.Tables["Groups"].Rows)
             {
-                index = Convert.ToInt32(row["P_ID"]);
-                if (index != MoveGroupID)
+                groupId = Convert.ToInt32(row["P_ID"]);
+                if (groupId != MoveGroupID)
                 {
                     strName = row["Name"].ToString();
-                    str4 = GetSubgroupsCommaSeparatedList(index, ds.Tables["Subgroups"], strParentGroupID, strName, 0, strGroupLabel, MoveGroupID);
-                    string key = index.ToString() + "," + str4;
+                    subgroupList = GetSubgroupsCommaSeparatedList(groupId, ds.Tables["Subgroups"], strParentGroupID, strName, 0, strGroupLabel, MoveGroupID);
+                    string key = groupId.ToString() + "," + subgroupList;
                     string strValue = string.Empty;
                     if (strGroupLabel != "")
                     {
@@ -895,42 +895,42 @@ namespace OBTAVEL.Common
 
         public static string GetGroupsForDropDown(PSVDB pdb, int RS_ID, string strGroupLabel, int SelectP_ID, int ParentP_ID, int MoveGroupID)
         {
-            string str = null;
-            string str2 = null;
+            string sSelect = null;
+            string sSiteCondition = null;
             string dropdownGroupsOptions = null;
-            string str4 = null;
-            string str6 = null;
+            string subgroupList = null;
+            string groupName = null;
             StringBuilder builder = new StringBuilder(200);
-            int index = 0;
+            int groupId = 0;
             DataSet ds = new DataSet();
             if (RS_ID > 0)
             {
-                str2 = " AND RS_ID = " + RS_ID.ToString() + " ";
+                sSiteCondition = " AND RS_ID = " + RS_ID.ToString() + " ";
             }
             else
             {
-                str2 = RSIDCONDITION;
+                sSiteCondition = RSIDCONDITION;
             }
-            str = "SELECT * FROM [Printer] Where Type = 1 " + str2 + STATUS_CONDITION;
+            sSelect = "SELECT * FROM [Printer] Where Type = 1 " + sSiteCondition + STATUS_CONDITION;
             if (ParentP_ID != 0)
             {
-                str = str + " AND P_ID IN (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE  ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) and  PrinterGroup.ParentP_ID = " + ParentP_ID + ")";
+                sSelect = sSelect + " AND P_ID IN (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE  ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) and  PrinterGroup.ParentP_ID = " + ParentP_ID + ")";
             }
-            str = str + " ORDER BY Name";
-            pdb.db.GetAdapter(str, "select");
+            sSelect = sSelect + " ORDER BY Name";
+            pdb.db.GetAdapter(sSelect, "select");
             pdb.db.Fill(ref ds, "Groups");
-            str = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + str2 + STATUS_CONDITION;
-            pdb.db.GetAdapter(str, "select");
+            sSelect = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + sSiteCondition + STATUS_CONDITION;
+            pdb.db.GetAdapter(sSelect, "select");
             pdb.db.Fill(ref ds, "SubGroups");
             foreach (DataRow row in ds.Tables["Groups"].Rows)
             {
-                index = Convert.ToInt32(row["P_ID"]);
-                if (index != MoveGroupID)
+                groupId = Convert.ToInt32(row["P_ID"]);
+                if (groupId != MoveGroupID)
                 {
-                    str6 = row["Name"].ToString();
-                    str4 = GetSubgroupsCommaSeparatedList(index, ds.Tables["Subgroups"], dropdownGroupsOptions, str6, SelectP_ID, strGroupLabel, MoveGroupID);
-                    builder.Append(string.Concat(new object[] { "<option value='", index, str4, "'" }));
-                    if (index == SelectP_ID)
+                    groupName = row["Name"].ToString();
+                    subgroupList = GetSubgroupsCommaSeparatedList(groupId, ds.Tables["Subgroups"], dropdownGroupsOptions, groupName, SelectP_ID, strGroupLabel, MoveGroupID);
+                    builder.Append(string.Concat(new object[] { "<option value='", groupId, subgroupList, "'" }));
+                    if (groupId == SelectP_ID)
                     {
                         builder.Append(" SELECTED");
                     }
@@ -939,7 +939,7 @@ namespace OBTAVEL.Common
                     {
                         builder.Append(strGroupLabel + ": ");
                     }
-                    builder.Append(HttpContext.Current.Server.HtmlEncode(str6));
+                    builder.Append(HttpContext.Current.Server.HtmlEncode(groupName));
                     builder.Append("</option>" + Environment.NewLine);
                     if (ParentP_ID == 0)
                     {
@@ -1011,19 +1011,19 @@ namespace OBTAVEL.Common
         public static string GetSubgroupsCommaSeparatedList(int intParentGroupID, PSVDB pdb, int RS_ID)
         {
             string strSubgroupsOptions = null;
-            string str = null;
-            string str2 = null;
+            string sSelect = null;
+            string sSiteCondition = null;
             DataTable dtSubgroups = new DataTable();
             if (RS_ID > 0)
             {
-                str2 = " AND RS_ID = " + RS_ID + " ";
+                sSiteCondition = " AND RS_ID = " + RS_ID + " ";
             }
             else
             {
-                str2 = RSIDCONDITION;
+                sSiteCondition = RSIDCONDITION;
             }
-            str = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + str2 + STATUS_CONDITION;
-            pdb.db.GetAdapter(str, "select");
+            sSelect = "SELECT Printer.P_ID, Printer.Name, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE Printer.Type=1  and ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL ) " + sSiteCondition + STATUS_CONDITION;
+            pdb.db.GetAdapter(sSelect, "select");
             pdb.db.Fill(ref dtSubgroups);
             return GetSubgroupsCommaSeparatedList(intParentGroupID, dtSubgroups, strSubgroupsOptions, "", 0, "", 0);
         }
@@ -1131,32 +1131,32 @@ namespace OBTAVEL.Common
         {
             if (MaxCount > 0)
             {
-                double num;
+                double percent;
                 if (MaxCount > ValueNow)
                 {
-                    num = (((double)(MaxCount - ValueNow)) / ((double)MaxCount)) * 100.0;
-                    ValueNowPercent = Convert.ToString(Math.Round(num));
+                    percent = (((double)(MaxCount - ValueNow)) / ((double)MaxCount)) * 100.0;
+                    ValueNowPercent = Convert.ToString(Math.Round(percent));
                     ValueNowPercentUsed = Convert.ToString(100 - Convert.ToInt32(ValueNowPercent));
                 }
                 else
                 {
                     ValueNowPercent = "0";
-                    num = (((double)ValueNow) / ((double)MaxCount)) * 100.0;
-                    ValueNowPercentUsed = Convert.ToString(Math.Round(num));
+                    percent = (((double)ValueNow) / ((double)MaxCount)) * 100.0;
+                    ValueNowPercentUsed = Convert.ToString(Math.Round(percent));
                 }
             }
         }
 
         public static string GetRandomPassword(int passwordLength)
         {
-            string str = ",.-_#";
-            string str2 = "0123456789";
-            string chars = "abcdefghijkmnopqrstuvwxyzABCDEFGHJKLMNOPQRSTUVWXYZ" + str2 + str;
+            string symbols = ",.-_#";
+            string digits = "0123456789";
+            string chars = "abcdefghijkmnopqrstuvwxyzABCDEFGHJKLMNOPQRSTUVWXYZ" + digits + symbols;
             char[] data = new char[passwordLength];
             if (passwordLength > 2)
             {
-                data[0] = str2[NextSecure(0, str2.Length)];
-                data[1] = str[NextSecure(0, str.Length)];
+                data[0] = digits[NextSecure(0, digits.Length)];
+                data[1] = symbols[NextSecure(0, symbols.Length)];
             }
             for (int i = 2; i < passwordLength; i++)
             {
@@ -1172,10 +1172,10 @@ namespace OBTAVEL.Common
 
         public static bool GetRegionData(string sRegion, string filename, ref string[] saRegion, ref int intMaxRegion, ref Hashtable htRegLang)
         {
-            bool flag = false;
+            bool bFound = false;
             try
             {
-                string str2 = null;
+                string line = null;
                 Stream stream = null;
                 string[] strArray = null;
                 htRegLang = new Hashtable();
@@ -1183,16 +1183,16 @@ namespace OBTAVEL.Common
                 StreamReader reader = new StreamReader(stream, Encoding.UTF8);
                 do
                 {
-                    str2 = reader.ReadLine();
-                    if (str2 == null)
+                    line = reader.ReadLine();
+                    if (line == null)
                     {
                         break;
                     }
-                    strArray = str2.Split(new char[] { ',' });
+                    strArray = line.Split(new char[] { ',' });
                     if ((strArray.Length >= 5) && (strArray[0] == sRegion))
                     {
                         saRegion = strArray;
-                        flag = true;
+                        bFound = true;
                     }
                     if (SafeCInt(strArray[0]) > intMaxRegion)
                     {
@@ -1207,17 +1207,17 @@ namespace OBTAVEL.Common
             {
                 LogError(exception);
             }
-            if (!flag)
+            if (!bFound)
             {
                 saRegion = null;
             }
-            return flag;
+            return bFound;
         }
 
         public static string ApplyCondition(string sStatusCodes, int Relation, string Value)
         {
             string[] strArray = null;
-            string str = "";
+            string matchingCodes = "";
             bool matches = false;
             bool first = false;
             first = true;
@@ -1256,15 +1256,15 @@ namespace OBTAVEL.Common
                     if (first)
                     {
                         first = false;
-                        str = code;
+                        matchingCodes = code;
                     }
                     else
                     {
-                        str = str + "," + code;
+                        matchingCodes = matchingCodes + "," + code;
                     }
                 }
             }
-            return str;
+            return matchingCodes;
         }
 
         public static string GetStatusCodeList(string Cond)
@@ -1386,68 +1386,68 @@ namespace OBTAVEL.Common
         {
             string[] strArray = null;
             string strDesc = null;
-            bool flag = false;
+            bool first = false;
             if (DataDict == null)
             {
                 DataDict = PsvConfig.datadict;
             }
-            string str3 = "";
-            flag = true;
+            string descriptions = "";
+            first = true;
             if (Convert.ToString(sKeyCodes ?? "").Trim() != "")
             {
                 strArray = sKeyCodes.Split(new char[] { ',' });
-                foreach (string str4 in strArray)
+                foreach (string item in strArray)
                 {
-                    string str5 = str4.Trim();
-                    strDesc = DataDict.StringName(Convert.ToInt32(str5), 3);
-                    if (flag)
+                    string code = item.Trim();
+                    strDesc = DataDict.StringName(Convert.ToInt32(code), 3);
+                    if (first)
                     {
-                        flag = false;
-                        str3 = strDesc;
+                        first = false;
+                        descriptions = strDesc;
                     }
                     else
                     {
-                        str3 = str3 + "," + strDesc;
+                        descriptions = descriptions + "," + strDesc;
                     }
                 }
             }
-            return str3;
+            return descriptions;
         }
 
         public static bool IsColumnSelected(string strKey)
         {
-            string str = null;
+            string columns = null;
             string[] strArray = null;
             string[] strArray2 = null;
             strArray = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "###").Split(new char[] { '#' });
-            str = strArray[0];
-            if (str.Trim() == "")
+            columns = strArray[0];
+            if (columns.Trim() == "")
             {
-                str = "715,126,125,122,123";
+                columns = "715,126,125,122,123";
             }
-            strArray2 = str.Split(new char[] { ',' });
+            strArray2 = columns.Split(new char[] { ',' });
             return (Array.IndexOf(strArray2, strKey) >= 0);
         }
 
         public static bool IsDHTMLCompatible()
         {
             HttpBrowserCapabilities browser = HttpContext.Current.Request.Browser;
-            string str = browser.Type.ToUpper();
-            if (str.StartsWith("IE"))
+            string browserType = browser.Type.ToUpper();
+            if (browserType.StartsWith("IE"))
             {
                 if (browser.MajorVersion >= 4)
                 {
                     return true;
                 }
             }
-            else if (str.StartsWith("NETSCAPE"))
+            else if (browserType.StartsWith("NETSCAPE"))
             {
                 if (browser.MajorVersion >= 5)
                 {
                     return true;
                 }
             }
-            else if (str.StartsWith("FIREFOX"))
+            else if (browserType.StartsWith("FIREFOX"))
             {
                 return true;
             }
@@ -1476,46 +1476,46 @@ namespace OBTAVEL.Common
 
         public static bool IsMSIE()
         {
-            bool flag = false;
+            bool bMSIE = false;
             HttpContext current = HttpContext.Current;
             if ((current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "").IndexOf("Opera") + 1 > 0)
             {
-                flag = false;
+                bMSIE = false;
             }
             else if ((current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "").IndexOf("MSIE", 0) + 1 > 0)
             {
-                flag = true;
+                bMSIE = true;
             }
             else
             {
-                flag = false;
+                bMSIE = false;
             }
-            return flag;
+            return bMSIE;
         }
 
         public static bool IsMSIEOrFF()
         {
-            bool flag2;
+            bool bMSIEOrFF;
             if ((HttpContext.Current != null) && (HttpContext.Current.Request != null))
             {
-                string str = HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"];
-                flag2 = (str.IndexOf("MSIE") > 0) || (str.IndexOf("Firefox", StringComparison.CurrentCultureIgnoreCase) > 0);
+                string userAgent = HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"];
+                bMSIEOrFF = (userAgent.IndexOf("MSIE") > 0) || (userAgent.IndexOf("Firefox", StringComparison.CurrentCultureIgnoreCase) > 0);
             }
             else
             {
-                flag2 = false;
+                bMSIEOrFF = false;
             }
-            return flag2;
+            return bMSIEOrFF;
         }
 
         public static bool IsMyPrintersDefault()
         {
-            bool flag = false;
+            bool bMyPrinters = false;
             string[] strArray = null;
             strArray = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
-            flag = strArray[1] != "";
+            bMyPrinters = strArray[1] != "";
             strArray = null;
-            return flag;
+            return bMyPrinters;
         }
 
         public static void LogError(Exception ex)
@@ -1558,16 +1558,16 @@ namespace OBTAVEL.Common
             Stream stream = null;
             try
             {
-                int num;
+                int region;
                 stream = File.OpenRead(System.StringExtension.RemoveTrailing(sDataFolder, '\\') + @"\Region.txt");
                 reader = new StreamReader(stream, Encoding.ASCII);
                 reader.BaseStream.Seek(0L, SeekOrigin.Begin);
                 try
                 {
-                    num = Convert.ToInt32(reader.ReadLine());
-                    if (num >= 11)
+                    region = Convert.ToInt32(reader.ReadLine());
+                    if (region >= 11)
                     {
-                        sRegion = num.ToString();
+                        sRegion = region.ToString();
                     }
                 }
                 catch
@@ -1639,12 +1639,12 @@ namespace OBTAVEL.Common
             try
             {
                 string[] strArray = null;
-                int num = 0;
+                int i = 0;
                 strArray = strAddress.Split(new char[] { '.' });
-                int num2 = strArray.Length - 1;
-                for (num = 0; num <= num2; num++)
+                int last = strArray.Length - 1;
+                for (i = 0; i <= last; i++)
                 {
-                    strArray[num] = Convert.ToInt32(strArray[num]).ToString();
+                    strArray[i] = Convert.ToInt32(strArray[i]).ToString();
                 }
                 strAddress = string.Join(".", strArray);
             }
@@ -1656,34 +1656,34 @@ namespace OBTAVEL.Common
         public static void ShowSearchForm(int languageId, bool blnForLeftMenu)
         {
             HttpResponse response = HttpContext.Current.Response;
-            int num = 0;
+            int searchBoxSize = 0;
             string cssClassOnSearchButtonFormField = null;
             StringElement element = null;
             DataDictReader datadict = PsvConfig.datadict;
             if (IsDHTMLCompatible())
             {
-                num = 12;
+                searchBoxSize = 12;
             }
             else
             {
-                num = 8;
+                searchBoxSize = 8;
             }
             response.Write("<tr valign='middle'><td colspan='2'>");
             element = datadict.GetString(0x1df, languageId);
             response.Write("<select name='SearchKey' class='menuDropDown'>");
-            string str2 = null;
+            string columns = null;
             string[] strArray = null;
             string[] strArray2 = null;
             strArray2 = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
-            str2 = strArray2[0];
-            if (str2 == "")
+            columns = strArray2[0];
+            if (columns == "")
             {
-                str2 = "715,126,125,122,123";
+                columns = "715,126,125,122,123";
             }
-            strArray = str2.Split(new char[] { ',' });
-            foreach (string str4 in strArray)
+            strArray = columns.Split(new char[] { ',' });
+            foreach (string key in strArray)
             {
-                response.Write("<option value='" + str4 + "'>" + datadict.StringName(int.Parse(str4), languageId) + "</option>");
+                response.Write("<option value='" + key + "'>" + datadict.StringName(int.Parse(key), languageId) + "</option>");
             }
             response.Write("</select>");
             if (blnForLeftMenu)
@@ -1696,7 +1696,7 @@ namespace OBTAVEL.Common
                 response.Write("&nbsp;&nbsp;");
                 cssClassOnSearchButtonFormField = "";
             }
-            response.Write("<nobr><input title='Substring to find' name='Search' size='" + num + "' maxlength='50'" + cssClassOnSearchButtonFormField + ">");
+            response.Write("<nobr><input title='Substring to find' name='Search' size='" + searchBoxSize + "' maxlength='50'" + cssClassOnSearchButtonFormField + ">");
             if (blnForLeftMenu)
             {
                 response.Write("<br>");
@@ -1715,32 +1715,32 @@ namespace OBTAVEL.Common
 
         public static void ShowTabButton(string strMode, string sName, string sDesc, string strSelectedMode, string sLinkPage)
         {
-            string str = null;
-            string str2 = null;
+            string bgColor = null;
+            string cssClass = null;
             if (strMode == strSelectedMode)
             {
-                str = "#FFFFFF";
-                str2 = "";
+                bgColor = "#FFFFFF";
+                cssClass = "";
             }
             else
             {
-                str = "#DDDDDD";
-                str2 = "class='menubutton'";
+                bgColor = "#DDDDDD";
+                cssClass = "class='menubutton'";
             }
-            HttpContext.Current.Response.Write(string.Concat(new object[] { "<td width=50 ", str2, " bgcolor='", str, "' NOWRAP><nobr>&nbsp;&nbsp;&nbsp;<a title=\"", sDesc, "\" href='", sLinkPage, "'><SPAN class='textplain'>", sName, "</SPAN></a>&nbsp;&nbsp;&nbsp;</nobr></td>" }));
+            HttpContext.Current.Response.Write(string.Concat(new object[] { "<td width=50 ", cssClass, " bgcolor='", bgColor, "' NOWRAP><nobr>&nbsp;&nbsp;&nbsp;<a title=\"", sDesc, "\" href='", sLinkPage, "'><SPAN class='textplain'>", sName, "</SPAN></a>&nbsp;&nbsp;&nbsp;</nobr></td>" }));
             HttpContext.Current.Response.Write("<td bgcolor='gray' width='1'> </td>");
         }
 
         public static string GetTabHeader(string strSelectedMode, string[] arrTabs)
         {
             StringBuilder builder = new StringBuilder("");
-            int num = 0;
+            int i = 0;
             int upperBound = arrTabs.GetUpperBound(0);
             builder.Append("<table border='0' cellspacing='0'>");
             builder.Append("<tr height='2'>");
-            for (num = 0; num <= upperBound; num++)
+            for (i = 0; i <= upperBound; i++)
             {
-                if (arrTabs[num] == strSelectedMode)
+                if (arrTabs[i] == strSelectedMode)
                 {
                     builder.Append("<td colspan=2 bgcolor='orange'></td>");
                 }
@@ -1765,12 +1765,12 @@ namespace OBTAVEL.Common
             DataDictReader datadict = PsvConfig.datadict;
             StringElement element = null;
             HttpContext.Current.Response.Write(GetTabHeader(strSelectedMode, arrTabModes));
-            int num = 0;
+            int i = 0;
             int length = arrTabKeys.Length;
-            for (num = 0; num < length; num++)
+            for (i = 0; i < length; i++)
             {
-                element = datadict.GetString(Convert.ToInt32(arrTabKeys[num]), languageId);
-                ShowTabButton(arrTabModes[num], element.Name, element.Desc, strSelectedMode, arrTabURLs[num]);
+                element = datadict.GetString(Convert.ToInt32(arrTabKeys[i]), languageId);
+                ShowTabButton(arrTabModes[i], element.Name, element.Desc, strSelectedMode, arrTabURLs[i]);
             }
             HttpContext.Current.Response.Write("</tr></table><p>");
             if (strDesc != "")
@@ -1900,20 +1900,20 @@ namespace OBTAVEL.Common
 
         public static bool SafeCBool(object arg)
         {
-            bool flag = false;
+            bool value = false;
             if (((arg == DBNull.Value) || (arg == null)) || (arg == (object)string.Empty))
             {
                 return false;
             }
             try
             {
-                flag = Convert.ToBoolean(arg);
+                value = Convert.ToBoolean(arg);
             }
             catch
             {
-                flag = false;
+                value = false;
             }
-            return flag;
+            return value;
         }
 
         public static double SafeCDbl(object arg)
@@ -1923,20 +1923,20 @@ namespace OBTAVEL.Common
 
         public static double SafeCDbl(object arg, double returnIfEmpty)
         {
-            double num = 0.0;
+            double value = 0.0;
             if (((arg == DBNull.Value) || (arg == null)) || (arg == (object)string.Empty))
             {
                 return returnIfEmpty;
             }
             try
             {
-                num = Convert.ToDouble(arg);
+                value = Convert.ToDouble(arg);
             }
             catch
             {
-                num = returnIfEmpty;
+                value = returnIfEmpty;
             }
-            return num;
+            return value;
         }
 
         public static IDbCommand CreateCommand(string strSQL, ref IDbConnection conn)
@@ -2069,28 +2069,28 @@ namespace OBTAVEL.Common
 
         public static void ProgBarSet(string sLeftMargin, string sCellAlign, bool bShowInitially)
         {
-            string str = null;
-            string str2 = null;
+            string imageFile = null;
+            string displayStyle = null;
             HttpResponse response = HttpContext.Current.Response;
             DataDictReader datadict = PsvConfig.datadict;
-            string str3 = datadict.StringName(0x8ff, Convert.ToInt32(Conversion.Val(HttpContext.Current.Session["Language"])));
-            string str4 = datadict.StringName(0x900, Convert.ToInt32(Conversion.Val(HttpContext.Current.Session["Language"])));
+            string workingText = datadict.StringName(0x8ff, Convert.ToInt32(Conversion.Val(HttpContext.Current.Session["Language"])));
+            string secondsText = datadict.StringName(0x900, Convert.ToInt32(Conversion.Val(HttpContext.Current.Session["Language"])));
             if (IsMSIE())
             {
-                str = "img/WorkingB.gif";
+                imageFile = "img/WorkingB.gif";
             }
             else
             {
-                str = "img/WorkingSpectrum.gif";
+                imageFile = "img/WorkingSpectrum.gif";
             }
             if (bShowInitially)
             {
-                str = "img/WorkingSpectrum.gif";
-                str2 = " style='display:inline' ";
+                imageFile = "img/WorkingSpectrum.gif";
+                displayStyle = " style='display:inline' ";
             }
             else
             {
-                str2 = " style='display:none' ";
+                displayStyle = " style='display:none' ";
             }
             response.Write("<script language='JavaScript'>" + Environment.NewLine);
             response.Write("<!--" + Environment.NewLine);
@@ -2114,7 +2114,7 @@ namespace OBTAVEL.Common
             response.Write("  } }" + Environment.NewLine);
             response.Write("  //document.MM_swapImgData = swapArray; //used for restore" + Environment.NewLine);
             response.Write("}" + Environment.NewLine);
-            response.Write("function ShowHideWorking(layername, value) {" + Environment.NewLine + "try {var theObj;" + Environment.NewLine + "if (document.all) { //IE4+" + Environment.NewLine + "   theObj = document.all(layername).style;" + Environment.NewLine + "}" + Environment.NewLine + "else if (document.getElementById) { //NS6, IE5+" + Environment.NewLine + "   theObj = document.getElementById(layername).style;" + Environment.NewLine + "}" + Environment.NewLine + "if (theObj) {" + Environment.NewLine + "   theObj.display = value;" + Environment.NewLine + "} }catch(e){}" + Environment.NewLine + "}" + Environment.NewLine + "function changewidth(imagename) {" + Environment.NewLine + "try { if (document.workingspect) {" + Environment.NewLine + "   if (document.workingspect.width > 500) {document.workingspect.width = 0;}" + Environment.NewLine + "   document.workingspect.width = document.workingspect.width + 20;" + Environment.NewLine + "}" + Environment.NewLine + "progcount ++;" + Environment.NewLine + "if (progcount > 4 ) {" + Environment.NewLine + "   if (document.all) { worklayer = document.all('working');} else if (document.getElementById) { worklayer = document.getElementById('working');}" + Environment.NewLine + "   progseccount ++; if (worklayer) {worklayer.innerHTML='<B>" + str3 + "(' + progseccount + ' " + str4 + ")</B>&nbsp;';}" + Environment.NewLine + "   progcount=0;" + Environment.NewLine + "} }catch(e){}" + Environment.NewLine + "}" + Environment.NewLine);
+            response.Write("function ShowHideWorking(layername, value) {" + Environment.NewLine + "try {var theObj;" + Environment.NewLine + "if (document.all) { //IE4+" + Environment.NewLine + "   theObj = document.all(layername).style;" + Environment.NewLine + "}" + Environment.NewLine + "else if (document.getElementById) { //NS6, IE5+" + Environment.NewLine + "   theObj = document.getElementById(layername).style;" + Environment.NewLine + "}" + Environment.NewLine + "if (theObj) {" + Environment.NewLine + "   theObj.display = value;" + Environment.NewLine + "} }catch(e){}" + Environment.NewLine + "}" + Environment.NewLine + "function changewidth(imagename) {" + Environment.NewLine + "try { if (document.workingspect) {" + Environment.NewLine + "   if (document.workingspect.width > 500) {document.workingspect.width = 0;}" + Environment.NewLine + "   document.workingspect.width = document.workingspect.width + 20;" + Environment.NewLine + "}" + Environment.NewLine + "progcount ++;" + Environment.NewLine + "if (progcount > 4 ) {" + Environment.NewLine + "   if (document.all) { worklayer = document.all('working');} else if (document.getElementById) { worklayer = document.getElementById('working');}" + Environment.NewLine + "   progseccount ++; if (worklayer) {worklayer.innerHTML='<B>" + workingText + "(' + progseccount + ' " + secondsText + ")</B>&nbsp;';}" + Environment.NewLine + "   progcount=0;" + Environment.NewLine + "} }catch(e){}" + Environment.NewLine + "}" + Environment.NewLine);
             response.Write("function progBarHide(){try { ShowHideWorking('working', 'none'); clearInterval(timerID);  fnImgReplace('document.workingspect','document.workingspect','img/WorkingB.gif'); }catch(e){}}" + Environment.NewLine);
             response.Write("try { document.onstop=progBarHide; } catch(e){}" + Environment.NewLine);
             if (bShowInitially)
@@ -2124,7 +2124,7 @@ namespace OBTAVEL.Common
             response.Write("//-->" + Environment.NewLine);
             response.Write("</script>" + Environment.NewLine);
             response.Write("<table width=100% cellpadding=0 cellspacing=0 border=0><tr><td align='left' nowrap>" + Environment.NewLine);
-            response.Write(string.Concat(new object[] { "<img src='img/WorkingB.gif' width=", sLeftMargin, " border=0 height=1><DIV ID='working'", str2, "><B>", str3, "(1 ", str4, ")</B>&nbsp;</DIV><img src='", str, "' width=0 border=0 height=15 name='workingspect'>" }));
+            response.Write(string.Concat(new object[] { "<img src='img/WorkingB.gif' width=", sLeftMargin, " border=0 height=1><DIV ID='working'", displayStyle, "><B>", workingText, "(1 ", secondsText, ")</B>&nbsp;</DIV><img src='", imageFile, "' width=0 border=0 height=15 name='workingspect'>" }));
             response.Write("</td></tr></table>" + Environment.NewLine);
         }
 
@@ -2155,111 +2155,111 @@ namespace OBTAVEL.Common
 
         public static string GetPrinterString(string sPrnAddress, string sPrnName, string sPrnModel, string sPrnLocation, int iLength)
         {
-            int num = 0;
-            bool flag = false;
+            int maxLength = 0;
+            bool bHasText = false;
             IsAddressColumnSelected();
-            string str = "";
+            string printerString = "";
             if (iLength < 15)
             {
-                num = 40;
+                maxLength = 40;
             }
             else
             {
-                num = iLength;
+                maxLength = iLength;
             }
-            flag = false;
-            str = sPrnAddress;
+            bHasText = false;
+            printerString = sPrnAddress;
             sPrnName = Convert.ToString(sPrnName ?? "").Trim();
             if (sPrnName != "")
             {
-                if (str != "")
+                if (printerString != "")
                 {
-                    str = str + " - " + sPrnName;
+                    printerString = printerString + " - " + sPrnName;
                 }
                 else
                 {
-                    str = sPrnName;
+                    printerString = sPrnName;
                 }
-                flag = true;
+                bHasText = true;
             }
             sPrnModel = Convert.ToString(sPrnModel ?? "").Trim();
             if (sPrnModel != "")
             {
-                if (flag)
+                if (bHasText)
                 {
-                    str = str + ", " + sPrnModel;
+                    printerString = printerString + ", " + sPrnModel;
                 }
                 else
                 {
-                    if (str != "")
+                    if (printerString != "")
                     {
-                        str = str + " - ";
+                        printerString = printerString + " - ";
                     }
-                    str = str + sPrnModel;
-                    flag = true;
+                    printerString = printerString + sPrnModel;
+                    bHasText = true;
                 }
             }
             sPrnLocation = Convert.ToString(sPrnLocation ?? "").Trim();
             if (sPrnLocation != "")
             {
-                if (flag)
+                if (bHasText)
                 {
-                    str = str + "; @" + sPrnLocation;
+                    printerString = printerString + "; @" + sPrnLocation;
                 }
                 else
                 {
-                    str = str + " @" + sPrnLocation;
+                    printerString = printerString + " @" + sPrnLocation;
                 }
             }
-            if (str.Length > num)
+            if (printerString.Length > maxLength)
             {
-                str = str.Substring(0, num) + "...";
+                printerString = printerString.Substring(0, maxLength) + "...";
             }
-            return str;
+            return printerString;
         }
 
         public static int GetNextID(PSVDB pdb, string TableName, string ColumnName)
         {
             string sqlCmd = null;
-            int num = 0;
-            object obj2 = null;
+            int maxID = 0;
+            object max = null;
             sqlCmd = string.Concat(new object[] { "SELECT Max([", ColumnName, "]) FROM [", TableName, "] " });
-            obj2 = pdb.db.ExecSqlScalar(sqlCmd);
-            if (Convert.IsDBNull(obj2))
+            max = pdb.db.ExecSqlScalar(sqlCmd);
+            if (Convert.IsDBNull(max))
             {
-                num = 0;
+                maxID = 0;
             }
             else
             {
-                num = Convert.ToInt32(obj2);
-                if (num < 0)
+                maxID = Convert.ToInt32(max);
+                if (maxID < 0)
                 {
-                    num = 0;
+                    maxID = 0;
                 }
             }
-            return (num + 1);
+            return (maxID + 1);
         }
 
         public static int GetNextNegativeID(PSVDB pdb, string TableName, string ColumnName)
         {
             string sqlCmd = null;
-            int num = 0;
-            object obj2 = null;
+            int minID = 0;
+            object min = null;
             sqlCmd = "SELECT Min(" + ColumnName + ") FROM [" + TableName + "]";
-            obj2 = pdb.db.ExecSqlScalar(sqlCmd);
-            if (Convert.IsDBNull(obj2))
+            min = pdb.db.ExecSqlScalar(sqlCmd);
+            if (Convert.IsDBNull(min))
             {
-                num = 0;
+                minID = 0;
             }
             else
             {
-                num = Convert.ToInt32(obj2);
-                if (num > 0)
+                minID = Convert.ToInt32(min);
+                if (minID > 0)
                 {
-                    num = 0;
+                    minID = 0;
                 }
             }
-            return (num - 1);
+            return (minID - 1);
         }
 
         public static string GetPrinterModelList(PSVDB pdb)
