@@ -1423,7 +1423,7 @@ namespace OBTAVEL.Common
             columns = strArray[0];
             if (columns.Trim() == "")
             {
-                columns = "715,126,125,122,123";
+                columns = DEFAULT_COLUMNS;
             }
             strArray2 = columns.Split(new char[] { ',' });
             return (Array.IndexOf(strArray2, strKey) >= 0);
@@ -1471,7 +1471,7 @@ namespace OBTAVEL.Common
 
         public static bool IsMACAddressColumnSelected()
         {
-            return IsColumnSelected(389.ToString());
+            return IsColumnSelected(KEY_MACADDR.ToString());
         }
 
         public static bool IsMSIE()
@@ -1551,7 +1551,7 @@ namespace OBTAVEL.Common
         public static void ReadRegionTxt(string sDataFolder, out string sRegion, out int iBrand, out string sEdition, out string sVersion)
         {
             sRegion = "11";
-            iBrand = 11;
+            iBrand = BRAND_VELROTRO;
             sEdition = "pro";
             sVersion = "";
             StreamReader reader = null;
@@ -1678,7 +1678,7 @@ namespace OBTAVEL.Common
             columns = strArray2[0];
             if (columns == "")
             {
-                columns = "715,126,125,122,123";
+                columns = DEFAULT_COLUMNS;
             }
             strArray = columns.Split(new char[] { ',' });
             foreach (string key in strArray)
