@@ -173,10 +173,10 @@ public class ColorControl : PageBase4 //System.Web.UI.Page
         wTag("h3", setDevices ? "Set Color Mode To Print Devices" : "Get Color Mode From Print Devices");
         wf("<p>To stop click 'X' in web browser");
         List<PSVC.PSVPrinter> all = GetSelectedPrinters();
-        var enum1 = !setDevices && snmpFilter ? PSVC.AsyncSNMP.FilterRespondingPrinters(all) : all;
+        var printers = !setDevices && snmpFilter ? PSVC.AsyncSNMP.FilterRespondingPrinters(all) : all;
         Dictionary<int, bool> responded = new Dictionary<int, bool>();
         DCounter dManaged = new DCounter();
-        foreach (PSVC.PSVPrinter p in enum1)
+        foreach (PSVC.PSVPrinter p in printers)
         {
             responded[p.P_ID] = true;
             if (!Response.IsClientConnected) return;

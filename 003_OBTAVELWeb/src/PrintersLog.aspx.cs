@@ -549,18 +549,18 @@ namespace OBTAVEL.Web
 
         IEnumerable<List<string>> EnumAlertsLog(PsvDatabase pdb, int iP_ID, DateTime dtFrom, DateTime dtTo)
         {
-            List<string> list0 = new List<string>();
-            list0.Add(SN(3921));
-            list0.Add(SN(3920));
-            list0.Add(s("PSV", "Log_ID"));
-            list0.Add(s("PSV", "Alert_Value"));
-            list0.Add(s("PSV", "Value_Percent"));
-            list0.Add(SN(716));
-            list0.Add(SN(3922));
+            List<string> header = new List<string>();
+            header.Add(SN(3921));
+            header.Add(SN(3920));
+            header.Add(s("PSV", "Log_ID"));
+            header.Add(s("PSV", "Alert_Value"));
+            header.Add(s("PSV", "Value_Percent"));
+            header.Add(SN(716));
+            header.Add(SN(3922));
             if (bShowKeys)
-                list0.Add("Key");
+                header.Add("Key");
 
-            yield return list0;
+            yield return header;
 
             foreach (OBTAVEL.Common.AlertEventLog_Data logData in OBTAVEL.Common.AlertEventLog.Enum4PrinterDateRange(pdb, iP_ID, dtFrom, dtTo))
             {
@@ -569,31 +569,31 @@ namespace OBTAVEL.Web
                     break;
                 }
 
-                List<string> list1 = new List<string>();
-                list1.Add(logData.Detected.ToString());
-                list1.Add("<a target=_blank href=AlertForm.aspx?A_ID=" + logData.A_ID + ">" + logData.A_ID + "</a>");
-                list1.Add(logData.ID.ToString());
-                list1.Add(logData.Value);
-                list1.Add(logData.VarVal100 == null ? null : logData.VarVal100.ToString());
-                list1.Add(logData.StatusName);
-                list1.Add(logData.Updated.ToString());
+                List<string> row = new List<string>();
+                row.Add(logData.Detected.ToString());
+                row.Add("<a target=_blank href=AlertForm.aspx?A_ID=" + logData.A_ID + ">" + logData.A_ID + "</a>");
+                row.Add(logData.ID.ToString());
+                row.Add(logData.Value);
+                row.Add(logData.VarVal100 == null ? null : logData.VarVal100.ToString());
+                row.Add(logData.StatusName);
+                row.Add(logData.Updated.ToString());
                 if (bShowKeys)
-                    list1.Add(logData.VarKey == null ? null : logData.VarKey.ToString());
-                yield return list1;
+                    row.Add(logData.VarKey == null ? null : logData.VarKey.ToString());
+                yield return row;
             }
         }
 
         IEnumerable<List<string>> EnumAlertEmailLog(PsvDatabase pdb, int iP_ID, DateTime dtFrom, DateTime dtTo)
         {
-            List<string> list0 = new List<string>();
-            list0.Add("Attempted");
-            list0.Add("Log ID");
-            list0.Add("Alert Value");
-            list0.Add("User");
-            list0.Add("State");
-            list0.Add("Error");
+            List<string> header = new List<string>();
+            header.Add("Attempted");
+            header.Add("Log ID");
+            header.Add("Alert Value");
+            header.Add("User");
+            header.Add("State");
+            header.Add("Error");
 
-            yield return list0;
+            yield return header;
 
             foreach (OBTAVEL.Common.Alerts.AlertEmailLog.Data logData in OBTAVEL.Common.Alerts.AlertEmailLog.Enum4PrinterDateRange(pdb, iP_ID, dtFrom, dtTo))
             {
@@ -602,15 +602,15 @@ namespace OBTAVEL.Web
                     break;
                 }
 
-                List<string> list1 = new List<string>();
-                list1.Add(logData.Attempted.ToString());
-                list1.Add(logData.AlertEventLogID.ToString());
-                list1.Add(logData.Other["AlertEventLog.Value"].ToString());
-                list1.Add(logData.Other["User.Name"].ToString());
-                list1.Add(logData.State.ToString());
-                list1.Add(logData.Error);
+                List<string> row = new List<string>();
+                row.Add(logData.Attempted.ToString());
+                row.Add(logData.AlertEventLogID.ToString());
+                row.Add(logData.Other["AlertEventLog.Value"].ToString());
+                row.Add(logData.Other["User.Name"].ToString());
+                row.Add(logData.State.ToString());
+                row.Add(logData.Error);
 
-                yield return list1;
+                yield return row;
             }
         }
 
@@ -630,11 +630,11 @@ namespace OBTAVEL.Web
                 }
             }
 
-            IEnumerable<LogData> enum1 = PsvConfig.UsingVLI ?
+            IEnumerable<LogData> logs = PsvConfig.UsingVLI ?
                 EnumVLI(pdb, sFromDate, sToDate, sKeys, dKeys, dtFrom, dtTo) :
                 EnumVarLog(pdb, sFromDate, sToDate, sKeys, dKeys, dtFrom, dtTo);
 
-            foreach (LogData logData in enum1)
+            foreach (LogData logData in logs)
             {
                 DisplayLogData(ref iPrevDay, ref iPrevP_ID, bShowKeys, aExclude, logData);
             }
