@@ -344,8 +344,8 @@ namespace OBTAVEL.Web
                             {
                                 if (this.bRefresh)
                                 {
-                                    bool flag2 = this.p.Protocol == "XML";
-                                    if (!flag2)
+                                    bool bXml = this.p.Protocol == "XML";
+                                    if (!bXml)
                                     {
                                         this.wf(this.StringName(DDK.VA_RefreshingData) + "...");
                                         DateTime start = DateTime.Now;
@@ -546,8 +546,8 @@ namespace OBTAVEL.Web
             }
             XmlElement orderConfig = null;
             string sSource = null;
-            bool flag = !this.bCompact && !this.bLite && (this.p.RS_ID == 0) && this.bShowMenuItem(0x75c);
-            if (flag)
+            bool bOrderSupplies = !this.bCompact && !this.bLite && (this.p.RS_ID == 0) && this.bShowMenuItem(0x75c);
+            if (bOrderSupplies)
             {
                 orderConfig = this.ConfigGet("OrderSupplies");
                 sSource = orderConfig.GetAttribute("xmlSource") ?? "";
@@ -615,14 +615,14 @@ namespace OBTAVEL.Web
                         {
                             storaAdd1 = 0x58e;
                         }
-                        bool flag2 = false;
+                        bool bShowBar = false;
                         if (storaAdd1 > 0)
                         {
                             int inv1 = this.GetDrumMaxCount(storaAdd1);
                             if (inv1 > 0)
                             {
                                 iVal = PSVPrinter.ValAndMaxToPercent(iVal, inv1);
-                                flag2 = true;
+                                bShowBar = true;
                             }
                         }
                         else
@@ -631,12 +631,12 @@ namespace OBTAVEL.Web
                             {
                                 continue;
                             }
-                            flag2 = true;
+                            bShowBar = true;
                         }
                         color = ((iKey == 0x1d0) || (iKey == 0x1d1) || (iKey == 0x1096)) ? "gray" : sName.Split(new char[] { ' ' })[0];
                         color = ((iKey == 0x1492) || (iKey == 0x1493)) ? "gray" : color;
                         sb4.Append("<tr bgcolor='white'><td width='40%'>");
-                        if (flag)
+                        if (bOrderSupplies)
                         {
                             sb4.Append("<input type='checkbox' ");
                             if (iVal < 15)
@@ -667,7 +667,7 @@ namespace OBTAVEL.Web
                             sb4.Append(iVal);
                         }
                         sb4.Append("</td><td width='50%' align='left'><nobr>");
-                        if (flag2 && (iVal > 0))
+                        if (bShowBar && (iVal > 0))
                         {
                             sb4.Append(string.Concat(new object[] { "<img src='img/3dbar_", color, ".gif' height='15' width='", iVal, "%'>" }));
                         }
@@ -685,7 +685,7 @@ namespace OBTAVEL.Web
                 this.w("<tr bgcolor='#e0e0e0'><th>" + this.StringName(0x571) + "</th><th>%</th><th width='220'>" + this.StringName(0x634) + "</th></tr>");
                 this.w(sb4.ToString());
                 this.w("</table>");
-                if (flag && this.DoesAspxFileExist("OrderSupplies.aspx"))
+                if (bOrderSupplies && this.DoesAspxFileExist("OrderSupplies.aspx"))
                 {
                     string sLink = orderConfig.GetAttribute("onlineLink") ?? "";
                     if ((this.Brand != 0x11) && (sSource == "default") && (sLink != "") && (PsvConfig.SuppliesID == "11") && (PsvConfig.LanguageID == "11"))
@@ -956,8 +956,8 @@ namespace OBTAVEL.Web
             }
             string[] strArray = this.VarValQE(this.p, 0x529).Split(new char[] { ',' });
             string[] strArray2 = this.VarValQE(this.p, 0x52a).Split(new char[] { ',' });
-            int num = 0;
-            int num2 = 0;
+            int severity = 0;
+            int maxSeverity = 0;
             if (this.bCompact)
             {
                 builder.Append("<font size=-1><nobr>");
@@ -965,20 +965,20 @@ namespace OBTAVEL.Web
             for (int i = 0; i < strArray.Length; i++)
             {
                 string text = "";
-                string str9 = "";
+                string icon = "";
                 string sCode = strArray[i];
                 int iKey = this.DataDict.StatusCode2Key(sCode);
-                num = 2;
-                str9 = sCode;
+                severity = 2;
+                icon = sCode;
                 if (iKey > 0)
                 {
                     this.GetString1(iKey, 1, ref str, ref sName);
-                    int.TryParse(str, out num);
+                    int.TryParse(str, out severity);
                 }
-                str9 = "<img src='icons/" + aSmallIcons[num] + "' alt='" + HttpUtility.HtmlAttributeEncode(sCode) + "' title='" + HttpUtility.HtmlAttributeEncode(sCode) + "' >";
-                if (num > num2)
+                icon = "<img src='icons/" + aSmallIcons[severity] + "' alt='" + HttpUtility.HtmlAttributeEncode(sCode) + "' title='" + HttpUtility.HtmlAttributeEncode(sCode) + "' >";
+                if (severity > maxSeverity)
                 {
-                    num2 = num;
+                    maxSeverity = severity;
                 }
                 if (i < strArray2.Length)
                 {
@@ -994,7 +994,7 @@ namespace OBTAVEL.Web
                 }
                 if ((sCode != "") && (text != ""))
                 {
-                    builder.Append(str9 + "&nbsp;" + HttpUtility.HtmlEncode(text) + "<br>");
+                    builder.Append(icon + "&nbsp;" + HttpUtility.HtmlEncode(text) + "<br>");
                 }
             }
             builder.Append("<br>Latest Update: " + this.p.dtStatusUpdated);
