@@ -232,15 +232,15 @@ namespace OBTAVEL.Common.Accounting
                     }
                     catch (Exception eee)
                     {
-                        string str1 = "DeviceJobLog Collecting Logs Error " + Thread.CurrentThread.Name + ": " + eee.Message;
+                        string sMessage = "DeviceJobLog Collecting Logs Error " + Thread.CurrentThread.Name + ": " + eee.Message;
 
                         if (pd != null)
                         {
-                            str1 += " from Address: " + pd.p.Address;
+                            sMessage += " from Address: " + pd.p.Address;
                         }
 
-                        PSVCore.TraceUtil.InstanceLogTrace(str1);
-                        PSVCore.TraceUtil.LogMessage(str1);
+                        PSVCore.TraceUtil.InstanceLogTrace(sMessage);
+                        PSVCore.TraceUtil.LogMessage(sMessage);
                     }
                 }
             }

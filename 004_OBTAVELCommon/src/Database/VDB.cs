@@ -10,10 +10,10 @@ namespace OBTAVEL.Common.Database
     public static bool ReadVVI(ObtavelDatabase pdb, int id, int key, out int val, out DateTime dt)
     {
       object val1;
-      bool flag = Vdb.Read1(pdb, "VVI", id, key, out val1, out dt);
+      bool found = Vdb.Read1(pdb, "VVI", id, key, out val1, out dt);
       // A row with a null Val still returns true but gives val = 0.
-      val = flag && val1 != null ? (int) val1 : 0;
-      return flag;
+      val = found && val1 != null ? (int) val1 : 0;
+      return found;
     }
     public static void SaveVVI(ObtavelDatabase pdb, int id, int key, int val, DateTime dt)
     {
@@ -27,15 +27,15 @@ namespace OBTAVEL.Common.Database
     public static void SaveVVI(ObtavelDatabase pdb, int id, int key, int val, int ts)
     {
       object val1;
-      bool flag = Vdb.Read1(pdb, "VVI", id, key, out val1);
-      int num = flag && val1 != null ? (int) val1 : 0;
-      if (flag && val1 != null && num == val)
+      bool found = Vdb.Read1(pdb, "VVI", id, key, out val1);
+      int oldVal = found && val1 != null ? (int) val1 : 0;
+      if (found && val1 != null && oldVal == val)
       {
         Vdb.UpdateTS(pdb, "VVI", id, key, ts);
       }
       else
       {
-        if (flag)
+        if (found)
           Vdb.Update(pdb, "VVI", id, key, val, ts);
         else
           Vdb.Insert(pdb, "VVI", id, key, val, ts);
