@@ -624,20 +624,20 @@ namespace OBTAVEL.Common
 
         public static int GetCondition(DataDictReader DataDict, int Cond, ref string CondName, ref int Relation, ref int key, ref string Value, ref int Cond1, ref int Cond2)
         {
-            int num = 0;
+            int found = 0;
             ConditionElement condition = null;
             condition = DataDict.GetCondition(Cond);
             if (condition == null)
             {
-                num = 0;
+                found = 0;
             }
             else if (condition.Name == "")
             {
-                num = 0;
+                found = 0;
             }
             else
             {
-                num = 1;
+                found = 1;
                 CondName = condition.Name;
                 Relation = condition.Relation;
                 key = condition.Key;
@@ -646,7 +646,7 @@ namespace OBTAVEL.Common
                 Cond2 = condition.Cond2;
             }
             condition = null;
-            return num;
+            return found;
         }
 
         public static bool IsReadable(string s)
@@ -804,7 +804,7 @@ namespace OBTAVEL.Common
 
         public static string GetErrorSourceFromException(Exception ex)
         {
-            string str = null;
+            string source = null;
             try
             {
                 string[] strArray = ex.StackTrace.Split(new char[] { '\r' });
@@ -825,9 +825,9 @@ namespace OBTAVEL.Common
             }
             catch
             {
-                str = "";
+                source = "";
             }
-            return str;
+            return source;
         }
 
         public static void GetGroupsForDropDown(PSVDB pdb, int RS_ID, string strGroupLabel, int ParentP_ID, int MoveGroupID, List<PrinterDropDown> lstReturn)
@@ -1030,9 +1030,9 @@ namespace OBTAVEL.Common
 
         public static string GetHTMLCurrencyFormat(double strCurrency)
         {
-            string str = null;
-            str = strCurrency.ToString("###,###,##0.00");
-            return (str.Substring(0, str.Length - 3) + "<sup>&nbsp;." + str.Substring(str.Length - 2) + "</sup>");
+            string formatted = null;
+            formatted = strCurrency.ToString("###,###,##0.00");
+            return (formatted.Substring(0, formatted.Length - 3) + "<sup>&nbsp;." + formatted.Substring(formatted.Length - 2) + "</sup>");
         }
 
         public static string GetHTMLDateFormat(string strDate)
@@ -1044,49 +1044,49 @@ namespace OBTAVEL.Common
         {
             if (p.Protocol == "DNS")
             {
-                string str = DNS2IPaddress(p.Address);
-                if (str == null)
+                string ipAddress = DNS2IPaddress(p.Address);
+                if (ipAddress == null)
                 {
                     return p.Address;
                 }
-                return str;
+                return ipAddress;
             }
             return p.Address;
         }
 
         public static SnmpmgrObjTypes GetIPWObjType(string strDataType)
         {
-            SnmpmgrObjTypes num;
+            SnmpmgrObjTypes objType;
             try
             {
-                string str = strDataType;
-                if (str != null)
+                string dataType = strDataType;
+                if (dataType != null)
                 {
-                    if (!(str == "OctetString"))
+                    if (!(dataType == "OctetString"))
                     {
-                        if (!((str == "INTEGER") || (str == "Integer32")))
+                        if (!((dataType == "INTEGER") || (dataType == "Integer32")))
                         {
-                            if (str == "HexString")
+                            if (dataType == "HexString")
                             {
                                 return SnmpmgrObjTypes.otOpaque;
                             }
-                            if (str == "ObjectID")
+                            if (dataType == "ObjectID")
                             {
                                 return SnmpmgrObjTypes.otObjectID;
                             }
-                            if (str == "TimeTicks")
+                            if (dataType == "TimeTicks")
                             {
                                 return SnmpmgrObjTypes.otTimeTicks;
                             }
-                            if (str == "Gauge")
+                            if (dataType == "Gauge")
                             {
                                 return SnmpmgrObjTypes.otGauge32;
                             }
-                            if (str == "IpAddress")
+                            if (dataType == "IpAddress")
                             {
                                 return SnmpmgrObjTypes.otIPAddress;
                             }
-                            if (!((str == "Counter") || (str == "Counter32")))
+                            if (!((dataType == "Counter") || (dataType == "Counter32")))
                             {
                                 return SnmpmgrObjTypes.otOctetString;
                             }
@@ -1096,13 +1096,13 @@ namespace OBTAVEL.Common
                     }
                     return SnmpmgrObjTypes.otOctetString;
                 }
-                num = SnmpmgrObjTypes.otOctetString;
+                objType = SnmpmgrObjTypes.otOctetString;
             }
             catch (Exception)
             {
-                num = SnmpmgrObjTypes.otOctetString;
+                objType = SnmpmgrObjTypes.otOctetString;
             }
-            return num;
+            return objType;
         }
 
         public static string GetJavaScriptToRefeshLeftFrame()
@@ -2049,17 +2049,17 @@ namespace OBTAVEL.Common
 
         public static bool CanTryCatch()
         {
-            bool flag = false;
+            bool bCanTryCatch = false;
             HttpContext current = HttpContext.Current;
             if ((current.Request.ServerVariables["HTTP_USER_AGENT"] ?? "").IndexOf("MSIE 4.01", 0) + 1 > 0)
             {
-                flag = false;
+                bCanTryCatch = false;
             }
             else
             {
-                flag = true;
+                bCanTryCatch = true;
             }
-            return flag;
+            return bCanTryCatch;
         }
 
         public static void ProgBarSet(string sLeftMargin, string sCellAlign)
@@ -2270,7 +2270,7 @@ namespace OBTAVEL.Common
         public static string GetPrinterModelList(PSVDB pdb, bool blnForMenu)
         {
             string strSQL = null;
-            string str2 = null;
+            string model = null;
             string strAttr = null;
             IDataReader reader = null;
             StringBuilder builder = new StringBuilder("");
@@ -2286,13 +2286,13 @@ namespace OBTAVEL.Common
                 {
                     if (Convert.IsDBNull(reader["Model"]))
                     {
-                        str2 = "";
+                        model = "";
                     }
                     else
                     {
-                        str2 = reader["Model"].ToString().Trim();
+                        model = reader["Model"].ToString().Trim();
                     }
-                    if (str2 != "")
+                    if (model != "")
                     {
                         if (blnForMenu)
                         {
@@ -2302,8 +2302,8 @@ namespace OBTAVEL.Common
                         {
                             builder.Append("<tr bgcolor='white'><td>");
                         }
-                        string modelHtml = HttpUtility.HtmlEncode(str2);
-                        builder.Append("<a" + strAttr + " href='PrinterList.aspx?model=" + HttpContext.Current.Server.UrlEncode(str2) + "' title='" + modelHtml + "'>");
+                        string modelHtml = HttpUtility.HtmlEncode(model);
+                        builder.Append("<a" + strAttr + " href='PrinterList.aspx?model=" + HttpContext.Current.Server.UrlEncode(model) + "' title='" + modelHtml + "'>");
                         if (blnForMenu)
                         {
                             builder.Append("<img src='icons/printer-folder16.gif' border='0'>");
@@ -2339,15 +2339,15 @@ namespace OBTAVEL.Common
             DataDictReader datadict = PsvConfig.datadict;
             string[] strArray = new string[] { datadict.StringName(0x8e, languageId), datadict.StringName(0x6c9, languageId) };
             StringBuilder builder = new StringBuilder("");
-            int num = 0;
+            int feature = 0;
             int upperBound = strArray.GetUpperBound(0);
             string strAttr = "";
             if (blnForMenu)
             {
                 strAttr = " target='list'";
             }
-            int num3 = upperBound;
-            for (num = 0; num <= num3; num++)
+            int lastFeature = upperBound;
+            for (feature = 0; feature <= lastFeature; feature++)
             {
                 if (blnForMenu)
                 {
@@ -2357,16 +2357,16 @@ namespace OBTAVEL.Common
                 {
                     builder.Append("<tr bgcolor='white'><td>");
                 }
-                builder.Append(string.Concat(new object[] { "<a", strAttr, " href='PrinterList.aspx?feature=", num, "' title='", strArray[num], "'>" }));
+                builder.Append(string.Concat(new object[] { "<a", strAttr, " href='PrinterList.aspx?feature=", feature, "' title='", strArray[feature], "'>" }));
                 if (blnForMenu)
                 {
                     builder.Append("<img src='icons/printer-folder16.gif' border='0'>");
-                    builder.Append("&nbsp;<font color='navy'>" + strArray[num] + "</font></a></nobr><br>");
+                    builder.Append("&nbsp;<font color='navy'>" + strArray[feature] + "</font></a></nobr><br>");
                 }
                 else
                 {
                     builder.Append("<img src='icons/printer-folder.gif' border='0'>");
-                    builder.Append("</a></td><td>" + strArray[num] + "</td></tr>");
+                    builder.Append("</a></td><td>" + strArray[feature] + "</td></tr>");
                 }
             }
             return builder.ToString();
@@ -2389,19 +2389,19 @@ namespace OBTAVEL.Common
 
         public static string GetPrinterGroupsTree(int sL_ID, PSVDB pdb, bool blnForLeftMenu, int intRS_ID, bool blnForSearch)
         {
-            string str = null;
+            string sSelect = null;
             string strParentGroupID = null;
-            string str3 = null;
-            string str4 = null;
+            string strCommaSepListOfSubgroups = null;
+            string sSiteCondition = null;
             StringBuilder builder = new StringBuilder(300);
             DataDictReader datadict = PsvConfig.datadict;
             if (intRS_ID > 0)
             {
-                str4 = " AND RS_ID = " + intRS_ID + " ";
+                sSiteCondition = " AND RS_ID = " + intRS_ID + " ";
             }
             else
             {
-                str4 = RSIDCONDITION;
+                sSiteCondition = RSIDCONDITION;
             }
             if (!blnForLeftMenu)
             {
@@ -2421,23 +2421,23 @@ namespace OBTAVEL.Common
                 builder.Append("</tr><br>");
             }
             DataSet ds = new DataSet();
-            str = "SELECT * FROM [Printer] Where Type = 1 " + str4 + STATUS_CONDITION + " AND NOT EXISTS (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE PrinterGroup.P_ID = Printer.P_ID AND ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL )) ORDER BY Name";
-            pdb.db.GetAdapter(str, "select");
+            sSelect = "SELECT * FROM [Printer] Where Type = 1 " + sSiteCondition + STATUS_CONDITION + " AND NOT EXISTS (SELECT PrinterGroup.P_ID FROM PrinterGroup WHERE PrinterGroup.P_ID = Printer.P_ID AND ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL )) ORDER BY Name";
+            pdb.db.GetAdapter(sSelect, "select");
             pdb.db.Fill(ref ds, "Groups");
-            str = "SELECT Name ,U_ID FROM [User] where Type = 0 And U_ID in (Select Admin FROM [Printer] where Type = 1 )";
-            pdb.db.GetAdapter(str, "select");
+            sSelect = "SELECT Name ,U_ID FROM [User] where Type = 0 And U_ID in (Select Admin FROM [Printer] where Type = 1 )";
+            pdb.db.GetAdapter(sSelect, "select");
             pdb.db.Fill(ref ds, "User");
-            str = "SELECT Printer.P_ID,Printer.Contact, Printer.Name,Printer.ADMIN, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL )  AND Printer.Type=1 " + str4 + STATUS_CONDITION;
-            pdb.db.GetAdapter(str, "select");
+            sSelect = "SELECT Printer.P_ID,Printer.Contact, Printer.Name,Printer.ADMIN, PrinterGroup.ParentP_ID, Printer.Location, Printer.MapFile FROM Printer INNER JOIN PrinterGroup ON Printer.P_ID = PrinterGroup.P_ID WHERE ( PrinterGroup.Status = 0 or PrinterGroup.Status is NULL )  AND Printer.Type=1 " + sSiteCondition + STATUS_CONDITION;
+            pdb.db.GetAdapter(sSelect, "select");
             pdb.db.Fill(ref ds, "SubGroups");
             foreach (DataRow row in ds.Tables["Groups"].Rows)
             {
-                str3 = "";
-                strParentGroupID = GetPrinterSubGroups(Convert.ToInt32(row["P_ID"]), ds.Tables["Subgroups"], ds.Tables["User"], 1, ref str3, blnForLeftMenu, intRS_ID, blnForSearch);
+                strCommaSepListOfSubgroups = "";
+                strParentGroupID = GetPrinterSubGroups(Convert.ToInt32(row["P_ID"]), ds.Tables["Subgroups"], ds.Tables["User"], 1, ref strCommaSepListOfSubgroups, blnForLeftMenu, intRS_ID, blnForSearch);
                 if (intRS_ID > 0)
                 {
                     builder.Append("<tr bgcolor='white'>");
-                    builder.Append(string.Concat(new object[] { "<td><a href='DPrinterList.aspx?rs_id=", intRS_ID, "&mode=group&P_ID=", row["P_ID"].ToString(), str3, "'><img src='icons/printer-folder.gif' border='0'></a>" }));
+                    builder.Append(string.Concat(new object[] { "<td><a href='DPrinterList.aspx?rs_id=", intRS_ID, "&mode=group&P_ID=", row["P_ID"].ToString(), strCommaSepListOfSubgroups, "'><img src='icons/printer-folder.gif' border='0'></a>" }));
                     builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()) + "</td>");
                     builder.Append("<td>" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "&nbsp;</td>");
                     builder.Append("</tr>");
@@ -2447,13 +2447,13 @@ namespace OBTAVEL.Common
                     builder.Append("<nobr>");
                     if (blnForSearch)
                     {
-                        builder.Append("<a href='Search.aspx?P_ID=" + row["P_ID"].ToString() + str3 + "' title='" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "'>");
+                        builder.Append("<a href='Search.aspx?P_ID=" + row["P_ID"].ToString() + strCommaSepListOfSubgroups + "' title='" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "'>");
                         builder.Append("<img src='icons/printer-folder16.gif' border='0'>&nbsp;");
                         builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()));
                     }
                     else
                     {
-                        builder.Append("<a target='list' href='PrinterList.aspx?P_ID=" + row["P_ID"].ToString() + str3 + "' title='" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "'>");
+                        builder.Append("<a target='list' href='PrinterList.aspx?P_ID=" + row["P_ID"].ToString() + strCommaSepListOfSubgroups + "' title='" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "'>");
                         builder.Append("<img src='icons/printer-folder16.gif' border='0'>&nbsp;");
                         builder.Append("<font color='navy'>" + HttpUtility.HtmlEncode(row["Name"].ToString()) + "</font>");
                     }
@@ -2462,7 +2462,7 @@ namespace OBTAVEL.Common
                 else
                 {
                     builder.Append("<tr bgcolor='white'>");
-                    builder.Append("<td><a href='PrinterList.aspx?P_ID=" + row["P_ID"].ToString() + str3 + "'><img src='icons/printer-folder.gif' height=16 border='0'>");
+                    builder.Append("<td><a href='PrinterList.aspx?P_ID=" + row["P_ID"].ToString() + strCommaSepListOfSubgroups + "'><img src='icons/printer-folder.gif' height=16 border='0'>");
                     builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()) + "</a></td>");
                     builder.Append("<td>" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "&nbsp;</td>");
                     builder.Append("<td>" + HttpUtility.HtmlEncode(row["Contact"].ToString()) + "</td>");
@@ -2484,8 +2484,8 @@ namespace OBTAVEL.Common
                             break;
                         }
                     }
-                    int num = SafeCInt(row["P_ID"]);
-                    builder.Append(string.Concat(new object[] { "<td><a href='Printers.aspx?GroupP_ID=", num, "'>Printers</a>&nbsp;&nbsp;<a href='PrinterGroupEdit.aspx?P_ID=", num, "'>Edit</a>&nbsp;&nbsp;<a href='Discovery4.aspx?GroupP_ID=", num, "&btnSelectGroup=true'>Discovery</a></td>" }));
+                    int groupP_ID = SafeCInt(row["P_ID"]);
+                    builder.Append(string.Concat(new object[] { "<td><a href='Printers.aspx?GroupP_ID=", groupP_ID, "'>Printers</a>&nbsp;&nbsp;<a href='PrinterGroupEdit.aspx?P_ID=", groupP_ID, "'>Edit</a>&nbsp;&nbsp;<a href='Discovery4.aspx?GroupP_ID=", groupP_ID, "&btnSelectGroup=true'>Discovery</a></td>" }));
                     builder.Append("</tr>");
                 }
                 builder.Append(strParentGroupID);
@@ -2506,10 +2506,10 @@ namespace OBTAVEL.Common
         {
             StringBuilder builder = new StringBuilder(100);
             DataRow[] rowArray = null;
-            int num = 0;
-            int num2 = 0;
-            string str = null;
-            string str2 = null;
+            int i = 0;
+            int groupP_ID = 0;
+            string subgroupsHtml = null;
+            string subgroupIDs = null;
             rowArray = dtSubgroups.Select("ParentP_ID=" + strParentGroup);
             foreach (DataRow row in rowArray)
             {
@@ -2521,70 +2521,70 @@ namespace OBTAVEL.Common
                 {
                     builder.Append("<nobr>");
                 }
-                int num3 = level;
-                for (num = 2; num <= num3; num++)
+                int lastLevel = level;
+                for (i = 2; i <= lastLevel; i++)
                 {
                     builder.Append("<img border=0 src='icons/bar.gif'> ");
                 }
-                num2 = Convert.ToInt32(row["P_ID"]);
-                str2 = "";
+                groupP_ID = Convert.ToInt32(row["P_ID"]);
+                subgroupIDs = "";
                 builder.Append("<img border=0 src='icons/sub.gif'>");
-                str = GetPrinterSubGroups(num2, dtSubgroups, dtUser, level + 1, ref str2, blnForLeftMenu, intRS_ID, blnForSearch);
-                strCommaSepListOfSubgroups = strCommaSepListOfSubgroups + "," + num2 + str2;
+                subgroupsHtml = GetPrinterSubGroups(groupP_ID, dtSubgroups, dtUser, level + 1, ref subgroupIDs, blnForLeftMenu, intRS_ID, blnForSearch);
+                strCommaSepListOfSubgroups = strCommaSepListOfSubgroups + "," + groupP_ID + subgroupIDs;
                 if (intRS_ID > 0)
                 {
-                    builder.Append(" <a href='DPrinterList.aspx?rs_id=" + intRS_ID + "&mode=group&P_ID=" + num2 + str2 + "'><img src='icons/printer-folder.gif' border='0'>");
+                    builder.Append(" <a href='DPrinterList.aspx?rs_id=" + intRS_ID + "&mode=group&P_ID=" + groupP_ID + subgroupIDs + "'><img src='icons/printer-folder.gif' border='0'>");
                     builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()) + "</a></td>");
                     builder.Append("<td>" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "&nbsp;</td>");
                     builder.Append("</tr>");
                 }
                 else if (!blnForLeftMenu)
                 {
-                    builder.Append(" <a href='PrinterList.aspx?P_ID=" + num2 + str2 + "'><img src='icons/printer-folder.gif' height=16 border='0'>&nbsp;");
+                    builder.Append(" <a href='PrinterList.aspx?P_ID=" + groupP_ID + subgroupIDs + "'><img src='icons/printer-folder.gif' height=16 border='0'>&nbsp;");
                     builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()) + "</a></td>");
                     builder.Append("<td>" + HttpUtility.HtmlEncode(row["Location"].ToString()) + "&nbsp;</td>");
                     builder.Append("<td>" + HttpUtility.HtmlEncode(row["Contact"].ToString()) + "</td>");
                     builder.Append("<td>&nbsp;");
                     if ((row["MapFile"].ToString().Trim() ?? "").Length > 0)
                     {
-                        builder.Append("<a href='MapShow.aspx?Group=" + num2 + "'><img src='icons/map1.gif' height=16 border='0'></a>");
+                        builder.Append("<a href='MapShow.aspx?Group=" + groupP_ID + "'><img src='icons/map1.gif' height=16 border='0'></a>");
                     }
                     builder.Append("&nbsp;</td>");
                     if (isEnterprise)
                     {
                         builder.Append("<td>");
-                        foreach (DataRow row2 in dtUser.Rows)
+                        foreach (DataRow userRow in dtUser.Rows)
                         {
-                            if (!(row["ADMIN"].ToString() == row2["U_ID"].ToString()))
+                            if (!(row["ADMIN"].ToString() == userRow["U_ID"].ToString()))
                             {
                                 break;
                             }
-                            builder.Append(HttpUtility.HtmlEncode(row2["Name"].ToString()));
+                            builder.Append(HttpUtility.HtmlEncode(userRow["Name"].ToString()));
                             break;
                         }
                         builder.Append("</td>");
                     }
-                    int num4 = SafeCInt(row["P_ID"]);
-                    builder.Append(string.Concat(new object[] { "<td><a href='Printers.aspx?GroupP_ID=", num4, "'>Printers</a>&nbsp;&nbsp;<a href='PrinterGroupEdit.aspx?P_ID=", num4, "'>Edit</a>&nbsp;&nbsp;<a href='Discovery4.aspx?GroupP_ID=", num4, "&btnSelectGroup=true'>Discovery</a></td>" }));
+                    int iP_ID = SafeCInt(row["P_ID"]);
+                    builder.Append(string.Concat(new object[] { "<td><a href='Printers.aspx?GroupP_ID=", iP_ID, "'>Printers</a>&nbsp;&nbsp;<a href='PrinterGroupEdit.aspx?P_ID=", iP_ID, "'>Edit</a>&nbsp;&nbsp;<a href='Discovery4.aspx?GroupP_ID=", iP_ID, "&btnSelectGroup=true'>Discovery</a></td>" }));
                     builder.Append("</tr>");
                 }
                 else
                 {
                     if (blnForLeftMenu && (blnForSearch != false))
                     {
-                        builder.Append(string.Concat(new object[] { "<a href='Search.aspx?P_ID=", num2, str2, "' title='", HttpUtility.HtmlEncode(row["Location"].ToString()), "'>" }));
+                        builder.Append(string.Concat(new object[] { "<a href='Search.aspx?P_ID=", groupP_ID, subgroupIDs, "' title='", HttpUtility.HtmlEncode(row["Location"].ToString()), "'>" }));
                         builder.Append("<img src='icons/printer-folder16.gif' border='0'>&nbsp;");
                         builder.Append(HttpUtility.HtmlEncode(row["Name"].ToString()));
                     }
                     else
                     {
-                        builder.Append(string.Concat(new object[] { "<a target='list' href='PrinterList.aspx?P_ID=", num2, str2, "' title='", HttpUtility.HtmlEncode(row["Location"].ToString()), "'>" }));
+                        builder.Append(string.Concat(new object[] { "<a target='list' href='PrinterList.aspx?P_ID=", groupP_ID, subgroupIDs, "' title='", HttpUtility.HtmlEncode(row["Location"].ToString()), "'>" }));
                         builder.Append("<img src='icons/printer-folder16.gif' border='0'>&nbsp;");
                         builder.Append("<font color='navy'>" + HttpUtility.HtmlEncode(row["Name"].ToString()) + "</font>");
                     }
                     builder.Append("</a></nobr><br>");
                 }
-                builder.Append(str);
+                builder.Append(subgroupsHtml);
             }
             return builder.ToString();
         }
