@@ -1201,77 +1201,77 @@ namespace OBTAVEL.Web
             {
                 sbRes.Length = 0;
             }
-            string str = null;
+            string sText = null;
             string sName = null;
-            string str3 = null;
+            string keyName = null;
             string disp = null;
-            bool flag = false;
+            bool bHasValue = false;
             string idisp = null;
-            string str6 = null;
-            string str7 = null;
+            string divId = null;
+            string imgId = null;
             StringBuilder builder = null;
-            KeyElement element2 = this.DataDict.GetKey(key);
-            if (element2 == null)
+            KeyElement keyElement = this.DataDict.GetKey(key);
+            if (keyElement == null)
             {
                 return;
             }
-            if (!this.uIsAdmin && (element2.GUI == "15"))
+            if (!this.uIsAdmin && (keyElement.GUI == "15"))
             {
                 return;
             }
-            if ((element2.sFlag == "5") || !this.CheckCond(this.p, element2.iCondition))
+            if ((keyElement.sFlag == "5") || !this.CheckCond(this.p, keyElement.iCondition))
             {
                 return;
             }
-            this.GetString(key, ref str3, ref disp);
-            if (str3 == "")
+            this.GetString(key, ref keyName, ref disp);
+            if (keyName == "")
             {
-                str3 = element2.Desc;
+                keyName = keyElement.Desc;
             }
-            if (element2.iType == 3)
+            if (keyElement.iType == 3)
             {
                 if (iMode != "tree")
                 {
-                    if (element2.sGUI == "15")
+                    if (keyElement.sGUI == "15")
                     {
-                        if (element2.Flag != "4")
+                        if (keyElement.Flag != "4")
                         {
-                            str = ">";
+                            sText = ">";
                         }
                     }
-                    else if (element2.sGUI != "18")
+                    else if (keyElement.sGUI != "18")
                     {
-                        str = this.VarValQC(this.p, element2);
-                        str = PSVPrinter.ChangeNegativeNumber(element2.iKey, str);
-                        flag = !ReferenceEquals(null, str);
-                        if (flag & ((element2.sGUI == "9") || ((element2.sGUI == "8") || (element2.sGUI == "5"))))
+                        sText = this.VarValQC(this.p, keyElement);
+                        sText = PSVPrinter.ChangeNegativeNumber(keyElement.iKey, sText);
+                        bHasValue = !ReferenceEquals(null, sText);
+                        if (bHasValue & ((keyElement.sGUI == "9") || ((keyElement.sGUI == "8") || (keyElement.sGUI == "5"))))
                         {
-                            str = this.TranslateValue(element2, str);
+                            sText = this.TranslateValue(keyElement, sText);
                         }
-                        else if (element2.sGUI == "21")
+                        else if (keyElement.sGUI == "21")
                         {
-                            str = "";
+                            sText = "";
                         }
-                        if (element2.sDataType == "TimeTicks")
+                        if (keyElement.sDataType == "TimeTicks")
                         {
-                            str = Engine.ConvertTime(str);
+                            sText = Engine.ConvertTime(sText);
                         }
                         if (key == 130)
                         {
-                            str = Engine.ConvertRAM(str);
+                            sText = Engine.ConvertRAM(sText);
                         }
                         else if (((key == Engine.KEY_NAME) | (key == Engine.KEY_LOCATION)) || (key == Engine.KEY_CONTACTNAME))
                         {
-                            flag = true;
+                            bHasValue = true;
                         }
                     }
                     else
                     {
-                        str = this.VarValQC(this.p, element2);
-                        flag = !ReferenceEquals(null, str);
+                        sText = this.VarValQC(this.p, keyElement);
+                        bHasValue = !ReferenceEquals(null, sText);
                     }
                 }
-                if (flag || (iMode == "tree"))
+                if (bHasValue || (iMode == "tree"))
                 {
                     xlevel++;
                     sbRes.Append("<table width=500 cellpadding=0 cellspacing=0 border=0><tr><td width='250'><nobr>");
@@ -1280,28 +1280,28 @@ namespace OBTAVEL.Web
                         sbRes.Append("<img src='img/empty.gif'>");
                     }
                     sbRes.Append("<img src='img/empty.gif'>");
-                    sbRes.Append("<img title=\"" + str3 + ": " + disp + "\" src='img/doc.gif'>&nbsp;");
-                    sbRes.Append(str3);
+                    sbRes.Append("<img title=\"" + keyName + ": " + disp + "\" src='img/doc.gif'>&nbsp;");
+                    sbRes.Append(keyName);
                     sbRes.Append(":</td><td width='250'><nobr>");
-                    sbRes.Append("&nbsp;<span class='treeValue'>" + HttpUtility.HtmlEncode(str) + "</span>");
+                    sbRes.Append("&nbsp;<span class='treeValue'>" + HttpUtility.HtmlEncode(sText) + "</span>");
                     sbRes.Append("</td></tr></table>");
                 }
             }
-            else if (element2.sType != "4")
+            else if (keyElement.sType != "4")
             {
                 builder = new StringBuilder(0x7d0);
                 xlevel++;
-                if ((level == 0) || (element2.sGUI != "2"))
+                if ((level == 0) || (keyElement.sGUI != "2"))
                 {
-                    if (element2.alSubkeys != null)
+                    if (keyElement.alSubkeys != null)
                     {
-                        foreach (KeyElement element in element2.alSubkeys)
+                        foreach (KeyElement element in keyElement.alSubkeys)
                         {
                             this.ShowKey(element.iKey, level + 1, ref builder, xlevel, iMode, IPaddress, IEflag, iP_ID, blnShowAddress, blnShowMAC, FromMem, strCommunity, writeResponse);
                         }
                     }
                 }
-                if ((builder.Length > 0) || (element2.sGUI == "2"))
+                if ((builder.Length > 0) || (keyElement.sGUI == "2"))
                 {
                     sbRes.Append("<table cellpadding=0 cellspacing=0 border=0><tr><td width='450'><nobr>");
                     for (int i = 2; i <= level; i++)
@@ -1312,17 +1312,17 @@ namespace OBTAVEL.Web
                     {
                         sbRes.Append("<img src='img/empty.gif'>");
                     }
-                    str6 = "Key" + key;
-                    str7 = "Img" + key;
+                    divId = "Key" + key;
+                    imgId = "Img" + key;
                     if (level > 0)
                     {
-                        this.GetString(0x483, ref str, ref sName);
-                        if (element2.sGUI != "2")
+                        this.GetString(0x483, ref sText, ref sName);
+                        if (keyElement.sGUI != "2")
                         {
                             if (IEflag)
                             {
-                                sbRes.Append("<img title='" + str + "' src='img/minus.gif' id='" + str7 + "'");
-                                sbRes.Append(" onClick='javascript:ShowHide(" + str6 + "," + str7 + ");'");
+                                sbRes.Append("<img title='" + sText + "' src='img/minus.gif' id='" + imgId + "'");
+                                sbRes.Append(" onClick='javascript:ShowHide(" + divId + "," + imgId + ");'");
                                 sbRes.Append(">");
                             }
                             else
@@ -1336,12 +1336,12 @@ namespace OBTAVEL.Web
                             sbRes.Append("<img title='" + sName + "' src='img/link.gif' border='0'></a>");
                         }
                     }
-                    sbRes.Append("<img title=\"" + str3 + "\" src='img/folderdoc.gif'> ");
-                    sbRes.Append("<font color='navy'>" + str3 + "</font>");
+                    sbRes.Append("<img title=\"" + keyName + "\" src='img/folderdoc.gif'> ");
+                    sbRes.Append("<font color='navy'>" + keyName + "</font>");
                     idisp = "inline";
-                    sbRes.Append("<div id='" + str6 + "' style='display:" + idisp + "'>");
+                    sbRes.Append("<div id='" + divId + "' style='display:" + idisp + "'>");
                     sbRes.Append(builder.ToString());
-                    if (element2.sType == "2")
+                    if (keyElement.sType == "2")
                     {
                         sbRes.Append("</div>");
                     }
@@ -1380,13 +1380,13 @@ namespace OBTAVEL.Web
                 {
                     return;
                 }
-                int num = this.p.TryKey(ke, this.bMC560Filter);
-                if ((num >= this.iRefreshLevel) && !string.IsNullOrEmpty(ke.sOID))
+                int level = this.p.TryKey(ke, this.bMC560Filter);
+                if ((level >= this.iRefreshLevel) && !string.IsNullOrEmpty(ke.sOID))
                 {
                     if ((PsvConfig.Customer != "BRAVERIA") || (ke.iKey != 0x8e))
                     {
                         this.snmpu.QueueAdd(ke.sOID, ke.iKey);
-                        if ((num == 2) && (this.iRefreshLevel == 1))
+                        if ((level == 2) && (this.iRefreshLevel == 1))
                         {
                             return;
                         }
@@ -1398,11 +1398,11 @@ namespace OBTAVEL.Web
                 }
                 foreach (KeyElement element in ke.alSubVars)
                 {
-                    int num2 = this.p.TryKey(element, this.bMC560Filter);
-                    if ((num2 >= this.iRefreshLevel) && !string.IsNullOrEmpty(element.sOID))
+                    int subLevel = this.p.TryKey(element, this.bMC560Filter);
+                    if ((subLevel >= this.iRefreshLevel) && !string.IsNullOrEmpty(element.sOID))
                     {
                         this.snmpu.QueueAdd(element.sOID, element.iKey);
-                        if ((num2 == 2) && (this.iRefreshLevel == 1))
+                        if ((subLevel == 2) && (this.iRefreshLevel == 1))
                         {
                             return;
                         }
@@ -1577,23 +1577,23 @@ namespace OBTAVEL.Web
 
         private void ShowRefreshButton()
         {
-            string str = this.Request.ServerVariables["QUERY_STRING"];
-            if (str != "")
+            string query = this.Request.ServerVariables["QUERY_STRING"];
+            if (query != "")
             {
-                if (str.IndexOf("refresh=true") < 0)
+                if (query.IndexOf("refresh=true") < 0)
                 {
-                    str = str + "&refresh=true";
+                    query = query + "&refresh=true";
                 }
             }
             else
             {
-                str = "refresh=true";
+                query = "refresh=true";
             }
             if (this.bRefresh)
             {
-                str = str + "&retry=true";
+                query = query + "&retry=true";
             }
-            this.wButtonLink(this.StringName(0xbd8), "Printer1.aspx?" + str);
+            this.wButtonLink(this.StringName(0xbd8), "Printer1.aspx?" + query);
         }
 
         public string TranslateValue(KeyElement ke, string Value)
