@@ -580,17 +580,17 @@ namespace OBTAVEL.Common
                 return strIPAddress;
             }
             string str = null;
-            string[] strArray = null;
+            string[] octets = null;
             int upperBound = 0;
             int i = 0;
-            strArray = strIPAddress.Split(new char[] { '.' });
-            upperBound = strArray.GetUpperBound(0);
+            octets = strIPAddress.Split(new char[] { '.' });
+            upperBound = octets.GetUpperBound(0);
             int index = upperBound;
             for (i = 0; i <= index; i++)
             {
-                strArray[i] = Convert.ToInt32(strArray[i]).ToString("000");
+                octets[i] = Convert.ToInt32(octets[i]).ToString("000");
             }
-            return Strings.Join(strArray, ".");
+            return Strings.Join(octets, ".");
         }
 
         public static string GeneratePassword()
@@ -752,11 +752,11 @@ namespace OBTAVEL.Common
 
         public static string GetDefaultFirstPage()
         {
-            string[] strArray = null;
+            string[] custSettings = null;
             try
             {
-                strArray = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
-                return strArray[1];
+                custSettings = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+                return custSettings[1];
             }
             catch (Exception)
             {
@@ -807,21 +807,21 @@ namespace OBTAVEL.Common
             string source = null;
             try
             {
-                string[] strArray = ex.StackTrace.Split(new char[] { '\r' });
-                if (strArray.Length == 0)
+                string[] stackLines = ex.StackTrace.Split(new char[] { '\r' });
+                if (stackLines.Length == 0)
                 {
                     return null;
                 }
                 int index = 0;
-                int length = strArray.Length;
+                int length = stackLines.Length;
                 for (index = 0; index < length; index++)
                 {
-                    if (strArray[index].IndexOf("PSV.") >= 0)
+                    if (stackLines[index].IndexOf("PSV.") >= 0)
                     {
                         break;
                     }
                 }
-                return strArray[index];
+                return stackLines[index];
             }
             catch
             {
@@ -1177,7 +1177,7 @@ namespace OBTAVEL.Common
             {
                 string line = null;
                 Stream stream = null;
-                string[] strArray = null;
+                string[] fields = null;
                 htRegLang = new Hashtable();
                 stream = File.OpenRead(filename);
                 StreamReader reader = new StreamReader(stream, Encoding.UTF8);
@@ -1188,17 +1188,17 @@ namespace OBTAVEL.Common
                     {
                         break;
                     }
-                    strArray = line.Split(new char[] { ',' });
-                    if ((strArray.Length >= 5) && (strArray[0] == sRegion))
+                    fields = line.Split(new char[] { ',' });
+                    if ((fields.Length >= 5) && (fields[0] == sRegion))
                     {
-                        saRegion = strArray;
+                        saRegion = fields;
                         bFound = true;
                     }
-                    if (SafeCInt(strArray[0]) > intMaxRegion)
+                    if (SafeCInt(fields[0]) > intMaxRegion)
                     {
-                        intMaxRegion = SafeCInt(strArray[0]);
+                        intMaxRegion = SafeCInt(fields[0]);
                     }
-                    htRegLang[SafeCInt(strArray[0])] = SafeCInt(strArray[3]);
+                    htRegLang[SafeCInt(fields[0])] = SafeCInt(fields[3]);
                 }
                 while (true);
                 reader.Close();
@@ -1216,13 +1216,13 @@ namespace OBTAVEL.Common
 
         public static string ApplyCondition(string sStatusCodes, int Relation, string Value)
         {
-            string[] strArray = null;
+            string[] codes = null;
             string matchingCodes = "";
             bool matches = false;
             bool first = false;
             first = true;
-            strArray = sStatusCodes.Split(new char[] { ',' });
-            foreach (string item in strArray)
+            codes = sStatusCodes.Split(new char[] { ',' });
+            foreach (string item in codes)
             {
                 matches = false;
                 string code = item.Trim();
@@ -1277,7 +1277,7 @@ namespace OBTAVEL.Common
         {
             string condName = null;
             string condValue = null;
-            string[] strArray = null;
+            string[] items = null;
             int relation = 0;
             int relation1 = 0;
             int relation2 = 0;
@@ -1326,8 +1326,8 @@ namespace OBTAVEL.Common
                     codes1 = ApplyCondition(condValue, relation1, value1);
                     GetCondition(DataDict, cond2, ref condName, ref relation2, ref key, ref value2, ref subCond3, ref subCond4);
                     codes2 = ApplyCondition(condValue, relation2, value2);
-                    strArray = codes2.Split(new char[] { ',' });
-                    foreach (string item in strArray)
+                    items = codes2.Split(new char[] { ',' });
+                    foreach (string item in items)
                     {
                         string code = item.Trim();
                         if (codes1.ToUpper().IndexOf(code.ToUpper(), 0) + 1 <= 0)
@@ -1340,8 +1340,8 @@ namespace OBTAVEL.Common
 
                 case 8:
                 case 9:
-                    strArray = condValue.Split(new char[] { ',' });
-                    foreach (string item in strArray)
+                    items = condValue.Split(new char[] { ',' });
+                    foreach (string item in items)
                     {
                         string subCond = item.Trim();
                         subList = GetStatusCodeList(subCond, ref DataDict);
@@ -1384,7 +1384,7 @@ namespace OBTAVEL.Common
 
         public static string GetStatusCodes(string sKeyCodes, ref DataDictReader DataDict)
         {
-            string[] strArray = null;
+            string[] codes = null;
             string strDesc = null;
             bool first = false;
             if (DataDict == null)
@@ -1395,8 +1395,8 @@ namespace OBTAVEL.Common
             first = true;
             if (Convert.ToString(sKeyCodes ?? "").Trim() != "")
             {
-                strArray = sKeyCodes.Split(new char[] { ',' });
-                foreach (string item in strArray)
+                codes = sKeyCodes.Split(new char[] { ',' });
+                foreach (string item in codes)
                 {
                     string code = item.Trim();
                     strDesc = DataDict.StringName(Convert.ToInt32(code), 3);
@@ -1417,16 +1417,16 @@ namespace OBTAVEL.Common
         public static bool IsColumnSelected(string strKey)
         {
             string columns = null;
-            string[] strArray = null;
-            string[] strArray2 = null;
-            strArray = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "###").Split(new char[] { '#' });
-            columns = strArray[0];
+            string[] custSettings = null;
+            string[] columnKeys = null;
+            custSettings = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "###").Split(new char[] { '#' });
+            columns = custSettings[0];
             if (columns.Trim() == "")
             {
                 columns = DEFAULT_COLUMNS;
             }
-            strArray2 = columns.Split(new char[] { ',' });
-            return (Array.IndexOf(strArray2, strKey) >= 0);
+            columnKeys = columns.Split(new char[] { ',' });
+            return (Array.IndexOf(columnKeys, strKey) >= 0);
         }
 
         public static bool IsDHTMLCompatible()
@@ -1511,10 +1511,10 @@ namespace OBTAVEL.Common
         public static bool IsMyPrintersDefault()
         {
             bool bMyPrinters = false;
-            string[] strArray = null;
-            strArray = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
-            bMyPrinters = strArray[1] != "";
-            strArray = null;
+            string[] custSettings = null;
+            custSettings = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+            bMyPrinters = custSettings[1] != "";
+            custSettings = null;
             return bMyPrinters;
         }
 
@@ -1638,15 +1638,15 @@ namespace OBTAVEL.Common
         {
             try
             {
-                string[] strArray = null;
+                string[] octets = null;
                 int i = 0;
-                strArray = strAddress.Split(new char[] { '.' });
-                int last = strArray.Length - 1;
+                octets = strAddress.Split(new char[] { '.' });
+                int last = octets.Length - 1;
                 for (i = 0; i <= last; i++)
                 {
-                    strArray[i] = Convert.ToInt32(strArray[i]).ToString();
+                    octets[i] = Convert.ToInt32(octets[i]).ToString();
                 }
-                strAddress = string.Join(".", strArray);
+                strAddress = string.Join(".", octets);
             }
             catch (Exception)
             {
@@ -1672,16 +1672,16 @@ namespace OBTAVEL.Common
             element = datadict.GetString(0x1df, languageId);
             response.Write("<select name='SearchKey' class='menuDropDown'>");
             string columns = null;
-            string[] strArray = null;
-            string[] strArray2 = null;
-            strArray2 = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
-            columns = strArray2[0];
+            string[] columnKeys = null;
+            string[] custSettings = null;
+            custSettings = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+            columns = custSettings[0];
             if (columns == "")
             {
                 columns = DEFAULT_COLUMNS;
             }
-            strArray = columns.Split(new char[] { ',' });
-            foreach (string key in strArray)
+            columnKeys = columns.Split(new char[] { ',' });
+            foreach (string key in columnKeys)
             {
                 response.Write("<option value='" + key + "'>" + datadict.StringName(int.Parse(key), languageId) + "</option>");
             }
@@ -2039,12 +2039,12 @@ namespace OBTAVEL.Common
 
         public static string[] CSV2Array(string strIncludeStatus)
         {
-            string[] strArray = strIncludeStatus.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < strArray.Length; i++)
+            string[] values = strIncludeStatus.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < values.Length; i++)
             {
-                strArray[i] = strArray[i].Trim();
+                values[i] = values[i].Trim();
             }
-            return strArray;
+            return values;
         }
 
         public static bool CanTryCatch()
@@ -2337,10 +2337,10 @@ namespace OBTAVEL.Common
         public static string GetPrinterFeatureList(int languageId, bool blnForMenu)
         {
             DataDictReader datadict = PsvConfig.datadict;
-            string[] strArray = new string[] { datadict.StringName(0x8e, languageId), datadict.StringName(0x6c9, languageId) };
+            string[] featureNames = new string[] { datadict.StringName(0x8e, languageId), datadict.StringName(0x6c9, languageId) };
             StringBuilder builder = new StringBuilder("");
             int feature = 0;
-            int upperBound = strArray.GetUpperBound(0);
+            int upperBound = featureNames.GetUpperBound(0);
             string strAttr = "";
             if (blnForMenu)
             {
@@ -2357,16 +2357,16 @@ namespace OBTAVEL.Common
                 {
                     builder.Append("<tr bgcolor='white'><td>");
                 }
-                builder.Append(string.Concat(new object[] { "<a", strAttr, " href='PrinterList.aspx?feature=", feature, "' title='", strArray[feature], "'>" }));
+                builder.Append(string.Concat(new object[] { "<a", strAttr, " href='PrinterList.aspx?feature=", feature, "' title='", featureNames[feature], "'>" }));
                 if (blnForMenu)
                 {
                     builder.Append("<img src='icons/printer-folder16.gif' border='0'>");
-                    builder.Append("&nbsp;<font color='navy'>" + strArray[feature] + "</font></a></nobr><br>");
+                    builder.Append("&nbsp;<font color='navy'>" + featureNames[feature] + "</font></a></nobr><br>");
                 }
                 else
                 {
                     builder.Append("<img src='icons/printer-folder.gif' border='0'>");
-                    builder.Append("</a></td><td>" + strArray[feature] + "</td></tr>");
+                    builder.Append("</a></td><td>" + featureNames[feature] + "</td></tr>");
                 }
             }
             return builder.ToString();
@@ -2631,12 +2631,12 @@ namespace OBTAVEL.Common
 
         public static string GetPrinterStatusList(bool blnForMenu)
         {
-            string[] strArray = GetPrinterStatusArray();
-            string[] strArray2 = GetPrinterStatusIconsArray(false);
-            string[] strArray3 = GetPrinterStatusIconsArray();
+            string[] statusNames = GetPrinterStatusArray();
+            string[] smallIcons = GetPrinterStatusIconsArray(false);
+            string[] bigIcons = GetPrinterStatusIconsArray();
             StringBuilder builder = new StringBuilder("");
             int index = 0;
-            int length = strArray.Length;
+            int length = statusNames.Length;
             string strAttr = "";
             if (blnForMenu)
             {
@@ -2653,16 +2653,16 @@ namespace OBTAVEL.Common
                 {
                     builder.Append("<tr bgcolor='white'><td>");
                 }
-                builder.Append("<a" + strAttr + " href='PrinterList.aspx?status=" + index + "' title='" + strArray[index] + "'>");
+                builder.Append("<a" + strAttr + " href='PrinterList.aspx?status=" + index + "' title='" + statusNames[index] + "'>");
                 if (blnForMenu)
                 {
-                    builder.Append("<img width='16' height='16' src='icons/" + strArray2[index] + "' border='0'>");
-                    builder.Append("&nbsp;<font color='navy'>" + strArray[index] + "</font></a></nobr><br>");
+                    builder.Append("<img width='16' height='16' src='icons/" + smallIcons[index] + "' border='0'>");
+                    builder.Append("&nbsp;<font color='navy'>" + statusNames[index] + "</font></a></nobr><br>");
                 }
                 else
                 {
-                    builder.Append("<img width='32' height='32' src='icons/" + strArray3[index] + "' border='0'>");
-                    builder.Append("</a></td><td>" + strArray[index] + "</td></tr>");
+                    builder.Append("<img width='32' height='32' src='icons/" + bigIcons[index] + "' border='0'>");
+                    builder.Append("</a></td><td>" + statusNames[index] + "</td></tr>");
                 }
             }
             return builder.ToString();
