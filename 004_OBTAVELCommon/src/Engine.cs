@@ -264,8 +264,8 @@ namespace OBTAVEL.Common
                         sSelect = string.Concat(new object[] { "INSERT INTO [User] ([U_ID],[Type],[Username],[Name],[Email],[Tel],[Password]) Values(", nextID, ", 0, '", EscapeSingleQuote(loginName), "', '", EscapeSingleQuote(userName), "', ' ', ' ', '", GetEncodedString("password"), "' )" });
                         psvdb.db.ExecSql(sSelect);
                         SaveLoginData(nextID, 0, "", psvdb);
-                        HttpContext.Current.Session["WinDomain"] = domainName;
-                        HttpContext.Current.Session["WinUserName"] = loginName;
+                        HttpContext.Current.Session[WIN_DOMAIN] = domainName;
+                        HttpContext.Current.Session[WIN_USER_NAME] = loginName;
                     }
                     else
                     {
@@ -278,8 +278,8 @@ namespace OBTAVEL.Common
                         if (iStatus == 0)
                         {
                             SaveLoginData(uid, iLanguage, strCustomize, psvdb);
-                            HttpContext.Current.Session["WinDomain"] = domainName;
-                            HttpContext.Current.Session["WinUserName"] = loginName;
+                            HttpContext.Current.Session[WIN_DOMAIN] = domainName;
+                            HttpContext.Current.Session[WIN_USER_NAME] = loginName;
                         }
                         else
                         {
@@ -519,7 +519,7 @@ namespace OBTAVEL.Common
                 {
                     sDemoMode = "";
                 }
-                if (Convert.ToBoolean(HttpContext.Current.Application["UseSQLServer"]) && (sDemoMode != "true"))
+                if (Convert.ToBoolean(HttpContext.Current.Application[SQL_SERVER_USED]) && (sDemoMode != "true"))
                 {
                     SQL = SQL.Replace("CDate(", "CONVERT(datetime,");
                     SQL = Strings.Replace(SQL, "true", "1", 1, -1, CompareMethod.Text);
@@ -755,7 +755,7 @@ namespace OBTAVEL.Common
             string[] custSettings = null;
             try
             {
-                custSettings = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+                custSettings = (Convert.ToString(HttpContext.Current.Session[SCUSTOMIZE]) + "##").Split(new char[] { '#' });
                 return custSettings[1];
             }
             catch (Exception)
@@ -1419,7 +1419,7 @@ namespace OBTAVEL.Common
             string columns = null;
             string[] custSettings = null;
             string[] columnKeys = null;
-            custSettings = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "###").Split(new char[] { '#' });
+            custSettings = (Convert.ToString(HttpContext.Current.Session[SCUSTOMIZE]) + "###").Split(new char[] { '#' });
             columns = custSettings[0];
             if (columns.Trim() == "")
             {
@@ -1512,7 +1512,7 @@ namespace OBTAVEL.Common
         {
             bool bMyPrinters = false;
             string[] custSettings = null;
-            custSettings = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+            custSettings = (Convert.ToString(HttpContext.Current.Session[SCUSTOMIZE]) + "##").Split(new char[] { '#' });
             bMyPrinters = custSettings[1] != "";
             custSettings = null;
             return bMyPrinters;
@@ -1674,7 +1674,7 @@ namespace OBTAVEL.Common
             string columns = null;
             string[] columnKeys = null;
             string[] custSettings = null;
-            custSettings = (Convert.ToString(HttpContext.Current.Session["CustColumns"]) + "##").Split(new char[] { '#' });
+            custSettings = (Convert.ToString(HttpContext.Current.Session[SCUSTOMIZE]) + "##").Split(new char[] { '#' });
             columns = custSettings[0];
             if (columns == "")
             {
