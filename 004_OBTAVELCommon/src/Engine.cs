@@ -368,7 +368,7 @@ namespace OBTAVEL.Common
             }
             totalSeconds = Convert.ToInt32(vValue) / 100;
             days = Convert.ToInt32(Conversion.Fix(totalSeconds / 86400.0));
-            seconds = Convert.ToInt32((double)(totalSeconds % 86400.0));
+            seconds = Convert.ToInt32(totalSeconds % 86400.0);
             if (days > 0)
             {
                 if (days == 1)
@@ -380,7 +380,7 @@ namespace OBTAVEL.Common
                     sDays = days.ToString() + " Days ";
                 }
             }
-            hours = Convert.ToInt32((double)Conversion.Int((double)(seconds / 0xe10)));
+            hours = Convert.ToInt32(Conversion.Int((double)(seconds / 0xe10)));
             seconds %= 0xe10;
             if (hours > 0)
             {
