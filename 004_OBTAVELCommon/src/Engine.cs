@@ -172,9 +172,9 @@ namespace OBTAVEL.Common
                     }
                 }
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                LogError(exception2);
+                LogError(exception);
             }
         }
 
@@ -2025,9 +2025,9 @@ namespace OBTAVEL.Common
                 LogTrace("Done Creating PrinterView at CreatePrinterView()");
                 return true;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                LogError(exception2);
+                LogError(exception);
                 return false;
             }
         }
@@ -2472,15 +2472,15 @@ namespace OBTAVEL.Common
                         builder.Append("<a href='MapShow.aspx?Group=" + row["P_ID"].ToString() + "'><img src='icons/map1.gif' height=16 border='0'></a>");
                     }
                     builder.Append("&nbsp;</td>");
-                    foreach (DataRow row2 in ds.Tables["User"].Rows)
+                    foreach (DataRow userRow in ds.Tables["User"].Rows)
                     {
-                        if (row["ADMIN"].ToString() == row2["U_ID"].ToString())
+                        if (row["ADMIN"].ToString() == userRow["U_ID"].ToString())
                         {
                             if (!isEnterprise)
                             {
                                 break;
                             }
-                            builder.Append("<td>" + HttpUtility.HtmlEncode(row2["Name"].ToString()) + "</td>");
+                            builder.Append("<td>" + HttpUtility.HtmlEncode(userRow["Name"].ToString()) + "</td>");
                             break;
                         }
                     }
