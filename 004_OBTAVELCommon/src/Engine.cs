@@ -140,8 +140,7 @@ namespace OBTAVEL.Common
                 if (groupCode != "")
                 {
                     int val = 0;
-                    string[] textArray1 = new string[3] { "SELECT [P_ID] FROM [Printer] WHERE [Name] = 'Group ", EscapeSingleQuote(groupCode), "'" };
-                    string sSelect = string.Concat(textArray1);
+                    string sSelect = string.Concat(new string[3] { "SELECT [P_ID] FROM [Printer] WHERE [Name] = 'Group ", EscapeSingleQuote(groupCode), "'" });
                     IDataReader reader = null;
                     reader = pdb.db.GetReader(sSelect);
                     if (reader.Read())
@@ -160,11 +159,10 @@ namespace OBTAVEL.Common
                     }
                     try
                     {
-                        string[] textArray2 = new string[7] { 
+                        sSelect = string.Concat(new string[7] { 
                             "INSERT INTO [PrinterGroup] ([ParentP_ID],[P_ID], [LastUpdate]) VALUES (", val.ToString(), ", ", P_ID.ToString(), ", '", DateTime.Now.ToString(), 
                             "')"
-                         };
-                        sSelect = string.Concat(textArray2);
+                         });
                         pdb.db.ExecSql(sSelect);
                     }
                     catch (Exception)
@@ -337,7 +335,6 @@ namespace OBTAVEL.Common
 
         public static string ConvertRAM(string vValue)
         {
-            string str = null;
             int kiloBytes = 0;
             if ((vValue == null) || (vValue == ""))
             {
@@ -579,14 +576,12 @@ namespace OBTAVEL.Common
             {
                 return strIPAddress;
             }
-            string str = null;
             string[] octets = null;
             int upperBound = 0;
             int i = 0;
             octets = strIPAddress.Split(new char[] { '.' });
             upperBound = octets.GetUpperBound(0);
-            int index = upperBound;
-            for (i = 0; i <= index; i++)
+            for (i = 0; i <= upperBound; i++)
             {
                 octets[i] = Convert.ToInt32(octets[i]).ToString("000");
             }
@@ -2346,8 +2341,7 @@ namespace OBTAVEL.Common
             {
                 strAttr = " target='list'";
             }
-            int lastFeature = upperBound;
-            for (feature = 0; feature <= lastFeature; feature++)
+            for (feature = 0; feature <= upperBound; feature++)
             {
                 if (blnForMenu)
                 {
@@ -2642,8 +2636,7 @@ namespace OBTAVEL.Common
             {
                 strAttr = " target='list'";
             }
-            int num3 = length;
-            for (index = 0; index < num3; index++)
+            for (index = 0; index < length; index++)
             {
                 if (blnForMenu)
                 {
