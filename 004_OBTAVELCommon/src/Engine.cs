@@ -1388,7 +1388,7 @@ namespace OBTAVEL.Common
             }
             string descriptions = "";
             first = true;
-            if (Convert.ToString(sKeyCodes ?? "").Trim() != "")
+            if ((sKeyCodes ?? "").Trim() != "")
             {
                 codes = sKeyCodes.Split(new char[] { ',' });
                 foreach (string item in codes)
@@ -2164,7 +2164,7 @@ namespace OBTAVEL.Common
             }
             bHasText = false;
             printerString = sPrnAddress;
-            sPrnName = Convert.ToString(sPrnName ?? "").Trim();
+            sPrnName = (sPrnName ?? "").Trim();
             if (sPrnName != "")
             {
                 if (printerString != "")
@@ -2177,7 +2177,7 @@ namespace OBTAVEL.Common
                 }
                 bHasText = true;
             }
-            sPrnModel = Convert.ToString(sPrnModel ?? "").Trim();
+            sPrnModel = (sPrnModel ?? "").Trim();
             if (sPrnModel != "")
             {
                 if (bHasText)
@@ -2194,7 +2194,7 @@ namespace OBTAVEL.Common
                     bHasText = true;
                 }
             }
-            sPrnLocation = Convert.ToString(sPrnLocation ?? "").Trim();
+            sPrnLocation = (sPrnLocation ?? "").Trim();
             if (sPrnLocation != "")
             {
                 if (bHasText)
