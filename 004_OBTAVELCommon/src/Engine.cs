@@ -1394,7 +1394,7 @@ namespace OBTAVEL.Common
                 foreach (string item in codes)
                 {
                     string code = item.Trim();
-                    strDesc = DataDict.StringName(Convert.ToInt32(code), 3);
+                    strDesc = DataDict.StringName(Convert.ToInt32(code), LANG_SNMP);
                     if (first)
                     {
                         first = false;
