@@ -139,28 +139,28 @@ namespace OBTAVEL.Common
                 }
                 if (groupCode != "")
                 {
-                    int val = 0;
+                    int groupP_ID = 0;
                     string sSelect = string.Concat(new string[3] { "SELECT [P_ID] FROM [Printer] WHERE [Name] = 'Group ", EscapeSingleQuote(groupCode), "'" });
                     IDataReader reader = null;
                     reader = pdb.db.GetReader(sSelect);
                     if (reader.Read())
                     {
-                        val = SafeCInt(reader["P_ID"]);
+                        groupP_ID = SafeCInt(reader["P_ID"]);
                         reader.Close();
                     }
                     else
                     {
                         reader.Close();
-                        val = GetNextID(pdb, "Printer", "P_ID");
+                        groupP_ID = GetNextID(pdb, "Printer", "P_ID");
                         pdb.db.Insert("Printer", new object[] { 
-                            "P_ID", val, "Type", 1, "Name", "Group " + groupCode, "Active", 1, "Address", groupCode, 
+                            "P_ID", groupP_ID, "Type", 1, "Name", "Group " + groupCode, "Active", 1, "Address", groupCode, 
                             "LastUpdate", DateTime.Now, "Status", 0, "RS_ID", 0, "RP_ID", 0
                          }).Exec();
                     }
                     try
                     {
                         sSelect = string.Concat(new string[7] { 
-                            "INSERT INTO [PrinterGroup] ([ParentP_ID],[P_ID], [LastUpdate]) VALUES (", val.ToString(), ", ", P_ID.ToString(), ", '", DateTime.Now.ToString(), 
+                            "INSERT INTO [PrinterGroup] ([ParentP_ID],[P_ID], [LastUpdate]) VALUES (", groupP_ID.ToString(), ", ", P_ID.ToString(), ", '", DateTime.Now.ToString(), 
                             "')"
                          });
                         pdb.db.ExecSql(sSelect);
