@@ -245,9 +245,9 @@ namespace OBTAVEL.Web
 			CustomPropertyFieldTextBox.Text = PsvConfig.Read(DDK.Includes_In_User_CustomProperty_Field).Trim();
 			// An empty or missing value here reads as unchecked, like the
 			// Sync_AD_Automatically read below, which falls back to "false".
-			bool flag;
-			ValidateCustomPropertyFieldCheckBox.Checked = Boolean.TryParse(PsvConfig.Read(DDK.Is_Empty_Include_All), out flag) && flag;
-			OverrideManuallyEditedUsersCheckBox.Checked = Boolean.TryParse(PsvConfig.Read(DDK.Override_Manually_Edited_Custom_Properties), out flag) && flag;
+			bool bChecked;
+			ValidateCustomPropertyFieldCheckBox.Checked = Boolean.TryParse(PsvConfig.Read(DDK.Is_Empty_Include_All), out bChecked) && bChecked;
+			OverrideManuallyEditedUsersCheckBox.Checked = Boolean.TryParse(PsvConfig.Read(DDK.Override_Manually_Edited_Custom_Properties), out bChecked) && bChecked;
 
 			string value = PsvConfig.Read(DDK.Sync_AD_Automatically);
 			value = String.IsNullOrEmpty(value) ? "false" : value;

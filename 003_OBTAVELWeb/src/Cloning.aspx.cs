@@ -611,15 +611,15 @@ namespace OBTAVEL.Web
 			w("<td width='23%'>" + tmp1 +"</td><td width='23%'>" + tmp2 +"</td><td width='23%'>" + tmp3+"</td></tr>");
 		}
 
-		private void ShowColor(string color, string num)
+		private void ShowColor(string color, string sPercent)
 		{
 			int i = 0;
 
-			if (!Information.IsNumeric(num)) return;
+			if (!Information.IsNumeric(sPercent)) return;
 
-			i = Convert.ToInt32(num);
+			i = Convert.ToInt32(sPercent);
 
-			w("<td width='10%'>"+num+"%</td><td width='50%' noWrap>");
+			w("<td width='10%'>"+sPercent+"%</td><td width='50%' noWrap>");
 			w("<TABLE border='0' cellpadding='0' cellspacing='0' width='98%'><TBODY><TR><td>");
 
 			if (i>0)

@@ -92,14 +92,14 @@ namespace OBTAVEL.Web
                     // The number it would have used is skipped, not reused.
                     try
                     {
-                        int num = db.DotSql
+                        int rowsUpdated = db.DotSql
                             .Update.Tbl(DAMK.DirUser.en)
                             .Set.Fld(DAMK.DirUser.AccountNum).EQ.Val(largestAccountNum.ToString())
                             .Where.Fld(DAMK.DirUser.ID).EQ.Int(fieldId)
                             .Exec();
                         // Zero rows affected means the user was no longer found by ID when the
                         // update ran.
-                        if (num != 0)
+                        if (rowsUpdated != 0)
                         {
                             w("<li>" + StringName(DDK.DirUser_Updated) + ": " + StringName(DDK.Id) + " = " + fieldId + " " + StringName(DDK.Account_ID) + " = " + largestAccountNum);
                         }

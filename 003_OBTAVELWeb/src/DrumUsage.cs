@@ -113,8 +113,8 @@ namespace OBTAVEL.Web {
 				/// Orders by timestamp only; two entries with the same t compare as equal and their
 				/// order after sorting is not fixed.
 				/// </summary>
-				public int CompareTo(object obj1) {
-					var tv = (TV)obj1;
+				public int CompareTo(object obj) {
+					var tv = (TV)obj;
 					if (t == tv.t) return 0;
 					else if (t > tv.t) return 1;
 					else return -1;

@@ -412,8 +412,8 @@ namespace OBTAVEL.Web
         {
             /// check if any active printer uses this file
             string statement = "select count (*) from [Printer] where [MapFile] = '" + (sMapFileName ?? "").Replace("'", "''") + "' And ([Status] = 0 or [Status] IS NULL)";
-            Object num = pdbx.ExecSqlScalar(statement);
-            if (Convert.ToInt32(num) == 0)      /// there are no printers that uses this, so delete that file
+            Object count = pdbx.ExecSqlScalar(statement);
+            if (Convert.ToInt32(count) == 0)      /// there are no printers that uses this, so delete that file
             {
                 if (string.IsNullOrEmpty(sMapFileName) || sMapFileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                 {

@@ -35,12 +35,12 @@ namespace OBTAVEL.Web
 			string atype = null;
 			string rstr = "";
 			string mode = null;
-			string str = null;
-			string str2 = null;
-			short PreType = 0;
-			short Min = 0;
-			short Max = 0;
-			string ListValue = null;
+			string kDesc = null;
+			string sDataType = null;
+			short kType = 0;
+			short kFlag = 0;
+			short kGui = 0;
+			string kCond = null;
 			string[] Arr = null;
 			string s = null;
 			string sel = null;
@@ -114,7 +114,7 @@ namespace OBTAVEL.Web
 			w("<tr valign='top'><td>" + sDisplayType + ": ");
 			w("</td><td class='textPlain'><select name='type'>");
 			w("<option value='0'></option>");
-			GetKey(Convert.ToInt32(1393), ref str, ref PreType, ref Min, ref Max, ref str2, ref ListValue, ref rstr);
+			GetKey(1393, ref kDesc, ref kType, ref kFlag, ref kGui, ref sDataType, ref kCond, ref rstr);
 			
 			if ((rstr ?? "") != "")
 			{

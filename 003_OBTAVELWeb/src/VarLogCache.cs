@@ -114,9 +114,9 @@ namespace OBTAVEL.Web
         {
             public int t;
             public int v;
-            public int CompareTo(object obj1)
+            public int CompareTo(object obj)
             {
-                TV t2 = (TV)obj1;
+                TV t2 = (TV)obj;
                 return (this.t < t2.t) ? 1 : (this.t > t2.t) ? -1 : 0;
             }
         }
