@@ -42,14 +42,14 @@ namespace OBTAVEL.Web
         private bool bModelImgFromDD;
         private bool bMC560Filter;
 
-        private bool CMenuItem(string sMode1, string sTitle)
+        private bool CMenuItem(string sItemMode, string sTitle)
         {
-            if (this.sMode == sMode1)
+            if (this.sMode == sItemMode)
             {
                 this.w("<font color=red>" + sTitle + "</font>");
                 return true;
             }
-            this.w("<a href='printer.aspx?view=compact&mode=" + sMode1 + "'>" + sTitle + "</a>");
+            this.w("<a href='printer.aspx?view=compact&mode=" + sItemMode + "'>" + sTitle + "</a>");
             return false;
         }
 
@@ -74,27 +74,27 @@ namespace OBTAVEL.Web
                 }
                 this.sMode = "my";
             }
-            bool flag = false;
+            bool bMenuMode = false;
             this.w("<font size=1><nobr>");
-            flag |= this.CMenuItem("my", this.StringName(DDK.MyPrinters));
+            bMenuMode |= this.CMenuItem("my", this.StringName(DDK.MyPrinters));
             this.w("|");
-            flag |= this.CMenuItem("near", this.StringName(DDK.NearMe));
+            bMenuMode |= this.CMenuItem("near", this.StringName(DDK.NearMe));
             this.w("|");
-            flag |= this.CMenuItem("net", this.StringName(DDK.NetworkPrinters));
+            bMenuMode |= this.CMenuItem("net", this.StringName(DDK.NetworkPrinters));
             this.w("</nobr>");
-            if (flag)
+            if (bMenuMode)
             {
                 if ((this.sMode == "my") && (printers == null))
                 {
                     printers = new MyPrinters(this.d);
                 }
                 this.wTable();
-                int num = 0;
-                string o = (this.sMode == "near") ? this.Request.UserHostAddress.Substring(0, this.Request.UserHostAddress.LastIndexOf(".") + 1) : null;
+                int iRowCount = 0;
+                string sSubnetPrefix = (this.sMode == "near") ? this.Request.UserHostAddress.Substring(0, this.Request.UserHostAddress.LastIndexOf(".") + 1) : null;
                 int index = 0;
                 foreach (PSVPrinter printer in this.d.AllPrintDevices)
                 {
-                    if (((printer.Protocol != "PJL") || (printer.Address == this.sAgentAddress)) && (((this.sMode != "near") || printer.Address.StartsWith(o)) && ((this.sMode != "my") || ((printer.Address == this.sAgentAddress) || printers.Contains(printer.P_ID)))))
+                    if (((printer.Protocol != "PJL") || (printer.Address == this.sAgentAddress)) && (((this.sMode != "near") || printer.Address.StartsWith(sSubnetPrefix)) && ((this.sMode != "my") || ((printer.Address == this.sAgentAddress) || printers.Contains(printer.P_ID)))))
                     {
                         this.w("<tr bgcolor=white><td>");
                         this.w("<a title='Show Printer' href='printer.aspx?view=compact&p_id=" + printer.P_ID + "'>");
@@ -104,12 +104,12 @@ namespace OBTAVEL.Web
                         this.wtd(HttpUtility.HtmlEncode((index > 0) ? printer.Model.Substring(0, index) : printer.Model));
                         this.wtd("<a href='printer.aspx?view=compact&p_id=" + printer.P_ID + ((this.sMode != "my") ? ("&mode=myadd' title='" + this.StringName(DDK.VA_Add2MyPrinters) + "'>" + "+" + "</a>") : ("&mode=mydel' title='" + this.StringName(DDK.VA_RemoveFromMyPrinters) + "'>" + "-" + "</a>")));
                         this.w("");
-                        num++;
+                        iRowCount++;
                     }
                 }
                 this.w("</table>");
             }
-            return flag;
+            return bMenuMode;
         }
 
         public static string GetCookie(string cookiename)
@@ -718,25 +718,25 @@ namespace OBTAVEL.Web
             int iKey = 0x146f;
             DataDictReader datadict = PsvConfig.datadict;
             KeyElement element = datadict.GetKey(iKey);
-            int num2 = 0x135;
-            int num3 = 0x136;
-            int num4 = 0x173;
+            int iCondTray2 = 0x135;
+            int iCondTray3 = 0x136;
+            int iCondMarkTrays = 0x173;
             string sSupplyName = this.StringName(currentKey.iKey);
-            if (this.p.CheckCond(num4, false))
+            if (this.p.CheckCond(iCondMarkTrays, false))
             {
-                bool flag = this.p.CheckCond(num2, false);
-                bool flag2 = this.p.CheckCond(num3, false);
-                string str2 = "(" + element.Desc + ")";
-                if (flag2)
+                bool bMarkTray2 = this.p.CheckCond(iCondTray2, false);
+                bool bMarkTray3 = this.p.CheckCond(iCondTray3, false);
+                string sSuffix = "(" + element.Desc + ")";
+                if (bMarkTray3)
                 {
                     if (currentKey.Desc.Contains("3"))
                     {
-                        sSupplyName = sSupplyName + str2;
+                        sSupplyName = sSupplyName + sSuffix;
                     }
                 }
-                else if (flag && currentKey.Desc.Contains("2"))
+                else if (bMarkTray2 && currentKey.Desc.Contains("2"))
                 {
-                    sSupplyName = sSupplyName + str2;
+                    sSupplyName = sSupplyName + sSuffix;
                 }
             }
             sSupplyName = this.TrayName(currentKey, sSupplyName);
@@ -931,7 +931,7 @@ namespace OBTAVEL.Web
             bool flag = true;
             string str = null;
             string sName = null;
-            string key = null;
+            string sVal = null;
             StringBuilder builder = new StringBuilder();
             if (this.Picture != "")
             {
@@ -954,19 +954,19 @@ namespace OBTAVEL.Web
                 builder.Append("<table width='95%' cellpadding=1 cellspacing=0 border=1>");
                 builder.Append("<tr><td colspan='2' bgcolor='lightcyan' class='navy'>" + HttpUtility.HtmlEncode(str4) + "&nbsp;</td></tr></table>");
             }
-            string[] strArray = this.VarValQE(this.p, 0x529).Split(new char[] { ',' });
-            string[] strArray2 = this.VarValQE(this.p, 0x52a).Split(new char[] { ',' });
+            string[] aStatusCodes = this.VarValQE(this.p, 0x529).Split(new char[] { ',' });
+            string[] aStatusTexts = this.VarValQE(this.p, 0x52a).Split(new char[] { ',' });
             int severity = 0;
             int maxSeverity = 0;
             if (this.bCompact)
             {
                 builder.Append("<font size=-1><nobr>");
             }
-            for (int i = 0; i < strArray.Length; i++)
+            for (int i = 0; i < aStatusCodes.Length; i++)
             {
                 string text = "";
                 string icon = "";
-                string sCode = strArray[i];
+                string sCode = aStatusCodes[i];
                 int iKey = this.DataDict.StatusCode2Key(sCode);
                 severity = 2;
                 icon = sCode;
@@ -980,9 +980,9 @@ namespace OBTAVEL.Web
                 {
                     maxSeverity = severity;
                 }
-                if (i < strArray2.Length)
+                if (i < aStatusTexts.Length)
                 {
-                    text = strArray2[i].Trim();
+                    text = aStatusTexts[i].Trim();
                     if (!Engine.IsReadable(text))
                     {
                         text = "";
@@ -1017,10 +1017,10 @@ namespace OBTAVEL.Web
             builder.Append("<tr bgcolor='white'><td>" + this.StringName(0x2cb) + "</td><td>");
             if (this.p.Protocol == "PJL")
             {
-                int num3;
-                int num4;
-                key = this.p.VarValQ(0xf1c, out num3, out num4);
-                builder.Append(HttpUtility.HtmlEncode(string.IsNullOrEmpty(key) ? this.p.Address : key));
+                int iReturnKey;
+                int iAge;
+                sVal = this.p.VarValQ(0xf1c, out iReturnKey, out iAge);
+                builder.Append(HttpUtility.HtmlEncode(string.IsNullOrEmpty(sVal) ? this.p.Address : sVal));
             }
             else if (this.p.Protocol == "IPX")
             {
@@ -1038,23 +1038,23 @@ namespace OBTAVEL.Web
             }
             if (this.p.Protocol == "PJL")
             {
-                key = this.p.VarVal(0xbc8);
-                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbc8) + "</td><td>" + HttpUtility.HtmlEncode(key) + "</td></tr>");
-                key = this.p.VarVal(0xbcb);
-                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbcb) + "</td><td>" + HttpUtility.HtmlEncode(key) + "</td></tr>");
+                sVal = this.p.VarVal(0xbc8);
+                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbc8) + "</td><td>" + HttpUtility.HtmlEncode(sVal) + "</td></tr>");
+                sVal = this.p.VarVal(0xbcb);
+                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbcb) + "</td><td>" + HttpUtility.HtmlEncode(sVal) + "</td></tr>");
             }
-            key = this.p.VarVal(0xbef);
-            if (key != null)
+            sVal = this.p.VarVal(0xbef);
+            if (sVal != null)
             {
-                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbef) + "</td><td>" + HttpUtility.HtmlEncode(key) + "</td></tr>");
+                builder.Append("<tr bgcolor='white'><td>" + this.StringName(0xbef) + "</td><td>" + HttpUtility.HtmlEncode(sVal) + "</td></tr>");
             }
             string sValue = null;
             foreach (KeyElement element in this.DataDict.GetKey(0x8a2).alSubkeys)
             {
-                key = this.VarValQC(this.p, element);
-                if (key != null)
+                sVal = this.VarValQC(this.p, element);
+                if (sVal != null)
                 {
-                    sValue = this.TranslateValue(element, key);
+                    sValue = this.TranslateValue(element, sVal);
                     builder.Append("<tr bgcolor='white'><td>" + this.DataDict.StringName(element.iKey, this.iLanguageId) + "</td><td class='navy'>" + HttpUtility.HtmlEncode(sValue) + "</td></tr>");
                 }
             }
@@ -1420,10 +1420,10 @@ namespace OBTAVEL.Web
 
         private bool ShowError(string sMsg)
         {
-            string[] strArray = new string[] { ".", ",", "!" };
-            foreach (string str in strArray)
+            string[] aMarks = new string[] { ".", ",", "!" };
+            foreach (string sMark in aMarks)
             {
-                sMsg = sMsg.Replace(str, str + "<br>");
+                sMsg = sMsg.Replace(sMark, sMark + "<br>");
             }
             this.w("<p><font color=red>" + sMsg);
             this.w("<p>" + this.StringName(DDK.VA_ShowingCachedValues));
@@ -1448,10 +1448,10 @@ namespace OBTAVEL.Web
                 {
                     this.w("<br>Geting SNMP Data... ");
                 }
-                bool flag = this.p.CheckCond(0xa7, false);
-                bool flag2 = this.p.CheckCond(0x134, false);
-                bool flag3 = false;
-                if (!flag)
+                bool bGetOneByOne = this.p.CheckCond(0xa7, false);
+                bool bCanWakeUp = this.p.CheckCond(0x134, false);
+                bool bWakeUp = false;
+                if (!bGetOneByOne)
                 {
                     try
                     {
@@ -1459,20 +1459,20 @@ namespace OBTAVEL.Web
                         {
                             this.w("<br>SNMP Get by 10 requesting: " + this.snmpu.lOidsQueue.Count);
                         }
-                        flag = !this.snmpu.QueueGetSync(this.p.IPaddress, this.p.GetCommunity());
-                        if (flag && flag2)
+                        bGetOneByOne = !this.snmpu.QueueGetSync(this.p.IPaddress, this.p.GetCommunity());
+                        if (bGetOneByOne && bCanWakeUp)
                         {
-                            int num = 0;
+                            int iValueCount = 0;
                             foreach (string value in this.snmpu.dKey2Value.Values)
                             {
                                 if (value != null)
                                 {
-                                    num++;
+                                    iValueCount++;
                                 }
                             }
-                            if ((num > 0) && (num < 10))
+                            if ((iValueCount > 0) && (iValueCount < 10))
                             {
-                                flag3 = true;
+                                bWakeUp = true;
                             }
                         }
                     }
@@ -1488,10 +1488,10 @@ namespace OBTAVEL.Web
                             {
                                 this.w(" TIMEOUT ");
                             }
-                            flag = true;
-                            if (flag2)
+                            bGetOneByOne = true;
+                            if (bCanWakeUp)
                             {
-                                flag3 = true;
+                                bWakeUp = true;
                             }
                         }
                         else
@@ -1500,7 +1500,7 @@ namespace OBTAVEL.Web
                         }
                     }
                 }
-                if (flag3)
+                if (bWakeUp)
                 {
                     this.TryCatch(delegate {
                         this.w(this.SN(0x12d3));
@@ -1508,7 +1508,7 @@ namespace OBTAVEL.Web
                     });
                 }
                 string message = this.MacAddressValue();
-                if (flag || string.IsNullOrEmpty(message))
+                if (bGetOneByOne || string.IsNullOrEmpty(message))
                 {
                     if (this.bDebug)
                     {
@@ -1657,13 +1657,13 @@ namespace OBTAVEL.Web
                 string cookie = Printer1.GetCookie(csCookieName);
                 if (!string.IsNullOrEmpty(cookie))
                 {
-                    string[] strArray = cookie.Split(new char[] { ',' });
-                    foreach (string str2 in strArray)
+                    string[] aIds = cookie.Split(new char[] { ',' });
+                    foreach (string sId in aIds)
                     {
-                        int num;
-                        if (int.TryParse(str2, out num))
+                        int iP_ID;
+                        if (int.TryParse(sId, out iP_ID))
                         {
-                            this.dMy[num] = true;
+                            this.dMy[iP_ID] = true;
                         }
                     }
                 }
@@ -1672,13 +1672,13 @@ namespace OBTAVEL.Web
             public void Save()
             {
                 string cookievalue = "";
-                foreach (int num in this.dMy.Keys)
+                foreach (int iP_ID in this.dMy.Keys)
                 {
                     if (!string.IsNullOrEmpty(cookievalue))
                     {
                         cookievalue = cookievalue + ",";
                     }
-                    cookievalue = cookievalue + num.ToString();
+                    cookievalue = cookievalue + iP_ID.ToString();
                 }
                 Printer1.SetCookie(csCookieName, cookievalue, 100);
             }
