@@ -177,8 +177,7 @@ namespace OBTAVEL.Web
                 {
                     if (this.bCompact && !this.bq("nomenu"))
                     {
-                        bool flag = this.ShowCompactMenu();
-                        if (flag)
+                        if (this.ShowCompactMenu())
                         {
                             return;
                         }
@@ -928,7 +927,6 @@ namespace OBTAVEL.Web
 
         public void ShowStatus()
         {
-            bool flag = true;
             string str = null;
             string sName = null;
             string sVal = null;
@@ -948,11 +946,11 @@ namespace OBTAVEL.Web
             {
                 builder.Append("<p>");
             }
-            string str4 = this.VarValQCE(this.p, Engine.KEY_CONTPNL);
-            if (!string.IsNullOrEmpty(str4))
+            string sPanelText = this.VarValQCE(this.p, Engine.KEY_CONTPNL);
+            if (!string.IsNullOrEmpty(sPanelText))
             {
                 builder.Append("<table width='95%' cellpadding=1 cellspacing=0 border=1>");
-                builder.Append("<tr><td colspan='2' bgcolor='lightcyan' class='navy'>" + HttpUtility.HtmlEncode(str4) + "&nbsp;</td></tr></table>");
+                builder.Append("<tr><td colspan='2' bgcolor='lightcyan' class='navy'>" + HttpUtility.HtmlEncode(sPanelText) + "&nbsp;</td></tr></table>");
             }
             string[] aStatusCodes = this.VarValQE(this.p, 0x529).Split(new char[] { ',' });
             string[] aStatusTexts = this.VarValQE(this.p, 0x52a).Split(new char[] { ',' });
@@ -1031,10 +1029,10 @@ namespace OBTAVEL.Web
                 builder.Append(Printers.PrinterWebLink(this.p, this.UserIsAdmin() && HTTPUtil.IsFirefox()));
             }
             builder.Append("</td></tr>");
-            str4 = this.p.csvParentGroups;
-            if (!string.IsNullOrEmpty(str4))
+            string sGroups = this.p.csvParentGroups;
+            if (!string.IsNullOrEmpty(sGroups))
             {
-                builder.Append("<tr bgcolor='white'><td>" + this.SN(0x1da) + "</td><td>" + HttpUtility.HtmlEncode(str4) + "</td>");
+                builder.Append("<tr bgcolor='white'><td>" + this.SN(0x1da) + "</td><td>" + HttpUtility.HtmlEncode(sGroups) + "</td>");
             }
             if (this.p.Protocol == "PJL")
             {
@@ -1059,10 +1057,7 @@ namespace OBTAVEL.Web
                 }
             }
             builder.Append("</table>");
-            if (flag)
-            {
-                this.w(builder.ToString());
-            }
+            this.w(builder.ToString());
         }
 
         public void RefreshStatus()
