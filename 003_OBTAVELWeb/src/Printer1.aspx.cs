@@ -191,12 +191,12 @@ namespace OBTAVEL.Web
                         StringBuilder builder = new StringBuilder("<b>");
                         builder.Append("<br><table bgcolor='silver' border=0 cellspacing=1 cellpadding=2>");
                         builder.Append("<tr bgcolor='white' align='center'><td>" + this.StringName(DDK.VA_EditView_Picture) + "</td><td>" + this.StringName(DDK.LogArrHostAddress) + "</td><td>" + this.StringName(DDK.LogMPrinterModel) + "</td><td>" + this.StringName(DDK.LogMSVSerialNumber) + "</td></tr>");
-                        foreach (PrinterRecord record2 in list)
+                        foreach (PrinterRecord record in list)
                         {
                             iPrinterCount++;
-                            this.iP_ID = record2.iP_ID;
-                            builder.Append("<tr bgcolor='white'><td><a href='Printer1.aspx?P_ID=" + record2.iP_ID + "'> <IMG class='img1' src='icons/netprinter16.gif'> </a></td>");
-                            builder.Append("<td> " + HttpUtility.HtmlEncode(record2.Address) + "</td><td>" + HttpUtility.HtmlEncode(record2.ModelName) + " </td><td> " + HttpUtility.HtmlEncode(record2.SerialNumber) + "</td></tr>");
+                            this.iP_ID = record.iP_ID;
+                            builder.Append("<tr bgcolor='white'><td><a href='Printer1.aspx?P_ID=" + record.iP_ID + "'> <IMG class='img1' src='icons/netprinter16.gif'> </a></td>");
+                            builder.Append("<td> " + HttpUtility.HtmlEncode(record.Address) + "</td><td>" + HttpUtility.HtmlEncode(record.ModelName) + " </td><td> " + HttpUtility.HtmlEncode(record.SerialNumber) + "</td></tr>");
                         }
                         builder.Append("</table>");
                         if (iPrinterCount != 1)
@@ -351,8 +351,8 @@ namespace OBTAVEL.Web
                                         this.RefreshStatus();
                                         this.RefreshCapabilities();
                                         this.GetSnmpData();
-                                        TimeSpan span2 = DateTime.Now - start;
-                                        this.wf(" " + this.StringName(DDK.VA_Requested) + ": " + this.snmpu.lOidsQueue.Count + " " + this.StringName(DDK.VA_ValuesIn) + " " + span2.TotalSeconds + " " + this.StringName(DDK.VA_Seconds) + ".");
+                                        TimeSpan elapsed = DateTime.Now - start;
+                                        this.wf(" " + this.StringName(DDK.VA_Requested) + ": " + this.snmpu.lOidsQueue.Count + " " + this.StringName(DDK.VA_ValuesIn) + " " + elapsed.TotalSeconds + " " + this.StringName(DDK.VA_Seconds) + ".");
                                         this.p.attr.dtRefreshedProperties = start;
                                     }
                                     if (this.p.CheckCondCached(0xd9))
@@ -472,29 +472,29 @@ namespace OBTAVEL.Web
             string ridisp = null;
             int iKey = 0;
             int iVal = 0;
-            StringBuilder sb4 = new StringBuilder(0x7d0);
-            string str;
-            string val;
-            string name;
-            string idisp;
+            StringBuilder sbRows = new StringBuilder(0x7d0);
+            string sPaperSize;
+            string sMediaWeight;
+            string sMediaType;
+            string sCapacity;
             if (this.bModelImgFromDD && !this.p.CheckCondCached(0xd9))
             {
                 KeyElement currentKey = this.DataDict.GetKey(0x94);
-                str = null;
-                val = null;
-                name = null;
-                idisp = null;
-                foreach (KeyElement element2 in currentKey.alSubkeys)
+                sPaperSize = null;
+                sMediaWeight = null;
+                sMediaType = null;
+                sCapacity = null;
+                foreach (KeyElement trayKey in currentKey.alSubkeys)
                 {
-                    if (this.CheckCond(this.p, element2.iCondition))
+                    if (this.CheckCond(this.p, trayKey.iCondition))
                     {
-                        str = "";
-                        name = "";
-                        val = "";
-                        idisp = "";
-                        if (element2.alSubkeys != null)
+                        sPaperSize = "";
+                        sMediaType = "";
+                        sMediaWeight = "";
+                        sCapacity = "";
+                        if (trayKey.alSubkeys != null)
                         {
-                            foreach (KeyElement element in element2.alSubkeys)
+                            foreach (KeyElement element in trayKey.alSubkeys)
                             {
                                 if (this.CheckCond(this.p, element.iCondition))
                                 {
@@ -505,41 +505,41 @@ namespace OBTAVEL.Web
                                         skdisp = this.DataDict.GetString(element.iKey, 0xb).Name;
                                         if (skdisp == "Paper Size")
                                         {
-                                            str = ridisp;
+                                            sPaperSize = ridisp;
                                         }
                                         else if (skdisp == "Media Type")
                                         {
-                                            name = ridisp;
+                                            sMediaType = ridisp;
                                         }
                                         else if (skdisp == "Media Weight")
                                         {
-                                            val = ridisp;
+                                            sMediaWeight = ridisp;
                                         }
                                         else if ((skdisp == "Capacity") && (ridisp != "0"))
                                         {
-                                            idisp = ridisp;
+                                            sCapacity = ridisp;
                                         }
                                     }
                                 }
                             }
-                            if (((str != "") || (name != "")) || ((val != "") || (idisp != "")))
+                            if (((sPaperSize != "") || (sMediaType != "")) || ((sMediaWeight != "") || (sCapacity != "")))
                             {
-                                sb4.Append("<tr bgcolor='white' align='center'><td>" + this.ConvertTrayName(element2) + "</td>");
-                                sb4.Append("<td class='navy'>" + HttpUtility.HtmlEncode(str) + "</td>");
-                                sb4.Append("<td class='navy'>" + HttpUtility.HtmlEncode(name) + "</td>");
-                                sb4.Append("<td class='navy'>" + HttpUtility.HtmlEncode(val) + "</td>");
-                                sb4.Append("<td class='navy'>" + HttpUtility.HtmlEncode(idisp) + "</td>");
-                                sb4.Append("</tr>");
+                                sbRows.Append("<tr bgcolor='white' align='center'><td>" + this.ConvertTrayName(trayKey) + "</td>");
+                                sbRows.Append("<td class='navy'>" + HttpUtility.HtmlEncode(sPaperSize) + "</td>");
+                                sbRows.Append("<td class='navy'>" + HttpUtility.HtmlEncode(sMediaType) + "</td>");
+                                sbRows.Append("<td class='navy'>" + HttpUtility.HtmlEncode(sMediaWeight) + "</td>");
+                                sbRows.Append("<td class='navy'>" + HttpUtility.HtmlEncode(sCapacity) + "</td>");
+                                sbRows.Append("</tr>");
                             }
                         }
                     }
                 }
-                if (sb4.Length > 0)
+                if (sbRows.Length > 0)
                 {
                     this.w("<table width='95%' cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse: collapse;'>");
                     this.w("<tr bgcolor='#e0e0e0'><th>" + this.StringName(DDK.VA_InputTray) + "</th><th>" + this.StringName(DDK.PaperSize) + "</th><th>" + this.StringName(DDK.VA_MediaType) + "</th><th>" + this.StringName(DDK.VA_MediaWeight) + "</th><th>" + this.StringName(DDK.Capacity) + "</th>");
                     this.w("");
-                    this.w(sb4.ToString());
+                    this.w(sbRows.ToString());
                     this.w("</table>");
                 }
             }
@@ -551,7 +551,7 @@ namespace OBTAVEL.Web
                 orderConfig = this.ConfigGet("OrderSupplies");
                 sSource = orderConfig.GetAttribute("xmlSource") ?? "";
             }
-            sb4.Length = 0;
+            sbRows.Length = 0;
             string color = null;
             string ddisp = null;
             string sName = null;
@@ -564,9 +564,9 @@ namespace OBTAVEL.Web
             {
                 list.Add(this.DataDict.GetKey(0x1d1));
             }
-            foreach (KeyElement element4 in list)
+            foreach (KeyElement supplyKey in list)
             {
-                iKey = element4.iKey;
+                iKey = supplyKey.iKey;
                 try
                 {
                     this.GetString(iKey, 1, ref ddisp, ref sName);
@@ -576,51 +576,51 @@ namespace OBTAVEL.Web
                     ddisp = "";
                     sName = "";
                 }
-                if (this.CheckCond(this.p, element4.iCondition))
+                if (this.CheckCond(this.p, supplyKey.iCondition))
                 {
-                    disp = this.VarValQC(this.p, element4);
+                    disp = this.VarValQC(this.p, supplyKey);
                     if (((disp != null) && int.TryParse(disp, out iVal)) && (iVal >= 0))
                     {
-                        int storaAdd1 = 0;
+                        int iMaxCountKey = 0;
                         if (iKey == 0x1cf)
                         {
-                            storaAdd1 = 0x58a;
+                            iMaxCountKey = 0x58a;
                         }
                         else if (iKey == 0x1d6)
                         {
-                            storaAdd1 = 0x58b;
+                            iMaxCountKey = 0x58b;
                         }
                         else if (iKey == 0x1d7)
                         {
-                            storaAdd1 = 0x58c;
+                            iMaxCountKey = 0x58c;
                         }
                         else if ((iKey == 0x1d8) && !this.p.CheckCondCached(0xd9))
                         {
-                            storaAdd1 = 0x589;
+                            iMaxCountKey = 0x589;
                         }
                         else if (iKey == 0x1492)
                         {
-                            storaAdd1 = 0x1494;
+                            iMaxCountKey = 0x1494;
                         }
                         else if (iKey == 0x1493)
                         {
-                            storaAdd1 = 0x1495;
+                            iMaxCountKey = 0x1495;
                         }
                         else if (iKey == 0x1d0)
                         {
-                            storaAdd1 = 0x58d;
+                            iMaxCountKey = 0x58d;
                         }
                         else if (iKey == 0x1d1)
                         {
-                            storaAdd1 = 0x58e;
+                            iMaxCountKey = 0x58e;
                         }
                         bool bShowBar = false;
-                        if (storaAdd1 > 0)
+                        if (iMaxCountKey > 0)
                         {
-                            int inv1 = this.GetDrumMaxCount(storaAdd1);
-                            if (inv1 > 0)
+                            int iMaxCount = this.GetDrumMaxCount(iMaxCountKey);
+                            if (iMaxCount > 0)
                             {
-                                iVal = PSVPrinter.ValAndMaxToPercent(iVal, inv1);
+                                iVal = PSVPrinter.ValAndMaxToPercent(iVal, iMaxCount);
                                 bShowBar = true;
                             }
                         }
@@ -634,13 +634,13 @@ namespace OBTAVEL.Web
                         }
                         color = ((iKey == 0x1d0) || (iKey == 0x1d1) || (iKey == 0x1096)) ? "gray" : sName.Split(new char[] { ' ' })[0];
                         color = ((iKey == 0x1492) || (iKey == 0x1493)) ? "gray" : color;
-                        sb4.Append("<tr bgcolor='white'><td width='40%'>");
+                        sbRows.Append("<tr bgcolor='white'><td width='40%'>");
                         if (bOrderSupplies)
                         {
-                            sb4.Append("<input type='checkbox' ");
+                            sbRows.Append("<input type='checkbox' ");
                             if (iVal < 15)
                             {
-                                sb4.Append("checked ");
+                                sbRows.Append("checked ");
                             }
                             if (sName.ToLower() == "black toner")
                             {
@@ -649,40 +649,40 @@ namespace OBTAVEL.Web
                                     sName = "consumable";
                                 }
                             }
-                            sb4.Append("name='model' value='" + HttpUtility.HtmlAttributeEncode(this.ModelName + " " + sName) + "'>");
+                            sbRows.Append("name='model' value='" + HttpUtility.HtmlAttributeEncode(this.ModelName + " " + sName) + "'>");
                         }
-                        sb4.Append(this.StringName(iKey));
-                        sb4.Append("</td><td align='center' width='10%'>");
+                        sbRows.Append(this.StringName(iKey));
+                        sbRows.Append("</td><td align='center' width='10%'>");
                         if (iVal < 0)
                         {
-                            sb4.Append("0");
+                            sbRows.Append("0");
                         }
                         else if (iVal > 100)
                         {
-                            sb4.Append("&nbsp;");
+                            sbRows.Append("&nbsp;");
                         }
                         else
                         {
-                            sb4.Append(iVal);
+                            sbRows.Append(iVal);
                         }
-                        sb4.Append("</td><td width='50%' align='left'><nobr>");
+                        sbRows.Append("</td><td width='50%' align='left'><nobr>");
                         if (bShowBar && (iVal > 0))
                         {
-                            sb4.Append(string.Concat(new object[] { "<img src='img/3dbar_", color, ".gif' height='15' width='", iVal, "%'>" }));
+                            sbRows.Append(string.Concat(new object[] { "<img src='img/3dbar_", color, ".gif' height='15' width='", iVal, "%'>" }));
                         }
-                        sb4.Append("</td></tr>");
+                        sbRows.Append("</td></tr>");
                     }
                 }
             }
-            if (sb4.Length > 0)
+            if (sbRows.Length > 0)
             {
                 this.w("<form method='post' target='_blank' action='OrderSupplies.aspx'>");
                 this.w("<input type='hidden' name='mode' value='search'>");
-                string page = Strings.Replace(this.ModelName, "XANTE ", "", 1, -1, CompareMethod.Text);
-                this.w("<input type='hidden' name='model' value='" + HttpUtility.HtmlAttributeEncode(page) + "'>");
+                string sModel = Strings.Replace(this.ModelName, "XANTE ", "", 1, -1, CompareMethod.Text);
+                this.w("<input type='hidden' name='model' value='" + HttpUtility.HtmlAttributeEncode(sModel) + "'>");
                 this.w("<p><table width='95%' cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse:collapse;'>");
                 this.w("<tr bgcolor='#e0e0e0'><th>" + this.StringName(0x571) + "</th><th>%</th><th width='220'>" + this.StringName(0x634) + "</th></tr>");
-                this.w(sb4.ToString());
+                this.w(sbRows.ToString());
                 this.w("</table>");
                 if (bOrderSupplies && this.DoesAspxFileExist("OrderSupplies.aspx"))
                 {
@@ -760,8 +760,8 @@ namespace OBTAVEL.Web
         private void ShowPrinterPropertiesOnLeftSide()
         {
             this.w("<p><table width='95%' cellpadding='1' cellspacing='0' border='1' bordercolor='silver' style='border-collapse:collapse;'>");
-            KeyElement element2 = this.DataDict.GetKey(0x8a1);
-            foreach (KeyElement element in element2.alSubkeys)
+            KeyElement propertiesKey = this.DataDict.GetKey(0x8a1);
+            foreach (KeyElement element in propertiesKey.alSubkeys)
             {
                 int iKey = element.iKey;
                 if (iKey != Engine.KEY_CONTPNL)
@@ -858,18 +858,18 @@ namespace OBTAVEL.Web
                     builder.Append("<br /> <a href='UsageReportFeature.aspx?address=" + this.p.Address + "&mode=enable' target='_blank' > Click Here </a> to enable Usage report feature.");
                     return builder.ToString();
                 }
-                VarValLog log2 = VarValLog.GetVarVal(db, this.iP_ID, 0xd60);
-                if ((log2 == null) || string.IsNullOrEmpty(log2.sValue))
+                VarValLog pjlLog = VarValLog.GetVarVal(db, this.iP_ID, 0xd60);
+                if ((pjlLog == null) || string.IsNullOrEmpty(pjlLog.sValue))
                 {
                     return string.Empty;
                 }
                 bool hex = this.p.Model.Contains("MC860");
-                Dictionary<string, string> dictionary = PJLParser.ParsePJL(log2.sValue, hex);
-                if (log2.sValue.ContainsInv(P9100AsyncAll.pjlUsageReportKey) && (dictionary != null) && (dictionary.Count > 0))
+                Dictionary<string, string> dictionary = PJLParser.ParsePJL(pjlLog.sValue, hex);
+                if (pjlLog.sValue.ContainsInv(P9100AsyncAll.pjlUsageReportKey) && (dictionary != null) && (dictionary.Count > 0))
                 {
                     builder.Append("<br />");
                     builder.Append(HtmlTables.GetUsageReportTable(this.p.Model, dictionary));
-                    builder.Append("<br>" + log2.dt);
+                    builder.Append("<br>" + pjlLog.dt);
                 }
                 return builder.ToString();
             }
@@ -904,11 +904,11 @@ namespace OBTAVEL.Web
                 if ((Key >= 0x589) && (Key <= 0x58c))
                 {
                     KeyElement currentKey = this.DataDict.GetKey(0x641);
-                    foreach (KeyElement element2 in currentKey.alSubkeys)
+                    foreach (KeyElement subKey in currentKey.alSubkeys)
                     {
-                        if (this.CheckCond(this.p, element2.iCondition))
+                        if (this.CheckCond(this.p, subKey.iCondition))
                         {
-                            int.TryParse(this.DataDict.StringName(element2.iKey, 1), out result);
+                            int.TryParse(this.DataDict.StringName(subKey.iKey, 1), out result);
                         }
                     }
                 }
@@ -1406,9 +1406,9 @@ namespace OBTAVEL.Web
             }
             else if ((ke.iType != 4) && (ke.alSubkeys != null))
             {
-                foreach (KeyElement element2 in ke.alSubkeys)
+                foreach (KeyElement subKey in ke.alSubkeys)
                 {
-                    this.RefreshKey(element2);
+                    this.RefreshKey(subKey);
                 }
             }
         }
@@ -1549,12 +1549,12 @@ namespace OBTAVEL.Web
                 }
                 return true;
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
                 this.w("<p><font color=red>Error getting data. ");
                 if (this.bDebug)
                 {
-                    this.w(exception3.Message + "<br>" + exception3.StackTrace);
+                    this.w(exception.Message + "<br>" + exception.StackTrace);
                 }
                 this.w("<p>Showing cached values.");
                 this.w("<p></font>");
