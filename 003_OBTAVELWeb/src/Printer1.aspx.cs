@@ -738,8 +738,7 @@ namespace OBTAVEL.Web
                     sSupplyName = sSupplyName + sSuffix;
                 }
             }
-            sSupplyName = this.TrayName(currentKey, sSupplyName);
-            return sSupplyName;
+            return this.TrayName(currentKey, sSupplyName);
         }
 
         private string TrayName(KeyElement currentKey, string trayName)
@@ -1566,7 +1565,7 @@ namespace OBTAVEL.Web
         {
             string r = snmpu.KeyValue(Engine.KEY_MACADDR);
             if (string.IsNullOrEmpty(r))
-                r = snmpu.KeyValue(2768);
+                r = snmpu.KeyValue(Key.keyMacAddress2);
             return r;
         }
 
