@@ -231,7 +231,7 @@ namespace OBTAVEL.Web
                 g.DrawString("--", new Font("Arial", 8), bBrush, new Point(15, Convert.ToInt32(470 - values[i])));
                 //表の下にＸ軸を記す
                 //マジックナンバーに気をつけろ。
-                g.DrawString((i + 1).ToString(), new Font("Arial", 8), bBrush, new Point(i * (widthDiff + width) + 40 + Convert.ToInt32(width / 2), Convert.ToInt32(485)));
+                g.DrawString((i + 1).ToString(), new Font("Arial", 8), bBrush, new Point(i * (widthDiff + width) + 40 + width / 2, 485));
                 g.DrawString(number[i], new Font("Arial", 8), bBrush, new Point(i * (widthDiff + width) + 40, Convert.ToInt32(465 - values[i])));
             }
             return b;
