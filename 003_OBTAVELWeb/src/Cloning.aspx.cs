@@ -13,7 +13,7 @@ namespace OBTAVEL.Web
 	public class Cloning : PageBase4
 	{
 
-		private string iP_FROM;
+		private string sP_FROM;
 		private string Address;
 		private string Model;
 		private bool blnShowAddress = true;
@@ -40,10 +40,10 @@ namespace OBTAVEL.Web
 			
 				mode = RequestStr("mode");
 				group = RequestStr("group");
-				iP_FROM = RequestStr("P_FROM");
+				sP_FROM = RequestStr("P_FROM");
 
 				if ((mode == "") || (group == ""))  mode = "group";
-				if ((mode == "two") && iP_FROM == "")  mode = "one";
+				if ((mode == "two") && sP_FROM == "")  mode = "one";
 				
 				if (mode == "three")
 				{
@@ -121,7 +121,7 @@ namespace OBTAVEL.Web
 
 				if ((mode == "two") || (mode == "three") || (mode == "four"))
 				{
-					sql = "SELECT * FROM [Printer] WHERE P_ID = " + Convert.ToInt32(iP_FROM) + Engine.STATUS_CONDITION;
+					sql = "SELECT * FROM [Printer] WHERE P_ID = " + Convert.ToInt32(sP_FROM) + Engine.STATUS_CONDITION;
 					db.db.GetReader(sql);
 					if (!db.db.Read())
 					{	w(StringName(796));
@@ -130,12 +130,12 @@ namespace OBTAVEL.Web
 					}
 
 					Address = db.db.ReadStrE("Address");
-					has_data = VarValue(Convert.ToInt32(iP_FROM), Address, 126, out P_ID, "TRUE", ref Model, true);
+					has_data = VarValue(Convert.ToInt32(sP_FROM), Address, 126, out P_ID, "TRUE", ref Model, true);
 
 					if (has_data) 
 					{
 						ShowPrinterHeader(StringName(1382), "lightblue");
-						ShowPrinter("+", Convert.ToInt32(iP_FROM), Address);
+						ShowPrinter("+", Convert.ToInt32(sP_FROM), Address);
 						db.db.CloseReader();
 					}
 					w("</table>");
@@ -279,9 +279,9 @@ namespace OBTAVEL.Web
 						Response.Flush();
 
 						w("<form action='cloning.aspx' method='post'><input type='hidden' name='mode' value='three'><center>");
-						w("<input type='hidden' name='group' value='" + HttpUtility.HtmlEncode(group) + "'><input type='hidden' name='P_FROM' value='" + HttpUtility.HtmlEncode(iP_FROM) + "'>");
+						w("<input type='hidden' name='group' value='" + HttpUtility.HtmlEncode(group) + "'><input type='hidden' name='P_FROM' value='" + HttpUtility.HtmlEncode(sP_FROM) + "'>");
 					
-						sql = "SELECT * FROM [Printer] WHERE Type = 0 " + Engine.RSIDCONDITION + Engine.STATUS_CONDITION + " And P_ID <> " + Convert.ToInt32(iP_FROM) + " ORDER BY Location, Name";
+						sql = "SELECT * FROM [Printer] WHERE Type = 0 " + Engine.RSIDCONDITION + Engine.STATUS_CONDITION + " And P_ID <> " + Convert.ToInt32(sP_FROM) + " ORDER BY Location, Name";
 						db.db.GetReader(sql);
 
 						has_data = false;
@@ -333,7 +333,7 @@ namespace OBTAVEL.Web
 						OBTAVEL.Common.Engine.ProgBarSet("0","center",true);
 
 						w("<form action='cloning.aspx' method='post'><input type='hidden' name='mode' value='four'><center>");
-						w("<input type='hidden' name='group' value='"+HttpUtility.HtmlEncode(group) +"'><input type='hidden' name='P_FROM' value='"+HttpUtility.HtmlEncode(iP_FROM) +"'>");
+						w("<input type='hidden' name='group' value='"+HttpUtility.HtmlEncode(group) +"'><input type='hidden' name='P_FROM' value='"+HttpUtility.HtmlEncode(sP_FROM) +"'>");
 						w("<input type='hidden' name='P_TO' value='"+HttpUtility.HtmlEncode(sP_TO) +"'>");
 						ShowVariables2();
 						w("<p><table border='0' cellspacing='1' cellpadding='3' bgcolor='gray'>");
@@ -370,7 +370,7 @@ namespace OBTAVEL.Web
 						for (vi=1; vi<=Request.Form.GetValues("keys").Length; vi++)
 						{
 							key = Convert.ToInt32(Request.Form.GetValues("keys")[vi-1]);
-							if (VarValue(Convert.ToInt32(iP_FROM), Address, key,out keyMemoryUsed, "TRUE", ref value))
+							if (VarValue(Convert.ToInt32(sP_FROM), Address, key,out keyMemoryUsed, "TRUE", ref value))
 							{
 								w("<tr bgcolor='white'><td>" + StringName(key) + "</td><td>" + value + "</td></tr>");
 							}
@@ -433,7 +433,7 @@ namespace OBTAVEL.Web
 
 								key = Convert.ToInt32(Request.Form.GetValues("keys")[vi-1]);
 
-								VarValue(Convert.ToInt32(iP_FROM), Address, key,out keyMemoryUsed, "COLLECT", ref value);
+								VarValue(Convert.ToInt32(sP_FROM), Address, key,out keyMemoryUsed, "COLLECT", ref value);
 								GetKey(key, ref descr, ref type, ref category, ref formatType, ref permissions, ref dependency, ref keylist);
 								GetString1(key, 3, ref abbr, ref tmp );
 								sOid = abbr + tmp2;
@@ -507,7 +507,7 @@ namespace OBTAVEL.Web
 			int ikeyMemory;
 
 			try {
-				VarValue(Convert.ToInt32(iP_FROM), Address, ikey, out ikeyMemory, "TRUE", ref tmp);
+				VarValue(Convert.ToInt32(sP_FROM), Address, ikey, out ikeyMemory, "TRUE", ref tmp);
 			}
 			catch {
 				return "";
@@ -569,7 +569,7 @@ namespace OBTAVEL.Web
 			foreach (string K in keys)
 			{
 				int Key2 = Convert.ToInt32(K);
-				has_value = VarValue(Convert.ToInt32(iP_FROM), Address, Key2, out keyMemory, "TRUE", ref tmp);
+				has_value = VarValue(Convert.ToInt32(sP_FROM), Address, Key2, out keyMemory, "TRUE", ref tmp);
 
 				if (has_value)
 				{
@@ -641,7 +641,7 @@ namespace OBTAVEL.Web
 			string tmp2=null;
 			int keyMemory;
 
-			has_value = VarValue(Convert.ToInt32(iP_FROM), Address, Key, out keyMemory, "TRUE", ref tmp);
+			has_value = VarValue(Convert.ToInt32(sP_FROM), Address, Key, out keyMemory, "TRUE", ref tmp);
 
 			if (has_value)
 			{
