@@ -147,8 +147,8 @@ namespace OBTAVEL.Web
         private void TestPicture()
         {
             bool bFromDD;
-            string str = DataDictX.ModelPicture("MC561", null, out bFromDD);
-            this.w("Picture: " + str);
+            string sPicture = DataDictX.ModelPicture("MC561", null, out bFromDD);
+            this.w("Picture: " + sPicture);
         }
 
         protected void Page_Load(object sender, EventArgs e)
@@ -257,8 +257,8 @@ namespace OBTAVEL.Web
                                 }
                                 else
                                 {
-                                    DateTime time = DateTime.Now.Subtract(new TimeSpan(0, 60, 0));
-                                    if (((this.sMode == "") && (this.p.attr.dtRefreshedProperties < time)) || (((this.sMode == "printer") && (this.p.attr.dtRefreshedPrinter < time)) || ((this.sMode == "network") && (this.p.attr.dtRefreshedNetwork < time))))
+                                    DateTime dtHourAgo = DateTime.Now.Subtract(new TimeSpan(0, 60, 0));
+                                    if (((this.sMode == "") && (this.p.attr.dtRefreshedProperties < dtHourAgo)) || (((this.sMode == "printer") && (this.p.attr.dtRefreshedPrinter < dtHourAgo)) || ((this.sMode == "network") && (this.p.attr.dtRefreshedNetwork < dtHourAgo))))
                                     {
                                         this.bRefresh = true;
                                     }
@@ -428,18 +428,18 @@ namespace OBTAVEL.Web
             {
                 try
                 {
-                    int result = 0;
-                    if (!int.TryParse(this.iU_ID, out result) || (result == 0))
+                    int iUserId = 0;
+                    if (!int.TryParse(this.iU_ID, out iUserId) || (iUserId == 0))
                     {
                         this.Response.Redirect("LoginForm.aspx");
                     }
                     else
                     {
-                        PsvDatabase.SqlParams interfaceRef = new PsvDatabase.SqlParams("PrinterGroup");
-                        interfaceRef.SetEq("ParentP_ID", -result, DType.Int);
-                        interfaceRef.SetEq("P_ID", this.p.P_ID, DType.Int);
-                        interfaceRef.SetEq("LastUpdate", DateTime.Now, DType.DateTime);
-                        db.ExecSqlInsertParams(interfaceRef);
+                        PsvDatabase.SqlParams sp = new PsvDatabase.SqlParams("PrinterGroup");
+                        sp.SetEq("ParentP_ID", -iUserId, DType.Int);
+                        sp.SetEq("P_ID", this.p.P_ID, DType.Int);
+                        sp.SetEq("LastUpdate", DateTime.Now, DType.DateTime);
+                        db.ExecSqlInsertParams(sp);
                         this.Response.Redirect("Printers.aspx?mode=myprinters");
                     }
                 }
@@ -1095,31 +1095,31 @@ namespace OBTAVEL.Web
         public void ShowMenu()
         {
             string mode = null;
-            string ivalue = null;
-            string aValue = null;
-            string aUrl = null;
+            string sTabModes = null;
+            string sTabKeys = null;
+            string sTabUrls = null;
             mode = this.RequestStr("mode");
-            aValue = "1913";
-            ivalue = "";
-            aUrl = "Printer1.aspx?P_ID=" + this.iP_ID;
+            sTabKeys = "1913";
+            sTabModes = "";
+            sTabUrls = "Printer1.aspx?P_ID=" + this.iP_ID;
             if (!this.CheckCond(this.p, 0x3f))
             {
-                aValue = aValue + ",717";
-                ivalue = ivalue + ",printer";
-                aUrl = aUrl + ",Printer1.aspx?mode=printer&P_ID=" + this.iP_ID;
+                sTabKeys = sTabKeys + ",717";
+                sTabModes = sTabModes + ",printer";
+                sTabUrls = sTabUrls + ",Printer1.aspx?mode=printer&P_ID=" + this.iP_ID;
             }
             if (this.p.Protocol != "PJL")
             {
-                aValue = aValue + ",118";
-                ivalue = ivalue + ",network";
-                aUrl = aUrl + ",Printer1.aspx?mode=network&P_ID=" + this.iP_ID;
+                sTabKeys = sTabKeys + ",118";
+                sTabModes = sTabModes + ",network";
+                sTabUrls = sTabUrls + ",Printer1.aspx?mode=network&P_ID=" + this.iP_ID;
             }
             this.w("<table width=\"100%\" border='0' cellspacing='0'><tr><td>");
             string currentTab = mode;
-            string[] iValues = ivalue.Split(new char[] { ',' });
-            string[] aValues = aValue.Split(new char[] { ',' });
-            string[] aUrls = aUrl.Split(new char[] { ',' });
-            Engine.ShowTabs(currentTab, iValues, aValues, aUrls, this.iLanguageId, "");
+            string[] aTabModes = sTabModes.Split(new char[] { ',' });
+            string[] aTabKeys = sTabKeys.Split(new char[] { ',' });
+            string[] aTabUrls = sTabUrls.Split(new char[] { ',' });
+            Engine.ShowTabs(currentTab, aTabModes, aTabKeys, aTabUrls, this.iLanguageId, "");
             this.w("</td><td valign=\"top\" align=\"right\">");
             if ((string.Compare(this.Edition, "ez", StringComparison.InvariantCultureIgnoreCase) != 0) && (this.p.RS_ID == 0))
             {
