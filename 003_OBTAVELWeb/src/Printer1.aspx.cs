@@ -160,7 +160,6 @@ namespace OBTAVEL.Web
                 TraceUtil.LogMessage("Printer1.aspx");
                 this.w("<body bgcolor='white'>");
                 this.uIsAdmin = this.UserIsAdmin();
-                string a = null;
                 this.bCompact = (this.q("view") == "compact") || this.isPPC;
                 this.sMode = this.RequestStr("mode").ToLower().Trim();
                 string sP_ID = this.RequestStr("P_ID");
@@ -287,7 +286,7 @@ namespace OBTAVEL.Web
                             this.strCommunity = this.p.GetCommunity();
                             if (!this.bCompact)
                             {
-                                this.ShowTitle(a);
+                                this.ShowTitle(null);
                                 this.ShowMenu();
                             }
                             if (this.p.Status != 0)
@@ -298,7 +297,6 @@ namespace OBTAVEL.Web
                             if ((this.sMode == "printer") || (this.sMode == "network"))
                             {
                                 StringBuilder sbRes = new StringBuilder(0x2710);
-                                string ie = null;
                                 base.Response.Flush();
                                 int key = 0;
                                 if (this.sMode == "printer")
@@ -336,7 +334,7 @@ namespace OBTAVEL.Web
                                 {
                                     this.w("<img src='" + this.Picture + "' align='right'>");
                                 }
-                                this.ShowKey(key, 0, ref sbRes, 1, ie, this.p.IPaddress, Engine.IsMSIEOrFF(), this.iP_ID, this.blnShowAddress, this.blnShowMAC, "", this.strCommunity, true);
+                                this.ShowKey(key, 0, ref sbRes, 1, null, this.p.IPaddress, Engine.IsMSIEOrFF(), this.iP_ID, this.blnShowAddress, this.blnShowMAC, "", this.strCommunity, true);
                                 this.w("<script>function ShowHide(dwhat,dimg) { if (dwhat.style.display == 'none') { dwhat.style.display = 'inline'; dimg.src = 'img/minus.gif'; } else { dwhat.style.display = 'none'; dimg.src = 'img/plus.gif'; }}</script>");
                             }
                             else
@@ -1115,11 +1113,10 @@ namespace OBTAVEL.Web
                 sTabUrls = sTabUrls + ",Printer1.aspx?mode=network&P_ID=" + this.iP_ID;
             }
             this.w("<table width=\"100%\" border='0' cellspacing='0'><tr><td>");
-            string currentTab = mode;
             string[] aTabModes = sTabModes.Split(new char[] { ',' });
             string[] aTabKeys = sTabKeys.Split(new char[] { ',' });
             string[] aTabUrls = sTabUrls.Split(new char[] { ',' });
-            Engine.ShowTabs(currentTab, aTabModes, aTabKeys, aTabUrls, this.iLanguageId, "");
+            Engine.ShowTabs(mode, aTabModes, aTabKeys, aTabUrls, this.iLanguageId, "");
             this.w("</td><td valign=\"top\" align=\"right\">");
             if ((string.Compare(this.Edition, "ez", StringComparison.InvariantCultureIgnoreCase) != 0) && (this.p.RS_ID == 0))
             {
