@@ -1589,7 +1589,7 @@ namespace OBTAVEL.Web
 
         public string TranslateValue(KeyElement ke, string Value)
         {
-            string str = (Value == null) ? "" : Value.Trim();
+            string sResult = (Value == null) ? "" : Value.Trim();
             if ((Value != null) && (ke.alSubkeys != null))
             {
                 string sDesc = null;
@@ -1601,13 +1601,13 @@ namespace OBTAVEL.Web
                         this.GetString1(element.iKey, 3, ref sDesc, ref sName);
                         if (sDesc.Trim() == Value.Trim())
                         {
-                            this.GetString(element.iKey, this.iLanguageId, ref str, ref sName);
+                            this.GetString(element.iKey, this.iLanguageId, ref sResult, ref sName);
                             break;
                         }
                     }
                 }
             }
-            return str;
+            return sResult;
         }
 
         private class MyPrinters
