@@ -838,15 +838,15 @@ namespace PSVCore
             {
                 case PSVDBType.MySql:
                     string myNumber;
-                    int num;
+                    int iLength;
                     // Start compare with string and length =8 adding 1
                     if (string.Compare("VARCHAR(", 0, dataType, 0, 8, true) == 0
                         && dataType.IndexOf(')') > dataType.IndexOf('('))
                     {
                         // change to substring because i want to be sure of the begining and the end char
                         myNumber = dataType.Substring(dataType.IndexOf('(') + 1, dataType.IndexOf(')') - dataType.IndexOf('(') - 1);
-                        num = 0;
-                        if (int.TryParse(myNumber, out num))
+                        iLength = 0;
+                        if (int.TryParse(myNumber, out iLength))
                         {
                             return DType.STRING;
                         }

@@ -250,8 +250,8 @@ namespace PSVCore
         {
             if (obj is DbField)
             {
-                DbField obj2 = (DbField)obj;
-                return (this.name == obj2.name);
+                DbField field = (DbField)obj;
+                return (this.name == field.name);
             }
             else
                 return false;
