@@ -19,10 +19,10 @@ namespace OBTAVEL.Common.Database.Tables
         dotSql.GetReader();
         if (pdb.Read())
         {
-          int num = pdb.ReadInt0("ID");
+          int existingID = pdb.ReadInt0("ID");
           // An ID of 0 is not taken as a match, so the code falls through and inserts a new row.
-          if (num != 0)
-            return num;
+          if (existingID != 0)
+            return existingID;
         }
         // The next ID is taken before the insert. Two callers running at once could get the same
         // value.
