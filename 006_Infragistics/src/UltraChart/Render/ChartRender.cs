@@ -1088,15 +1088,15 @@ namespace Infragistics.UltraChart.Render
                 return 1;
             if (val < 0)
                 val *= -1;
-            byte num;
+            byte currentByte;
             int result = 0;
             // Scans from the highest byte of the 64-bit value down to the first nonzero one. For
             // example, 300 has high byte 1 at shift 8, which gives 1 + 8 = 9 bits.
             for (int i = 0; i < 8; i++)
             {
                 int divider = (7 - i) * 8;
-                num = (byte)(val >> divider);
-                result = GetNumBits(num);
+                currentByte = (byte)(val >> divider);
+                result = GetNumBits(currentByte);
                 if (result != 0)
                 {
                     result += divider;

@@ -365,21 +365,21 @@ namespace Infragistics.UltraChart.Resources.Appearance
         {
             // Checks each setting in turn and stops at the first one that differs from its
             // default; true means the object must be persisted.
-            bool flag = ShouldSerializeDrawStyle();
-            if (!flag)
-                flag = ShouldSerializeLineEndCapStyle();
-            if (!flag)
-                flag = ShouldSerializeLineStartCapStyle();
-            if (!flag)
-                flag = ShouldSerializeLineThickness();
-            if (!flag)
-                flag = ShouldSerializeMidPointAnchors();
-            if (!flag)
-                flag = ShouldSerializeNullHandling();
-            if (!flag)
-                flag = ShouldSerializeChartText();
+            bool differsFromDefault = ShouldSerializeDrawStyle();
+            if (!differsFromDefault)
+                differsFromDefault = ShouldSerializeLineEndCapStyle();
+            if (!differsFromDefault)
+                differsFromDefault = ShouldSerializeLineStartCapStyle();
+            if (!differsFromDefault)
+                differsFromDefault = ShouldSerializeLineThickness();
+            if (!differsFromDefault)
+                differsFromDefault = ShouldSerializeMidPointAnchors();
+            if (!differsFromDefault)
+                differsFromDefault = ShouldSerializeNullHandling();
+            if (!differsFromDefault)
+                differsFromDefault = ShouldSerializeChartText();
 
-            return flag;
+            return differsFromDefault;
         }
 
         #endregion ShouldSerialize
