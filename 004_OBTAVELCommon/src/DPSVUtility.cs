@@ -1732,12 +1732,12 @@ namespace OBTAVEL.Common
 					//Get Remote P_ID
 					SQL = "SELECT P_ID, RP_ID FROM [Printer] WHERE RS_ID = " + SiteID;
 					pdb.db.GetReader(SQL);
-					int s1,s2;
+					int iLocalPID,iRemotePID;
 					while(pdb.db.Read())
 					{	
-						s2 = pdb.db.ReadInt0("RP_ID");
-						s1 = pdb.db.ReadInt0("P_ID");
-						htRemoteToLocalPID[s2] = s1;
+						iRemotePID = pdb.db.ReadInt0("RP_ID");
+						iLocalPID = pdb.db.ReadInt0("P_ID");
+						htRemoteToLocalPID[iRemotePID] = iLocalPID;
 					}
 					pdb.db.CloseReader();	
 					Msg += this.SaveXMLPrinterData(SiteID,ref Data,pdb,ref htRemoteToLocalPID) ;					

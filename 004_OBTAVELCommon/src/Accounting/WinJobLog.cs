@@ -140,7 +140,7 @@ namespace OBTAVEL.Common.Accounting
 		}
 		public static Dictionary<string, DateTime> LoadLastPrintDictionary(PSVCore.ObtavelDatabase pdb, int iAgentSiteID)
 		{
-			Dictionary<string, DateTime> dictionary = new Dictionary<string, DateTime>();
+			Dictionary<string, DateTime> dPrintQueueLastPrinting = new Dictionary<string, DateTime>();
 			pdb.DotSql.Select.Fld("Name").CM.Fld("LastPrinting").From.Tbl("PrintQueue").Where.Fld("AgentSite").EQ.Val(iAgentSiteID).GetReader();
 			while(pdb.Read())
 			{
@@ -150,9 +150,9 @@ namespace OBTAVEL.Common.Accounting
 				// A null LastPrinting is mapped to MinValue, which SaveLastPrintForPrintQueue
 				// later skips.
 				if(!lastPrinting.HasValue) lastPrinting = DateTime.MinValue;
-				dictionary[sPrintQueueName] = lastPrinting.Value;
+				dPrintQueueLastPrinting[sPrintQueueName] = lastPrinting.Value;
 			}
-			return dictionary;
+			return dPrintQueueLastPrinting;
 		}
 		public static void SavePrintQueues(PSVCore.ObtavelDatabase pdb, int iAgentSiteID, XmlDocument xd, Dictionary<string, DateTime> dPrintQueueLastPrinting)
 		{
