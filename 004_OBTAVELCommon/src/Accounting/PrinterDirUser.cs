@@ -483,7 +483,7 @@ namespace OBTAVEL.Common.Accounting
 						// Update monthly usage
 						if ((pdu.LastReceived ?? dtReceived) < pdls.Received) // in time order
 						{
-							PrinterDirUserLogs plsPrev = new PrinterDirUserLogs(0, iP_ID, null, pdu.DirUserId, null, (DateTime)pdu.LastReceived, (int)(pdu.ColorCount ?? 0), (int)(pdu.MonoCount ?? 0), (int)(pdu.ScanCount ?? 0));
+							PrinterDirUserLogs plsPrev = new PrinterDirUserLogs(0, iP_ID, null, pdu.DirUserId, null, (DateTime)pdu.LastReceived, pdu.ColorCount ?? 0, pdu.MonoCount ?? 0, pdu.ScanCount ?? 0);
 							// Walks every calendar month from the month of the previous reading to
 							// the month of the new one, both inclusive. A reading on 20 Jan
 							// followed by one on 5 Mar visits Jan, Feb and Mar, and each month

@@ -779,7 +779,7 @@ namespace Infragistics.UltraChart.Resources.Appearance
 			{ 
 				// The base must be above 1, since log base 1 is undefined. The upper limit is one
 				// million.
-				this.ValidatePropertyDouble( "LogBase", value, 1.0000001D, (double)1e+006, (double)7 );
+				this.ValidatePropertyDouble( "LogBase", value, 1.0000001D, 1e+006, 7 );
 				_LogBase = value;
 				UpdateAll( true, true );
 			}
