@@ -363,11 +363,11 @@ namespace OBTAVEL.Common
 				foreach( SnmpData sd in sr.data )
 				{
 					if( bDebug ) wf("<li> 1 Response from: "+sr.address+" : "+ sd.oid +" = "+ (sd.value==null?"[null]":sd.value) );
-					int sKeysKey = 0;
+					int iKeysKey = 0;
 					if( sd.oid.IndexOf( oidStatusCode ) >= 0 )
-						sKeysKey = keyStatusCodes;
+						iKeysKey = keyStatusCodes;
 					else if( sd.oid.IndexOf( oidStatusDesc ) >= 0 )
-						sKeysKey = keyStatusDescs;
+						iKeysKey = keyStatusDescs;
 					else if( dOid2Keys.ContainsKey( sd.oid ) )
 					{
 						string sv = null;
@@ -395,27 +395,27 @@ namespace OBTAVEL.Common
 						}
 					}
 
-					if( sKeysKey == keyStatusCodes ||  sKeysKey == keyStatusDescs ) //SNMP Array Response
+					if( iKeysKey == keyStatusCodes ||  iKeysKey == keyStatusDescs ) //SNMP Array Response
 					{
 						iCountValid++;
 						string sv = (sd.value!=null && Engine.IsReadable(sd.value))? sd.value : " ";
-						if( sKeysKey == keyStatusCodes )
+						if( iKeysKey == keyStatusCodes )
 						{
 							int i;
 							if( Int32.TryParse( sv, out i ) )
 								if( i < 0 ) sv = "";
 						}
-						if( pd.p.dVarValNew.ContainsKey( sKeysKey ) )
-							pd.p.dVarValNew[sKeysKey] = pd.p.dVarValNew[sKeysKey] + "," + sv;
+						if( pd.p.dVarValNew.ContainsKey( iKeysKey ) )
+							pd.p.dVarValNew[iKeysKey] = pd.p.dVarValNew[iKeysKey] + "," + sv;
 						else
-							pd.p.dVarValNew[sKeysKey] = sv;
+							pd.p.dVarValNew[iKeysKey] = sv;
 
 						//Unfortunatly Codes.Length not always equals Descs.length
 						//Need to find out if LAST code/desc.
 
 						//Sofar the following hack works on Toshiba, Konica, Sharp and Brother.
-						if( (sKeysKey == keyStatusCodes && sd.oid != oidStatusCode)
-							|| (sKeysKey == keyStatusDescs && sd.oid != oidStatusDesc) )
+						if( (iKeysKey == keyStatusCodes && sd.oid != oidStatusCode)
+							|| (iKeysKey == keyStatusDescs && sd.oid != oidStatusDesc) )
 						{
 							Snmp1GetNextRequest( pd.p.Address, pd.p.GetCommunity(), sd.oid );
 							iCountRequests++;

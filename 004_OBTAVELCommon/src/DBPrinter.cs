@@ -47,7 +47,7 @@ public class DBPrinter
 
 	public static bool GetAgentData(string strAddress, PSVDB pdb, ref int P_ID) {
 		P_ID = -1;
-		string iRes = "-1";
+		string sRes = "-1";
 
 		try {
 			// Single quotes are doubled so the address stays inside one SQL string literal. A null
@@ -55,15 +55,15 @@ public class DBPrinter
 			string strSQL = "SELECT MAX(P_ID) FROM [Printer] WHERE Address = '" + (strAddress ?? string.Empty).Replace("'", "''") + "'";
 			// When no row matches, MAX returns a database null, which turns into an empty string
 			// here.
-			iRes = pdb.db.ExecSqlScalar(strSQL).ToString();
+			sRes = pdb.db.ExecSqlScalar(strSQL).ToString();
 
-			if (iRes == null)
+			if (sRes == null)
 				return false;
 
 			// An empty result still returns true, with P_ID left at -1. Callers must check P_ID,
 			// not just the return value.
-			if (iRes.Length > 0) {
-				P_ID = Engine.SafeCInt(iRes);
+			if (sRes.Length > 0) {
+				P_ID = Engine.SafeCInt(sRes);
 			}
 
 			return true;

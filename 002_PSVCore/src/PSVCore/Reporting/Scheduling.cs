@@ -135,18 +135,18 @@ namespace PSVCore.Reporting
             public bool? GetOptionBool(string name)
             {
                 string s = GetOptionStr(name);
-                bool iTmp;
-                if ((s == null) || !bool.TryParse(s, out iTmp))
+                bool bTmp;
+                if ((s == null) || !bool.TryParse(s, out bTmp))
                     return null;
-                return iTmp;
+                return bTmp;
             }
             public bool GetOptionBool(string name, bool bDefault)
             {
                 string s = GetOptionStr(name);
-                bool iTmp;
-                if ((s == null) || !bool.TryParse(s, out iTmp))
+                bool bTmp;
+                if ((s == null) || !bool.TryParse(s, out bTmp))
                     return bDefault;
-                return iTmp;
+                return bTmp;
             }           
 
             public void SetOption(string name, int? value)
