@@ -27,10 +27,10 @@ namespace OBTAVEL.Common.Database.Tables
         // The next ID is taken before the insert. Two callers running at once could get the same
         // value.
         int nextID = pdb.GetNextID("Subnet", "ID");
-        object[] objArray;
+        object[] fields;
         // Address2 is written only when it is non-empty, so it is never stored as an empty string.
         if (!string.IsNullOrEmpty(address2))
-          objArray = new object[8]
+          fields = new object[8]
           {
             "ID",
             nextID,
@@ -42,7 +42,7 @@ namespace OBTAVEL.Common.Database.Tables
             address2
           };
         else
-          objArray = new object[6]
+          fields = new object[6]
           {
             "ID",
             nextID,
@@ -51,7 +51,7 @@ namespace OBTAVEL.Common.Database.Tables
             "Address",
             address
           };
-        pdb.Insert("Subnet", objArray).Exec();
+        pdb.Insert("Subnet", fields).Exec();
         return nextID;
       }
       catch (Exception ex)
