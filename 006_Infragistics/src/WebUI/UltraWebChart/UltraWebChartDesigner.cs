@@ -377,12 +377,12 @@ namespace Infragistics.WebUI.UltraWebChart
 					case DialogResult.Yes:
 						if (!Directory.Exists(s))
 						{
-							DialogResult result3;
-						result3 = MessageBox.Show( 
+							DialogResult createResult;
+						createResult = MessageBox.Show( 
 							SR.GetString("SR_2040"),
 							SR.GetString("SR_2039"),
 							MessageBoxButtons.YesNo);
-						switch(result3)
+						switch(createResult)
 						{
 							case DialogResult.Yes:
 							{
