@@ -55,8 +55,7 @@ namespace PSVCore.Printing
             var pj_settingname = bIsXip ? "POWERSAVER0" : "POWERSAVE";
             var pj_timename = bIsXip ? "POWERSAVER" : "POWERSAVETIME";
             var cmd = "@PJL INFO ID\r\n@PJL DINQUIRE " + pj_settingname + "\r\n@PJL DINQUIRE " + pj_timename;
-            var resp = PSVCore.Network.TCP9100.PJLWriteRead(address, cmd);
-            return resp;
+            return PSVCore.Network.TCP9100.PJLWriteRead(address, cmd);
         }
     }
 }
