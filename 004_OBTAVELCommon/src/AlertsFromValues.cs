@@ -110,8 +110,8 @@ namespace OBTAVEL.Common
             int iStatuseKey2 = 2236;
             string sCodes = ObtavelConfig.datadict.GetSnmpString(iStatuseKey2);
             string sDescs = StringName(iStatuseKey2);
-            p.dVarValNew[1321] = sCodes; // List of status codes and descriptions
-            p.dVarValNew[1322] = sDescs;
+            p.dVarValNew[SnmpUtil.keyStatusCodes] = sCodes; // List of status codes and descriptions
+            p.dVarValNew[SnmpUtil.keyStatusDescs] = sDescs;
             p.Status = CPrinterProc.STS_ERROR_2;
 
             // Update the table
@@ -259,18 +259,18 @@ namespace OBTAVEL.Common
             if (MacAddressMissingOrChanged(p)) return;
 
             Dictionary<int, string> dvv = p.dVarValNew;
-            if (dvv.ContainsKey(1321))
+            if (dvv.ContainsKey(SnmpUtil.keyStatusCodes))
             {
-                string s1321 = dvv[1321];
+                string sRawCodes = dvv[SnmpUtil.keyStatusCodes];
 
-                if (!string.IsNullOrEmpty(s1321))
+                if (!string.IsNullOrEmpty(sRawCodes))
                 {
                     StringBuilder sb = new StringBuilder();
 
                     int i;
                     // Existing codes are cleaned up first: entries that are not numbers and
                     // negative entries are dropped. For example "5,-1,x,7" becomes "5,7".
-                    foreach (string sKy in s1321.Split(','))
+                    foreach (string sKy in sRawCodes.Split(','))
                     {
                         i = 0;
                         if (!int.TryParse(sKy, out i)) continue;
@@ -280,11 +280,11 @@ namespace OBTAVEL.Common
                     // Removes the trailing comma left by the loop.
                     if (sb.Length > 0) sb.Remove(sb.Length - 1, 1);
 
-                    dvv[1321] = sb.ToString();
+                    dvv[SnmpUtil.keyStatusCodes] = sb.ToString();
                 }
             }
-            string sCodes = dvv.ContainsKey(1321) ? dvv[1321] : null;
-            string sDescs = dvv.ContainsKey(1322) ? dvv[1322] : null;
+            string sCodes = dvv.ContainsKey(SnmpUtil.keyStatusCodes) ? dvv[SnmpUtil.keyStatusCodes] : null;
+            string sDescs = dvv.ContainsKey(SnmpUtil.keyStatusDescs) ? dvv[SnmpUtil.keyStatusDescs] : null;
             
             // Drum, Belt, Fuser, and Toner
             int pctx, pcty;
@@ -374,8 +374,8 @@ namespace OBTAVEL.Common
 
             // Both lists are always written back, even when nothing was added, so they may end up
             // null when the keys were absent.
-            dvv[1321] = sCodes;
-            dvv[1322] = sDescs;
+            dvv[SnmpUtil.keyStatusCodes] = sCodes;
+            dvv[SnmpUtil.keyStatusDescs] = sDescs;
         }
         #endregion
     }

@@ -1124,7 +1124,7 @@ namespace OBTAVEL.Common
         /// <summary>
         /// Each parent key plus its direct sub-keys. Sub-keys of sub-keys are not included.
         /// </summary>
-        private static int[] PrinterStatusParentKeys = { 1321, 1322, 125, 124 };
+        private static int[] PrinterStatusParentKeys = { SnmpUtil.keyStatusCodes, SnmpUtil.keyStatusDescs, Engine.KEY_CONTPNL, Engine.KEY_STATUS };
         public static List<int> PrinterStatusKeys
         {
             get
@@ -1987,7 +1987,7 @@ namespace OBTAVEL.Common
   
             foreach (VarValLog vvl in lVarValLog)
             {
-                if (vvl.iKey == 1321)
+                if (vvl.iKey == SnmpUtil.keyStatusCodes)
                 {
                     dtStatusUpdated = vvl.dt.Value;
                 }
@@ -2028,7 +2028,7 @@ namespace OBTAVEL.Common
 
         public bool SaveVarVal(PSVCore.ObtavelDatabase pdb, int iKey, string sValue, DateTime dt, bool logDuplicates)
         {
-            if (iKey == 1321)
+            if (iKey == SnmpUtil.keyStatusCodes)
             {
                 dtStatusUpdated = dt;
             }
@@ -2077,7 +2077,7 @@ namespace OBTAVEL.Common
             int age = 0;
             foreach (var kv in dVarV)
             {
-                if (kv.Key != 1321 && kv.Key != 1322 && kv.Value != null && kv.Value.Age > age)
+                if (kv.Key != SnmpUtil.keyStatusCodes && kv.Key != SnmpUtil.keyStatusDescs && kv.Value != null && kv.Value.Age > age)
                     age = kv.Value.Age;
             }
             return age == 0 ? default(DateTime?) : DateTimeUtil.Mins2DT(age);

@@ -152,7 +152,7 @@ namespace OBTAVEL.Common.Data
                         // Tab is the field delimiter of the bulk-load files, so it cannot appear
                         // inside a string.
                         v = v.Replace('\t', ' ');
-                        if (k == 1321 || k == 1322)
+                        if (k == SnmpUtil.keyStatusCodes || k == SnmpUtil.keyStatusDescs)
                         {
                             // Repeated replacement collapses any run of commas into one. For
                             // example, "a,,,,b" becomes "a,b".
