@@ -519,7 +519,7 @@ namespace OBTAVEL.Common
 							SN(DDK.Of) + " " + pd.lKeys.Count + " " + SN(DDK.Columns) );
 					}
 					//Just query OKI machines
-					string manufacturer = pd.p.GetVarVal(481);
+					string manufacturer = pd.p.GetVarVal(Engine.KEY_VENDOR);
 					if(string.IsNullOrEmpty(manufacturer) || manufacturer.ContainsInv("OKI"))
 					{
 						if(pd.p.Model == "MB491")

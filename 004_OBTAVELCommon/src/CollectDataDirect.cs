@@ -693,7 +693,7 @@ namespace OBTAVEL.Common {
                         // stored table, and for either source a sub-key is tried when the main key
                         // has no value.
                         if (null==s) s = GetVarValQ(p, ddk);
-                        if (ddk.iKey == 450) if (null==s) s = p.Address;
+                        if (ddk.iKey == Engine.KEY_IPADDR) if (null==s) s = p.Address;
                         if (null!=s) sbMsg.Append(ddk.sEng+": "+Html(s)+"<br>");
                         if (ddk.iKey == 1351 || ddk.iKey == keyOkiSerialNumber) {
                             s = GetVarValQ(p, 3254); // Full Serial

@@ -134,7 +134,7 @@ namespace OBTAVEL.Common
 
 
             // Parse the data dictionary
-            KeyElement ke = dd.GetKey(597);
+            KeyElement ke = dd.GetKey(Engine.KEY_PJLSTATUS);
 
             foreach (KeyElement k in ke.alSubkeys)
             {

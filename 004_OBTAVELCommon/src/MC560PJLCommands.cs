@@ -44,8 +44,8 @@ namespace OBTAVEL.Common
             foreach (int key in lstAllMC560Keys)
             {
                 int parentKey = 0;
-                if (key == 126)
-                    parentKey = 126;
+                if (key == Engine.KEY_MODEL)
+                    parentKey = Engine.KEY_MODEL;
                 else
                 {
                     if (!d.ContainsKey(key)) continue;
@@ -82,7 +82,7 @@ namespace OBTAVEL.Common
             string sPJLCommand = null;
 
             string pjl = PsvConfig.datadict.GetPJLString(iParentKey);
-            if (iKey == 126)
+            if (iKey == Engine.KEY_MODEL)
             {
                 sPJLCommand = "@PJL " + pjl;
                 dPJL2Key[pjl] = iKey;

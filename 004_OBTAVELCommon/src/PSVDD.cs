@@ -255,7 +255,7 @@ namespace OBTAVEL.Common
             dStatusCodes = new Dictionary<string, DDKey>();
             try
             {
-                foreach (DDKey k in GetKey(597).lSubkeys)
+                foreach (DDKey k in GetKey(Engine.KEY_PJLSTATUS).lSubkeys)
                 {
                     // Only type 4 children of key 597 are status codes, indexed by their SNMP
                     // name.

@@ -656,7 +656,7 @@ namespace OBTAVEL.Common
             int iReturnKey = 0, iAge = 0;
 
             // Key 126 is answered from the Model field rather than from stored values.
-            if (iKey == 126)
+            if (iKey == Engine.KEY_MODEL)
             {
                 return Model;
             }
@@ -1264,7 +1264,7 @@ namespace OBTAVEL.Common
             }
             int OID_Key;
             int age;
-            VarValQCE(126, false, out OID_Key, out age);
+            VarValQCE(Engine.KEY_MODEL, false, out OID_Key, out age);
             // With no model key found nothing is saved, and the lookup runs again next time.
             if (OID_Key != 0)
             {
@@ -1301,7 +1301,7 @@ namespace OBTAVEL.Common
             {
                 int OID_Key;
                 int age;
-                VarValQCE(126, false, out OID_Key, out age);
+                VarValQCE(Engine.KEY_MODEL, false, out OID_Key, out age);
                 if (OID_Key == 0)
                 {
                     return DateTime.MinValue;
