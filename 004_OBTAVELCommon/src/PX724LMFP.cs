@@ -375,7 +375,7 @@ namespace OBTAVEL.Common
         {
         }
 
-        public bool GetDataFromDevice(string arrAddress, string model, ref ScanerCount[] arrCount)
+        public bool GetDataFromDevice(string address, string model, ref ScanerCount[] arrCount)
         {
             throw new Exception("old code");
         }
