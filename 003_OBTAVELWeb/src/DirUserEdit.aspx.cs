@@ -291,20 +291,7 @@ namespace OBTAVEL.Web
 
         // The full set of rights is rebuilt from the check boxes, so any box left unchecked is
         // passed without that right.
-        List<string> rights = new List<string>();
-        if ( chkPrintAccess.Checked )
-          rights.Add("PRINT");
-        if ( chkColorAccess.Checked )
-          rights.Add("COLOR");
-        if ( chkScanToEmailAccess.Checked )
-          rights.Add("SCANTOEMAIL");
-        if ( chkScanToServerAccess.Checked )
-          rights.Add("SCANTOSERVER");
-        if ( chkScanToUSBMemoryAccess.Checked )
-          rights.Add("SCANTOUSBMEMORY");
-        if ( chkFaxAccess.Checked )
-          rights.Add("FAX");
-        user.UpdateUserRights(rights);
+        user.UpdateUserRights(CheckedRights());
 
         user.LastEdit = saveTime;
         // The user name together with the NT domain must be unique. A match is only a conflict
@@ -347,6 +334,25 @@ namespace OBTAVEL.Web
     }
 
     // Return a null string if the specified string is null or empty. Otherwise, return the trimmed string.
+    // The rights whose check boxes are ticked.
+    private List<string> CheckedRights()
+    {
+      List<string> rights = new List<string>();
+      if ( chkPrintAccess.Checked )
+        rights.Add("PRINT");
+      if ( chkColorAccess.Checked )
+        rights.Add("COLOR");
+      if ( chkScanToEmailAccess.Checked )
+        rights.Add("SCANTOEMAIL");
+      if ( chkScanToServerAccess.Checked )
+        rights.Add("SCANTOSERVER");
+      if ( chkScanToUSBMemoryAccess.Checked )
+        rights.Add("SCANTOUSBMEMORY");
+      if ( chkFaxAccess.Checked )
+        rights.Add("FAX");
+      return rights;
+    }
+
     private  string TrimStrN(string s)
     {
       return  String.IsNullOrEmpty( s ) ? null : s.Trim();
@@ -387,20 +393,7 @@ namespace OBTAVEL.Web
       newUser.PIN = ParseIntStr(PINTextBox.Text);
       newUser.CardID = ParseIntStr(CardIDTextBox.Text);
 
-      List<string> rights = new List<string>();
-      if ( chkPrintAccess.Checked )
-        rights.Add("PRINT");
-      if ( chkColorAccess.Checked )
-        rights.Add("COLOR");
-      if ( chkScanToEmailAccess.Checked )
-        rights.Add("SCANTOEMAIL");
-      if ( chkScanToServerAccess.Checked )
-        rights.Add("SCANTOSERVER");
-      if ( chkScanToUSBMemoryAccess.Checked )
-        rights.Add("SCANTOUSBMEMORY");
-      if ( chkFaxAccess.Checked )
-        rights.Add("FAX");
-      newUser.UpdateUserRights(rights);
+      newUser.UpdateUserRights(CheckedRights());
       newUser.LastEdit = DateTime.Now;
 
       DirUser newUserCheck = newUser;

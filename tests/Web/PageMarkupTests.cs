@@ -88,6 +88,23 @@ namespace Tests.Web
             }
         }
 
+        // PrinterImport's interactive import: the file is previewed, then its Import button posts
+        // the preview back; gives the page after the import, and the preview.
+        static string Import(WebSession web, string file, byte[] csv, out string preview)
+        {
+            string page = web.Get("PrinterImport.aspx");
+            var fields = new Dictionary<string, string>
+            {
+                { "ImportMode", "RadInteractive" }, { "group", "0" }, { "format", "utf-8" },
+                { "cboDelimiter", Regex.Match(page, "name=\"cboDelimiter\"[^>]*>\\s*<option value=\"([^\"]*)\"").Groups[1].Value },
+                { "btnPreview", Value(page, "btnPreview") },
+            };
+            preview = web.PostBack("PrinterImport.aspx", page, fields, Tuple.Create("MyFile", file, csv));
+            fields.Remove("btnPreview");
+            fields["btnUpload"] = Value(preview, "btnUpload");
+            return web.PostBack("PrinterImport.aspx", preview, fields, Tuple.Create("MyFile", "", new byte[0]));
+        }
+
         // PrinterImport: a two-printer CSV is previewed, then its Import button starts the import
         // of the previewed file. The import's settings and its run's log go again at the end.
         [Fact]
@@ -104,20 +121,8 @@ namespace Tests.Web
             using (var web = new WebSession())
             try
             {
-                string page = web.Get("PrinterImport.aspx");
-                var fields = new Dictionary<string, string>
-                {
-                    { "ImportMode", "RadInteractive" }, { "group", "0" }, { "format", "utf-8" },
-                    { "cboDelimiter", Regex.Match(page, "name=\"cboDelimiter\"[^>]*>\\s*<option value=\"([^\"]*)\"").Groups[1].Value },
-                    { "btnPreview", Value(page, "btnPreview") },
-                };
-                byte[] csv = Encoding.UTF8.GetBytes("Address,Cost Center\r\n127.0.0.1,CC-1\r\n127.0.0.2,CC-2\r\n");
-                string preview = web.PostBack("PrinterImport.aspx", page, fields, Tuple.Create("MyFile", file, csv));
+                string import = Import(web, file, Encoding.UTF8.GetBytes("Address,Cost Center\r\n127.0.0.1,CC-1\r\n127.0.0.2,CC-2\r\n"), out string preview);
                 Assert.Contains("<td>127.0.0.2</td><td>CC-2</td>", preview);
-
-                fields.Remove("btnPreview");
-                fields["btnUpload"] = Value(preview, "btnUpload");
-                string import = web.PostBack("PrinterImport.aspx", preview, fields, Tuple.Create("MyFile", "", new byte[0]));
                 Assert.Contains(" &nbsp; " + file, import);   // ProcessInput: import started, file ...
             }
             finally
@@ -141,18 +146,7 @@ namespace Tests.Web
                 Dictionary<int, string> config = WebSession.Values(db, "Config");
                 try
                 {
-                    string page = web.Get("PrinterImport.aspx");
-                    var fields = new Dictionary<string, string>
-                    {
-                        { "ImportMode", "RadInteractive" }, { "group", "0" }, { "format", "utf-8" },
-                        { "cboDelimiter", Regex.Match(page, "name=\"cboDelimiter\"[^>]*>\\s*<option value=\"([^\"]*)\"").Groups[1].Value },
-                        { "btnPreview", Value(page, "btnPreview") },
-                    };
-                    byte[] csv = Encoding.UTF8.GetBytes("IP range,Cost Center\r\n127.0.9.1-9\r\n");
-                    string preview = web.PostBack("PrinterImport.aspx", page, fields, Tuple.Create("MyFile", "subnets.csv", csv));
-                    fields.Remove("btnPreview");
-                    fields["btnUpload"] = Value(preview, "btnUpload");
-                    string import = web.PostBack("PrinterImport.aspx", preview, fields, Tuple.Create("MyFile", "", new byte[0]));
+                    string import = Import(web, "subnets.csv", Encoding.UTF8.GetBytes("IP range,Cost Center\r\n127.0.9.1-9\r\n"), out _);
                     Assert.Contains("<td>127.0.9.1</td><td>127.0.9.9</td><td>127.0.9.1-9</td><td></td></tr>", import);
                 }
                 finally
