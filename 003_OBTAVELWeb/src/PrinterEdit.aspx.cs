@@ -54,7 +54,7 @@ namespace OBTAVEL.Web
 					return;
 				}
 
-			if ( sMode == "DeleteFromDatabase" && DeleteFromDatabase() )
+			if ( sMode == "DeleteFromDatabase" && this.UserIsAdmin() && DeleteFromDatabase() )
 				return;
 
 			if ("" != RequestStr("btnSave"))

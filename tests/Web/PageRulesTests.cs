@@ -76,6 +76,37 @@ namespace Tests.Web
             }
         }
 
+        // PrinterEdit's delete from the database is an administrator's, as its link is: a user
+        // granted the page (key 3015) who asks for it with the confirmation leaves the printer.
+        [Fact]
+        public void PrinterDeleteFromDatabaseRefusedToNonAdmin()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            using (var user = new WebSession())
+            {
+                int p_id = ReportPagesTests.AddPrinter(db), id = db.GetNextID("User", "U_ID");
+                db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
+                var grant = new Dictionary<string, string> { { "cmdAdd", "Add" }, { "key", "3015" }, { "u_id", id.ToString() } };
+                try
+                {
+                    web.Post("features.aspx", grant);
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    user.Login("op" + id, "secret1");
+                    user.Get("PrinterEdit.aspx?mode=DeleteFromDatabase&ConfirmDelete=True&P_ID=" + p_id);
+                    Assert.Contains("PrinterEdit.aspx", user.Last.ToString());
+                    Assert.NotNull(db.ExecSqlScalar("SELECT [P_ID] FROM [Printer] WHERE P_ID = " + p_id));
+                }
+                finally
+                {
+                    web.Post("features.aspx", new Dictionary<string, string> { { "cmd", "remove" }, { "key", "3015" }, { "u_id", id.ToString() } });
+                    db.ExecSql("DELETE FROM [User] WHERE U_ID = " + id);
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                }
+            }
+        }
+
         // A printer added to a group on AddPrinterToGroup counts in its group on PrinterGroups at once.
         [Fact]
         public void PrinterAddedToGroupShowsInItAtOnce()
