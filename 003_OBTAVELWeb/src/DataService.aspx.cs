@@ -123,6 +123,14 @@ namespace OBTAVEL.Web
             {
                 return;
             }
+            // Only the remote site itself, sending its own GUID as it does with its data, clears its data.
+            int iSiteRS_ID = 0;
+            string sExistingSiteName;
+            new DataServiceUtil.RemoteSite().ValidateSite(Request.Headers["SiteGuid"], Request.Headers["SiteName"], out iSiteRS_ID, out sExistingSiteName);
+            if (iSiteRS_ID != iRS_ID)
+            {
+                return;
+            }
             OBTAVEL.Common.DataServiceUtil.ClearAllDataForRemoteSite(iRS_ID);
         }
 

@@ -107,6 +107,43 @@ namespace Tests.Web
             }
         }
 
+        // DataService.aspx (remote sites' data accepted, key 4394) clears a remote site's data at the
+        // request of that site, its GUID in the SiteGuid header as with its data; without it, not.
+        [Fact]
+        public void RemoteSiteDataClearedOnlyAtTheSitesRequest()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            using (var client = new HttpClient { BaseAddress = WebSession.Site })
+            {
+                var config = WebSession.Values(db, "Config");
+                int rs = db.GetNextID("RemoteSite", "RS_ID"), p_id = ReportPagesTests.AddPrinter(db);
+                string guid = Guid.NewGuid().ToString(), cleanup = "DataService.aspx?mode=cleanup&rsid=" + rs;
+                db.Insert("RemoteSite", "RS_ID", rs, "Name", "branch " + rs, "SiteGuid", guid).Exec();
+                db.ExecSql("UPDATE [Printer] SET RS_ID = " + rs + " WHERE P_ID = " + p_id);
+                db.ExecSql("DELETE FROM [Config] WHERE [Key] = 4394");
+                db.Insert("Config", "Key", 4394, "Value", "true").Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx");
+                    client.GetAsync(cleanup).Result.EnsureSuccessStatusCode();
+                    Assert.NotNull(db.ExecSqlScalar("SELECT [P_ID] FROM [Printer] WHERE P_ID = " + p_id));
+                    var request = new HttpRequestMessage(HttpMethod.Get, cleanup);
+                    request.Headers.Add("SiteGuid", guid);
+                    request.Headers.Add("SiteName", "branch " + rs);
+                    client.SendAsync(request).Result.EnsureSuccessStatusCode();
+                    Assert.Null(db.ExecSqlScalar("SELECT [P_ID] FROM [Printer] WHERE P_ID = " + p_id));
+                }
+                finally
+                {
+                    WebSession.PutBack(db, "Config", config);
+                    db.ExecSql("DELETE FROM [RemoteSite] WHERE RS_ID = " + rs);
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    web.Get("ClearCache.aspx");
+                }
+            }
+        }
+
         // A printer added to a group on AddPrinterToGroup counts in its group on PrinterGroups at once.
         [Fact]
         public void PrinterAddedToGroupShowsInItAtOnce()
