@@ -153,7 +153,11 @@ namespace OBTAVEL.Web
                 SaveConfigInt(DDK.UPNPinterval, 0, 1000);
 
                 SaveConfigKey(pdb.db, DDK.Admin_Web_access_user);
-                SaveConfigKey(pdb.db, DDK.Admin_Web_access_password);
+                // the password is shown empty: left empty, the saved one stays (unless the user is cleared too)
+                if (!string.IsNullOrEmpty(q("k" + (int)DDK.Admin_Web_access_password)) || string.IsNullOrEmpty(q("k" + (int)DDK.Admin_Web_access_user)))
+                {
+                    SaveConfigKey(pdb.db, DDK.Admin_Web_access_password);
+                }
                 SaveConfigKey(pdb.db, DDK.Admin_Web_access_domain);
                 SaveConfigInt(DDK.HTTPtimeout, 5, maxHttpTimeout);
                 SaveConfigInt(DDK.DCATimeout, 1, 100);
@@ -360,7 +364,7 @@ namespace OBTAVEL.Web
                 w("<table border=0 cellspacing=2 cellpadding=5>");
 
                 ShowEditField(DDK.Admin_Web_access_user, "size=40");
-                ShowEditField(DDK.Admin_Web_access_password, "size=40");
+                ShowEditField(DDK.Admin_Web_access_password, null, "size=40 type=password");
                 ShowEditField(DDK.Admin_Web_access_domain, "size=40");
                 ShowEditField(DDK.SiteGUID, PsvConfig.SiteGUID, "size=40 disabled");
 

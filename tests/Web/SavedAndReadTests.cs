@@ -204,6 +204,34 @@ namespace Tests.Web
             }
         }
 
+        // ConfigTimeout's admin web-access password is saved, shown only as an empty password
+        // field, and stays when the form is saved again without it.
+        [Fact]
+        public void WebAccessPasswordIsNotShownAndStaysWhenNotRetyped()
+        {
+            Dictionary<int, string> config;
+            using (var db = WebSession.Db())
+                config = WebSession.Values(db, "Config");
+            using (var client = LoggedIn())
+            try
+            {
+                // the page's own fields as shown (text and checked boxes), with the given ones
+                string[] Form(params string[] given) => Regex.Matches(Get(client, "ConfigTimeout.aspx"), "name='(k\\d+)'(?: value='([^']*)'| checked)").Cast<Match>()
+                    .Where(m => Array.IndexOf(given, m.Groups[1].Value) < 0)
+                    .SelectMany(m => new[] { m.Groups[1].Value, m.Groups[2].Success ? WebUtility.HtmlDecode(m.Groups[2].Value) : "on" })
+                    .Concat(given).Concat(new[] { "btnSave", "Save" }).ToArray();
+                Post(client, "ConfigTimeout.aspx", Form("k9424", "user" + Stamp, "k9423", "pw" + Stamp));
+                Assert.DoesNotContain("pw" + Stamp, Get(client, "ConfigTimeout.aspx"));
+                Post(client, "ConfigTimeout.aspx", Form());
+                using (var db = WebSession.Db())
+                    Assert.Equal("pw" + Stamp, db.ExecSqlScalar("SELECT [Value] FROM [Config] WHERE [Key] = 9423"));
+            }
+            finally
+            {
+                Restore(client, db => WebSession.PutBack(db, "Config", config));
+            }
+        }
+
         // The meter reading's CSV format is one that its report makes.
         [Fact]
         public void MeterReadingCsvFormatGivesTheCsv()
