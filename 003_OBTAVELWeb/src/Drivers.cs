@@ -273,7 +273,7 @@ public class Drivers : OBTAVEL.Web.PageBase4
 			start = sURL.IndexOf("/pub/",0)+1;
 			slash = Strings.InStrRev(sURL, "/", -1, Microsoft.VisualBasic.CompareMethod.Binary);
 			folder = sURL.Substring(start,slash - start);
-			filename = sURL.Substring(slash);
+			filename = Path.GetFileName(sURL.Substring(slash));
 			c.RemotePath = folder;
 			c.LocalFile = localpath + filename;
 			c.RemoteFile = filename;
