@@ -41,10 +41,10 @@ namespace OBTAVEL.Web {
 				string filename=hif.PostedFile.FileName;
 				if (string.IsNullOrEmpty(filename))
 					return true;
-				w("Uploaed file name: "+filename);
+				w("Uploaed file name: "+System.Web.HttpUtility.HtmlEncode(filename));
 				int iFileName = filename.LastIndexOf("\\");
 				string shortName=System.IO.Path.GetFileName(filename.Substring(iFileName+1));
-				wf("<li><b>"+shortName+"</b> ... ");
+				wf("<li><b>"+System.Web.HttpUtility.HtmlEncode(shortName)+"</b> ... ");
 
 				#region check file extension
 

@@ -222,6 +222,26 @@ namespace Tests.Web
             }
         }
 
+        // FilePrint: an uploaded file is saved in the data directory's printing folder, and its
+        // name is shown as it is.
+        [Fact]
+        public void FilePrintShowsTheUploadedFileName()
+        {
+            string name = "a<b>x" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".prn";
+            string saved = Path.Combine(OBTAVEL.Common.PsvConfig.DataDirectory, "printing", name);
+            using (var web = new WebSession())
+            try
+            {
+                string page = web.PostBack("FilePrint.aspx", web.Get("FilePrint.aspx"), new Dictionary<string, string> { { "Upload", "Upload" } }, Tuple.Create("File1", name, new byte[] { 0x41 }));
+                Assert.Contains("<li><b>" + name.Replace("<", "&lt;").Replace(">", "&gt;") + "</b>", page);
+                Assert.True(File.Exists(saved));
+            }
+            finally
+            {
+                File.Delete(saved);
+            }
+        }
+
         // DataCollect's "Collect Data Now" goes to DataAlerts with the command that runs a data
         // collection, which logs its run.
         [Fact]
