@@ -75,7 +75,7 @@ namespace OBTAVEL.Web
             w("<td>"); wSelectFormat(sFormat); w("</tr>");
 
             wtr(); wtd("Email To:");
-            w("<td><input name=emailTo size=60 value='" + sEmailTo + "'>");
+            w("<td><input name=emailTo size=60 value='" + Server.HtmlEncode(sEmailTo) + "'>");
 
             if (iMode)
             {
@@ -255,7 +255,7 @@ namespace OBTAVEL.Web
 
             string filename = MeterReadingReport.GetFilename(dtBeforeDate, format);
 
-            wf("<br>Sending email report to: " + emailTo + "...");
+            wf("<br>Sending email report to: " + Server.HtmlEncode(emailTo) + "...");
             string statusMessage = MeterReadingReport.SendEmail(emailTo, filename, response, "Interactive", dtBeforeDate);
             wf("<br>Done. Status: " + statusMessage);
 

@@ -244,5 +244,17 @@ namespace Tests.Web
                 Assert.Contains("TYPE,MACHINE_NO,METER_TYPE,VALUE,READING_DATE,READING_TYPE", report);
             }
         }
+
+        // The meter reading's Email To shows back as typed, an apostrophe too.
+        [Fact]
+        public void MeterReadingEmailToShowsBack()
+        {
+            using (var client = LoggedIn())
+            {
+                string report = Post(client, "MeterReading.aspx", "mode", "Interactive", "printerGroup", "0", "format", "CSV",
+                    "emailTo", "o'neil@example.com", "beforeDate", "2099-01-01", "actionShowReport", "Show Report");
+                Assert.Equal("o'neil@example.com", WebUtility.HtmlDecode(Regex.Match(report, "name=emailTo size=60 value='([^']*)'>").Groups[1].Value));
+            }
+        }
     }
 }
