@@ -586,12 +586,12 @@ namespace OBTAVEL.Web
             wTrMapFile(sMapFile);
             ///////////      community string
             w("<tr class='opscolor'><td>" + StringName(1899) + ":</td><td>");
-            w("<input name='Community' id='Community' value='" + (sCommunity != null ? sCommunity.Replace("'", "'") : "") + "'>");
+            w("<input name='Community' id='Community' value='" + (sCommunity != null ? Server.HtmlEncode(sCommunity) : "") + "'>");
             w(StringName(4088) + " ; " + StringName(4089) + "!</td></tr>");   /// The community string to be used for access to this group.(Warning: Changes to this item will be applied to devices next time they are accessed.)"
             ///////////      Models in group attribute
             w("<tr class='opscolor'><td>" + StringName(4408) + ":</td><td>");
             string sModelsIngroup = OBTAVEL.Common.VarValLog.GetVarValue(pdbx, iP_ID, 4408);
-            w("<input name='ModelsInGroup' size='50' value='" + sModelsIngroup + "'>");
+            w("<input name='ModelsInGroup' size='50' value='" + Server.HtmlEncode(sModelsIngroup) + "'>");
             w(StringDesc(4408) + "</td></tr>");   /// A list of models in group
 
             w("<tr class='opscolor'>");

@@ -145,6 +145,35 @@ namespace Tests.Web
             }
         }
 
+        // A group's community and models in group with an apostrophe show back on its edit form as saved.
+        [Fact]
+        public void GroupCommunityShowsBackAsSaved()
+        {
+            string p_id = null;
+            using (var client = LoggedIn())
+            try
+            {
+                Post(client, "PrinterGroupEdit.aspx", "P_ID", "0", "Mode", "addgroup", "linkfrom", "", "Name", "Quote " + Stamp, "ParentP_ID", "0", "Location", "",
+                    "Contact", "", "MapFile", "", "Community", "pub'lic", "ModelsInGroup", "O'M", "btnSave", "  Save  ");
+                p_id = GroupId(client, "Quote " + Stamp);
+                string form = Get(client, "PrinterGroupEdit.aspx?P_ID=" + p_id);
+                string Shown(string name) => WebUtility.HtmlDecode(Regex.Match(form, "name='" + name + "' [^>]*value='([^']*)'>").Groups[1].Value);
+                Assert.Equal("pub'lic", Shown("Community"));
+                Assert.Equal("O'M", Shown("ModelsInGroup"));
+            }
+            finally
+            {
+                Restore(client, db =>
+                {
+                    if (p_id != null)
+                    {
+                        db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID = " + p_id);
+                        ReportPagesTests.RemovePrinter(db, int.Parse(p_id));
+                    }
+                });
+            }
+        }
+
         static string GroupId(HttpClient client, string name)
         {
             var m = Regex.Match(Get(client, "PrinterGroupEdit.aspx?mode=addgroup&ParentP_ID=0"), "<option value='(\\d+)'  >(&nbsp;)*" + name + ";");
