@@ -918,14 +918,14 @@ namespace OBTAVEL.Web
 						strP_ID = psvdb.db.ReadStrE("P_ID");
 						sb.Append("<tr bgcolor=white align=center>");
 						sb.Append("<td>" + strDate + "</td>");
-						sb.Append("<td>" + strUsers + "</td>");
+						sb.Append("<td>" + HtmlAttr(strUsers) + "</td>");
 						sb.Append("<td>" + strOperation + "</td>");
 						sb.Append("<td>" + strStatus + "</td>");
 						sb.Append("<td><a target='_blank' href='Printer1.aspx?P_ID=" + strP_ID + " '");
 						sb.Append(" onMouseOver='JavaScript: window.status=\"\";return true;'").Append(">" + strP_ID + "</td>");
-						sb.Append("<td><a target='_blank' href='http://" + strIPAddress + " '");
-						sb.Append(" onMouseOver='JavaScript: window.status=\"\";return true;'").Append(">" + strIPAddress + "</a></td>");
-						sb.Append("<td>" + strMACAddress + "</td>");
+						sb.Append("<td><a target='_blank' href='http://" + HtmlAttr(strIPAddress) + " '");
+						sb.Append(" onMouseOver='JavaScript: window.status=\"\";return true;'").Append(">" + HtmlAttr(strIPAddress) + "</a></td>");
+						sb.Append("<td>" + HtmlAttr((string)strMACAddress) + "</td>");
 						sb.Append("</tr>");
 					}
 

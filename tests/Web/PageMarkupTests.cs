@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using PSVCore;
@@ -55,6 +56,32 @@ namespace Tests.Web
                 Assert.Contains("SmartConfig.aspx?mode=3", web.Get("SmartConfig.aspx?mode=1"));
                 Assert.Contains("name=\"FromDate\"", web.Get("SmartConfig.aspx?mode=3"));
                 Assert.EndsWith("/SmartConfig.aspx", web.Last.AbsolutePath);
+            }
+        }
+
+        // SmartConfig's logs show a logged address (one the user typed) as it was logged, in its link too.
+        [Fact]
+        public void SmartConfigLogsShowTheAddressAsLogged()
+        {
+            string address = "10.0.0.9'" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                db.Insert("SmartConfigLog", "DateTime", DateTime.Now, "User", "admin", "Operation", "Configured to new user entered IP address", "Status", "Fail", "P_ID", 0, "IPAddress", address).Exec();
+                try
+                {
+                    string logs = web.Post("SmartConfig.aspx", new Dictionary<string, string>
+                    {
+                        { "mode", "3" }, { "show", "logs" }, { "FromDate", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") }, { "ToDate", DateTime.Today.ToString("yyyy-MM-dd") },
+                    });
+                    var m = Regex.Match(logs, "href='http://([^']*) '[^>]*>([^<]*)</a>");
+                    Assert.Equal(address, WebUtility.HtmlDecode(m.Groups[1].Value));
+                    Assert.Equal(address, WebUtility.HtmlDecode(m.Groups[2].Value));
+                }
+                finally
+                {
+                    db.DotSql.Delete.Tbl("SmartConfigLog").Where.Fld("IPAddress").EQ.Val(address).Exec();
+                }
             }
         }
 
