@@ -50,7 +50,7 @@ namespace OBTAVEL.Web
 			ShowPageHeader(457);
 			w("<p>" + StringName(DDK.Printer) + ": "
 				+ "<a href='printer1.aspx?P_ID=" + printer.P_ID + "'>"
-				+ printer.Address + "; " + printer.Model + "; " + printer.Name + "; " + printer.Location
+				+ Server.HtmlEncode(printer.Address + "; " + printer.Model + "; " + printer.Name + "; " + printer.Location)
 				+ "</a>");
 			w("<p>" + StringName(DDK.Reports) + ":");
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Xml;
 using PSVCore;
 using Xunit;
@@ -32,6 +33,27 @@ namespace Tests.Web
             db.ExecSql("DELETE FROM [VarVal] WHERE P_ID = " + p_id);
             db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID = " + p_id);   // a printer added by PrinterForm is in the root group
             db.ExecSql("DELETE FROM [Printer] WHERE P_ID = " + p_id);
+        }
+
+        // PrinterReports shows the printer's name and location (from the device) as text.
+        [Fact]
+        public void PrinterReportsShowsNameAndLocationAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = AddPrinter(db);
+                db.Update("Printer", "Name", "a\"<b>x", "Location", "O'Neil").Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                try
+                {
+                    web.Get("Reports.aspx?action=ClearCache");
+                    Assert.Contains("; " + WebUtility.HtmlEncode("a\"<b>x; O'Neil") + "</a>", web.Get("PrinterReports.aspx?P_ID=" + p_id));
+                }
+                finally
+                {
+                    RemovePrinter(db, p_id);
+                }
+            }
         }
 
         // Cyan toner (key 466, percent left): a new cartridge at 100% 20 days ago, 70% 10 days ago,
