@@ -412,7 +412,7 @@ namespace OBTAVEL.Web
 
                 // Description
                 w("<td>");
-                w("<input type='text' Name='Desc' value='" + description + "'>");
+                w("<input type='text' Name='Desc' value='" + HttpUtility.HtmlAttributeEncode(description) + "'>");
                 w("");
 
             }
@@ -711,7 +711,7 @@ namespace OBTAVEL.Web
                             w("");
                         }
                         string description = psvdb.db.ReadStrE("Description");
-                        w("<td align=\"left\">&nbsp;" + description + "</td>");
+                        w("<td align=\"left\">&nbsp;" + HttpUtility.HtmlEncode(description) + "</td>");
 
                         sLastProcessingFinished = psvdb.db.ReadStrE("LastProcessingFinished");
                         w("<td align=\"left\">&nbsp;" + sLastProcessingFinished + "</td>");

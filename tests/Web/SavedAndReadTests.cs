@@ -285,5 +285,28 @@ namespace Tests.Web
                 Assert.Equal("o'neil@example.com", WebUtility.HtmlDecode(Regex.Match(report, "name=emailTo size=60 value='([^']*)'>").Groups[1].Value));
             }
         }
+
+        // A schedule's description with quotes shows back on its edit form and in the list as saved.
+        [Fact]
+        public void ScheduleDescriptionShowsBack()
+        {
+            string desc = "Bob's \"weekly\" " + Stamp;
+            using (var client = LoggedIn())
+            try
+            {
+                Post(client, "Schedule.aspx", "type", "3374", "SC_ID", "", "mode", "save", "date", "2030-01-01", "hour", "10", "minute", "00",
+                    "ampm", "AM", "interval", "1", "emailto", "1", "Desc", desc, "PG_ID", "0", "save", "Save");
+                string list = Get(client, "Schedule.aspx?type=3374");
+                int at = list.IndexOf("&nbsp;" + WebUtility.HtmlEncode(desc) + "</td>");
+                Assert.True(at > 0);
+                var ids = Regex.Matches(list.Substring(0, at), "mode=edit&SC_ID=(\\d+)");   // the row's edit link
+                string form = Get(client, "Schedule.aspx?type=3374&mode=edit&SC_ID=" + ids[ids.Count - 1].Groups[1].Value);
+                Assert.Equal(desc, WebUtility.HtmlDecode(Regex.Match(form, "Name='Desc' value='([^']*)'>").Groups[1].Value));
+            }
+            finally
+            {
+                Restore(client, db => db.DotSql.Delete.Tbl("Schedule").Where.Fld("Description").EQ.Val(desc).Exec());
+            }
+        }
     }
 }
