@@ -405,7 +405,7 @@ namespace OBTAVEL.Web
 
 						if (!Convert.IsDBNull(drFilteredRows[i]["Comment"]))
 						{
-							strComment = drFilteredRows[i]["Comment"].ToString();
+							strComment = HttpUtility.HtmlEncode(drFilteredRows[i]["Comment"].ToString());
 						}
 						else
 						{
@@ -414,7 +414,7 @@ namespace OBTAVEL.Web
 
 						if (!Convert.IsDBNull(drFilteredRows[i]["Name"]))
 						{
-							strAll = drFilteredRows[i]["Name"].ToString() + " " + strCost;
+							strAll = HttpUtility.HtmlEncode(drFilteredRows[i]["Name"].ToString()) + " " + strCost;
 						}
 						else
 						{
