@@ -107,7 +107,7 @@ namespace OBTAVEL.Web
 
 	                do
 					{
-						w("<option value='" + psvdb.db.ReadStrE("s_id") + "'>" + psvdb.db.ReadStrE("name") + "</option>");
+						w("<option value='" + psvdb.db.ReadStrE("s_id") + "'>" + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("name")) + "</option>");
 					}
                     while (psvdb.db.Read());
 
@@ -155,7 +155,7 @@ namespace OBTAVEL.Web
 				bDisplayinI = "28";
 			}
 
-			w("<tr><td>" + StringName(NStr.Comment) + ":</td><td><input name='Comment' value='" + comment + "' size='" + bDisplayinI + "' maxlength=100></td></tr>");
+			w("<tr><td>" + StringName(NStr.Comment) + ":</td><td><input name='Comment' value='" + HttpUtility.HtmlEncode(comment) + "' size='" + bDisplayinI + "' maxlength=100></td></tr>");
 			w("<tr><td>" + StringName(NStr.cost) + ":</td><td><input name='Cost' value='" + cost + "'  size='10' maxlength=9></td></tr>");
 			w("");
 
