@@ -183,7 +183,7 @@ namespace OBTAVEL.Web
 
 					if (sSupplies == "")
 					{
-						w("<td> " + psvdb.db.ReadStrE("Supplies") + "&nbsp;</td>");
+						w("<td> " + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("Supplies")) + "&nbsp;</td>");
 					}
 
 					if (sUser == "")
@@ -191,7 +191,7 @@ namespace OBTAVEL.Web
 						w("<td> " + psvdb.db.ReadStrE("UserName") + "&nbsp;</td>");
 					}
 
-					w("<td bgcolor='#eeeeee'> " + psvdb.db.ReadStrE("Comment") + "&nbsp;</td>");
+					w("<td bgcolor='#eeeeee'> " + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("Comment")) + "&nbsp;</td>");
 					w("<td bgcolor='#eeeeee' align=right> " + Engine.GetHTMLCurrencyFormat(Convert.ToDouble(psvdb.db.ReadStrE("cost"))) + "</td>");
 					w("");
 					dbSum = dbSum + Convert.ToDouble(psvdb.db.ReadStrE("cost"));
@@ -295,7 +295,7 @@ namespace OBTAVEL.Web
                     {
                         w(" selected");
                     }
-                    w(">" + psvdb.db.ReadStrE("name") + "</option>");
+                    w(">" + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("name")) + "</option>");
                 }
                 psvdb.db.CloseReader();
             }
@@ -321,7 +321,7 @@ namespace OBTAVEL.Web
                 bDisplayinI = "28";
             }
 
-            w("<tr><td>" + StringName(NStr.Comments) + ":</td><td><input name='Comment' size='" + bDisplayinI + "' value='" + sComment + "' maxlength=100></td></tr>");
+            w("<tr><td>" + StringName(NStr.Comments) + ":</td><td><input name='Comment' size='" + bDisplayinI + "' value='" + HttpUtility.HtmlEncode(sComment) + "' maxlength=100></td></tr>");
 
 			w("<tr><td>" + StringName(NStr.SortBy) + ":</td><td><input type='radio' name='Sort' Value='Date' ");
 

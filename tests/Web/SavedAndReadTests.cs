@@ -109,6 +109,42 @@ namespace Tests.Web
             }
         }
 
+        // A maintenance comment saved on MaintForm, and its supply's name, show as typed in the edit
+        // form, on the calendar, in the list and in the list's comment filter.
+        [Fact]
+        public void MaintenanceCommentAndSupplyShowAsTyped()
+        {
+            int p_id, s_id;
+            using (var db = WebSession.Db())
+            {
+                p_id = ReportPagesTests.AddPrinter(db);
+                s_id = db.GetNextID("Supplies", "s_id");
+                db.Insert("Supplies", "s_id", s_id, "name", "Drum <b>" + Stamp, "instock", 1, "price", 1).Exec();
+            }
+            string comment = "it's a \"new\" drum " + Stamp, shown = WebUtility.HtmlEncode(comment);
+            using (var client = LoggedIn())
+            try
+            {
+                Post(client, "MaintForm.aspx", "btnSave", "Save", "Printer", p_id.ToString(), "DateTime", DateTime.Today.ToString("yyyy-MM-dd"),
+                    "Comment", comment, "Cost", "5", "frmSupplies", s_id.ToString());
+                Assert.Contains("name='Comment' value='" + shown + "'", Get(client, "MaintForm.aspx?mode=edit&P_ID=" + p_id));
+                Assert.Contains("<SPAN Title=\"" + shown + "\">Drum &lt;b&gt;" + Stamp, Get(client, "Calendar.aspx?maint=1"));
+                string list = Get(client, "MaintList.aspx?P_ID=" + p_id);
+                Assert.Contains("> Drum &lt;b&gt;" + Stamp + "&nbsp;", list);
+                Assert.Contains("> " + shown + "&nbsp;", list);
+                Assert.Contains("value='" + shown + "'", Get(client, "MaintList.aspx?Comment=" + Uri.EscapeDataString(comment)));
+            }
+            finally
+            {
+                Restore(client, db =>
+                {
+                    db.ExecSql("DELETE FROM [Maint] WHERE [Printer] = " + p_id);
+                    db.ExecSql("DELETE FROM [Supplies] WHERE [s_id] = " + s_id);
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                });
+            }
+        }
+
         // A new group is made under another one directly; a group is not put under its own sub-group.
         [Fact]
         public void SubGroupIsMadeDirectly()
