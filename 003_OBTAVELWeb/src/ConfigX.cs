@@ -67,7 +67,7 @@ public class ConfigX
                 KeyElement key = DataDict.GetKey(iKey);
                 if (bDebug)
                 {
-                    w("<li>" + iKey + " " + key.sOID + " = " + sValue);
+                    w("<li>" + iKey + " " + key.sOID + " = " + HttpUtility.HtmlEncode(sValue));
                 }
                 dSelected[iKey] = sValue;
             }
@@ -222,7 +222,7 @@ public class ConfigX
                 KeyElement key = DataDict.GetKey(iKey);
                 if (key == null)
                     return false;
-                w("<li>" + sTrayName + " : " + DataDict.GetString(iKey, 11).Name + " = " + sValue + " ... ");
+                w("<li>" + sTrayName + " : " + DataDict.GetString(iKey, 11).Name + " = " + HttpUtility.HtmlEncode(sValue) + " ... ");
 
                 if (CanSetKey(p, iKey))
                 {
@@ -244,7 +244,7 @@ public class ConfigX
                     }
                     if (sValue != sOutput)
                     {
-                        wf(" <b>" + PsvConfig.StringName(3618, iLanguageId) + "</b> (" + sOutput + ")");
+                        wf(" <b>" + PsvConfig.StringName(3618, iLanguageId) + "</b> (" + HttpUtility.HtmlEncode(sOutput) + ")");
                         return false;
                     }
 

@@ -66,7 +66,8 @@ namespace Tests.Web
             }
         }
 
-        // the choices of Data/pjl/C9800PJL_variables.txt; tray 1's paper size is its prtInputMediaName
+        // the choices of Data/pjl/C9800PJL_variables.txt; tray 1's paper size is its prtInputMediaName;
+        // the value applied shows as posted
         [Fact]
         public void PaperSourceOffersChoicesAndAppliesOne()
         {
@@ -84,6 +85,8 @@ namespace Tests.Web
                     web.Post("GroupConfig.aspx", new Dictionary<string, string> { { "template", "Oki_Paper_Source" }, { "btnApply", "Apply" },
                         { "P_ID", p_id.ToString() }, { "key160", "LETTER" } });
                     Assert.Equal("LETTER", agent.Text("1.3.6.1.2.1.43.8.2.1.12.1.1"));
+                    Assert.Contains(" = A4 &quot;x&quot; &amp; y ... ", web.Post("GroupConfig.aspx", new Dictionary<string, string> { { "template", "Oki_Paper_Source" },
+                        { "btnApply", "Apply" }, { "P_ID", p_id.ToString() }, { "key160", "A4 \"x\" & y" } }));
                 }
                 finally { ReportPagesTests.RemovePrinter(db, p_id); }
             }
