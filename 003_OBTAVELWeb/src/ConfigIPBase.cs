@@ -280,7 +280,7 @@ namespace OBTAVEL.Web
 			w("<hr>" + title + ":<ul>");
 			foreach (var pair in sdStatus2Count)
 			{
-				w("<li>" + pair.Key + " : " + pair.Value);
+				w("<li>" + HttpUtility.HtmlEncode(pair.Key) + " : " + pair.Value);
 			}
 			w("</ul>");
 		}
