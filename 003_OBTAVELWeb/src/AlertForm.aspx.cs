@@ -97,6 +97,8 @@ namespace OBTAVEL.Web
 
         private void TestRunProgram()
         {
+            if (NoAccess())
+                return;
             string sProgram = q("location");
             string sArgs = "1:date 2:time 3:address 4:model 5:supplies_type 6:supplies_level 7:supplies_sku";
             this.wf("<p>Test Run Program: " + sProgram + " " + sArgs);
@@ -119,6 +121,8 @@ namespace OBTAVEL.Web
 
         protected void TestEngineRunProgram()
         {
+            if (NoAccess())
+                return;
             bool bError = false;
             try
             {
@@ -186,6 +190,8 @@ namespace OBTAVEL.Web
 
         protected void ViewProgramFile()
         {
+            if (NoAccess())
+                return;
             using (StreamReader s = new StreamReader(q("location")))
             {
                 while (!s.EndOfStream)
@@ -419,7 +425,7 @@ namespace OBTAVEL.Web
                     w("<tr valign='top' class='opscolor'><td>" + SN(Strings.Alert_Action_WCol) + ":</td><td>");
                     w("<select name='Action' onchange='document.formAlert.submit();'>");
                     w("<option value='0' " + ((AlertType == 0) ? "selected" : "") + ">" + StringName(Strings.Email) + "</option>");
-                    if (PsvConfig.Edition == "ent")
+                    if (PsvConfig.Edition == "ent" && bAdmin)
                     {
                         w("<option value='1' " + ((AlertType == 1) ? "selected" : "") + ">" + StringName(Strings.Run_Program) + "</option>");
                     }
@@ -688,6 +694,8 @@ namespace OBTAVEL.Web
                         }
                         else if (iaction == 1)
                         {
+                            if (!UserIsAdmin())
+                                sErrorMessages = sErrorMessages + "\\nThis feature is for Administrators only.";
                             this.sLocation = q("Location");
                             this.sLocation = this.sLocation.Replace("'", "");
                             if (string.IsNullOrEmpty(this.sLocation))
