@@ -265,12 +265,13 @@ namespace OBTAVEL.Web
 
                 // X1 configuration UI: add X1 configuration static IP attributes if needed
                 alVarValQE.Clear();
-                if (!string.IsNullOrEmpty(RequestStr("AddConfigIPAttr")))
+                if (bAdmin && !string.IsNullOrEmpty(RequestStr("AddConfigIPAttr")))
                 {
                     foreach (string attrName in PSVVarKey.GroupAttrForConfigStaticIP)
                     {
                         int key1 = PSVVarKey.GetOrAddKeyByAttrName(psv, attrName);
-                        p.SaveVarVal(psv.db, key1, string.Empty, System.DateTime.Now);
+                        if (VarValLog.GetVarValue(psv.db, p.P_ID, key1) == null)
+                            p.SaveVarVal(psv.db, key1, string.Empty, System.DateTime.Now);
                     }
                 }
 
