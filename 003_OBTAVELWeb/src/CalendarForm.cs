@@ -65,7 +65,7 @@ namespace OBTAVEL.Web {
             PrintCalendarJS();
             w(StringName(1911) + "<P>"); 
 
-            if (Convert.ToString(RequestStr("mode")).Trim() == "deletefile")
+            if (bAdmin && Convert.ToString(RequestStr("mode")).Trim() == "deletefile")
             {
                 tmpStr = Convert.ToString(RequestStr("filename")).Trim();
                 if (tmpStr != "") 
