@@ -64,12 +64,12 @@ protected void Page_Load(object sender, EventArgs e)
 		return;
 	}
 	
-	if(mode=="customizeSave"){	
+	if(bIsAdmin && mode=="customizeSave"){	
 		string[] aTags="printEnable,printTo,printFrom,printSubject,printText".Split(',');
 		foreach(string tag in aTags)
 			xeConfig.SetAttribute(tag, Request[tag]??"");	
 		ConfigSave();mode="";
-	}else if(mode=="configSave"){ 
+	}else if(bIsAdmin && mode=="configSave"){ 
 		string[] aTags="xmlSource,xmlURL,onlineLink,onlineVerify".Split(',');
 		foreach(string tag in aTags)
 			xeConfig.SetAttribute(tag, Request[tag]??"");	
