@@ -21,6 +21,7 @@ namespace OBTAVEL.Web
     {
         private string strFileName = "ImportFileName";
         private string sSessionName = "PrinterImport";
+        private string sLocalOnly = "Error: The scheduled import's file is set on the server itself (localhost) only.";
         private PSVCommon.Mode eMode;
 
         private PrinterImportUtil m_objPrinterImportUtil;
@@ -157,6 +158,11 @@ namespace OBTAVEL.Web
             else
             {
                 strFile = txtFilePath.Value;
+                if (!IsLocalhost())
+                {
+                    HandleInvalidFile(sLocalOnly);
+                    return string.Empty;
+                }
                 if (!File.Exists(strFile)) //the user might have deleted this file in the meantime
                 {
                     HandleInvalidFile(s("File_Does_Not_Exist"));
@@ -240,6 +246,11 @@ namespace OBTAVEL.Web
 
         private void ValidateAndSaveImportOptions()
         {
+            if (!IsLocalhost())
+            {
+                w("<font color='red'> " + sLocalOnly + "</font>");
+                return;
+            }
             string strFileName = string.Empty;
             if (string.IsNullOrEmpty(strFileName))
             {
@@ -394,7 +405,7 @@ namespace OBTAVEL.Web
             {
                 foreach (IPAddress content_ in content)
                 {
-                    if (content_ == HostAddress)
+                    if (content_.Equals(HostAddress))
                     {
                         bIPMatched = true;
                         break;
@@ -432,7 +443,8 @@ namespace OBTAVEL.Web
             }
             else if (eMode == OBTAVEL.Common.Mode.scheduled)
             {
-                IsLocalhost();
+                if (!IsLocalhost())
+                    w("<font color='red'> " + sLocalOnly + "</font>");
 
                 string strFilePath = PsvConfig.Read((int)PSVCore.DDK.CSVFilePath);
                 txtFilePath.Value = strFilePath;

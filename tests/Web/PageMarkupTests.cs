@@ -187,7 +187,7 @@ namespace Tests.Web
 
         // PrinterImport: Scheduled is chosen in the same choice as Interactive (its click posts the
         // page back), which then takes the file's path on the server and saves it for the scheduled
-        // discovery; a path to no file is refused.
+        // discovery; a path to no file is refused, and so is the path posted from another host.
         [Fact]
         public void ScheduledImportSavesItsFilePath()
         {
@@ -209,6 +209,8 @@ namespace Tests.Web
                 fields["txtFilePath"] = csv + ".none";
                 Assert.Contains("File does not exist", web.PostBack("PrinterImport.aspx", page, fields));
                 fields["txtFilePath"] = csv;
+                web.PostBack("PrinterImport.aspx", page, fields, from: "127.0.0.2");   // not the server's own address
+                Assert.NotEqual(csv, db.ExecSqlScalar("SELECT [Value] FROM [Config] WHERE [Key] = 4433"));
                 web.PostBack("PrinterImport.aspx", page, fields);
                 Assert.Equal(csv, db.ExecSqlScalar("SELECT [Value] FROM [Config] WHERE [Key] = 4433"));
             }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using PSVCore;
 
@@ -45,8 +47,9 @@ namespace Tests.Web
         public string Post(string url, Dictionary<string, string> fields) => Send(HttpMethod.Post, new Uri(Site, url), new FormUrlEncodedContent(fields));
 
         /// <summary>Posts a WebForms page back: its hidden fields from the page's HTML, then the fields given,
-        /// and the file (field name, file name, content) as a browser uploads it.</summary>
-        public string PostBack(string url, string page, Dictionary<string, string> fields, Tuple<string, string, byte[]> file = null)
+        /// and the file (field name, file name, content) as a browser uploads it; without a file, from
+        /// another address of this host if one is given (a browser on another host, as the page sees it).</summary>
+        public string PostBack(string url, string page, Dictionary<string, string> fields, Tuple<string, string, byte[]> file = null, string from = null)
         {
             var all = new Dictionary<string, string>();
             foreach (Match m in Regex.Matches(page, "<input type=\"hidden\" name=\"(__\\w+)\" id=\"\\w+\" value=\"([^\"]*)\""))
@@ -54,7 +57,7 @@ namespace Tests.Web
             foreach (var kv in fields)
                 all[kv.Key] = kv.Value;
             if (file == null)
-                return Post(url, all);
+                return from == null ? Post(url, all) : PostFrom(from, url, all);
             var content = new MultipartFormDataContent();
             foreach (var kv in all)
                 content.Add(new StringContent(kv.Value), kv.Key);
@@ -62,6 +65,22 @@ namespace Tests.Web
             part.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data") { Name = "\"" + file.Item1 + "\"", FileName = "\"" + file.Item2 + "\"" };
             content.Add(part);
             return Send(HttpMethod.Post, new Uri(Site, url), content);
+        }
+
+        // the form posted with the cookies over a connection from the address given: the answer's body
+        string PostFrom(string from, string url, Dictionary<string, string> fields)
+        {
+            string body = new FormUrlEncodedContent(fields).ReadAsStringAsync().Result;
+            using (var tcp = new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0)))
+            {
+                tcp.Connect(Site.Host, Site.Port);
+                byte[] request = Encoding.UTF8.GetBytes("POST " + new Uri(Site, url).PathAndQuery + " HTTP/1.0\r\nHost: " + Site.Authority
+                    + "\r\nCookie: " + string.Join("; ", cookies.Select(kv => kv.Key + "=" + kv.Value))
+                    + "\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n\r\n" + body);
+                tcp.GetStream().Write(request, 0, request.Length);
+                string answer = new System.IO.StreamReader(tcp.GetStream()).ReadToEnd();
+                return answer.Substring(answer.IndexOf("\r\n\r\n") + 4);
+            }
         }
 
         // the request with the cookies, the answer's cookies kept and its redirects followed
