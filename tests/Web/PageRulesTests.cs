@@ -144,6 +144,62 @@ namespace Tests.Web
             }
         }
 
+        // A user who is no admin is refused what the pages leave to admins: AlertForm's test run of a
+        // program and an alert that runs one, Attr's static-IP attributes (an admin's add those missing
+        // and keep a value set), CalendarForm's delete of a calendar image, OrderSupplies' message.
+        [Fact]
+        public void AdminActionsAreRefusedToOtherUsers()
+        {
+            using (var db = WebSession.Db())
+            using (var admin = new WebSession())
+            using (var user = new WebSession())
+            {
+                int id = db.GetNextID("User", "U_ID"), p_id = ReportPagesTests.AddPrinter(db), e_id = 900000 + id;
+                db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
+                string staticIp = "('PrinterIP', 'SubnetMask', 'DefaultGateway')";
+                object lowestKey = db.ExecSqlScalar("SELECT MIN([Key]) FROM [VarKey]");
+                string image = "cal" + id + ".png";
+                try
+                {
+                    user.Login("op" + id, "secret1");
+                    foreach (string action in new[] { "1", "2" })   // run a program, send a trap
+                    {
+                        string run = user.Post("AlertForm.aspx", new Dictionary<string, string> { { "P_ID", "0" }, { "E_ID", "" + e_id },
+                            { "interval", "0" }, { "Action", action }, { "BasedOn", "0" }, { "location", "/tmp/none" + id }, { "btnTestRunProgram", "Test Run" } });
+                        Assert.Contains("for Administrators only", run);
+                        Assert.DoesNotContain("Test Run Program", run);
+                    }
+                    Assert.Null(db.ExecSqlScalar("SELECT [A_ID] FROM [Alert] WHERE [E_ID] = " + e_id + " AND [AlertType] = 1"));
+
+                    admin.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    admin.Post("attr.aspx", new Dictionary<string, string> { { "P_ID", "" + p_id }, { "mode", "save" }, { "AddUserAttrName", "PrinterIP" }, { "AddUserAttrVal", "10.0.0.5" } });
+                    string attr = "Attr.aspx?mode=edit&P_ID=" + p_id + "&AddConfigIPAttr=true", staticIpValues = "SELECT COUNT(*) FROM [VarVal] v JOIN [VarKey] k ON k.[Key] = v.[Key] WHERE v.P_ID = " + p_id + " AND k.[Name] IN " + staticIp;
+                    user.Get(attr);
+                    Assert.Equal(1, Convert.ToInt32(db.ExecSqlScalar(staticIpValues)));
+                    admin.Get(attr);
+                    Assert.Equal(3, Convert.ToInt32(db.ExecSqlScalar(staticIpValues)));
+                    Assert.Contains("value=\"10.0.0.5\"", admin.Get("Attr.aspx?mode=edit&P_ID=" + p_id));
+
+                    admin.PostBack("CalendarUpload.aspx", admin.Get("CalendarUpload.aspx"), new Dictionary<string, string> { { "__EVENTTARGET", "Button1" } }, Tuple.Create("File1", image, new byte[] { 0x89, 0x50, 0x4E, 0x47 }));
+                    user.Get("CalendarForm.aspx?mode=deletefile&filename=" + image);
+                    Assert.Contains("filename=" + image, admin.Get("CalendarForm.aspx"));
+
+                    string subject = "Order " + Guid.NewGuid().ToString("N").Substring(0, 8);
+                    user.Post("OrderSupplies.aspx", new Dictionary<string, string> { { "mode", "customizeSave" }, { "printSubject", subject } });
+                    Assert.DoesNotContain(subject, admin.Get("OrderSupplies.aspx?mode=customizeForm"));
+                }
+                finally
+                {
+                    admin.Get("CalendarForm.aspx?mode=deletefile&filename=" + image);
+                    db.ExecSql("DELETE FROM [Alert] WHERE [E_ID] = " + e_id);
+                    db.ExecSql("DELETE FROM [VarKey] WHERE [Name] IN " + staticIp + " AND [Key] < " + Math.Min(0, Convert.ToInt32(lowestKey)));
+                    db.ExecSql("DELETE FROM [User] WHERE U_ID = " + id);
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    admin.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                }
+            }
+        }
+
         // A printer added to a group on AddPrinterToGroup counts in its group on PrinterGroups at once.
         [Fact]
         public void PrinterAddedToGroupShowsInItAtOnce()
