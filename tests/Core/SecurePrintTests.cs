@@ -106,6 +106,7 @@ namespace Tests.Core
                     pdb.DotSql.Delete.Tbl("PrintFile").Where.Fld("UserName").EQ.Val(user).Exec();
                     pdb.DotSql.Delete.Tbl("DirUserInfo").Where.Fld("UserName").EQ.Val(user).Exec();
                 }
+                EditionOption.Current = new OBTAVEL.Common.PSVEditionOption();   // the program's own edition again, for the tests after this one
                 Directory.Delete(dir, true);
             }
         }

@@ -40,6 +40,7 @@ namespace Tests.Service
             }
             finally
             {
+                EditionOption.Current = new OBTAVEL.Common.PSVEditionOption();   // the program's own edition again, for the tests after this one
                 cfg.InstallLocation = installLocation;
                 Directory.Delete(dir, true);
             }
