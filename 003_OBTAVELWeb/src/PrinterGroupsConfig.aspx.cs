@@ -284,7 +284,7 @@ namespace OBTAVEL.Web
 
 							w("<tr bgcolor='white'><td colspan='5'></td></tr>");
 							w("<tr bgcolor='white' >");
-							w("<td width='50px'><input type='radio' name='rdGroup' id='rdGroup' GroupName='rdGroup' align='center' onclick='javascript:SetValue3(\"" + strSubmission + "\")'> </td>");
+							w("<td width='50px'><input type='radio' name='rdGroup' id='rdGroup' GroupName='rdGroup' align='center' onclick='javascript:SetValue3(\"" + HtmlAttr(HttpUtility.JavaScriptStringEncode(strSubmission)) + "\")'> </td>");
 							w("<td width='80px'>"+sCleanName+"</td> ");
 							w("<td> "+sLocation+"</td>");
 							w("<td>From " + sAddress1 + System.Environment.NewLine + " To " + sAddress2 + "</td> ");

@@ -196,6 +196,11 @@ namespace Tests.Web
                 string Shown(string name) => WebUtility.HtmlDecode(Regex.Match(form, "name='" + name + "' [^>]*value='([^']*)'>").Groups[1].Value);
                 Assert.Equal("pub'lic", Shown("Community"));
                 Assert.Equal("O'M", Shown("ModelsInGroup"));
+                // SmartConfig's search offers the group with its community on its radio button
+                using (var db = WebSession.Db())
+                    db.Insert("Subnet", "ID", db.GetNextID("Subnet", "ID"), "Protocol", "0", "Address", "10.9.9.1", "Address2", "10.9.9.9", "P_ID", int.Parse(p_id)).Exec();
+                string found = Get(client, "SmartConfig.aspx?mode=1&cmd=search&txtGroup=" + Uri.EscapeDataString("Quote " + Stamp));
+                Assert.Contains(",pub\\u0027lic,", WebUtility.HtmlDecode(Regex.Match(found, "name='rdGroup' [^>]*onclick='([^']*)'").Groups[1].Value));
             }
             finally
             {
@@ -204,6 +209,7 @@ namespace Tests.Web
                     if (p_id != null)
                     {
                         db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID = " + p_id);
+                        db.ExecSql("DELETE FROM [Subnet] WHERE P_ID = " + p_id);
                         ReportPagesTests.RemovePrinter(db, int.Parse(p_id));
                     }
                 });
