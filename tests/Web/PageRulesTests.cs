@@ -11,6 +11,16 @@ namespace Tests.Web
     // save, and a printer's own community for SNMP sets. Each test removes the rows it adds.
     public class PageRulesTests
     {
+        const string Password = "secret1";
+
+        // An operator (no admin) "op<id>" with the password above; its U_ID.
+        static int AddOperator(PSVCore.ObtavelDatabase db)
+        {
+            int id = db.GetNextID("User", "U_ID");
+            db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString(Password)).Exec();
+            return id;
+        }
+
         // Without logging in, features.aspx sends to the login page and saves nothing.
         [Fact]
         public void RefusedPageSavesNothing()
@@ -34,12 +44,11 @@ namespace Tests.Web
             using (var db = WebSession.Db())
             using (var web = new WebSession())
             {
-                int id = db.GetNextID("User", "U_ID");
-                db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
+                int id = AddOperator(db);
                 try
                 {
                     Assert.Contains("cmdAdd", web.Get("features.aspx"));
-                    Assert.Contains("Operator " + id, web.Login("op" + id, "secret1"));
+                    Assert.Contains("Operator " + id, web.Login("op" + id, Password));
                     web.Get("features.aspx");
                     Assert.Contains("LoginForm.aspx", web.Last.ToString());
                 }
@@ -85,14 +94,13 @@ namespace Tests.Web
             using (var web = new WebSession())
             using (var user = new WebSession())
             {
-                int p_id = ReportPagesTests.AddPrinter(db), id = db.GetNextID("User", "U_ID");
-                db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
+                int p_id = ReportPagesTests.AddPrinter(db), id = AddOperator(db);
                 var grant = new Dictionary<string, string> { { "cmdAdd", "Add" }, { "key", "3015" }, { "u_id", id.ToString() } };
                 try
                 {
                     web.Post("features.aspx", grant);
                     web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
-                    user.Login("op" + id, "secret1");
+                    user.Login("op" + id, Password);
                     user.Get("PrinterEdit.aspx?mode=DeleteFromDatabase&ConfirmDelete=True&P_ID=" + p_id);
                     Assert.Contains("PrinterEdit.aspx", user.Last.ToString());
                     Assert.NotNull(db.ExecSqlScalar("SELECT [P_ID] FROM [Printer] WHERE P_ID = " + p_id));
@@ -154,14 +162,13 @@ namespace Tests.Web
             using (var admin = new WebSession())
             using (var user = new WebSession())
             {
-                int id = db.GetNextID("User", "U_ID"), p_id = ReportPagesTests.AddPrinter(db), e_id = 900000 + id;
-                db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
+                int id = AddOperator(db), p_id = ReportPagesTests.AddPrinter(db), e_id = 900000 + id;
                 string staticIp = "('PrinterIP', 'SubnetMask', 'DefaultGateway')";
                 object lowestKey = db.ExecSqlScalar("SELECT MIN([Key]) FROM [VarKey]");
                 string image = "cal" + id + ".png";
                 try
                 {
-                    user.Login("op" + id, "secret1");
+                    user.Login("op" + id, Password);
                     foreach (string action in new[] { "1", "2" })   // run a program, send a trap
                     {
                         string run = user.Post("AlertForm.aspx", new Dictionary<string, string> { { "P_ID", "0" }, { "E_ID", "" + e_id },
