@@ -154,9 +154,9 @@ namespace OBTAVEL.Web
         #region Save, ReadUsers
         private void Save(bool add)
         {
-            string U_ID = q("u_id");
+            int U_ID = qi0("u_id");
             int key = qi0("key");
-            if (String.IsNullOrEmpty(U_ID) || key == 0) return;
+            if (U_ID <= 0 || !keys.Contains(key)) return;
 
             string value = "," + PsvConfig.Read(key) + ",";
 

@@ -59,6 +59,32 @@ namespace Tests.Web
             }
         }
 
+        // features.aspx saves a user's number for one of its own features alone: a setting that is no
+        // feature (4312, the auto refresh), or a user that is no number, leaves the settings as they were.
+        [Fact]
+        public void FeaturesSaveOnlyTheirOwnKeysAndUserNumbers()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                var config = WebSession.Values(db, "Config");
+                string read = "SELECT [Value] FROM [Config] WHERE [Key] = ";
+                object refresh = db.ExecSqlScalar(read + 4312), jobLogs = db.ExecSqlScalar(read + 3902);
+                try
+                {
+                    web.Post("features.aspx", new Dictionary<string, string> { { "cmdAdd", "Add" }, { "key", "4312" }, { "u_id", "2" } });
+                    web.Post("features.aspx", new Dictionary<string, string> { { "cmdAdd", "Add" }, { "key", "3902" }, { "u_id", "Operator" } });
+                    Assert.Equal(refresh, db.ExecSqlScalar(read + 4312));
+                    Assert.Equal(jobLogs, db.ExecSqlScalar(read + 3902));
+                }
+                finally
+                {
+                    WebSession.PutBack(db, "Config", config);
+                    web.Get("ClearCache.aspx");
+                }
+            }
+        }
+
         // Without logging in, PrinterEdit.aspx (key 3015: an administrator's, or a user's granted on
         // features.aspx) sends to the login page and leaves the printer's community as it was.
         [Fact]
