@@ -169,7 +169,7 @@ namespace OBTAVEL.Web
             else
             {
                 if (value.IndexOf("," + U_ID + ",") < 0) return;
-                value = value.Replace("," + U_ID, "");
+                value = value.Replace("," + U_ID + ",", ",");
                 value = value.Trim(',');
             }
 

@@ -85,6 +85,35 @@ namespace Tests.Web
             }
         }
 
+        // A user removed from a feature on features.aspx leaves the feature to the others, also to one
+        // whose number starts with the removed user's (users N and N0).
+        [Fact]
+        public void FeatureRemovedFromOneUserStaysWithTheOthers()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                var config = WebSession.Values(db, "Config");
+                int id = AddOperator(db), id0 = id * 10;
+                db.Insert("User", "U_ID", id0, "Type", 0, "Name", "Operator " + id0, "Username", "op" + id0).Exec();
+                try
+                {
+                    foreach (int u_id in new[] { id, id0 })
+                        web.Post("features.aspx", new Dictionary<string, string> { { "cmdAdd", "Add" }, { "key", "3902" }, { "u_id", "" + u_id } });
+                    web.Get("features.aspx?cmd=remove&key=3902&u_id=" + id);
+                    string users = "," + db.ExecSqlScalar("SELECT [Value] FROM [Config] WHERE [Key] = 3902") + ",";
+                    Assert.Contains("," + id0 + ",", users);
+                    Assert.DoesNotContain("," + id + ",", users);
+                }
+                finally
+                {
+                    WebSession.PutBack(db, "Config", config);
+                    web.Get("ClearCache.aspx");
+                    db.ExecSql("DELETE FROM [User] WHERE U_ID IN (" + id + ", " + id0 + ")");
+                }
+            }
+        }
+
         // Without logging in, PrinterEdit.aspx (key 3015: an administrator's, or a user's granted on
         // features.aspx) sends to the login page and leaves the printer's community as it was.
         [Fact]
