@@ -290,11 +290,11 @@ function Validate(){
 
 				output.Append(this.GetScheduleTableRow() + "<td>&nbsp;</td><td>");
 
-				output.Append(this.StringName(1604) + ": <INPUT TYPE=\"text\" NAME=\"dataolderdays\" VALUE=\"" + dataolderdays + "\" size=\"2\" maxlength=\"4\"> "
+				output.Append(this.StringName(1604) + ": <INPUT TYPE=\"text\" NAME=\"dataolderdays\" VALUE=\"" + HttpUtility.HtmlEncode(dataolderdays) + "\" size=\"2\" maxlength=\"4\"> "
 					+ this.StringName(1220).ToLower());
 
 				string strMinDays = this.q("minDaysForForecast", "7");
-				output.Append(" | Min. days for Forecast: <input name=minDaysForForecast size=1 value='" + strMinDays + "'>");
+				output.Append(" | Min. days for Forecast: <input name=minDaysForForecast size=1 value='" + HttpUtility.HtmlEncode(strMinDays) + "'>");
 
 				output.Append("</td></tr>");
 
@@ -302,8 +302,8 @@ function Validate(){
 				string s1 = null , s2 = null;
 				this.GetString(1597, ref s1, ref s2);
 				output.Append(this.GetScheduleTableRow() + "<td>&nbsp;</td><td>");
-				output.Append(s1 + ": <INPUT TYPE=\"text\" NAME=\"showredpercent\" VALUE=\"" + showredpercent + "\" size=\"3\" maxlength=\"3\"> %");
-				output.Append("&nbsp;&nbsp;" + s2 + "&nbsp;&nbsp;<INPUT TYPE=\"text\" NAME=\"showreddays\" VALUE=\"" + showreddays + "\" size=\"3\" maxlength=\"5\"> "
+				output.Append(s1 + ": <INPUT TYPE=\"text\" NAME=\"showredpercent\" VALUE=\"" + HttpUtility.HtmlEncode(showredpercent) + "\" size=\"3\" maxlength=\"3\"> %");
+				output.Append("&nbsp;&nbsp;" + s2 + "&nbsp;&nbsp;<INPUT TYPE=\"text\" NAME=\"showreddays\" VALUE=\"" + HttpUtility.HtmlEncode(showreddays) + "\" size=\"3\" maxlength=\"5\"> "
 					+ this.StringName(1220).ToLower());
 				output.Append("</td></tr>");
 

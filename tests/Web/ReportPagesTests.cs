@@ -2,13 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Xml;
 using PSVCore;
 using Xunit;
 
 namespace Tests.Web
 {
-    // The report pages that TonerForm and CounterListForm post to (Reports.aspx, CounterList.aspx),
+    // The report pages that TonerForm and CounterListForm post to (Reports.aspx, CounterList.aspx)
+    // and TonerForm's own form,
     // on the running web application, for a printer whose collected values the test writes as the
     // collector does (VarVal: the value now, VarLog: its history); the printer list is reloaded
     // through the report's Clear Cache.
@@ -109,6 +111,19 @@ namespace Tests.Web
                 {
                     RemovePrinter(db, p_id);
                 }
+            }
+        }
+
+        // TonerForm shows its number fields back as typed, a quote too.
+        [Fact]
+        public void TonerFormShowsItsNumbersAsTyped()
+        {
+            using (var web = new WebSession())
+            {
+                string page = web.Get("TonerForm.aspx?dataolderdays=9%22&showredpercent=9%22&showreddays=9%22&minDaysForForecast=7%27");
+                foreach (string field in new[] { "dataolderdays", "showredpercent", "showreddays" })
+                    Assert.Equal("9\"", WebUtility.HtmlDecode(Regex.Match(page, "NAME=\"" + field + "\" VALUE=\"([^\"]*)\"").Groups[1].Value));
+                Assert.Equal("7'", WebUtility.HtmlDecode(Regex.Match(page, "name=minDaysForForecast size=1 value='([^']*)'").Groups[1].Value));
             }
         }
     }
