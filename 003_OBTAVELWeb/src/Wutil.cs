@@ -17,7 +17,7 @@ namespace OBTAVEL.Web
             Hx.w("<select name='" + name + "' id='" + name + "'>");
             foreach (var p in d.ActiveGroupsAndPrintersSorted)
                 if (filter == null || filter(p))
-                    Hx.w("<option value=" + p.P_ID + (p.P_ID == Pid ? " selected" : "") + ">" + p.Title + "</option>");
+                    Hx.w("<option value=" + p.P_ID + (p.P_ID == Pid ? " selected" : "") + ">" + System.Web.HttpUtility.HtmlEncode(p.Title) + "</option>");
             Hx.w("</select>");
             return selectedPrinter;
         }
@@ -30,7 +30,7 @@ namespace OBTAVEL.Web
 
         public static void wInput(string name, string value, string attrs)
         {
-            Hx.w("<input name='" + name + "' value='" + value + "' " + attrs + ">");
+            Hx.w("<input name='" + name + "' value='" + System.Web.HttpUtility.HtmlEncode(value) + "' " + attrs + ">");
         }
 
         public static string wSelect(string name, Dictionary<string, string> options)
@@ -46,7 +46,7 @@ namespace OBTAVEL.Web
         public static string HtmlInput(string name, string attrs)
         {
             var value = Hx.q(name);
-            return "<input name='" + name + "' value='" + value + "' " + attrs + ">";
+            return "<input name='" + name + "' value='" + System.Web.HttpUtility.HtmlEncode(value) + "' " + attrs + ">";
         }
 
         public static string HtmlCheckbox(string name, bool bPostback, bool bDefault)

@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests.Web
 {
     // The report pages that TonerForm and CounterListForm post to (Reports.aspx, CounterList.aspx)
-    // and TonerForm's own form,
+    // and the report forms (TonerForm, the printing report's schedule),
     // on the running web application, for a printer whose collected values the test writes as the
     // collector does (VarVal: the value now, VarLog: its history); the printer list is reloaded
     // through the report's Clear Cache.
@@ -124,6 +124,28 @@ namespace Tests.Web
                 foreach (string field in new[] { "dataolderdays", "showredpercent", "showreddays" })
                     Assert.Equal("9\"", WebUtility.HtmlDecode(Regex.Match(page, "NAME=\"" + field + "\" VALUE=\"([^\"]*)\"").Groups[1].Value));
                 Assert.Equal("7'", WebUtility.HtmlDecode(Regex.Match(page, "name=minDaysForForecast size=1 value='([^']*)'").Groups[1].Value));
+            }
+        }
+
+        // The printing report's schedule offers a group by its name and location as text.
+        [Fact]
+        public void PrintingReportScheduleShowsGroupNameAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = AddPrinter(db);
+                db.Update("Printer", "Type", 1, "Name", "a\"<b>x", "Location", "O'Neil").Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                db.Insert("PrinterGroup", "ParentP_ID", 0, "P_ID", p_id).Exec();
+                try
+                {
+                    web.Get("Reports.aspx?action=ClearCache");
+                    Assert.Contains(">Group: " + WebUtility.HtmlEncode("a\"<b>x, O'Neil") + "</option>", web.Get("Schedule.aspx?type=4390&mode=add"));
+                }
+                finally
+                {
+                    RemovePrinter(db, p_id);
+                }
             }
         }
     }
