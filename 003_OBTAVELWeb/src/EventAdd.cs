@@ -143,9 +143,9 @@ namespace OBTAVEL.Web
 				ShowPageHeader2((int)DDK.LicenseSite_aspx_Event, (int)DDK.LicenseSite_aspx_AddNew);
 				w("<form name='frmEvent' method='POST' action='EventAdd.aspx' "
 				+ "onSubmit='return validate(this)'>");
-				w("<input type='hidden' value='" + eName + "' name='EName' >");
+				w("<input type='hidden' value='" + HttpUtility.HtmlEncode(eName) + "' name='EName' >");
 				w("<table border='0' cellspacing='1' bgcolor='white'>");
-				w("<tr><td>" + StringName(DDK.LicenseSite_aspx_Name) + ":</td><td><input name='name' value=\"" + sDevice + "\" maxlength=50></td></tr>");
+				w("<tr><td>" + StringName(DDK.LicenseSite_aspx_Name) + ":</td><td><input name='name' value=\"" + HttpUtility.HtmlEncode(sDevice) + "\" maxlength=50></td></tr>");
 				w("<tr><td>" + StringName(DDK.LogonHard_aspx_Severity) + ":</td><td><Select name='severity'>");
 				w("<option value='0'></option>");
 				GetKey(Convert.ToInt32(DDK.LogonHard_aspx_Severity), ref sDesc, ref iValueRow, ref iValueCol, ref iValueLen, ref sLanguage, ref sFam, ref sSeverities);
@@ -165,7 +165,7 @@ namespace OBTAVEL.Web
 					}
 				}
 				w("</select></td></tr>");
-				w("<tr><td><a target=_blank title='View available status messages' href=EventAdd.aspx?mode=ViewMessages>" + StringName(DDK.TPM) + "</a>:</td><td><input name=status value=\"" + sVersion + "\" size=100> (" + StringName(DDK.Common_xml) + ")</td></tr>");
+				w("<tr><td><a target=_blank title='View available status messages' href=EventAdd.aspx?mode=ViewMessages>" + StringName(DDK.TPM) + "</a>:</td><td><input name=status value=\"" + HttpUtility.HtmlEncode(sVersion) + "\" size=100> (" + StringName(DDK.Common_xml) + ")</td></tr>");
 				if (iE_ID != "")
 				{
 					GetString((int)DDK.LicenseSite_aspx_Delete_this_device, ref sID, ref sDesc);

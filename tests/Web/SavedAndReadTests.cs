@@ -350,5 +350,31 @@ namespace Tests.Web
                 Restore(client, db => db.DotSql.Delete.Tbl("Schedule").Where.Fld("Description").EQ.Val(desc).Exec());
             }
         }
+
+        // An event's name and status messages with quotes show back on its edit form, and the form
+        // saved again as shown keeps them.
+        [Fact]
+        public void EventNameShowsBackAndSavesAgain()
+        {
+            string name = "O'Brien " + Stamp, status = "Door \"front\" open";
+            int id;
+            using (var db = WebSession.Db())
+                id = db.GetNextID("Event", "E_ID");   // the id that the page's add gives
+            using (var client = LoggedIn())
+            try
+            {
+                Post(client, "EventAdd.aspx", "name", name, "severity", "0", "status", status, "add", "Add");
+                string form = Get(client, "EventAdd.aspx?E_ID=" + id);
+                string Shown(string pattern) => WebUtility.HtmlDecode(Regex.Match(form, pattern).Groups[1].Value);
+                Post(client, "EventAdd.aspx", "E_ID", id.ToString(), "EName", Shown("value='([^']*)' name='EName'"), "name", Shown("name='name' value=\"([^\"]*)\""),
+                    "severity", "3", "status", Shown("name=status value=\"([^\"]*)\""), "save", "Save");
+                using (var db = WebSession.Db())
+                    Assert.Equal(name + "|" + status + "|3", db.ExecSqlScalar("SELECT CONCAT([Name], '|', [Status], '|', [Severity]) FROM [Event] WHERE [E_ID] = " + id));
+            }
+            finally
+            {
+                Restore(client, db => db.DotSql.Delete.Tbl("Event").Where.Fld("Name").EQ.Val(name).Exec());
+            }
+        }
     }
 }
