@@ -95,18 +95,18 @@ namespace OBTAVEL.Web
 			//name
 			GetString(423, ref sDisplayType, ref sHelpString);//423 - ;Name 
 			w("<tr valign='top'><td>" + sDisplayType + ": ");
-			w("</td><td class='textPlain'><input type='text' name='name' value='" + name + "'>");
+			w("</td><td class='textPlain'><input type='text' name='name' value='" + HttpUtility.HtmlEncode(name) + "'>");
 			w("");
 	
 			//model
 			GetString(126, ref sDisplayType, ref sHelpString);//Key 126 - ;Model 
 			w("<tr valign='top'><td>" + sDisplayType + ": ");
-			w("</td><td class='textPlain'><input type='text' name='model' value='" + model + "'>");
+			w("</td><td class='textPlain'><input type='text' name='model' value='" + HttpUtility.HtmlEncode(model) + "'>");
 			w("");
 			//sku
 			GetString(1394, ref sDisplayType, ref sHelpString);//Key 1394 - ;SKU 
 			w("<tr valign='top'><td>" + sDisplayType + ": ");
-			w("</td><td class='textPlain'><input type='text' name='sku' value='" + sku + "'>");
+			w("</td><td class='textPlain'><input type='text' name='sku' value='" + HttpUtility.HtmlEncode(sku) + "'>");
 			w("");
 	
 			//type

@@ -376,5 +376,31 @@ namespace Tests.Web
                 Restore(client, db => db.DotSql.Delete.Tbl("Event").Where.Fld("Name").EQ.Val(name).Exec());
             }
         }
+
+        // A supply's name, model and SKU show back on its edit form as saved, and the form saved
+        // again as shown keeps them.
+        [Fact]
+        public void SupplyNameShowsBackAndSavesAgain()
+        {
+            int s_id;
+            using (var db = WebSession.Db())
+            {
+                s_id = db.GetNextID("Supplies", "s_id");
+                db.Insert("Supplies", "s_id", s_id, "name", "Drum O'Neil <b>" + Stamp, "model", "M'1", "sku", "S'9", "instock", 1, "price", 1).Exec();
+            }
+            using (var client = LoggedIn())
+            try
+            {
+                string form = Get(client, "SuppliesForm.aspx?S_ID=" + s_id);
+                string Shown(string field) => Uri.EscapeDataString(WebUtility.HtmlDecode(Regex.Match(form, "name='" + field + "' value='([^']*)'").Groups[1].Value));
+                Get(client, "SuppliesForm.aspx?name=" + Shown("name") + "&model=" + Shown("model") + "&sku=" + Shown("sku") + "&type=0&instock=1&price=1&S_ID=" + s_id + "&save=Save");
+                using (var db = WebSession.Db())
+                    Assert.Equal("Drum O'Neil <b>" + Stamp + "|M'1|S'9", db.ExecSqlScalar("SELECT CONCAT([name], '|', [model], '|', [sku]) FROM [Supplies] WHERE [s_id] = " + s_id));
+            }
+            finally
+            {
+                Restore(client, db => db.ExecSql("DELETE FROM [Supplies] WHERE [s_id] = " + s_id));
+            }
+        }
     }
 }
