@@ -170,9 +170,9 @@ namespace OBTAVEL.Web
                         }
                         j++;
                         w("<tr bgcolor='white'><td width='6%' rowspan='" + (bShowDT == true ? "3" : "2") + "'><a href='" + modulename + "?Key=" + sTxt + "&mode=form'>" + sTxt + "</a></td>");
-                        w("<td width='47%'>" + sEngName + "</td><td width='47%'>" + refName + "&nbsp;</td></tr>");
+                        w("<td width='47%'>" + sEngName + "</td><td width='47%'>" + Server.HtmlEncode(refName) + "&nbsp;</td></tr>");
                         w("<tr bgcolor='#e0e0e0' valign='top'>");
-                        w("<td>" + sEngDesc + "&nbsp;</td><td>" + refDesc + "&nbsp;</td></tr>");
+                        w("<td>" + sEngDesc + "&nbsp;</td><td>" + Server.HtmlEncode(refDesc) + "&nbsp;</td></tr>");
                         if (bShowDT == true)
                         {
                             w("<td><font size='-1'>" + DatetimeThisTranslation + "</font>&nbsp;</td><td><font size='-1'>" + DatetimeNeedTranslation + "</font>&nbsp;</td></tr>");

@@ -402,5 +402,33 @@ namespace Tests.Web
                 Restore(client, db => db.ExecSql("DELETE FROM [Supplies] WHERE [s_id] = " + s_id));
             }
         }
+
+        // Translate's list shows a locale's saved name and description as typed.
+        [Fact]
+        public void TranslateListShowsTheTranslationAsTyped()
+        {
+            using (var client = LoggedIn())
+            {
+                string strings = OBTAVEL.Common.PsvConfig.DataDirectory + @"\Strings12.xml";
+                bool had = System.IO.File.Exists(strings);
+                string form = Get(client, "translate.aspx?Key=9010&Lang1=11&Lang2=12&mode=form");
+                string[] before = new[] { "Name", "Desc" }.Select(f =>
+                    WebUtility.HtmlDecode(Regex.Match(form, "<textarea name='" + f + "'[^>]*>([^<]*)").Groups[1].Value.Trim())).ToArray();
+                try
+                {
+                    Post(client, "translate.aspx", "Key", "9010", "Lang1", "11", "Lang2", "12", "mode", "save",
+                        "Name", "Kennwort & " + Stamp, "Desc", "R&D's", "save", "Save");
+                    string list = Get(client, "translate.aspx?Lang2=12&mode=all");
+                    Assert.Contains("<td width='47%'>Kennwort &amp; " + Stamp + "&nbsp;</td>", list);
+                    Assert.Contains("<td>R&amp;D&#39;s&nbsp;</td>", list);
+                }
+                finally
+                {
+                    Post(client, "translate.aspx", "Key", "9010", "Lang1", "11", "Lang2", "12", "mode", "save",
+                        "Name", before[0], "Desc", before[1], "save", "Save");
+                    if (!had) System.IO.File.Delete(strings);
+                }
+            }
+        }
     }
 }
