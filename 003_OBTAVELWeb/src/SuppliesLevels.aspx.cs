@@ -1304,6 +1304,7 @@ namespace OBTAVEL.Web
             {
                 string fileName = q("filepath");
                 wf(fileName + "<hr>");
+                fileName = Path.Combine(PsvConfig.DataDirectory, Path.GetFileName(fileName));
                 var bytes = File.ReadAllBytes(fileName);
                 string content = ZipUtil.GzDecompress(bytes);
                 File.WriteAllText(fileName.Replace(".data", ".txt"), content);

@@ -1,19 +1,21 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Xml;
+using OBTAVEL.Common;
 using PSVCore;
 using Xunit;
 
 namespace Tests.Web
 {
-    // The report pages that TonerForm and CounterListForm post to (Reports.aspx, CounterList.aspx)
-    // and the report forms (TonerForm, the printing report's schedule),
-    // on the running web application, for a printer whose collected values the test writes as the
-    // collector does (VarVal: the value now, VarLog: its history); the printer list is reloaded
-    // through the report's Clear Cache.
+    // The report pages that TonerForm and CounterListForm post to (Reports.aspx, CounterList.aspx),
+    // the report forms (TonerForm, the printing report's schedule), and Supplies Levels and Supplies
+    // Logs (SuppliesLevels.aspx, SuppliesLogs.aspx), on the running web application, for a printer
+    // whose collected values the test writes as the collector does (VarVal: the value now, VarLog:
+    // its history); the printer list is reloaded through the report's Clear Cache.
     public class ReportPagesTests
     {
         internal static int AddPrinter(ObtavelDatabase db, params object[] keyTimeValues)
@@ -145,6 +147,32 @@ namespace Tests.Web
                 finally
                 {
                     RemovePrinter(db, p_id);
+                }
+            }
+        }
+
+        // Supplies Levels' test data (action=testdata) shows a .data file of the data directory,
+        // also when named by its full path; the file's path elsewhere reads the data directory's.
+        [Fact]
+        public void TestDataReadsTheDataDirectoryOnly()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string inData = Path.Combine(PsvConfig.DataDirectory, "PSV_" + tag + ".data"), outside = Path.Combine(Path.GetTempPath(), "PSV_out" + tag + ".data");
+            File.WriteAllBytes(inData, ZipUtil.GzCompress("in data " + tag));
+            File.WriteAllBytes(outside, ZipUtil.GzCompress("outside " + tag));
+            using (var web = new WebSession())
+            try
+            {
+                Assert.Contains("<pre>in data " + tag + "</pre>", web.Get("SuppliesLevels.aspx?action=testdata&filepath=" + WebUtility.UrlEncode(inData)));
+                Assert.DoesNotContain("outside " + tag, web.Get("SuppliesLevels.aspx?action=testdata&filepath=" + WebUtility.UrlEncode(outside)));
+                Assert.False(File.Exists(outside.Replace(".data", ".txt")));
+            }
+            finally
+            {
+                foreach (string file in new[] { inData, outside })
+                {
+                    File.Delete(file);
+                    File.Delete(file.Replace(".data", ".txt"));
                 }
             }
         }
