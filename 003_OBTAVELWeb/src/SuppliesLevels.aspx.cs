@@ -1510,6 +1510,7 @@ namespace OBTAVEL.Web
             TryCatch(delegate ()
             {
                 string filename = hf.deviceSearch.Substring(fileUrl.Length);
+                filename = Path.Combine(PsvConfig.DataDirectory, Path.GetFileName(filename));
                 if (File.Exists(filename))
                 {
                     List<List<string>> lData = ParseCSV.ParseFile(filename);

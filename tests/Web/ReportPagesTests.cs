@@ -176,5 +176,30 @@ namespace Tests.Web
                 }
             }
         }
+
+        // Supplies Levels' device search "file:" names a CSV of addresses in the data directory: a
+        // CSV elsewhere is not read, so its contact person does not become the printer's name.
+        [Fact]
+        public void DeviceSearchFileIsTakenFromTheDataDirectory()
+        {
+            string csv = Path.Combine(Path.GetTempPath(), "devices" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".csv");
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = AddPrinter(db);
+                File.WriteAllText(csv, "Address,Location,Contact Person\r\nreport-test-" + p_id + ",Elsewhere,Other Name\r\n");
+                try
+                {
+                    web.Get("Reports.aspx?action=ClearCache");
+                    web.Get("SuppliesLevels.aspx?btnShow=Show+Low+Values&format=web&groupP_ID=0&lowToner=30&deviceSearch=" + WebUtility.UrlEncode("file:" + csv));
+                    Assert.DoesNotContain("Other Name", web.Get("PrinterReports.aspx?P_ID=" + p_id));
+                }
+                finally
+                {
+                    RemovePrinter(db, p_id);
+                    File.Delete(csv);
+                }
+            }
+        }
     }
 }
