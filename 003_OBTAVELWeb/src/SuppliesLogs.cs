@@ -87,7 +87,7 @@ using Infragistics.WebUI.UltraWebChart;
             }
             void GetCsv(string filename)
             {
-                var filePath = FolderPath + @"\" + filename;
+                var filePath = FolderPath + @"\" + Path.GetFileName(filename);
                 if (!File.Exists(filePath))
                 {
                     w("File not found");
@@ -115,7 +115,7 @@ using Infragistics.WebUI.UltraWebChart;
             int totalCount;
             void wCsvFile(string filename)
             {
-                var filePath = FolderPath + @"\" + filename;
+                var filePath = FolderPath + @"\" + Path.GetFileName(filename);
                 if (!File.Exists(filePath))
                 {
                     wError("File not found: " + _fileName);

@@ -201,5 +201,30 @@ namespace Tests.Web
                 }
             }
         }
+
+        // Supplies Logs sends and shows a report file of its folder; a name that leads out of the
+        // folder is no file of it.
+        [Fact]
+        public void SuppliesLogsSendsFilesOfItsFolderOnly()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8), name = "LowSupplies_" + tag + ".csv";
+            string inFolder = Path.Combine(OBTAVEL.Web.SuppliesLogs.FolderPath, name), outside = Path.Combine(PsvConfig.TargetDirectory, "reports", name);
+            Directory.CreateDirectory(OBTAVEL.Web.SuppliesLogs.FolderPath);
+            File.WriteAllText(inFolder, "Address,Level\r\n127.0.1.11,in " + tag + "\r\n");
+            File.WriteAllText(outside, "Address,Level\r\n127.0.1.11,out " + tag + "\r\n");
+            using (var web = new WebSession())
+            try
+            {
+                Assert.Contains("in " + tag, web.Get("SuppliesLogs.aspx?action=getCsv&fileName=" + name));
+                Assert.Contains("<td>in " + tag + "</td>", web.Get("SuppliesLogs.aspx?cmdShowCsv=Show&fileName=" + name));
+                Assert.DoesNotContain("out " + tag, web.Get("SuppliesLogs.aspx?action=getCsv&fileName=../" + name));
+                Assert.DoesNotContain("out " + tag, web.Get("SuppliesLogs.aspx?cmdShowCsv=Show&fileName=../" + name));
+            }
+            finally
+            {
+                File.Delete(inFolder);
+                File.Delete(outside);
+            }
+        }
     }
 }
