@@ -1837,7 +1837,7 @@ namespace OBTAVEL.Web
             hf.detectedLowFrom = dt;
             string csv = MakeCSVReport(EnumSupplies(false));
             Response.ContentType = "text/csv";
-            string description = sd.description.Replace("*", "").Replace(" ", "_");
+            string description = sd.description.Replace("*", "").Replace(" ", "_").Replace("/", "_").Replace("\\", "_");
             string filename = PsvConfig.Customer + "_" + description +
                     "Supplies_" + dt.ToString("yyyy-MM-dd") + "-to-" + DateTime.Now.ToString("yyyy-MM-dd") + ".csv";
             Response.AddHeader("Content-Disposition", "attachment; filename=" + filename);

@@ -226,5 +226,30 @@ namespace Tests.Web
                 File.Delete(outside);
             }
         }
+
+        // Supplies Levels' template run (template=SC_ID) keeps its CSV in the Supplies Logs folder
+        // also when the schedule's description has a slash, and sends the CSV alone.
+        [Fact]
+        public void TemplateRunKeepsItsLogWhenTheDescriptionHasASlash()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int sc_id = db.GetNextID("Schedule", "SC_ID");
+                db.Insert("Schedule", "SC_ID", sc_id, "Type", 4731, "DateTime", DateTime.Now.AddYears(1), "QueryString", "format=csv&groupP_ID=0", "Description", "Toner/Drum " + tag).Exec();
+                try
+                {
+                    Assert.DoesNotContain("<font color=red>", web.Get("SuppliesLevels.aspx?template=" + sc_id + "&dtFrom=" + DateTime.Today.ToString("yyyy-MM-dd")));
+                    Assert.Single(Directory.GetFiles(OBTAVEL.Web.SuppliesLogs.FolderPath, "*Toner_Drum_" + tag + "*"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [Schedule] WHERE SC_ID = " + sc_id);
+                    foreach (string file in Directory.GetFiles(OBTAVEL.Web.SuppliesLogs.FolderPath, "*" + tag + "*"))
+                        File.Delete(file);
+                }
+            }
+        }
     }
 }
