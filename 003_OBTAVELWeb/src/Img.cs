@@ -61,13 +61,15 @@ namespace OBTAVEL.Web
             System.Web.HttpRequest r = System.Web.HttpContext.Current.Request;
             string widthStr = r["width"];
             string heightStr = r["height"];
+            // a size that is no number, or outside 1..2000 (the widest the pages offer: the
+            // dashboard's Full Screen map), takes the default
             int w;
-            if (string.IsNullOrEmpty(widthStr) || !int.TryParse(widthStr, out w))
+            if (string.IsNullOrEmpty(widthStr) || !int.TryParse(widthStr, out w) || w < 1 || w > 2000)
             {
                 w = 600;
             }
             int h;
-            if (string.IsNullOrEmpty(heightStr) || !int.TryParse(heightStr, out h))
+            if (string.IsNullOrEmpty(heightStr) || !int.TryParse(heightStr, out h) || h < 1 || h > 2000)
             {
                 h = 400;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -291,6 +292,22 @@ namespace Tests.Web
                 finally
                 {
                     db.ExecSql("DELETE FROM [ActionLog] WHERE [Type] = 3034 AND [ID] > " + last);
+                }
+            }
+        }
+
+        // Status's pie chart (Img.aspx?draw=pieChart): a width of 0, or a height past 2000, is
+        // drawn at the default size (600 x 400).
+        [Fact]
+        public void PieChartOfNoOrHugeSizeTakesTheDefault()
+        {
+            using (var client = new System.Net.Http.HttpClient { BaseAddress = WebSession.Site })
+            {
+                foreach (var size in new[] { Tuple.Create("width=0&height=200", 600, 200), Tuple.Create("width=400&height=100000", 400, 400) })
+                {
+                    byte[] png = client.GetByteArrayAsync("Img.aspx?draw=pieChart&data=3,1&colors=green,red&" + size.Item1).Result;
+                    Assert.Equal("PNG", Encoding.ASCII.GetString(png, 1, 3));
+                    Assert.Equal(new[] { size.Item2, size.Item3 }, new[] { 16, 20 }.Select(i => png[i] << 24 | png[i + 1] << 16 | png[i + 2] << 8 | png[i + 3]));   // the header's width and height
                 }
             }
         }
