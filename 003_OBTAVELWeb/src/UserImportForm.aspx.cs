@@ -103,7 +103,7 @@ namespace OBTAVEL.Web
 			}
 			w("</Form>");
 			w("<P><TABLE>");
-			w("<TR><TD>" + StringName(2011) + "</TD><TD>: " + iError + "</TD></TR>");   //Number of rows with problems
+			w("<TR><TD>" + StringName(2011) + "</TD><TD>: " + (iError - iImported) + "</TD></TR>");   //Number of rows with problems
 			w("<TR><TD>" + StringName(2012) + "</TD><TD>: " + iImported + "</TD></TR>");  // Number of rows imported
 			w("</TABLE></P>");
 			if (strError != "")

@@ -92,5 +92,25 @@ namespace Tests.Web
                 db.ExecSql("DELETE FROM [DirUser] WHERE [UserName] = '" + name + "'");
             }
         }
+
+        // UserImportForm: a text file of two good rows imports both, and no row with problems.
+        [Fact]
+        public void ImportOfGoodRowsShowsNoRowWithProblems()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            byte[] rows = System.Text.Encoding.ASCII.GetBytes("ia" + tag + ",Import A,pw1,123,a@example.test\r\nib" + tag + ",Import B,pw2,456,b@example.test\r\n");
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            try
+            {
+                string page = web.PostBack("UserImportForm.aspx", web.Get("UserImportForm.aspx"), new Dictionary<string, string> { { "Upload", "Import" } }, Tuple.Create("MyFile", "users" + tag + ".txt", rows));
+                var counts = Regex.Matches(page, "<TR><TD>[^<]*</TD><TD>: (-?\\d+)</TD></TR>");
+                Assert.Equal(new[] { "0", "2" }, new[] { counts[0].Groups[1].Value, counts[1].Groups[1].Value });   // rows with problems, rows imported
+            }
+            finally
+            {
+                db.ExecSql("DELETE FROM [User] WHERE Username IN ('ia" + tag + "', 'ib" + tag + "')");
+            }
+        }
     }
 }
