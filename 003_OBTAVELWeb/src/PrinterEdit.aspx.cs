@@ -97,12 +97,12 @@ namespace OBTAVEL.Web
 			w("<tr class='opscolor'><td>" + StringName(DDK.Address) + "</td><td>");
 			if (p.Protocol != PSVPrinter.Protocols.PJL) {
 				if (isBRAVERIAVirtualPrinter) {
-					w("<input name='_address_' value='" + p.Address + "'>");
+					w("<input name='_address_' value='" + HttpUtility.HtmlAttributeEncode(p.Address) + "'>");
 				} else {
-					w("<a target='_blank' href='http://" + p.Address + "'>" + p.Address + "</a>");    // hyperlink
+					w("<a target='_blank' href='http://" + HttpUtility.HtmlAttributeEncode(p.Address) + "'>" + HttpUtility.HtmlEncode(p.Address) + "</a>");    // hyperlink
 				}
 			} else {
-				w(p.Address);
+				w(HttpUtility.HtmlEncode(p.Address));
 			}
 			w("</td></tr>");
 
@@ -112,12 +112,12 @@ namespace OBTAVEL.Web
 			}
 
 			w("<tr class='opscolor'><td>" + StringName(DDK.Model) + "</td><td>" +
-				(isBRAVERIAVirtualPrinter ? "<input name='_model_' value='" + p.Model + "'>" : p.Model)
+				(isBRAVERIAVirtualPrinter ? "<input name='_model_' value='" + HttpUtility.HtmlAttributeEncode(p.Model) + "'>" : HttpUtility.HtmlEncode(p.Model))
 				 + "</td></tr>");
 			w("<tr class='opscolor'><td>"
 				+ SN(DDK.Name)
 				+ "</td><td>"
-				+ (isBRAVERIAVirtualPrinter ? "<input name='_name_' value='" + p.Name + "'>" : p.Name)
+				+ (isBRAVERIAVirtualPrinter ? "<input name='_name_' value='" + HttpUtility.HtmlAttributeEncode(p.Name) + "'>" : HttpUtility.HtmlEncode(p.Name))
 				+ "</td></tr>");
 			wNameValue(SN(DDK.Location), p.Location);
 			wNameValue(SN(DDK.Contact), p.Contact);
@@ -339,7 +339,7 @@ namespace OBTAVEL.Web
 							.Fld("Model").EQ.Val(_model_).CM
 							.Fld("Name").EQ.Val(_name_)
 						.Where.Fld("P_ID").EQ.Val(p.P_ID).Exec();
-					this.w("Set 'Virtual' Address=" + _address_ + " Model=" + _model_ + " Name=" + _name_ + " updated=" + affected + "<p>");
+					this.w("Set 'Virtual' Address=" + HttpUtility.HtmlEncode(_address_) + " Model=" + HttpUtility.HtmlEncode(_model_) + " Name=" + HttpUtility.HtmlEncode(_name_) + " updated=" + affected + "<p>");
 					if (affected == 1) {
 						p.Address = _address_;
 						p.Model = _model_;
@@ -451,10 +451,10 @@ namespace OBTAVEL.Web
 		{
 			var vt = new PSVCore.HtmlW().table()
 				.trNameValue("ID", p.P_ID)
-				.trNameValue("Address", p.Address)
-				.trNameValue("Model", p.Model)
+				.trNameValue("Address", HttpUtility.HtmlEncode(p.Address))
+				.trNameValue("Model", HttpUtility.HtmlEncode(p.Model))
 				.trNameValue("Serial Number", p.SerialNumber)
-				.trNameValue("Name", p.Name)
+				.trNameValue("Name", HttpUtility.HtmlEncode(p.Name))
 				.trNameValue("Location", p.Location)._table();
 			this.w(vt.ToString() + "<p>");
 		}

@@ -272,6 +272,24 @@ namespace Tests.Web
             }
         }
 
+        // PrinterEdit shows the printer's name (from the device or a save) as text.
+        [Fact]
+        public void PrinterEditShowsTheNameAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", "Name", "a\"<b>x").Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    Assert.Contains("<td>" + WebUtility.HtmlEncode("a\"<b>x") + "</td>", web.Get("PrinterEdit.aspx?P_ID=" + p_id));
+                }
+                finally { ReportPagesTests.RemovePrinter(db, p_id); }
+            }
+        }
+
         // DataCollect's "Collect Data Now" goes to DataAlerts with the command that runs a data
         // collection, which logs its run.
         [Fact]
