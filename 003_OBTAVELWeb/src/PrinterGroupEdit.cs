@@ -577,8 +577,8 @@ namespace OBTAVEL.Web
         {
             wFormTable(aspx);
             w("<input type=hidden name='P_ID' id='P_ID' value='" + iP_ID + "'>");
-            w("<input type=hidden name='Mode' value='" + sMode + "'>");
-            w("<input type=hidden name='linkfrom' value='" + sLinkFrom + "'>");
+            w("<input type=hidden name='Mode' value='" + Server.HtmlEncode(sMode) + "'>");
+            w("<input type=hidden name='linkfrom' value='" + Server.HtmlEncode(sLinkFrom) + "'>");
             wFormInput2("Name", "Name", sName);
             wFormPrinterGroupSelectBox();
             wFormInput2("Location", "Location", sLocation);
@@ -741,7 +741,7 @@ namespace OBTAVEL.Web
                 if (!PsvConfig.ReadOnlyMode || PsvConfig.isBRAVERIA_MPS)
                 {
                     w("<input type=hidden name=p_id value=" + iP_ID + ">");
-                    w("<input type=hidden name=ShowAll value=" + q("ShowAll") + ">");
+                    w("<input type=hidden name=ShowAll value='" + Server.HtmlEncode(q("ShowAll")) + "'>");
                     w("<p>Selected: ");
                     w(" <input type=submit name=cmdSetInactive value='Set Inactive' title='Inactive monotiring print devices are not visible and data are not collected. They become Active when discovered again.'>");
                     if (bShowAll && counts.Get(2) > 0)

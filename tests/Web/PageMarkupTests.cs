@@ -290,6 +290,18 @@ namespace Tests.Web
             }
         }
 
+        // PrinterGroupEdit's form posts back the page it was opened from (linkfrom, where its
+        // delete returns) as given.
+        [Fact]
+        public void GroupFormKeepsItsLinkFrom()
+        {
+            using (var web = new WebSession())
+            {
+                string form = web.Get("PrinterGroupEdit.aspx?mode=addgroup&ParentP_ID=0&linkfrom=" + Uri.EscapeDataString("disc'overy"));
+                Assert.Equal("disc'overy", WebUtility.HtmlDecode(Regex.Match(form, "name='linkfrom' value='([^']*)'>").Groups[1].Value));
+            }
+        }
+
         // DataCollect's "Collect Data Now" goes to DataAlerts with the command that runs a data
         // collection, which logs its run.
         [Fact]
