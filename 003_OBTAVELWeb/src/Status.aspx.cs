@@ -128,8 +128,8 @@ namespace OBTAVEL.Web
                 wtd(printer.Model);
                 wtd(printer.Name);
                 wtd(printer.Location);
-                wtd((printer.GetVarValValue(SNMP.dpVendorStatusMsg) ?? "").Replace(",", ", "));
-                wtd(printer.GetVarValValue(SNMP.dpSystemName));
+                wtd(System.Web.HttpUtility.HtmlEncode((printer.GetVarValValue(SNMP.dpVendorStatusMsg) ?? "").Replace(",", ", ")));
+                wtd(System.Web.HttpUtility.HtmlEncode(printer.GetVarValValue(SNMP.dpSystemName)));
                 wtd(printer.dtStatusUpdated.ToString().Replace(todayStr, "")); // remove todays date
                 wtr_();
                 i++;
@@ -187,7 +187,7 @@ td {font-family:arial,sans-serif; font-size:13px;}
             foreach (KeyValuePair<string, SortedDictionary<string, PSVPrinter>> kvp in dStatus2Printers)
             {
                 string msg = kvp.Key;
-                w("<option value='" + kvp.Key + "'" + ((msg == stsMsg) ? " selected" : null) + ">" + (msg.Length > msgSize ? msg.Left(msgSize - 1) + "~" : msg) + " (" + kvp.Value.Count + ")</option>");
+                w("<option value='" + System.Web.HttpUtility.HtmlEncode(kvp.Key) + "'" + ((msg == stsMsg) ? " selected" : null) + ">" + System.Web.HttpUtility.HtmlEncode(msg.Length > msgSize ? msg.Left(msgSize - 1) + "~" : msg) + " (" + kvp.Value.Count + ")</option>");
             }
             w("</select>");
             w("<br>");
@@ -243,7 +243,7 @@ td {font-family:arial,sans-serif; font-size:13px;}
                 {
                     return;
                 }
-                w("<li>" + pdbx.ReadDt("DateTime") + " : " + pdbx.ReadStrN("Value"));
+                w("<li>" + pdbx.ReadDt("DateTime") + " : " + System.Web.HttpUtility.HtmlEncode(pdbx.ReadStrN("Value")));
             }
         }
 
@@ -387,7 +387,7 @@ td {font-family:arial,sans-serif; font-size:13px;}
                     }
                     string s = "<a target=_blank href=http://" + p.Address + ">" + p.Address + "</a> : " + p.Model
                         + " : " + (("TRUE".EqInv(date)) ? FontColor("ONLINE", "green") : ("FALSE".EqInv(date)) ? FontColor("OFFLINE", "orange") : date)
-                        + " : " + msg;
+                        + " : " + System.Web.HttpUtility.HtmlEncode(msg);
 
                     //Update progress bar with message
                     string curMsg = DateTimeUtil.ElapesedTime(dtStart);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Text.RegularExpressions;
 using Tests.Common;
 using Xunit;
 
@@ -55,6 +57,32 @@ namespace Tests.Web
                     db.ExecSql("DELETE FROM [EventGroup] WHERE [ParentE_ID] IN (SELECT [E_ID] FROM [Event] WHERE [Name] IN (" + events + "))");
                     db.ExecSql("DELETE FROM [Event] WHERE [Name] IN (" + events + ")");
                     ReportPagesTests.RemovePrinter(db, p_id);
+                }
+            }
+        }
+
+        // Status offers a collected status message with an apostrophe as it is, and choosing it
+        // lists its printer.
+        [Fact]
+        public void StatusMessageWithApostropheListsItsPrinter()
+        {
+            string message = "Load 'A4' " + (DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 100000000);
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = ReportPagesTests.AddPrinter(db, 1322, DateTime.Now, message);
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    string offered = WebUtility.HtmlDecode(Regex.Match(web.Get("Status.aspx?actionReload=Reload"), "<option value='([^']*)'>Load").Groups[1].Value);
+                    Assert.Equal(message, offered);
+                    Assert.Contains("p_id=" + p_id + "'", web.Get("Status.aspx?stsMsg=" + Uri.EscapeDataString(offered)));
+                }
+                finally
+                {
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    web.Get("Status.aspx?actionReload=Reload");
                 }
             }
         }
