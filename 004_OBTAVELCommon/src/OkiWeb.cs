@@ -47,7 +47,7 @@ namespace OBTAVEL.Common
             HttpWebRequest request = (HttpWebRequest) WebRequest.Create(uri);
             
             if (useHTTPS)
-            	AcceptSelfSignedCertificates();
+            	AcceptSelfSignedCertificates(request);
             
             if (adminPassword != null)
             {
@@ -102,7 +102,7 @@ namespace OBTAVEL.Common
             HttpWebRequest request = (HttpWebRequest) WebRequest.Create(uri);
 
             if (useHTTPS)
-            	AcceptSelfSignedCertificates();
+            	AcceptSelfSignedCertificates(request);
 
             if (adminPassword != null)
             {
@@ -142,16 +142,16 @@ namespace OBTAVEL.Common
             return relativePath;
         }
         
-        private static void AcceptSelfSignedCertificates()
+        private static void AcceptSelfSignedCertificates(HttpWebRequest request)
         {
-            ServicePointManager.ServerCertificateValidationCallback += 
+            request.ServerCertificateValidationCallback += 
                 delegate(
                     Object sender1, 
                     X509Certificate certificate, 
                     X509Chain chain, 
                     SslPolicyErrors sslPolicyErrors) 
             		{
-            			return true; // **** Always accept
+            			return true; // **** Always accept the printer's certificate, for this request alone
             		};
         }
         
@@ -188,7 +188,7 @@ namespace OBTAVEL.Common
         	HttpWebRequest request = (HttpWebRequest) WebRequest.Create(uri);
 
 			if (useHTTPS)
-            	AcceptSelfSignedCertificates();
+            	AcceptSelfSignedCertificates(request);
 			
 			request.AllowAutoRedirect = false;
 			
