@@ -33,7 +33,11 @@ namespace OBTAVEL.Web
                 string sMode = q("mode");
                 if (sMode == "export")
                 {
-                    ExportDataTest();
+                    // The page has no login of its own: the data goes to a logged-in administrator alone.
+                    if (PsvConfig.UserIsAdmin())
+                        ExportDataTest();
+                    else
+                        w("ERROR: Rejected.");
                 }
                 else if (sMode == "send")
                 {

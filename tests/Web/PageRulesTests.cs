@@ -207,6 +207,36 @@ namespace Tests.Web
             }
         }
 
+        // DataService.aspx's export (remote sites' data accepted, key 4394) gives the data that the
+        // site forwards, its printers among them, to a logged-in admin; without a login, nothing.
+        [Fact]
+        public void DataServiceExportGoesToALoggedInAdminAlone()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            using (var client = new HttpClient { BaseAddress = WebSession.Site })
+            {
+                var config = WebSession.Values(db, "Config");
+                int p_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", "LastUpdate", DateTime.Now).Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                db.ExecSql("DELETE FROM [Config] WHERE [Key] = 4394");
+                db.Insert("Config", "Key", 4394, "Value", "true").Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx");
+                    string printer = "<Printer P_ID=\"" + p_id + "\"";
+                    Assert.DoesNotContain(printer, client.GetStringAsync("DataService.aspx?mode=export").Result);
+                    Assert.Contains(printer, web.Get("DataService.aspx?mode=export"));
+                }
+                finally
+                {
+                    WebSession.PutBack(db, "Config", config);
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    web.Get("ClearCache.aspx");
+                }
+            }
+        }
+
         // A user who is no admin is refused what the pages leave to admins: AlertForm's test run of a
         // program and an alert that runs one, Attr's static-IP attributes (an admin's add those missing
         // and keep a value set), CalendarForm's delete of a calendar image, OrderSupplies' message.
