@@ -71,7 +71,7 @@ namespace OBTAVEL.Web
                 }
                 ShowPageHeader(MenuItems.Web_Change_Pass_1079);
 
-	            w("<form action='PasswordForm.aspx'>");
+	            w("<form action='PasswordForm.aspx' method='post'>");
                 w("<table cellspacing='10'>");
                 w("<tr><td>" + StringName(MenuItems.UsersUser_1232) + ":</td><td>" + sPWfound + "</td></tr>");
                 w("<tr><td>" + StringName(MenuItems.Web_Change_Oldpass_1244) + ":</td><td><input maxlength=20 type='password' name='OldPass'></td></tr>");

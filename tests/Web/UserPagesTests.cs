@@ -64,6 +64,30 @@ namespace Tests.Web
             }
         }
 
+        // PasswordForm: the form posts the passwords (they go in no address), and the user logs in
+        // with the new one.
+        [Fact]
+        public void PasswordIsChangedThroughAPostedForm()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int id = db.GetNextID("User", "U_ID");
+                db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
+                try
+                {
+                    web.Login("op" + id, "secret1");
+                    Assert.Matches("<form [^>]*method='post'>", web.Get("PasswordForm.aspx"));
+                    web.Post("PasswordForm.aspx", new Dictionary<string, string> { { "OldPass", "secret1" }, { "NewPass", "secret2" }, { "ConPass", "secret2" }, { "btnSave", "Save" } });
+                    Assert.Contains("Operator " + id, web.Login("op" + id, "secret2"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [User] WHERE U_ID = " + id);
+                }
+            }
+        }
+
         // DirUserEdit without an ID starts with every right ticked, as a user without stored rights has them all.
         [Fact]
         public void NewDirectoryUserStartsWithEveryRightTicked()
