@@ -124,7 +124,7 @@ namespace OBTAVEL.Web
                 string lookingFor = pc.SN(715) + ", " + pc.SN(194) + ", " + pc.SN(427) + ", " + pc.SN(423);
                 w("<tr class='opscolor'>");
                 wtd("Device Search");
-                wtd("<input type=text size=40 name=deviceSearch value='" + deviceSearch + "'>");
+                wtd("<input type=text size=40 name=deviceSearch value='" + System.Web.HttpUtility.HtmlEncode(deviceSearch) + "'>");
                 wtd("Include only devices that match: " + lookingFor);
                 w("");
                 w("<tr class='opscolor'>");

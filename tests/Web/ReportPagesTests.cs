@@ -178,7 +178,8 @@ namespace Tests.Web
         }
 
         // Supplies Levels' device search "file:" names a CSV of addresses in the data directory: a
-        // CSV elsewhere is not read, so its contact person does not become the printer's name.
+        // CSV elsewhere is not read, so its contact person does not become the printer's name. The
+        // search shows back in its field as typed.
         [Fact]
         public void DeviceSearchFileIsTakenFromTheDataDirectory()
         {
@@ -193,6 +194,7 @@ namespace Tests.Web
                     web.Get("Reports.aspx?action=ClearCache");
                     web.Get("SuppliesLevels.aspx?btnShow=Show+Low+Values&format=web&groupP_ID=0&lowToner=30&deviceSearch=" + WebUtility.UrlEncode("file:" + csv));
                     Assert.DoesNotContain("Other Name", web.Get("PrinterReports.aspx?P_ID=" + p_id));
+                    Assert.Contains("name=deviceSearch value='O&#39;Brien'", web.Get("SuppliesLevels.aspx?deviceSearch=O%27Brien"));
                 }
                 finally
                 {
