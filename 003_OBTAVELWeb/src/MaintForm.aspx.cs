@@ -85,7 +85,7 @@ namespace OBTAVEL.Web
 
 				w("");
 
-				w("<tr><td>" + StringName(NStr.User) + ":</td><td>" + UserName + "</td></tr>");
+				w("<tr><td>" + StringName(NStr.User) + ":</td><td>" + HttpUtility.HtmlEncode(UserName) + "</td></tr>");
 				w("<tr><td>" + StringName(NStr.Printer) + ":</td><td class='textPlain'>");
 				if (mode == "edit")
 				{

@@ -177,7 +177,7 @@ namespace OBTAVEL.Web
                         if (aPSVPrinter != null)
                         {
                             string msg1 = Engine.GetPrinterString(aPSVPrinter.Address, aPSVPrinter.Name, aPSVPrinter.Model, aPSVPrinter.Location, 30);
-                            w("<td><a href='Printer1.aspx?P_ID=" + PrinterId + "'>" + msg1 + "</a></td>");
+                            w("<td><a href='Printer1.aspx?P_ID=" + PrinterId + "'>" + HttpUtility.HtmlEncode(msg1) + "</a></td>");
                         }
                     }
 
@@ -188,7 +188,7 @@ namespace OBTAVEL.Web
 
 					if (sUser == "")
 					{
-						w("<td> " + psvdb.db.ReadStrE("UserName") + "&nbsp;</td>");
+						w("<td> " + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("UserName")) + "&nbsp;</td>");
 					}
 
 					w("<td bgcolor='#eeeeee'> " + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("Comment")) + "&nbsp;</td>");
@@ -249,7 +249,7 @@ namespace OBTAVEL.Web
                     {
                         w(" selected");
                     }
-                    w(">" + psvdb.db.ReadStrE("Name") + "</option>");
+                    w(">" + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("Name")) + "</option>");
                 }
 
                 psvdb.db.CloseReader();
@@ -276,7 +276,7 @@ namespace OBTAVEL.Web
                         {
                             w(" selected");
                         }
-                        w(">" + aPSVPrinter.Address + ", " + aPSVPrinter.Model + ", " + aPSVPrinter.Name + ", " + aPSVPrinter.Location + "</option>");
+                        w(">" + HttpUtility.HtmlEncode(aPSVPrinter.Address + ", " + aPSVPrinter.Model + ", " + aPSVPrinter.Name + ", " + aPSVPrinter.Location) + "</option>");
                     }
                 }
                 psvdb.db.CloseReader();

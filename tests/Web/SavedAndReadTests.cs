@@ -110,16 +110,21 @@ namespace Tests.Web
         }
 
         // A maintenance comment saved on MaintForm, and its supply's name, show as typed in the edit
-        // form, on the calendar, in the list and in the list's comment filter.
+        // form, on the calendar, in the list and in the list's comment filter; the name of the user
+        // who saves one, on the form and in the list, and the printer's name in the list, as saved.
         [Fact]
         public void MaintenanceCommentAndSupplyShowAsTyped()
         {
-            int p_id, s_id;
+            int p_id, s_id, u_id;
             using (var db = WebSession.Db())
             {
                 p_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", "Name", "Lab <b>" + Stamp).Where.Fld("P_ID").EQ.Int(p_id).Exec();
                 s_id = db.GetNextID("Supplies", "s_id");
                 db.Insert("Supplies", "s_id", s_id, "name", "Drum <b>" + Stamp, "instock", 1, "price", 1).Exec();
+                u_id = db.GetNextID("User", "U_ID");
+                db.Insert("User", "U_ID", u_id, "Type", 0, "Name", "Ann <b>" + Stamp, "Username", "ann" + u_id,
+                    "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
             }
             string comment = "it's a \"new\" drum " + Stamp, shown = WebUtility.HtmlEncode(comment);
             using (var client = LoggedIn())
@@ -133,6 +138,20 @@ namespace Tests.Web
                 Assert.Contains("> Drum &lt;b&gt;" + Stamp + "&nbsp;", list);
                 Assert.Contains("> " + shown + "&nbsp;", list);
                 Assert.Contains("value='" + shown + "'", Get(client, "MaintList.aspx?Comment=" + Uri.EscapeDataString(comment)));
+
+                using (var user = new WebSession())
+                {
+                    user.Login("ann" + u_id, "secret1");
+                    Assert.Contains(":</td><td>Ann &lt;b&gt;" + Stamp + "</td></tr>", user.Get("MaintForm.aspx"));
+                    user.Post("MaintForm.aspx", new Dictionary<string, string> { { "btnSave", "Save" }, { "Printer", p_id.ToString() },
+                        { "DateTime", DateTime.Today.ToString("yyyy-MM-dd") }, { "Comment", "" }, { "Cost", "1" }, { "frmSupplies", "" } });
+                }
+                Get(client, "ClearCache.aspx?ClearPSVDataForRefresh=1");
+                list = Get(client, "MaintList.aspx");
+                Assert.Contains("> Ann &lt;b&gt;" + Stamp + "&nbsp;</td>", list);
+                Assert.Contains(">Ann &lt;b&gt;" + Stamp + "</option>", list);
+                Assert.Contains("P_ID=" + p_id + "'>report-test-" + p_id + " - Lab &lt;b&gt;", list);
+                Assert.Contains(", Test Model, Lab &lt;b&gt;" + Stamp + ", ", list);
             }
             finally
             {
@@ -140,6 +159,7 @@ namespace Tests.Web
                 {
                     db.ExecSql("DELETE FROM [Maint] WHERE [Printer] = " + p_id);
                     db.ExecSql("DELETE FROM [Supplies] WHERE [s_id] = " + s_id);
+                    db.ExecSql("DELETE FROM [User] WHERE [U_ID] = " + u_id);
                     ReportPagesTests.RemovePrinter(db, p_id);
                 });
             }
