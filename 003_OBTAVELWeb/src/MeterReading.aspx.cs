@@ -131,7 +131,7 @@ namespace OBTAVEL.Web
             wOption("0", root.Name + " (" + root.Printers.Count + ")", value);
             foreach (OBTAVELPrinter pg in d.GetPrinter(0).alSubGroups)
             {
-                wOption(pg.P_ID.ToString(), pg.Name + " (" + pg.Printers.Count + ")", value);
+                wOption(pg.P_ID.ToString(), Server.HtmlEncode(pg.Name) + " (" + pg.Printers.Count + ")", value);
             }
             w("</select>");
         }

@@ -336,15 +336,29 @@ namespace Tests.Web
             }
         }
 
-        // The meter reading's Email To shows back as typed, an apostrophe too.
+        // The meter reading's Email To shows back as typed, an apostrophe too; a group's name shows as saved.
         [Fact]
         public void MeterReadingEmailToShowsBack()
         {
-            using (var client = LoggedIn())
+            int g_id;
+            using (var db = WebSession.Db())
             {
+                g_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", "Type", 1, "Name", "Floor <b>" + Stamp).Where.Fld("P_ID").EQ.Int(g_id).Exec();
+                db.Insert("PrinterGroup", "ParentP_ID", 0, "P_ID", g_id).Exec();
+            }
+            using (var client = LoggedIn())
+            try
+            {
+                Get(client, "ClearCache.aspx?ClearPSVDataForRefresh=1");
                 string report = Post(client, "MeterReading.aspx", "mode", "Interactive", "printerGroup", "0", "format", "CSV",
                     "emailTo", "o'neil@example.com", "beforeDate", "2099-01-01", "actionShowReport", "Show Report");
                 Assert.Equal("o'neil@example.com", WebUtility.HtmlDecode(Regex.Match(report, "name=emailTo size=60 value='([^']*)'>").Groups[1].Value));
+                Assert.Contains("'>Floor &lt;b&gt;" + Stamp + " (0)</option>", report);
+            }
+            finally
+            {
+                Restore(client, db => ReportPagesTests.RemovePrinter(db, g_id));
             }
         }
 
