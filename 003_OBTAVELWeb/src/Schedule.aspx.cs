@@ -351,7 +351,7 @@ namespace OBTAVEL.Web
                         {
                             selString = "";
                         }
-                        w("<option value=\"" + j + "\"" + selString + ">" + RSName + "</option>");
+                        w("<option value=\"" + j + "\"" + selString + ">" + HttpUtility.HtmlEncode(RSName) + "</option>");
                     }
                     pdb.CloseReader();
 
@@ -402,7 +402,7 @@ namespace OBTAVEL.Web
                             {
                                 selString = "";
                             }
-                            w("<option value=\"" + UID + "\"" + selString + ">" + UName + "</option>");
+                            w("<option value=\"" + UID + "\"" + selString + ">" + HttpUtility.HtmlEncode(UName) + "</option>");
                         }
                     }
                     pdb.CloseReader();
@@ -690,7 +690,7 @@ namespace OBTAVEL.Web
                             w("<td align=\"left\"><A HREF=\"" + StringIDs.PAGE_Distrib + "?" + StringIDs.URL_mode_site + "&"
                                 + StringIDs.URL_cmd_edit + "&"
                                 + StringIDs.URL_rs_id + "=" + psvdb.db.ReadStrE("RS_ID")
-                                + "\">" + psvdb.db.ReadStrE("SiteName") + "</A></td>");
+                                + "\">" + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("SiteName")) + "</A></td>");
                         }
                         else
                         {
@@ -701,11 +701,11 @@ namespace OBTAVEL.Web
                                 {
                                     // This is a Windows user
                                     w("<A HREF=\"" + StringIDs.PAGE_UserList + "?" + StringIDs.URL_U_ID + "=" + psvdb.db.ReadStrE("U_ID") + "\">" +
-                                      "<img src='icons/user-folder16.gif' border='0'>" + psvdb.db.ReadStrE("UserName") + "</A>");
+                                      "<img src='icons/user-folder16.gif' border='0'>" + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("UserName")) + "</A>");
                                 }
                                 else
                                 {
-                                    w("<img src='icons/user16.gif' border='0'>" + psvdb.db.ReadStrE("UserName"));
+                                    w("<img src='icons/user16.gif' border='0'>" + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("UserName")));
                                 }
                             }
                             w("");

@@ -362,26 +362,47 @@ namespace Tests.Web
             }
         }
 
-        // A schedule's description with quotes shows back on its edit form and in the list as saved.
+        // A schedule's description with quotes shows back on its edit form and in the list as saved;
+        // the name of the user it is sent to, and of a remote site collected, as saved too.
         [Fact]
         public void ScheduleDescriptionShowsBack()
         {
             string desc = "Bob's \"weekly\" " + Stamp;
+            int u_id, rs_id;
+            using (var db = WebSession.Db())
+            {
+                u_id = db.GetNextID("User", "U_ID");
+                db.Insert("User", "U_ID", u_id, "Type", 0, "Name", "Ann <b>" + Stamp, "Username", "ann" + u_id, "Email", "ann@example.com").Exec();
+                rs_id = db.GetNextID("RemoteSite", "RS_ID");
+                db.Insert("RemoteSite", "RS_ID", rs_id, "Name", "Site <b>" + Stamp, "Status", 0, "Firewall", 0).Exec();
+            }
             using (var client = LoggedIn())
             try
             {
                 Post(client, "Schedule.aspx", "type", "3374", "SC_ID", "", "mode", "save", "date", "2030-01-01", "hour", "10", "minute", "00",
-                    "ampm", "AM", "interval", "1", "emailto", "1", "Desc", desc, "PG_ID", "0", "save", "Save");
+                    "ampm", "AM", "interval", "1", "emailto", u_id.ToString(), "Desc", desc, "PG_ID", "0", "save", "Save");
                 string list = Get(client, "Schedule.aspx?type=3374");
                 int at = list.IndexOf("&nbsp;" + WebUtility.HtmlEncode(desc) + "</td>");
                 Assert.True(at > 0);
+                Assert.Contains("<img src='icons/user16.gif' border='0'>Ann &lt;b&gt;" + Stamp, list);
                 var ids = Regex.Matches(list.Substring(0, at), "mode=edit&SC_ID=(\\d+)");   // the row's edit link
                 string form = Get(client, "Schedule.aspx?type=3374&mode=edit&SC_ID=" + ids[ids.Count - 1].Groups[1].Value);
                 Assert.Equal(desc, WebUtility.HtmlDecode(Regex.Match(form, "Name='Desc' value='([^']*)'>").Groups[1].Value));
+                Assert.Contains(" SELECTED>Ann &lt;b&gt;" + Stamp + "</option>", form);
+
+                Assert.Contains(">Site &lt;b&gt;" + Stamp + "</option>", Get(client, "Schedule.aspx?type=2&mode=add"));
+                Post(client, "Schedule.aspx", "type", "2", "SC_ID", "", "mode", "save", "date", "2030-01-01", "hour", "10", "minute", "00",
+                    "ampm", "AM", "interval", "1", "actionid", rs_id.ToString(), "emailto", "0", "Desc", desc, "save", "Save");
+                Assert.Contains("=" + rs_id + "\">Site &lt;b&gt;" + Stamp + "</A>", Get(client, "Schedule.aspx?type=2"));
             }
             finally
             {
-                Restore(client, db => db.DotSql.Delete.Tbl("Schedule").Where.Fld("Description").EQ.Val(desc).Exec());
+                Restore(client, db =>
+                {
+                    db.DotSql.Delete.Tbl("Schedule").Where.Fld("Description").EQ.Val(desc).Exec();
+                    db.ExecSql("DELETE FROM [User] WHERE [U_ID] = " + u_id);
+                    db.ExecSql("DELETE FROM [RemoteSite] WHERE [RS_ID] = " + rs_id);
+                });
             }
         }
 
