@@ -28,7 +28,7 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 			PSVPrinter p = d.GetPrinter(int.Parse(RequestStr("P_ID")));
 			PrinterDevice device = PrinterDevice.Load(p.P_ID);
 
-			string sDeviceData = p.Address + " (" + p.Model + "," + p.Name + " )";
+			string sDeviceData = Server.HtmlEncode(p.Address + " (" + p.Model + "," + p.Name + " )");
 			string sImage = "PrinterConfig.gif";
 			string sHead = StringName(2153) + ": " + sDeviceData;
 			PrintTextHead();
@@ -625,11 +625,11 @@ if(!UserIsAdmin() && !Features.HasAppAccess(4058))
 				if (device is TopAccessDevice)
 				{
 					w("<tr class='opscolor'><td>" + StringName(122) + ":</td>" +
-						"<td>" + SnmpGet(snmpu, p, 4426) + "</td></tr>");
+						"<td>" + Server.HtmlEncode(SnmpGet(snmpu, p, 4426)) + "</td></tr>");
 					w("<tr class='opscolor'><td>" + StringName(123) + ":</td>" +
 						"<td><input type='text' name='" + "TopAccessLocation" + "' value='" + Server.HtmlEncode((device as TopAccessDevice).Configuration.Location) + "'/></td></tr>");
 					w("<tr class='opscolor'><td>" + StringName(422) + ":</td>" +
-						"<td><input type='text' name='" + "TopAccessContactInformation" + "' value='" + (device as TopAccessDevice).Configuration.ContactInformation + "'></td></tr>");
+						"<td><input type='text' name='" + "TopAccessContactInformation" + "' value='" + Server.HtmlEncode((device as TopAccessDevice).Configuration.ContactInformation) + "'></td></tr>");
 					w("<tr class='opscolor'><td></td><td>");
 					wSubmit("cmdApply", StringName(DDK.Apply));
 					w("");

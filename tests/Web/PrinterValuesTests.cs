@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Tests.Common;
 using Xunit;
 
@@ -10,7 +13,8 @@ namespace Tests.Web
     // A printer's values on the running web application: the web service's GetProperties
     // (psv.asmx) names every collected key; with the test's own SNMP agent on 127.0.0.1, a printer
     // added by PrinterForm has its added date (dashboard) from the log of the values it read, and
-    // PrinterConfig's Online Status and GroupConfig's paper source read and set its objects.
+    // PrinterConfig's Online Status and GroupConfig's paper source read and set its objects;
+    // PrinterConfig shows a TopAccess device's contact information from the device's web pages.
     public class PrinterValuesTests
     {
         // a usage report counter (844) and a key that the collection numbered itself (negative, VarKey's)
@@ -55,14 +59,74 @@ namespace Tests.Web
             {
                 agent.Int("1.3.6.1.4.1.2001.1.1.1.1.2.30.0", 0);
                 int p_id = AddPrinter(db);
+                db.Update("Printer", "Name", "config <b>test").Where.Fld("P_ID").EQ.Int(p_id).Exec();
                 try
                 {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
                     var form = new Dictionary<string, string> { { "ConfigMode", "4315" } };
-                    Assert.Contains("Printer Online Status: Printer ONLINE", web.Post("PrinterConfig.aspx?P_ID=" + p_id, form));
+                    string page = web.Post("PrinterConfig.aspx?P_ID=" + p_id, form);
+                    Assert.Contains("Printer Online Status: Printer ONLINE", page);
+                    Assert.Contains("Configure: 127.0.0.1 (Test Model,config &lt;b&gt;test )</H2>", page);
                     form["cmdOffline"] = "Set";
                     Assert.Contains("Printer Online Status: Printer OFFLINE", web.Post("PrinterConfig.aspx?P_ID=" + p_id, form));
                 }
                 finally { ReportPagesTests.RemovePrinter(db, p_id); }
+            }
+        }
+
+        // a TopAccess device's contact information (its web pages on port 8080, played here) shows on
+        // the properties as the device holds it, an apostrophe too
+        [Fact]
+        public void PrinterConfigShowsATopAccessContactAsTheDeviceHoldsIt()
+        {
+            const string address = "127.0.0.196", contact = "Ann's desk";
+            var setup = new StringBuilder();
+            foreach (string f in ("SELDEPTCODE SELDEPTENFORCE SELEFILING SELCLONINGTOOL STRLOCATION STRCONTINFO STRSERVICEPHONE STRADMINMESS "
+                + "STRADMINPASSDUMMY SELENERGYCLEAR SELENERAGYPOWERSAVE SELENAGYPOWEROFF SELDATEYEAR SELDATEMONTH SELDATEDAYS STRTIMEHOUR "
+                + "STRTIMEMINUTE SELTIMEZONE SELDATEFORMAT SELDAYLIGHT SELDAYLIGHTOFFSET SELDAYLIGHTSTMONTH SELDAYLIGHTSTWEEK "
+                + "SELDAYLIGHTSTDAYOFWEEK STRDAYLIGHTSTHOUR STRDAYLIGHTSTMINITE SELDAYLIGHTENDMONTH SELDAYLIGHTENDWEEK "
+                + "SELDAYLIGHTENDDAYOFWEEK STRDAYLIGHTENDHOUR STRDAYLIGHTENDMINITE SELWEBLANGUAGE STRSESSIONTIME").Split(' '))
+                setup.Append(f.StartsWith("SEL") && f != "SELDATEDAYS"
+                    ? "<SELECT NAME=\"" + f + "\"><option value=" + (f == "SELDATEYEAR" ? "2026" : "0") + " Selected></SELECT>"
+                    : "<INPUT TYPE=\"TEXT\" NAME=\"" + f + "\" VALUE=\"" + WebUtility.HtmlEncode(f == "STRCONTINFO" ? contact : "1") + "\">");
+            var device = new HttpListener();
+            device.Prefixes.Add("http://" + address + ":8080/");
+            device.Start();
+            Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var c = device.GetContext();
+                        string path = c.Request.Url.AbsolutePath;
+                        byte[] body = Encoding.ASCII.GetBytes(path.EndsWith("General/List.htm") ? setup.ToString()
+                            : path.EndsWith("SetUserAuthMethod.htm") ? "<SELECT NAME=\"USEAUTHMETH\"><option value=0 Selected></SELECT>"
+                                + "<SELECT NAME=\"USEENFORCE\"><option value=0 Selected></SELECT>" : "");
+                        c.Response.Headers.Add("Set-Cookie", "SESSID=1; path=/");
+                        c.Response.OutputStream.Write(body, 0, body.Length);
+                        c.Response.Close();
+                    }
+                }
+                catch (Exception) { }   // the listener closed
+            });
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", new object[] { "Address", address, "Model", "TOSHIBA e-STUDIO" }).Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    string page = web.Get("PrinterConfig.aspx?P_ID=" + p_id);
+                    Assert.Equal(contact, WebUtility.HtmlDecode(
+                        Regex.Match(page, "name='TopAccessContactInformation' value='([^']*)'>").Groups[1].Value));
+                }
+                finally
+                {
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    device.Close();
+                }
             }
         }
 
