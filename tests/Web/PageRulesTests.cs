@@ -11,10 +11,10 @@ namespace Tests.Web
     // save, and a printer's own community for SNMP sets. Each test removes the rows it adds.
     public class PageRulesTests
     {
-        const string Password = "secret1";
+        internal const string Password = "secret1";
 
         // An operator (no admin) "op<id>" with the password above; its U_ID.
-        static int AddOperator(PSVCore.ObtavelDatabase db)
+        internal static int AddOperator(PSVCore.ObtavelDatabase db)
         {
             int id = db.GetNextID("User", "U_ID");
             db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString(Password)).Exec();

@@ -72,13 +72,12 @@ namespace Tests.Web
             using (var db = WebSession.Db())
             using (var web = new WebSession())
             {
-                int id = db.GetNextID("User", "U_ID");
-                db.Insert("User", "U_ID", id, "Type", 0, "Name", "Operator " + id, "Username", "op" + id, "Password", OBTAVEL.Common.Engine.GetEncodedString("secret1")).Exec();
+                int id = PageRulesTests.AddOperator(db);
                 try
                 {
-                    web.Login("op" + id, "secret1");
+                    web.Login("op" + id, PageRulesTests.Password);
                     Assert.Matches("<form [^>]*method='post'>", web.Get("PasswordForm.aspx"));
-                    web.Post("PasswordForm.aspx", new Dictionary<string, string> { { "OldPass", "secret1" }, { "NewPass", "secret2" }, { "ConPass", "secret2" }, { "btnSave", "Save" } });
+                    web.Post("PasswordForm.aspx", new Dictionary<string, string> { { "OldPass", PageRulesTests.Password }, { "NewPass", "secret2" }, { "ConPass", "secret2" }, { "btnSave", "Save" } });
                     Assert.Contains("Operator " + id, web.Login("op" + id, "secret2"));
                 }
                 finally
