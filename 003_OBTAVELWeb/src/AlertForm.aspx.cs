@@ -101,7 +101,7 @@ namespace OBTAVEL.Web
                 return;
             string sProgram = q("location");
             string sArgs = "1:date 2:time 3:address 4:model 5:supplies_type 6:supplies_level 7:supplies_sku";
-            this.wf("<p>Test Run Program: " + sProgram + " " + sArgs);
+            this.wf("<p>Test Run Program: " + System.Web.HttpUtility.HtmlEncode(sProgram) + " " + sArgs);
             try
             {
                 string output,error;
@@ -128,7 +128,7 @@ namespace OBTAVEL.Web
             {
                 string sProgram = q("location");
                 string sArgs = "1:date 2:time 3:address 4:model 5:supplies_type 6:supplies_level 7:supplies_sku";
-                this.wf("<p>Running \"" + sProgram + " " + sArgs + "\" using the PrintSuperVision Engine...");
+                this.wf("<p>Running \"" + System.Web.HttpUtility.HtmlEncode(sProgram) + " " + sArgs + "\" using the PrintSuperVision Engine...");
 
                 PSVCore.Remoting.IpcMessageResponse response = PSVCore.Remoting.IpcSender.SendMessage("PSVEngine", "StartRunProgram",
                     new string[] { sProgram, sArgs, TimeSpan.Zero.ToString() },
@@ -482,7 +482,7 @@ namespace OBTAVEL.Web
                 {
                     this.w("<tr class='opscolor' valign='top'>");
                     this.w("<td>" + StringName(Strings.Program) + ":</td>");
-                    this.w("<td><input type='textbox' size='80' name='location' value='" + this.sLocation + "'>");
+                    this.w("<td><input type='textbox' size='80' name='location' value='" + System.Web.HttpUtility.HtmlEncode(this.sLocation) + "'>");
                     w(" <input class='menubutton' name='btnTestRunProgram' type='submit' value='" + StringName(Strings.Test_Run) + "'>");
                     w(" <input class='menubutton' name='btnTestEngineRunProgram' type='submit' value='" + StringName(Strings.Test_Engine_Run) + "'>");
                     w(" <input class='menubutton' name='btnViewProgramFile' type='submit' value='" + StringName(Strings.View_Program_File) + "'>");

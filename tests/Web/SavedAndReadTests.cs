@@ -259,6 +259,30 @@ namespace Tests.Web
             }
         }
 
+        // An alert's program (a path with an ampersand) shows as typed in its test run and back on
+        // the alert's form, and the form saved again as shown keeps it.
+        [Fact]
+        public void AlertProgramShowsAsTypedAndSavesAgain()
+        {
+            string program = "/tmp/none&lt;" + Stamp, e_id = "9" + Stamp;
+            using (var client = LoggedIn())
+            try
+            {
+                string run = Post(client, "AlertForm.aspx", "P_ID", "0", "E_ID", e_id, "interval", "0", "Action", "1", "BasedOn", "0",
+                    "location", program, "btnTestRunProgram", "Test Run");
+                string Shown(string pattern) => WebUtility.HtmlDecode(Regex.Match(run, pattern).Groups[1].Value);
+                Assert.Equal(program, Shown("Test Run Program: ([^<]*) 1:date"));
+                Post(client, "AlertForm.aspx", "A_ID", Shown("name='A_ID' value='(\\d+)'"), "P_ID", "0", "E_ID", e_id, "interval", "0", "Action", "1",
+                    "BasedOn", "0", "location", Shown("name='location' value='([^']*)'"), "btnSave", "Save");
+                using (var db = WebSession.Db())
+                    Assert.Equal(program, db.ExecSqlScalar("SELECT [Location] FROM [Alert] WHERE [E_ID] = " + e_id));
+            }
+            finally
+            {
+                Restore(client, db => db.ExecSql("DELETE FROM [Alert] WHERE [E_ID] = " + e_id));
+            }
+        }
+
         // Without a menu feature the frames page still shows the menu of its edition.
         [Fact]
         public void FramesPageShowsTheMenu()
