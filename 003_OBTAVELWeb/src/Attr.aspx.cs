@@ -219,16 +219,16 @@ namespace OBTAVEL.Web
                 w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.PrinterID) + "</td><td>" + p.P_ID + "</td></tr>");
                 if (p.Type == 0)
                 {
-                    w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.IPAddress) + "</td><td>" + p.Address + "</td></tr>");
-                    w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.DeviceModel) + "</td><td>" + p.Model + "</td></tr>");
+                    w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.IPAddress) + "</td><td>" + HttpUtility.HtmlEncode(p.Address) + "</td></tr>");
+                    w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.DeviceModel) + "</td><td>" + HttpUtility.HtmlEncode(p.Model) + "</td></tr>");
                 }
-                w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.DeviceAlias) + "</td><td>" + p.Name + "</td></tr>");
-                w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.DeviceLocation) + "<td>" + p.Location + "</td></tr>");
-                w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.DeviceContact) + "<td>" + p.Contact + "</td></tr>");
+                w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.DeviceAlias) + "</td><td>" + HttpUtility.HtmlEncode(p.Name) + "</td></tr>");
+                w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.DeviceLocation) + "<td>" + HttpUtility.HtmlEncode(p.Location) + "</td></tr>");
+                w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.DeviceContact) + "<td>" + HttpUtility.HtmlEncode(p.Contact) + "</td></tr>");
                 string country = VarValQE(p, 1351);
                 if (country != "")
                 {
-                    w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.CountryCode) + "<td>" + country + "</td></tr>");
+                    w("<tr bgcolor=white><td>" + StringName(PSVCore.DDK.CountryCode) + "<td>" + HttpUtility.HtmlEncode(country) + "</td></tr>");
                 }
                 w("<tr bgcolor=white><td colspan=2 align=center bgcolor=#f0f0f0>Attributes</td></tr>");
                 foreach (OBTAVEL.DataDict.KeyElement subKey in key.alSubkeys)
@@ -346,7 +346,7 @@ namespace OBTAVEL.Web
                         w(
                             "<li>" + psv.db.ReadDt("DateTime") + " : "
                             + StringName(key1) + " : "
-                            + psv.db.ReadStrE("Value")
+                            + HttpUtility.HtmlEncode(psv.db.ReadStrE("Value"))
                             );
                     }
                 }
@@ -447,11 +447,11 @@ namespace OBTAVEL.Web
                                 {
                                     wtd("" + P_ID_prev, clr);
                                 }
-                                wtd(p.Model, clr);
-                                wtd(p.Address, clr);
-                                wtd(p.Name, clr);
-                                wtd(p.Location, clr);
-                                wtd(p.Contact, clr);
+                                wtd(HttpUtility.HtmlEncode(p.Model), clr);
+                                wtd(HttpUtility.HtmlEncode(p.Address), clr);
+                                wtd(HttpUtility.HtmlEncode(p.Name), clr);
+                                wtd(HttpUtility.HtmlEncode(p.Location), clr);
+                                wtd(HttpUtility.HtmlEncode(p.Contact), clr);
                                 string country = "&nbsp;";
                                 if (alVarValQE.ContainsKey(1351))
                                 {

@@ -290,6 +290,30 @@ namespace Tests.Web
             }
         }
 
+        // Attr shows the printer's alias, location and contact (from the device or a save) as text,
+        // on the printer's page and in the list of all, and an attribute's value in its changes log.
+        [Fact]
+        public void AttrShowsThePrintersValuesAsText()
+        {
+            string name = "a\"<b>x", location = "O'Neil <i>2", contact = "c&<u>3", asset = "A<s>4";
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = ReportPagesTests.AddPrinter(db, 1352, DateTime.Now, asset);
+                db.Update("Printer", "Name", name, "Location", location, "Contact", contact).Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    string page = web.Get("Attr.aspx?P_ID=" + p_id);
+                    foreach (string value in new[] { name, location, contact })
+                        Assert.Contains("<td>" + WebUtility.HtmlEncode(value) + "</td>", page);
+                    Assert.Contains("<td bgcolor='#f6f6f6'>" + WebUtility.HtmlEncode(name) + "</td>", web.Get("Attr.aspx?mode=listall&format=web"));
+                    Assert.Contains(" : " + WebUtility.HtmlEncode(asset), web.Get("Attr.aspx?mode=log&P_ID=" + p_id));
+                }
+                finally { ReportPagesTests.RemovePrinter(db, p_id); }
+            }
+        }
+
         // PrinterGroupEdit's form posts back the page it was opened from (linkfrom, where its
         // delete returns) as given.
         [Fact]
