@@ -123,14 +123,14 @@ namespace OBTAVEL.Web {
                 {
                     fileInfo = new FileInfo(tmp);
                     if (Brand == (int)PsvConfig.PrintBrand.Velrotro && fileInfo.Name == "okicar.jpg") continue;
-                    w("<tr bgcolor='white'><td align='center'><input type='radio' name='calimage' value=\"" + fileInfo.Name + "\"></td>");
+                    w("<tr bgcolor='white'><td align='center'><input type='radio' name='calimage' value=\"" + System.Web.HttpUtility.HtmlAttributeEncode(fileInfo.Name) + "\"></td>");
                     w("<td align='center'><b>" +
-                      "<img src='calimg/" + fileInfo.Name + "' title='" + fileInfo.Name + "' height='80'></b></td>" +
+                      "<img src='calimg/" + System.Web.HttpUtility.HtmlAttributeEncode(fileInfo.Name) + "' title='" + System.Web.HttpUtility.HtmlAttributeEncode(fileInfo.Name) + "' height='80'></b></td>" +
                       "<td align='right'>" + fileInfo.Length + " B</td>"
                       + "<td>" + fileInfo.CreationTime + "</td>");
                     if (bAdmin)
                     {
-                        w("<td align='center'><a href=\"CalendarForm.aspx?mode=deletefile&filename=" + fileInfo.Name + "\" title='" + StringName(1706) + "'><img src='icons/trashcan.gif' border='0'></a></td>");
+                        w("<td align='center'><a href=\"CalendarForm.aspx?mode=deletefile&filename=" + System.Web.HttpUtility.UrlEncode(fileInfo.Name) + "\" title='" + StringName(1706) + "'><img src='icons/trashcan.gif' border='0'></a></td>");
                     }
                     w("");
                 }

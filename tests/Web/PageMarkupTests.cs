@@ -314,6 +314,29 @@ namespace Tests.Web
             }
         }
 
+        // CalendarForm offers an uploaded picture whose name has an apostrophe by its name (choice,
+        // picture, title), and its delete link deletes it.
+        [Fact]
+        public void CalendarOffersAPictureByItsName()
+        {
+            string image = "O'Neil " + Guid.NewGuid().ToString("N").Substring(0, 8) + ".png";
+            string saved = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "003_OBTAVELWeb", "www", "calimg", image);
+            using (var web = new WebSession())
+            try
+            {
+                web.PostBack("CalendarUpload.aspx", web.Get("CalendarUpload.aspx"), new Dictionary<string, string> { { "__EVENTTARGET", "Button1" } }, Tuple.Create("File1", image, new byte[] { 0x89, 0x50, 0x4E, 0x47 }));
+                string form = web.Get("CalendarForm.aspx");
+                var m = Regex.Match(form, "name='calimage' value=\"(O[^\"]*)\"></td><td align='center'><b><img src='calimg/([^']*)' title='([^']*)'.*?<a href=\"([^\"]*)\"");
+                Assert.Equal(new[] { image, image, image }, new[] { 1, 2, 3 }.Select(i => WebUtility.HtmlDecode(m.Groups[i].Value)));
+                web.Get(WebUtility.HtmlDecode(m.Groups[4].Value));
+                Assert.False(File.Exists(saved));
+            }
+            finally
+            {
+                File.Delete(saved);
+            }
+        }
+
         // PrinterGroupEdit's form posts back the page it was opened from (linkfrom, where its
         // delete returns) as given.
         [Fact]
