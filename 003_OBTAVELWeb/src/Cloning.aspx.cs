@@ -248,9 +248,9 @@ namespace OBTAVEL.Web
 										}
 
 										w("<tr bgcolor='white'><td align='center'><input type='radio' name='P_FROM' value='" + P_ID + "'></td>");
-										if (blnShowAddress) w("<td>" + Address + "</td>");
+										if (blnShowAddress) w("<td>" + HttpUtility.HtmlEncode(Address) + "</td>");
 
-										w("<td>" + tmp1 + "</td><td>" + sComputerName + "</td><td>" + sQueueName + "</td></tr>");
+										w("<td>" + HttpUtility.HtmlEncode(tmp1) + "</td><td>" + HttpUtility.HtmlEncode(sComputerName) + "</td><td>" + HttpUtility.HtmlEncode(sQueueName) + "</td></tr>");
 									}
 								}
 							}
@@ -305,8 +305,8 @@ namespace OBTAVEL.Web
 									VarValue(P_ID, Address, 123, out keyMemoryUsed, "TRUE", ref sQueueName);
 
 									w("<tr bgcolor='white'><td align='center' width='8%'><input type='checkbox' name='P_TO" + P_ID + "'></td>");
-									if (blnShowAddress) w("<td width='23%'>" + Address + "</td>");
-										w("<td width='23%'>" + tmp1 + "</td><td width='23%'>" + sComputerName + "</td><td width='23%'>" + sQueueName + "</td></tr>");
+									if (blnShowAddress) w("<td width='23%'>" + HttpUtility.HtmlEncode(Address) + "</td>");
+										w("<td width='23%'>" + HttpUtility.HtmlEncode(tmp1) + "</td><td width='23%'>" + HttpUtility.HtmlEncode(sComputerName) + "</td><td width='23%'>" + HttpUtility.HtmlEncode(sQueueName) + "</td></tr>");
 								}
 							}
 
@@ -340,7 +340,7 @@ namespace OBTAVEL.Web
 						if (!ShowVariables(1357))
 						{
 							w("<tr bgcolor='white'><td colspan='3' align='left'><SPAN class='textError'>");
-							w(StringName(1149)+": "+StringName(1379) + " " + Address + " .");
+							w(StringName(1149)+": "+StringName(1379) + " " + HttpUtility.HtmlEncode(Address) + " .");
 							w("</td></tr></table>");
 							w("<P><center><input type=button class='menubutton' name='b1' value="+ StringName(710)+" onClick='JavaScript: location.href=\"Cloning.aspx\";'>");
 							w("</body></html>");
@@ -406,7 +406,7 @@ namespace OBTAVEL.Web
 									tmp2 = tmp2 + ", " + sComputerName;
 							}
 
-							w("<dt valign='center'><img src='img/netprinter.gif' valign='center' border='0'><B>&nbsp;" + StringName(1357) + " " + StringName(1383) + "</B> <SPAN class='pageSubHeader'>" + tmp2 + "</SPAN></dt>");
+							w("<dt valign='center'><img src='img/netprinter.gif' valign='center' border='0'><B>&nbsp;" + StringName(1357) + " " + StringName(1383) + "</B> <SPAN class='pageSubHeader'>" + HttpUtility.HtmlEncode(tmp2) + "</SPAN></dt>");
 							Response.Flush();
 
 							
@@ -607,8 +607,8 @@ namespace OBTAVEL.Web
 			VarValue(P_ID, Address, 123, out keyMemory, "TRUE", ref tmp3);
 			
 			w("<tr bgcolor='white'><td align='center' width='8%'>"+ftd + "</td>");
-			if (blnShowAddress) w("<td width='23%'>"+Address+"</td>");
-			w("<td width='23%'>" + tmp1 +"</td><td width='23%'>" + tmp2 +"</td><td width='23%'>" + tmp3+"</td></tr>");
+			if (blnShowAddress) w("<td width='23%'>"+HttpUtility.HtmlEncode(Address)+"</td>");
+			w("<td width='23%'>" + HttpUtility.HtmlEncode(tmp1) +"</td><td width='23%'>" + HttpUtility.HtmlEncode(tmp2) +"</td><td width='23%'>" + HttpUtility.HtmlEncode(tmp3)+"</td></tr>");
 		}
 
 		private void ShowColor(string color, string sPercent)
