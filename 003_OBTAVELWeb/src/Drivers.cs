@@ -159,7 +159,7 @@ public class Drivers : OBTAVEL.Web.PageBase4
 				sortList.Sort();
 				foreach (string s in sortList)
 				{
-					w("<option" + (sModel == s ? " selected" : "") + ">" + s);
+					w("<option" + (sModel == s ? " selected" : "") + ">" + HttpUtility.HtmlEncode(s));
 				}
 				w("</select></td>");
 				w("<td><b>" + StringName(DDK.Cons_NetworkConfTool_OS) + ":</b><select onchange='document.formDrivers.submit();' name='os'><option value='All'>" + StringName(DDK.Common_All));
@@ -169,7 +169,7 @@ public class Drivers : OBTAVEL.Web.PageBase4
 				{
 					if (s != "Network / Utilities")
 					{
-						w("<option" + (stmpOS == s ? " selected" : "") + ">" + s);
+						w("<option" + (stmpOS == s ? " selected" : "") + ">" + HttpUtility.HtmlEncode(s));
 					}
 				}
 				w("</select></td>");
@@ -178,7 +178,7 @@ public class Drivers : OBTAVEL.Web.PageBase4
 				sortList.Sort();
 				foreach (string s in sortList)
 				{
-					w("<option" + (stmpLanguage == s ? " selected" : "") + ">" + s);
+					w("<option" + (stmpLanguage == s ? " selected" : "") + ">" + HttpUtility.HtmlEncode(s));
 				}
 				w("</select></td><td><b>" + StringName(PSVCore.DDK.DDKClient_frmDeviceRegistration_Length_Go) + "</b><input type='submit' value='" + s("Go_") + "' name='cmdGo'></tr>");
 				string sTmp0 = null;
@@ -200,13 +200,13 @@ public class Drivers : OBTAVEL.Web.PageBase4
 							w("<tr bgcolor='white' valign='top'>");
 							if ((bDownload))
 							{
-								w("<td><input type='checkbox' checked name='download' value='" + sPath + "'></td>");
+								w("<td><input type='checkbox' checked name='download' value='" + HttpUtility.HtmlEncode(sPath) + "'></td>");
 							}
-							w("<td><a title='Download' target='_blank' href='" + sPath + "'><img src='icons/globe.gif' width='16' height='16' border='0' align='left'>" + sDesc + "</a></td>");
-							w("<td>" + (sProducts.Replace(",", ", ")) + "</td>");
-							w("<td>" + (sOSs.Replace(",", ", ")) + "</td>");
-							w("<td>" + (sLanguages.Replace(",", ", ")) + "</td>");
-							w("<td>" + (sTmp0) + "</td>");
+							w("<td><a title='Download' target='_blank' href='" + HttpUtility.HtmlEncode(sPath) + "'><img src='icons/globe.gif' width='16' height='16' border='0' align='left'>" + HttpUtility.HtmlEncode(sDesc) + "</a></td>");
+							w("<td>" + HttpUtility.HtmlEncode(sProducts.Replace(",", ", ")) + "</td>");
+							w("<td>" + HttpUtility.HtmlEncode(sOSs.Replace(",", ", ")) + "</td>");
+							w("<td>" + HttpUtility.HtmlEncode(sLanguages.Replace(",", ", ")) + "</td>");
+							w("<td>" + HttpUtility.HtmlEncode(sTmp0) + "</td>");
 							w("");
 						}
 					}
@@ -319,7 +319,7 @@ public class Drivers : OBTAVEL.Web.PageBase4
 				n = 0;
 				foreach (string ss in s.Split(';'))
 				{
-					w("<td>" + ss + "</td>");
+					w("<td>" + HttpUtility.HtmlEncode(ss) + "</td>");
 					if (i > 0)
 					{
 						if (ph.Contains(n))

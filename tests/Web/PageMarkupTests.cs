@@ -272,6 +272,26 @@ namespace Tests.Web
             }
         }
 
+        // Drivers lists each driver of its list (drivers.xml, as its update saves it) as text,
+        // linked to its file.
+        [Fact]
+        public void DriversListShowsTheDriversAsText()
+        {
+            string list = Path.Combine(OBTAVEL.Common.PsvConfig.DataDirectory, "drivers.xml"), before = File.ReadAllText(list);
+            File.WriteAllText(list, "<data><item Products='M1' OS='Windows XP' Languages1='English' FilePath1='ftp://ftp.example.test/pub/O&apos;Neil.exe' Description1='a&quot;&lt;b&gt;x'/></data>");
+            using (var web = new WebSession())
+            try
+            {
+                string page = web.Get("Drivers.aspx?os=All&language=All");
+                Assert.Contains("href='" + WebUtility.HtmlEncode("ftp://ftp.example.test/pub/O'Neil.exe") + "'>", page);
+                Assert.Contains(">" + WebUtility.HtmlEncode("a\"<b>x") + "</a>", page);
+            }
+            finally
+            {
+                File.WriteAllText(list, before);
+            }
+        }
+
         // PrinterEdit shows the printer's name (from the device or a save) as text.
         [Fact]
         public void PrinterEditShowsTheNameAsText()
