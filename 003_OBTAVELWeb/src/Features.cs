@@ -112,7 +112,7 @@ namespace OBTAVEL.Web
 
                     wtr(true);
                     wtd(ddk);
-                    wtd(user.userNameGroup + " : " + user.name);
+                    wtd(HttpUtility.HtmlEncode(user.userNameGroup + " : " + user.name));
 
                     // col - remove button
                     wtd("<input type=button value=Remove onClick=\"document.location='features.aspx?cmd=remove&key=" + key + "&u_id=" + U_ID + "'\">");
@@ -141,7 +141,7 @@ namespace OBTAVEL.Web
                 if (user.u_id == 1) continue; // admin
                 if (user.u_id == 48) continue; // guest
                 if (user.type != 0) continue; // group
-                w("<option value=" + user.u_id + ">" + user.userNameGroup + " : " + user.name + "</option>");
+                w("<option value=" + user.u_id + ">" + HttpUtility.HtmlEncode(user.userNameGroup + " : " + user.name) + "</option>");
             }
             w("</select></td>");
 

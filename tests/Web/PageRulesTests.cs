@@ -114,6 +114,26 @@ namespace Tests.Web
             }
         }
 
+        // features.aspx offers a user by its username and name as text.
+        [Fact]
+        public void FeaturesShowTheUsersNameAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int id = AddOperator(db);
+                db.Update("User", "Name", "a\"<b>x").Where.Fld("U_ID").EQ.Int(id).Exec();
+                try
+                {
+                    Assert.Contains("<option value=" + id + ">op" + id + " : " + System.Net.WebUtility.HtmlEncode("a\"<b>x") + "</option>", web.Get("features.aspx"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [User] WHERE U_ID = " + id);
+                }
+            }
+        }
+
         // Without logging in, PrinterEdit.aspx (key 3015: an administrator's, or a user's granted on
         // features.aspx) sends to the login page and leaves the printer's community as it was.
         [Fact]
