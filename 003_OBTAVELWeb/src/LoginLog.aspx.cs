@@ -91,7 +91,7 @@ namespace OBTAVEL.Web
                     do
                     {
                         w("<tr bgcolor='white'>");
-                        w("<td>" + psvdb.db.ReadStrE("Name") + "</td>");
+                        w("<td>" + HttpUtility.HtmlEncode(psvdb.db.ReadStrE("Name")) + "</td>");
                         w("<td>" + psvdb.db.ReadStrE("DateTime") + "</td>");
                         w("");
                     }

@@ -87,6 +87,28 @@ namespace Tests.Web
             }
         }
 
+        // The login log shows a user's name as text.
+        [Fact]
+        public void LoginLogShowsTheUserNameAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int id = PageRulesTests.AddOperator(db);
+                db.Update("User", "Name", "a\"<b>x").Where.Fld("U_ID").EQ.Int(id).Exec();
+                try
+                {
+                    web.Login("op" + id, PageRulesTests.Password);
+                    web.Login("admin", "password");
+                    Assert.Contains("<td>" + System.Net.WebUtility.HtmlEncode("a\"<b>x") + "</td>", web.Get("LoginLog.aspx"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [User] WHERE U_ID = " + id);
+                }
+            }
+        }
+
         // DirUserEdit without an ID starts with every right ticked, as a user without stored rights has them all.
         [Fact]
         public void NewDirectoryUserStartsWithEveryRightTicked()
