@@ -73,7 +73,7 @@ namespace OBTAVEL.Web
 
 	            w("<form action='PasswordForm.aspx' method='post'>");
                 w("<table cellspacing='10'>");
-                w("<tr><td>" + StringName(MenuItems.UsersUser_1232) + ":</td><td>" + sPWfound + "</td></tr>");
+                w("<tr><td>" + StringName(MenuItems.UsersUser_1232) + ":</td><td>" + HttpUtility.HtmlEncode(sPWfound) + "</td></tr>");
                 w("<tr><td>" + StringName(MenuItems.Web_Change_Oldpass_1244) + ":</td><td><input maxlength=20 type='password' name='OldPass'></td></tr>");
                 w("<tr><td>" + StringName(MenuItems.Web_Change_Newpass_1245) + ":</td><td><input maxlength=20 type='password' name='NewPass'></td></tr>");
                 w("<tr><td>" + StringName(MenuItems.Web_Change_Conpass_1246) + ":</td><td><input maxlength=20 type='password' name='ConPass'></td></tr>");

@@ -87,6 +87,27 @@ namespace Tests.Web
             }
         }
 
+        // PasswordForm shows the user's name as text.
+        [Fact]
+        public void PasswordFormShowsTheUserNameAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int id = PageRulesTests.AddOperator(db);
+                db.Update("User", "Name", "a\"<b>x").Where.Fld("U_ID").EQ.Int(id).Exec();
+                try
+                {
+                    web.Login("op" + id, PageRulesTests.Password);
+                    Assert.Contains("<td>" + System.Net.WebUtility.HtmlEncode("a\"<b>x") + "</td>", web.Get("PasswordForm.aspx"));
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [User] WHERE U_ID = " + id);
+                }
+            }
+        }
+
         // The login log shows a user's name as text.
         [Fact]
         public void LoginLogShowsTheUserNameAsText()
