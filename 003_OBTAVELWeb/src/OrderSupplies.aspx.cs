@@ -169,13 +169,13 @@ private void ShowReviewPage(ref string sValue, ref string sSKU, ref int iQTY, re
 		nExtraRows = 3;
 		w("<table border=1 cellpadding=1 cellspacing=0 bordercolor='silver' style='border-collapse: collapse;'>");
 		w("<tr valign='top'><td align='right'>"+StringName(MenuItems.Web_Review_Message_To)+":</td><td>" +
-			(xeConfig.GetAttribute("printTo")??"").Replace("\n","<br>") + "</td></tr>");
+			HttpUtility.HtmlEncode(xeConfig.GetAttribute("printTo")??"").Replace("\n","<br>") + "</td></tr>");
 		w("<tr valign='top'><td align='right'>"+StringName(MenuItems.Web_Review_Message_From)+":</td><td>" +
-			(xeConfig.GetAttribute("printFrom")??"").Replace("\n","<br>") + "</td></tr>");
+			HttpUtility.HtmlEncode(xeConfig.GetAttribute("printFrom")??"").Replace("\n","<br>") + "</td></tr>");
 		w("<tr valign='top'><td align='right'>"+StringName(MenuItems.Web_Review_Message_Subject)+":</td><td>" +
-			xeConfig.GetAttribute("printSubject") + "</td></tr>");
+			HttpUtility.HtmlEncode(xeConfig.GetAttribute("printSubject")) + "</td></tr>");
 		w("<tr valign='top'><td align='right'>"+StringName(MenuItems.Web_Review_Message_Body)+":</td><td>" +
-			(xeConfig.GetAttribute("printText")??"").Replace("\n","<br>") + "</td></tr>");
+			HttpUtility.HtmlEncode(xeConfig.GetAttribute("printText")??"").Replace("\n","<br>") + "</td></tr>");
 		w("</table>");
 	}
 	

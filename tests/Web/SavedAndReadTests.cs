@@ -482,6 +482,34 @@ namespace Tests.Web
             }
         }
 
+        // OrderSupplies' message, saved on its customize form, shows on the review page as typed,
+        // a line break as a line break.
+        [Fact]
+        public void OrderMessageShowsOnTheReviewAsTyped()
+        {
+            using (var client = LoggedIn())
+            {
+                string form = Get(client, "OrderSupplies.aspx?mode=customizeForm");
+                string[] before = new[] { "printTo", "printFrom", "printText" }.Select(f =>
+                    WebUtility.HtmlDecode(Regex.Match(form, "<textarea name='" + f + "'[^>]*>([^<]*)").Groups[1].Value)).ToArray();
+                string subject = WebUtility.HtmlDecode(Regex.Match(form, "name='printSubject' size='80' value='([^']*)'").Groups[1].Value);
+                string enable = form.Contains("name='printEnable' checked") ? "on" : "";
+                try
+                {
+                    Post(client, "OrderSupplies.aspx", "mode", "customizeSave", "printEnable", "on", "printTo", "Stores & Co\nR&D's desk",
+                        "printFrom", "admin", "printSubject", "Toner for R&D " + Stamp, "printText", "");
+                    string review = Get(client, "OrderSupplies.aspx?mode=review");
+                    Assert.Contains("<td>Stores &amp; Co<br>R&amp;D&#39;s desk</td>", review);
+                    Assert.Contains("<td>Toner for R&amp;D " + Stamp + "</td>", review);
+                }
+                finally
+                {
+                    Post(client, "OrderSupplies.aspx", "mode", "customizeSave", "printEnable", enable, "printTo", before[0],
+                        "printFrom", before[1], "printSubject", subject, "printText", before[2]);
+                }
+            }
+        }
+
         // Translate's list shows a locale's saved name and description as typed.
         [Fact]
         public void TranslateListShowsTheTranslationAsTyped()
