@@ -119,8 +119,8 @@ namespace OBTAVEL.Web
 				+ "</td><td>"
 				+ (isBRAVERIAVirtualPrinter ? "<input name='_name_' value='" + HttpUtility.HtmlAttributeEncode(p.Name) + "'>" : HttpUtility.HtmlEncode(p.Name))
 				+ "</td></tr>");
-			wNameValue(SN(DDK.Location), p.Location);
-			wNameValue(SN(DDK.Contact), p.Contact);
+			wNameValue(SN(DDK.Location), HttpUtility.HtmlEncode(p.Location));
+			wNameValue(SN(DDK.Contact), HttpUtility.HtmlEncode(p.Contact));
 			if (Edition != "ez")
 			{
 				ShowPrinterGroups();
@@ -453,9 +453,9 @@ namespace OBTAVEL.Web
 				.trNameValue("ID", p.P_ID)
 				.trNameValue("Address", HttpUtility.HtmlEncode(p.Address))
 				.trNameValue("Model", HttpUtility.HtmlEncode(p.Model))
-				.trNameValue("Serial Number", p.SerialNumber)
+				.trNameValue("Serial Number", HttpUtility.HtmlEncode(p.SerialNumber))
 				.trNameValue("Name", HttpUtility.HtmlEncode(p.Name))
-				.trNameValue("Location", p.Location)._table();
+				.trNameValue("Location", HttpUtility.HtmlEncode(p.Location))._table();
 			this.w(vt.ToString() + "<p>");
 		}
 	}

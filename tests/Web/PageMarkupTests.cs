@@ -292,19 +292,24 @@ namespace Tests.Web
             }
         }
 
-        // PrinterEdit shows the printer's name (from the device or a save) as text.
+        // PrinterEdit shows the printer's name, location and contact (from the device or a save) as
+        // text, the location on its delete page too.
         [Fact]
-        public void PrinterEditShowsTheNameAsText()
+        public void PrinterEditShowsTheNameLocationAndContactAsText()
         {
             using (var db = WebSession.Db())
             using (var web = new WebSession())
             {
                 int p_id = ReportPagesTests.AddPrinter(db);
-                db.Update("Printer", "Name", "a\"<b>x").Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                db.Update("Printer", "Name", "a\"<b>x", "Location", "Floor <u>1", "Contact", "Ann & <i>Bob").Where.Fld("P_ID").EQ.Int(p_id).Exec();
                 try
                 {
                     web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
-                    Assert.Contains("<td>" + WebUtility.HtmlEncode("a\"<b>x") + "</td>", web.Get("PrinterEdit.aspx?P_ID=" + p_id));
+                    string page = web.Get("PrinterEdit.aspx?P_ID=" + p_id);
+                    Assert.Contains("<td>" + WebUtility.HtmlEncode("a\"<b>x") + "</td>", page);
+                    Assert.Contains("<td>Floor &lt;u&gt;1</td>", page);
+                    Assert.Contains("<td>Ann &amp; &lt;i&gt;Bob</td>", page);
+                    Assert.Contains("<td>Floor &lt;u&gt;1</td>", web.Get("PrinterEdit.aspx?mode=DeleteFromDatabase&P_ID=" + p_id));
                 }
                 finally { ReportPagesTests.RemovePrinter(db, p_id); }
             }
