@@ -109,10 +109,10 @@ namespace OBTAVEL.Web {
                 }
 
                 LoadData();
-                wf("<li>" + StringName(DDK.ModelName) + ": " + sModel);
+                wf("<li>" + StringName(DDK.ModelName) + ": " + HttpUtility.HtmlEncode(sModel));
                 Dictionary<int, string> dData = MonoMfp.GetMonoMfpData(sAddress, DataDict);
                 foreach (var kvp in dData) {
-                    w("<li>" + StringName(kvp.Key) + ": " + kvp.Value);
+                    w("<li>" + StringName(kvp.Key) + ": " + HttpUtility.HtmlEncode(kvp.Value));
                 }
                 string sMacAddr = string.Empty;
                 MonoMfp.GetParameters(sAddress, ref sMacAddr);
@@ -175,7 +175,7 @@ namespace OBTAVEL.Web {
                         if (oid == "1.3.6.1.4.1.2001.1.1.1.1.1.3530.0" && string.IsNullOrEmpty(sValue)) {
                             foreach (string sModelOid in dModelOids2Key.Keys) {
                                 sValue = ip.SNMPGet1(sAddress, sModelOid, community, PsvConfig.SnmpGetTimeout);
-                                w("<br> " + StringName(DDK.ModelKey) + " = " + dModelOids2Key[sModelOid] + " " + StringName(DDK.VALUE) + ": " + sValue);
+                                w("<br> " + StringName(DDK.ModelKey) + " = " + dModelOids2Key[sModelOid] + " " + StringName(DDK.VALUE) + ": " + HttpUtility.HtmlEncode(sValue));
                                 if (! string.IsNullOrEmpty(sValue)) {
                                     break;
                                 }

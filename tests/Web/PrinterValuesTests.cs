@@ -14,7 +14,8 @@ namespace Tests.Web
     // (psv.asmx) names every collected key; with the test's own SNMP agent on 127.0.0.1, a printer
     // added by PrinterForm has its added date (dashboard) from the log of the values it read, and
     // PrinterConfig's Online Status and GroupConfig's paper source read and set its objects;
-    // PrinterConfig shows a TopAccess device's contact information from the device's web pages.
+    // PrinterConfig shows a TopAccess device's contact information from the device's web pages;
+    // PrinterForm shows the model name that a mono MFP gives as text.
     public class PrinterValuesTests
     {
         // a usage report counter (844) and a key that the collection numbered itself (negative, VarKey's)
@@ -174,6 +175,29 @@ namespace Tests.Web
                     Assert.Matches("127\\.0\\.0\\.1, Added Laser A1[^<]*</a>, Added: " + day, web.Get("dashboard.aspx?view=dateAdded&value=" + day));
                 }
                 finally { ReportPagesTests.RemovePrinter(db, p_id); }
+            }
+        }
+
+        // a mono MFP added by PrinterForm: the page shows the model name that the device gives as text
+        [Fact]
+        public void PrinterFormShowsAMonoMfpsModelAsText()
+        {
+            using (var agent = new SnmpAgent(161))
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                agent.Str("1.3.6.1.4.1.2001.1.1.1.1.1.3530.0", "Laser <b>M2").Bytes("1.3.6.1.2.1.2.2.1.6.1", 2, 0x50, 0x4E, 0, 0x0D, 3);
+                db.ExecSql("DELETE FROM [Printer] WHERE [Address] = '127.0.0.1'");
+                try
+                {
+                    Assert.Contains("<li>Model Name: Laser &lt;b&gt;M2<li>", web.Get("PrinterForm.aspx?address=127.0.0.1&community=public&MonoMFP=on&cmdAdd=Add"));
+                }
+                finally
+                {
+                    object p_id = db.ExecSqlScalar("SELECT [P_ID] FROM [Printer] WHERE [Address] = '127.0.0.1'");
+                    if (p_id != null) ReportPagesTests.RemovePrinter(db, Convert.ToInt32(p_id));
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                }
             }
         }
     }
