@@ -119,15 +119,15 @@ namespace OBTAVEL.Web
                     wTableHeader();
                 }
                 wtr();
-                wtd("<a href='printer1.aspx?p_id=" + printer.P_ID + "' target=_blank>" + printer.Address + "</a>");
+                wtd("<a href='printer1.aspx?p_id=" + printer.P_ID + "' target=_blank>" + System.Web.HttpUtility.HtmlEncode(printer.Address) + "</a>");
                 wtd("<a href=status.aspx?action=log&p_id=" + printer.P_ID + ">Log</a>");
                 if (!isReadOnly)
                 {
                     wtd("<a href=status.aspx?action=ping&p_id=" + printer.P_ID + ">Ping</a>");
                 }
-                wtd(printer.Model);
-                wtd(printer.Name);
-                wtd(printer.Location);
+                wtd(System.Web.HttpUtility.HtmlEncode(printer.Model));
+                wtd(System.Web.HttpUtility.HtmlEncode(printer.Name));
+                wtd(System.Web.HttpUtility.HtmlEncode(printer.Location));
                 wtd(System.Web.HttpUtility.HtmlEncode((printer.GetVarValValue(SNMP.dpVendorStatusMsg) ?? "").Replace(",", ", ")));
                 wtd(System.Web.HttpUtility.HtmlEncode(printer.GetVarValValue(SNMP.dpSystemName)));
                 wtd(printer.dtStatusUpdated.ToString().Replace(todayStr, "")); // remove todays date
@@ -227,7 +227,7 @@ td {font-family:arial,sans-serif; font-size:13px;}
 
             wStyle();
 
-            w("<h3>Status Log: <a target=_blank href=PrintersLog.aspx?mode=single&p_id=" + p.P_ID + ">" + p.Title + "</a></h3>");
+            w("<h3>Status Log: <a target=_blank href=PrintersLog.aspx?mode=single&p_id=" + p.P_ID + ">" + System.Web.HttpUtility.HtmlEncode(p.Title) + "</a></h3>");
 
             pdbx.DotSql
                 .Select.All
@@ -385,8 +385,8 @@ td {font-family:arial,sans-serif; font-size:13px;}
                     {
                         onlineCount++;
                     }
-                    string s = "<a target=_blank href=http://" + p.Address + ">" + p.Address + "</a> : " + p.Model
-                        + " : " + (("TRUE".EqInv(date)) ? FontColor("ONLINE", "green") : ("FALSE".EqInv(date)) ? FontColor("OFFLINE", "orange") : date)
+                    string s = "<a target=_blank href='http://" + System.Web.HttpUtility.HtmlEncode(p.Address) + "'>" + System.Web.HttpUtility.HtmlEncode(p.Address) + "</a> : " + System.Web.HttpUtility.HtmlEncode(p.Model)
+                        + " : " + (("TRUE".EqInv(date)) ? FontColor("ONLINE", "green") : ("FALSE".EqInv(date)) ? FontColor("OFFLINE", "orange") : System.Web.HttpUtility.HtmlEncode(date))
                         + " : " + System.Web.HttpUtility.HtmlEncode(msg);
 
                     //Update progress bar with message
@@ -407,7 +407,7 @@ td {font-family:arial,sans-serif; font-size:13px;}
                     }
                     if (p.dVarValNew == null || p.dVarValNew.Count == 0)
                     {
-                        w("<li><a target=_blank href=http://" + p.Address + ">" + p.Address + "</a> : " + p.Model + " : " + FontColor("NOT RESPONDING", "red"));
+                        w("<li><a target=_blank href='http://" + System.Web.HttpUtility.HtmlEncode(p.Address) + "'>" + System.Web.HttpUtility.HtmlEncode(p.Address) + "</a> : " + System.Web.HttpUtility.HtmlEncode(p.Model) + " : " + FontColor("NOT RESPONDING", "red"));
                     }
                 }
                 string msgTime = DateTimeUtil.ElapesedTime(dtStart);
@@ -467,7 +467,7 @@ td {font-family:arial,sans-serif; font-size:13px;}
             foreach (PSVPrinter p in enumPrintDevices)
             {
                 if (!Response.IsClientConnected) return;
-                wf("<li><a href=" + p.Address + " target=_blank>" + p.Title + "</a>");
+                wf("<li><a href='" + System.Web.HttpUtility.HtmlEncode(p.Address) + "' target=_blank>" + System.Web.HttpUtility.HtmlEncode(p.Title) + "</a>");
                 PingReply reply = PingAddress(p.IPaddress, 32, timeoutSeconds, maxRetries);
                 if (reply.Status == IPStatus.Success)
                 {
@@ -489,7 +489,7 @@ td {font-family:arial,sans-serif; font-size:13px;}
             w("<p>Failed:");
             foreach (PSVPrinter p in failList)
             {
-                w("<br>" + p.Title);
+                w("<br>" + System.Web.HttpUtility.HtmlEncode(p.Title));
             }
         }
 

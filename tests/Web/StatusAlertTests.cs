@@ -62,7 +62,7 @@ namespace Tests.Web
         }
 
         // Status offers a collected status message with an apostrophe as it is, and choosing it
-        // lists its printer.
+        // lists its printer, whose name (the device's system name) shows as text.
         [Fact]
         public void StatusMessageWithApostropheListsItsPrinter()
         {
@@ -71,18 +71,47 @@ namespace Tests.Web
             using (var web = new WebSession())
             {
                 int p_id = ReportPagesTests.AddPrinter(db, 1322, DateTime.Now, message);
+                db.Update("Printer", "Name", "front <i>desk").Where.Fld("P_ID").EQ.Int(p_id).Exec();
                 try
                 {
                     web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
                     string offered = WebUtility.HtmlDecode(Regex.Match(web.Get("Status.aspx?actionReload=Reload"), "<option value='([^']*)'>Load").Groups[1].Value);
                     Assert.Equal(message, offered);
-                    Assert.Contains("p_id=" + p_id + "'", web.Get("Status.aspx?stsMsg=" + Uri.EscapeDataString(offered)));
+                    string list = web.Get("Status.aspx?stsMsg=" + Uri.EscapeDataString(offered));
+                    Assert.Contains("p_id=" + p_id + "'", list);
+                    Assert.Contains("<td>front &lt;i&gt;desk</td>", list);
                 }
                 finally
                 {
                     ReportPagesTests.RemovePrinter(db, p_id);
                     web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
                     web.Get("Status.aspx?actionReload=Reload");
+                }
+            }
+        }
+
+        // Status's SNMP scan of the printers in the database lists the answering printer with its
+        // model as text, then the system name that it gives.
+        [Fact]
+        public void SnmpScanShowsTheModelAsText()
+        {
+            using (var agent = new SnmpAgent(161))
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                agent.Int("1.3.6.1.2.1.43.5.1.1.3.1", 3).Str("1.3.6.1.2.1.1.5.0", "front desk");
+                db.ExecSql("DELETE FROM [Printer] WHERE [Address] = '127.0.0.1'");
+                int p_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", "Address", "127.0.0.1", "IPaddres", "127.0.0.1", "Protocol", "IP", "MACaddress", "02-50-4E-00-0C-02", "Model", "Laser <b>A1").Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    Assert.Contains(">127.0.0.1</a> : Laser &lt;b&gt;A1 :  : front desk", web.Get("Status.aspx?actionSnmpFromDB=SNMP+DB"));
+                }
+                finally
+                {
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
                 }
             }
         }
