@@ -70,7 +70,7 @@ namespace OBTAVEL.Common
 				string sIP = Engine.DNS2IPaddress(sDnsName);
 				if (sIP != null)
 				{
-					w("<li>" + address + " = " + sDnsName);
+					w("<li>" + address + " = " + WebUtility.HtmlEncode(sDnsName));
 					sp.SetKey2Value(DnsNameKey, sDnsName);				
 				}
 			}
@@ -90,7 +90,7 @@ namespace OBTAVEL.Common
 				string sName = hostEntry.HostName;
 				if (address != sName)
 				{
-					w("<li>IP: " + address + " = DNS: " + sName);
+					w("<li>IP: " + address + " = DNS: " + WebUtility.HtmlEncode(sName));
 
 					bool bCorrect = false;
 					try
