@@ -246,7 +246,7 @@ namespace OBTAVEL.Web
 								}
 								if (strPassword == "")
 								{
-									strPassword = "password";
+									strPassword = OBTAVEL.Common.Engine.GeneratePassword();    // no well-known password: the admin sets the user's own on UserForm
 								}
 								
 								iNewU_ID = OBTAVEL.Common.Engine.GetNextID(DB, "User", "U_ID");

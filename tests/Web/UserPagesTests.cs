@@ -178,5 +178,27 @@ namespace Tests.Web
                 db.ExecSql("DELETE FROM [User] WHERE Username IN ('ia" + tag + "', 'ib" + tag + "')");
             }
         }
+
+        // UserImportForm: a row without a password is imported with none that is known (not "password");
+        // a row with one logs in with it.
+        [Fact]
+        public void ImportedUserWithoutPasswordCannotLogInWithADefaultOne()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            byte[] rows = System.Text.Encoding.ASCII.GetBytes("ic" + tag + ",Import C " + tag + ",pw3\r\nid" + tag + ",Import D " + tag + "\r\n");
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            try
+            {
+                string page = web.PostBack("UserImportForm.aspx", web.Get("UserImportForm.aspx"), new Dictionary<string, string> { { "Upload", "Import" } }, Tuple.Create("MyFile", "users" + tag + ".txt", rows));
+                Assert.Contains("<TR><TD>Number of rows imported</TD><TD>: 2</TD></TR>", page);
+                Assert.Contains("Import C " + tag, web.Login("ic" + tag, "pw3"));
+                Assert.DoesNotContain("Import D " + tag, web.Login("id" + tag, "password"));
+            }
+            finally
+            {
+                db.ExecSql("DELETE FROM [User] WHERE Username IN ('ic" + tag + "', 'id" + tag + "')");
+            }
+        }
     }
 }
