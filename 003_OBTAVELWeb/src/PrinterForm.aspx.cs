@@ -133,7 +133,7 @@ namespace OBTAVEL.Web {
                         sMsg = StringName(DDK.PrintAlreadyListed);
                     }
                 } else {
-                    if (! dMacAddr2PSVPrinter.ContainsKey(sMacAddr)) {
+                    if (dMacAddr2PSVPrinter.ContainsKey(sMacAddr)) {
                         sMsg = StringName(DDK.PrintAlreadyListed);
                     } else {
                         sMsg = StringName(DDK.IPMatchSaveP);

@@ -178,7 +178,8 @@ namespace Tests.Web
             }
         }
 
-        // a mono MFP added by PrinterForm: the page shows the model name that the device gives as text
+        // a mono MFP added by PrinterForm: the page shows the model name that the device gives as text,
+        // and a new printer as saved
         [Fact]
         public void PrinterFormShowsAMonoMfpsModelAsText()
         {
@@ -190,7 +191,9 @@ namespace Tests.Web
                 db.ExecSql("DELETE FROM [Printer] WHERE [Address] = '127.0.0.1'");
                 try
                 {
-                    Assert.Contains("<li>Model Name: Laser &lt;b&gt;M2<li>", web.Get("PrinterForm.aspx?address=127.0.0.1&community=public&MonoMFP=on&cmdAdd=Add"));
+                    string page = web.Get("PrinterForm.aspx?address=127.0.0.1&community=public&MonoMFP=on&cmdAdd=Add");
+                    Assert.Contains("<li>Model Name: Laser &lt;b&gt;M2<li>", page);
+                    Assert.DoesNotContain("Print Already Listed", page);   // a new printer is saved, not "already listed"
                 }
                 finally
                 {
