@@ -87,41 +87,22 @@ namespace Tests.Web
             }
         }
 
-        // PasswordForm shows the user's name as text.
+        // PasswordForm, and the login log an admin reads, show the user's name as text.
         [Fact]
-        public void PasswordFormShowsTheUserNameAsText()
+        public void PasswordFormAndLoginLogShowTheUserNameAsText()
         {
             using (var db = WebSession.Db())
             using (var web = new WebSession())
             {
                 int id = PageRulesTests.AddOperator(db);
                 db.Update("User", "Name", "a\"<b>x").Where.Fld("U_ID").EQ.Int(id).Exec();
+                string name = "<td>" + System.Net.WebUtility.HtmlEncode("a\"<b>x") + "</td>";
                 try
                 {
                     web.Login("op" + id, PageRulesTests.Password);
-                    Assert.Contains("<td>" + System.Net.WebUtility.HtmlEncode("a\"<b>x") + "</td>", web.Get("PasswordForm.aspx"));
-                }
-                finally
-                {
-                    db.ExecSql("DELETE FROM [User] WHERE U_ID = " + id);
-                }
-            }
-        }
-
-        // The login log shows a user's name as text.
-        [Fact]
-        public void LoginLogShowsTheUserNameAsText()
-        {
-            using (var db = WebSession.Db())
-            using (var web = new WebSession())
-            {
-                int id = PageRulesTests.AddOperator(db);
-                db.Update("User", "Name", "a\"<b>x").Where.Fld("U_ID").EQ.Int(id).Exec();
-                try
-                {
-                    web.Login("op" + id, PageRulesTests.Password);
+                    Assert.Contains(name, web.Get("PasswordForm.aspx"));
                     web.Login("admin", "password");
-                    Assert.Contains("<td>" + System.Net.WebUtility.HtmlEncode("a\"<b>x") + "</td>", web.Get("LoginLog.aspx"));
+                    Assert.Contains(name, web.Get("LoginLog.aspx"));
                 }
                 finally
                 {
