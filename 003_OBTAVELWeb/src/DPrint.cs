@@ -76,7 +76,7 @@ namespace OBTAVEL.Web
 				w("Errors: " + sErrors);
 			w("<form action='DPrint.aspx' method='post'>");
 			wInputHidden("mode", N.addressList);
-			w("<textarea name='txtAddresses' cols='30' rows='15'>" + sAddresses + "</textarea><p>");
+			w("<textarea name='txtAddresses' cols='30' rows='15'>" + System.Web.HttpUtility.HtmlEncode(sAddresses) + "</textarea><p>");
 			wSubmit(N.btnBack,  "Back");
 			wDistance(4);
 			wSubmit(N.btnSaveAddresses, "Save");
@@ -96,7 +96,7 @@ namespace OBTAVEL.Web
 				var aTrimmed = a.Trim();
 				if (!string.IsNullOrEmpty(aTrimmed) && !addressesDict.ContainsKey(aTrimmed))
 				{
-					w("<li>Error: Unknown Address: " + aTrimmed + "</li>");
+					w("<li>Error: Unknown Address: " + System.Web.HttpUtility.HtmlEncode(aTrimmed) + "</li>");
 					bResult = false;
 				}
 			}
@@ -199,18 +199,18 @@ namespace OBTAVEL.Web
 			else
 			{
 
-				w("<p>" + base.StringName(1710) + "<li>" + filenames.Replace(",", "<li>"));
+				w("<p>" + base.StringName(1710) + "<li>" + System.Web.HttpUtility.HtmlEncode(filenames).Replace(",", "<li>"));
 			}
 			w("<form action='DPrint.aspx' method='post'>");
 			// pass along selected files
-			w("<input type='hidden' name='filenames' value=\"" + filenames + "\">");
+			w("<input type='hidden' name='filenames' value=\"" + System.Web.HttpUtility.HtmlEncode(filenames) + "\">");
 			w("<input type='hidden' name='mode' value='send'>");
 			w("<input type='hidden' name='type' value='7'>");
-			w("<input type='hidden' name='txtIncludeStatus' value='" + sIncludeStatus + "'>");
-			w("<input type='hidden' name='txtExcludeStatus' value='" + sExcludeStatus + "'>");
-			w("<input type='hidden' name='chkNoDuplicate' value='" + q("chkNoDuplicate") + "'>");
+			w("<input type='hidden' name='txtIncludeStatus' value='" + System.Web.HttpUtility.HtmlEncode(sIncludeStatus) + "'>");
+			w("<input type='hidden' name='txtExcludeStatus' value='" + System.Web.HttpUtility.HtmlEncode(sExcludeStatus) + "'>");
+			w("<input type='hidden' name='chkNoDuplicate' value='" + System.Web.HttpUtility.HtmlEncode(q("chkNoDuplicate")) + "'>");
 			// if firmwareupdateconfiguration
-			w("<input type='hidden' name='chkFirmwareUpgrade' value='" + (bFirmwareUpgradeFromQueryString ? "FirmwareUpgrade" : q("chkFirmwareUpgrade")) + "'>");
+			w("<input type='hidden' name='chkFirmwareUpgrade' value='" + System.Web.HttpUtility.HtmlEncode(bFirmwareUpgradeFromQueryString ? "FirmwareUpgrade" : q("chkFirmwareUpgrade")) + "'>");
 
 			PSVPrinter pg;
 			if (bq(N.chkAddressList))

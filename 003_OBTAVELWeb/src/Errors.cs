@@ -67,7 +67,7 @@ namespace OBTAVEL.Web
 					sAppname = "PrintSuperVision";
 				}
 				w("<HTML><BODY>");
-				w(@"<BR><FONT COLOR=""RED"">An error occurred in " + sAppname + ".</FONT><BR><BR>Error Details: " + ex.Message + "<BR><BR>Source: " + src);
+				w(@"<BR><FONT COLOR=""RED"">An error occurred in " + sAppname + ".</FONT><BR><BR>Error Details: " + HttpUtility.HtmlEncode(ex.Message) + "<BR><BR>Source: " + src);
 				Engine.ProgBarHide();
 				w("</BODY></HTML>");
 			}

@@ -413,5 +413,36 @@ namespace Tests.Web
                 }
             }
         }
+
+        // DPrint shows an address list line that is no printer's as text, in its error and its
+        // list, and posts the chosen files and status filters on as given.
+        [Fact]
+        public void DPrintShowsAddressesAndFiltersAsText()
+        {
+            using (var web = new WebSession())
+            {
+                string list = web.Post("DPrint.aspx", new Dictionary<string, string> { { "mode", "addressList" }, { "btnSaveAddresses", "Save" }, { "txtAddresses", "Ann & Bob's" } });
+                Assert.Contains("<li>Error: Unknown Address: Ann &amp; Bob&#39;s</li>", list);
+                Assert.Contains("<textarea name='txtAddresses' cols='30' rows='15'>Ann &amp; Bob&#39;s</textarea>", list);
+                var fields = new Dictionary<string, string> { { "filenames", "O'Neil \"a\".prn" }, { "txtIncludeStatus", "O'Neil" }, { "txtExcludeStatus", "Ann & Bob's" }, { "chkNoDuplicate", "it's" } };
+                string page = web.Post("DPrint.aspx", new Dictionary<string, string>(fields) { { "mode", "select" }, { "GroupP_ID", "0" } });
+                foreach (var kv in fields)
+                    Assert.Equal(kv.Value, WebUtility.HtmlDecode(Regex.Match(page, "name='" + kv.Key + "' value=(['\"])([^'\"]*)\\1>").Groups[2].Value));
+            }
+        }
+
+        // The error page shows the error's message as text (here request validation's, quoting the
+        // query value).
+        [Fact]
+        public void ErrorPageShowsTheMessageAsText()
+        {
+            using (var web = new WebSession())
+            {
+                string page = web.Get("DPrint.aspx?mode=" + Uri.EscapeDataString("Ann <ann@example.test>"));
+                Assert.Contains("Error Details: ", page);
+                Assert.Contains("Ann &lt;ann@", page);
+                Assert.DoesNotContain("<ann@", page);
+            }
+        }
     }
 }
