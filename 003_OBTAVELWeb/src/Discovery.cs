@@ -287,10 +287,10 @@ public class Discovery : PageBase4
             {
                 pGroup = d.GetPrinter(iSelectedGroupP_ID);
 
-                w("<h3>" + StringName(3936) + ": " + pGroup.Name);	// Subnets for
+                w("<h3>" + StringName(3936) + ": " + HttpUtility.HtmlEncode(pGroup.Name));	// Subnets for
                 if (pGroup.Location != "")
                 {
-                    w(", " + pGroup.Location);
+                    w(", " + HttpUtility.HtmlEncode(pGroup.Location));
                 }
                 w("</h3>");
 
@@ -480,13 +480,13 @@ public class Discovery : PageBase4
             if (subnet.iSubnetID > 1)
                 w("<a href='Discovery.aspx?mode=form&id=" + subnet.iSubnetID + "'>");
             if (subnet.sProtocol == "829")
-                w(subnet.sAddress + " / " + subnet.sMask);
+                w(HttpUtility.HtmlEncode(subnet.sAddress) + " / " + HttpUtility.HtmlEncode(subnet.sMask));
             else if (subnet.sProtocol == "2216")
                 // 	in DeviceScanner mode, as a single IP address
-                w(subnet.sAddress);
+                w(HttpUtility.HtmlEncode(subnet.sAddress));
             else if (subnet.sProtocol == "2217")
                 // 	in DeviceScanner mode, as a subnet range
-                w(subnet.sAddress + " - " + subnet.sAddress2);
+                w(HttpUtility.HtmlEncode(subnet.sAddress) + " - " + HttpUtility.HtmlEncode(subnet.sAddress2));
             else if (subnet.sProtocol == "IP")
                 w("255.255.255.255");
             if (subnet.iSubnetID > 1)
@@ -497,8 +497,8 @@ public class Discovery : PageBase4
             // print the group name
             if (null != gr)
             {
-                w("<td><a href='Printers.aspx?GroupP_ID=" + gr.P_ID + "'>" + gr.Name + "</a></td>" +
-                  "<td>" + gr.Location + "</td>");
+                w("<td><a href='Printers.aspx?GroupP_ID=" + gr.P_ID + "'>" + HttpUtility.HtmlEncode(gr.Name) + "</a></td>" +
+                  "<td>" + HttpUtility.HtmlEncode(gr.Location) + "</td>");
             }
             else
                 w("<td>&nbsp;</td><td>&nbsp;</td>");
@@ -528,21 +528,21 @@ public class Discovery : PageBase4
                         sCheck = " checked";
                     wtdc("<input type=checkbox name='SubnetID' value='" + subnet.iSubnetID + "'" + sCheck + ">");
                     wtd(subnet.sLastDiscovery()); // Format date time correctly
-                    wtd("<a href='Discovery.aspx?mode=form&id=" + subnet.iSubnetID + "'>" + subnet.sName + "</a>");
+                    wtd("<a href='Discovery.aspx?mode=form&id=" + subnet.iSubnetID + "'>" + HttpUtility.HtmlEncode(subnet.sName) + "</a>");
                     w("<td><nobr>");
                     if (subnet.sProtocol == "829")
-                        w("<b>" + subnet.sAddress + " / " + subnet.sMask + "</b>");
+                        w("<b>" + HttpUtility.HtmlEncode(subnet.sAddress) + " / " + HttpUtility.HtmlEncode(subnet.sMask) + "</b>");
                     else if (subnet.sProtocol == "2217")
                         // in DeviceScanner mode, as a subnet range
-                        w("<b>" + subnet.sAddress + " - " + subnet.sAddress2 + "</b>");
+                        w("<b>" + HttpUtility.HtmlEncode(subnet.sAddress) + " - " + HttpUtility.HtmlEncode(subnet.sAddress2) + "</b>");
                     w("");
 
                     // print the group name
                     var gr = d.GetPrinter(subnet.iGroupID);
                     if (null != gr)
                     {
-                        w("<td><a href='Printers.aspx?GroupP_ID=" + gr.P_ID + "'>" + gr.Name + "</a></td>" +
-                          "<td>" + gr.Location + "</td>");
+                        w("<td><a href='Printers.aspx?GroupP_ID=" + gr.P_ID + "'>" + HttpUtility.HtmlEncode(gr.Name) + "</a></td>" +
+                          "<td>" + HttpUtility.HtmlEncode(gr.Location) + "</td>");
                     }
                     else
                         w("");
@@ -911,28 +911,28 @@ public class Discovery : PageBase4
                 case "829": // IP
                     // Subnet Address:
                     w("<tr bgcolor='white'><td>" + StringName(450) + ":</td><td><input name='address' size='20' value='" +
-                      sAddress + "'></td></tr>");
+                      HttpUtility.HtmlEncode(sAddress) + "'></td></tr>");
                     // Subnet Mask:
                     DisplaySubnetMask(sMask);
                     break;
                 case "2218": // Device Scanner (single IP address)
                     w("<tr bgcolor='white'><td>" + StringName(829) + ":</td><td><input name='address' size='20' value='" +
-                      sAddress + "'></td></tr>");
+                      HttpUtility.HtmlEncode(sAddress) + "'></td></tr>");
                     break;
 
                 case "2217":
                 case "2220": // Device Scanner (IP address ranges)
                     // Subnet Address:
                     w("<tr bgcolor='white'><td>" + StringName(2225) + ":</td><td><input name='address' size='20' value='" +
-                      sAddress + "'></td></tr>");
+                      HttpUtility.HtmlEncode(sAddress) + "'></td></tr>");
                     // Subnet Address2:
                     w("<tr bgcolor='white'><td>" + StringName(2226) + ":</td><td><input name='address2' size='20' value='" +
-                      sAddress2 + "'></td></tr>");
+                      HttpUtility.HtmlEncode(sAddress2) + "'></td></tr>");
                     break;
 
                 case "2219": // Device Scanner (exlude)
                     w("<tr bgcolor='white'><td>" + StringName(450) + ":</td><td><input name='address' size='20' value='" +
-                      sAddress + "'></td></tr>");
+                      HttpUtility.HtmlEncode(sAddress) + "'></td></tr>");
                     break;
 
                 //
@@ -941,7 +941,7 @@ public class Discovery : PageBase4
                 case "IPX":
                 case "2221": // IPX
                     // Address Segment:
-                    w("<tr bgcolor='white'><td>" + StringName(1315) + ":</td><td><input name='segment' value='" + sSegment +
+                    w("<tr bgcolor='white'><td>" + StringName(1315) + ":</td><td><input name='segment' value='" + HttpUtility.HtmlEncode(sSegment) +
                       "'></td></tr>");
                     break;
                 case "2224":

@@ -1971,7 +1971,7 @@ namespace OBTAVEL.Web
                 w("<option value='" + pGroup.P_ID + "' " + (iSelectedGrp == pGroup.P_ID ? " selected " : "") + " >");
                 for (int i = 0; i < iLevel - 1; i++)
                     wDistance(iLevel);
-                w(pGroup.Name + "; " + pGroup.Location);
+                w(HttpUtility.HtmlEncode(pGroup.Name + "; " + pGroup.Location));
                 w("</option>");
             }
 

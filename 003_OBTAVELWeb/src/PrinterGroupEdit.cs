@@ -77,7 +77,7 @@ namespace OBTAVEL.Web
                     w("<p>Please select a group");
                     return;
                 }
-                w ("<p>" + StringName(871) + ": " + pGroup.Name );
+                w ("<p>" + StringName(871) + ": " + Server.HtmlEncode(pGroup.Name) );
             } else if (cmdSetActive)
             {
                 w("<p>Set Active");
@@ -545,8 +545,8 @@ namespace OBTAVEL.Web
 
                     foreach (PSVPrinter p in pg.SubGroups.Values)
                     {
-                        w("<tr bgcolor=white><td><a href='PrinterGroupEdit.aspx?P_ID=" + p.P_ID + "'>" + p.Name
-                            + "</a></td><td>" + p.Location + "</td></tr>");
+                        w("<tr bgcolor=white><td><a href='PrinterGroupEdit.aspx?P_ID=" + p.P_ID + "'>" + Server.HtmlEncode(p.Name)
+                            + "</a></td><td>" + Server.HtmlEncode(p.Location) + "</td></tr>");
                     }
                     w("</table>");
                 }
@@ -564,9 +564,9 @@ namespace OBTAVEL.Web
                         this.w("<p><b>" + SN(476) + " " + SN(3637) + "</b>");
                         foreach (PSVSubnet subnet in pg.subnets)
                         {
-                            this.w("<li><a href='Discovery.aspx?mode=form&id=" + subnet.iSubnetID + "'>" + subnet.sAddress + " " + subnet.sAddress + 
-                                ((!string.IsNullOrEmpty(subnet.sAddress2)) ? (" - " + subnet.sAddress2) : "") +
-                                ((!string.IsNullOrEmpty(subnet.sMask)) ? (" / " + subnet.sMask) : "") + "</a>");
+                            this.w("<li><a href='Discovery.aspx?mode=form&id=" + subnet.iSubnetID + "'>" + Server.HtmlEncode(subnet.sAddress) + " " + Server.HtmlEncode(subnet.sAddress) + 
+                                ((!string.IsNullOrEmpty(subnet.sAddress2)) ? (" - " + Server.HtmlEncode(subnet.sAddress2)) : "") +
+                                ((!string.IsNullOrEmpty(subnet.sMask)) ? (" / " + Server.HtmlEncode(subnet.sMask)) : "") + "</a>");
                         }
                     }
                 }

@@ -405,5 +405,75 @@ namespace Tests.Web
                 }
             }
         }
+
+        // Discovery shows a saved range, its group's name and location as text, and its form keeps an
+        // address holding '&' or an apostrophe whole and offers the group by its name.
+        [Fact]
+        public void DiscoveryShowsSavedAddressesAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = db.GetNextID("Printer", "P_ID");
+                db.Insert("Printer", "P_ID", p_id, "Type", 1, "Status", 0, "RS_ID", 0, "Name", "a\"<b>x", "Location", "Floor <u>1").Exec();
+                db.Insert("PrinterGroup", "ParentP_ID", 0, "P_ID", p_id).Exec();
+                web.Get("Discovery.aspx?mode=save&protocol=2217&address=Ann%20%26%20Bob&address2=O'Neil&group=" + p_id);
+                object id = db.ExecSqlScalar("SELECT MAX([ID]) FROM [Subnet]");
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    string list = web.Get("Discovery.aspx?GroupP_ID=" + p_id);
+                    Assert.Contains(": a&quot;&lt;b&gt;x, Floor &lt;u&gt;1</h3>", list);
+                    Assert.Contains("id=" + id + "'>Ann &amp; Bob - O&#39;Neil</a>", list);
+                    Assert.Contains("'>a&quot;&lt;b&gt;x</a></td><td>Floor &lt;u&gt;1</td>", list);
+                    string form = web.Get("Discovery.aspx?mode=form&id=" + id);
+                    Assert.Contains("value='Ann &amp; Bob'", form);
+                    Assert.Contains("value='O&#39;Neil'", form);
+                    Assert.Contains(">a&quot;&lt;b&gt;x; Floor &lt;u&gt;1</option>", form);
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [Subnet] WHERE [ID] = " + id + " AND [ID] <> 1");
+                    db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID = " + p_id);
+                    db.ExecSql("DELETE FROM [Printer] WHERE P_ID = " + p_id);
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                }
+            }
+        }
+
+        // PrinterGroupEdit shows a group's subgroups (name, location), its subnets, and the group that
+        // printers are added to as text.
+        [Fact]
+        public void PrinterGroupEditShowsSubgroupsAndSubnetsAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int parent = db.GetNextID("Printer", "P_ID");
+                db.Insert("Printer", "P_ID", parent, "Type", 1, "Status", 0, "RS_ID", 0, "Name", "parent test").Exec();
+                db.Insert("Printer", "P_ID", parent + 1, "Type", 1, "Status", 0, "RS_ID", 0, "Name", "a\"<b>x", "Location", "Floor <u>1").Exec();
+                db.Insert("PrinterGroup", "ParentP_ID", 0, "P_ID", parent).Exec();
+                db.Insert("PrinterGroup", "ParentP_ID", parent, "P_ID", parent + 1).Exec();
+                int id = db.GetNextID("Subnet", "ID");
+                db.Insert("Subnet", "ID", id, "Name", "n", "Protocol", "829", "Address", "Ann & Bob", "Mask", "O'Neil", "Address2", "Floor <u>1", "P_ID", parent).Exec();
+                int p_id = ReportPagesTests.AddPrinter(db);
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    string page = web.Get("PrinterGroupEdit.aspx?P_ID=" + parent);
+                    Assert.Contains("'>a&quot;&lt;b&gt;x</a></td><td>Floor &lt;u&gt;1</td>", page);
+                    Assert.Contains("id=" + id + "'>Ann &amp; Bob Ann &amp; Bob - Floor &lt;u&gt;1 / O&#39;Neil</a>", page);
+                    Assert.Contains(": a&quot;&lt;b&gt;x<", web.Get("PrinterGroupEdit.aspx?P_ID=" + parent + "&cmdAddToGroup=1&GroupP_ID=" + (parent + 1) + "&CheckedP_ID=" + p_id));
+                }
+                finally
+                {
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                    db.ExecSql("DELETE FROM [Subnet] WHERE [ID] = " + id);
+                    db.ExecSql("DELETE FROM [PrinterGroup] WHERE P_ID IN (" + parent + ", " + (parent + 1) + ")");
+                    db.ExecSql("DELETE FROM [Printer] WHERE P_ID IN (" + parent + ", " + (parent + 1) + ")");
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                }
+            }
+        }
     }
 }
