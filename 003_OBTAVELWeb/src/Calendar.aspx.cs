@@ -203,7 +203,7 @@ namespace OBTAVEL.Web
 
 						if (blnUseAddress)
 						{
-							htPrinters[intP_ID] = strAddr;
+							htPrinters[intP_ID] = HttpUtility.HtmlEncode(strAddr);
 						}
 						else
 						{
@@ -215,7 +215,7 @@ namespace OBTAVEL.Web
 								strModel = strModel + ", " + strName;
 							}
 
-							htPrinters[intP_ID] = strModel;
+							htPrinters[intP_ID] = HttpUtility.HtmlEncode(strModel);
 						}
 					}
 					db.db.CloseReader();

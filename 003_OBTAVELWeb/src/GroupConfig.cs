@@ -304,7 +304,7 @@ namespace OBTAVEL.Web {
 				if (int.TryParse(sCloneFromPrinterID, out cloneID) && cloneID > 0) {
 					PSVPrinter pClone = d.GetPrinter(cloneID);
 					wf("<script>");
-					string sName = "'" + StringName(DDK.Address) + ": " + pClone.Address + "; " + StringName(DDK.Model) + ": " + pClone.Model + "; " + StringName(DDK.Name) + ": " + pClone.Name + "';";
+					string sName = "'" + StringName(DDK.Address) + ": " + System.Web.HttpUtility.JavaScriptStringEncode(Server.HtmlEncode(pClone.Address)) + "; " + StringName(DDK.Model) + ": " + System.Web.HttpUtility.JavaScriptStringEncode(Server.HtmlEncode(pClone.Model)) + "; " + StringName(DDK.Name) + ": " + System.Web.HttpUtility.JavaScriptStringEncode(Server.HtmlEncode(pClone.Name)) + "';";
 					wf("document.getElementById('tdCloneFrom').innerHTML = " + sName);
 					wf("</script>");
 					ps.SNMP2Selected(pClone);

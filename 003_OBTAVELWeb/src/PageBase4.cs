@@ -2505,8 +2505,8 @@ namespace OBTAVEL.Web
                         w("<tr bgcolor=white align=center>");
                         wtd("<input type='checkbox' id='p" + p.P_ID + "' name='P_ID' value='" + p.P_ID + "'>");
 
-                        wtd("<a target='_blank' href='http://" + p.Address + "'>" + p.Address + "</a>");
-                        wtd("<a target='_blank' href='Printer1.aspx?P_ID=" + p.P_ID + "'>" + p.Model + "</a>");
+                        wtd("<a target='_blank' href='http://" + HttpUtility.HtmlEncode(p.Address) + "'>" + HttpUtility.HtmlEncode(p.Address) + "</a>");
+                        wtd("<a target='_blank' href='Printer1.aspx?P_ID=" + p.P_ID + "'>" + HttpUtility.HtmlEncode(p.Model) + "</a>");
 
                         VarValLog vl = VarValLog.GetVarVal(pdb1, p.P_ID, 122);
                         if (vl != null) p.Name = vl.sValue;
@@ -2515,8 +2515,8 @@ namespace OBTAVEL.Web
                         vl = VarValLog.GetVarVal(pdb1, p.P_ID, 422);
                         if (vl != null) p.Contact = vl.sValue;
 
-                        wtd(p.Name);
-                        wtd(p.Location);
+                        wtd(HttpUtility.HtmlEncode(p.Name));
+                        wtd(HttpUtility.HtmlEncode(p.Location));
                         wtd(p.Contact);
                         if (!(bDPrintServiceingConfig) && (sTemplate != "Velrotro_SNMP_Settings") && (sTemplate != "Web_Password_Change") && (sTemplate != "B6300_PowerSave"))
                             wtd(sPwdPVersion);		// Firmware Version

@@ -1170,12 +1170,12 @@ namespace OBTAVEL.Web
 
                 foreach (string k in dAllModels.Keys)
                 {
-                    w("<option value='" + k + "'");
+                    w("<option value='" + Server.HtmlEncode(k) + "'");
                     if (dSelectedModels.ContainsKey(k))
                     {
                         w(" selected");
                     }
-                    w(">" + k + " (" + dAllModels[k] + ")</option>");
+                    w(">" + Server.HtmlEncode(k) + " (" + dAllModels[k] + ")</option>");
                 }
                 w("</select>");
             }
@@ -2178,7 +2178,7 @@ namespace OBTAVEL.Web
 
             foreach (PSVPrinter p in dAllPrinters.Values)
             {
-                w("<option value='" + p.P_ID + "'>" + p.Address + "; " + p.Model + ";" + p.Name + ";" + p.Location + "</option>");
+                w("<option value='" + p.P_ID + "'>" + Server.HtmlEncode(p.Address) + "; " + Server.HtmlEncode(p.Model) + ";" + Server.HtmlEncode(p.Name) + ";" + Server.HtmlEncode(p.Location) + "</option>");
             }
             w("</select>");
 

@@ -203,5 +203,76 @@ namespace Tests.Web
                 }
             }
         }
+
+        // GroupConfig's paper source shows the printer it clones from (its address, model and name) as
+        // text, there and in the list of printers
+        [Fact]
+        public void PaperSourceShowsTheClonedPrinterAsText()
+        {
+            using (var agent = new SnmpAgent(161))
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = AddPrinter(db);
+                db.Update("Printer", "Model", "Laser <b>1", "Name", "O'Neil").Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    string page = web.Get("GroupConfig.aspx?template=Oki_Paper_Source&GroupP_ID=0&btnSelectGroup=Select&sCloneFromPrinterID=" + p_id);
+                    Assert.Contains("innerHTML = 'Address: 127.0.0.1; Model: Laser &lt;b&gt;1; Name: O&#39;Neil';", page);
+                    Assert.Contains("P_ID=" + p_id + "'>Laser &lt;b&gt;1</a>", page);   // and in the list of printers to choose
+                }
+                finally { ReportPagesTests.RemovePrinter(db, p_id); }
+            }
+        }
+
+        // printers.aspx shows the models and the printers to add to my printers as text; a model chosen
+        // shows as chosen
+        [Fact]
+        public void PrintersShowsModelsAndPrintersAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", "Model", "Ann's Laser & Co", "Name", "a\"<b>x", "Location", "Floor <u>1").Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                try
+                {
+                    web.Get("ClearCache.aspx?ClearPSVDataForRefresh=1");
+                    Assert.Contains("<option value='" + p_id + "'>report-test-" + p_id + "; Ann&#39;s Laser &amp; Co;a&quot;&lt;b&gt;x;Floor &lt;u&gt;1</option>",
+                        web.Get("printers.aspx?mode=add2myprinters"));
+                    Assert.Contains("<option value='Ann&#39;s Laser &amp; Co' selected>Ann&#39;s Laser &amp; Co (1)</option>", web.Post("printers.aspx",
+                        new Dictionary<string, string> { { "GroupP_ID", "0" }, { "SelectModels", "Ann's Laser & Co" } }));
+                }
+                finally { ReportPagesTests.RemovePrinter(db, p_id); }
+            }
+        }
+
+        // the calendar shows the printer of an empty supply and of a maintenance (its address, or its
+        // model and name) as text
+        [Fact]
+        public void CalendarShowsPrintersAsText()
+        {
+            using (var db = WebSession.Db())
+            using (var web = new WebSession())
+            {
+                int p_id = ReportPagesTests.AddPrinter(db);
+                db.Update("Printer", "Address", "Floor <u>" + p_id, "Model", "Laser <b>1", "Name", "O'Neil").Where.Fld("P_ID").EQ.Int(p_id).Exec();
+                db.Insert("SuppliesStart", "P_ID", p_id, "Key", -844, "DateTime", DateTime.Now, "Value", "1").Exec();
+                db.Insert("Maint", "Printer", p_id, "DateTime", DateTime.Now, "Cost", 1).Exec();
+                try
+                {
+                    string page = web.Get("Calendar.aspx?maint=1&suppempty=1"), shown = "(Floor &lt;u&gt;" + p_id + "|Laser &lt;b&gt;1, O&#39;Neil)</A>";
+                    Assert.Matches("P_ID=" + p_id + "\">" + shown + " <SPAN Title=\"Supplies Empty\">", page);
+                    Assert.Matches("MaintList.aspx\\?P_ID=" + p_id + "\">" + shown, page);
+                }
+                finally
+                {
+                    db.ExecSql("DELETE FROM [SuppliesStart] WHERE P_ID = " + p_id);
+                    db.ExecSql("DELETE FROM [Maint] WHERE [Printer] = " + p_id);
+                    ReportPagesTests.RemovePrinter(db, p_id);
+                }
+            }
+        }
     }
 }
