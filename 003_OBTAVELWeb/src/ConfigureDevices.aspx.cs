@@ -2523,7 +2523,7 @@ namespace OBTAVEL.Web
                         bool valuesAreSame = IsValueSameAsAttr(type, attrValue, formFieldValue);
                         strAttrValue = attrValue == null ? null
                             : "<font color=" + (valuesAreSame ? "green" : "red") + ">"
-                             + attrValue
+                             + HttpUtility.HtmlEncode(attrValue)
                             + "</font>"
                             + "<br>"
                             + "<a href='" + aspx + "?cmd=delete&p_id=" + (isCommon ? 0 : p.P_ID) + "&key=" + k + "'"

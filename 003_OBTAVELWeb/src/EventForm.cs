@@ -108,7 +108,7 @@ namespace OBTAVEL.Web {
 
 	      w("<input type='hidden' name='Type' value='" + type + "'><table>");
 	      GetString(423, ref param, ref TypeName); // Name
-	      w("<tr><td>" + param + ":</td><td><input name='Name' value='" + Name + "' maxlength=50></td></tr>");
+	      w("<tr><td>" + param + ":</td><td><input name='Name' value='" + HttpUtility.HtmlEncode(Name) + "' maxlength=50></td></tr>");
 
 	      if (type == 1 | mode == "addgroup")
 	      {

@@ -208,10 +208,10 @@ namespace OBTAVEL.Web
 				{
 					String url = q("PsvServiceDataUrl");
 
-					wf(StringName(DDK.PostingTo) + " " + url);
+					wf(StringName(DDK.PostingTo) + " " + HttpUtility.HtmlEncode(url));
 					var attachment = data.CreateCsvReport();
 					string response = PostData(url, "text/csv", attachment);
-					w("<p>" + StringName(DDK.Done) + ". " + StringName(DDK.ServerResponse) + ": " + response);
+					w("<p>" + StringName(DDK.Done) + ". " + StringName(DDK.ServerResponse) + ": " + HttpUtility.HtmlEncode(response));
 				}
 				else 
 

@@ -1,5 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests.Web
@@ -103,6 +108,34 @@ namespace Tests.Web
                 Assert.Contains("name='codes' value='40021'", page);
                 Assert.Contains("name='codes' value='1643'", page);
                 Assert.Contains("<option value='3'>Error</option>", page);     // the severities (key 9625)
+            }
+        }
+
+        // the usage report posted to a service shows the service's address and its answer as text
+        [Fact]
+        public void UsageReportPostShowsTheAddressAndAnswerAsText()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using (var service = new HttpListener())
+            using (var web = new WebSession())
+            {
+                service.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                service.Start();
+                Task.Run(() =>
+                {
+                    HttpListenerContext c = service.GetContext();
+                    new StreamReader(c.Request.InputStream).ReadToEnd();
+                    byte[] answer = Encoding.UTF8.GetBytes("Saved 2 rows <ok> & done");
+                    c.Response.OutputStream.Write(answer, 0, answer.Length);
+                    c.Response.Close();
+                });
+                string page = web.Get("UsageReport.aspx?PG_ID=0&cmdPsvServicePost=Send+Data&PsvServiceDataUrl="
+                    + Uri.EscapeDataString("http://127.0.0.1:" + port + "/usage?a=1&b=2"));
+                Assert.Contains(" http://127.0.0.1:" + port + "/usage?a=1&amp;b=2", page);
+                Assert.Contains(": Saved 2 rows &lt;ok&gt; &amp; done", page);
             }
         }
     }

@@ -537,5 +537,28 @@ namespace Tests.Web
                 }
             }
         }
+
+        // An event group's name with an apostrophe shows back on EventForm as saved, and the form
+        // saved again as shown keeps it.
+        [Fact]
+        public void EventGroupNameShowsBackAndSavesAgain()
+        {
+            string name = "O'Neil faults " + Stamp, e_id = null;
+            using (var client = LoggedIn())
+            try
+            {
+                Get(client, "EventForm.aspx?Type=1&Name=" + Uri.EscapeDataString(name) + "&severity=0&btnSave=Save");
+                using (var db = WebSession.Db())
+                    e_id = db.ExecSqlScalar("SELECT [E_ID] FROM [Event] WHERE [Name] = 'O''Neil faults " + Stamp + "'").ToString();
+                string shown = WebUtility.HtmlDecode(Regex.Match(Get(client, "EventForm.aspx?E_ID=" + e_id), "name='Name' value='([^']*)'").Groups[1].Value);
+                Get(client, "EventForm.aspx?E_ID=" + e_id + "&Type=1&Name=" + Uri.EscapeDataString(shown) + "&severity=0&btnSave=Save");
+                using (var db = WebSession.Db())
+                    Assert.Equal(name, db.ExecSqlScalar("SELECT [Name] FROM [Event] WHERE [E_ID] = " + e_id));
+            }
+            finally
+            {
+                Restore(client, db => { if (e_id != null) db.ExecSql("DELETE FROM [Event] WHERE [E_ID] = " + e_id); });
+            }
+        }
     }
 }
