@@ -148,7 +148,7 @@ namespace OBTAVEL.Web
                             {
                                 if (m.StartsWith("[STDERR]"))
                                 {
-                                    this.wError(m.Remove(0, "[STDERR]".Length).Replace("\r\n", "<br>"));
+                                    this.wError(System.Web.HttpUtility.HtmlEncode(m.Remove(0, "[STDERR]".Length)).Replace("\r\n", "<br>"));
                                     bError = true;
                                 }
                                 else

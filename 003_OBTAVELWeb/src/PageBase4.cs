@@ -415,7 +415,7 @@ namespace OBTAVEL.Web
         public void wError(Exception ex)
         {
             TraceUtil.LogError(ex);
-            wError(SN(DDK.Error) + ": " + ex.Message);
+            wError(SN(DDK.Error) + ": " + HttpUtility.HtmlEncode(ex.Message));
             if (bDebug)
                 w(ex.StackTrace.Replace("at ", "<br>at "));
         }

@@ -259,8 +259,9 @@ namespace Tests.Web
             }
         }
 
-        // An alert's program (a path with an ampersand) shows as typed in its test run and back on
-        // the alert's form, and the form saved again as shown keeps it.
+        // An alert's program (a path with an ampersand) shows as typed in its test run, in the error
+        // that names it there and in the engine's test run, and back on the alert's form, and the
+        // form saved again as shown keeps it.
         [Fact]
         public void AlertProgramShowsAsTypedAndSavesAgain()
         {
@@ -272,6 +273,10 @@ namespace Tests.Web
                     "location", program, "btnTestRunProgram", "Test Run");
                 string Shown(string pattern) => WebUtility.HtmlDecode(Regex.Match(run, pattern).Groups[1].Value);
                 Assert.Equal(program, Shown("Test Run Program: ([^<]*) 1:date"));
+                Assert.Contains(program, Shown("<font color=red>([^<]*)</font>"));   // the error of a program that isn't there names it
+                string engine = Post(client, "AlertForm.aspx", "P_ID", "0", "E_ID", e_id, "interval", "0", "Action", "1", "BasedOn", "0",
+                    "location", program, "btnTestEngineRunProgram", "Test Engine Run");
+                Assert.Contains(program, WebUtility.HtmlDecode(Regex.Match(engine, "<font color=red>([^<]*)</font>").Groups[1].Value));
                 Post(client, "AlertForm.aspx", "A_ID", Shown("name='A_ID' value='(\\d+)'"), "P_ID", "0", "E_ID", e_id, "interval", "0", "Action", "1",
                     "BasedOn", "0", "location", Shown("name='location' value='([^']*)'"), "btnSave", "Save");
                 using (var db = WebSession.Db())
