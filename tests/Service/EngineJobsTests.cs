@@ -19,7 +19,7 @@ namespace Tests.Service
     // build/web-start.sh made (its settings in the registry): a due schedule, the alerts.
     public class EngineJobsTests
     {
-        static int ClosedPort()
+        internal static int ClosedPort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -115,10 +114,7 @@ namespace Tests.Web
         [Fact]
         public void UsageReportPostShowsTheAddressAndAnswerAsText()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = Service.EngineJobsTests.ClosedPort();
             using (var service = new HttpListener())
             using (var web = new WebSession())
             {
